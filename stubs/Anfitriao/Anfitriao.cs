@@ -53,31 +53,46 @@ namespace Anfitriao
             }
         }
 
-        /// <summary>Um evento do roteiro. Devolve falso se o comando não existe.</summary>
+        /// <summary>Um evento do roteiro. Devolve falso se o comando não existe ou falhou.</summary>
         public bool Executar(string linha)
         {
             linha = linha.Trim();
             if (linha.Length == 0 || linha.StartsWith("#")) return true;
             var partes = linha.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             string arg = partes.Length > 1 ? partes[1].Trim() : "";
-            switch (partes[0])
+            if (!Comandos.TryGetValue(partes[0], out var m))
             {
-                case "quadros":
-                    Motor.Laco.Quadros(arg.Length > 0 ? int.Parse(arg, CultureInfo.InvariantCulture) : 1);
-                    return true;
-                case "mostrar":
-                    Mostrar(arg);
-                    return true;
-                default:
-                    _saida.WriteLine($"[anfitrião] comando desconhecido: {partes[0]}");
-                    return false;
+                _saida.WriteLine($"[anfitrião] comando desconhecido: {partes[0]}");
+                return false;
+            }
+            try { m.Invoke(null, new object[] { this, arg }); return true; }
+            catch (TargetInvocationException e)
+            {
+                _saida.WriteLine($"[anfitrião] {partes[0]}: {e.InnerException?.Message}");
+                return false;
             }
         }
 
-        /// <summary>Imprime a cena: cada objeto ativo, sua posição e seus componentes.</summary>
+        /// <summary>Os comandos: métodos estáticos (Anfitriao, string) marcados com [Comando].</summary>
+        public static readonly Dictionary<string, MethodInfo> Comandos = typeof(Anfitriao).Assembly.GetTypes()
+            .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            .Where(m => m.GetCustomAttribute<ComandoAttribute>() != null)
+            .ToDictionary(m => m.GetCustomAttribute<ComandoAttribute>().Nome);
+
+        public TextWriter Saida => _saida;
+
+        /// <summary>O que "mostrar" imprime de cada componente além do nome (cada parte acrescenta o seu).</summary>
+        public static readonly List<Func<Component, string>> Detalhes = new()
+        {
+            c => c is TMPro.TMP_Text t ? $"texto=\"{t.TextoVisivel.Replace("\n", "\\n")}\"" : null,
+            c => c is SpriteRenderer r && r.sprite != null ? $"sprite={r.size.x:0.##}x{r.size.y:0.##}{(r.enabled ? "" : " (desligado)")}" : null,
+            c => c is PlayerControl p ? $"jogador {p.PlayerId}{(p == PlayerControl.LocalPlayer ? " (eu)" : "")}{(p.Data != null && p.Data.IsDead ? " morto" : "")}" : null,
+        };
+
+        /// <summary>Imprime a cena: cada objeto ativo, sua posição, seus componentes e o estado deles.</summary>
         public void Mostrar(string filtro)
         {
-            _saida.WriteLine($"-- quadro {Time.frameCount}, {Time.time.ToString("0.00", CultureInfo.InvariantCulture)} s");
+            _saida.WriteLine($"-- quadro {Time.frameCount}, {Time.time.ToString("0.00", CultureInfo.InvariantCulture)} s, cena {UnityEngine.SceneManagement.SceneManager.GetActiveScene().name}");
             foreach (var g in Motor.Laco.Objetos().Where(g => g.transform.parent == null)) Mostrar(g, filtro);
         }
 
@@ -87,11 +102,20 @@ namespace Anfitriao
             var caminho = Motor.Laco.Caminho(g);
             if (filtro.Length == 0 || caminho.Contains(filtro, StringComparison.OrdinalIgnoreCase))
             {
-                var comps = string.Join(", ", g.GetComponents<Component>().Where(c => c is not Transform).Select(c => c.GetType().Name));
-                _saida.WriteLine($"{caminho}  pos={g.transform.position}  [{comps}]");
+                var comps = g.GetComponents<Component>().Where(c => c is not Transform)
+                    .Select(c => string.Join(" ", new[] { c.GetType().Name }.Concat(Detalhes.Select(d => d(c)).Where(x => x != null))));
+                _saida.WriteLine(string.Create(CultureInfo.InvariantCulture, $"{caminho}  pos={g.transform.position}  [{string.Join(", ", comps)}]"));
             }
             for (int i = 0; i < g.transform.childCount; i++) Mostrar(g.transform.GetChild(i).gameObject, filtro);
         }
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class ComandoAttribute : Attribute
+    {
+        public ComandoAttribute(string nome, string ajuda) { Nome = nome; Ajuda = ajuda; }
+        public string Nome { get; }
+        public string Ajuda { get; }
     }
 
     public static class Programa
@@ -105,13 +129,13 @@ namespace Anfitriao
                 if (args[i] == "--pasta" && i + 1 < args.Length) pasta = args[++i];
                 else roteiro = args[i];
             }
-            var a = new Anfitriao(Console.Out);
+            var a = new Anfitriao(System.Console.Out);
             a.Carregar(pasta);
-            var leitor = roteiro != null ? new StreamReader(roteiro) : Console.In;
+            var leitor = roteiro != null ? new StreamReader(roteiro) : System.Console.In;
             int ruins = 0;
             for (string linha; (linha = leitor.ReadLine()) != null;)
             {
-                Console.WriteLine($"> {linha}");
+                System.Console.WriteLine($"> {linha}");
                 if (!a.Executar(linha)) ruins++;
             }
             return ruins == 0 && Motor.Laco.Erros == 0 ? 0 : 1;

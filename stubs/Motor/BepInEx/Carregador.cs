@@ -63,7 +63,7 @@ namespace BepInEx.Logging
         public void Log(LogLevel nivel, object dado)
         {
             var linha = $"[{nivel,-7}:{SourceName}] {dado}";
-            Console.WriteLine(linha);
+            System.Console.WriteLine(linha);
             Linha?.Invoke(linha);
         }
         public void LogInfo(object d) => Log(LogLevel.Info, d);

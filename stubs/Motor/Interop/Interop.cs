@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace Il2CppInterop.Runtime.InteropTypes
 {
-    public class Il2CppObjectBase
+    public partial class Il2CppObjectBase
     {
         static long _proximo;
         readonly IntPtr _ponteiro = new IntPtr(Interlocked.Increment(ref _proximo));
@@ -25,7 +25,7 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
 namespace Il2CppInterop.Runtime.Injection
 {
-    public static class ClassInjector
+    public static partial class ClassInjector
     {
         static readonly HashSet<Type> _registrados = new();
 

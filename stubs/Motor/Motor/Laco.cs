@@ -20,7 +20,7 @@ namespace Motor
         static readonly Dictionary<(Type, string), MethodInfo> _metodos = new();
 
         /// <summary>Onde vão as exceções das mensagens (o anfitrião imprime; a Unity só registra e segue).</summary>
-        public static Action<string> AoErrar = m => Console.Error.WriteLine(m);
+        public static Action<string> AoErrar = m => System.Console.Error.WriteLine(m);
         public static int Erros { get; private set; }
 
         internal static void Registrar(GameObject g) => _objetos.Add(g);
@@ -59,6 +59,7 @@ namespace Motor
             foreach (var b in vivos) if (Ligado(b)) Mandar(b, "LateUpdate");
             foreach (var o in _paraDestruir.ToArray()) DestruirJa(o);
             _paraDestruir.Clear();
+            Entrada.FimDoQuadro();
         }
 
         public static void Quadros(int n) { for (int i = 0; i < n; i++) Quadro(); }

@@ -14,7 +14,7 @@ namespace UnityEngine
         DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
     }
 
-    public class Object : Il2CppObjectBase
+    public partial class Object : Il2CppObjectBase
     {
         internal bool _destruido;
 
@@ -64,7 +64,7 @@ namespace UnityEngine
         }
     }
 
-    public class GameObject : Object
+    public partial class GameObject : Object
     {
         internal readonly List<Component> _componentes = new();
         internal bool _ativo = true, _fica;
@@ -98,6 +98,9 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type tipo)
         {
+            // Objetos de interface trocam o Transform por um RectTransform, como na Unity.
+            if (typeof(RectTransform).IsAssignableFrom(tipo)) return ParaRect();
+            if (typeof(UI.Graphic).IsAssignableFrom(tipo)) ParaRect();
             // Como no interop: o componente nasce pelo construtor (IntPtr).
             var ctor = tipo.GetConstructor(new[] { typeof(IntPtr) });
             var c = (Component)(ctor != null ? ctor.Invoke(new object[] { IntPtr.Zero }) : Activator.CreateInstance(tipo));
@@ -105,6 +108,20 @@ namespace UnityEngine
             _componentes.Add(c);
             Motor.Laco.Nasceu(c);
             return c;
+        }
+
+        RectTransform ParaRect()
+        {
+            if (transform is RectTransform r) return r;
+            var velho = transform;
+            r = new RectTransform { _go = this, localPosition = velho.localPosition, localRotation = velho.localRotation, localScale = velho.localScale };
+            var pai = velho.parent;
+            int i = velho.GetSiblingIndex();
+            foreach (var f in velho._filhos.ToArray()) f.SetParent(r, false);
+            velho.SetParent(null, false);
+            _componentes[0] = r;
+            if (pai != null) { r.SetParent(pai, false); r.SetSiblingIndex(i); }
+            return r;
         }
 
         public T GetComponent<T>() where T : class => _componentes.Where(c => !c._destruido).OfType<T>().FirstOrDefault();
@@ -135,7 +152,7 @@ namespace UnityEngine
             => Motor.Laco.Objetos().FirstOrDefault(g => g.activeInHierarchy && (g.name == nome || Motor.Laco.Caminho(g) == nome.TrimStart('/')));
     }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         internal GameObject _go;
         public Component() { }
@@ -155,7 +172,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>() where T : class => _go.GetComponentInParent<T>();
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         bool _ligado = true;
         public Behaviour() { }
@@ -168,7 +185,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => _ligado && _go != null && _go.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
         public MonoBehaviour() { }
         public MonoBehaviour(IntPtr ponteiro) : base(ponteiro) { }
@@ -179,7 +196,7 @@ namespace UnityEngine
     }
 
     /// <summary>Uma rotina em andamento.</summary>
-    public sealed class Coroutine
+    public sealed partial class Coroutine
     {
         internal MonoBehaviour Dono;
         internal System.Collections.IEnumerator Rotina;
@@ -187,15 +204,15 @@ namespace UnityEngine
         internal bool Acabou;
     }
 
-    public class YieldInstruction { }
+    public partial class YieldInstruction { }
 
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed partial class WaitForSeconds : YieldInstruction
     {
         internal readonly float Segundos;
         public WaitForSeconds(float s) { Segundos = s; }
     }
 
-    public static class Time
+    public static partial class Time
     {
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledDeltaTime => deltaTime;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component
+    public partial class Transform : Component
     {
         internal readonly List<Transform> _filhos = new();
         Transform _pai;
