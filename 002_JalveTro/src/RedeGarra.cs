@@ -69,9 +69,9 @@ internal static class RedeGarra
                 var s = (f == null ? null : (f.IsLiteral ? f.GetRawConstantValue() : f.GetValue(null))) as string;
                 // Only the exact production address or that address with a port is accepted. Any
                 // other value leaves _site null, which keeps the network off in Quadro.
-                if (s != null && (s == "https://servidor-garra.example" || s.StartsWith("https://servidor-garra.example:", StringComparison.Ordinal))) _site = s;
+                if (s != null && (s == "https://salas.example" || s.StartsWith("https://salas.example:", StringComparison.Ordinal))) _site = s;
                 Plugin.Registro.LogInfo("[fp] rede da garra: BelreRenServidor " +
-                    (_site == null ? "sem endereço" : _site == "https://servidor-garra.example" ? "(produção)" : "(servidor de teste)"));
+                    (_site == null ? "sem endereço" : _site == "https://salas.example" ? "(produção)" : "(servidor de teste)"));
                 return;
             }
         }
