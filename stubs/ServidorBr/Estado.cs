@@ -126,9 +126,9 @@ static class Estado
         return chave;
     }
 
-    // Um jogador do saguão é a conta quando o PUID bate; sem PUID na conta, vale o nome.
+    // Um jogador do saguão é a conta quando o PUID bate; se um dos dois não tem PUID, vale o nome.
     public static bool EhDela(Jogador j, Conta c) =>
-        c.Puid != null ? j.Puid == c.Puid : j.Puid == null && j.Nome == c.Nick && c.Nick != "";
+        c.Puid != null && j.Puid != null ? j.Puid == c.Puid : j.Nome == c.Nick && c.Nick != "";
 
     public static (Sala Sala, Jogador Jogador) Onde(Conta c)
     {
@@ -147,7 +147,11 @@ static class Estado
         return DateTime.UtcNow - c.VistoEm < TimeSpan.FromSeconds(60) ? "online" : "offline";
     }
 
-    public static readonly string[] Tipos = { "suporte", "denuncia", "punicao", "rank", "codigo", "boost", "amigo", "recorde", "live" };
+    public static readonly Dictionary<string, string> Tipos = new()
+    {
+        ["suporte"] = "Suporte", ["denuncia"] = "Denúncias", ["punicao"] = "Punições", ["rank"] = "Nível e ranking", ["codigo"] = "Códigos raros",
+        ["boost"] = "Boosts", ["amigo"] = "Amigos", ["recorde"] = "Recordes", ["live"] = "Lives e fila",
+    };
 
     public static void Avisar(Conta c, string tipo, string rotulo, string texto, string onde = "", bool particular = false)
     {

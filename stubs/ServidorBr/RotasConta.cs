@@ -52,7 +52,7 @@ public static partial class Programa
     {
         gravando = false,
         avisos = c.Avisos.AsEnumerable().Reverse().Take(20).Select(a => new { n = a.N, tipo = a.Tipo, rotulo = a.Rotulo, texto = a.Texto, hora = Hora(a.Hora), onde = a.Onde, particular = a.Particular }),
-        tipos = Estado.Tipos.Take(10).Select(t => new { nome = t, rotulo = char.ToUpperInvariant(t[0]) + t[1..], ligado = !c.TiposDesligados.Contains(t), sempre = t == "suporte" }),
+        tipos = Estado.Tipos.Take(10).Select(t => new { nome = t.Key, rotulo = t.Value, ligado = !c.TiposDesligados.Contains(t.Key), sempre = t.Key == "suporte" }),
         suporte = new { respondidos = c.Suporte.Count(p => p.Estado == "respondido"), abertos = c.Suporte.Count(p => p.Estado == "aberto") },
     };
 
@@ -103,7 +103,7 @@ public static partial class Programa
         Post(app, "avisos/tipo", (c, corpo, _) =>
         {
             var tipo = Texto(corpo, "tipo");
-            if (!Estado.Tipos.Contains(tipo) || Logico(corpo, "ligado") is not bool ligado) return Problema("tipo", "Esse tipo de aviso não existe.");
+            if (tipo == null || !Estado.Tipos.ContainsKey(tipo) || Logico(corpo, "ligado") is not bool ligado) return Problema("tipo", "Esse tipo de aviso não existe.");
             if (tipo == "suporte" && !ligado) return Problema("sempre", "Os avisos do suporte não desligam.");
             if (ligado) c.TiposDesligados.Remove(tipo); else c.TiposDesligados.Add(tipo);
             return Json(Avisos(c));

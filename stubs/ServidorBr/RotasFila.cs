@@ -54,7 +54,8 @@ public static partial class Programa
             canalLigado = f.Dono.Canal != null,
             aviso = f.Aberta ? "" : "A fila está fechada.",
             telao = "https://fila.example/fila/telao/" + f.Telao,
-            cadeirasDaSala = f.Cadeiras.Take(15).Select(k => new { tipo = k.Tipo, id = k.Id ?? "", nome = Estado.Contas.GetValueOrDefault(k.Id ?? "")?.Nick ?? "" }),
+            cadeirasDaSala = f.Cadeiras.Take(15).Select(k => k.Tipo == "dono" ? (k.Tipo, f.Dono.Id) : k)
+                .Select(k => new { tipo = k.Tipo, id = k.Id ?? "", nome = Estado.Contas.GetValueOrDefault(k.Id ?? "")?.Nick ?? "" }),
             numeros = new
             {
                 ultimoTempoParaLotarSeg = f.TemposParaLotar.LastOrDefault(), mediaParaLotarSeg = f.TemposParaLotar.DefaultIfEmpty().Average(),

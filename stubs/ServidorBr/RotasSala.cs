@@ -271,7 +271,7 @@ public static partial class Programa
             {
                 string nick = Texto(o, "nick") ?? "", puid = Texto(o, "puid");
                 if (Texto(o, "codigoDaSala") is not string codigo || !Estado.Salas.TryGetValue(codigo, out var s)
-                    || !s.Jogadores.Any(j => puid != null ? j.Puid == puid : j.Nome == nick))
+                    || !s.Jogadores.Any(j => puid != null && j.Puid != null ? j.Puid == puid : j.Nome == nick))
                     return Motivo(404, "sala");
                 var antes = Estado.Ligacoes.Values.FirstOrDefault(l => l.Sala == s.Codigo && l.Nick == nick && l.Puid == puid);
                 if (antes != null && DateTime.UtcNow < antes.Expira.AddSeconds(-290)) { ctx.Response.Headers.RetryAfter = "10"; return Results.StatusCode(429); }
