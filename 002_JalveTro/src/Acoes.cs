@@ -102,6 +102,135 @@ internal static class Acoes
         _pulo = 0f;
     }
 
+    // a corrida: 1,5x a velocidade do jogo; o folego dura 6 s correndo, volta em 4 s depois de
+    // 0,8 s parado; vazio, cansa até voltar a 35%
+    public const float VelCorrida = 1.5f, GastoFolego = 1f / 6f, VoltaFolego = 1f / 4f, EsperaFolego = 0.8f, SaiCansaco = 0.35f;
+
+    static KeyCode Tecla(BepInEx.Configuration.ConfigEntry<KeyCode> e, KeyCode padrao)
+    {
+        try { return e.Value; } catch { return padrao; }
+    }
+
+    /// <summary>
+    /// Todo quadro da primeira pessoa: lê correr, pular, agachar e a roda de gestos, e move a
+    /// altura, o folego, o FOV extra, a descida e o deslize. uiOuDuto: tela aberta ou dentro do
+    /// duto, quando nada disso vale (só termina o que já estava no ar).
+    /// </summary>
+    public static void Quadro(PlayerControl eu, bool uiOuDuto, float dt)
+    {
+        bool celular = Application.isMobilePlatform || Entrada.SimularCelular;
+        // a física do boneco local: a velocidade base é lida quando ele muda (nova partida)
+        PlayerPhysics fis = null;
+        try { fis = eu.MyPhysics; } catch { }
+        if (fis != null && (_fisica == null || _fisica.Pointer != fis.Pointer))
+        {
+            _fisica = fis; _velBase = fis.Speed; Correndo = false;
+        }
+
+        // a roda de gestos: segurar a tecla abre no meio da tela, o mouse escolhe, soltar faz;
+        // 1 a 4 fazem o gesto direto
+        if (!celular && !uiOuDuto)
+        {
+            var tg = Tecla(Ajustes.TeclaGestos, KeyCode.X);
+            if (Input.GetKeyDown(tg)) RodaGestos.Abrir(new Vector2(Screen.width * 0.5f, Screen.height * 0.5f));
+            else if (Input.GetKeyUp(tg)) RodaGestos.Soltar();
+            for (int i = 1; i <= 4; i++)
+                if (Input.GetKeyDown(KeyCode.Alpha0 + i)) Maos.Gesto((Gesto)i);
+        }
+        if (uiOuDuto && RodaGestos.Aberta) RodaGestos.Fechar();
+        RodaGestos.Quadro(uiOuDuto);
+
+        // pulo: só a câmera, num arco de TempoPulo com o topo em AlturaPulo
+        if (!uiOuDuto && !celular && Input.GetKeyDown(TeclaDoPulo)) Pular();
+        if (_pulo >= 0f)
+        {
+            _pulo += dt;
+            float t = _pulo / TempoPulo;
+            if (t >= 1f) { _pulo = -1f; Altura = 0f; }
+            else Altura = AlturaPulo * 4f * t * (1f - t);
+        }
+
+        // correr
+        bool teclaCorrer = !celular && Input.GetKey(Tecla(Ajustes.TeclaCorrer, KeyCode.LeftShift));
+        bool querCorrer = !uiOuDuto && (TesteCorrer || CorrerToque || teclaCorrer);
+        if (querCorrer && !PodeCorrer)
+        {
+            // avisa uma vez por partida que online não dá
+            IntPtr nave = IntPtr.Zero;
+            try { if (ShipStatus.Instance != null) nave = ShipStatus.Instance.Pointer; } catch { }
+            if (_avisouNaPartida != nave)
+            {
+                _avisouNaPartida = nave;
+                Aviso.Mostrar("Correr: só no Freeplay ou na sala com a corrida ligada");
+            }
+            querCorrer = false;
+        }
+        float velocidade = 0f;
+        try { velocidade = fis != null ? fis.body.velocity.magnitude : 0f; } catch { }
+        bool andando = velocidade > 0.1f || Entrada.UltimaEntrada.sqrMagnitude > 0.01f;
+        bool corre = querCorrer && !_cansado && !Agachado && andando;
+        if (corre)
+        {
+            Folego = Mathf.Max(0f, Folego - GastoFolego * dt);
+            _descansa = 0f;
+            if (Folego <= 0f) { _cansado = true; corre = false; }
+        }
+        else
+        {
+            _descansa += dt;
+            if (_descansa >= EsperaFolego) Folego = Mathf.Min(1f, Folego + VoltaFolego * dt);
+            if (_cansado && Folego >= SaiCansaco) _cansado = false;
+        }
+        if (corre != Correndo && _fisica != null && _velBase > 0f)
+        {
+            try { _fisica.Speed = corre ? _velBase * VelCorrida : _velBase; } catch { }
+        }
+        Correndo = corre;
+        FovExtra = Mathf.MoveTowards(FovExtra, Correndo ? 8f : 0f, dt * 24f);
+
+        // agachar; correndo, o agachar que começa agora vira deslize
+        bool querAgachar = !uiOuDuto && (TesteAgachar || AgacharToque || (!celular && Input.GetKey(TeclaDoAgachar)));
+        if (querAgachar && !_queriaAgachar && Correndo && !Deslizando)
+        {
+            Deslizando = true; _desliza = 0f;
+            Vector2 v = Vector2.zero;
+            try { v = fis.body.velocity; } catch { }
+            _dirDeslize = v.sqrMagnitude > 0.01f ? v.normalized : PrimeiraPessoa.Frente;
+            try { if (_fisica != null && _velBase > 0f) _fisica.Speed = _velBase; } catch { }
+            Correndo = false; AgacharToque = false;
+        }
+        _queriaAgachar = querAgachar;
+        float descer;
+        if (Deslizando)
+        {
+            _desliza += dt;
+            float t = _desliza / TempoDeslize;
+            if (t >= 1f || uiOuDuto)
+            {
+                // acabou: levanta sozinho
+                Deslizando = false; _desliza = -1f; DelDeslize = null;
+                Agachado = false; _queriaAgachar = true;
+                descer = 0f;
+            }
+            else
+            {
+                Agachado = true;
+                // o deslize começa na velocidade da corrida e perde força até parar
+                DelDeslize = _dirDeslize * (VelCorrida * (1f - t));
+                descer = DesceDeslize;
+            }
+        }
+        else
+        {
+            Agachado = querAgachar;
+            descer = Agachado ? DesceAgachado : 0f;
+        }
+        Abaixar = Mathf.MoveTowards(Abaixar, descer, dt * 1.5f);
+        Inclina = Mathf.MoveTowards(Inclina, Deslizando ? 6f : 0f, dt * 30f);
+
+        BarraFolego.Quadro(Folego, _cansado, uiOuDuto, dt);
+    }
+
     /// <summary>Volta tudo pro normal (sala do Vanilla, reunião, mapa aberto).</summary>
     public static void Soltar()
     {

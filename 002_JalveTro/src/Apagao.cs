@@ -135,6 +135,35 @@ internal static class Apagao
         return Mathf.Min(raio, _raioV * 1.2f);
     }
 
+    /// <summary>
+    /// Todo quadro da primeira pessoa: liga (uma vez por nave) enquanto o apagão é pedido, desliga
+    /// quando deixa de ser ou a nave muda, e anda. Devolve o raio da neblina: o da visão, ou o da
+    /// lanterna no escuro.
+    /// </summary>
+    public static float Quadro(Camera cam, PlayerControl eu, float raio, Neblina neblina, bool ui, bool morto)
+    {
+        var cron = Stopwatch.GetTimestamp();
+        try
+        {
+            IntPtr nave = IntPtr.Zero;
+            try { if (ShipStatus.Instance != null) nave = ShipStatus.Instance.Pointer; } catch { }
+            bool quer = Pedido && nave != IntPtr.Zero && cam != null && eu != null;
+            if (Ativo && (!quer || nave != _nave)) Desligar(neblina);
+            if (!quer) return raio;
+            if (!Ativo) Ligar(cam, eu);
+            return Andar(cam, eu, raio, neblina, ui, morto);
+        }
+        catch (Exception e)
+        {
+            if (_erros++ < 3) Plugin.Registro.LogWarning("[apagao] " + e.Message);
+            return raio;
+        }
+        finally
+        {
+            CustoMs = (Stopwatch.GetTimestamp() - cron) * 1000f / Stopwatch.Frequency;
+        }
+    }
+
     static float Andar(Camera cam, PlayerControl eu, float raio, Neblina neblina, bool ui, bool morto)
     {
         // dt is capped at .1 s so a long frame cannot drain charge or jump fades by more than

@@ -186,6 +186,42 @@ internal static class Cameras3D
         _mod = null;
     }
 
+    /// <summary>
+    /// Todo quadro: monta as câmeras quando a nave (ou o modelo do mundo) muda e acende o LED de
+    /// cada uma enquanto o desenho dela no jogo anima (alguém olhando as câmeras troca o quadro).
+    /// </summary>
+    public static void Quadro(Mundo3D mundo)
+    {
+        ShipStatus ss = null;
+        try { ss = ShipStatus.Instance; } catch { }
+        if (mundo == null || ss == null)
+        {
+            Esconder();
+            return;
+        }
+        if (_navio != ss.Pointer || _raiz == null || _mod != mundo.Modelo)
+            Montar(ss, mundo);
+        if (_raiz != null && !_raiz.activeSelf)
+            _raiz.SetActive(true);
+        int acesas = 0;
+        foreach (var c in _cams)
+        {
+            try
+            {
+                Sprite agora = c.Img != null && c.Img.enabled ? c.Img.sprite : null;
+                bool trocou = agora != null && c.UltimoQuadro != null && agora != c.UltimoQuadro;
+                if (trocou) c.Trocas++;
+                c.UltimoQuadro = agora;
+                c.Ligada = TesteLigar || trocou;
+                c.Acesa = c.Ligada;
+                PintarLuz(c);
+                if (c.Acesa) acesas++;
+            }
+            catch { }
+        }
+        Diag = _cams.Count + " câmeras, " + acesas + " acesas";
+    }
+
     private static void PintarLuz(Cam c)
     {
         var cor = c.Acesa ? _luzAcesa : _luzApagada;

@@ -206,6 +206,29 @@ internal static class Saguao3D
 //  preto, que cobrem o que não deve aparecer.
 internal static class SombraDoDuto
 {
+    /// <summary>
+    /// Na vista de fora do duto: a tampa fica na altura do alto das paredes, em cima do duto, do
+    /// tamanho do que a luz alcança, e a moldura cobre o resto em volta; fora dela, some.
+    /// </summary>
+    public static void Quadro(bool mostrar, float alturaParede)
+    {
+        if (!mostrar)
+        {
+            Esconder();
+            Mostrando = false;
+            return;
+        }
+        if (_go == null) Criar();
+        if (!_go.activeSelf) _go.SetActive(true);
+        // CentroDaLuz fica 0,4 acima do duto na vista de fora.
+        Vector3 centro = DutoFP.CentroDaLuz(Vector3.zero) - Vector3.up * 0.4f;
+        float lado = Mathf.Max(1f, PrimeiraPessoa.RaioLuz * 2f);
+        _go.transform.position = new Vector3(centro.x, Espaco.BaseY + alturaParede + 0.02f, centro.z);
+        _go.transform.localScale = new Vector3(lado, 1f, lado);
+        Mostrando = true;
+        Diag = "tampa em " + Espaco.DoJogo(_go.transform.position).ToString("0.00") + " lado " + lado.ToString("0.00");
+    }
+
     public static void Esconder()
     {
         if (_go != null && _go.activeSelf)

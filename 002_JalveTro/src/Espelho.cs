@@ -66,7 +66,7 @@ internal sealed class Espelho
     private int _contagem = -1;
     private readonly List<(int indice, long chave)> _ligadas = new();
 
-    public Espelho(Transform origem, Transform pai, string nome, Func<Transform, bool> ignorar, TextMeshPro nomeSrc)
+    public Espelho(Transform origem, Transform pai, string nome, Func<Transform, bool> ignorar = null, TextMeshPro nomeSrc = null)
     {
         Origem = origem; OrigemPtr = origem.Pointer;
         _ignorar = ignorar;

@@ -58,7 +58,7 @@ internal sealed class MaoModelo
     private static MaoModelo DoModelo(ModeloBlender mb, string nome, Transform pai, bool esquerda,
         int camada, Material mat, Material contorno, float casca)
     {
-        var inst = mb.Instanciar(nome, pai, esquerda, mat, contorno, casca, alargar: false);
+        var inst = mb.Instanciar(nome, pai, esquerda, mat, contorno, casca, separarEstado: false);
         var m = new MaoModelo { Esquerda = esquerda, Raiz = inst.Raiz, _inst = inst };
         for (int i = 0; i < NomesJuntas.Length; i++)
             if (NomesJuntas[i] != null)

@@ -179,7 +179,7 @@ internal static class Maos
                 }
         }
 
-        public Mesh Malha(string nome, bool espelha)
+        public Mesh Malha(string nome, bool espelha = false)
         {
             List<Vector3> v = new List<Vector3>(V.Count);
             List<int> t = new List<int>(T.Count);

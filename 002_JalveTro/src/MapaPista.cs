@@ -239,6 +239,47 @@ internal static class MapaPista
     /// </summary>
     private static readonly System.Collections.Generic.Dictionary<string, (GameObject raiz, SpriteRenderer fundo, SpriteRenderer icone)> _botoes = new();
 
+    /// <summary>
+    /// Com o mapa do jogo aberto e a pista montada: uma marca por peça da pista (buracos, tábua,
+    /// barreiras, portas em retângulo; alvos em ícone), na escala do mapa, e os botões de
+    /// sabotagem. Conta a espera entre duas sabotagens mesmo com o mapa fechado.
+    /// </summary>
+    public static void Quadro(float dt)
+    {
+        if (_espera > 0f) _espera = Mathf.Max(0f, _espera - dt);
+        var pista = Pista.Atual;
+        MapBehaviour map = null;
+        try { map = MapBehaviour.Instance; } catch { }
+        if (pista == null || map == null || !map.IsOpen) { Esconder(); return; }
+        Preparar();
+        if (_raiz == null || _pai != map.transform)
+        {
+            Destruir();
+            _pai = map.transform;
+            _raiz = new GameObject("JalveTro_MapaPista") { layer = map.gameObject.layer };
+            _raiz.transform.SetParent(_pai, false);
+        }
+        if (!_raiz.activeSelf) _raiz.SetActive(true);
+        // o mapa do jogo desenha o ponto (x, y) da nave em (x, y) / MapScale
+        float escala = Mathf.Max(0.01f, ShipStatus.Instance != null ? ShipStatus.Instance.MapScale : 1f);
+        Vector3 Mapa(Vector2 g, float z) => new Vector3(g.x / escala, g.y / escala, z);
+        int camada = map.gameObject.layer, ordem = 60;
+        var marcas = pista.Marcas();
+        for (int i = 0; i < marcas.Count; i++)
+        {
+            var m = marcas[i];
+            var sr = Peca(i, camada, ordem);
+            sr.sprite = Icone(m.Tipo);
+            sr.color = m.Cor;
+            sr.transform.localPosition = Mapa(m.Area.center, -0.5f);
+            sr.transform.localScale = new Vector3(m.Area.width / escala, m.Area.height / escala, 1f);
+        }
+        for (int i = marcas.Count; i < _pool.Count; i++)
+            if (_pool[i].gameObject.activeSelf) _pool[i].gameObject.SetActive(false);
+        Sabotagens(map, pista, Mapa, camada, ordem + 2);
+        Diag = marcas.Count + " marcas" + (_espera > 0f ? ", sabotagem em " + Mathf.CeilToInt(_espera) + " s" : "");
+    }
+
     public static void Esconder()
     {
         if (_raiz != null && _raiz.activeSelf) _raiz.SetActive(false);

@@ -120,6 +120,43 @@ internal static class MoldesDeRoupa
         return true;
     }
 
+    /// <summary>
+    /// A textura de atlas da categoria ("peles" ou "chapeus"), embutida como "JalveTro.&lt;cat&gt;.png";
+    /// os retângulos de cada item saem de Atlas. Lida uma vez; sem ela, nula (quem chama pinta
+    /// pelas cores dos vértices).
+    /// </summary>
+    public static Texture2D Textura(string cat)
+    {
+        bool peles = cat == "peles";
+        var pronta = peles ? _texPeles : _texChapeus;
+        if (pronta != null) return pronta;
+        try
+        {
+            using var s = typeof(MoldesDeRoupa).Assembly.GetManifestResourceStream("JalveTro." + cat + ".png");
+            if (s == null) return null;
+            using var ms = new System.IO.MemoryStream();
+            s.CopyTo(ms);
+            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, true)
+            {
+                hideFlags = HideFlags.HideAndDontSave,
+                name = "JalveTro_Atlas_" + cat,
+            };
+            if (!ImageConversion.LoadImage(tex, (Il2CppStructArray<byte>)ms.ToArray(), false))
+            {
+                Plugin.Registro.LogWarning($"[fp] atlas {cat}: o Unity não abriu o PNG");
+                return null;
+            }
+            tex.filterMode = FilterMode.Bilinear;
+            if (peles) _texPeles = tex; else _texChapeus = tex;
+            return tex;
+        }
+        catch (System.Exception e)
+        {
+            Plugin.Registro.LogWarning($"[fp] atlas {cat}: {e.Message}");
+            return null;
+        }
+    }
+
     public static Texture2D TexturaHD(string cat, string id)
     {
         if (string.IsNullOrEmpty(id)) return null;

@@ -60,7 +60,7 @@ namespace JalveTro
             Camera melhor = null;
             try
             {
-                foreach (var c in Camera.allCameras)
+                foreach (var c in UnityEngine.Camera.allCameras)
                 {
                     // The mod's own camera (depth eye + 0.2) and the first-person camera are
                     // skipped; otherwise they could win as the camera for the panel.
@@ -218,6 +218,49 @@ namespace JalveTro
             t.localPosition = new Vector3(x, y, z);
             // Sizes are floored at 0.0001 so that a transform never gets a zero scale.
             t.localScale = new Vector3(Mathf.Max(0.0001f, w), Mathf.Max(0.0001f, h), Mathf.Max(0.0001f, d));
+        }
+
+        /// <summary>
+        /// Antes de a câmera ir pro lugar: com uma tarefa aberta (menos as câmeras de vigilância) o
+        /// monitor abre em 0,3 s e o olhar vira pro console da tarefa, o mais perto do jogador; ao
+        /// fechar, o olhar volta. Um minigame novo procura o console de novo.
+        /// </summary>
+        public static void Camera(Vector3 olho, ref Quaternion rot, float dt)
+        {
+            Minigame mg = null;
+            try { mg = Minigame.Instance; } catch { }
+            bool aberto = mg != null && Ligado && !Pula(mg);
+            if (aberto && mg.Pointer != _mgPtr)
+            {
+                _mgPtr = mg.Pointer;
+                _temConsole = false;
+                try
+                {
+                    var eu = PlayerControl.LocalPlayer;
+                    var nave = ShipStatus.Instance;
+                    if (eu != null && nave != null)
+                    {
+                        Vector2 pe = eu.transform.position;
+                        float melhor = float.MaxValue;
+                        foreach (var c in nave.AllConsoles)
+                        {
+                            if (c == null) continue;
+                            Vector2 p = c.transform.position;
+                            try { if (c.Image != null) p = c.Image.bounds.center; } catch { }
+                            float d = (p - pe).sqrMagnitude;
+                            // a tampa da mesa do console fica na altura da cintura
+                            if (d < melhor) { melhor = d; _console = Espaco.P(p, 0.45f); _temConsole = true; }
+                        }
+                    }
+                }
+                catch { _temConsole = false; }
+            }
+            if (!aberto && _w <= 0f) _mgPtr = IntPtr.Zero;
+            _w = Mathf.MoveTowards(_w, aberto ? 1f : 0f, dt / 0.3f);
+            if (_w <= 0f || !_temConsole) return;
+            Vector3 pra = _console - olho;
+            if (pra.sqrMagnitude < 1e-4f) return;
+            rot = Compat12.Slerp(rot, Quaternion.LookRotation(pra), Mathf.SmoothStep(0f, 1f, _w));
         }
 
         public static void Quadro(Camera olho, float dt)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using JalveTro.Maos;
 
 namespace JalveTro
 {
@@ -577,8 +576,8 @@ namespace JalveTro
             // Otherwise the hand seen most recently wins.
             for (int m = 1; m >= 0; m--)
                 if (BracosFP.MaosNoMundo.TryGetValue(pid * 2 + m, out var h)
-                    && Time.frameCount - h.frame <= 2 && h.frame > melhor)
-                { melhor = h.frame; mao = h.mao; dir = h.dir; }
+                    && Time.frameCount - h.quadro <= 2 && h.quadro > melhor)
+                { melhor = h.quadro; mao = h.mao; dir = h.dir; }
             return melhor >= 0;
         }
 
@@ -814,7 +813,7 @@ namespace JalveTro
                 var t = _facas[i];
                 // The hand index is clamped to 0 or 1 so it always maps to one of the player's two
                 // slots. Without a fresh hand the knife is hidden.
-                if (BracosFP.MaosNoMundo.TryGetValue(pid * 2 + Mathf.Clamp(bra, 0, 1), out var h) && Time.frameCount - h.frame <= 2)
+                if (BracosFP.MaosNoMundo.TryGetValue(pid * 2 + Mathf.Clamp(bra, 0, 1), out var h) && Time.frameCount - h.quadro <= 2)
                 {
                     if (!t.gameObject.activeSelf) t.gameObject.SetActive(true);
                     t.SetPositionAndRotation(h.mao + h.dir * 0.02f, Quaternion.LookRotation(h.dir, Vector3.up));

@@ -537,7 +537,7 @@ internal sealed class Pista
             f.Caixa(ladosX ? new Vector3(pos, topo * 0.5f, 0f) : new Vector3(0f, topo * 0.5f, pos),
                 ladosX ? new Vector3(0.05f, topo + 0.02f, 0.26f) : new Vector3(0.26f, topo + 0.02f, 0.05f), Amarelo);
         }
-        f.Objeto("Barreira_" + nome, _obj.transform, Espaco.P(r.center));
+        f.Objeto("Barreira_" + nome, _obj.transform, Espaco.P(r.center, 0f));
         Barreiras.Add(b);
         return b;
     }
@@ -884,6 +884,25 @@ internal sealed class Pista
         _colisoesLigadas = ligadas;
         if (_cols != null) _cols.SetActive(ligadas);
         if (_obj != null) _obj.SetActive(ligadas);
+    }
+
+    /// <summary>
+    /// Todo quadro do corpo: o jogador passa por cima dos buracos no ar ou pendurado (no chao eles
+    /// seguram como parede) e por cima das barreiras quando os pes estao acima do topo delas.
+    /// </summary>
+    public void AtualizarColisoes(Collider2D jogador, Vector2 pes, float h, bool noChao, bool pendurado)
+    {
+        if (jogador == null) return;
+        // Outro colisor (outro boneco): os estados lembrados eram do antigo.
+        if (_jogador == null || _jogador.Pointer != jogador.Pointer)
+        {
+            _jogador = jogador;
+            foreach (var b in Buracos) b.Ignorando = false;
+            foreach (var b in Barreiras) b.Ignorando = false;
+        }
+        bool voando = !noChao || pendurado || h > 0.05f;
+        foreach (var b in Buracos) Ignorar(jogador, b.Col, voando, ref b.Ignorando);
+        foreach (var b in Barreiras) Ignorar(jogador, b.Col, h >= b.Topo - 0.02f, ref b.Ignorando);
     }
 
     /// <summary>Liga/desliga a colisao entre dois colisores, lembrando o estado atual.</summary>

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Text;
 using UnityEngine;
 using UnityEngine.Rendering;
-using BelreRenBr;
 
 namespace JalveTro
 {

@@ -62,7 +62,7 @@ namespace JalveTro
         /// Construct only after Pronto has returned true. Peca assigns the static materials, and
         /// while they are null the renderers get no material and no outline.
         /// </summary>
-        public Tripulante3D(Transform pai, string nome, bool morto)
+        public Tripulante3D(Transform pai, string nome, bool morto = false)
         {
             _morto = morto;
             // Each new figure advances 2.399 rad, wrapped to one turn: 0, 2.399, 4.798, 0.914 and
