@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Testes;
+
+/// <summary>002 (primeira pessoa) pelo carregador do anfitrião de exemplo.</summary>
+[Collection("cena")]
+public class Parte002Testes
+{
+    static string Linha(StringWriter saida, string caminho)
+        => saida.ToString().Split('\n').Last(l => l.StartsWith(caminho + "  pos="));
+
+    [Fact]
+    public void F5NoJogoLivreLigaEDesligaAPrimeiraPessoaComOMundo3D()
+    {
+        // Um carregamento anterior na mesma cena deixa o pulso dele vivo (DontDestroyOnLoad): sai antes.
+        foreach (var g in Motor.Laco.Objetos().Where(g => g.name == "VelveTra").ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        var saida = new StringWriter();
+        var a = new Anfitriao.Anfitriao(saida);
+        a.Carregar(Path.Combine(Path.GetTempPath(), "parte002-" + Guid.NewGuid().ToString("N"), "BepInEx"));
+        var falhas = new List<string>();
+        Action<string> ouvir = l => { if (l.Contains("[fp]") && l.Contains("Exception")) falhas.Add(l); };
+        BepInEx.Logging.ManualLogSource.Linha += ouvir;
+        int erros = Motor.Laco.Erros;
+        try
+        {
+            Assert.True(a.Executar("partida skeld"));
+            Assert.True(a.Executar("quadros 30"));
+            var estados = new List<(bool ligada, string principal)>();
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.True(a.Executar("tecla F5"));
+                Assert.True(a.Executar("quadros 30"));
+                Assert.True(a.Executar("mostrar"));
+                estados.Add((Linha(saida, "JalveTro_Camera").Contains("[Camera ligada"), Linha(saida, "Main Camera")));
+            }
+            // Uma vez ligada, outra desligada: ligada, a câmera 3D desenha e a do jogo perde a máscara.
+            Assert.NotEqual(estados[0].ligada, estados[1].ligada);
+            var on = estados.First(e => e.ligada);
+            var off = estados.First(e => !e.ligada);
+            Assert.Contains("máscara=0 ", on.principal);
+            Assert.DoesNotContain("máscara=0 ", off.principal);
+            // O mundo 3D do mapa (das fotos do jogo): ladrilhos, teto e dutos.
+            Assert.Contains("JalveTro_Mundo/ladrilho 0,0", saida.ToString());
+            Assert.Contains("JalveTro_Mundo/teto", saida.ToString());
+            Assert.Contains("JalveTro_Mundo/JalveTro_Duto/moldura", saida.ToString());
+            Assert.Equal(erros, Motor.Laco.Erros);
+            Assert.Empty(falhas);
+        }
+        finally
+        {
+            BepInEx.Logging.ManualLogSource.Linha -= ouvir;
+            foreach (var g in Motor.Laco.Objetos().Where(g => g.name == "VelveTro").ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        }
+    }
+}
