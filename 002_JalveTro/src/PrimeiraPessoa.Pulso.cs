@@ -37,7 +37,8 @@ namespace JalveTro
         private static void Pulso()
         {
             PlayerControl eu = PlayerControl.LocalPlayer;
-            bool quer = (Forcado || LigadoPeloJogador) && !_desistiu;
+            // Fora do Freeplay quem escolhe é a sala (Forcado); a escolha do jogador vale onde a tecla vale.
+            bool quer = (Forcado || (LigadoPeloJogador && PodeTecla)) && !_desistiu;
             // A sala pede que o mundo fique pronto antes (fp_pre): monta e aquece sem ligar.
             bool preparar = !quer && !_desistiu && SalaBelrerenBr.PreCarregar;
             if (eu == null || (!quer && !preparar))

@@ -77,9 +77,18 @@ internal static class TelaCameras3D
             v.transform.SetPositionAndRotation(Espaco.P(onde, Altura),
                 Quaternion.LookRotation(new Vector3(pra.x, 0f, pra.y)) * Quaternion.Euler(Inclina, 0f, 0f));
         }
-        // A neblina é a da luz do jogador: some enquanto as vistas desenham.
+        // O modelo do mapa deixa ligados os pedaços perto de cada câmera, não só perto do jogador.
+        Modelo3D.PontosExtras.Clear();
+        for (int i = 0; i < n; i++) Modelo3D.PontosExtras.Add(Espaco.DoJogo(_vistas[i].cam.transform.position));
+        // A neblina é a da luz do jogador: some enquanto as vistas desenham; e o corpo da própria
+        // câmera de segurança não tapa a vista dela.
         if (neblina != null) neblina.Mostrar(false);
-        for (int i = 0; i < n; i++) _vistas[i].cam.Render();
+        for (int i = 0; i < n; i++)
+        {
+            Cameras3D.EsconderPerto(_vistas[i].cam.transform.position, 0.5f);
+            _vistas[i].cam.Render();
+            Cameras3D.MostrarEscondidos();
+        }
         if (neblina != null) neblina.Mostrar(!PrimeiraPessoa.SemNeblinaTeste);
 
         // As janelas da tela: uma por câmera, ou (no Polus) uma só, com a câmera escolhida.
@@ -116,6 +125,7 @@ internal static class TelaCameras3D
             if (rt != null) { rt.Release(); Espaco.Destruir(rt); }
         }
         _vistas.Clear();
+        Modelo3D.PontosExtras.Clear();
         Espaco.Destruir(_raiz);
         _raiz = null;
         Diag = "";

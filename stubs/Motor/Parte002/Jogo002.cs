@@ -65,8 +65,6 @@ namespace PowerTools
     {
         public AnimationClip Clip { get; set; }
         public bool Playing { get; set; }
-        /// <summary>Toca o clipe do começo.</summary>
-        public void Play(AnimationClip c) { Clip = c; Playing = c != null; NormalizedTime = 0f; }
     }
 }
 
@@ -147,7 +145,7 @@ public partial class CosmeticsLayer
 
 public partial class PlayerAnimationGroup
 {
-    public AnimationClip EnterVentAnim, ExitVentAnim, RunAnim, IdleAnim;
+    public AnimationClip EnterVentAnim, ExitVentAnim;
 }
 
 public partial class PlayerAnimations : MonoBehaviour

@@ -16,42 +16,10 @@ namespace UnityEngine
         public static float Pow(float a, float b) => MathF.Pow(a, b);
         public static float Tan(float v) => MathF.Tan(v);
         public static float Ceil(float v) => MathF.Ceiling(v);
-        public static float Floor(float v) => MathF.Floor(v);
-        public static float Round(float v) => MathF.Round(v, MidpointRounding.ToEven);
-        public static float Acos(float v) => MathF.Acos(v);
-        public static float Asin(float v) => MathF.Asin(v);
-        public static float Atan(float v) => MathF.Atan(v);
-        public static float Log(float v) => MathF.Log(v);
-        public static float PingPong(float t, float n) { t = Repeat(t, n * 2f); return n - MathF.Abs(t - n); }
-        public static float DeltaAngle(float a, float b) { float d = Repeat(b - a, 360f); if (d > 180f) d -= 360f; return d; }
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float MoveTowardsAngle(float a, float b, float d) { float x = DeltaAngle(a, b); return -d < x && x < d ? b : MoveTowards(a, a + x, d); }
-        public static float SmoothDamp(float atual, float alvo, ref float vel, float tempo, float max, float dt)
+        public static float MoveTowardsAngle(float a, float b, float d)
         {
-            tempo = Max(0.0001f, tempo); float w = 2f / tempo, x = w * dt, e = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-            float mudanca = Clamp(atual - alvo, -max * tempo, max * tempo), alvoOrig = alvo; alvo = atual - mudanca;
-            float t = (vel + w * mudanca) * dt; vel = (vel - w * t) * e; float r = alvo + (mudanca + t) * e;
-            if (alvoOrig - atual > 0f == r > alvoOrig) { r = alvoOrig; vel = (r - alvoOrig) / dt; }
-            return r;
-        }
-        public static float SmoothDamp(float atual, float alvo, ref float vel, float tempo) => SmoothDamp(atual, alvo, ref vel, tempo, float.PositiveInfinity, Time.deltaTime);
-        public static float Sign(int v) => v >= 0 ? 1f : -1f;
-        public static int Abs(int v) => Math.Abs(v);
-        public static float Max(params float[] v) => v.Max();
-        public static float Min(params float[] v) => v.Min();
-        public static int RoundToInt(double v) => (int)Math.Round(v);
-        public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
-        public static int NextPowerOfTwo(int v) { int p = 1; while (p < v) p <<= 1; return p; }
-        public static int ClosestPowerOfTwo(int v) { int p = NextPowerOfTwo(v); return p - v > v - p / 2 ? p / 2 : p; }
-        public static float Sin(double v) => (float)Math.Sin(v);
-        public static float PerlinNoise(float x, float y)
-        {
-            // Ruído de valor suave em grade inteira (determinístico), de 0 a 1.
-            static float H(int i, int j) { uint h = (uint)(i * 374761393 + j * 668265263); h = (h ^ (h >> 13)) * 1274126177; return (h & 0xffff) / 65535f; }
-            int x0 = (int)MathF.Floor(x), y0 = (int)MathF.Floor(y); float fx = x - x0, fy = y - y0;
-            fx = fx * fx * (3 - 2 * fx); fy = fy * fy * (3 - 2 * fy);
-            return Lerp(Lerp(H(x0, y0), H(x0 + 1, y0), fx), Lerp(H(x0, y0 + 1), H(x0 + 1, y0 + 1), fx), fy);
+            float x = Repeat(b - a, 360f); if (x > 180f) x -= 360f;
+            return -d < x && x < d ? b : MoveTowards(a, a + x, d);
         }
     }
 
@@ -89,55 +57,12 @@ namespace UnityEngine
             return AngleAxis(ang, eixo);
         }
         public Quaternion normalized { get { float n = MathF.Sqrt(x * x + y * y + z * z + w * w); return n > 1e-12f ? new(x / n, y / n, z / n, w / n) : identity; } }
-        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-        public static float Angle(Quaternion a, Quaternion b) { float d = MathF.Min(MathF.Abs(Dot(a, b)), 1f); return d > 0.999999f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg; }
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-        public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-        {
-            float c = Dot(a, b);
-            if (c < 0) { c = -c; b = new(-b.x, -b.y, -b.z, -b.w); }
-            float pa, pb;
-            if (c > 0.9995f) { pa = 1 - t; pb = t; }
-            else { float ang = MathF.Acos(c), s = MathF.Sin(ang); pa = MathF.Sin((1 - t) * ang) / s; pb = MathF.Sin(t * ang) / s; }
-            return new Quaternion(a.x * pa + b.x * pb, a.y * pa + b.y * pb, a.z * pa + b.z * pb, a.w * pa + b.w * pb).normalized;
-        }
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t); if (Dot(a, b) < 0) b = new(-b.x, -b.y, -b.z, -b.w);
-            return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
-        }
-        public static Quaternion RotateTowards(Quaternion de, Quaternion para, float graus)
-        {
-            float ang = Angle(de, para);
-            return ang == 0f ? para : SlerpUnclamped(de, para, MathF.Min(1f, graus / ang));
-        }
-        public static Quaternion Euler(Vector2 e) => Euler(e.x, e.y, 0);
-        public void ToAngleAxis(out float ang, out Vector3 eixo)
-        {
-            var q = normalized; ang = 2f * MathF.Acos(Math.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
-            float s = MathF.Sqrt(1 - q.w * q.w); eixo = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
-        }
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-        public override bool Equals(object o) => o is Quaternion q && x == q.x && y == q.y && z == q.z && w == q.w;
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
     }
 
     public partial struct Vector2
     {
         public static Vector2 ClampMagnitude(Vector2 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
-        public static Vector2 MoveTowards(Vector2 a, Vector2 b, float d) { var x = b - a; float m = x.magnitude; return m <= d || m == 0f ? b : a + x / m * d; }
-        public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => a + (b - a) * t;
-        public static Vector2 Perpendicular(Vector2 v) => new(-v.y, v.x);
-        public static float SignedAngle(Vector2 a, Vector2 b) => MathF.Atan2(a.x * b.y - a.y * b.x, a.x * b.x + a.y * b.y) * Mathf.Rad2Deg;
-        public static float Angle(Vector2 a, Vector2 b) => MathF.Abs(SignedAngle(a, b));
-        public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-        public static Vector2 Min(Vector2 a, Vector2 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y));
-        public static Vector2 Max(Vector2 a, Vector2 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y));
-        public static Vector2 Reflect(Vector2 d, Vector2 n) => d - 2f * Dot(d, n) * n;
-        public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-        public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.x / b.x, a.y / b.y);
-        public void Set(float nx, float ny) { x = nx; y = ny; }
+        public static float Angle(Vector2 a, Vector2 b) => MathF.Abs(MathF.Atan2(a.x * b.y - a.y * b.x, a.x * b.x + a.y * b.y)) * Mathf.Rad2Deg;
         public string ToString(string f) => "(" + x.ToString(f, CultureInfo.InvariantCulture) + ", " + y.ToString(f, CultureInfo.InvariantCulture) + ")";
     }
 
@@ -148,33 +73,7 @@ namespace UnityEngine
             float d = MathF.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
             return d < 1e-15f ? 0f : MathF.Acos(Math.Clamp(Dot(a, b) / d, -1f, 1f)) * Mathf.Rad2Deg;
         }
-        public static float SignedAngle(Vector3 a, Vector3 b, Vector3 eixo) { float g = Angle(a, b); return Dot(eixo, Cross(a, b)) < 0 ? -g : g; }
-        public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
-        public static Vector3 MoveTowards(Vector3 a, Vector3 b, float d) { var x = b - a; float m = x.magnitude; return m <= d || m == 0f ? b : a + x / m * d; }
-        public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
-        public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
-        {
-            t = Mathf.Clamp01(t); float ma = a.magnitude, mb = b.magnitude;
-            if (ma < 1e-6f || mb < 1e-6f) return Lerp(a, b, t);
-            var q = Quaternion.SlerpUnclamped(Quaternion.identity, Quaternion.FromToRotation(a, b), t);
-            return q * a.normalized * (ma + (mb - ma) * t);
-        }
-        public static Vector3 Project(Vector3 v, Vector3 n) { float d = Dot(n, n); return d < 1e-15f ? zero : n * (Dot(v, n) / d); }
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
-        public static Vector3 Reflect(Vector3 d, Vector3 n) => d - 2f * Dot(d, n) * n;
-        public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
-        public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
-        public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
-        public static float Magnitude(Vector3 v) => v.magnitude;
-        public static Vector3 Normalize(Vector3 v) => v.normalized;
-        public void Set(float nx, float ny, float nz) { x = nx; y = ny; z = nz; }
-        public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
         public string ToString(string f) => "(" + x.ToString(f, CultureInfo.InvariantCulture) + ", " + y.ToString(f, CultureInfo.InvariantCulture) + ", " + z.ToString(f, CultureInfo.InvariantCulture) + ")";
-    }
-
-    public partial struct Color
-    {
-        public string ToString(string f) => "RGBA(" + string.Join(", ", new[] { r, g, b, a }.Select(v => v.ToString(f, CultureInfo.InvariantCulture))) + ")";
     }
 
     /// <summary>Matriz 4x4 (linha, coluna), com a conta de verdade.</summary>
@@ -202,9 +101,6 @@ namespace UnityEngine
             for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) { float s = 0; for (int k = 0; k < 4; k++) s += a[i, k] * b[k, j]; r[i, j] = s; }
             return r;
         }
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        public Vector3 MultiplyPoint(Vector3 p) { var v = MultiplyPoint3x4(p); float w = m30 * p.x + m31 * p.y + m32 * p.z + m33; return w != 0 && w != 1 ? v / w : v; }
-        public Vector3 MultiplyVector(Vector3 p) => new(m00 * p.x + m01 * p.y + m02 * p.z, m10 * p.x + m11 * p.y + m12 * p.z, m20 * p.x + m21 * p.y + m22 * p.z);
         public static Matrix4x4 TRS(Vector3 pos, Quaternion rot, Vector3 esc)
         {
             var x = rot * new Vector3(esc.x, 0, 0); var y = rot * new Vector3(0, esc.y, 0); var z = rot * new Vector3(0, 0, esc.z);
@@ -233,13 +129,8 @@ namespace UnityEngine
 
     public static partial class Random
     {
-        static System.Random _r = new(12345);
+        static readonly System.Random _r = new(12345);
         public static float value => (float)_r.NextDouble();
-        public static float Range(float a, float b) => a + (b - a) * value;
-        public static int Range(int a, int b) => b > a ? _r.Next(a, b) : a;
-        public static void InitState(int semente) => _r = new System.Random(semente);
-        public static Vector2 insideUnitCircle { get { float a = value * MathF.PI * 2f, r = MathF.Sqrt(value); return new(MathF.Cos(a) * r, MathF.Sin(a) * r); } }
-        public static Vector3 onUnitSphere { get { float z = Range(-1f, 1f), a = value * MathF.PI * 2f, r = MathF.Sqrt(1 - z * z); return new(MathF.Cos(a) * r, MathF.Sin(a) * r, z); } }
     }
 
     public partial struct Rect
@@ -253,16 +144,11 @@ namespace UnityEngine
     public partial class Transform
     {
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
         public Matrix4x4 localToWorldMatrix
         {
             get { var m = Matrix4x4.TRS(localPosition, localRotation, localScale); return parent != null ? parent.localToWorldMatrix * m : m; }
         }
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-        public void LookAt(Vector3 alvo) => LookAt(alvo, Vector3.up);
-        public void LookAt(Vector3 alvo, Vector3 cima) { var d = alvo - position; if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, cima); }
-        public void LookAt(Transform alvo) => LookAt(alvo.position);
-        public void DetachChildren() { foreach (var f in _filhos.ToArray()) f.SetParent(null); }
     }
 
     public partial class Renderer
@@ -270,8 +156,6 @@ namespace UnityEngine
         MaterialPropertyBlock _bloco;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public bool forceRenderingOff { get; set; }
         public bool HasPropertyBlock() => _bloco != null && !_bloco.isEmpty;
         public void SetPropertyBlock(MaterialPropertyBlock b)
         {
@@ -291,21 +175,13 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; }
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
-        public int subMeshCount { get; set; } = 1;
-        public void UploadMeshData(bool soLeitura) { }
-        public void RecalculateTangents() { }
-        public int[] GetTriangles(int sub) => triangles;
-        public void SetIndices(int[] i, MeshTopology t, int sub) => triangles = (int[])i.Clone();
     }
-
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
     public partial class Texture
     {
         public int anisoLevel { get; set; } = 1;
         public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
         public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
-        public float mipMapBias { get; set; }
     }
 
     public partial class RenderTexture
@@ -316,13 +192,11 @@ namespace UnityEngine
         public bool autoGenerateMips { get; set; } = true;
         public bool IsCreated() => true;
         public static RenderTexture GetTemporary(int w, int h, int d, RenderTextureFormat f) => new(w, h, d, f);
-        public void DiscardContents() { }
     }
 
     public partial class Camera
     {
         public bool useOcclusionCulling { get; set; } = true;
-        public float stereoSeparation { get; set; }
     }
 
     public partial class Collider2D

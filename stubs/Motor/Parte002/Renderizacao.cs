@@ -29,10 +29,6 @@ namespace UnityEngine
         public void SetFloat(int id, float f) => _v[id] = f;
         public void SetFloat(string n, float f) => SetFloat(Shader.PropertyToID(n), f);
         public float GetFloat(int id) => _v.TryGetValue(id, out var o) && o is float f ? f : 0f;
-        public void SetTexture(int id, Texture t) => _v[id] = t;
-        public void SetTexture(string n, Texture t) => SetTexture(Shader.PropertyToID(n), t);
-        public void SetVector(int id, Vector4 v) => _v[id] = v;
-        public void SetVector(string n, Vector4 v) => SetVector(Shader.PropertyToID(n), v);
     }
 
     public partial struct BoneWeight

@@ -20,11 +20,6 @@ namespace UnityEngine
             Array.Copy(dados, 0, _dados, Math.Min(inicio, _dados.Length), Math.Min(dados.Length, _dados.Length - Math.Min(inicio, _dados.Length)));
             return true;
         }
-        public bool GetData(float[] dados, int inicio)
-        {
-            Array.Copy(_dados, Math.Min(inicio, _dados.Length), dados, 0, Math.Min(dados.Length, _dados.Length - Math.Min(inicio, _dados.Length)));
-            return true;
-        }
     }
 
     public partial class AudioSource : Behaviour
@@ -38,6 +33,5 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip c) { }
     }
 }
