@@ -32,6 +32,7 @@ internal sealed class Mundo3D
     GameObject _teto;
     Camera _foto;
     float[] _oficina;
+    Pista _pista;
     int _mascaraFotos;
 
     Mundo3D(Transform raizJogo) { _raizJogo = raizJogo; }
@@ -71,7 +72,7 @@ internal sealed class Mundo3D
         {
             m.Dutos = Dutos3D.Criar(m.Obj.transform);
             m.Portas();
-            if (pista) Pista.Montar(m.Obj.transform, m.AlturaParede);
+            if (pista) m._pista = Pista.Montar(m.Obj.transform, m.AlturaParede);
         }
         bool tetoProprio = m._oficina != null ? OficinaFP.TetoProprio(m._oficina) : m.Modelo != null && m.Modelo.TetoProprio;
         if (!tetoProprio) m.Teto(raiz);
@@ -331,11 +332,8 @@ internal sealed class Mundo3D
         try { Dutos?.Destruir(); } catch { }
         try { Modelo?.Destruir(); } catch { }
         if (_oficina != null) { try { OficinaFP.Desmontar(); } catch { } }
-        if (Pista.Atual != null && Obj != null)
-        {
-            try { Pista.Atual.Destruir(); } catch { }
-            Pista.Atual = null;
-        }
+        try { _pista?.Destruir(); } catch { }
+        _pista = null;
         foreach (var o in _meus) Espaco.Destruir(o);
         _meus.Clear();
         Espaco.Destruir(Obj);

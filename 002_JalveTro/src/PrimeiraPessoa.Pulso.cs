@@ -36,6 +36,13 @@ namespace JalveTro
 
         private static void Pulso()
         {
+            // Saiu do mapa (menu, troca de cena): o mundo dele vai junto.
+            if (_mundo != null && RaizDoMapa() == null)
+            {
+                _mundo.Destruir();
+                _mundo = null;
+                _raizPtr = IntPtr.Zero;
+            }
             PlayerControl eu = PlayerControl.LocalPlayer;
             // Fora do Freeplay quem escolhe é a sala (Forcado); a escolha do jogador vale onde a tecla vale.
             bool quer = (Forcado || (LigadoPeloJogador && PodeTecla)) && !_desistiu;
