@@ -13,14 +13,38 @@ public class Parte002Testes
     static string Linha(StringWriter saida, string caminho)
         => saida.ToString().Split('\n').Last(l => l.StartsWith(caminho + "  pos="));
 
+    /// <summary>Carrega os plug-ins numa pasta nova. Um carregamento anterior na mesma cena deixa o
+    /// pulso dele vivo (DontDestroyOnLoad): sai antes, senão a tecla seria lida duas vezes.</summary>
+    static Anfitriao.Anfitriao Carregar(StringWriter saida)
+    {
+        foreach (var g in Motor.Laco.Objetos().Where(g => g.name == "VelveTra").ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        var a = new Anfitriao.Anfitriao(saida);
+        a.Carregar(Path.Combine(Path.GetTempPath(), "parte002-" + Guid.NewGuid().ToString("N"), "BepInEx"));
+        return a;
+    }
+
+    [Fact]
+    public void ForaDoFreeplayATeclaRecusaEOJogoFicaEm2D()
+    {
+        var saida = new StringWriter();
+        var a = Carregar(saida);
+        Assert.True(a.Executar("sala 3"));
+        Assert.True(a.Executar("quadros 20"));
+        Assert.True(a.Executar("tecla F5"));
+        Assert.True(a.Executar("partida skeld"));
+        Assert.True(a.Executar("quadros 30"));
+        Assert.True(a.Executar("mostrar"));
+        Assert.Contains("texto=\"Modo 3D: quem escolhe e a sala", saida.ToString());
+        Assert.All(saida.ToString().Split('\n').Where(l => l.StartsWith("JalveTro_Camera  pos=")),
+                   l => Assert.DoesNotContain("[Camera ligada", l));
+        Assert.DoesNotContain("máscara=0 ", Linha(saida, "Main Camera"));
+    }
+
     [Fact]
     public void F5NoJogoLivreLigaEDesligaAPrimeiraPessoaComOMundo3D()
     {
-        // Um carregamento anterior na mesma cena deixa o pulso dele vivo (DontDestroyOnLoad): sai antes.
-        foreach (var g in Motor.Laco.Objetos().Where(g => g.name == "VelveTra").ToArray()) UnityEngine.Object.DestroyImmediate(g);
         var saida = new StringWriter();
-        var a = new Anfitriao.Anfitriao(saida);
-        a.Carregar(Path.Combine(Path.GetTempPath(), "parte002-" + Guid.NewGuid().ToString("N"), "BepInEx"));
+        var a = Carregar(saida);
         var falhas = new List<string>();
         Action<string> ouvir = l => { if (l.Contains("[fp]") && l.Contains("Exception")) falhas.Add(l); };
         BepInEx.Logging.ManualLogSource.Linha += ouvir;
