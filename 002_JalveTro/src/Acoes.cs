@@ -137,7 +137,6 @@ internal static class Acoes
             for (int i = 1; i <= 4; i++)
                 if (Input.GetKeyDown(KeyCode.Alpha0 + i)) Maos.Gesto((Gesto)i);
         }
-        if (uiOuDuto && RodaGestos.Aberta) RodaGestos.Fechar();
         RodaGestos.Quadro(uiOuDuto);
 
         // pulo: só a câmera, num arco de TempoPulo com o topo em AlturaPulo
