@@ -762,7 +762,7 @@ internal static partial class AbaDoInventario
         GameObject? novo = null;
         try
         {
-            HatsTab? doChapeu = null, doJogador = null;
+            HatsTab? doChapeu = null; InventoryTab? doJogador = null;
             foreach (var t in _menu!.Tabs)
             {
                 if (t == null || t.Tab == null) continue;

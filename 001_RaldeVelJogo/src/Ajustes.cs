@@ -56,6 +56,7 @@ namespace RaldeVel.Jogo
         public static ConfigEntry<QuemDesenha> BracosDosOutros;
         public static ConfigEntry<int> BracosNoInventario;
         public static ConfigEntry<bool> DicasLigadas, TremorLigado;
+        public static ConfigEntry<float> DicaSegundos;
         public static ConfigEntry<bool> Canhoto;
         public static ConfigEntry<KeyCode> TeclaSoltar;
         public static ConfigEntry<RaldeVel.Nucleo.Qualidade> QualidadeNoCelular;
@@ -138,6 +139,7 @@ namespace RaldeVel.Jogo
             ContornoDoBraco = c.Bind("Aparencia", "Contorno", 0, "0 = normal; 1 = fino; 2 = grosso; 3 = na cor do braço, escura.");
             VolumeDosSons = c.Bind("Conforto", "VolumeDosSons", 100, "Volume dos sons dos braços em % (0 a 100).");
             DicasLigadas = c.Bind("Conforto", "Dicas", true, "As dicas na faixa de cima. Desligado: só aparecem os avisos de conexão.");
+            DicaSegundos = c.Bind("Conforto", "DicaSegundos", 0f, "Quantos segundos a dica fica na faixa de cima (0 = pelo tamanho do texto).");
             BracosNoInventario = c.Bind("Aparencia", "BracosNoInventario", 0, "(06/12, v6.2) Braços no boneco do INVENTÁRIO (Cor, Chapéu, Roupa...): 0 = automático (quando a sala tem Braços; no menu principal, sempre); 1 = sempre; 2 = nunca (só na aba BRAÇOS).");
             BracosDosOutros = c.Bind("Conforto", "BracosDosOutros", QuemDesenha.Todos, "Todos, Perto (quem está perto de você) ou Nenhum. Só desenho: quem segura uma faca ou está te segurando aparece sempre.");
             TremorLigado = c.Bind("Conforto", "Tremor", true, "A mão treme quando o braço está cansado ou fazendo força.");

@@ -77,42 +77,38 @@ internal static class Botoes
         // HUD novo (outra partida): os botões antigos foram destruídos junto com o HUD de antes
         if (nova) _faca = _agarrar = _sair = _porao = _gigante = _porta = _camera = null;
         // A missing button is created hidden; an existing one gets its saved scale restored.
-        if (_faca == null) _faca = Criar(hud, "arms_faca", Abrir.Apertado);
+        if (_faca == null) _faca = Criar(hud, "arms_faca", Faca.Alternar);
         else _faca.Go.transform.localScale = _faca.Escala;
         if (_agarrar == null) _agarrar = Criar(hud, "arms_agarrar", AlternarAgarrar);
         // a escala guardada é do botão do impostor (maior); o de voltar leva a do botão comum
-        if (_sair == null) _sair = Criar(hud, "arms_sair", Entrar.CliqueNo);
+        if (_sair == null) _sair = Criar(hud, "arms_sair", Dutos.SairTripulante);
         else _sair.Go.transform.localScale = _sair.Escala;
-        if (_porao == null) _porao = Criar(hud, "arms_porao", Duto.Apertado);
+        if (_porao == null) _porao = Criar(hud, "arms_porao", Porao.CairDoDuto);
         else _porao.Go.transform.localScale = _porao.Escala;
-        if (_gigante == null) _gigante = Criar(hud, "arms_gigante", () => Supergigante.Clique(hud));
+        if (_gigante == null) _gigante = Criar(hud, "arms_gigante", Gigante.Soltar);
         else _gigante.Go.transform.localScale = _gigante.Escala;
-        if (_porta == null) _porta = Criar(hud, "arms_porta", () => PortasTrancar.Clique(hud));
+        if (_porta == null) _porta = Criar(hud, "arms_porta", Gigante.Trancar);
         else _porta.Go.transform.localScale = _porta.Escala;
-        if (_camera == null) _camera = Criar(hud, "arms_camera", () => CameraSanta.Clique(hud));
+        if (_camera == null) _camera = Criar(hud, "arms_camera", CameraDoParasita.Alternar);
         else _camera.Go.transform.localScale = _camera.Escala;
         // Chooses between the two layouts below: inside a vent or outside.
-        var dentroDoDuto = Duto.EmDulto();
+        var dentroDoDuto = PlayerControl.LocalPlayer != null && PlayerControl.LocalPlayer.inVent;
         // The knife icon is cached, so assigning it on every call only redraws it the first time.
         _faca.Go.GetComponentInChildren<SpriteRenderer>(true).sprite = IconeFaca();
         // The size is tied to _ppu, which Criar sets from the width of the kill button's sprite.
         _faca.G.gameObject.transform.localScale = new Vector3(1.35f, 1.35f, 1f) * _ppu;
-        // A thrown knife that is not yet returning counts as in flight.
-        var emVoo = Faca.Alcance() != null && !Faca.Alcance().Voltando;
-        // If a thrown knife exists, the knife counts as full only while it is returning; if none
-        // exists, Faca.Cheia decides.
-        var cheia = Faca.Alcance() != null ? !emVoo : Faca.Cheia;
+        // A faca não é arremessada: ela fica "cheia" quando a recarga da kill (a mesma do MATAR) acabou.
+        var cheia = PlayerControl.LocalPlayer == null || PlayerControl.LocalPlayer.killTimer <= 0f;
         // With no local player, both role checks come out false.
         var imp = PlayerControl.LocalPlayer != null
             && PlayerControl.LocalPlayer.Data.Role.TeamType == RoleTeamTypes.Impostor;
         var engenheiro = PlayerControl.LocalPlayer != null
             && PlayerControl.LocalPlayer.Data.Role.Role == RoleTypes.Engineer;
-        // The hand is drawn closed when any of these holders has something.
-        var fechada = Agarrador.Segurando != null || Seguranca.SegurandoCopia != null || Visitante.Segurando != null
-            || Genie.Segurando != null || Faxineiro.Segurando != null;
+        // The hand is drawn closed when a hand of the local player holds something.
+        var fechada = AgarrarAlvo.Segurando(Bracos.Local);
         // The glowing hand is drawn only when it is not also closed; IconeMao ignores the glow
         // when closed.
-        var acesa = Preguica.Segurando != null;
+        var acesa = AgarrarAlvo.Atual.T != AgarrarAlvo.Tipo.Nada;
         _agarrar.G.sprite = IconeMao(fechada, acesa);
         _agarrar.G.gameObject.transform.localScale = new Vector3(1.05f, 1.05f, 1f) * _ppu;
         // a faca fica sobre o matar; a mão, num lugar livre perto do que cada papel usa
@@ -150,13 +146,13 @@ internal static class Botoes
             // buttons keep their last positions and tints.
             return;
         }
-        // Shown to impostors one step above Report. It is grey while unscaled time is still before
-        // Duto.Proibido.
+        // Shown to impostors one step above Report. It is grey once the basement is
+        // closed.
         _porao.Go.SetActive(imp);
         _porao.Go.transform.position = AcimaDoDenunciar(hud);
-        _porao.G.color = Time.unscaledTime < Duto.Proibido ? new Color(0.45f, 0.45f, 0.45f, 1f) : Color.white;
-        // Shown only while Entrar.Dentro reports the player is inside.
-        _sair.Go.SetActive(Entrar.Dentro());
+        _porao.G.color = Porao.Fechado ? new Color(0.45f, 0.45f, 0.45f, 1f) : Color.white;
+        // Shown only while the local player is stuck in a vent hole.
+        _sair.Go.SetActive(Presos.EstaPreso(Bracos.Local));
         _faca.Go.SetActive(imp);
         if (imp)
         {
@@ -166,26 +162,26 @@ internal static class Botoes
         // Hidden from impostors unless the player is also an engineer.
         _agarrar.Go.SetActive(!imp || engenheiro);
         _gigante.Go.SetActive(imp);
-        // Placed in the first free spot around the sabotage button. It is gold while Supergigante
-        // is turned or Em is above zero, and dark blue otherwise.
+        // Placed in the first free spot around the sabotage button. It is gold while the giant can
+        // be released, and dark blue otherwise.
         _gigante.Go.transform.position = LugarLivre(hud, hud.SabotageButton.transform.position, _gigante);
-        _gigante.G.color = (Supergigante.Virada() || Supergigante.Em > 0f)
+        _gigante.G.color = Gigante.PodeSoltar()
             ? new Color(1f, 0.78f, 0.2f, 1f)
             : new Color(0.3f, 0.34f, 0.55f, 1f);
         _porta.Go.SetActive(imp);
         // perto do "Usar", num lugar livre
         _porta.Go.transform.position = LugarLivre(hud, hud.UseButton.transform.position, _porta);
-        // Dimmed to grey while any lock or unlock request is still pending.
-        _porta.G.color = PortasTrancar.FecharPendente > 0 || PortasTrancar.AbrirPendente > 0
+        // Dimmed to grey while no door is near enough to lock or unlock.
+        _porta.G.color = !Gigante.PortaPerto()
             ? new Color(0.4f, 0.45f, 0.55f, 1f)
             : new Color(0.2f, 0.55f, 0.95f, 1f);
         _camera.Go.SetActive(imp);
         // Anchored 1.25 units below the settings button, or on Use when there is no settings
-        // button. It is red while CameraSanta.Ativa is above zero.
+        // button. It is red while the parasite camera view is on.
         _camera.Go.transform.position = LugarLivre(hud, hud.SettingsButton != null
             ? hud.SettingsButton.transform.position + new Vector3(0f, -1.25f, 0f)
             : hud.UseButton.transform.position, _camera);
-        _camera.G.color = CameraSanta.Ativa > 0 ? new Color(1f, 0.25f, 0.25f, 1f) : new Color(0.42f, 0.44f, 0.5f, 1f);
+        _camera.G.color = CameraDoParasita.Vendo ? new Color(1f, 0.25f, 0.25f, 1f) : new Color(0.42f, 0.44f, 0.5f, 1f);
     }
 
     /// Esconde o botão do jogo encolhendo-o (nunca desativa: aí o jogo quebra, principalmente na

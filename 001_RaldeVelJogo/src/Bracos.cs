@@ -365,7 +365,7 @@ internal static class Bracos
             {
                 // In replay the recorded pose is fetched every frame, not only on creation.
                 if (TocarReplay.PegarPendente(pc.PlayerId, out var pend))
-                    b.AplicarRemoto(in pend, soPalco: true);
+                    b.AplicarRemoto(in pend, forcar: true);
             }
             catch { }
             b.Visto = _quadro;

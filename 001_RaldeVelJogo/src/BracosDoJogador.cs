@@ -915,7 +915,7 @@ internal sealed class BracosDoJogador
         if (_temManga) { _manga = cor.Value; _mangaSombra = Manga.Escura(cor.Value, 0.72f); }
     }
 
-    bool Segura(BracoFisica br) => br.PegadaFechada && AgarravelPerto.TemAlgo(this, br, trancar: false);
+    bool Segura(BracoFisica br) => br.PegadaFechada && AgarravelPerto.TemAlgo(this, br, soCoisas: false);
 
     /// <summary>Primeira pessoa: gira a mao e a velocidade do braco junto com a virada da frente.</summary>
     void Carregar3D(BracoFisica br, V2 fAntes, V2 fAgora)

@@ -12,7 +12,7 @@
 using System;
 using System.Globalization;
 using BepInEx.Unity.IL2CPP.Utils;
-using RaldeVel.Interacoes;
+using static RaldeVel.Jogo.Interacoes;
 using RaldeVel.Nucleo;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -204,7 +204,7 @@ internal static partial class CamerasDeSeguranca
             // Only cameras this client placed are announced, so each placement is undone on the
             // network by whoever made it, as a Colocou event at the home position.
             if (avisar && c.PusEu && RedeBracos.Online)
-                RedeBracos.Mandar(Rede.TipoMensagem.CameraDeSeguranca, (byte)Indice(c), Colocou,
+                RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.CameraDeSeguranca, (byte)Indice(c), Colocou,
                     new V2(c.Original.x, c.Original.y),
                     0, true);
             c.PusEu = false;
@@ -307,7 +307,7 @@ internal static partial class CamerasDeSeguranca
             Sons.Tocar(Som.Clank, new UnityEngine.Vector2(mao.Mao.X, mao.Mao.Y), 0.6f, 1.2f);
             // The event carries the index, Pegou, the hand position, and 1 when the hand is l.D or
             // 0 otherwise; Remoto reads that last value into MaoD.
-            if (RedeBracos.Online) RedeBracos.Mandar(Rede.TipoMensagem.CameraDeSeguranca,
+            if (RedeBracos.Online) RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.CameraDeSeguranca,
                 (byte)Indice(best), Pegou, mao.Mao, (short)(mao == l.D ? 1 : 0), true);
         }
     }
@@ -341,7 +341,7 @@ internal static partial class CamerasDeSeguranca
             Mover(c, dest);
             Sons.Tocar(Som.Clank, new UnityEngine.Vector2(dest.X, dest.Y), 0.7f, 0.9f);
             if (avisar && RedeBracos.Online)
-                RedeBracos.Mandar(Rede.TipoMensagem.CameraDeSeguranca, (byte)Indice(c), Colocou, dest, 0, true);
+                RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.CameraDeSeguranca, (byte)Indice(c), Colocou, dest, 0, true);
             return;
         }
         Mover(c, dest);
@@ -349,7 +349,7 @@ internal static partial class CamerasDeSeguranca
         Ultimo = "colocou a câmera " + Indice(c) + (achou ? " na parede" : " no chão") + " em " + dest.X.ToString("0.00") + "," + dest.Y.ToString("0.00");
         Sons.Tocar(Som.Clank, new UnityEngine.Vector2(dest.X, dest.Y), 0.7f, 0.9f);
         if (avisar && RedeBracos.Online)
-            RedeBracos.Mandar(Rede.TipoMensagem.CameraDeSeguranca, (byte)Indice(c), Colocou, dest, 0, true);
+            RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.CameraDeSeguranca, (byte)Indice(c), Colocou, dest, 0, true);
     }
 
     // O teste de alcance: a parte bloqueada por parede do caminho dos pés até o ponto, comparada
@@ -477,7 +477,7 @@ internal static partial class CamerasDeSeguranca
     private static float D2(Vector3 a, Vector3 b) { return (a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y); }
 
     // O evento de câmera vindo de outro jogador: pegou (a câmera segue a mão dele) ou colocou.
-    internal static void Remoto(in Rede.Evento ev)
+    internal static void Remoto(in Nucleo.Rede.Evento ev)
     {
         if (!Ligado) return;
         Listar();
@@ -496,8 +496,8 @@ internal static partial class CamerasDeSeguranca
         {
             c.Dono = 255;
             c.Mao = null;
-            // The placement position is decoded from ev.A and ev.B through Rede.Evento.DQ.
-            Mover(c, new V2(Rede.Evento.DQ(ev.A), Rede.Evento.DQ(ev.B)));
+            // The placement position is decoded from ev.A and ev.B through Nucleo.Rede.Evento.DQ.
+            Mover(c, new V2(Nucleo.Rede.Evento.DQ(ev.A), Nucleo.Rede.Evento.DQ(ev.B)));
             Colocadas++;
         }
     }

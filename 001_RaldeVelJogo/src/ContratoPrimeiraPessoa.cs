@@ -69,9 +69,9 @@ namespace RaldeVel.Jogo
                 // holding.
                 if (_alvo == null) { _alvo = new float[8]; AppDomain.CurrentDomain.SetData(ChaveAlvo, _alvo); }
                 var a = AgarrarAlvo.Atual;
-                _alvo[0] = a.T == AgarrarAlvo.Tipo.Nenhum ? 0f : 1f;
+                _alvo[0] = a.T == AgarrarAlvo.Tipo.Nada ? 0f : 1f;
                 _alvo[1] = (int)a.T;
-                _alvo[2] = a.T == AgarrarAlvo.Tipo.Nenhum ? -1f : a.Id;
+                _alvo[2] = a.T == AgarrarAlvo.Tipo.Nada ? -1f : a.Id;
                 _alvo[3] = a.Pos.X; _alvo[4] = a.Pos.Y; _alvo[5] = a.Raio;
                 _alvo[6] = a.Direita ? 1f : 0f;
                 _alvo[7] = AgarrarAlvo.Segurando(Bracos.Local) ? 1f : 0f;

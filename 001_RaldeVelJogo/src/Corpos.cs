@@ -193,7 +193,7 @@ namespace RaldeVel.Jogo
         private static void MandarCorpo(DeadBody c, byte detalhe, bool garantido)
         {
             var p = c.transform.position;
-            RedeBracos.Mandar(Rede.TipoMensagem.Correcao,
+            RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.Correcao,
                               c.ParentId, detalhe, new V2(p.x, p.y), 0, garantido);
         }
 
@@ -324,7 +324,7 @@ namespace RaldeVel.Jogo
                 _caindo.Add(new Caindo { Corpo = p.Corpo, Centro = abertura, Escala0 = p.Corpo.transform.localScale });
                 Ultimo = "corpo de " + p.Corpo.ParentId + " jogado no duto";
                 if (p.Quem.Local)
-                    RedeBracos.Mandar(Rede.TipoMensagem.Correcao,
+                    RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.Correcao,
                                       p.Corpo.ParentId, 2, abertura, 0, true);
                 NoDuto++;
                 Sons.Tocar(Som.Escapa, new Vector2(abertura.X, abertura.Y), 1f, 0.6f);

@@ -143,7 +143,7 @@ namespace RaldeVel.Jogo
         {
             // Only the host sends the notice; remote turns pass avisar false so the notice is not
             // echoed back.
-            if (avisar && RedeOnline && SouHost) RedeBracos.MandarQueda(RedeBracos.Queda.Virou, r.Id, default); // avisa os outros jogadores
+            if (avisar && RedeOnline && SouHost) RedeBracos.MandarQueda(RedeBracos.Queda.CorpoVirou, r.Id, default); // avisa os outros jogadores
             r.Virou = true;
             try { if (r.Corpo != null) UnityEngine.Object.Destroy(r.Corpo.gameObject); } catch { }
             r.Corpo = null;
@@ -152,7 +152,7 @@ namespace RaldeVel.Jogo
             Viraram++;
             Ultimo = "o corpo de " + r.Id + " virou um parasita e um osso";
             Sons.Tocar(Som.Plop, new Vector2(r.Pos.X, r.Pos.Y), 1f, 0.5f);
-            try { Efeitos.Poeira(new Vector2(r.Pos.X, r.Pos.Y), r.Pos.Y / 1000f - 0.003f); } catch { }
+            try { Efeitos.Poeira(new Vector2(r.Pos.X, r.Pos.Y), r.Pos.Y / 1000f - 0.003f, 0, 0); } catch { }
         }
 
         // corpos da nave fora do porão, para os parasitas irem buscar na reunião.

@@ -173,7 +173,7 @@ internal static partial class Decoracoes
         Limpar();
         _navio = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)ss).Pointer;
         _nivelDaLista = nivel;
-        var nosDois = nivel != OpcoesDoAnfitriao.Pegar.Originais;
+        var nosDois = nivel != OpcoesDoAnfitriao.Pegar.Decoracoes;
         var tudo = nivel == OpcoesDoAnfitriao.Pegar.Tudo;
 
         // Três níveis: quanto mais aberto, maiores as decorações aceitas.

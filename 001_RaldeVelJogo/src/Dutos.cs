@@ -12,7 +12,7 @@ namespace RaldeVel.Jogo;
 /// boneco vira na boca do duto e escorrega pra dentro; na outra ponta ele é
 /// cuspido.
 /// </summary>
-internal static class Dutos
+internal static partial class Dutos
 {
     private sealed class Tampa
     {
@@ -421,7 +421,7 @@ internal static class Dutos
                 Bloqueios.PermitirDuto = true;
                 try
                 {
-                    Presos.Prender(b, t.Vent, t.Lugar, algoz: false);
+                    Presos.Prender(b, t.Vent, t.Lugar, impostor: false);
                     Ultimo = "tripulante caiu no buraco do duto " + t.Vent.Id
                         + ": preso (não entra no duto)";
                 }
@@ -439,7 +439,7 @@ internal static class Dutos
             b.ArmadoDuto = false;
             try
             {
-                Presos.Prender(b, t.Vent, t.Lugar, algoz: false);
+                Presos.Prender(b, t.Vent, t.Lugar, impostor: false);
                 Ultimo = "boneco " + b.Pc.PlayerId + " caiu no buraco do duto "
                     + t.Vent.Id + ": preso";
             }

@@ -34,7 +34,7 @@ internal static class Efeitos
     /// Pool cap. When all slots are live, new particles are dropped instead of recycling a live
     /// one.
     /// </summary>
-    private static int Max => Desempenho.Qualidade == Niveis.Economico ? 12 : 32;
+    private static int Max => Desempenho.Qualidade == RaldeVel.Nucleo.Qualidade.Baixa ? 12 : 32;
 
     /// <summary>Estourozinho de impacto na mao (poucas estrelas e um anelzinho).</summary>
     public static void Impacto(Vector2 onde, float z, float forca, int camada, int ordem, bool giratorio = false)
@@ -42,7 +42,7 @@ internal static class Efeitos
         if (!Pronto()) return;
         // The ternary covers the whole sum. Economic quality always gets 2 stars. Otherwise, for
         // example, forca 0.5 with giratorio gives 3 + 2 + 2 = 7.
-        int n = Desempenho.Qualidade == Niveis.Economico ? 2 : 3 + Mathf.RoundToInt(forca * 4f) + (giratorio ? 2 : 0);
+        int n = Desempenho.Qualidade == RaldeVel.Nucleo.Qualidade.Baixa ? 2 : 3 + Mathf.RoundToInt(forca * 4f) + (giratorio ? 2 : 0);
         for (int i = 0; i < n; i++)
         {
             Particula p = Livre();
@@ -65,7 +65,7 @@ internal static class Efeitos
     /// <summary>So um sopro de poeira (alta qualidade apenas).</summary>
     public static void Poeira(Vector2 onde, float z, int camada, int ordem)
     {
-        if (!Pronto() || Desempenho.Qualidade == Niveis.Economico) return;
+        if (!Pronto() || Desempenho.Qualidade == RaldeVel.Nucleo.Qualidade.Baixa) return;
         Particula p = Livre();
         if (p != null) Lancar(p, _anel, onde, z, V2.Zero, 0, 0.1f, 0.45f, 0.25f, camada, ordem, true);
     }

@@ -65,7 +65,7 @@ internal sealed class EntradaPc : IEntradaBracos
         KeyCode tG = Ajustes.TeclaAgarrar != null ? Ajustes.TeclaAgarrar.Value : KeyCode.None;
         bool pressF = Input.GetKeyDown(tF) || (tG != KeyCode.None && Input.GetKeyDown(tG));
         bool upF = Input.GetKeyUp(tF) || (tG != KeyCode.None && Input.GetKeyUp(tG));
-        if (Ajustes.Pegada.Value == Pegada.Toque)
+        if (Ajustes.Pegada.Value == ModoPegada.Alternar)
         {
             if (pressF)
             {

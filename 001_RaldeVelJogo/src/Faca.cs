@@ -779,7 +779,7 @@ namespace RaldeVel.Jogo
                 return;
             }
             // The victim id and case go out as the message payload.
-            RedeBracos.Mandar(Rede.TipoMensagem.FacaDoDuto, corpoId, caso, ponta, 0, true);
+            RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.FacaDoDuto, corpoId, caso, ponta, 0, true);
             // Busca e arrasto (o caso que era as fotos 11.23) sao movidos pelo
             // servidor, por mim e pelo celular: conta igual aos outros tres.
             PedidosAoServidor++;

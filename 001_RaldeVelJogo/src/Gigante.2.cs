@@ -61,7 +61,7 @@ namespace RaldeVel.Jogo
                 else _pos = Navegacao.PontoEm(_caminhoAndar, _progAndar);
             }
             // The position is sent at most every 0.15 s.
-            if (Online && agora >= _proxPosRede) { _proxPosRede = agora + 0.15f; Avisar(Rede.Pos, 0, _pos); }
+            if (Online && agora >= _proxPosRede) { _proxPosRede = agora + 0.15f; Avisar(Rede.Pos, 0, _pos, 0, false); }
         }
 
         /// <summary>As pernas do gigante — dão um passo quando o corpo se afasta demais do pé.</summary>

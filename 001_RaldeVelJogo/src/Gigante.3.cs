@@ -792,7 +792,7 @@ namespace RaldeVel.Jogo
             {
                 var maoDireita = br != null && Bracos.Local != null && br == Bracos.Local.D;
                 // The decoration is identified by its centre; the index sent is always 0.
-                Avisar(Rede.Enfeite, 0, e.Centro, (short)(maoDireita ? 1 : 0), true);
+                Avisar(Rede.Decoracao, 0, e.Centro, (short)(maoDireita ? 1 : 0), true);
             }
         }
 

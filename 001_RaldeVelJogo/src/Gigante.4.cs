@@ -554,7 +554,7 @@ namespace RaldeVel.Jogo
                         float d = V2.Dist(e.Centro, v);
                         if (d < melhor) { melhor = d; pec = e; }
                     }
-                    if (pec != null) ArrancarEnfeite(pec, null, comSom: false, quem: quem, mao: c == 1);
+                    if (pec != null) ArrancarEnfeite(pec, null, avisar: false, donoRemoto: quem, maoD: c == 1);
                     break;
                 }
                 case Rede.Tampa:

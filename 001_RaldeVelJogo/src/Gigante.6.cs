@@ -101,7 +101,7 @@ internal static partial class Gigante
             var pc0 = new PoseDesenho { Ombro = ombro, C1 = corpo[corpo.Count / 3],
                 C2 = corpo[2 * corpo.Count / 3], Mao = mao, DirMao = dirMao, Linha = corpo, Escala = Escala0,
                 Lado = 1, Fechamento = 0.1f, Virada = 1f, SombraDir = new V2(0.5f, -0.86f).Norm(new V2(0, -1)) };
-            pc.Des.Desenhar(Ajustes.Perfil, pc0, pc.Z, pc.Cor, pc.Sombra, 1f);
+            pc.Des.Desenhar(Ajustes.Perfil, pc0, pc.Z, pc.Cor, pc.Sombra, 1f, 0, 0);
             if (pc.AbsT < 0)
             {
                 if (pc.Contorno == null)
@@ -112,7 +112,7 @@ internal static partial class Gigante
                 pc1.Escala = 1.656f;
                 float pulso = ExplodeAte + 0.35f * (float)System.Math.Sin(agora * 5.5f);
                 var cor = new Color32(255, 214, 60, 255);
-                pc.Contorno.Desenhar(Ajustes.Perfil, pc1, pc.Z + 8E-05f, cor, cor, pulso);
+                pc.Contorno.Desenhar(Ajustes.Perfil, pc1, pc.Z + 8E-05f, cor, cor, pulso, 0, 0);
             }
             else if (pc.Contorno != null) pc.Contorno.Esconder();
         }
@@ -515,7 +515,7 @@ internal static partial class Gigante
             Gotas(mao, 14);
             Perf.Fim("g.cena.soco.gotas", p);
             p = Perf.Ini();
-            try { Efeitos.Poeira(new Vector2(mao.X, mao.Y), mao.Y / 1000f - 0.003f); } catch { }
+            try { Efeitos.Poeira(new Vector2(mao.X, mao.Y), mao.Y / 1000f - 0.003f, 0, 0); } catch { }
             Perf.Fim("g.cena.soco.poeira", p);
             Perf.Fim("g.cena.soco", pc);
         }

@@ -13,7 +13,6 @@ namespace RaldeVel.Jogo
         // o ESTÁGIO (1 normal / 2 menos da metade da vida, mais forte / 3 furioso,
         // usa os braços como gancho)
         public static int Estagio { get { return _estagio; } }
-        private static float _progAndar;
 
         // a troca do corte: o corpo, o foco e os pés pulam o deslocamento e a câmera acompanha
         private static void TrocarAgora()

@@ -97,7 +97,7 @@ internal static partial class Gigante
         }
 
         if (avisar && Online)
-            Avisar(Rede.Soltou, id, V2.Zero, 0, drenar: true);
+            Avisar(Rede.Soltou, id, V2.Zero, 0, garantido: true);
     }
 
     /// <summary>
@@ -212,7 +212,7 @@ internal static partial class Gigante
             else
             {
                 SoltarVitima(idV, avisar: false);
-                Avisar(Rede.Soltou, idV, V2.Zero, 1, drenar: true);
+                Avisar(Rede.Soltou, idV, V2.Zero, 1, garantido: true);
             }
         }
     }
@@ -239,12 +239,12 @@ internal static partial class Gigante
         m[cab + 14] = (int)_fase;
         m[cab + 16] = _pos.X;
         m[cab + 17] = _pos.Y;
-        m[cab + 18] = _fase == Fase.Dormente ? 0f : Esc;
+        m[cab + 18] = _fase == Fase.Nada ? 0f : Esc;
         m[cab + 19] = _boca;
         m[cab + 20] = Vida01;
         m[cab + 21] = _cratera.X;
         m[cab + 22] = _cratera.Y;
-        if (_fase == Fase.Dormente)
+        if (_fase == Fase.Nada)
             return 0;
 
         int n = 0;
@@ -608,7 +608,7 @@ internal static partial class Gigante
         // The notice goes out before the player is resolved, so peers hear of it even when this
         // device can only mark him.
         if (avisar)
-            Avisar(Rede.Pego, id, V2.Zero, 0, drenar: true);
+            Avisar(Rede.Pego, id, V2.Zero, 0, garantido: true);
         PlayerControl? pc = null;
         try
         {
@@ -646,7 +646,7 @@ internal static partial class Gigante
         // outro duto (o mais perto do gigante, diferente da entrada) até o destino.
         List<V2>? dutoTodos = Navegacao.Caminho(onde, destino, out float custoTodos);
 
-        int ventA = DutoMaisPerto(onde);
+        int ventA = DutoMaisPerto(onde, -1);
         // The exit duct is the one nearest the giant, excluding the entry duct.
         int ventB = DutoMaisPerto(_pos, ventA);
         List<V2>? sObra = null;
@@ -774,7 +774,7 @@ internal static partial class Gigante
                         v,
                         v.FB != null ? v.FB!.Parede : V2.Zero,
                         v.FA != null ? v.FA!.Parede : V2.Zero,
-                        terminal: true
+                        subir: true
                     );
                 }
                 else
@@ -808,7 +808,7 @@ internal static partial class Gigante
                     v,
                     v.FB != null ? v.FB!.Parede : V2.Zero,
                     v.FA != null ? v.FA!.Parede : V2.Zero,
-                    terminal: true
+                    subir: true
                 );
                 if (v.T >= 0.45f)
                 {
@@ -839,7 +839,7 @@ internal static partial class Gigante
                 v.Prog = Math.Min(tot, v.Prog + 3.6f * dt);
                 v.Pos = V2.Lerp(a, b2, v.Prog / tot);
                 SnapPes(v.Pc!, v.Pos);
-                BracoNoPorao(v, v.FB!.Parede, v.Pos + new V2(0f, 0.35f));
+                BracoNoPorao(v, v.FB!.Parede, v.Pos + new V2(0f, 0.35f), false);
                 v.Puxador!.Esconder();
                 BracoAteODutoDele(v);
                 if (v.Prog >= tot)
@@ -863,7 +863,7 @@ internal static partial class Gigante
                 // 0.7 below the hole's wall point.
                 v.Pos = V2.Lerp(v.FB!.Chao, v.FB!.Parede + new V2(0f, -0.7f), k * k);
                 SnapPes(v.Pc!, v.Pos);
-                BracoNoPorao(v, v.FB!.Parede, v.Pos + new V2(0f, 0.35f));
+                BracoNoPorao(v, v.FB!.Parede, v.Pos + new V2(0f, 0.35f), true);
                 v.Puxador!.Esconder();
                 BracoAteODutoDele(v);
                 if (k >= 1f)

@@ -15,7 +15,7 @@ using HarmonyLib;
 using InnerNet;
 using UnityEngine;
 using RaldeVel.Nucleo;
-using RaldeVel.Rede;
+using RaldeVel.Nucleo.Rede;
 
 namespace RaldeVel.Jogo
 {
@@ -218,7 +218,7 @@ namespace RaldeVel.Jogo
             foreach (var p in linha) baixo = Math.Min(baixo, p.Y);
             // Depth comes from the lowest point: y/1000 - 0.0009, so an arm reaching lower gets a
             // smaller z.
-            des.Desenhar(Ajustes.Perfil, pose, baixo / 1000f - 0.0009f, v.Cor, v.Sombra);
+            des.Desenhar(Ajustes.Perfil, pose, baixo / 1000f - 0.0009f, v.Cor, v.Sombra, 1f, 0, 0);
         }
 
         // ---------- pegar e dissolver ----------

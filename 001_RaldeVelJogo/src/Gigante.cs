@@ -303,7 +303,7 @@ namespace RaldeVel.Jogo
         /// <summary>Se o botão tem por que aparecer.</summary>
         public static bool PodeSoltar()
         {
-            if (Ajustes.SoBracos.Value || _fase != Fase.Ausente || !Ajustes.GiganteLigado.Value) return false;
+            if (Ajustes.SoBracos.Value || _fase != Fase.Nada || !Ajustes.GiganteLigado.Value) return false;
             // Outside freeplay the button needs a network session.
             if (!Autoridade.Freeplay && !Online) return false;
             string falta;
@@ -314,7 +314,7 @@ namespace RaldeVel.Jogo
         public static void Soltar()
         {
             string falta = "";
-            if (_fase != Fase.Ausente || !Liberado(out falta)) { Ultimo = "gigante: ainda não (" + falta + ")"; return; }
+            if (_fase != Fase.Nada || !Liberado(out falta)) { Ultimo = "gigante: ainda não (" + falta + ")"; return; }
 
             // A non-host only asks the host and spawns nothing locally. The spawn arrives through
             // the host's Soltar message.

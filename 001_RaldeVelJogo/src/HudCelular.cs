@@ -9,7 +9,7 @@ namespace RaldeVel.Jogo;
 /// Desenha os analógicos de toque, as mãos dentro deles e o gesto de dois dedos
 /// numa malha sobre o HUD do jogo.
 /// </summary>
-static class HudCelular
+static partial class HudCelular
 {
     /// <summary>
     /// The vertex layout is fixed in Criar and rewritten in the same order by Desenhar: 3 sticks ×

@@ -186,12 +186,12 @@ namespace RaldeVel.Jogo
             br.Cobra ? br.Mao : br.Ombro;
 
         // ===== tapa ou esbarrão que outro jogador deu no nosso boneco
-        internal static void ImpulsoRemoto(BracosDoJogador quem, in Rede.Evento ev)
+        internal static void ImpulsoRemoto(BracosDoJogador quem, in Nucleo.Rede.Evento ev)
         {
             var s = Bracos.Local;
             if (s is not { Visivel: true } || !Ajustes.PermitirEmpurrar.Value) return;
             float esc = s.Escala;
-            var vel = new V2(Rede.Evento.DQ(ev.A), Rede.Evento.DQ(ev.B)) * esc;
+            var vel = new V2(Nucleo.Rede.Evento.DQ(ev.A), Nucleo.Rede.Evento.DQ(ev.B)) * esc;
             // 999 is the value Bater sends for pushes.
             if (ev.C == 999)
             {
@@ -220,12 +220,12 @@ namespace RaldeVel.Jogo
         }
 
         // ===== eco num boneco de outro jogador que vemos ser atingido
-        internal static void ImpulsoVisto(BracosDoJogador alvo, in Rede.Evento ev)
+        internal static void ImpulsoVisto(BracosDoJogador alvo, in Nucleo.Rede.Evento ev)
         {
             if (alvo is not { Local: false, Visivel: true } || ev.C == 999) return;
             {
                 float esc = alvo.Escala;
-                var vel = new V2(Rede.Evento.DQ(ev.A), Rede.Evento.DQ(ev.B)) * esc;
+                var vel = new V2(Nucleo.Rede.Evento.DQ(ev.A), Nucleo.Rede.Evento.DQ(ev.B)) * esc;
                 float forca = ev.Detalhe / 255f;
                 alvo.Reacao.Impulso(vel, -Mathf.Sign(vel.X == 0 ? 1 : vel.X) * (160f + 380f * forca), ev.C,
                     forca > 0.55f ? (forca - 0.55f) * 3f : 0f, 9f * esc);
@@ -295,7 +295,7 @@ namespace RaldeVel.Jogo
         // Avisa quem agarrou que aquele braço foi recusado/solto.
         private static void RecusarAgarrao(BracosDoJogador quem, BracoFisica br)
         {
-            try { RedeBracos.Mandar(Rede.TipoMensagem.Escapar, quem.Pc.PlayerId, br == quem.D ? (byte)1 : (byte)0, V2.Zero, 0, true); }
+            try { RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.Escapar, quem.Pc.PlayerId, br == quem.D ? (byte)1 : (byte)0, V2.Zero, 0, true); }
             catch { }
         }
 
@@ -401,9 +401,9 @@ namespace RaldeVel.Jogo
             }
             if (melhor == null) return;
             bool atravessa = Paredes.Livre(OrigemDaParede(b, br), melhor.Pes()) < 1f;
-            var rec = Rede.Validacao.Agarrao(melhorDist, agora ? 1.4f : 1.05f, atravessa, melhor.Visivel,
-                                             EmReuniao(), perseguindo: false);
-            if (rec != Rede.Validacao.Recusa.Nenhuma) { if (agora) UltimoEvento = "agarrar recusado: " + rec + " d=" + melhorDist.ToString("0.00"); return; }
+            var rec = Nucleo.Rede.Validacao.Agarrao(melhorDist, agora ? 1.4f : 1.05f, atravessa, melhor.Visivel,
+                                             EmReuniao(), reuniaoPermite: false);
+            if (rec != Nucleo.Rede.Validacao.Recusa.Nenhuma) { if (agora) UltimoEvento = "agarrar recusado: " + rec + " d=" + melhorDist.ToString("0.00"); return; }
             // o ponto preso fica dentro do casulo do corpo
             V2 off = br.Mao - melhor.Centro;
             float nx = off.X / melhor.RaioX, ny = off.Y / melhor.RaioY;
@@ -416,7 +416,7 @@ namespace RaldeVel.Jogo
             // this frame on.
             br.Ancora = melhor.Centro + off; // segura já neste quadro
             if (!Autoridade.PodeMover(melhor))
-                RedeBracos.Mandar(Rede.TipoMensagem.AgarrarInicio, melhor.Pc.PlayerId, (byte)(br == b.E ? 0 : 1), off * (1f / Math.Max(0.05f, melhor.Escala)), 0, true);
+                RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.AgarrarInicio, melhor.Pc.PlayerId, (byte)(br == b.E ? 0 : 1), off * (1f / Math.Max(0.05f, melhor.Escala)), 0, true);
             Agarroes++;
             UltimoEvento = "agarrou " + melhor.Pc.PlayerId + (br.Lado < 0 ? " (esq)" : " (dir)");
             Sons.Tocar(Som.Pop, P(br.Mao), 0.9f, 1f);
@@ -434,7 +434,7 @@ namespace RaldeVel.Jogo
             // message with velocity further down. If the target is destroyed or still held by
             // another grip, the throw path returns early, so the message is sent here instead.
             if (remotoMeu && (!arremessa || a.Alvo.Destruido || Indice2(a.Alvo) >= 0))
-                RedeBracos.Mandar(Rede.TipoMensagem.AgarrarFim, a.Alvo.Pc.PlayerId, br, V2.Zero);
+                RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.AgarrarFim, a.Alvo.Pc.PlayerId, br, V2.Zero);
             // soltou por outro motivo: a mão abre, pra não pegar de novo no quadro seguinte
             if (motivo != "abriu a mão" && motivo != "sumiu")
                 a.Braco.PegadaFechada = false;
@@ -457,14 +457,14 @@ namespace RaldeVel.Jogo
             float limite = 8.5f * esc * Mathf.Sqrt(Ajustes.ForcaImpacto);
             // If validation rejects the capped velocity, it becomes zero and the release falls
             // into the slow branch.
-            if (Rede.Validacao.Impulso(vTarget.Limita(limite), limite) != Rede.Validacao.Recusa.Nenhuma) vTarget = V2.Zero;
+            if (Nucleo.Rede.Validacao.Impulso(vTarget.Limita(limite), limite) != Nucleo.Rede.Validacao.Recusa.Nenhuma) vTarget = V2.Zero;
             vTarget = vTarget.Limita(limite);
             // alt is in body scales per second and is compared with LimiarArremessoDeGente (1.8).
             float alt = vTarget.Len / esc;
 
             // o dono do boneco aplica o arremesso
             if (remotoMeu)
-                RedeBracos.Mandar(Rede.TipoMensagem.AgarrarFim, a.Alvo.Pc.PlayerId,
+                RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.AgarrarFim, a.Alvo.Pc.PlayerId,
                                   (byte)(br | (alt > LimiarArremessoDeGente && Ajustes.PermitirArremessar.Value
                                                ? 4 : 0)), vTarget * (1f / Math.Max(0.05f, a.Alvo.Escala)), 0, true);
             if (alt > LimiarArremessoDeGente && Ajustes.PermitirArremessar.Value)
@@ -640,7 +640,7 @@ namespace RaldeVel.Jogo
                             _proxEmpurra = agora + 0.1f;
                             // C = 999 marks a push. ImpulsoRemoto then applies half of it with no
                             // slap cooldown.
-                            RedeBracos.Mandar(Rede.TipoMensagem.Impulso, t.Pc.PlayerId, 0,
+                            RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.Impulso, t.Pc.PlayerId, 0,
                                               _empurraJunto * (1f / Math.Max(0.05f, t.Escala)), 999, false);
                             _empurraJunto = V2.Zero;
                         }
@@ -678,7 +678,7 @@ namespace RaldeVel.Jogo
                 // 0.5.
                 float forca = Mathf.Clamp01((sp - LimiarTapa) / 7f);
                 V2 onde = br.Mao;
-                Efeitos.Impacto(P(onde), 0f, forca);
+                Efeitos.Impacto(P(onde), 0f, forca, 0, 0);
                 Sons.Tocar(Som.Tapa, P(onde), 0.55f + 0.6f * forca, 1.2f);
                 // a mão que bateu perde parte da velocidade
                 br.Vel = br.Vel - br.VelRelativa * 0.55f;
@@ -690,7 +690,7 @@ namespace RaldeVel.Jogo
                 byte br2 = (byte)(ag.Braco == ag.Quem.D ? 1 : 0);
                 // A remote grip is removed locally and the holder is told through Escapar. A local
                 // grip goes through Soltar.
-                if (ag.Remoto) { _agarroes.RemoveAt(a); ag.Braco.Ancora = null; RedeBracos.Mandar(Rede.TipoMensagem.Escapar, ag.Quem.Pc.PlayerId, br2, V2.Zero); }
+                if (ag.Remoto) { _agarroes.RemoveAt(a); ag.Braco.Ancora = null; RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.Escapar, ag.Quem.Pc.PlayerId, br2, V2.Zero); }
                 else
                 {
                     Soltar(a, "a vítima se soltou com tapas no braço");
@@ -744,7 +744,7 @@ namespace RaldeVel.Jogo
                 t.Reacao.Impulso(dir * forca, -Mathf.Sign(dir.X == 0 ? 1 : dir.X) * (160f + 380f * s), 0f,
                                  s > 0.55f ? (s - 0.55f) * 3f : 0f, 9f * t.Escala);
             else if (RedeBracos.Online)
-                RedeBracos.Mandar(Rede.TipoMensagem.Impulso, t.Pc.PlayerId,
+                RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.Impulso, t.Pc.PlayerId,
                                   (byte)Mathf.Clamp(s * 255f, 1, 255), dir * (forca / Math.Max(0.05f, t.Escala)), 0, true);
         }
 
@@ -773,7 +773,7 @@ namespace RaldeVel.Jogo
                 {
                     // boneco de outro: o dono aplica o impulso
                     short giro = (short)(girato ? -Math.Sign(br.GiroAcumulado) : 0);
-                    RedeBracos.Mandar(Rede.TipoMensagem.Impulso, t.Pc.PlayerId,
+                    RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.Impulso, t.Pc.PlayerId,
                                       (byte)Mathf.Clamp(forca * 255f, 1, 255), dir * (imp / Math.Max(0.05f, t.Escala)), giro);
                 }
             }

@@ -1372,7 +1372,7 @@ internal static partial class Porao
                     local.Pc.NetTransform.SnapTo(new UnityEngine.Vector2(e.F.Navio.X + 0.4f, e.F.Navio.Y + 0.36f));
                     SaiuNaReuniao++;
                     Subidas++; Ultimo = "subiu pelo buraco de " + e.F.Nome + " NO MEIO DA REUNIÃO (desaparecido até ela acabar)";
-                    RedeBracos.MandarQueda(RedeBracos.Queda.Saida, (byte)e.F.Id, default);
+                    RedeBracos.MandarQueda(RedeBracos.Queda.SaiuDoPorao, (byte)e.F.Id, default);
                     Sons.Tocar(Som.Cano, new UnityEngine.Vector2(e.F.Navio.X, e.F.Navio.Y), 1f, 1.15f);
                 }
                 catch (Exception e2) { Ultimo = "subir na reunião: " + e2.Message; }
@@ -1403,7 +1403,7 @@ internal static partial class Porao
                 Subidas++;
                 Ultimo = "subiu pelo buraco de " + e.F.Nome + " e pulou pra fora do duto " + e.F.Id;
                 Sons.Tocar(Som.Pop, new UnityEngine.Vector2(dst.X, dst.Y), 0.9f, 0.8f);
-                RedeBracos.MandarQueda(RedeBracos.Queda.Saida, (byte)e.F.Id, default);
+                RedeBracos.MandarQueda(RedeBracos.Queda.SaiuDoPorao, (byte)e.F.Id, default);
                 Sons.Tocar(Som.Cano, new UnityEngine.Vector2(e.F.Navio.X, e.F.Navio.Y), 1f, 1.15f);
             }
             catch (Exception e2) { Ultimo = "subir: " + e2.Message; }
@@ -1496,7 +1496,7 @@ internal static partial class Porao
         Furo f = null;
         foreach (var q in _furos) if (q.Id == duto) f = q;
         if (f == null) return false;
-        if (b.Local) RedeBracos.MandarQueda(RedeBracos.Queda.Entrou, (byte)duto, default);
+        if (b.Local) RedeBracos.MandarQueda(RedeBracos.Queda.Porao, (byte)duto, default);
         // sai do duto e volta a aparecer
         try { if (b.Pc.inVent) b.Pc.MyPhysics.RpcExitVent(duto); } catch { }
         try { b.Pc.Visible = true; } catch { }

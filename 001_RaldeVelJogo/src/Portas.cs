@@ -263,7 +263,7 @@ namespace RaldeVel.Jogo
                 Sons.Tocar(Som.Esforco, c, 0.5f + 0.5f * e.Progresso, 0.8f + 0.3f * e.Progresso);
                 // Chispa da batalha: a mesma faisca das maos se atacando, no rangido da porta,
                 // so quando a porta ja esta perto de vencer.
-                if (Desempenho.Qualidade != Nivel.Baixa && e.Progresso > 0.55f)
+                if (Desempenho.Qualidade != RaldeVel.Nucleo.Qualidade.Baixa && e.Progresso > 0.55f)
                 {
                     var pt = c
                         + new UnityEngine.Vector2((float)(_rnd.NextDouble() * 2 - 1) * size.x,

@@ -124,7 +124,7 @@ internal static class Presos
         // vent throws.
         Soltar(me.Pc.PlayerId);
         // avisa o mundo que o que caiu foi tirado de lá
-        RedeBracos.MandarQueda(RedeBracos.Queda.Resgatado, (byte)p.Duto, V2.Zero);
+        RedeBracos.MandarQueda(RedeBracos.Queda.Livre, (byte)p.Duto, V2.Zero);
     }
 
     // ----- física: impostor reage (e arrasta pro buraco) -----
@@ -165,7 +165,7 @@ internal static class Presos
                 var v = Dutos.VentPorId(p.Duto, out var lugar);
                 if (v != null) { Soltando(p); Prender(sal, v, lugar, impostor: false); }
             }
-            else RedeBracos.Mandar(Rede.TipoMensagem.Queda, sal.Pc.PlayerId, (byte)RedeBracos.Queda.PuxadoProBuraco, V2.Zero, (short)p.Duto, true);
+            else RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.Queda, sal.Pc.PlayerId, (byte)RedeBracos.Queda.PuxadoProBuraco, V2.Zero, (short)p.Duto, true);
             Soltando(p);                                // larga o braço dele
             p.Disputa = 0f;
             return false;                               // o impostor fica na lista
@@ -187,7 +187,7 @@ internal static class Presos
             catch { }
             Sons.Tocar(Som.Boing, new Vector2(p.Lugar.X, p.Lugar.Y), 0.9f, 1.1f);
             Soltando(p);
-            RedeBracos.MandarQueda(RedeBracos.Queda.Resgatado, (byte)p.Duto, V2.Zero);
+            RedeBracos.MandarQueda(RedeBracos.Queda.Livre, (byte)p.Duto, V2.Zero);
             return true;                                // ele SAIU do buraco: ela some
         }
         return false;
@@ -481,8 +481,8 @@ internal static class Presos
                 p.Puxando = 0;
                 Ultimo = "segurou a mão de " + p.Quem.Pc.PlayerId + " no duto " + p.Duto;
                 // The byte tells the owner which hand grabbed: 2 for E, 3 for D.
-                if (!Autoridade.PodeMover(p.Quem)) RedeBracos.Mandar(Rede.TipoMensagem.Agarrar, p.Quem.Pc.PlayerId,
-                    (byte)(br == me.E ? 2 : 3), V2.Zero, 0, ida: true);
+                if (!Autoridade.PodeMover(p.Quem)) RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.AgarrarInicio, p.Quem.Pc.PlayerId,
+                    (byte)(br == me.E ? 2 : 3), V2.Zero, 0, garantido: true);
                 Sons.Tocar(Som.Pop, new Vector2(br.Mao.X, br.Mao.Y), 0.8f, 1.2f);
                 // Each hand takes at most one prisoner per frame.
                 break;
@@ -494,7 +494,7 @@ internal static class Presos
     {
         // fui eu que segurei e o movimento dele é de outro: avisa pela rede que larguei
         if (p.Salvador != null && p.Salvador.Local && !Autoridade.PodeMover(p.Quem))
-            RedeBracos.Mandar(Rede.TipoMensagem.AgarrarFim, p.Quem.Pc.PlayerId, (byte)8, V2.Zero, 0, true);
+            RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.AgarrarFim, p.Quem.Pc.PlayerId, (byte)8, V2.Zero, 0, true);
         if (p.MaoSalvador != null) p.MaoSalvador.Ancora = null;
         p.Salvador = null; p.MaoSalvador = null; p.Puxando = 0;
     }
@@ -558,7 +558,7 @@ internal static class Presos
         // over the network.
         if (!p.Quem.Local && !Autoridade.PodeMover(p.Quem))
         {
-            RedeBracos.MandarQueda(RedeBracos.Queda.DerrubarAgora, p.Quem.Pc.PlayerId, V2.Zero);
+            RedeBracos.MandarQueda(RedeBracos.Queda.PuxadoPelasPernas, p.Quem.Pc.PlayerId, V2.Zero);
             return;
         }
         // The entry is removed only if the player went to the basement. Otherwise it stays as

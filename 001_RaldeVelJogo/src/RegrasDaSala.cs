@@ -238,7 +238,7 @@ internal static class RegrasDaSala
 
 // As opções que o criador da sala BELREREN BR pôs. Vêm do BelreRenServidor;
 // se faltar, cada jogador usa o que escolheu no computador.
-internal static class SalaBelrerenBr
+internal static partial class SalaBelrerenBr
 {
     public const string Fisica = "bracos_fisica",
         Forca = "bracos_forca", Agarrar = "bracos_agarrar",

@@ -20,7 +20,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public static implicit operator Il2CppArrayBase<T>(T[] a) => a == null ? null : new Il2CppArrayBase<T>(a);
     }
 
-    public partial class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
+    public partial class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
     {
         public Il2CppStructArray(long n) : base(new T[n]) { }
         public Il2CppStructArray(T[] itens) : base(itens) { }

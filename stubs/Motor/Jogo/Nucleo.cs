@@ -6,10 +6,10 @@ using System.Linq;
 using InnerNet;
 using UnityEngine;
 
+public enum NetworkModes { LocalGame, OnlineGame, FreePlay }
+
 namespace InnerNet
 {
-    public enum NetworkModes { LocalGame, OnlineGame, FreePlay }
-
     public partial class InnerNetObject : MonoBehaviour
     {
         static uint _proximo = 1;

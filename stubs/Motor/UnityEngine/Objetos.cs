@@ -49,7 +49,7 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object
+        public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T> FindObjectsOfType<T>() where T : Object
             => Motor.Laco.Todos(true).OfType<T>().ToArray();
 
         public static T Instantiate<T>(T original) where T : Object => (T)Motor.Copia.De(original, null);
