@@ -65,6 +65,8 @@ public sealed class PulsoBracos : MonoBehaviour
         float dt = Time.deltaTime;
         // A rede primeiro: o estado remoto chega antes da física.
         Passo("rede", RedeBracos.Quadro);
+        // A gravação da partida (ou o replay dela), antes dos braços que a usam.
+        Passo("replay", TocarReplay.Quadro);
         Passo("braços", () =>
         {
             long t0 = Perf.Ini();
