@@ -76,4 +76,17 @@ public class Parte001Testes
         }
         finally { BepInEx.Logging.ManualLogSource.Linha -= log.Add; }
     }
+
+    [Fact]
+    public void ComOsDutosFisicosOJogoNaoEntraNoDutoDeTampaFechada()
+    {
+        var a = Carregar(new StringWriter(), new List<string>());
+        Assert.True(a.Executar("partida skeld 2"));
+        Assert.True(a.Executar("papel 0 Impostor"));
+        Assert.True(a.Executar("quadros 30"));
+        var eu = PlayerControl.LocalPlayer;
+        // O botão de duto do jogo pede a entrada: a tampa está no lugar, o gancho barra.
+        eu.MyPhysics.RpcEnterVent(0);
+        Assert.False(eu.inVent);
+    }
 }
