@@ -23,12 +23,6 @@ namespace UnityEngine
             Array.Copy(dados, 0, _amostras, desloc, Math.Min(dados.Length, _amostras.Length - desloc));
             return true;
         }
-        public bool GetData(float[] dados, int desloc)
-        {
-            if (dados == null) return false;
-            Array.Copy(_amostras, desloc, dados, 0, Math.Min(dados.Length, _amostras.Length - desloc));
-            return true;
-        }
     }
 
     public partial class AudioSource : Behaviour
@@ -49,8 +43,6 @@ namespace UnityEngine
         public double Agendado { get; private set; }
         public void Play() { isPlaying = true; Tocadas++; }
         public void PlayScheduled(double quando) { Agendado = quando; Play(); }
-        public void PlayOneShot(AudioClip c) { Tocadas++; }
-        public void PlayOneShot(AudioClip c, float vol) { Tocadas++; }
         public void Stop() => isPlaying = false;
     }
 
