@@ -14,6 +14,9 @@ public class Parte001Testes
         BepInEx.Logging.ManualLogSource.Linha += log.Add;
         var a = new Anfitriao.Anfitriao(saida);
         a.Carregar(Path.Combine(Path.GetTempPath(), "parte001-testes", "BepInEx"));
+        // O 002 carrega junto; na 1ª pessoa (sem BracosNo3D) ele desliga os braços do 001: aqui fica em 2D.
+        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")
+            .GetProperty("LigadoPeloJogador").SetValue(null, false);
         return a;
     }
 

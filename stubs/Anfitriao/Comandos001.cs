@@ -45,7 +45,7 @@ namespace Anfitriao
         {
             var hud = HudManager.Instance;
             if (hud == null || hud.UseButton != null) return;
-            hud.UseButton = Botao<ActionButton>(hud, "UseButton", new Vector3(4.5f, -2.3f, -9f));
+            hud.UseButton = Botao<UseButton>(hud, "UseButton", new Vector3(4.5f, -2.3f, -9f));
             hud.KillButton = Botao<KillButton>(hud, "KillButton", new Vector3(3.3f, -2.3f, -9f));
             hud.ReportButton = Botao<ActionButton>(hud, "ReportButton", new Vector3(4.5f, -1.1f, -9f));
             hud.SabotageButton = Botao<ActionButton>(hud, "SabotageButton", new Vector3(3.3f, -1.1f, -9f));

@@ -35,7 +35,8 @@ public partial class VirtualJoystick : MonoBehaviour
 public partial class HudManager
 {
     public KillButton KillButton;
-    public ActionButton UseButton, ReportButton, SabotageButton, AbilityButton, SecondaryAbilityButton, PetButton, AdminButton;
+    public UseButton UseButton;
+    public ActionButton ReportButton, SabotageButton, AbilityButton, SecondaryAbilityButton, PetButton, AdminButton;
     public VentButton ImpostorVentButton;
     public PassiveButton SettingsButton;
     public NotificationPopper Notifier;
@@ -66,7 +67,7 @@ public partial class PlayerControl
     public float killTimer;
     public AudioClip KillSfx;
     public LightSource lightSource => GetComponentInChildren<LightSource>(true);
-    public PlayerOutfit CurrentOutfit => Data?.DefaultOutfit;
+    public NetworkedPlayerInfo.PlayerOutfit CurrentOutfit => Data?.DefaultOutfit;
     public void SetKillTimer(float t) => killTimer = Math.Max(0f, t);
     /// <summary>O pedido de kill: o alvo morre e fica o corpo (o anfitrião decide na hora).</summary>
     public void CmdCheckMurder(PlayerControl alvo)

@@ -5,21 +5,21 @@ using UnityEngine;
 
 public partial class Minigame : MonoBehaviour
 {
-    public Minigame() { }
-    public Minigame(IntPtr p) : base(p) { }
+
+
     /// <summary>A tarefa aberta agora (uma de cada vez, como no jogo).</summary>
-    public static Minigame Instance => UnityEngine.Object.FindObjectOfType<Minigame>();
+
 }
 
-public partial class SurveillanceMinigame : Minigame { public SurveillanceMinigame() { } public SurveillanceMinigame(IntPtr p) : base(p) { } }
-public partial class PlanetSurveillanceMinigame : Minigame { public PlanetSurveillanceMinigame() { } public PlanetSurveillanceMinigame(IntPtr p) : base(p) { } }
+public partial class SurveillanceMinigame : Minigame { }
+public partial class PlanetSurveillanceMinigame : Minigame { }
 
 public partial class MapBehaviour : MonoBehaviour
 {
-    public MapBehaviour() { }
-    public MapBehaviour(IntPtr p) : base(p) { }
-    public static MapBehaviour Instance => UnityEngine.Object.FindObjectOfType<MapBehaviour>();
-    public bool IsOpen => isActiveAndEnabled;
+
+
+
+
 }
 
 public partial class ArrowBehaviour : MonoBehaviour
@@ -53,8 +53,8 @@ namespace PowerTools
     /// <summary>O animador de sprites: a posição na animação atual vai de 0 a 1.</summary>
     public partial class SpriteAnim : MonoBehaviour
     {
-        public SpriteAnim() { }
-        public SpriteAnim(IntPtr p) : base(p) { }
+
+
         public float NormalizedTime { get; set; }
     }
 }
@@ -70,30 +70,14 @@ namespace PowerTools
 
 public partial class SoundManager : MonoBehaviour
 {
-    public SoundManager() { }
-    public SoundManager(IntPtr p) : base(p) { }
+
+
     static SoundManager _instancia;
     /// <summary>O gerente de som vive entre as cenas, como no jogo.</summary>
-    public static SoundManager Instance
-    {
-        get
-        {
-            if (_instancia) return _instancia;
-            var go = new GameObject("SoundManager");
-            DontDestroyOnLoad(go);
-            return _instancia = go.AddComponent<SoundManager>();
-        }
-    }
+
     public UnityEngine.Audio.AudioMixerGroup SfxChannel = new();
     /// <summary>Toca numa fonte própria do gerente; com repetir, uma fonte por clipe (StopSound a acha).</summary>
-    public AudioSource PlaySound(AudioClip clip, bool repetir, float volume = 1f, UnityEngine.Audio.AudioMixerGroup canal = null)
-    {
-        if (clip == null) return null;
-        var f = gameObject.AddComponent<AudioSource>();
-        f.clip = clip; f.loop = repetir; f.volume = volume; f.outputAudioMixerGroup = canal;
-        f.Play();
-        return f;
-    }
+
     public void StopSound(AudioClip clip)
     {
         foreach (var f in GetComponents<AudioSource>())
@@ -105,8 +89,8 @@ namespace UnityEngine.Audio
 {
     public partial class AudioMixerGroup : Object
     {
-        public AudioMixerGroup() { }
-        public AudioMixerGroup(IntPtr p) : base(p) { }
+
+
     }
 }
 
@@ -114,14 +98,14 @@ namespace UnityEngine
 {
     public partial class AudioSource
     {
-        public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
+
     }
 }
 
 public partial class LightSource : MonoBehaviour
 {
-    public LightSource() { }
-    public LightSource(IntPtr p) : base(p) { }
+
+
     public float ViewDistance = 6f;
 }
 
@@ -131,16 +115,16 @@ public partial class PetBehaviour : MonoBehaviour
     public PetBehaviour(IntPtr p) : base(p) { }
 }
 
-public partial class SkinLayer : MonoBehaviour { public SkinLayer() { } public SkinLayer(IntPtr p) : base(p) { } public SpriteRenderer layer; }
-public partial class VisorLayer : MonoBehaviour { public VisorLayer() { } public VisorLayer(IntPtr p) : base(p) { } public SpriteRenderer Image; }
-public partial class HatParent : MonoBehaviour { public HatParent() { } public HatParent(IntPtr p) : base(p) { } public SpriteRenderer FrontLayer, BackLayer; }
+public partial class SkinLayer : MonoBehaviour { }
+public partial class VisorLayer : MonoBehaviour { }
+public partial class HatParent : MonoBehaviour { }
 
 public partial class CosmeticsLayer
 {
     public PetBehaviour CurrentPet;
-    public SkinLayer skin;
-    public VisorLayer visor;
-    public HatParent hat;
+
+
+
 }
 
 public partial class PlayerAnimationGroup
@@ -150,23 +134,23 @@ public partial class PlayerAnimationGroup
 
 public partial class PlayerAnimations : MonoBehaviour
 {
-    public PlayerAnimations() { }
-    public PlayerAnimations(IntPtr p) : base(p) { }
+
+
     public PlayerAnimationGroup group = new();
-    public PowerTools.SpriteAnim Animator;
+
     public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<SpriteRenderer> scannersImages = new SpriteRenderer[0];
-    public bool IsPlayingEnterVentAnimation() => Animator != null && Animator.Playing && Animator.Clip != null && Animator.Clip == group.EnterVentAnim;
+
 }
 
 public partial class PlayerPhysics
 {
-    public PlayerAnimations Animations => GetComponentInChildren<PlayerAnimations>(true);
+
 }
 
 public partial class PlayerTask : MonoBehaviour
 {
-    public PlayerTask() { }
-    public PlayerTask(IntPtr p) : base(p) { }
+
+
     public SystemTypes StartAt;
     public bool Completa;
     public virtual bool IsComplete => Completa;
@@ -178,10 +162,10 @@ public partial class SabotageTask : PlayerTask { public SabotageTask() { } publi
 
 public partial class PlayerControl
 {
-    public LightSource lightSource => GetComponentInChildren<LightSource>(true);
+
     public Il2CppSystem.Collections.Generic.List<PlayerTask> myTasks = new();
     public Il2CppSystem.Collections.Generic.List<RoleEffectAnimation> currentRoleAnimations = new();
-    public NetworkedPlayerInfo.PlayerOutfit CurrentOutfit => Data?.DefaultOutfit;
+
 }
 
 public partial class RoleBehaviour
@@ -191,7 +175,7 @@ public partial class RoleBehaviour
 
 public partial class DeadBody
 {
-    public SpriteRenderer[] bodyRenderers => GetComponentsInChildren<SpriteRenderer>(true);
+
 }
 
 public partial class ShapeshifterEvidence : MonoBehaviour
@@ -210,7 +194,7 @@ public partial class ShipStatus
 public partial class Vent
 {
     /// <summary>O duto em que o jogador local está (o jogo guarda um só).</summary>
-    public static Vent currentVent;
+
     public ButtonBehavior[] Buttons = new ButtonBehavior[0];
     /// <summary>Passa o jogador local para um duto vizinho.</summary>
     public bool TryMoveToVent(Vent outro, ref string erro)
@@ -242,15 +226,15 @@ public partial class MapInfectedOverlay : MonoBehaviour { public MapInfectedOver
 
 public partial class PassiveButton : MonoBehaviour
 {
-    public PassiveButton() { }
-    public PassiveButton(IntPtr p) : base(p) { }
-    public AudioClip ClickSound;
+
+
+
 }
 
 public partial class ActionButton : MonoBehaviour
 {
-    public ActionButton() { }
-    public ActionButton(IntPtr p) : base(p) { }
+
+
 }
 
 public partial class UseButton : ActionButton
@@ -272,10 +256,10 @@ public static partial class UsavelExtensoes
 
 public partial class ChatController : MonoBehaviour
 {
-    public ChatController() { }
-    public ChatController(IntPtr p) : base(p) { }
-    public bool IsOpenOrOpening => isActiveAndEnabled && Aberto;
-    public bool Aberto;
+
+
+
+
 }
 
 public partial class OptionsMenuBehaviour : MonoBehaviour
@@ -295,17 +279,17 @@ public partial class TaskPanelBehaviour : MonoBehaviour
 /// <summary>O analógico do jogo: quem lê o movimento lê del/DeltaL.</summary>
 public partial class KeyboardJoystick : MonoBehaviour
 {
-    public KeyboardJoystick() { }
-    public KeyboardJoystick(IntPtr p) : base(p) { }
+
+
     public Vector2 del;
     public Vector2 DeltaL => del;
 }
 
 public partial class VirtualJoystick : MonoBehaviour
 {
-    public VirtualJoystick() { }
-    public VirtualJoystick(IntPtr p) : base(p) { }
-    public Vector2 DeltaL;
+
+
+
     public bool Visivel = true;
     public void ToggleVisuals(bool v) => Visivel = v;
 }
@@ -321,10 +305,10 @@ public partial class ScreenJoystick : MonoBehaviour
 
 public partial class HudManager
 {
-    public MeshRenderer ShadowQuad;
-    public UseButton UseButton;
-    public MonoBehaviour joystick;
-    public ChatController Chat;
+
+
+
+
     public OptionsMenuBehaviour GameMenu;
     public TaskPanelBehaviour TaskPanel;
     public AudioClip TaskCompleteSound;
@@ -334,30 +318,30 @@ public partial class HudManager
 
 public partial class MeetingHud : MonoBehaviour
 {
-    public MeetingHud() { }
-    public MeetingHud(IntPtr p) : base(p) { }
-    public static MeetingHud Instance => UnityEngine.Object.FindObjectOfType<MeetingHud>();
+
+
+
 }
 
 public partial class ExileController : MonoBehaviour
 {
-    public ExileController() { }
-    public ExileController(IntPtr p) : base(p) { }
-    public static ExileController Instance => UnityEngine.Object.FindObjectOfType<ExileController>();
+
+
+
 }
 
 public partial class TranslationController : DestroyableSingleton<TranslationController>
 {
-    public TranslationController() { }
-    public TranslationController(IntPtr p) : base(p) { }
+
+
     /// <summary>O nome da sala (o jogo em português teria a tradução; aqui, o nome do sistema).</summary>
-    public string GetString(SystemTypes sala) => sala.ToString();
+
 }
 
 public static partial class Constants
 {
-    public static readonly int ShipOnlyMask = LayerMask.GetMask("Ship");
-    public static readonly int ShipAndObjectsMask = LayerMask.GetMask("Ship", "Objects");
+
+
     public static readonly int ShipAndAllObjectsMask = LayerMask.GetMask("Ship", "Objects", "ShortObjects");
 }
 
@@ -371,5 +355,5 @@ public partial class PlanetSurveillanceMinigame
 {
     /// <summary>A janela única e a câmera que ela mostra.</summary>
     public MeshRenderer ViewPort;
-    public int currentCamera;
+
 }

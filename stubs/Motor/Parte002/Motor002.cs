@@ -12,7 +12,7 @@ namespace UnityEngine
 {
     public static partial class Mathf
     {
-        public static float Exp(float v) => MathF.Exp(v);
+
         public static float Pow(float a, float b) => MathF.Pow(a, b);
         public static float Tan(float v) => MathF.Tan(v);
         public static float Ceil(float v) => MathF.Ceiling(v);
@@ -187,11 +187,11 @@ namespace UnityEngine
     public partial class RenderTexture
     {
         public RenderTexture(int w, int h, int profundidade, RenderTextureFormat formato) : this(w, h, profundidade) { this.format = formato; }
-        public RenderTextureFormat format { get; set; }
+
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
         public bool IsCreated() => true;
-        public static RenderTexture GetTemporary(int w, int h, int d, RenderTextureFormat f) => new(w, h, d, f);
+
     }
 
     public partial class Camera
@@ -243,13 +243,13 @@ namespace UnityEngine
 
     public static partial class Resources
     {
-        public static Object[] FindObjectsOfTypeAll(Il2CppSystem.Type t) => Motor.Laco.Todos(false).Where(o => t.Tipo.IsInstanceOfType(o)).ToArray();
+
     }
 
     public static partial class Graphics
     {
         /// <summary>Copia os pixels (o material não é aplicado: o stand-in não tem shaders).</summary>
-        public static void Blit(Texture de, RenderTexture para) => Blit(de, para, null);
+
         public static void Blit(Texture de, RenderTexture para, Material mat)
         {
             if (para == null) return;
