@@ -202,7 +202,7 @@ internal static partial class EstadoDoEspiao
         // The ship is captured when asking, so the reply is tied to the match it was asked in.
         nint n = _nave; // a nave de quando pediu
         FonteDoEspiao.Analisar(numero, (codigo, corpo) =>
-            Respondeu(n, codigo, corpo));
+            depois(codigo, Respondeu(n, codigo, corpo)));
     }
 
     internal static int TasksPorAnalise { get; private set; } = 2;

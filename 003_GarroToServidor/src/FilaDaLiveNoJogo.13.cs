@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using AmongUs.GameOptions;
-using GarroTo.Servidor.NaNave;
 using UnityEngine;
 
 namespace GarroTo.Servidor;

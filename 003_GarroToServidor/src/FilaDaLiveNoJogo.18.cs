@@ -1,3 +1,4 @@
+using System;
 using TMPro;
 using UnityEngine;
 
@@ -9,7 +10,6 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     /// The order of these scene states follows the flow of a meeting round.
     /// </summary>
     enum Cena { Nada, Pedindo, Entrando, Carregando, Passos, Reportado, Reuniao, Ejecao, Saindo }
-    enum Assento { Nao, Indo, Sentado, Saindo }
 
     private sealed partial class ee
     {

@@ -7,7 +7,7 @@ using System.Text.Json;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using FilaApi;
+using static GarroTo.Servidor.FilaApi;
 using HarmonyLib;
 using TMPro;
 #pragma warning disable IDE0060
@@ -49,8 +49,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         _calor.sortingOrder = -18;
 
         // Points in Antes are gold and points in Depois are white.
-        foreach ((float x, float y) in c.Antes) { PontoNoMapa(new(x, y), new Color(1f, .82f, .25f, 0f)); }
-        foreach ((float x, float y) in c.Depois) { PontoNoMapa(new(x, y), new Color(1f, 1f, 1f, 0f)); }
+        foreach ((float x, float y) in c.Antes) { PorPontoDaRota((x, y), new Color(1f, .82f, .25f, 0f)); }
+        foreach ((float x, float y) in c.Depois) { PorPontoDaRota((x, y), new Color(1f, 1f, 1f, 0f)); }
     }
 
     /// <summary>
@@ -71,6 +71,9 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         _bonecosDaEstacao.Clear();
         _luzesDaEstacao.Clear();
         Transform raiz = _estacao = Filho(_nave.transform, "JanelaDoMenu", new Vector3(LugarDoMenu.x, LugarDoMenu.y, 22f));
+        var estacao = new Estacao { j = raiz, tela = this };
+        SpriteRenderer Bloco(Vector3 p, Vector3 e, Color c, int o) => estacao.PorPeca(p, e, c, o);
+        void Chapa(int o, Vector3 p, Vector2 t, Color c) => estacao.PorPlaca(o, p, t, c);
 
         float ladoDaPlaca = TamanhoDoMenu.x / 2f;
         float altura = TamanhoDoMenu.y / 2f;

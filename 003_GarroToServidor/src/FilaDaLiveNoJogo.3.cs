@@ -155,9 +155,9 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         if (!_eraSalaDaFila) return false;
         int m = MapaDaSala();
         if (m == 3) m = 0; // o mapa 3 usa o céu do mapa 0
-        mapa = Array.FindIndex(MapasDaFila, x => x.Id == m);
+        mapa = Array.FindIndex(MapasDaFila, x => x.m == m);
         // Only maps 0, 1 and 4 have a match sky, including map 3 mapped to 0.
-        return mapa >= 0 && MapasDaFila[mapa].Id is 0 or 1 or 4;
+        return mapa >= 0 && MapasDaFila[mapa].m is 0 or 1 or 4;
     }
 
     /// <summary>O fundo dos perdidos na câmara da partida: entre o mapa
@@ -511,7 +511,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         if (_viagem < 1f) return; // ainda no vácuo: sem texto, sem botão
         string mapa = "espaço";
         foreach (var m in MapasDaFila)
-            if (m.Id == p.Mapa || m.Id == 0 && p.Mapa == 3) mapa = m.Nome;
+            if (m.m == p.Mapa || m.m == 0 && p.Mapa == 3) mapa = m.nome;
         NaOrdem(640, () =>
         {
             _cartaoNave = Filho(_ui, "Cartao", new Vector3(0, -1.65f, -0.1f));

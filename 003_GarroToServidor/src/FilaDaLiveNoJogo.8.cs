@@ -232,7 +232,7 @@ namespace GarroTo.Servidor
             _lem = l;
             // Map 3 uses the entry for map 0. An unknown map falls back to index 0, because
             // FindIndex returns −1.
-            _mapaDaCena = Math.Max(0, Array.FindIndex(MapasDaFila, m => m.Mapa == (l.Mapa == 3 ? 0 : l.Mapa)));
+            _mapaDaCena = Math.Max(0, Array.FindIndex(MapasDaFila, m => m.m == (l.Mapa == 3 ? 0 : l.Mapa)));
             FecharCartaoDaNave();
             _aviso = null;
             _cena = Cena.Entrando;
@@ -251,7 +251,7 @@ namespace GarroTo.Servidor
             DesmontarPalco();
             var r = MapasDaFila[_mapaDaCena];
             _palco = Filho(_nave.transform, "Palco", Teatro);
-            _mapaDoTeatro = new MapaReal(r.Mapa, r.Area, Filho(_palco, "Mapa", new Vector3(0f, 0f, 20f)), 1f);
+            _mapaDoTeatro = new MapaReal(r.m, r.lugar, Filho(_palco, "Mapa", new Vector3(0f, 0f, 20f)), 1f);
             for (int i = 0; i < _lem.Gente.Count; i++)
                 _atores.Add(MontarAtor(_lem.Gente[i], i == _lem.Ejetado));
             _visao = Peca(_palco, ArteDoCeu.Visao(), new Vector3(0f, 0f, -20f), new Vector3(30f, 30f, 1f), Color.white);
@@ -449,7 +449,7 @@ namespace GarroTo.Servidor
 
         private Vector3 NoPalco(Vector2 p)
         {
-            var area = MapasDaFila[_mapaDaCena].Area;
+            var area = MapasDaFila[_mapaDaCena].lugar;
             Vector2 meio = area.center;
             // Stage point is Teatro plus the offset from the map area's center.
             return Teatro + new Vector3(p.x - meio.x, p.y - meio.y, 0f);

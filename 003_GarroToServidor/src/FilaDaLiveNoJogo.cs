@@ -13,8 +13,6 @@ using PowerTools;
 using System.Net.Http;
 using System.Text.Json;
 using TMPro;
-using FilaApi = BoardGameFrvr.Fila;
-using AmigosApi = BoardGameFrvr.Amigos;
 
         internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         {

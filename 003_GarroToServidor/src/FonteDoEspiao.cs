@@ -1,3 +1,5 @@
+using System;
+using System.Threading.Tasks;
 using System.Net;
 using System.Net.Http;
 using System.Text;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using GarroTo.Servidor.Interna;
 using UnityEngine;
 
 namespace GarroTo.Servidor;

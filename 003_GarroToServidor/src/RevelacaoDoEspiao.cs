@@ -263,7 +263,7 @@ internal sealed partial class RevelacaoDoEspiao : MonoBehaviour
         // The title is replaced whole only for a Crewmate whose label shows that role's own name,
         // tags stripped. Any other title keeps its text with " - Espião" appended.
         var a_sua_funcao = suaFuncao != null
-                           && suaFuncao.Role == AmongUs.GameOptions.RoleTypes.Crewmate
+                           && suaFuncao.Role == RoleTypes.Crewmate
                            && (nomeAtual == null || antesLimpo == nomeAtual);
         // Na SUA função o título é só o nome; no lugar de qualquer outra, acrescenta o Espião.
         var texto = a_sua_funcao ? Nome : antes + " - Espião";

@@ -6,10 +6,10 @@ using System.Linq;
 using InnerNet;
 using UnityEngine;
 
+public enum NetworkModes { LocalGame, OnlineGame, FreePlay }
+
 namespace InnerNet
 {
-    public enum NetworkModes { LocalGame, OnlineGame, FreePlay }
-
     public partial class InnerNetObject : MonoBehaviour
     {
         static uint _proximo = 1;
@@ -76,15 +76,15 @@ public partial class EngineerRole : RoleBehaviour
     public EngineerRole(IntPtr p) : base(p) { }
 }
 
-public partial class PlayerOutfit
-{
-    public int ColorId;
-    public string PlayerName = "";
-    public string HatId = "", SkinId = "", VisorId = "", PetId = "", NamePlateId = "";
-}
-
 public partial class NetworkedPlayerInfo : InnerNetObject
 {
+    public partial class PlayerOutfit
+    {
+        public int ColorId;
+        public string PlayerName = "";
+        public string HatId = "", SkinId = "", VisorId = "", PetId = "", NamePlateId = "";
+    }
+
     public NetworkedPlayerInfo() { }
     public NetworkedPlayerInfo(IntPtr p) : base(p) { }
     public byte PlayerId;

@@ -27,7 +27,7 @@ namespace UnityEngine
     {
         Color32[] _px;
         public Texture2D(int largura, int altura) : this(largura, altura, TextureFormat.RGBA32, true) { }
-        public Texture2D(int largura, int altura, TextureFormat formato, bool mip)
+        public Texture2D(int largura, int altura, TextureFormat formato, bool mipChain)
         {
             width = Math.Max(1, largura); height = Math.Max(1, altura); format = formato;
             _px = new Color32[width * height];
@@ -50,8 +50,8 @@ namespace UnityEngine
             return Color.Lerp(Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx), Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx), fy);
         }
         public void Apply() { }
-        public void Apply(bool mip) { }
-        public void Apply(bool mip, bool soLeitura) { }
+        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool Reinitialize(int w, int h) { width = w; height = h; _px = new Color32[w * h]; return true; }
         /// <summary>Lê da textura ativa (RenderTexture.active) para este retângulo.</summary>
         public void ReadPixels(Rect r, int dx, int dy)
@@ -91,8 +91,8 @@ namespace UnityEngine
         public Bounds bounds => new(new Vector3((rect.width / 2 - pivot.x) / pixelsPerUnit, (rect.height / 2 - pivot.y) / pixelsPerUnit), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
 
         /// <summary>pivo em fração do retângulo, como na Unity.</summary>
-        public static Sprite Create(Texture2D t, Rect r, Vector2 pivo, float ppu = 100f, uint extrude = 0, SpriteMeshType tipo = SpriteMeshType.Tight, Vector4 borda = default)
-            => new() { texture = t, rect = r, pivot = new Vector2(pivo.x * r.width, pivo.y * r.height), pixelsPerUnit = ppu, border = borda, name = t?.name ?? "" };
+        public static Sprite Create(Texture2D t, Rect r, Vector2 pivo, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType tipo = SpriteMeshType.Tight, Vector4 borda = default)
+            => new() { texture = t, rect = r, pivot = new Vector2(pivo.x * r.width, pivo.y * r.height), pixelsPerUnit = pixelsPerUnit, border = borda, name = t?.name ?? "" };
         public static Sprite Create(Texture2D t, Rect r, Vector2 pivo, float ppu, uint extrude, SpriteMeshType tipo) => Create(t, r, pivo, ppu, extrude, tipo, default);
     }
 

@@ -66,8 +66,25 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 a);
+    // No interop os delegados do Il2Cpp são classes feitas de um System.Action (por isso o (Action) nos plug-ins).
+    public partial class UnityAction : Il2CppSystem.Object
+    {
+        readonly System.Action _a;
+        public UnityAction(System.Action a) { _a = a; }
+        public void Invoke() => _a?.Invoke();
+        public static implicit operator UnityAction(System.Action a) => a == null ? null : new UnityAction(a);
+        public override bool Equals(object o) => o is UnityAction u && Equals(u._a, _a);
+        public override int GetHashCode() => _a?.GetHashCode() ?? 0;
+    }
+    public partial class UnityAction<T0> : Il2CppSystem.Object
+    {
+        readonly System.Action<T0> _a;
+        public UnityAction(System.Action<T0> a) { _a = a; }
+        public void Invoke(T0 v) => _a?.Invoke(v);
+        public static implicit operator UnityAction<T0>(System.Action<T0> a) => a == null ? null : new UnityAction<T0>(a);
+        public override bool Equals(object o) => o is UnityAction<T0> u && Equals(u._a, _a);
+        public override int GetHashCode() => _a?.GetHashCode() ?? 0;
+    }
 
     public partial class UnityEventBase { }
 
@@ -78,7 +95,7 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction a) => _ouvintes.Remove(a);
         public void RemoveAllListeners() => _ouvintes.Clear();
         public int Ouvintes => _ouvintes.Count;
-        public void Invoke() { foreach (var a in _ouvintes.ToArray()) a(); }
+        public void Invoke() { foreach (var a in _ouvintes.ToArray()) a.Invoke(); }
     }
 
     public partial class UnityEvent<T0> : UnityEventBase
@@ -87,7 +104,7 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0> a) => _ouvintes.Add(a);
         public void RemoveListener(UnityAction<T0> a) => _ouvintes.Remove(a);
         public void RemoveAllListeners() => _ouvintes.Clear();
-        public void Invoke(T0 v) { foreach (var a in _ouvintes.ToArray()) a(v); }
+        public void Invoke(T0 v) { foreach (var a in _ouvintes.ToArray()) a.Invoke(v); }
     }
 }
 
