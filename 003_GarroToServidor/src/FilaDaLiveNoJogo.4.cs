@@ -26,6 +26,34 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
 
     private void ToqueDireto()
     {
+        // Telas refeitas deixam colisores destruídos na lista: saem aqui, senão ela só cresce.
+        _toques.RemoveAll(t => t.colisor == null);
+        bool dedo = Input.touchCount > 0;
+        if (dedo)
+        {
+            Vector2 p = Input.GetTouch(0).position;
+            if (!_dedoNaTela) { _inicioDoToque = p; _temInicio = true; }
+            _ultimaTela = p;
+        }
+        else if (_dedoNaTela && _temInicio)
+        {
+            // Um toque (o dedo subiu sem arrastar) aperta o botão que está embaixo dele; o
+            // UmDisparo de cada botão segura o clique que o jogo também mandar.
+            _temInicio = false;
+            if ((_ultimaTela - _inicioDoToque).magnitude <= 20f)
+                foreach (var (colisor, acao) in _toques.ToArray())
+                {
+                    if (colisor == null || !colisor.isActiveAndEnabled) continue;
+                    Camera cam = CameraDaCamada(colisor.gameObject.layer);
+                    if (cam == null) continue;
+                    Vector2 mundo = cam.ScreenToWorldPoint(new Vector3(_ultimaTela.x, _ultimaTela.y, -cam.transform.position.z));
+                    if (!colisor.OverlapPoint(mundo)) continue;
+                    _diagToques++;
+                    acao();
+                    break;
+                }
+        }
+        _dedoNaTela = dedo;
     }
 
     /// <summary>

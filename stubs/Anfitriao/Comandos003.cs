@@ -21,7 +21,10 @@ namespace Anfitriao
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Ligar()
         {
-            Mundo.MontouMenu += () => Servidores();
+            Mundo.MontouMenu += () => { Servidores(); DoJogo(); };
+            Mundo.MontouSala += () => { Hud(); new GameObject("GameStartManager").AddComponent<GameStartManager>().GameRoomButton = Botao("GameRoomButton", null, "ABCDEF"); };
+            Mundo.MontouPartida += Hud;
+            Mundo.MontouJogador += Animacoes;
             // O jogo entra na sala pedida por código: monta o saguão dela (o host é outro).
             AmongUsClient.AoEntrar += codigo =>
             {
@@ -46,6 +49,110 @@ namespace Anfitriao
                     new Il2CppReferenceArray<ServerInfo>(new[] { new ServerInfo("http-1", url, 443, false) }), null));
             s.SetRegion(s.AvailableRegions[0]);
             return s;
+        }
+
+        /// <summary>O que o jogo mantém aberto entre as cenas: o pop-up de aviso (molde dos pop-ups), a conta Epic, as traduções e os chapéus.</summary>
+        static void DoJogo()
+        {
+            if (!DisconnectPopup.InstanceExists)
+            {
+                var go = Fica("DisconnectPopup");
+                var p = go.AddComponent<DisconnectPopup>();
+                p.Texto = Texto("Text_TMP", go.transform, "");
+                Botao("OkayButton", go.transform, "OK");
+                Botao("CloseButton", go.transform, "X");
+                go.SetActive(false);
+            }
+            if (!EOSManager.InstanceExists)
+            {
+                var e = Fica("EOSManager").AddComponent<EOSManager>();
+                e.FriendCode = "voce#1234"; e.ProductUserId = "0002a1b2c3d4e5f6"; e.Logou = true;
+                e.userId = new Epic.OnlineServices.ProductUserId(new IntPtr(1));
+            }
+            if (!TranslationController.InstanceExists) Fica("TranslationController").AddComponent<TranslationController>();
+            if (!HatManager.InstanceExists) Fica("HatManager").AddComponent<HatManager>();
+        }
+
+        static GameObject Fica(string nome)
+        {
+            var go = new GameObject(nome);
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            return go;
+        }
+
+        static TMPro.TextMeshPro Texto(string nome, Transform pai, string texto)
+        {
+            var t = new GameObject(nome).AddComponent<TMPro.TextMeshPro>();
+            if (pai != null) t.transform.SetParent(pai, false);
+            t.text = texto;
+            return t;
+        }
+
+        static PassiveButton Botao(string nome, Transform pai, string rotulo)
+        {
+            var go = new GameObject(nome);
+            if (pai != null) go.transform.SetParent(pai, false);
+            var b = go.AddComponent<PassiveButton>();
+            var area = go.AddComponent<BoxCollider2D>();
+            area.size = new Vector2(1.2f, 0.5f);
+            b.Colliders = new Il2CppReferenceArray<Collider2D>(new Collider2D[] { area });
+            Texto("Text_TMP", go.transform, rotulo);
+            return b;
+        }
+
+        /// <summary>O HUD da sala e da partida: os avisos, o chat (com os seus balões) e o aviso de morte/reunião.</summary>
+        static void Hud()
+        {
+            var hud = HudManager.Instance;
+            if (hud == null) return;
+            hud.Notifier = new GameObject("Notifier").AddComponent<NotificationPopper>();
+            hud.Notifier.transform.SetParent(hud.transform, false);
+            hud.KillOverlay = new GameObject("KillOverlay").AddComponent<KillOverlay>();
+            hud.KillOverlay.transform.SetParent(hud.transform, false);
+            hud.KillOverlay.gameObject.SetActive(false);
+
+            var chat = new GameObject("ChatUi").AddComponent<ChatController>();
+            chat.transform.SetParent(hud.transform, false);
+            hud.Chat = chat;
+            chat.backgroundImage = new GameObject("Background").AddComponent<SpriteRenderer>();
+            chat.backgroundImage.transform.SetParent(chat.transform, false);
+            chat.backgroundImage.sprite = Mundo.SpriteEmBranco(300, 400);
+            chat.scroller = new GameObject("Scroller").AddComponent<Scroller>();
+            chat.scroller.transform.SetParent(chat.transform, false);
+            chat.scroller.Inner = new GameObject("Inner").transform;
+            chat.scroller.Inner.SetParent(chat.scroller.transform, false);
+            chat.chatBubblePool = new GameObject("ChatBubblePool").AddComponent<ObjectPoolBehavior>();
+            chat.chatBubblePool.transform.SetParent(chat.transform, false);
+            var molde = new GameObject("ChatBubble").AddComponent<ChatBubble>();
+            molde.transform.SetParent(chat.chatBubblePool.transform, false);
+            molde.NameText = Texto("NameText", molde.transform, "");
+            molde.TextArea = Texto("TextArea", molde.transform, "");
+            molde.Background = new GameObject("Background").AddComponent<SpriteRenderer>();
+            molde.Background.transform.SetParent(molde.transform, false);
+            molde.gameObject.SetActive(false);
+            chat.chatBubblePool.Prefab = molde;
+            var campo = new GameObject("ChatTextArea").AddComponent<FreeChatInputField>();
+            campo.transform.SetParent(chat.transform, false);
+            campo.charCountText = Texto("CharCounter", campo.transform, "0/100");
+            campo.textArea = new GameObject("TextBox").AddComponent<TextBoxTMP>();
+            campo.textArea.transform.SetParent(campo.transform, false);
+            campo.textArea.outputText = Texto("Text", campo.textArea.transform, "");
+            var enviar = new GameObject("ChatSendButton");
+            enviar.transform.SetParent(campo.transform, false);
+            campo.submitButton = enviar.AddComponent<ChatInputFieldButton>();
+            enviar.AddComponent<BoxCollider2D>().size = new Vector2(0.5f, 0.5f);
+            enviar.AddComponent<PassiveButton>();
+        }
+
+        /// <summary>Cada jogador com as suas animações (parado, correndo, nascendo).</summary>
+        static void Animacoes(PlayerControl pc)
+        {
+            var go = new GameObject("Animations");
+            go.transform.SetParent(pc.transform, false);
+            var a = go.AddComponent<PlayerAnimations>();
+            go.AddComponent<PowerTools.SpriteAnimator>();
+            a.group = new AnimationGroup();
+            a.animationGroups.Add(a.group);
         }
 
         [Comando("regiao", "NOME: escolhe a região do jogo (a lista aparece em mostrar ServerManager)")]

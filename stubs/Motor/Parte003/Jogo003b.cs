@@ -345,12 +345,12 @@ public partial class AnimationGroup
 
 public partial class PlayerAnimations : MonoBehaviour
 {
-    public SpriteAnimator Animator => GetComponent<SpriteAnimator>() ?? gameObject.AddComponent<SpriteAnimator>();
+    public SpriteAnimator Animator => GetComponent<SpriteAnimator>();
     public AnimationGroup group;
     public Il2CppSystem.Collections.Generic.List<AnimationGroup> animationGroups = new();
     public PlayerBodyTypes Corpo;
-    public bool IsPlayingSpawnAnimation() => group != null && Animator.IsPlaying(group.SpawnAnim);
-    public void PlayIdleAnimation() { if (group != null) Animator.Play(group.IdleAnim, 1f); }
+    public bool IsPlayingSpawnAnimation() => group != null && Animator != null && Animator.IsPlaying(group.SpawnAnim);
+    public void PlayIdleAnimation() { if (group != null && Animator != null) Animator.Play(group.IdleAnim, 1f); }
     public void SetBodyType(PlayerBodyTypes tipo, Vector3 virado, Vector3 normal) => Corpo = tipo;
 }
 

@@ -199,7 +199,7 @@ public partial class PlayerControl
 
 public partial class PlayerPhysics
 {
-    public PlayerAnimations Animations => GetComponentInChildren<PlayerAnimations>(true) ?? gameObject.AddComponent<PlayerAnimations>();
+    public PlayerAnimations Animations => GetComponentInChildren<PlayerAnimations>(true);
 }
 
 public partial class EndGameNavigation
