@@ -25,8 +25,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         if (NaveAberta) return;
         if (NoMenu())
         {
+            // AbrirNoMenu cria as câmeras próprias (_cam é a do mundo).
             if (!AbrirNoMenu()) return;
-            _cam = Camera.main != null && !_modoMenu ? Camera.main : _cam;
         }
         else if (NoLobby() && LobbyBehaviour.Instance != null && PlayerControl.LocalPlayer != null && Camera.main != null)
         {
@@ -49,7 +49,13 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         _partindo = false;
         _viagem = 1f;
         SomDaNave.Tocar("subir", 0.8f);
-        // A câmera sobe até a fila: do menu, saindo da janela da estação; do lobby, de cima do jogador.
+        // A câmera sobe até a fila: do menu, saindo da janela da estação (onde NaveDescer a devolve);
+        // do lobby, de cima do jogador.
+        if (_modoMenu)
+        {
+            _cam.transform.position = new Vector3(LugarDoMenu.x, LugarDoMenu.y, _cam.transform.position.z);
+            _cam.orthographicSize = 2.4f;
+        }
         Viajar(NaveDaFilaNoMundo(), 9f, 1.6f, null, 0);
         Log.LogInfo("[fila] nave aberta " + (_modoMenu ? "no menu" : "no lobby"));
     }
