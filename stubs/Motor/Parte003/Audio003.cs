@@ -27,11 +27,13 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool isPlaying { get; private set; }
+        float _ate = float.NegativeInfinity;
+        /// <summary>Tocando até o clipe acabar (pelo relógio do jogo), ou sempre, em laço.</summary>
+        public bool isPlaying => clip != null && (loop ? _ate > float.NegativeInfinity : Time.time < _ate);
         public int Tocou { get; private set; }
-        public void Play() { isPlaying = clip != null; Tocou++; }
+        public void Play() { _ate = clip != null ? Time.time + clip.length / Math.Max(0.01f, Math.Abs(pitch)) : float.NegativeInfinity; Tocou++; }
         public void PlayOneShot(AudioClip c, float v = 1f) { clip = c; volume = v; Play(); }
-        public void Stop() => isPlaying = false;
+        public void Stop() => _ate = float.NegativeInfinity;
     }
 
     public partial class SpriteMask : Renderer

@@ -322,7 +322,8 @@ public partial class SoundManager : MonoBehaviour
     public AudioSource PlaySound(AudioClip clip, bool repetir, float volume = 1f, UnityEngine.Audio.AudioMixerGroup grupo = null)
     {
         if (clip != null) Tocados.Add(clip);
-        var s = gameObject.AddComponent<AudioSource>();
+        // Uma fonte livre (que já acabou de tocar) serve de novo; senão nasce outra.
+        var s = GetComponents<AudioSource>().FirstOrDefault(f => !f.isPlaying) ?? gameObject.AddComponent<AudioSource>();
         s.clip = clip; s.loop = repetir; s.volume = volume; s.Play();
         return s;
     }
