@@ -38,7 +38,7 @@ internal sealed partial class EspectroAtravessa
         Rigidbody2D? corpo = eu.MyPhysics != null ? eu.MyPhysics.body : null;
         // Na reuniao e na ejecao o proprio jogo poe cada um no lugar: para de atravessar sem mexer.
         bool naReuniao = MeetingHud.Instance != null || ExileController.Instance != null;
-        bool vale = _ligada && eu.Data.IsDead && !naReuniao && _regiao;
+        bool vale = _ligada && eu.Data.IsDead && !naReuniao && NaRegiao(agora);
         if (!vale)
         {
             if (_atravessando && corpo != null && _gradeDaColeira != null)

@@ -325,26 +325,51 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     // ------------------------------------------------------------------ JOGAR NA LIVE
 
     /// <summary>
-    /// No menu principal, o botão JOGAR NA LIVE (uma cópia do JOGAR, logo abaixo dele) que abre o
-    /// painel da live; com alguma live aberta, leva o selo AO VIVO. Feito uma vez por menu.
+    /// No menu principal, o botão JOGAR NA LIVE, que abre o painel da live: inventário e loja
+    /// dividem a linha do inventário (uma cópia estreita de cada, que aperta o botão do jogo) e
+    /// o JOGAR NA LIVE fica na linha da loja. Sem esses dois, vai logo abaixo do JOGAR. Com alguma
+    /// live aberta, leva o selo AO VIVO. Feito uma vez por menu.
     /// </summary>
     private void BotoesDoMenuDaLive(MainMenuManager m)
     {
         if (m == null || m.PlayOnlineButton == null) return;
         if (_menuDosBotoes != m.Pointer || _botaoLive == null)
         {
-            if (_botaoLive != null) Destroy(_botaoLive);
+            foreach (var velho in new[] { _botaoLive, _invMeio, _lojaMeio }) if (velho != null) Destroy(velho);
+            _invMeio = _lojaMeio = null;
             _menuDosBotoes = m.Pointer;
-            var jogar = m.PlayOnlineButton.transform.localPosition;
             var pedido = new PedidoDoPainel { tela = this, m = m };
-            _botaoLive = CopiaDoBotaoDoMenu(m.PlayOnlineButton, "BelreRenFila_JogarNaLive",
-                new Vector3(jogar.x, jogar.y - 0.62f, jogar.z), LarguraDoBotaoDoMenu, "JOGAR NA LIVE",
-                pedido.Abrir, ImagensDaFila.IconeDoBotao()!);
+            PassiveButton? inv = m.inventoryButton, loja = m.shopButton;
+            if (inv != null && loja != null)
+            {
+                var botoes = new BotoesDoMenu { inv = inv, loja = loja };
+                var linha = inv.transform.localPosition;
+                float meia = LarguraDoBotaoDoMenu / 2f - 0.05f, quarto = LarguraDoBotaoDoMenu / 4f;
+                _invMeio = CopiaDoBotaoDoMenu(inv, "BelreRenFila_InventarioMeio", new Vector3(linha.x - quarto, linha.y, linha.z), meia, null!, botoes.ClicarInventario, null!);
+                _lojaMeio = CopiaDoBotaoDoMenu(loja, "BelreRenFila_LojaMeio", new Vector3(linha.x + quarto, linha.y, linha.z), meia, null!, botoes.ClicarLoja, null!);
+                _botaoLive = CopiaDoBotaoDoMenu(loja, "BelreRenFila_JogarNaLive", loja.transform.localPosition, LarguraDoBotaoDoMenu,
+                    "JOGAR NA LIVE", pedido.Abrir, ImagensDaFila.IconeDoBotao()!);
+                inv.gameObject.SetActive(false);
+                loja.gameObject.SetActive(false);
+            }
+            else
+            {
+                var jogar = m.PlayOnlineButton.transform.localPosition;
+                _botaoLive = CopiaDoBotaoDoMenu(m.PlayOnlineButton, "BelreRenFila_JogarNaLive",
+                    new Vector3(jogar.x, jogar.y - 0.62f, jogar.z), LarguraDoBotaoDoMenu, "JOGAR NA LIVE",
+                    pedido.Abrir, ImagensDaFila.IconeDoBotao()!);
+            }
         }
-        var selo = _botaoLive.transform.Find("SeloAoVivo");
+        // O selo (a placa e o texto) vive num filho só, que aparece enquanto houver live aberta.
+        var selo = _botaoLive.transform.Find("BelreRenFila_AoVivo");
+        if (selo == null)
+        {
+            selo = new GameObject("BelreRenFila_AoVivo") { layer = _botaoLive.layer }.transform;
+            selo.SetParent(_botaoLive.transform, false);
+            SeloAoVivo(selo);
+        }
         bool aoVivo = _lives != null && TemLive();
-        if (aoVivo && selo == null) SeloAoVivo(_botaoLive.transform);
-        else if (selo != null && selo.gameObject.activeSelf != aoVivo) selo.gameObject.SetActive(aoVivo);
+        if (selo.gameObject.activeSelf != aoVivo) selo.gameObject.SetActive(aoVivo);
     }
 
     // ------------------------------------------------------------------ as outras formas de Texto e AoClicar

@@ -36,7 +36,7 @@ public partial class MainMenuManager : MonoBehaviour
 {
     public MainMenuManager() { }
     public MainMenuManager(IntPtr p) : base(p) { }
-    public PassiveButton PlayOnlineButton, accountStatsButton, myAccountButton, quitButton, backButtonOnline, inventoryButton, newsButton, settingsButton;
+    public PassiveButton PlayOnlineButton, accountStatsButton, myAccountButton, quitButton, backButtonOnline, inventoryButton, shopButton, newsButton, settingsButton;
     public GameObject accountButtons, gameModeButtons, onlineButtons, enterCodeButtons, creditsScreen, rightPanelMask;
     public CreateGameOptions createGameScreen;
     public AnnouncementPopUp announcementPopUp;
