@@ -48,6 +48,8 @@ public class Parte003Testes
             Assert.True(a.Executar("quadros 90"));
             Assert.True(belreza);
             Assert.Equal(erros, Motor.Laco.Erros);
+            // Os componentes seguram as próprias exceções e avisam no log: nenhum aviso do 003.
+            Assert.DoesNotContain(linhas, l => l.Contains("servidor BELREREN BR]") && (l.StartsWith("[Warning") || l.StartsWith("[Error")));
         }
         finally { ManualLogSource.Linha -= ouvir; }
     }

@@ -21,7 +21,7 @@ namespace Anfitriao
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Ligar()
         {
-            Mundo.MontouMenu += () => { Servidores(); DoJogo(); };
+            Mundo.MontouMenu += () => { Servidores(); DoJogo(); MenuPrincipal(); };
             Mundo.MontouSala += () => { Hud(); new GameObject("GameStartManager").AddComponent<GameStartManager>().GameRoomButton = Botao("GameRoomButton", null, "ABCDEF"); };
             Mundo.MontouPartida += Hud;
             Mundo.MontouJogador += Animacoes;
@@ -98,6 +98,65 @@ namespace Anfitriao
             b.Colliders = new Il2CppReferenceArray<Collider2D>(new Collider2D[] { area });
             Texto("Text_TMP", go.transform, rotulo);
             return b;
+        }
+
+        /// <summary>
+        /// A tela inicial do menu: a coluna de botões (jogar, inventário, loja, notícias, conta,
+        /// definições, sair), a caixinha da conta com as estatísticas, e as telas que abrem por cima
+        /// (fechadas). Só se ninguém montou um menu antes.
+        /// </summary>
+        static void MenuPrincipal()
+        {
+            if (UnityEngine.Object.FindObjectOfType<MainMenuManager>() != null) return;
+            var m = new GameObject("MainMenuManager").AddComponent<MainMenuManager>();
+            var coluna = new GameObject("LeftPanel").transform;
+            coluna.SetParent(m.transform, false);
+            PassiveButton DoMenu(string nome, string rotulo, int linha)
+            {
+                var b = Botao(nome, coluna, rotulo);
+                b.transform.localPosition = new Vector3(-3.5f, 1.6f - linha * 0.62f, 0f);
+                var fonte = new GameObject("FontPlacer").transform;
+                fonte.SetParent(b.transform, false);
+                b.transform.Find("Text_TMP").SetParent(fonte, false);
+                var inativo = new GameObject("Inactive").transform;
+                inativo.SetParent(b.transform, false);
+                var icone = new GameObject("Icon").AddComponent<SpriteRenderer>();
+                icone.transform.SetParent(inativo, false);
+                icone.sprite = Mundo.SpriteEmBranco(40, 40);
+                var fundo = new GameObject("Background").AddComponent<SpriteRenderer>();
+                fundo.transform.SetParent(b.transform, false);
+                fundo.sprite = Mundo.SpriteEmBranco(355, 55);
+                fundo.drawMode = SpriteDrawMode.Sliced;
+                fundo.size = new Vector2(3.55f, 0.55f);
+                return b;
+            }
+            m.PlayOnlineButton = DoMenu("PlayButton", "Jogar", 0);
+            m.inventoryButton = DoMenu("InventoryButton", "Inventário", 1);
+            m.shopButton = DoMenu("ShopButton", "Loja", 2);
+            m.newsButton = DoMenu("NewsButton", "Notícias", 3);
+            m.myAccountButton = DoMenu("AccountButton", "A minha conta", 4);
+            m.settingsButton = DoMenu("SettingsButton", "Definições", 5);
+            m.quitButton = DoMenu("ExitGameButton", "Sair", 6);
+            GameObject Tela(string nome)
+            {
+                var go = new GameObject(nome);
+                go.transform.SetParent(m.transform, false);
+                go.SetActive(false);
+                return go;
+            }
+            m.gameModeButtons = Tela("GameModeButtons");
+            m.onlineButtons = Tela("OnlineButtons");
+            m.enterCodeButtons = Tela("EnterCodeButtons");
+            m.creditsScreen = Tela("CreditsScreen");
+            m.backButtonOnline = Botao("BackButton", m.onlineButtons.transform, "Voltar");
+            m.createGameScreen = Tela("CreateGameScreen").AddComponent<CreateGameOptions>();
+            m.announcementPopUp = Tela("AnnouncementPopUp").AddComponent<AnnouncementPopUp>();
+            m.accountButtons = Tela("AccountButtons");
+            m.accountStatsButton = Botao("StatsButton", m.accountButtons.transform, "Estatísticas");
+            m.rightPanelMask = new GameObject("RightPanelMask");
+            m.rightPanelMask.transform.SetParent(m.transform, false);
+            m.screenMask = m.rightPanelMask.AddComponent<SpriteMask>();
+            m.screenMask.sprite = Mundo.SpriteEmBranco(600, 420);
         }
 
         /// <summary>O HUD da sala e da partida: os avisos, o chat (com os seus balões) e o aviso de morte/reunião.</summary>

@@ -29,6 +29,12 @@ namespace Motor
         {
             var n = new GameObject(g.name + (mapa.Count == 0 ? "(Clone)" : "")) { layer = g.layer, hideFlags = g.hideFlags, tag = g.tag };
             n._ativo = g._ativo;
+            // Um RectTransform continua RectTransform na cópia, com o seu retângulo.
+            if (g.transform is RectTransform r0)
+            {
+                var r1 = (RectTransform)n.AddComponent(typeof(RectTransform));
+                r1.sizeDelta = r0.sizeDelta; r1.pivot = r0.pivot; r1.anchorMin = r0.anchorMin; r1.anchorMax = r0.anchorMax;
+            }
             mapa[g] = n; mapa[g.transform] = n.transform;
             n.transform.localPosition = g.transform.localPosition;
             n.transform.localRotation = g.transform.localRotation;
