@@ -317,7 +317,17 @@ public partial class SoundManager : MonoBehaviour
     public SoundManager() { }
     public SoundManager(IntPtr p) : base(p) { }
     static SoundManager _instancia;
-    public static SoundManager Instance => _instancia ??= new GameObject("SoundManager").AddComponent<SoundManager>();
+    /// <summary>O do jogo vive entre as cenas.</summary>
+    public static SoundManager Instance
+    {
+        get
+        {
+            if (_instancia != null) return _instancia;
+            var go = new GameObject("SoundManager");
+            DontDestroyOnLoad(go);
+            return _instancia = go.AddComponent<SoundManager>();
+        }
+    }
     public readonly List<AudioClip> Tocados = new();
     public AudioSource PlaySound(AudioClip clip, bool repetir, float volume = 1f, UnityEngine.Audio.AudioMixerGroup grupo = null)
     {
