@@ -78,14 +78,15 @@ public partial class EngineerRole : RoleBehaviour
 
 public partial class NetworkedPlayerInfo : InnerNetObject
 {
-    public NetworkedPlayerInfo() { }
-    public NetworkedPlayerInfo(IntPtr p) : base(p) { }
     public partial class PlayerOutfit
     {
         public int ColorId;
         public string PlayerName = "";
         public string HatId = "", SkinId = "", VisorId = "", PetId = "", NamePlateId = "";
     }
+
+    public NetworkedPlayerInfo() { }
+    public NetworkedPlayerInfo(IntPtr p) : base(p) { }
     public byte PlayerId;
     public bool IsDead;
     public bool Disconnected;

@@ -28,7 +28,7 @@ public partial class VentButton : ActionButton
     public Vent currentTarget;
 }
 
-public partial class PassiveButton : MonoBehaviour
+public partial class PassiveButton
 {
     public PassiveButton() { }
     public PassiveButton(IntPtr p) : base(p) { }
@@ -70,11 +70,10 @@ public partial class ColorChip : MonoBehaviour
     public SpriteRenderer SelectionHighlight;
 }
 
-public partial class GameOptionButton : MonoBehaviour
+public partial class GameOptionButton : PassiveButton
 {
     public GameOptionButton() { }
     public GameOptionButton(IntPtr p) : base(p) { }
-    public AudioClip ClickSound, HoverSound;
     public SpriteRenderer buttonSprite;
     public Color interactableColor = Color.white, interactableHoveredColor = Color.white;
 }
@@ -102,7 +101,7 @@ public partial class StringOption : OptionBehaviour
     public GameOptionButton MinusBtn, PlusBtn;
 }
 
-public partial class GameOptionsMenu : MonoBehaviour
+public partial class GameOptionsMenu
 {
     public GameOptionsMenu() { }
     public GameOptionsMenu(IntPtr p) : base(p) { }
@@ -296,7 +295,7 @@ public partial class Ladder : MonoBehaviour { public Ladder() { } public Ladder(
 public partial class DeconControl : MonoBehaviour { public DeconControl() { } public DeconControl(IntPtr p) : base(p) { } }
 public partial class OptionsConsole : MonoBehaviour { public OptionsConsole() { } public OptionsConsole(IntPtr p) : base(p) { } }
 
-public partial class MeetingHud : MonoBehaviour
+public partial class MeetingHud
 {
     public MeetingHud() { }
     public MeetingHud(IntPtr p) : base(p) { }
@@ -370,7 +369,7 @@ public static partial class Palette
 
 public partial class PlayerMaterial
 {
-    public enum MaskType { None, SimpleUI, ScrollingUI, Exile }
+    public enum MaskType { None, SimpleUI, ScrollingUI, ComplexUI, Exile }
     public const string MaskLayer = "_MaskLayer";
     /// <summary>Pinta o material do boneco com a cor do jogador.</summary>
     public static void SetColors(int cor, Renderer r)
@@ -413,16 +412,10 @@ public partial class GameManager : MonoBehaviour
     public DeadBody[] deadBodyPrefab = new DeadBody[0];
 }
 
-public partial class IRegionInfo
-{
-    public string Name = "";
-}
-
 public partial class ServerManager : DestroyableSingleton<ServerManager>
 {
     public ServerManager() { }
     public ServerManager(IntPtr p) : base(p) { }
-    public IRegionInfo CurrentRegion = new();
 }
 
 public partial class AccountManager : DestroyableSingleton<AccountManager>

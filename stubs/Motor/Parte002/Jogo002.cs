@@ -224,7 +224,7 @@ public partial class MapBehaviour
 
 public partial class MapInfectedOverlay : MonoBehaviour { public MapInfectedOverlay() { } public MapInfectedOverlay(IntPtr p) : base(p) { } }
 
-public partial class PassiveButton : MonoBehaviour
+public partial class PassiveButton
 {
 
 
@@ -316,7 +316,7 @@ public partial class HudManager
     public void ShowTaskComplete() => TarefasConcluidasMostradas++;
 }
 
-public partial class MeetingHud : MonoBehaviour
+public partial class MeetingHud
 {
 
 

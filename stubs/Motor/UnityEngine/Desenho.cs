@@ -27,7 +27,7 @@ namespace UnityEngine
     {
         Color32[] _px;
         public Texture2D(int largura, int altura) : this(largura, altura, TextureFormat.RGBA32, true) { }
-        public Texture2D(int largura, int altura, TextureFormat formato, bool mip)
+        public Texture2D(int largura, int altura, TextureFormat formato, bool mipChain)
         {
             width = Math.Max(1, largura); height = Math.Max(1, altura); format = formato;
             _px = new Color32[width * height];
@@ -50,7 +50,7 @@ namespace UnityEngine
             return Color.Lerp(Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx), Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx), fy);
         }
         public void Apply() { }
-        public void Apply(bool mip) { }
+        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool Reinitialize(int w, int h) { width = w; height = h; _px = new Color32[w * h]; return true; }
         /// <summary>Lê da textura ativa (RenderTexture.active) para este retângulo.</summary>
