@@ -89,6 +89,7 @@ namespace Anfitriao
             usar.transform.localPosition = new Vector3(4.3f, -2.2f, 0f);
             hud.UseButton = usar.AddComponent<UseButton>();
             var arte = usar.AddComponent<SpriteRenderer>(); arte.sprite = Mundo.SpriteEmBranco(115, 115);
+            usar.AddComponent<BoxCollider2D>().size = new Vector2(1.15f, 1.15f);
             usar.AddComponent<PassiveButton>().ClickSound = AudioClip.Create("UI_Select", 441, 1, 44100, false);
             var texto = new GameObject("Text_TMP") { layer = ui }.AddComponent<TMPro.TextMeshPro>();
             texto.transform.SetParent(usar.transform, false);
