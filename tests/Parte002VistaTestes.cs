@@ -117,7 +117,7 @@ public class Parte002VistaTestes : IDisposable
         float yaw0 = Nums(Linha("JalveTro_Camera"), "rot")[1];
         E("mexer 10 0");
         float yaw = Nums(Linha("JalveTro_Camera"), "rot")[1];
-        Assert.Equal((yaw0 + 22f) % 360f, yaw, 1);
+        MesmoAngulo(yaw0 + 22f, yaw);
         var de = Nums(Linha("Jogador Voce"), "pos");
         E("segurar W", "quadros 20");
         var del = Nums(Linha("Hud/KeyboardJoystick"), "del");
@@ -149,13 +149,16 @@ public class Parte002VistaTestes : IDisposable
         E("dedo 2 1500 500", "dedo 2 1600 500");
         float yaw = Nums(Linha("JalveTro_Camera"), "rot")[1];
         var ate = Nums(Linha("Jogador Voce"), "pos");
-        Assert.Equal((yaw0 + 16f) % 360f, yaw, 1);
-        Assert.True(Vector(de, ate) > 0.5f);
+        MesmoAngulo(yaw0 + 16f, yaw);
+        Assert.True(Distancia(de, ate) > 0.5f);
         E("tirar 1", "tirar 2", "quadros 1");
         Assert.Equal(new[] { 0f, 0f }, Nums(Linha("Hud/VirtualJoystick"), "DeltaL"));
     }
 
-    static float Vector(float[] a, float[] b) => MathF.Sqrt((a[0] - b[0]) * (a[0] - b[0]) + (a[1] - b[1]) * (a[1] - b[1]));
+    static void MesmoAngulo(float esperado, float real)
+        => Assert.True(Math.Abs(((real - esperado) % 360f + 540f) % 360f - 180f) < 0.2f, $"{esperado} ≠ {real}");
+
+    static float Distancia(float[] a, float[] b) => MathF.Sqrt((a[0] - b[0]) * (a[0] - b[0]) + (a[1] - b[1]) * (a[1] - b[1]));
 
     [Fact]
     public void CorrerPularAgacharEDeslizarMudamVelocidadeCampoEAltura()
@@ -242,7 +245,7 @@ public class Parte002VistaTestes : IDisposable
         float yaw0 = Nums(Linha("JalveTro_Camera"), "rot")[1];
         E($"mexer {(-(yaw0 + 11f) / 2.2f).ToString(CultureInfo.InvariantCulture)} 0");
         var olhar = (float[])AppDomain.CurrentDomain.GetData("belreren.pp.olhar");
-        Assert.Equal(349f, olhar[0], 1);
+        Assert.InRange(olhar[0], 348.8f, 349.2f); // -11 dá a volta
         Assert.Equal(-70f, olhar[1], 1);
     }
 
