@@ -453,7 +453,6 @@ public partial class KeyboardJoystick : MonoBehaviour
         if (Input.GetKeyDown(KeyCode.V) && hud.ImpostorVentButton != null && hud.ImpostorVentButton.currentTarget != null)
             hud.ImpostorVentButton.currentTarget.Use();
     }
-    void Update() => HandleHud();
 }
 
 public enum DeathReason { Exile, Kill, Disconnect }

@@ -29,8 +29,21 @@ public partial class VirtualJoystick : MonoBehaviour
 {
     public VirtualJoystick() { }
     public VirtualJoystick(IntPtr p) : base(p) { }
-    public Vector2 DeltaL;
+    public Vector2 DeltaL { get; set; }
 }
+
+/// <summary>O analógico do HUD (teclado, virtual ou de tela). No interop é um tipo do jogo; TryCast chega ao componente.</summary>
+public interface IVirtualJoystick
+{
+    Vector2 DeltaL { get; }
+}
+
+public static class IVirtualJoystickInterop
+{
+    public static T TryCast<T>(this IVirtualJoystick j) where T : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase => j as T;
+}
+
+public partial class VirtualJoystick : IVirtualJoystick { }
 
 public partial class HudManager
 {
@@ -43,7 +56,7 @@ public partial class HudManager
     public ChatController Chat;
     public KillOverlay KillOverlay;
     public MeshRenderer ShadowQuad;
-    public VirtualJoystick joystick;
+    public IVirtualJoystick joystick;
 }
 
 public partial class ClientData

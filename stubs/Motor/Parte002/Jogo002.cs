@@ -277,7 +277,7 @@ public partial class TaskPanelBehaviour : MonoBehaviour
 }
 
 /// <summary>O analógico do jogo: quem lê o movimento lê del/DeltaL.</summary>
-public partial class KeyboardJoystick : MonoBehaviour
+public partial class KeyboardJoystick : MonoBehaviour, IVirtualJoystick
 {
 
 
@@ -294,11 +294,11 @@ public partial class VirtualJoystick : MonoBehaviour
     public void ToggleVisuals(bool v) => Visivel = v;
 }
 
-public partial class ScreenJoystick : MonoBehaviour
+public partial class ScreenJoystick : MonoBehaviour, IVirtualJoystick
 {
     public ScreenJoystick() { }
     public ScreenJoystick(IntPtr p) : base(p) { }
-    public Vector2 DeltaL;
+    public Vector2 DeltaL { get; set; }
     public bool Visivel = true;
     public void ToggleVisuals(bool v) => Visivel = v;
 }

@@ -6,7 +6,7 @@ using UnityEngine;
 
 public partial class KeyboardJoystick
 {
-    /// <summary>O jogo lê as teclas de andar a cada quadro e guarda a direção (normalizada) em del.</summary>
+    /// <summary>O jogo lê as teclas de andar a cada quadro e guarda a direção (normalizada) em del; depois trata o HUD.</summary>
     void Update()
     {
         var d = Vector2.zero;
@@ -15,6 +15,7 @@ public partial class KeyboardJoystick
         if (Input.GetKey(KeyCode.W) || Input.GetKey(KeyCode.UpArrow)) d.y += 1f;
         if (Input.GetKey(KeyCode.S) || Input.GetKey(KeyCode.DownArrow)) d.y -= 1f;
         del = d.sqrMagnitude > 0f ? d.normalized : Vector2.zero;
+        HandleHud();
     }
 }
 
