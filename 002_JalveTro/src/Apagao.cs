@@ -164,6 +164,18 @@ internal static class Apagao
         }
     }
 
+    /// <summary>As luzes estão sabotadas: o jogador tem a tarefa de sabotagem da Elétrica.</summary>
+    public static bool LuzesSabotadas(PlayerControl eu)
+    {
+        try
+        {
+            foreach (var t in eu.myTasks)
+                if (t != null && t.TryCast<SabotageTask>() != null && t.StartAt == SystemTypes.Electrical) return true;
+        }
+        catch { }
+        return false;
+    }
+
     static float Andar(Camera cam, PlayerControl eu, float raio, Neblina neblina, bool ui, bool morto)
     {
         // dt is capped at .1 s so a long frame cannot drain charge or jump fades by more than

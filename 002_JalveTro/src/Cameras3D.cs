@@ -29,6 +29,7 @@ internal static class Cameras3D
         public bool Acesa;
         public bool Ligada;
         public int Trocas;
+        public int QuadroDaTroca;
         public Vector2 Onde;
         public Vector2 Pra;
         public Vector2 Desenho;
@@ -210,9 +211,10 @@ internal static class Cameras3D
             {
                 Sprite agora = c.Img != null && c.Img.enabled ? c.Img.sprite : null;
                 bool trocou = agora != null && c.UltimoQuadro != null && agora != c.UltimoQuadro;
-                if (trocou) c.Trocas++;
+                if (trocou) { c.Trocas++; c.QuadroDaTroca = Time.frameCount; }
                 c.UltimoQuadro = agora;
-                c.Ligada = TesteLigar || trocou;
+                // A animação conta como ligada até meio segundo depois da última troca de quadro.
+                c.Ligada = TesteLigar || (c.Trocas > 0 && Time.frameCount - c.QuadroDaTroca < 30);
                 c.Acesa = c.Ligada;
                 PintarLuz(c);
                 if (c.Acesa) acesas++;

@@ -307,12 +307,13 @@ internal sealed class Mundo3D
     }
 
     /// <summary>
-    /// Todo quadro: as portas descem ao fechar e sobem ao abrir (0,3 s), e o mapa é montado de
-    /// novo pelo PrimeiraPessoa quando a raiz muda.
+    /// Todo quadro: as tampas dos dutos, as portas descem ao fechar e sobem ao abrir (0,3 s), e o
+    /// mapa é montado de novo pelo PrimeiraPessoa quando a raiz muda.
     /// </summary>
     public void Quadro()
     {
         float dt = Time.deltaTime;
+        Dutos?.Quadro();
         foreach (var p in _portas)
         {
             if (p.Porta == null || p.Obj == null) continue;

@@ -912,6 +912,8 @@ namespace JalveTro
             }
             LuzPos = luz;
             Marca("luz");
+            // O apagão é pedido enquanto as luzes estão sabotadas (a sabotagem da Elétrica nas tarefas).
+            Apagao.Pedido = Apagao.LuzesSabotadas(eu);
             float raioNeblina = Apagao.Quadro(_cam, eu, raio, _neblina, ui, morto);
             // 0.2704 is AlturaOlho squared (0.52²), so this is the straight-line reach from eye
             // height to floor distance r. For r=6 that is about 6.02.

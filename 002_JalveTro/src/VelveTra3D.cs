@@ -260,6 +260,40 @@ namespace JalveTro
         }
 
         /// <summary>
+        /// Todo quadro: a tampa abre enquanto o desenho do duto anima (alguém entrando ou saindo: o
+        /// jogo troca o sprite parado pelos quadros da animação) e fica aberta mais 0,3 s; enquanto
+        /// o Arms manda as tampas dele (quadro recente), vale o que ele diz: aberta ou fechada, e
+        /// arrastada pelo deslocamento. O desenho espelhado vira a dobradiça pro outro lado.
+        /// </summary>
+        public void Quadro()
+        {
+            float dt = Time.deltaTime;
+            foreach (Um u in _dutos)
+            {
+                if (u.Raiz == null || u.Tampa == null) continue;
+                if (!u.BaseLida) { u.TampaBase = u.Tampa.localPosition; u.BaseLida = true; }
+                Sprite agora = null;
+                bool virada = false;
+                try { if (u.R != null) { agora = u.R.sprite; virada = u.R.flipX; } } catch { }
+                if (agora != null && u.Parado != null && agora != u.Parado) u.Ate = Time.time + 0.3f;
+                // The Arms data counts while it is at most 2 frames old.
+                bool arms = Time.frameCount - u.ArmsQuadro <= 2;
+                bool aberta = arms ? u.ArmsAberta : Time.time < u.Ate;
+                // Opening or closing takes 0.2 s; the lid swings up to 105 degrees over its hinge.
+                u.Abre = Mathf.MoveTowards(u.Abre, aberta ? 1f : 0f, dt / 0.2f);
+                if (virada != u.Virada)
+                {
+                    u.Virada = virada;
+                    u.Lado.localRotation = Quaternion.Euler(0f, virada ? 180f : 0f, 0f);
+                }
+                u.Tampa.localRotation = Quaternion.Euler(105f * Mathf.SmoothStep(0f, 1f, u.Abre), 0f, 0f);
+                // The offset is in the game's plane (x, y), which is world x, z under the vent root.
+                Vector2 d = arms ? u.ArmsDesloc : Vector2.zero;
+                u.Tampa.localPosition = u.TampaBase + u.Lado.InverseTransformVector(new Vector3(d.x, 0f, d.y));
+            }
+        }
+
+        /// <summary>
         /// Only the meshes are destroyed here.
         /// </summary>
         public void Destruir()
