@@ -32,6 +32,21 @@ namespace Anfitriao
                 UnityEngine.Object.DontDestroyOnLoad(go);
                 go.AddComponent<TranslationController>();
             };
+            // Um terceiro duto, na Admin, ligado aos dois das pontas: de cada duto saem duas setas.
+            Mundo.MontouPartida += () =>
+            {
+                var nave = ShipStatus.Instance;
+                if (nave == null || nave.AllVents.Length != 2) return;
+                var d = new GameObject("Vent 2").AddComponent<Vent>();
+                d.transform.SetParent(nave.transform, false);
+                d.transform.localPosition = new Vector3(12f, 2f, 0f);
+                d.Id = 2;
+                d.myRend = d.gameObject.AddComponent<SpriteRenderer>(); d.myRend.sprite = Mundo.SpriteEmBranco(60, 40);
+                d.gameObject.AddComponent<BoxCollider2D>().size = new Vector2(0.6f, 0.4f);
+                var (a, b) = (nave.AllVents[0], nave.AllVents[1]);
+                a.Center = d; b.Center = d; d.Left = a; d.Right = b;
+                nave.AllVents = new[] { a, b, d };
+            };
             Anfitriao.Detalhes.Add(c => c is MeshRenderer r ? Desenho(r) : null);
             Anfitriao.Detalhes.Add(c => c is Camera cam
                 ? string.Create(CultureInfo.InvariantCulture, $"olha=({cam.transform.forward.x:0.##}, {cam.transform.forward.y:0.##}, {cam.transform.forward.z:0.##})")
@@ -72,6 +87,19 @@ namespace Anfitriao
         {
             var p = Args(arg);
             AppDomain.CurrentDomain.SetData("belreren.ceu", p.Length == 0 ? null : p.Select(F).ToArray());
+        }
+
+        [Comando("dados", "CHAVE: o que está publicado na chave (dados do AppDomain, entre pacotes)")]
+        static void Dados(Anfitriao a, string arg)
+        {
+            var v = AppDomain.CurrentDomain.GetData(arg);
+            string txt = v switch
+            {
+                null => "(nada)",
+                float[] f => string.Join(" ", f.Select(x => x.ToString("0.###", CultureInfo.InvariantCulture))),
+                _ => v.ToString(),
+            };
+            a.Saida.WriteLine($"{arg} = {txt}");
         }
 
         [Comando("sabotar", "SALA: sabota o sistema da sala (Electrical = as luzes): cada jogador ganha a tarefa de consertar")]
