@@ -1,0 +1,242 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+
+namespace Testes;
+
+/// <summary>002: o mundo 3D (mapa, céu, neblina, apagão, duto, câmeras, monitor da tarefa) pelo
+/// carregador do anfitrião de exemplo, no jogo livre (a primeira pessoa começa ligada numa pasta nova).</summary>
+[Collection("cena")]
+public class Parte002MundoTestes
+{
+    static string Linha(StringWriter saida, string caminho)
+        => saida.ToString().Split('\n').LastOrDefault(l => l.StartsWith(caminho + "  pos=")) ?? "";
+
+    static string[] Linhas(StringWriter saida, string caminho, string desde)
+    {
+        var tudo = saida.ToString();
+        return tudo[tudo.LastIndexOf(desde, StringComparison.Ordinal)..].Split('\n').Where(l => l.StartsWith(caminho) && l.Contains("  pos=")).ToArray();
+    }
+
+    static float Numero(string linha, string campo)
+    {
+        int i = linha.IndexOf(campo + "=", StringComparison.Ordinal) + campo.Length + 1;
+        int f = i;
+        while (f < linha.Length && (char.IsDigit(linha[f]) || linha[f] is '.' or '-')) f++;
+        return float.Parse(linha[i..f], CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>A posição do objeto da linha (x, y, z).</summary>
+    static float[] Pos(string linha) => Tripla(linha, "pos=(");
+
+    /// <summary>Para onde a câmera da linha olha (x, y, z).</summary>
+    static float[] Olha(string linha) => Tripla(linha, "olha=(");
+
+    static float[] Tripla(string linha, string campo)
+    {
+        var dentro = linha[(linha.IndexOf(campo, StringComparison.Ordinal) + campo.Length)..].Split(')')[0];
+        return dentro.Split(", ").Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+    }
+
+    /// <summary>Uma pasta nova (a primeira pessoa liga sozinha) e um jogo livre no mapa.</summary>
+    static Anfitriao.Anfitriao Comecar(StringWriter saida, string partida = "partida skeld 3")
+    {
+        Sair();
+        // O registro dos plug-ins entra na mesma saída, na ordem em que acontece.
+        _ouvir = l => { lock (saida) saida.WriteLine(l); };
+        BepInEx.Logging.ManualLogSource.Linha += _ouvir;
+        var a = new Anfitriao.Anfitriao(saida);
+        a.Carregar(Path.Combine(Path.GetTempPath(), "mundo002-" + Guid.NewGuid().ToString("N"), "BepInEx"));
+        Rodar(a, partida, "quadros 30");
+        return a;
+    }
+
+    /// <summary>O pulso de um carregamento anterior fica vivo (DontDestroyOnLoad): sai, senão roda duas vezes.</summary>
+    static Action<string> _ouvir;
+
+    static void Sair()
+    {
+        if (_ouvir != null) BepInEx.Logging.ManualLogSource.Linha -= _ouvir;
+        _ouvir = null;
+        foreach (var g in Motor.Laco.Objetos().Where(g => g.name == "VelveTra").ToArray()) UnityEngine.Object.DestroyImmediate(g);
+    }
+
+    static void Rodar(Anfitriao.Anfitriao a, params string[] linhas)
+    {
+        foreach (var l in linhas)
+        {
+            a.Saida.WriteLine("> " + l);
+            Assert.True(a.Executar(l), l);
+        }
+    }
+
+    static Type Tipo(string nome) => Type.GetType("JalveTro." + nome + ", JalveTro", true);
+
+    // ------------------------------------------------------------------ os trabalhos
+
+    [Fact]
+    public void OMundoDeCadaMapaSaiDasFotosEEMontadoDeNovoQuandoOMapaMuda()
+    {
+        var saida = new StringWriter();
+        var a = Comecar(saida);
+        try
+        {
+            Rodar(a, "dados belreren.fp.mundo", "mostrar JalveTro_Mundo");
+            Assert.Contains("[fp] mundo 3D de skeldShip(Clone): fotos (6 ladrilhos), 24 paredes, altura 1.32, 3 dutos, 3 portas", saida.ToString());
+            Assert.Contains("JalveTro_Mundo/teto  pos=", saida.ToString());
+            // O contrato do mundo: ligada, base -5000, camada 20, parede 1,32, a versão do mundo, fora do duto.
+            var contrato = new System.Text.RegularExpressions.Regex(@"belreren\.fp\.mundo = 1 -5000 20 [0-9.]+ 1\.32 0\.82 ([0-9]+) 0");
+            int versao = int.Parse(contrato.Match(saida.ToString()).Groups[1].Value);
+            Rodar(a, "partida polus 2", "quadros 40", "dados belreren.fp.mundo", "mostrar JalveTro_Mundo");
+            Assert.Contains("[fp] mundo 3D de polusShip(Clone): fotos", saida.ToString());
+            Assert.Equal(versao + 1, int.Parse(contrato.Matches(saida.ToString()).Last().Groups[1].Value));
+            // Um mundo só: o do Skeld saiu com o mapa.
+            Assert.Single(Linhas(saida, "JalveTro_Mundo  pos=", "mostrar JalveTro_Mundo"));
+        }
+        finally { Sair(); }
+    }
+
+    [Fact]
+    public void ATampaDoDutoAbreComAAnimacaoDeleEFechaDepois()
+    {
+        var saida = new StringWriter();
+        var a = Comecar(saida);
+        try
+        {
+            Rodar(a, "papel 0 Impostor", "duto 0", "quadros 12", "mostrar JalveTro_Duto/lado/dobradica/tampa");
+            var abertas = Linhas(saida, "JalveTro_Mundo/JalveTro_Duto/lado/dobradica/tampa", "quadros 12");
+            Assert.Equal(3, abertas.Length);
+            Assert.Contains("giro=", abertas[0]);
+            Assert.DoesNotContain("giro=", abertas[1]);
+            Rodar(a, "quadros 60", "mostrar JalveTro_Duto/lado/dobradica/tampa");
+            Assert.All(Linhas(saida, "JalveTro_Mundo/JalveTro_Duto/lado/dobradica/tampa", "quadros 60"), l => Assert.DoesNotContain("giro=", l));
+        }
+        finally { Sair(); }
+    }
+
+    [Fact]
+    public void OCeuPublicadoAparecEESomeSemEle()
+    {
+        var saida = new StringWriter();
+        var a = Comecar(saida);
+        try
+        {
+            Rodar(a, "ceu 1 14 40 0 0.5 -1 0 0", "quadros 10", "mostrar JalveTro_Ceu");
+            Assert.Contains("JalveTro_Ceu/cupula  pos=", saida.ToString());
+            // O sol a 40° de altura, do lado oposto ao azimute (x 0,5; y -1).
+            Assert.Contains("JalveTro_Ceu/astro  pos=(-19.24, -4959.63, 42.12)", saida.ToString());
+            Rodar(a, "ceu", "quadros 5", "mostrar JalveTro_Ceu");
+            Assert.Empty(Linhas(saida, "JalveTro_Ceu", "> ceu\n"));
+        }
+        finally { Sair(); }
+    }
+
+    [Fact]
+    public void ANeblinaFicaNoRaioDaLuzDoJogador()
+    {
+        var saida = new StringWriter();
+        var a = Comecar(saida);
+        try
+        {
+            Rodar(a, "luz 3", "quadros 5", "mostrar JalveTro_Neblina");
+            // Sete cascas (qualidade Alta), de 1,1 a 0,8 do alcance do olho: √(3² + 0,52²).
+            var cascas = Linhas(saida, "JalveTro_Neblina/JalveTro_Casca", "luz 3");
+            Assert.Equal(7, cascas.Length);
+            float alcance = MathF.Sqrt(9f + 0.2704f);
+            Assert.Equal(alcance * 1.1f, Numero(cascas[0], "escala"), 2);
+            Assert.Equal(alcance * 0.8f, Numero(cascas[6], "escala"), 2);
+        }
+        finally { Sair(); }
+    }
+
+    [Fact]
+    public void ComAsLuzesSabotadasOApagaoMontaTorresECaixaEEscureceATela()
+    {
+        var saida = new StringWriter();
+        var a = Comecar(saida);
+        try
+        {
+            Rodar(a, "sabotar Electrical", "quadros 30", "mostrar JalveTro_Apagao");
+            Assert.Contains("[apagao] LIGADO", saida.ToString());
+            Assert.Contains("JalveTro_Apagao/JalveTro_Torre_eletrica  pos=", saida.ToString());
+            Assert.Contains("JalveTro_Apagao/JalveTro_Torre_medbay  pos=", saida.ToString());
+            Assert.Contains("JalveTro_Apagao/JalveTro_CaixaDeBateria  pos=", saida.ToString());
+            Assert.Contains("JalveTro_Maos/direita/JalveTro_Lanterna", saida.ToString());
+            // A folha do furo na frente da câmera, quase opaca fora do facho.
+            Assert.True(Numero(Linha(saida, "JalveTro_Camera/JalveTro_Apagao_folhaFuro").Replace("cor=(1, 1, 1, ", "alfa="), "alfa") > 0.5f);
+            Rodar(a, "consertar Electrical", "quadros 5", "mostrar JalveTro_Apagao");
+            Assert.Contains("[apagao] desligado (tudo destruido)", saida.ToString());
+            Assert.Empty(Linhas(saida, "JalveTro_Apagao", "consertar Electrical"));
+        }
+        finally { Sair(); }
+    }
+
+    [Fact]
+    public void NoDutoAVistaSaiPraForaComSetasEATeclaLevaAoDutoVizinho()
+    {
+        var saida = new StringWriter();
+        var a = Comecar(saida);
+        try
+        {
+            Rodar(a, "papel 0 Impostor", "duto 0", "quadros 40", "mostrar JalveTro_DutoTela", "mostrar JalveTro_TampaDaSombra");
+            var textos = Linhas(saida, "JalveTro_Camera/JalveTro_DutoTela/texto", "duto 0").Select(l => l[(l.IndexOf("texto=\"") + 7)..].Split('"')[0]).ToArray();
+            Assert.Equal(new[] { "DENTRO DO DUTO - CAFETERIA", "[D]", "MedBay", "[W]", "Admin" }, textos);
+            Assert.Contains("JalveTro_TampaDaSombra  pos=(-3.00, ", saida.ToString());
+            // A câmera saiu do olho pra cima do duto, olhando pra baixo.
+            Assert.True(Pos(Linha(saida, "JalveTro_Camera/JalveTro_DutoTela"))[1] > -4999f);
+            Rodar(a, "tecla D", "quadros 30", "mostrar Jogador Voce");
+            Assert.Contains("[fp] duto: 0 -> 1 [D] (foi)", saida.ToString());
+            Assert.StartsWith("Jogador Voce  pos=(39.00, -2.00,", Linha(saida, "Jogador Voce"));
+        }
+        finally { Sair(); }
+    }
+
+    [Fact]
+    public void AsCamerasDeSegurancaAcendemEATelaMostraOMundo3DEQuemElasVeem()
+    {
+        var saida = new StringWriter();
+        var a = Comecar(saida);
+        try
+        {
+            // Longe do jogador, na frente da câmera 0 (na parede de cima da Cafeteria).
+            Rodar(a, "andar 2 0 0", "andar 0 24 -3", "quadros 10", "mostrar JalveTro_Bonecos/JalveTro_Trip2");
+            Assert.Equal("", Linha(saida, "JalveTro_Bonecos/JalveTro_Trip2"));
+            Rodar(a, "cameras", "quadros 10", "mostrar SurveillanceMinigame/Janela", "mostrar JalveTro_Cameras/camera/luz", "mostrar JalveTro_Bonecos/JalveTro_Trip2");
+            Assert.Contains("Hud/SurveillanceMinigame/Janela 0  pos=(-1.20, 0.90, -40.10)  [MeshFilter, MeshRenderer textura=JalveTro_TelaCamera0]", saida.ToString());
+            Assert.Contains("Hud/SurveillanceMinigame/Janela 1  pos=(1.20, 0.90, -40.10)  [MeshFilter, MeshRenderer textura=JalveTro_TelaCamera1]", saida.ToString());
+            Assert.All(Linhas(saida, "JalveTro_Cameras/camera/luz", "> cameras"), l => Assert.Contains("vértices=(255, 31, 26)", l));
+            Assert.StartsWith("JalveTro_Bonecos/JalveTro_Trip2  pos=(0.00, -5000.00,", Linha(saida, "JalveTro_Bonecos/JalveTro_Trip2"));
+            Rodar(a, "fechar", "quadros 40", "mostrar JalveTro_Cameras/camera/luz", "mostrar JalveTro_Bonecos/JalveTro_Trip2");
+            var depois = Linhas(saida, "JalveTro_Cameras/camera/luz", "> fechar");
+            Assert.Equal(2, depois.Length);
+            Assert.All(depois, l => Assert.Contains("vértices=(64, 13, 13)", l));
+            Assert.Empty(Linhas(saida, "JalveTro_Bonecos/JalveTro_Trip2", "> fechar"));
+        }
+        finally { Sair(); }
+    }
+
+    [Fact]
+    public void ATarefaAbertaGanhaOMonitor3DEAVistaViraProConsole()
+    {
+        var saida = new StringWriter();
+        var a = Comecar(saida);
+        try
+        {
+            // Abre a tarefa da Admin e dá um passo pro lado: o console fica à direita e à frente.
+            Rodar(a, "tarefa Admin", "andar 0 9 0.4", "quadros 30", "mostrar JalveTro_Monitor/grupo/fundo", "mostrar JalveTro_Camera");
+            Assert.Contains("JalveTro_Monitor/grupo/fundo  pos=", saida.ToString());
+            var olha = Olha(Linha(saida, "JalveTro_Camera"));
+            // Do olho em (9, 0,04) ao console em (12, 3): 45° à direita, quase na horizontal.
+            Assert.True(olha[0] > 0.6f && olha[2] > 0.6f, string.Join(" ", olha));
+            Assert.Equal(olha[0], olha[2], 1);
+            Rodar(a, "fechar", "quadros 30", "mostrar JalveTro_Monitor");
+            Assert.Empty(Linhas(saida, "JalveTro_Monitor", "> fechar"));
+        }
+        finally { Sair(); }
+    }
+}
