@@ -239,4 +239,152 @@ public class Parte002MundoTestes
         }
         finally { Sair(); }
     }
+
+    // ------------------------------------------------------------------ as regras
+
+    static float Carga() => (float)Tipo("Apagao").GetField("Carga").GetValue(null);
+
+    [Fact]
+    public void ALanternaGastaNoEscuroSoLigadaEABateriaDaCaixaAcendeATorreQueRecarrega()
+    {
+        var saida = new StringWriter();
+        var a = Comecar(saida, "partida skeld 1");
+        try
+        {
+            // Na Cafeteria não há torre: escuro. A lanterna ligada dura 60 s.
+            Rodar(a, "sabotar Electrical", "quadros 120");
+            Assert.Equal(1f - 120f / 3600f, Carga(), 2);
+            // Desligada (F), não gasta.
+            float antes = Carga();
+            Rodar(a, "tecla F", "quadros 120");
+            Assert.Equal(antes, Carga(), 4);
+            Rodar(a, "tecla F");
+            // Longe de tudo, E não pega nada; na caixa, pega a bateria; na torre da Elétrica, liga a torre.
+            Rodar(a, "tecla E", "quadros 2", "andar 0 -7.6 -15.26", "quadros 10", "tecla E", "quadros 2",
+                  "andar 0 -7 -11.5", "quadros 10", "tecla E", "quadros 200");
+            Assert.Contains("[apagao] torre eletrica LIGADA", saida.ToString());
+            // Na sala da torre acesa a luz volta e a lanterna recarrega em 8 s, mesmo ligada.
+            Rodar(a, "andar 0 24 0", "quadros 10");
+            antes = Carga();
+            Rodar(a, "quadros 12");
+            Assert.True(antes < 0.95f);
+            Assert.Equal(antes + 12f / 480f, Carga(), 3);
+            Rodar(a, "consertar Electrical", "quadros 2");
+        }
+        finally { Sair(); }
+    }
+
+    [Fact]
+    public void CadaSetaDoDutoGanhaATeclaDoLadoPraOndeApontaUmaTeclaPorSaida()
+    {
+        var saida = new StringWriter();
+        var a = Comecar(saida);
+        try
+        {
+            // Do duto 0 (Cafeteria) as duas saídas ficam à direita: a MedBay, bem na direção, leva o D;
+            // a Admin, à direita e um pouco acima, fica com o W (o D já foi).
+            Rodar(a, "papel 0 Impostor", "duto 0", "quadros 40", "tecla W", "quadros 30", "mostrar Jogador Voce");
+            Assert.Contains("[fp] duto: 0 -> 2 [W] (foi)", saida.ToString());
+            Assert.StartsWith("Jogador Voce  pos=(12.00, 2.00,", Linha(saida, "Jogador Voce"));
+            // Da Admin: a Cafeteria à esquerda (A), a MedBay à direita (D); o S não é de ninguém.
+            Rodar(a, "quadros 30", "tecla S", "quadros 30", "mostrar Jogador Voce");
+            Assert.StartsWith("Jogador Voce  pos=(12.00, 2.00,", Linha(saida, "Jogador Voce"));
+            Rodar(a, "tecla A", "quadros 30", "mostrar Jogador Voce");
+            Assert.Contains("[fp] duto: 2 -> 0 [A] (foi)", saida.ToString());
+            Assert.StartsWith("Jogador Voce  pos=(-3.00, -2.00,", Linha(saida, "Jogador Voce"));
+        }
+        finally { Sair(); }
+    }
+
+    const BindingFlags Tudo = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+    /// <summary>Um modelo sem arquivo, montado das listas de triângulos que a leitura do FP3D enche.</summary>
+    static object Modelo(float[] olho, float[] chao, UnityEngine.Rect limites)
+    {
+        var t = Tipo("Modelo3D");
+        var m = Activator.CreateInstance(t, true);
+        ((List<float>)t.GetField("_tris", Tudo).GetValue(null)).AddRange(olho);
+        ((List<float>)t.GetField("_trisChao", Tudo).GetValue(null)).AddRange(chao);
+        t.GetField("Limites").SetValue(m, limites);
+        t.GetMethod("MontarGrade", Tudo).Invoke(m, null);
+        ((List<float>)t.GetField("_tris", Tudo).GetValue(null)).Clear();
+        return m;
+    }
+
+    static bool Chamar(object m, string metodo, params object[] args) => (bool)m.GetType().GetMethod(metodo).Invoke(m, args);
+
+    [Fact]
+    public void AGradeDoOlhoMarcaSoOQueCruzaAFaixaDoOlhoEOChaoSoValeComArea()
+    {
+        var saida = new StringWriter();
+        Comecar(saida);
+        try
+        {
+            // Triângulos (x, altura, z): uma parede em x = 0 (do chão a 1,3), uma viga acima do olho em
+            // x = 1 (1,0 a 1,3) e um degrau baixo em x = -1 (0 a 0,2). Chão (x, z): o quadrado -2..2.
+            var olho = new float[]
+            {
+                0, 0, -1, 0, 1.3f, -1, 0, 1.3f, 1, 0, 0, -1, 0, 1.3f, 1, 0, 0, 1,
+                1, 1.0f, -1, 1, 1.3f, -1, 1, 1.3f, 1,
+                -1, 0, -1, -1, 0.2f, -1, -1, 0.2f, 1,
+            };
+            var chao = new float[] { -2, -2, 2, -2, 2, 2, -2, -2, 2, 2, -2, 2 };
+            var m = Modelo(olho, chao, UnityEngine.Rect.MinMaxRect(-2, -2, 2, 2));
+            Assert.True(Chamar(m, "Ocupado", 0.01f, 0f));
+            Assert.False(Chamar(m, "Ocupado", 0.01f, 1.5f));
+            Assert.False(Chamar(m, "Ocupado", 1.01f, 0f));
+            Assert.False(Chamar(m, "Ocupado", -0.99f, 0f));
+            // Livre: nenhuma célula cheia no quadrado de lado 2r.
+            Assert.False(Chamar(m, "Livre", 0.1f, 0f, 0.1f));
+            Assert.True(Chamar(m, "Livre", 0.3f, 0f, 0.1f));
+            // Chão: dentro do quadrado sim; na borda da grade (fora do quadrado) não; fora da grade não.
+            Assert.True(Chamar(m, "TemChao", 1.5f, 1.5f));
+            Assert.False(Chamar(m, "TemChao", 2.3f, 0f));
+            Assert.False(Chamar(m, "TemChao", 9f, 0f));
+            // Um chão de menos de 500 células não presta: tudo conta como chão.
+            var pequeno = Modelo(new float[0], new float[] { 0, 0, 1, 0, 1, 1, 0, 0, 1, 1, 0, 1 }, UnityEngine.Rect.MinMaxRect(-2, -2, 2, 2));
+            Assert.True(Chamar(pequeno, "TemChao", 9f, 0f));
+            Assert.True(Chamar(pequeno, "Livre", 0f, 0f, 1f));
+        }
+        finally { Sair(); }
+    }
+
+    [Fact]
+    public void ORecorteLigaSoOsPedacosAoAlcanceDoJogadorOuDeUmPontoExtra()
+    {
+        var saida = new StringWriter();
+        var a = Comecar(saida);
+        var t = Tipo("Modelo3D");
+        var extras = (List<UnityEngine.Vector2>)t.GetField("PontosExtras").GetValue(null);
+        try
+        {
+            var m = Modelo(new float[0], new float[0], UnityEngine.Rect.MinMaxRect(-2, -2, 2, 2));
+            var pedacos = (IList)t.GetField("_pedacos", Tudo).GetValue(m);
+            var gos = new List<UnityEngine.GameObject>();
+            // (distância do pedaço ao jogador em x, miúdo): o alcance é o raio (3) + 12, e 8 pros miúdos.
+            foreach (var (x, miudo) in new[] { (14f, false), (16f, false), (7.5f, true), (9f, true) })
+            {
+                var go = new UnityEngine.GameObject("pedaço " + x);
+                gos.Add(go);
+                pedacos.Add((go, UnityEngine.Rect.MinMaxRect(x, -1, x + 1, 1), miudo));
+            }
+            void Recortar(float x) => t.GetMethod("Recortar", new[] { typeof(UnityEngine.Vector2), typeof(float) }).Invoke(m, new object[] { new UnityEngine.Vector2(x, 0), 3f });
+            Recortar(0f);
+            Assert.Equal(new[] { true, false, true, false }, gos.Select(g => g.activeSelf));
+            Assert.Equal(2, (int)t.GetField("Desenhando").GetValue(m));
+            // Antes de 0,2 s não recorta de novo, mesmo com o jogador longe.
+            Recortar(-30f);
+            Assert.Equal(new[] { true, false, true, false }, gos.Select(g => g.activeSelf));
+            // Um ponto extra (a vista de uma câmera de segurança) recorta na hora: alcance 7, e 4 pros miúdos.
+            extras.Add(new UnityEngine.Vector2(22.5f, 0f));
+            Recortar(-30f);
+            Assert.Equal(new[] { false, true, false, false }, gos.Select(g => g.activeSelf));
+            extras.Clear();
+            Rodar(a, "quadros 13");
+            Recortar(0f);
+            Assert.Equal(new[] { true, false, true, false }, gos.Select(g => g.activeSelf));
+            foreach (var g in gos) UnityEngine.Object.DestroyImmediate(g);
+        }
+        finally { extras.Clear(); Sair(); }
+    }
 }
