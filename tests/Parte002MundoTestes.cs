@@ -101,6 +101,32 @@ public class Parte002MundoTestes
         finally { Sair(); }
     }
 
+    /// <summary>
+    /// No saguão online a primeira pessoa só liga pela opção da sala do BELREREN BR (o 003 a lê do
+    /// servidor); aqui, pela chave de diagnóstico que o próprio 002 tem pra isso.
+    /// </summary>
+    [Fact]
+    public void NoSaguaoOMundoGanhaODeckEOMapaDaPartidaEntraNoLugarDele()
+    {
+        var forcado = Tipo("SalaBelrerenBr").GetField("ForcadoPeloTeste");
+        var saida = new StringWriter();
+        var a = Comecar(saida, "sala 3");
+        try
+        {
+            forcado.SetValue(null, true);
+            Rodar(a, "quadros 30", "mostrar JalveTro_Mundo/JalveTro_Saguao");
+            Assert.Contains("[fp] mundo 3D de Lobby(Clone)", saida.ToString());
+            Assert.Contains("JalveTro_Mundo/JalveTro_Saguao/saguao  pos=", saida.ToString());
+            // Fora do quadro do deck é o menu do saguão, em 2D.
+            Rodar(a, "andar 0 5 0", "quadros 2");
+            Assert.Contains("[fp] primeira pessoa pausada: menu do saguão (2D)", saida.ToString());
+            Rodar(a, "partida skeld", "quadros 40", "mostrar JalveTro_Mundo");
+            Assert.Contains("[fp] mundo 3D de skeldShip(Clone)", saida.ToString());
+            Assert.Empty(Linhas(saida, "JalveTro_Mundo/JalveTro_Saguao", "partida skeld"));
+        }
+        finally { forcado.SetValue(null, false); Sair(); }
+    }
+
     [Fact]
     public void ATampaDoDutoAbreComAAnimacaoDeleEFechaDepois()
     {

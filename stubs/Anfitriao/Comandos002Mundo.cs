@@ -153,20 +153,30 @@ namespace Anfitriao
             AbrirTela<Minigame>($"Tarefa {sala}", 1);
         }
 
-        [Comando("cameras", ": abre a tela das câmeras de segurança (uma janela por câmera)")]
+        [Comando("cameras", "[N]: abre a tela das câmeras de segurança (uma janela por câmera; no Polus uma só, com a câmera N)")]
         static void Cameras(Anfitriao a, string arg)
         {
-            var mg = AbrirTela<SurveillanceMinigame>("SurveillanceMinigame", ShipStatus.Instance?.AllCameras.Length ?? 0);
-            mg.ViewPorts = mg.GetComponentsInChildren<MeshRenderer>(true);
+            var nave = ShipStatus.Instance ?? throw new ArgumentException("fora da nave");
+            if (nave is PolusShipStatus)
+            {
+                var p = AbrirTela<PlanetSurveillanceMinigame>("PlanetSurveillanceMinigame", 1);
+                p.ViewPort = p.GetComponentInChildren<MeshRenderer>(true);
+                p.currentCamera = arg.Length > 0 ? int.Parse(arg, CultureInfo.InvariantCulture) : 0;
+            }
+            else
+            {
+                var mg = AbrirTela<SurveillanceMinigame>("SurveillanceMinigame", nave.AllCameras.Length);
+                mg.ViewPorts = mg.GetComponentsInChildren<MeshRenderer>(true);
+            }
             // Quem olha as câmeras liga a animação de cada uma no mapa.
-            foreach (var c in ShipStatus.Instance.AllCameras) c.SetAnimation(true);
+            foreach (var c in nave.AllCameras) c.SetAnimation(true);
         }
 
         [Comando("fechar", ": fecha a tarefa ou a tela aberta")]
         static void Fechar(Anfitriao a, string arg)
         {
             var mg = Minigame.Instance ?? throw new ArgumentException("nenhuma tela aberta");
-            if (mg is SurveillanceMinigame && ShipStatus.Instance != null)
+            if ((mg is SurveillanceMinigame || mg is PlanetSurveillanceMinigame) && ShipStatus.Instance != null)
                 foreach (var c in ShipStatus.Instance.AllCameras) c.SetAnimation(false);
             UnityEngine.Object.Destroy(mg.gameObject);
         }
