@@ -209,13 +209,16 @@ public class Parte002MundoTestes
         var a = Comecar(saida);
         try
         {
-            Rodar(a, "papel 0 Impostor", "duto 0", "quadros 40", "mostrar JalveTro_DutoTela", "mostrar JalveTro_TampaDaSombra");
+            Rodar(a, "papel 0 Impostor", "duto 0", "quadros 40", "mostrar JalveTro_DutoTela", "mostrar JalveTro_TampaDaSombra", "mostrar JalveTro_Mundo/teto");
+            // Na vista de fora o teto some.
+            Assert.Empty(Linhas(saida, "JalveTro_Mundo/teto", "duto 0"));
             var textos = Linhas(saida, "JalveTro_Camera/JalveTro_DutoTela/texto", "duto 0").Select(l => l[(l.IndexOf("texto=\"") + 7)..].Split('"')[0]).ToArray();
             Assert.Equal(new[] { "DENTRO DO DUTO - CAFETERIA", "[D]", "MedBay", "[W]", "Admin" }, textos);
             Assert.Contains("JalveTro_TampaDaSombra  pos=(-3.00, ", saida.ToString());
             // A câmera saiu do olho pra cima do duto, olhando pra baixo.
             Assert.True(Pos(Linha(saida, "JalveTro_Camera/JalveTro_DutoTela"))[1] > -4999f);
-            Rodar(a, "tecla D", "quadros 30", "mostrar Jogador Voce");
+            // O clique na seta da MedBay (à direita do centro da tela) leva pro duto de lá.
+            Rodar(a, "mouse 1176 540", "quadros 2", "clique 0", "quadros 30", "mostrar Jogador Voce");
             Assert.Contains("[fp] duto: 0 -> 1 [D] (foi)", saida.ToString());
             Assert.StartsWith("Jogador Voce  pos=(39.00, -2.00,", Linha(saida, "Jogador Voce"));
         }
