@@ -92,6 +92,9 @@ public class Parte002MundoTestes
             // O contrato do mundo: ligada, base -5000, camada 20, parede 1,32, a versão do mundo, fora do duto.
             var contrato = new System.Text.RegularExpressions.Regex(@"belreren\.fp\.mundo = 1 -5000 20 [0-9.]+ 1\.32 0\.82 ([0-9]+) 0");
             int versao = int.Parse(contrato.Match(saida.ToString()).Groups[1].Value);
+            // A porta fechada sobe do chão até a altura da parede.
+            Rodar(a, "porta 0 fechar", "quadros 30", "mostrar JalveTro_Mundo/porta");
+            Assert.StartsWith("JalveTro_Mundo/porta 0  pos=(6.00, -5000.00, 0.00)", Linha(saida, "JalveTro_Mundo/porta 0"));
             Rodar(a, "partida polus 2", "quadros 40", "dados belreren.fp.mundo", "mostrar JalveTro_Mundo");
             Assert.Contains("[fp] mundo 3D de polusShip(Clone): fotos", saida.ToString());
             Assert.Equal(versao + 1, int.Parse(contrato.Matches(saida.ToString()).Last().Groups[1].Value));

@@ -128,6 +128,15 @@ namespace Anfitriao
                     }
         }
 
+        [Comando("porta", "N abrir|fechar: abre ou fecha a porta N da nave (como a sabotagem das portas)")]
+        static void Porta(Anfitriao a, string arg)
+        {
+            var p = Args(arg);
+            int id = int.Parse(p[0], CultureInfo.InvariantCulture);
+            var porta = ShipStatus.Instance?.AllDoors.FirstOrDefault(d => d.Id == id) ?? throw new ArgumentException($"não há porta {id}");
+            porta.SetDoorway(p.Length < 2 || p[1] != "fechar");
+        }
+
         [Comando("duto", "N | sair: o jogador local entra no duto N, ou sai do duto em que está")]
         static void Duto(Anfitriao a, string arg)
         {
