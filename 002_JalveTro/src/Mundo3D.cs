@@ -307,7 +307,7 @@ internal sealed class Mundo3D
     }
 
     /// <summary>
-    /// Todo quadro: as tampas dos dutos, as portas descem ao fechar e sobem ao abrir (0,3 s), e o
+    /// Todo quadro: as tampas dos dutos, as portas sobem ao fechar e descem ao abrir (0,3 s), e o
     /// mapa é montado de novo pelo PrimeiraPessoa quando a raiz muda.
     /// </summary>
     public void Quadro()
