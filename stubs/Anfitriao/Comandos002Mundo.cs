@@ -1,7 +1,10 @@
 // O que o anfitrião de exemplo acrescenta para o mundo 3D do 002: a luz do jogador local (o raio de
-// visão do jogo), o céu que outro pacote publica (belreren.ceu), a sabotagem das luzes, entrar e sair
-// do duto, a tarefa aberta num console e a tela das câmeras de segurança; no "mostrar", a escala e a
-// cor de quem desenha (as cascas da neblina, as folhas do apagão, os LEDs) e o giro das peças.
+// visão do jogo), o tradutor dos nomes das salas, um terceiro duto na nave; os comandos do céu que
+// outro pacote publica (belreren.ceu), dos dados publicados entre pacotes, da sabotagem das luzes,
+// das portas, de entrar e sair do duto, da tarefa aberta num console e da tela das câmeras de
+// segurança; no "mostrar", para onde cada câmera olha e, nos objetos do 002 e nas janelas que mostram
+// uma textura desenhada, a escala, o giro e a cor de quem desenha (as cascas da neblina, as folhas do
+// apagão, os LEDs, a tampa do duto).
 using System;
 using System.Globalization;
 using System.Linq;
@@ -56,12 +59,13 @@ namespace Anfitriao
         static string Desenho(MeshRenderer r)
         {
             var t = r.transform;
+            var m = r.sharedMaterial;
+            if (!t.root.name.StartsWith("JalveTro", StringComparison.Ordinal) && !(m != null && m.mainTexture is RenderTexture)) return null;
             var s = t.lossyScale;
             string txt = "";
             if ((s - Vector3.one).sqrMagnitude > 1e-6f) txt += string.Create(CultureInfo.InvariantCulture, $"escala={s.x:0.###}");
             var e = t.rotation.eulerAngles;
             if (Mathf.Abs(t.rotation.w) < 0.99999f) txt += string.Create(CultureInfo.InvariantCulture, $" giro=({e.x:0.#}, {e.y:0.#}, {e.z:0.#})");
-            var m = r.sharedMaterial;
             if (m != null && m.HasProperty("_Color"))
             {
                 var c = m.color;
