@@ -181,7 +181,7 @@ public partial class PlayerControl
     public LightSource lightSource => GetComponentInChildren<LightSource>(true);
     public Il2CppSystem.Collections.Generic.List<PlayerTask> myTasks = new();
     public Il2CppSystem.Collections.Generic.List<RoleEffectAnimation> currentRoleAnimations = new();
-    public NetworkedPlayerInfo.PlayerOutfit CurrentOutfit => Data?.DefaultOutfit;
+    public NetworkedPlayerInfo.PlayerOutfit CurrentOutfit => Metamorfose ?? Data?.DefaultOutfit;
 }
 
 public partial class RoleBehaviour
