@@ -311,6 +311,8 @@ namespace Anfitriao
                 r.transform.parent.position = new Vector3(F(p[1]), F(p[2]), 0);
                 _pecas[p[0]] = (r, p.Length > 3 && p[3] == "deitada");
             }
+            // As de uma cena que já saiu não vêm mais.
+            foreach (var k in _pecas.Where(kv => !kv.Value.r).Select(kv => kv.Key).ToList()) _pecas.Remove(k);
             Publicar("belreren.pecas3d", _pecas.Select(kv => (object)new object[] { kv.Key, kv.Value.r, kv.Value.deitada }).ToArray());
         }
 
@@ -329,6 +331,7 @@ namespace Anfitriao
                 r.sharedMaterial = MaterialDoJogador(_bonecos.Count + 4);
                 _bonecos[p[0]] = (r, p.Length > 3 ? p[3] : null);
             }
+            foreach (var k in _bonecos.Where(kv => !kv.Value.r).Select(kv => kv.Key).ToList()) _bonecos.Remove(k);
             Publicar("belreren.bonecos3d", _bonecos.Select(kv => (object)new object[] { kv.Key, kv.Value.r, kv.Value.pose, Time.time }).ToArray());
         }
     }
