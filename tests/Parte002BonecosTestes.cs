@@ -72,7 +72,7 @@ public class Parte002BonecosTestes : IDisposable
             "roupa 1 hat_Balde skin_Macacao - -", "roupa 2 hat_Coroa skin_Jaleco - -",
             "andar 1 3 1", "andar 2 4 -1", "andar 3 1 -1.5",
             "poses 2:agachar:0", "voz 1 1",
-            "quadros 130", "mostrar JalveTro_Bonecos",
+            "quadros 125", "mostrar JalveTro_Bonecos", "caminhar 1 5 1 2", "quadros 5",
             "matar 1 2", "metamorfo 3 1", "quadros 15", "mostrar JalveTro_");
         // A roupa de cada um pelos moldes: macacão com calça e mochila; jaleco pelo atlas, sem calça.
         Assert.Contains("JalveTro_RoupaModelada", Linha(Trip + "1/quadril/corpo/roupa"));
@@ -85,6 +85,12 @@ public class Parte002BonecosTestes : IDisposable
         var antes = Saida.Split("-- quadro ")[1].Split('\n');
         string Quadril(int id) => antes.Last(l => l.StartsWith(Trip + id + "/quadril  pos="));
         Assert.True(Altura(Quadril(2)) < Altura(Quadril(1)) - 0.05f, Quadril(2) + " / " + Quadril(1));
+        // Parado, o joelho fica embaixo da coxa; andando, a perna balança.
+        static float X(string linha) => float.Parse(linha.Split("pos=(")[1].Split(',')[0], CultureInfo.InvariantCulture);
+        string Perna(IEnumerable<string> ls, string p) => ls.Last(l => l.StartsWith(Trip + "1/quadril/" + p + "  pos="));
+        Assert.Equal(X(Perna(antes, "coxaE")), X(Perna(antes, "coxaE/joelhoE")));
+        var depois = Saida.Split('\n');
+        Assert.True(Math.Abs(X(Perna(depois, "coxaE")) - X(Perna(depois, "coxaE/joelhoE"))) > 0.01f, Perna(depois, "coxaE/joelhoE"));
         // O cartão do 1 tem o nome e o ícone de voz; o 3 não publicou voz.
         Assert.Contains("texto=\"Jogador1\"", Linha("JalveTro_Bonecos/JalveTro_Jogador1/nome"));
         Assert.Contains("sprite=", Linha("JalveTro_Bonecos/JalveTro_Jogador1/voz"));

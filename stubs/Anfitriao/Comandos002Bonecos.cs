@@ -218,6 +218,16 @@ namespace Anfitriao
             return an;
         }
 
+        [Comando("caminhar", "ID X Y [VEL]: o jogador anda até o ponto, VEL por segundo (2,5 se não dado)")]
+        static void Caminhar(Anfitriao a, string arg)
+        {
+            var p = Args(arg);
+            var pc = Jogador(p[0]);
+            var c = pc.GetComponent<Caminhada>() ?? pc.gameObject.AddComponent<Caminhada>();
+            c.Ate = new Vector2(F(p[1]), F(p[2]));
+            c.Velocidade = p.Length > 3 ? F(p[3]) : pc.MyPhysics.Speed;
+        }
+
         [Comando("duto", "ID entra|sai: o jogador entra no duto (some no fim) ou sai dele")]
         static void Duto(Anfitriao a, string arg)
         {
@@ -333,6 +343,23 @@ namespace Anfitriao
             }
             foreach (var k in _bonecos.Where(kv => !kv.Value.r).Select(kv => kv.Key).ToList()) _bonecos.Remove(k);
             Publicar("belreren.bonecos3d", _bonecos.Select(kv => (object)new object[] { kv.Key, kv.Value.r, kv.Value.pose, Time.time }).ToArray());
+        }
+    }
+
+    /// <summary>O jogador andando até um ponto: o jogo o move um pouco a cada quadro (o dos outros vem pela rede).</summary>
+    sealed class Caminhada : MonoBehaviour
+    {
+        public Caminhada(IntPtr p) : base(p) { }
+        public Vector2 Ate;
+        public float Velocidade;
+
+        void Update()
+        {
+            Vector2 de = transform.position, falta = Ate - de;
+            float passo = Velocidade * Time.deltaTime;
+            var agora = falta.magnitude <= passo ? Ate : de + falta.normalized * passo;
+            transform.position = new Vector3(agora.x, agora.y, agora.y / 1000f);
+            if (agora == Ate) Destroy(this);
         }
     }
 }
