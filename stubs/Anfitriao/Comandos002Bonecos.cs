@@ -25,11 +25,14 @@ namespace Anfitriao
         {
             Mundo.MontouJogador += Pintar;
             Mundo.MontouPartida += MaterialDosDutos;
-            Anfitriao.Detalhes.Add(c => c is MeshRenderer r && r.sharedMaterial != null
+            // O material das peças dos bonecos, efeitos, peças e contornos (fantasma, roupa, escudo...).
+            Anfitriao.Detalhes.Add(c => c is MeshRenderer r && r.sharedMaterial != null && Nossos.Any(Motor.Laco.Caminho(c.gameObject).Contains)
                 ? $"mat={r.sharedMaterial.name}{(r.enabled ? "" : " (desligado)")}" : null);
             Anfitriao.Detalhes.Add(c => c is Camera cam && cam.name == "JalveTro_Camera"
                 ? string.Create(CultureInfo.InvariantCulture, $"rot={cam.transform.rotation.eulerAngles}") : null);
         }
+
+        static readonly string[] Nossos = { "JalveTro_Bonecos", "JalveTro_Efeito", "JalveTro_Fumaca", "JalveTro_PecasDaRoleta", "Contorno_" };
 
         // As cores do jogo (corpo, sombra) por ColorId.
         static readonly Color32[,] Paleta =
