@@ -110,8 +110,8 @@ public class Parte002BonecosTestes : IDisposable
     public void NoDutoOTripulanteAfundaSomeEVolta()
     {
         Rodar(null, "partida skeld 2", "andar 1 3 0", "quadros 60", "mostrar " + Trip + "1/quadril/corpo",
-            "duto 1 entra", "quadros 40", "mostrar " + Trip + "1/quadril/corpo",
-            "quadros 20", "mostrar " + Trip + "1", "duto 1 sai", "quadros 10", "mostrar " + Trip + "1/quadril/corpo");
+            "animar-duto 1 entra", "quadros 40", "mostrar " + Trip + "1/quadril/corpo",
+            "quadros 20", "mostrar " + Trip + "1", "animar-duto 1 sai", "quadros 10", "mostrar " + Trip + "1/quadril/corpo");
         var blocos = Saida.Split("-- quadro ");
         string Corpo(int i) => blocos[i].Split('\n').FirstOrDefault(l => l.StartsWith(Trip + "1/quadril/corpo  pos=")) ?? "";
         // Entrando: abaixo de onde estava de pé; lá dentro, some; saindo, volta a aparecer.
@@ -183,8 +183,8 @@ public class Parte002BonecosTestes : IDisposable
     [Fact]
     public void ContornoNosConsolesPendentesENoDutoAceso()
     {
-        Rodar(null, "partida skeld 1", "tarefa 0 Admin", "tarefa 0 MedBay", "tarefa 0 Electrical feita",
-            "quadros 30", "contorno 0 sim", "quadros 150", "mostrar Contorno_");
+        Rodar(null, "partida skeld 1", "dar-tarefa 0 Admin", "dar-tarefa 0 MedBay", "dar-tarefa 0 Electrical feita",
+            "quadros 30", "contorno-duto 0 sim", "quadros 150", "mostrar Contorno_");
         Assert.Contains(_log, l => l.Contains("[fp] contorno: consoles=2 refiz 2 ladrilho(s)"));
         Assert.Contains("JalveTro_ContornoAnel", Linha("JalveTro_Mundo/JalveTro_Duto/Contorno_duto 0/anel"));
         SemErros();

@@ -231,7 +231,7 @@ namespace Anfitriao
             c.Velocidade = p.Length > 3 ? F(p[3]) : pc.MyPhysics.Speed;
         }
 
-        [Comando("duto", "ID entra|sai: o jogador entra no duto (some no fim) ou sai dele")]
+        [Comando("animar-duto", "ID entra|sai: o jogador entra no duto (some no fim) ou sai dele, com a animação do jogo")]
         static void Duto(Anfitriao a, string arg)
         {
             var p = Args(arg);
@@ -255,7 +255,7 @@ namespace Anfitriao
             an.scannersImages = new[] { img };
         }
 
-        [Comando("tarefa", "ID SALA [feita]: dá ao jogador uma tarefa na sala (ou a conclui)")]
+        [Comando("dar-tarefa", "ID SALA [feita]: dá ao jogador uma tarefa na sala (ou a conclui)")]
         static void Tarefa(Anfitriao a, string arg)
         {
             var p = Args(arg);
@@ -271,7 +271,7 @@ namespace Anfitriao
             t.Completa = p.Length > 2 && p[2] == "feita";
         }
 
-        [Comando("contorno", "N [sim|nao]: o jogo acende (ou apaga) o contorno do duto N")]
+        [Comando("contorno-duto", "N [sim|nao]: o jogo acende (ou apaga) o contorno do duto N")]
         static void Contorno(Anfitriao a, string arg)
         {
             var p = Args(arg);
