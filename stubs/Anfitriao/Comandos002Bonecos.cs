@@ -169,11 +169,19 @@ namespace Anfitriao
             return ra;
         }
 
-        [Comando("efeito", "ID TIPO [SEG]: toca o efeito de papel (ShapeshiftCloud, ProtectLoop, Vanish_Charge, Vanish, Reappear...)")]
+        [Comando("efeito", "ID TIPO [SEG] | ID -: toca o efeito de papel (ShapeshiftCloud, ProtectLoop, Vanish_Charge, Vanish, Reappear...), ou acaba os dele")]
         static void EfeitoCmd(Anfitriao a, string arg)
         {
             var p = Args(arg);
-            Efeito(Jogador(p[0]), Enum.Parse<RoleEffectAnimation.EffectType>(p[1], true), p.Length > 2 ? F(p[2]) : 1f);
+            var pc = Jogador(p[0]);
+            if (p[1] == "-")
+            {
+                // O jogo acaba os efeitos do jogador (o escudo que expira, por exemplo).
+                foreach (var ra in pc.currentRoleAnimations.ToArray()) UnityEngine.Object.Destroy(ra.gameObject);
+                pc.currentRoleAnimations.Clear();
+                return;
+            }
+            Efeito(pc, Enum.Parse<RoleEffectAnimation.EffectType>(p[1], true), p.Length > 2 ? F(p[2]) : 1f);
         }
 
         [Comando("metamorfo", "A B: o jogador A vira B (- desfaz), com a nuvem e o rastro no chão")]
