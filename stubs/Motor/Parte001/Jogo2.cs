@@ -80,7 +80,7 @@ public partial class PlayerControl
     public float killTimer;
     public AudioClip KillSfx;
     public LightSource lightSource => GetComponentInChildren<LightSource>(true);
-    public NetworkedPlayerInfo.PlayerOutfit CurrentOutfit => Data?.DefaultOutfit;
+    public NetworkedPlayerInfo.PlayerOutfit CurrentOutfit => Metamorfose ?? Data?.DefaultOutfit;
     public void SetKillTimer(float t) => killTimer = Math.Max(0f, t);
     /// <summary>O pedido de kill: o alvo morre e fica o corpo (o anfitrião decide na hora).</summary>
     public void CmdCheckMurder(PlayerControl alvo)

@@ -165,7 +165,6 @@ public partial class PlayerControl
 
     public Il2CppSystem.Collections.Generic.List<PlayerTask> myTasks = new();
     public Il2CppSystem.Collections.Generic.List<RoleEffectAnimation> currentRoleAnimations = new();
-
 }
 
 public partial class RoleBehaviour
