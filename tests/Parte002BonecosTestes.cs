@@ -30,13 +30,13 @@ public class Parte002BonecosTestes : IDisposable
     {
         BepInEx.Logging.ManualLogSource.Linha -= _ouvir;
         foreach (var k in Chaves) AppDomain.CurrentDomain.SetData(k, null);
-        foreach (var g in Motor.Laco.Objetos().Where(g => g.name == "VelveTra").ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
     }
 
     /// <summary>Carrega os plug-ins numa pasta nova (com um .cfg do 002, se dado) e roda o roteiro.</summary>
     Anfitriao.Anfitriao Rodar(string cfg, params string[] linhas)
     {
-        foreach (var g in Motor.Laco.Objetos().Where(g => g.name == "VelveTra").ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
         string pasta = Path.Combine(Path.GetTempPath(), "parte002b-" + Guid.NewGuid().ToString("N"), "BepInEx");
         if (cfg != null)
         {

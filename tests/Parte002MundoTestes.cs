@@ -63,7 +63,7 @@ public class Parte002MundoTestes
     {
         if (_ouvir != null) BepInEx.Logging.ManualLogSource.Linha -= _ouvir;
         _ouvir = null;
-        foreach (var g in Motor.Laco.Objetos().Where(g => g.name == "VelveTra").ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
     }
 
     static void Rodar(Anfitriao.Anfitriao a, params string[] linhas)

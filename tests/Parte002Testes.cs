@@ -17,7 +17,7 @@ public class Parte002Testes
     /// pulso dele vivo (DontDestroyOnLoad): sai antes, senão a tecla seria lida duas vezes.</summary>
     static Anfitriao.Anfitriao Carregar(StringWriter saida)
     {
-        foreach (var g in Motor.Laco.Objetos().Where(g => g.name == "VelveTra").ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
         var a = new Anfitriao.Anfitriao(saida);
         a.Carregar(Path.Combine(Path.GetTempPath(), "parte002-" + Guid.NewGuid().ToString("N"), "BepInEx"));
         return a;
@@ -77,7 +77,7 @@ public class Parte002Testes
         finally
         {
             BepInEx.Logging.ManualLogSource.Linha -= ouvir;
-            foreach (var g in Motor.Laco.Objetos().Where(g => g.name == "VelveTro").ToArray()) UnityEngine.Object.DestroyImmediate(g);
+            foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
         }
     }
 }

@@ -38,7 +38,7 @@ public class Parte002VistaTestes : IDisposable
     /// <summary>O pulso do plug-in vive entre as cenas; teclas, dedos e a plataforma são da cena global.</summary>
     static void Sair()
     {
-        foreach (var g in Motor.Laco.Objetos().Where(g => g.name == "VelveTra").ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
         foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
         Motor.Entrada.Toques.Clear();
         UnityEngine.Application.platform = UnityEngine.RuntimePlatform.WindowsPlayer;

@@ -30,6 +30,7 @@ public class Parte003Testes
         {
             var saida = new StringWriter();
             var a = new Anfitriao.Anfitriao(saida);
+            foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
             a.Carregar(pasta);
             Assert.Contains("carregou BelreRen Mods - servidor BELREREN BR", saida.ToString());
             Assert.Contains(linhas, l => l.Contains("BelreRen Mods servidor 0.5.0") && l.Contains("sem chave"));

@@ -44,21 +44,14 @@ namespace Anfitriao
         static void MontarHud()
         {
             var hud = HudManager.Instance;
-            if (hud == null || hud.UseButton != null) return;
-            hud.UseButton = Botao<UseButton>(hud, "UseButton", new Vector3(4.5f, -2.3f, -9f));
+            // O botão USAR, o analógico, o chat, os avisos e o aviso de morte o HUD já tem (Comandos002Vista, Comandos003).
+            if (hud == null || hud.KillButton != null) return;
             hud.KillButton = Botao<KillButton>(hud, "KillButton", new Vector3(3.3f, -2.3f, -9f));
             hud.ReportButton = Botao<ActionButton>(hud, "ReportButton", new Vector3(4.5f, -1.1f, -9f));
             hud.SabotageButton = Botao<ActionButton>(hud, "SabotageButton", new Vector3(3.3f, -1.1f, -9f));
             hud.ImpostorVentButton = Botao<VentButton>(hud, "ImpostorVentButton", new Vector3(2.1f, -2.3f, -9f));
             hud.AbilityButton = Botao<ActionButton>(hud, "AbilityButton", new Vector3(2.1f, -1.1f, -9f));
             hud.SettingsButton = Botao<PassiveButton>(hud, "MenuButton", new Vector3(4.6f, 2.6f, -9f));
-            hud.Chat = new GameObject("ChatUi").AddComponent<ChatController>();
-            hud.Chat.transform.SetParent(hud.transform, false);
-            hud.Notifier = new GameObject("Notifier").AddComponent<NotificationPopper>();
-            hud.Notifier.transform.SetParent(hud.transform, false);
-            hud.KillOverlay = new GameObject("KillOverlay").AddComponent<KillOverlay>();
-            hud.KillOverlay.transform.SetParent(hud.transform, false);
-            new GameObject("KeyboardJoystick").AddComponent<KeyboardJoystick>();
             if (GameManager.Instance == null)
             {
                 var gm = new GameObject("GameManager").AddComponent<GameManager>();

@@ -115,12 +115,12 @@ namespace Anfitriao
         static void Vestir(PlayerControl pc, NetworkedPlayerInfo.PlayerOutfit f)
         {
             var cos = pc.cosmetics;
-            cos.hat ??= Parte<HatParent>(cos.transform, "Hat");
+            if (cos.hat == null) Parte<HatParent>(cos.transform, "Hat");
             cos.hat.FrontLayer = Desenho(cos.hat.transform, "Front", f.HatId, 60, 40);
             cos.hat.transform.localPosition = new Vector3(0, 0.45f, -0.01f);
-            cos.skin ??= Parte<SkinLayer>(cos.transform, "Skin");
+            if (cos.skin == null) Parte<SkinLayer>(cos.transform, "Skin");
             cos.skin.layer = Desenho(cos.skin.transform, "Layer", f.SkinId, 70, 80);
-            cos.visor ??= Parte<VisorLayer>(cos.transform, "Visor");
+            if (cos.visor == null) Parte<VisorLayer>(cos.transform, "Visor");
             cos.visor.Image = Desenho(cos.visor.transform, "Image", f.VisorId, 40, 30);
             cos.visor.transform.localPosition = new Vector3(0.1f, 0.15f, -0.01f);
             if (cos.CurrentPet != null) UnityEngine.Object.DestroyImmediate(cos.CurrentPet.gameObject);
@@ -223,7 +223,6 @@ namespace Anfitriao
             var an = pc.MyPhysics.Animations;
             if (an != null) return an;
             an = Parte<PlayerAnimations>(pc.transform, "Animations");
-            an.Animator = an.gameObject.AddComponent<PowerTools.SpriteAnim>();
             an.group.EnterVentAnim = new AnimationClip { name = "EnterVent", length = 0.8f };
             an.group.ExitVentAnim = new AnimationClip { name = "ExitVent", length = 0.8f };
             return an;
