@@ -192,6 +192,7 @@ namespace Anfitriao
             chat.chatBubblePool.Prefab = molde;
             var campo = new GameObject("ChatTextArea").AddComponent<FreeChatInputField>();
             campo.transform.SetParent(chat.transform, false);
+            chat.freeChatField = campo;
             campo.charCountText = Texto("CharCounter", campo.transform, "0/100");
             campo.textArea = new GameObject("TextBox").AddComponent<TextBoxTMP>();
             campo.textArea.transform.SetParent(campo.transform, false);
@@ -199,6 +200,7 @@ namespace Anfitriao
             var enviar = new GameObject("ChatSendButton");
             enviar.transform.SetParent(campo.transform, false);
             campo.submitButton = enviar.AddComponent<ChatInputFieldButton>();
+            campo.submitButton.text = Texto("Text_TMP", enviar.transform, "Enviar");
             enviar.AddComponent<BoxCollider2D>().size = new Vector2(0.5f, 0.5f);
             enviar.AddComponent<PassiveButton>();
         }
