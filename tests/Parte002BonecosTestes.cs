@@ -183,7 +183,8 @@ public class Parte002BonecosTestes : IDisposable
     [Fact]
     public void ContornoNosConsolesPendentesENoDutoAceso()
     {
-        Rodar(null, "partida skeld 1", "dar-tarefa 0 Admin", "dar-tarefa 0 MedBay", "dar-tarefa 0 Electrical feita",
+        // O jogo livre leva o papel da partida anterior: aqui o local é tripulante (o impostor só contorna sabotagens).
+        Rodar(null, "partida skeld 1", "papel 0 Crewmate", "dar-tarefa 0 Admin", "dar-tarefa 0 MedBay", "dar-tarefa 0 Electrical feita",
             "quadros 30", "contorno-duto 0 sim", "quadros 150", "mostrar Contorno_");
         Assert.Contains(_log, l => l.Contains("[fp] contorno: consoles=2 refiz 2 ladrilho(s)"));
         Assert.Contains("JalveTro_ContornoAnel", Linha("JalveTro_Mundo/JalveTro_Duto/Contorno_duto 0/anel"));

@@ -64,6 +64,9 @@ public class Parte002MundoTestes
         if (_ouvir != null) BepInEx.Logging.ManualLogSource.Linha -= _ouvir;
         _ouvir = null;
         foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        // A vista é estática: um teste anterior que girou o olhar a deixa virada. Volta ao começo de um jogo novo.
+        Tipo("PrimeiraPessoa").GetField("Yaw").SetValue(null, 0f);
+        Tipo("PrimeiraPessoa").GetField("Pitch").SetValue(null, 0f);
     }
 
     static void Rodar(Anfitriao.Anfitriao a, params string[] linhas)

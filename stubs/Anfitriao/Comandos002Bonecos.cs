@@ -221,8 +221,9 @@ namespace Anfitriao
         static PlayerAnimations Animacoes(PlayerControl pc)
         {
             var an = pc.MyPhysics.Animations;
-            if (an != null) return an;
-            an = Parte<PlayerAnimations>(pc.transform, "Animations");
+            if (an == null) an = Parte<PlayerAnimations>(pc.transform, "Animations");
+            // As de outra parte do anfitrião podem vir sem os clipes do duto.
+            if (an.group.EnterVentAnim != null) return an;
             an.group.EnterVentAnim = new AnimationClip { name = "EnterVent", length = 0.8f };
             an.group.ExitVentAnim = new AnimationClip { name = "ExitVent", length = 0.8f };
             return an;
