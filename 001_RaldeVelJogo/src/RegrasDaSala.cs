@@ -86,7 +86,6 @@ internal static class RegrasDaSala
         var s = Ajustes.SoBracos;
         _soBracosAgora = (s != null && ValerSemConta(s))
             || SalaBelrerenBr.SoBracosNaSala;
-        _soBracosAgora = true;
     }
 
     public static bool SeguindoHost { get { ContaDoQuadro(); return _seguindoAgora; } }
@@ -153,7 +152,6 @@ internal static class RegrasDaSala
         }
         var so = Ajustes.SoBracos;
         if (so != null && SalaBelrerenBr.SoBracosNaSala) b |= 1 << so.Bit;
-        if (so != null) b |= 1 << so.Bit;
         return b;
     }
 

@@ -1,0 +1,172 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using RaldeVel.Jogo;
+using Xunit;
+
+namespace Testes;
+
+/// <summary>
+/// Os braços do 001 pelo anfitrião: o mouse guia a mão, o AGARRAR fecha, a mão fechada agarra um jogador
+/// perto (e recusa um longe), a mão aberta rápida dá tapa, o mapa aberto bloqueia a entrada, e as regras
+/// da sala sobre o duto do jogo.
+/// </summary>
+[Collection("cena")]
+public class Parte001BracosTestes
+{
+    static Anfitriao.Anfitriao Carregar(StringWriter saida)
+    {
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        var a = new Anfitriao.Anfitriao(saida);
+        a.Carregar(Path.Combine(Path.GetTempPath(), "parte001-bracos-testes", "BepInEx"));
+        // O 002 na 1ª pessoa (sem BracosNo3D) desliga os braços do 001: aqui fica em 2D.
+        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")
+            .GetProperty("LigadoPeloJogador").SetValue(null, false);
+        return a;
+    }
+
+    /// <summary>Partida livre com três tripulantes: o 1 no ponto dado, o 2 longe.</summary>
+    static Anfitriao.Anfitriao Partida(StringWriter saida, string ondeO1)
+    {
+        var a = Carregar(saida);
+        foreach (var l in new[] { "partida skeld 3", "papel 0 Crewmate", $"andar 1 {ondeO1}", "andar 2 6 0", "quadros 30" })
+            Assert.True(a.Executar(l));
+        return a;
+    }
+
+    static BracosDoJogador Do(byte id) => Bracos.Todos.First(b => b.Pc.PlayerId == id);
+
+    [Fact]
+    public void AMaoFechadaGuiadaPeloMouseAgarraOJogadorPertoComAsDuasMaos()
+    {
+        var saida = new StringWriter();
+        var a = Partida(saida, "2.9 0");
+        int antes = Interacoes.Agarroes;
+        foreach (var l in new[] { "tecla Space", "quadros 2", "mirar 2.9 0", "segurar Mouse0", "quadros 30", "mostrar Jogador Voce" })
+            Assert.True(a.Executar(l));
+        Assert.Equal(antes + 2, Interacoes.Agarroes);
+        Assert.Equal(2f, Interacoes.AgarrandoQuem(Do(0).E));
+        Assert.Equal(2f, Interacoes.AgarrandoQuem(Do(0).D));
+        Assert.Contains("segura 1", saida.ToString());
+        Assert.True(a.Executar("soltar Mouse0"));
+    }
+
+    [Fact]
+    public void AgarrarLongeDemaisERecusadoPelaDistancia()
+    {
+        var a = Partida(new StringWriter(), "4.5 0");
+        int antes = Interacoes.Agarroes;
+        foreach (var l in new[] { "tecla Space", "quadros 10" }) Assert.True(a.Executar(l));
+        Assert.Equal(antes, Interacoes.Agarroes);
+        Assert.StartsWith("agarrar recusado: ForaDeAlcance", Interacoes.UltimoEvento);
+    }
+
+    [Fact]
+    public void AMaoAbertaQueChegaRapidoDaUmTapaQueEmpurraOOutro()
+    {
+        var a = Partida(new StringWriter(), "2.6 0");
+        int antes = Interacoes.Tapas;
+        float x0 = Do(1).Pc.transform.position.x;
+        foreach (var l in new[] { "mirar 2.6 0", "segurar Mouse0", "quadros 30", "soltar Mouse0" }) Assert.True(a.Executar(l));
+        Assert.True(Interacoes.Tapas > antes);
+        Assert.True(Do(1).Pc.transform.position.x > x0 + 0.5f);
+    }
+
+    [Fact]
+    public void ComOMapaAbertoOMouseNaoGuiaOBraco()
+    {
+        var a = Partida(new StringWriter(), "2.6 0");
+        foreach (var l in new[] { "mapa", "mirar 2.6 0", "segurar Mouse0", "quadros 10" }) Assert.True(a.Executar(l));
+        Assert.False(Do(0).E.Controlado);
+        Assert.True(EntradaPc.Bloqueado());
+        // Fechado o mapa, um novo clique guia (o que começou bloqueado fica ignorado até soltar).
+        foreach (var l in new[] { "mapa", "soltar Mouse0", "quadros 1", "segurar Mouse0", "quadros 5", "soltar Mouse0" }) Assert.True(a.Executar(l));
+        Assert.False(EntradaPc.Bloqueado());
+    }
+
+    [Fact]
+    public void OsBracosSaoSoDeQuemEstaNaPartidaEQuemSaiLevaOsSeus()
+    {
+        var saida = new StringWriter();
+        var a = Partida(saida, "2.9 0");
+        Assert.Equal(3, Bracos.Quantos);
+        int antes = Bracos.Desmontagens;
+        foreach (var l in new[] { "sair 2", "quadros 5", "mostrar RaldeVel_" }) Assert.True(a.Executar(l));
+        Assert.Equal(2, Bracos.Quantos);
+        Assert.Equal(antes + 1, Bracos.Desmontagens);
+        var cena = saida.ToString();
+        var depois = cena[cena.LastIndexOf("-- quadro")..];
+        Assert.Contains("RaldeVel_E_1  ", depois);
+        Assert.DoesNotContain("RaldeVel_E_2  ", depois);
+    }
+
+    [Fact]
+    public void NumaSalaOnlineForaDoBelrerenBrNaoHaBracos()
+    {
+        var a = Carregar(new StringWriter());
+        foreach (var l in new[] { "sala 3", "partida skeld", "quadros 30" }) Assert.True(a.Executar(l));
+        Assert.Equal(0, Bracos.Quantos);
+        Assert.False(Bracos.Ativos);
+    }
+
+    [Fact]
+    public void OImpostorArrastaOCorpoAndandoComAMaoFechadaNele()
+    {
+        var a = Partida(new StringWriter(), "2.6 0");
+        foreach (var l in new[] { "papel 0 Impostor", "matar 0 1", "quadros 5", "tecla Space", "quadros 2", "mirar 2.6 0",
+                                  "segurar Mouse0", "quadros 30" })
+            Assert.True(a.Executar(l));
+        Assert.Equal("pegou o corpo de 1", Corpos.Ultimo);
+        foreach (var l in new[] { "caminhar 0 0.5 0 1", "quadros 100", "soltar Mouse0" }) Assert.True(a.Executar(l));
+        var corpo = UnityEngine.Object.FindObjectsOfType<DeadBody>().Single(c => c.ParentId == 1);
+        Assert.True(corpo.transform.position.x < 2.2f);
+    }
+
+    [Fact]
+    public void OArquivoDoOtimizacaoUltraLowPoeOsBracosNoRapidoESoOsDePerto()
+    {
+        string pasta = Path.Combine(Path.GetTempPath(), "parte001-bracos-testes", "BepInEx", "config");
+        Directory.CreateDirectory(pasta);
+        string arq = Path.Combine(pasta, "belreren-mods-otimizacoes.json");
+        var proximo = typeof(Desempenho).GetField("_proxArquivo", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        File.WriteAllText(arq, "{\"Ligada\": true, \"Perfil\": \"ultra low\"}");
+        try
+        {
+            proximo.SetValue(null, 0f);
+            var a = Partida(new StringWriter(), "2.9 0");
+            Assert.Equal(RaldeVel.Nucleo.Qualidade.Baixa, Desempenho.Qualidade);
+            Assert.True(Desempenho.LimitarOutros);
+        }
+        finally
+        {
+            File.Delete(arq);
+            // O arquivo é relido de 10 em 10 s: os outros testes voltam ao automático já no próximo quadro.
+            proximo.SetValue(null, 0f);
+            Motor.Laco.Quadros(1);
+        }
+        Assert.False(Desempenho.LimitarOutros);
+    }
+
+    [Fact]
+    public void SemSoBracosNemSoFacaEDutoODutoDoJogoNaoEBarrado()
+    {
+        var a = Carregar(new StringWriter());
+        try
+        {
+            Ajustes.SoBracos.Cfg.Value = false;
+            Ajustes.SoFacaEDuto.Cfg.Value = false;
+            Assert.True(a.Executar("partida skeld 2"));
+            Assert.True(a.Executar("papel 0 Impostor"));
+            Assert.True(a.Executar("quadros 30"));
+            Assert.False(Ajustes.SoBracos.Value);
+            var eu = PlayerControl.LocalPlayer;
+            eu.MyPhysics.RpcEnterVent(0);
+            Assert.True(eu.inVent);
+        }
+        finally
+        {
+            Ajustes.SoBracos.Cfg.Value = true;
+            Ajustes.SoFacaEDuto.Cfg.Value = true;
+        }
+    }
+}
