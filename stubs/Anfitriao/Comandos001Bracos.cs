@@ -1,7 +1,7 @@
 // O que o anfitrião de exemplo mostra e faz para os braços do 001 (RaldeVel): no "mostrar", o estado dos
 // braços de cada jogador (mão, pegada, força, corda) e, no pulso "RaldeVel", os resumos de diagnóstico que
 // o próprio código tem (Interacoes, AgarrarAlvo, Corpos, Faca, Botoes, Desempenho). Comandos: mirar o
-// mouse num ponto do mundo, um jogador sair da partida, abrir e fechar o mapa do jogo (os botões do mouse são teclas: segurar Mouse0, soltar Mouse0).
+// mouse num ponto do mundo, um jogador sair da partida, tocar um botão do HUD, abrir e fechar o mapa do jogo (os botões do mouse são teclas: segurar Mouse0, soltar Mouse0).
 using System;
 using System.Globalization;
 using System.Linq;
@@ -25,6 +25,15 @@ namespace Anfitriao
                 ? $"{Interacoes.Resumo()} | {AgarrarAlvo.Resumo()} | {Corpos.Resumo()} | faca: sacada={Faca.Sacada} kills={Faca.Kills} [{Faca.Ultimo}]"
                   + $" | bloqueios: kills={Bloqueios.KillsBloqueadas} dutos={Bloqueios.DutosBloqueados} | botões: {Botoes.Resumo()} | {Desempenho.Resumo()}"
                 : null);
+            // Os analógicos da tela de toque, em pixels (onde o dedo deve tocar).
+            Anfitriao.Detalhes.Add(c => c is MeshRenderer r && r.name == "RaldeVel_hudCelular" ? Analogicos() : null);
+        }
+
+        static string Analogicos()
+        {
+            var e = HudCelular.Entrada;
+            string A(RaldeVel.Nucleo.Analogico an) => $"({N(an.Centro.X)},{N(an.Centro.Y)}) r={N(an.Raio)}{(an.Arrastando ? " arrastando" : "")}";
+            return $"analógicos E={A(e.E)} D={A(e.D)} A={A(e.A)}";
         }
 
         /// <summary>Os braços do jogador: por mão, onde está, se obedece, se fechou, o que segura; e a força.</summary>
@@ -56,6 +65,14 @@ namespace Anfitriao
             p.Data.Disconnected = true;
             PlayerControl.AllPlayerControls.Remove(p);
             UnityEngine.Object.Destroy(p.gameObject);
+        }
+
+        [Comando("botao", "NOME: toca o botão ativo do HUD com esse nome (o jogo chama o OnClick dele)")]
+        static void Botao(Anfitriao a, string arg)
+        {
+            var b = UnityEngine.Object.FindObjectsOfType<PassiveButton>().FirstOrDefault(x => x.gameObject.activeInHierarchy && x.name == arg)
+                    ?? throw new ArgumentException($"não há botão ativo {arg}");
+            b.OnClick.Invoke();
         }
 
         [Comando("mapa", ": abre o mapa do jogo; de novo, fecha")]
