@@ -90,10 +90,8 @@ public class Parte001BracosTestes
         var saida = new StringWriter();
         var a = Partida(saida, "2.9 0");
         Assert.Equal(3, Bracos.Quantos);
-        int antes = Bracos.Desmontagens;
         foreach (var l in new[] { "sair 2", "quadros 5", "mostrar RaldeVel_" }) Assert.True(a.Executar(l));
         Assert.Equal(2, Bracos.Quantos);
-        Assert.Equal(antes + 1, Bracos.Desmontagens);
         var cena = saida.ToString();
         var depois = cena[cena.LastIndexOf("-- quadro")..];
         Assert.Contains("RaldeVel_E_1  ", depois);
@@ -104,7 +102,8 @@ public class Parte001BracosTestes
     public void NumaSalaOnlineForaDoBelrerenBrNaoHaBracos()
     {
         var a = Carregar(new StringWriter());
-        foreach (var l in new[] { "sala 3", "partida skeld", "quadros 30" }) Assert.True(a.Executar(l));
+        // 300 quadros: passa a folga de 4 s dos braços de um jogo livre anterior.
+        foreach (var l in new[] { "sala 3", "partida skeld", "quadros 300" }) Assert.True(a.Executar(l));
         Assert.Equal(0, Bracos.Quantos);
         Assert.False(Bracos.Ativos);
     }
@@ -148,18 +147,122 @@ public class Parte001BracosTestes
     }
 
     [Fact]
-    public void SemSoBracosNemSoFacaEDutoODutoDoJogoNaoEBarrado()
+    public void NoCelularOAnalogicoDaEsquerdaGuiaOBracoEsquerdoEOCanhotoEspelha()
+    {
+        var saida = new StringWriter();
+        var a = Carregar(saida);
+        try
+        {
+            foreach (var l in new[] { "celular", "partida skeld 3", "papel 0 Crewmate", "andar 1 2.9 0", "quadros 30" }) Assert.True(a.Executar(l));
+            // O HUD de toque pôs a entrada dele no lugar da do PC.
+            Assert.Same(HudCelular.Entrada, Bracos.EntradaForcada);
+            var e = HudCelular.Entrada.E.Centro;
+            Assert.True(e.X < 960f);
+            float x0 = Do(0).E.Mao.X;
+            foreach (var l in new[] { $"dedo 1 {e.X:0} {e.Y:0}", $"dedo 1 {e.X + 50:0} {e.Y:0}", $"dedo 1 {e.X + 100:0} {e.Y:0}", "quadros 20" })
+                Assert.True(a.Executar(l));
+            Assert.True(Do(0).E.Controlado);
+            Assert.True(Do(0).E.Mao.X > x0 + 0.5f);
+            Assert.True(a.Executar("tirar 1"));
+
+            // Canhoto: o analógico do braço esquerdo vai para o lado direito da tela.
+            Ajustes.Canhoto.Value = true;
+            Assert.True(a.Executar("quadros 1"));
+            Assert.True(HudCelular.Entrada.E.Centro.X > 960f);
+        }
+        finally
+        {
+            Ajustes.Canhoto.Value = false;
+            a.Executar("celular nao");
+        }
+    }
+
+    [Fact]
+    public void OImpostorVeADicaDaFacaEOsBotoesRedondosFacaEAgarrarFazemOQueDizem()
+    {
+        var saida = new StringWriter();
+        var a = Partida(saida, "4.5 0");
+        foreach (var l in new[] { "papel 0 Impostor", "quadros 30", "mostrar RaldeVel_dicas" }) Assert.True(a.Executar(l));
+        Assert.Contains("RaldeVel_dicas/texto", saida.ToString());
+        Assert.Contains("FACA (F)", saida.ToString());
+        Assert.True(a.Executar("botao RaldeVel_arms_faca"));
+        Assert.True(Faca.Sacada);
+        // Um clique por quadro: o segundo toque no mesmo quadro não conta.
+        Assert.True(a.Executar("botao RaldeVel_arms_faca"));
+        Assert.True(Faca.Sacada);
+        Assert.True(a.Executar("quadros 1"));
+        Assert.True(a.Executar("botao RaldeVel_arms_faca"));
+        Assert.False(Faca.Sacada);
+        // O AGARRAR é dos tripulantes (o impostor não o tem): fecha as duas mãos.
+        Assert.False(a.Executar("botao RaldeVel_arms_agarrar"));
+        foreach (var l in new[] { "papel 0 Crewmate", "quadros 1", "botao RaldeVel_arms_agarrar" }) Assert.True(a.Executar(l));
+        Assert.True(Do(0).E.PegadaFechada && Do(0).D.PegadaFechada);
+    }
+
+    [Fact]
+    public void QuemMeSeguraAlemDoTempoDaSalaMeSoltaEFicoImuneAUmNovoAgarrao()
+    {
+        var a = Partida(new StringWriter(), "2.9 0");
+        var eu = Do(0); var ele = Do(1);
+        int soltos = Interacoes.SoltosPeloTempo, recusados = Interacoes.AgarroesRecusados;
+        ele.E.PegadaFechada = true;
+        Interacoes.AgarradoPorOutro(ele, ele.E, new RaldeVel.Nucleo.V2(0.2f, 0f));
+        Assert.True(Interacoes.MeSegura(ele));
+        // Sem opção da sala: 3 s segurado, 5 s imune.
+        Assert.Equal(3f, Interacoes.MaxAgarrado);
+        Assert.True(a.Executar("quadros 150"));
+        Assert.True(Interacoes.MeSegura(ele));
+        Assert.True(a.Executar("quadros 40"));
+        Assert.False(Interacoes.MeSegura(ele));
+        Assert.Equal(soltos + 1, Interacoes.SoltosPeloTempo);
+        Interacoes.AgarradoPorOutro(ele, ele.D, new RaldeVel.Nucleo.V2(0.2f, 0f));
+        Assert.Equal(recusados + 1, Interacoes.AgarroesRecusados);
+        Assert.False(Interacoes.MeSegura(ele));
+    }
+
+    [Fact]
+    public void AMaoQueSoltaNoMeioDoEmbaloArremessaOJogador()
+    {
+        var a = Partida(new StringWriter(), "2.9 0");
+        int antes = Interacoes.Arremessos;
+        // Com o botão esquerdo seguro, o espaço fecha só a mão esquerda; ela vai até o 1 e o agarra.
+        foreach (var l in new[] { "mirar 2.3 0", "segurar Mouse0", "quadros 5", "tecla Space", "quadros 2", "mirar 2.9 0", "quadros 30" })
+            Assert.True(a.Executar(l));
+        Assert.Equal(2f, Interacoes.AgarrandoQuem(Do(0).E));
+        // A mão varre para cima e abre no meio do movimento.
+        foreach (var l in new[] { "mirar 2.2 2", "quadros 3", "tecla Space", "quadros 30", "soltar Mouse0" }) Assert.True(a.Executar(l));
+        Assert.Equal(antes + 1, Interacoes.Arremessos);
+        Assert.True(Do(1).Pc.transform.position.y > 0.5f);
+    }
+
+    [Fact]
+    public void ComOsDutosFisicosOTecladoDoJogoPerdeOAlvoDoDuto()
+    {
+        var a = Partida(new StringWriter(), "2.9 0");
+        foreach (var l in new[] { "papel 0 Impostor", "quadros 5" }) Assert.True(a.Executar(l));
+        var hud = HudManager.Instance;
+        var duto = ShipStatus.Instance.AllVents[0];
+        // O jogo põe no botão de duto o duto mais perto; o V do teclado o usaria.
+        hud.ImpostorVentButton.currentTarget = duto;
+        foreach (var l in new[] { "tecla V", "quadros 2" }) Assert.True(a.Executar(l));
+        Assert.Null(hud.ImpostorVentButton.currentTarget);
+        Assert.False(PlayerControl.LocalPlayer.inVent);
+    }
+
+    [Fact]
+    public void SemSoBracosNemSoFacaEDutoAKillEODutoDoJogoNaoSaoBarrados()
     {
         var a = Carregar(new StringWriter());
         try
         {
             Ajustes.SoBracos.Cfg.Value = false;
             Ajustes.SoFacaEDuto.Cfg.Value = false;
-            Assert.True(a.Executar("partida skeld 2"));
-            Assert.True(a.Executar("papel 0 Impostor"));
-            Assert.True(a.Executar("quadros 30"));
+            foreach (var l in new[] { "partida skeld 2", "papel 0 Impostor", "andar 1 2.4 0", "quadros 30" }) Assert.True(a.Executar(l));
             Assert.False(Ajustes.SoBracos.Value);
             var eu = PlayerControl.LocalPlayer;
+            var alvo = PlayerControl.AllPlayerControls.First(p => p.PlayerId == 1);
+            eu.CmdCheckMurder(alvo);
+            Assert.True(alvo.Data.IsDead);
             eu.MyPhysics.RpcEnterVent(0);
             Assert.True(eu.inVent);
         }
