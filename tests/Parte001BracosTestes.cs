@@ -64,12 +64,16 @@ public class Parte001BracosTestes
     [Fact]
     public void AMaoAbertaQueChegaRapidoDaUmTapaQueEmpurraOOutro()
     {
-        var a = Partida(new StringWriter(), "2.6 0");
+        var saida = new StringWriter();
+        var a = Partida(saida, "2.6 0");
         int antes = Interacoes.Tapas;
         float x0 = Do(1).Pc.transform.position.x;
-        foreach (var l in new[] { "mirar 2.6 0", "segurar Mouse0", "quadros 30", "soltar Mouse0" }) Assert.True(a.Executar(l));
+        foreach (var l in new[] { "mirar 2.6 0", "segurar Mouse0", "quadros 8", "mostrar RaldeVel_efeitos/", "quadros 22", "soltar Mouse0" })
+            Assert.True(a.Executar(l));
         Assert.True(Interacoes.Tapas > antes);
         Assert.True(Do(1).Pc.transform.position.x > x0 + 0.5f);
+        // As faíscas do impacto.
+        Assert.Contains("RaldeVel_efeitos/RaldeVel_efeito  pos=(2.", saida.ToString());
     }
 
     [Fact]
@@ -247,6 +251,29 @@ public class Parte001BracosTestes
         foreach (var l in new[] { "tecla V", "quadros 2" }) Assert.True(a.Executar(l));
         Assert.Null(hud.ImpostorVentButton.currentTarget);
         Assert.False(PlayerControl.LocalPlayer.inVent);
+    }
+
+    [Fact]
+    public void OMortoGuardaOsBracosNoCorpo()
+    {
+        var saida = new StringWriter();
+        var a = Partida(saida, "2.9 0");
+        foreach (var l in new[] { "papel 0 Impostor", "matar 0 2", "quadros 10", "mostrar RaldeVel_" }) Assert.True(a.Executar(l));
+        var cena = saida.ToString();
+        Assert.DoesNotContain("RaldeVel_E_2  ", cena);
+        Assert.Contains("RaldeVel_mortoE_2  ", cena);
+        Assert.Contains("RaldeVel_mortoD_2  ", cena);
+    }
+
+    [Fact]
+    public void AFacaSacadaMataQuemElaEncosta()
+    {
+        var a = Partida(new StringWriter(), "2.6 0");
+        int antes = Faca.Kills;
+        foreach (var l in new[] { "papel 0 Impostor", "quadros 5", "botao RaldeVel_arms_faca", "quadros 30" }) Assert.True(a.Executar(l));
+        Assert.True(PlayerControl.AllPlayerControls.First(p => p.PlayerId == 1).Data.IsDead);
+        Assert.Equal(antes + 1, Faca.Kills);
+        Assert.False(PlayerControl.AllPlayerControls.First(p => p.PlayerId == 2).Data.IsDead);
     }
 
     [Fact]
