@@ -217,7 +217,8 @@ namespace UnityEngine
                 if (t > 0) for (int i = 0; i < 20; i++) { float m = (lo + hi) / 2; if (Distancia(c, origem + dir * m) <= raio) hi = m; else lo = m; }
                 else hi = 0;
                 var centro = origem + dir * hi;
-                var normal = Normal(c, centro);
+                // A normal sai de um ponto um pouco antes do contato (no contato a distância não tem direção).
+                var normal = Normal(c, origem + dir * Math.Max(0f, hi - 0.01f));
                 hits.Add(new RaycastHit2D { collider = c, distance = hi, fraction = max > 0 ? hi / max : 0, point = centro - normal * raio, normal = normal, centroid = centro });
             }
             return hits.OrderBy(h => h.distance).ToList();
