@@ -33,6 +33,7 @@ public class Parte002VistaTestes : IDisposable
         }
         _a = new Anfitriao.Anfitriao(_saida);
         _a.Carregar(pasta);
+        E("cena menu"); // o jogo abre no menu, não no saguão online que outro teste deixou
     }
 
     /// <summary>O pulso do plug-in vive entre as cenas; teclas, dedos e a plataforma são da cena global.</summary>

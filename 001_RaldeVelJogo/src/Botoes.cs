@@ -96,7 +96,7 @@ internal static class Botoes
         // The knife icon is cached, so assigning it on every call only redraws it the first time.
         _faca.Go.GetComponentInChildren<SpriteRenderer>(true).sprite = IconeFaca();
         // The size is tied to _ppu, which Criar sets from the width of the kill button's sprite.
-        _faca.G.gameObject.transform.localScale = new Vector3(1.35f, 1.35f, 1f) * _ppu;
+        _faca.G.gameObject.transform.localScale = new Vector3(1.35f, 1.35f, 1f);
         // A faca não é arremessada: ela fica "cheia" quando a recarga da kill (a mesma do MATAR) acabou.
         var cheia = PlayerControl.LocalPlayer == null || PlayerControl.LocalPlayer.killTimer <= 0f;
         // With no local player, both role checks come out false.
@@ -110,7 +110,7 @@ internal static class Botoes
         // when closed.
         var acesa = AgarrarAlvo.Atual.T != AgarrarAlvo.Tipo.Nada;
         _agarrar.G.sprite = IconeMao(fechada, acesa);
-        _agarrar.G.gameObject.transform.localScale = new Vector3(1.05f, 1.05f, 1f) * _ppu;
+        _agarrar.G.gameObject.transform.localScale = new Vector3(1.05f, 1.05f, 1f);
         // a faca fica sobre o matar; a mão, num lugar livre perto do que cada papel usa
         _faca.Go.transform.position = hud.KillButton.transform.position;
         // Without the mobile HUD, or with the left-handed setting on, the anchor depends on vent
