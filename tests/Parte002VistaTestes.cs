@@ -36,10 +36,15 @@ public class Parte002VistaTestes : IDisposable
         E("cena menu"); // o jogo abre no menu, não no saguão online que outro teste deixou
     }
 
-    /// <summary>O pulso do plug-in vive entre as cenas; teclas, dedos e a plataforma são da cena global.</summary>
+    /// <summary>
+    /// O pulso do plug-in vive entre as cenas; teclas, dedos e a plataforma são da cena global. A escolha
+    /// do F5 fica no processo: volta a ser lida do .cfg, como num jogo aberto de novo.
+    /// </summary>
     static void Sair()
     {
         foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")!
+            .GetField("_ligadoIni", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
         foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
         Motor.Entrada.Toques.Clear();
         UnityEngine.Application.platform = UnityEngine.RuntimePlatform.WindowsPlayer;

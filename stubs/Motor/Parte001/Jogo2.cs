@@ -21,8 +21,7 @@ public partial class PlayerAnimations : MonoBehaviour
     public PlayerAnimations() { }
     public PlayerAnimations(IntPtr p) : base(p) { }
     public PowerTools.SpriteAnim Animator => GetComponent<PowerTools.SpriteAnim>() ?? gameObject.AddComponent<PowerTools.SpriteAnim>();
-    public bool EntrandoNoDuto;
-    public bool IsPlayingEnterVentAnimation() => EntrandoNoDuto;
+    public bool IsPlayingEnterVentAnimation() => Animator != null && Animator.Playing && Animator.Clip != null && Animator.Clip == group.EnterVentAnim;
 }
 
 public partial class VirtualJoystick : MonoBehaviour
