@@ -38,13 +38,15 @@ public class Parte002VistaTestes : IDisposable
 
     /// <summary>
     /// O pulso do plug-in vive entre as cenas; teclas, dedos e a plataforma são da cena global. A escolha
-    /// do F5 fica no processo: volta a ser lida do .cfg, como num jogo aberto de novo.
+    /// do F5 e o rumo da vista ficam no processo: a escolha volta a ser lida do .cfg e a vista a olhar
+    /// para a frente, como num jogo aberto de novo.
     /// </summary>
     static void Sair()
     {
         foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")!
-            .GetField("_ligadoIni", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
+        var pp = typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")!;
+        pp.GetField("_ligadoIni", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
+        pp.GetField("Yaw")!.SetValue(null, 0f);
         foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
         Motor.Entrada.Toques.Clear();
         UnityEngine.Application.platform = UnityEngine.RuntimePlatform.WindowsPlayer;
