@@ -33,12 +33,20 @@ public class Parte002VistaTestes : IDisposable
         }
         _a = new Anfitriao.Anfitriao(_saida);
         _a.Carregar(pasta);
+        E("cena menu"); // o jogo abre no menu, não no saguão online que outro teste deixou
     }
 
-    /// <summary>O pulso do plug-in vive entre as cenas; teclas, dedos e a plataforma são da cena global.</summary>
+    /// <summary>
+    /// O pulso do plug-in vive entre as cenas; teclas, dedos e a plataforma são da cena global. A escolha
+    /// do F5 e o rumo da vista ficam no processo: a escolha volta a ser lida do .cfg e a vista a olhar
+    /// para a frente, como num jogo aberto de novo.
+    /// </summary>
     static void Sair()
     {
         foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        var pp = typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")!;
+        pp.GetField("_ligadoIni", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
+        pp.GetField("Yaw")!.SetValue(null, 0f);
         foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
         Motor.Entrada.Toques.Clear();
         UnityEngine.Application.platform = UnityEngine.RuntimePlatform.WindowsPlayer;
