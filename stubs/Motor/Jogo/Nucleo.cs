@@ -40,7 +40,8 @@ public partial class DestroyableSingleton<T> : MonoBehaviour where T : MonoBehav
 {
     public DestroyableSingleton() { }
     public DestroyableSingleton(IntPtr p) : base(p) { }
-    public static T Instance => UnityEngine.Object.FindObjectOfType<T>();
+    // Como no jogo, a instância vale também desligada (o pop-up de aviso fica desligado até abrir).
+    public static T Instance => UnityEngine.Object.FindObjectOfType<T>() ?? UnityEngine.Resources.FindObjectsOfTypeAll<T>().FirstOrDefault();
     public static bool InstanceExists => Instance != null;
 }
 
