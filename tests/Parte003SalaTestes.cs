@@ -47,10 +47,13 @@ public class Parte003SalaTestes : IClassFixture<ServidorNa443>
     }
 
     // Do começo do programa até a chave ligada pelo jogo, hospedando um saguão da região do servidor.
-    // Cada teste no seu saguão: o servidor segura um segundo pedido de ligar no mesmo saguão por 10 s.
+    // Cada teste no seu saguão (o servidor segura um segundo pedido de ligar no mesmo saguão por 10 s) e
+    // com uma conta nova do jogo: as opções começam do padrão do servidor.
     static void Ligar(Anfitriao.Anfitriao a, string codigo)
     {
-        foreach (var l in new[] { "cena menu", "quadros 90", "regiao BelreRen BR", "sala 4 " + codigo, "esperar 8" })
+        Assert.True(a.Executar("cena menu"));
+        EOSManager.Instance.ProductUserId = "teste-" + codigo.ToLowerInvariant();
+        foreach (var l in new[] { "quadros 90", "regiao BelreRen BR", "sala 4 " + codigo, "esperar 8" })
             Assert.True(a.Executar(l), l);
         Assert.True(SalaApi.TemChave);
     }
@@ -136,6 +139,50 @@ public class Parte003SalaTestes : IClassFixture<ServidorNa443>
             Assert.Contains(linhas, l => l.Contains("[fp] sala do BELREREN BR: fp=on"));
         }
         finally { BepInEx.Logging.ManualLogSource.Linha -= ouvir; SalaApi.TrocarChave(null); }
+    }
+
+    [Fact]
+    public async Task PresetMostraAPreviaComOAvisoDeExpulsaoEAplicaDepoisDeConfirmar()
+    {
+        var saida = new StringWriter();
+        var a = Carregar(saida);
+        try
+        {
+            Ligar(a, "PLMOKN");
+            AbrirAba(a);
+            Assert.True(a.Executar($"clicar {Linha("Preset")}/PlusButton"));
+            Assert.True(a.Executar("esperar 1"));
+            var janela = Motor.Laco.Objetos().Single(g => g.name == "BelreRenBrPresetPopup" && g.activeInHierarchy);
+            var texto = janela.transform.Find("Text_TMP").GetComponent<TMPro.TextMeshPro>().text;
+            Assert.Contains("BRAÇOS", texto);
+            Assert.Contains("3 pessoas serão expulsas", texto);
+            Assert.Equal("classico", (await SalaNoServidor()).GetProperty("preset").GetString());
+            Assert.True(a.Executar("clicar BelreRenBrPresetPopup/OkayButton"));
+            Assert.True(a.Executar("esperar 2"));
+            Assert.True(a.Executar("mostrar Notifier"));
+            Assert.Contains("Preset Braços aplicado.", saida.ToString());
+            Assert.Equal("bracos", (await SalaNoServidor()).GetProperty("preset").GetString());
+        }
+        finally { SalaApi.TrocarChave(null); }
+    }
+
+    [Fact]
+    public void PainelDeVerMostraOsValoresEONomeDoPreset()
+    {
+        var a = Carregar(new StringWriter());
+        try
+        {
+            Ligar(a, "IJNUHB");
+            foreach (var l in new[] { "abrir ver", "quadros 2", "clicar LobbyViewSettingsPane/BelreRenBrAbaVer", "esperar 1" })
+                Assert.True(a.Executar(l), l);
+            var celulas = Motor.Laco.Objetos().Where(g => g.activeInHierarchy && g.name.StartsWith("BelreRenBrLinha"))
+                .Select(g => g.GetComponent<ViewSettingsInfoPanel>()).Where(c => c != null)
+                .ToDictionary(c => c.titleText.text, c => c.settingText.text);
+            Assert.Equal("Clássico", celulas["Preset"]);
+            Assert.Equal("Não", celulas["Fantasma atravessa paredes"]);
+            Assert.Equal("30", celulas["Conserto"]);
+        }
+        finally { SalaApi.TrocarChave(null); }
     }
 
     [Fact]
