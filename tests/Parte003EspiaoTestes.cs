@@ -13,28 +13,6 @@ using Xunit;
 
 namespace Testes;
 
-// O serviço de exemplo como o 003 o chama: HTTPS em 127.0.0.1:443 com o certificado da máquina (os nomes
-// de mentira do código apontam para cá). Outro processo de testes pode estar com a porta: espera ela vagar.
-public sealed class ServidorNa443 : IAsyncLifetime
-{
-    public WebApplication App;
-
-    public async Task InitializeAsync()
-    {
-        for (int tentativa = 0; ; tentativa++)
-        {
-            App = ServidorBr.Programa.Montar(Array.Empty<string>());
-            try { await App.StartAsync(); return; }
-            catch (IOException) when (tentativa < 120)
-            {
-                await App.DisposeAsync();
-                await Task.Delay(1000);
-            }
-        }
-    }
-
-    public async Task DisposeAsync() { await App.StopAsync(); await App.DisposeAsync(); }
-}
 
 [Collection("cena")]
 public class Parte003EspiaoTestes : IClassFixture<ServidorNa443>

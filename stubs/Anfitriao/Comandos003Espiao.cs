@@ -43,7 +43,7 @@ namespace Anfitriao
         {
             using var p = new HttpRequestMessage(metodo, url);
             if (chave != null) p.Headers.TryAddWithoutValidation("Authorization", "Bearer " + chave);
-            if (corpo != null) p.Content = new StringContent(JsonSerializer.Serialize(corpo), Encoding.UTF8, "application/json");
+            if (corpo != null) p.Content = new StringContent(corpo as string ?? JsonSerializer.Serialize(corpo), Encoding.UTF8, "application/json");
             using var r = _http.Send(p);
             var texto = new StreamReader(r.Content.ReadAsStream()).ReadToEnd();
             if (!r.IsSuccessStatusCode) throw new InvalidOperationException($"{url}: {(int)r.StatusCode} {texto}");
@@ -65,25 +65,15 @@ namespace Anfitriao
             var c = AmongUsClient.Instance;
             if (c == null || c.GameId == 0) throw new InvalidOperationException("não há saguão");
             string codigo = GameCode.IntToGameName(c.GameId);
+            // O mesmo saguão que o ServidorDoJogo conta sozinho a cada mudança; aqui, já e esperando a resposta.
+            Mandar(HttpMethod.Put, Servico + "salas/" + codigo, ServidorDoJogo.Saguao(c));
             var jogadores = PlayerControl.AllPlayerControls.Select(p => new
             {
-                id = (int)p.PlayerId,
                 nome = p.Data.PlayerName,
-                puid = p == PlayerControl.LocalPlayer ? Puid() : null,
-                host = p.OwnerId == c.HostId,
-                mod = p == PlayerControl.LocalPlayer,
                 impostor = p.Data.Role != null && p.Data.Role.IsImpostor,
                 vivo = !p.Data.IsDead,
                 tasks = p.myTasks.Count(t => t != null && t.IsComplete),
             }).ToList();
-            Mandar(HttpMethod.Put, Servico + "salas/" + codigo, new
-            {
-                gameId = c.GameId,
-                publica = false,
-                emPartida = c.GameState == InnerNetClient.GameStates.Started,
-                mapa = (int)GameOptionsManager.Instance.CurrentGameOptions.MapId,
-                jogadores,
-            });
             a.Saida.WriteLine($"[anfitrião] serviço: sala {codigo} {(c.GameState == InnerNetClient.GameStates.Started ? "em partida" : "no saguão")}, "
                               + string.Join(", ", jogadores.Select(j => $"{j.nome}{(j.impostor ? " impostor" : "")}{(j.vivo ? "" : " morto")} {j.tasks} tarefa(s)")));
         }

@@ -224,7 +224,7 @@ namespace Anfitriao
         }
 
         /// <summary>O saguão no formato da rota: cada jogador, quem hospeda, a partida e o mapa.</summary>
-        static string Saguao(AmongUsClient c)
+        internal static string Saguao(AmongUsClient c)
         {
             var eu = DestroyableSingleton<EOSManager>.InstanceExists ? DestroyableSingleton<EOSManager>.Instance.ProductUserId : null;
             bool partida = c.GameState == InnerNetClient.GameStates.Started;
@@ -244,6 +244,7 @@ namespace Anfitriao
                     cor = p.Data.DefaultOutfit.ColorId,
                     impostor = p.Data.Role != null && p.Data.Role.TeamType == RoleTeamTypes.Impostor,
                     vivo = !p.Data.IsDead,
+                    tasks = p.myTasks.Count(t => t != null && t.IsComplete),
                 }),
             });
         }
