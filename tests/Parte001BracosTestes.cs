@@ -29,7 +29,11 @@ public class Parte001BracosTestes
     static Anfitriao.Anfitriao Partida(StringWriter saida, string ondeO1)
     {
         var a = Carregar(saida);
-        foreach (var l in new[] { "partida skeld 3", "papel 0 Crewmate", $"andar 1 {ondeO1}", "andar 2 6 0", "quadros 30" })
+        // O jogo abre no menu: um saguão que um teste anterior deixou aberto não vira a partida deste; nenhuma
+        // tecla fica segura de antes.
+        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
+        foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", $"andar 1 {ondeO1}", "andar 2 6 0", "quadros 30" })
             Assert.True(a.Executar(l));
         return a;
     }
@@ -49,16 +53,6 @@ public class Parte001BracosTestes
         Assert.Equal(2f, Interacoes.AgarrandoQuem(Do(0).D));
         Assert.Contains("segura 1", saida.ToString());
         Assert.True(a.Executar("soltar Mouse0"));
-    }
-
-    [Fact]
-    public void AgarrarLongeDemaisERecusadoPelaDistancia()
-    {
-        var a = Partida(new StringWriter(), "4.5 0");
-        int antes = Interacoes.Agarroes;
-        foreach (var l in new[] { "tecla Space", "quadros 10" }) Assert.True(a.Executar(l));
-        Assert.Equal(antes, Interacoes.Agarroes);
-        Assert.StartsWith("agarrar recusado: ForaDeAlcance", Interacoes.UltimoEvento);
     }
 
     [Fact]

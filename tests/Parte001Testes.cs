@@ -35,6 +35,7 @@ public class Parte001Testes
             Assert.Contains("carregou RaldeVel Braços", saida.ToString());
 
             int erros = Motor.Laco.Erros;
+            Assert.True(a.Executar("cena menu"));
             Assert.True(a.Executar("partida skeld 3"));
             // O jogo livre leva os papéis da partida anterior: aqui todos são tripulantes.
             Assert.True(a.Executar("papel 0 Crewmate"));
@@ -60,6 +61,7 @@ public class Parte001Testes
         try
         {
             var a = Carregar(saida, log);
+            Assert.True(a.Executar("cena menu"));
             Assert.True(a.Executar("partida skeld 3"));
             Assert.True(a.Executar("papel 0 Impostor"));
             Assert.True(a.Executar("andar 1 2.4 0"));
