@@ -30,8 +30,5 @@ namespace Il2CppInterop.Runtime.Injection
         static readonly HashSet<Type> _registrados = new();
 
         public static void RegisterTypeInIl2Cpp<T>() where T : class => _registrados.Add(typeof(T));
-
-        /// <summary>O tipo foi registrado antes de ir para um GameObject?</summary>
-        public static bool Registrado(Type t) => _registrados.Contains(t);
     }
 }

@@ -120,7 +120,6 @@ namespace UnityEngine
 
         public static void IgnoreCollision(Collider2D a, Collider2D b, bool ignorar = true)
         { if (ignorar) _ignorados.Add((a, b)); else { _ignorados.Remove((a, b)); _ignorados.Remove((b, a)); } }
-        public static bool GetIgnoreCollision(Collider2D a, Collider2D b) => _ignorados.Contains((a, b)) || _ignorados.Contains((b, a));
         public static int GetLayerCollisionMask(int camada) => -1;
 
         public static RaycastHit2D Raycast(Vector2 origem, Vector2 dir, float dist = float.PositiveInfinity, int mascara = DefaultRaycastLayers)
