@@ -98,7 +98,7 @@ public class Parte003RegrasTestes : IClassFixture<ServidorNa443>
     }
 
     [Fact]
-    public async Task OsNumerosParamNosLimitesEAsEscolhasDaoAVolta()
+    public async Task OsNumerosParamNosLimitesAsEscolhasDaoAVoltaEOsValoresSaemPublicados()
     {
         var a = Carregar(new StringWriter());
         try
@@ -121,8 +121,21 @@ public class Parte003RegrasTestes : IClassFixture<ServidorNa443>
             var valores = (await Valores()).GetProperty("valores");
             Assert.Equal(4.0, valores.GetProperty("bracos_forca").GetDouble());
             Assert.Equal("nunca", valores.GetProperty("bracos_conserto").GetString());
+            // Publicado para o 001 e o 002 depois da releitura: número na cultura invariante, escolha como
+            // veio, liga como on/off; fp_pre segue a cricrilive.
+            Rodar(a, "esperar 1");
+            Assert.Equal("4", OpcoesDaSalaPublicas.Valor("bracos_forca"));
+            Assert.Equal("nunca", OpcoesDaSalaPublicas.Valor("bracos_conserto"));
+            Assert.Equal("off", OpcoesDaSalaPublicas.Valor("cricrilive"));
+            Assert.Equal("off", OpcoesDaSalaPublicas.Valor("fp_pre"));
+            // Na partida o que foi lido no saguão não vale até uma leitura na própria partida.
+            Rodar(a, "partida skeld", "quadros 1");
+            Assert.False(OpcoesDaSalaPublicas.TemSala);
+            Rodar(a, "esperar 2");
+            Assert.True(OpcoesDaSalaPublicas.TemSala);
+            Assert.Equal("4", OpcoesDaSalaPublicas.Valor("bracos_forca"));
         }
-        finally { SalaApi.TrocarChave(null); }
+        finally { SalaApi.TrocarChave(null); OpcoesDaSalaPublicas.Esquecer(); }
     }
 
     [Fact]
