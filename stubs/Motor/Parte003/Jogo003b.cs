@@ -419,7 +419,7 @@ public partial class FriendsListUI : MonoBehaviour
     public TextBoxTMP AddFriendArea;
     public OnlineFriendBar OnlineFriendBar;
     public float YStart = 1.5f, YOffset = 0.6f;
-    public bool IsOpen => gameObject.activeSelf;
+    public bool IsOpen => transform.Find("Menu") is Transform m ? m.gameObject.activeSelf : gameObject.activeSelf;
     /// <summary>Mostra a aba pedida e esconde as outras.</summary>
     public void OpenTab(int aba)
     {
