@@ -44,6 +44,9 @@ namespace Anfitriao
             t.transform.SetParent(pai, false);
             t.transform.localPosition = new Vector3(0f, y, 0f);
             t.text = texto;
+            // Como no jogo: o texto vem com a malha que o desenha e o material da fonte.
+            t.gameObject.AddComponent<MeshRenderer>();
+            t.fontSharedMaterial = new Material(Shader.Find("TextMeshPro/Distance Field"));
             return t;
         }
 
@@ -54,6 +57,7 @@ namespace Anfitriao
             s.sprite = Mundo.SpriteEmBranco((int)(largura * 100), (int)(altura * 100));
             s.drawMode = SpriteDrawMode.Sliced;
             s.size = new Vector2(largura, altura);
+            s.sharedMaterial = new Material(Shader.Find("Sprites/Default"));
             return s;
         }
 
