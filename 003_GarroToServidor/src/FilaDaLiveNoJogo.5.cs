@@ -635,8 +635,8 @@ sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             return 0L;
         }
         // Whole seconds left, truncated, never below zero; 12 500 ms gives 12. Without a deadline
-        // it is 0.
-        return Math.Max(0L, (prazo.Value - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) / 1000L);
+        // it is 0. The deadline is on the server's clock.
+        return Math.Max(0L, (prazo.Value - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - FilaApi.DiferencaDoServidorMs) / 1000L);
     }
 
     private static void BarraDoPrazo(Transform r, Vector3 centro, float largura, FilaApi.Vez v)

@@ -384,6 +384,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         _proxLista = 0f;
         _proxDono = 0f;
         NaveAbrir();
+        // Sem a nave (ela não abre aqui), a fila aparece na janela.
+        _janelaAberta = !NaveAberta;
     }
     private void DepoisDaAcao(FilaApi.Resposta r)
     {

@@ -39,6 +39,8 @@ namespace Anfitriao
                 if (host.cosmetics != null && host.cosmetics.nameText != null) host.cosmetics.nameText.text = nick;
                 Mundo.Cliente().HostId = host.OwnerId;
             };
+            // No menu o cliente não procura sala nenhuma (entrar por código o deixa no modo de cliente).
+            Mundo.MontouMenu += () => Mundo.Cliente().mode = MatchMakerModes.None;
         }
 
         static string[] Args(string a) => a.Split(' ', StringSplitOptions.RemoveEmptyEntries);

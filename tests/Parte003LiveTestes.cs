@@ -1,0 +1,111 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using GarroTo.Servidor;
+using Xunit;
+
+namespace Testes;
+
+// A fila da live do 003 contra o serviço de exemplo na 443: o cartão e o painel do menu, a entrada
+// sozinha quando a fila chama, o saguão da live, as ferramentas do dono, a nave, os perdidos e o exílio.
+[Collection("cena")]
+public class Parte003LiveTestes : IClassFixture<ServidorNa443>
+{
+    public Parte003LiveTestes(ServidorNa443 _) { }
+
+    static readonly HttpClient Http = new();
+
+    /// <summary>
+    /// Do começo do programa: a conta deste PC no serviço (com a Twitch ligada, ou criador ao vivo), a
+    /// chave guardada antes de carregar, e o menu com o id Epic da conta.
+    /// </summary>
+    static Anfitriao.Anfitriao Carregar(StringWriter saida, string extra = "\"canal\":\"voce\"")
+    {
+        var pasta = Path.Combine(Path.GetTempPath(), "parte003-live-" + Guid.NewGuid().ToString("N"), "BepInEx");
+        BepInEx.Paths.BepInExRootPath = pasta;
+        string puid = "l-" + Guid.NewGuid().ToString("N");
+        using (var r = Http.PostAsync("https://servidor.example/api/anfitriao/contas",
+                   new StringContent("{\"nick\":\"Voce\",\"puid\":\"" + puid + "\"," + extra + "}", Encoding.UTF8, "application/json")).Result)
+            Assert.True(PcCofre.Salvar(JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.GetProperty("chave").GetString()));
+        var a = new Anfitriao.Anfitriao(saida);
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        a.Carregar(pasta);
+        Assert.True(SalaApi.TemChave);
+        FilaApi.DiferencaDoServidorMs = 0;
+        Rodar(a, "cena menu");
+        EOSManager.Instance.ProductUserId = puid;
+        return a;
+    }
+
+    /// <summary>O criador do teste encerra a fila (a live some da lista dos outros testes) e a chave sai.</summary>
+    static void Fim()
+    {
+        new Anfitriao.Anfitriao(new StringWriter()).Executar("fila-br encerrar");
+        SalaApi.TrocarChave(null);
+    }
+
+    static void Rodar(Anfitriao.Anfitriao a, params string[] linhas)
+    {
+        foreach (var l in linhas) Assert.True(a.Executar(l), l);
+    }
+
+    static UnityEngine.GameObject Ativo(string caminho) => Motor.Laco.Objetos()
+        .LastOrDefault(g => g.activeInHierarchy && Motor.Laco.Caminho(g).EndsWith(caminho, StringComparison.Ordinal));
+
+    static string[] Textos(string sob) => Motor.Laco.Objetos()
+        .Where(g => g.activeInHierarchy && Motor.Laco.Caminho(g).Contains(sob, StringComparison.Ordinal))
+        .Select(g => g.GetComponent<TMPro.TextMeshPro>()).Where(t => t != null).Select(t => t.text).ToArray();
+
+    [Fact]
+    public void NoMenuOBotaoJogarNaLiveLevaOSeloEAbreOPainelDaLive()
+    {
+        try
+        {
+            var saida = new StringWriter();
+            var a = Carregar(saida);
+            Rodar(a, "live-br Cris", "fila-br 2", "esperar 2");
+            Assert.NotNull(Ativo("BelreRenFila_JogarNaLive/BelreRenFila_AoVivo"));
+            Rodar(a, "clicar BelreRenFila_JogarNaLive", "quadros 15");
+            var painel = Textos("BelreRenFila_PainelLive");
+            Assert.Contains("LIVE CRIS", painel);
+            Assert.Contains("ENTRAR NA FILA", painel);
+            Assert.Contains("VER LIVE", painel);
+            Assert.Contains("2 NA FILA AGORA · ENTRE E ESPERE A SUA VEZ", painel);
+
+            // A fila fecha antes do clique: o serviço recusa e o painel diz por quê.
+            Rodar(a, "fila-br fechar", "tocar ENTRAR NA FILA", "esperar 1");
+            Assert.Contains("A fila está fechada.", Textos("BelreRenFila_PainelLive"));
+        }
+        finally { Fim(); }
+    }
+
+    /// <summary>As linhas do log dos plug-ins enquanto o teste roda.</summary>
+    sealed class Log : IDisposable
+    {
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> Linhas = new();
+        public Log() => BepInEx.Logging.ManualLogSource.Linha += Linhas.Enqueue;
+        public void Dispose() => BepInEx.Logging.ManualLogSource.Linha -= Linhas.Enqueue;
+        public bool Tem(string trecho) => Linhas.Any(l => l.Contains(trecho, StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public void QuandoAFilaChamaOJogoTrocaDeRegiaoEEntraNaSalaDaLive()
+    {
+        using var log = new Log();
+        try
+        {
+            var a = Carregar(new StringWriter());
+            Rodar(a, "live-br Bia QLIVEA", "fila-br 1", "esperar 2", "clicar BelreRenFila_JogarNaLive", "quadros 15",
+                "tocar ENTRAR NA FILA", "esperar 3");
+            Assert.Equal("BelreRen BR", ServerManager.Instance.CurrentRegion.Name);
+            Assert.Equal(InnerNet.GameCode.GameNameToInt("QLIVEA"), AmongUsClient.Instance.GameId);
+            Assert.Equal(InnerNet.InnerNetClient.GameStates.Joined, AmongUsClient.Instance.GameState);
+            Assert.True(log.Tem("[fila] sua vez: entrando na sala da live"));
+            Assert.True(log.Tem("-> nasala"));
+        }
+        finally { Fim(); }
+    }
+}
