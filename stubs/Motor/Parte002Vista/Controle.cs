@@ -46,13 +46,13 @@ public partial class PlayerPhysics
         Vector2 de = transform.position, passo = vel * Time.fixedDeltaTime;
         float raio = pc.Collider != null ? pc.Collider.radius : 0.2234f;
         Vector2 ate = de + passo;
-        if (Bate(ate, raio)) ate = !Bate(de + new Vector2(passo.x, 0f), raio) ? de + new Vector2(passo.x, 0f)
-                                 : !Bate(de + new Vector2(0f, passo.y), raio) ? de + new Vector2(0f, passo.y) : de;
+        if (Bate(ate, raio, pc.Collider)) ate = !Bate(de + new Vector2(passo.x, 0f), raio, pc.Collider) ? de + new Vector2(passo.x, 0f)
+                                 : !Bate(de + new Vector2(0f, passo.y), raio, pc.Collider) ? de + new Vector2(0f, passo.y) : de;
         if (corpo != null) corpo.velocity = (ate - de) / Time.fixedDeltaTime;
         transform.position = new Vector3(ate.x, ate.y, ate.y / 1000f);
     }
 
-    static bool Bate(Vector2 p, float raio) => Physics2D.OverlapCircle(p, raio, Constants.ShipOnlyMask) != null;
+    static bool Bate(Vector2 p, float raio, Collider2D eu) => Physics2D.Encosta(p, raio, Constants.ShipOnlyMask, eu);
 }
 
 public partial class Console

@@ -207,13 +207,13 @@ namespace UnityEngine
                     for (t = passo; t <= max + passo * 0.5f; t += passo)
                     {
                         float tt = Math.Min(t, max);
-                        if (Distancia(c, origem + dir * tt) <= raio) { achou = true; t = tt; break; }
+                        if (Distancia(c, origem + dir * tt) <= raio || Cruza(c, origem + dir * antes, origem + dir * tt)) { achou = true; t = tt; break; }
                         antes = tt;
                         if (tt >= max) break;
                     }
                 if (!achou) continue;
                 float lo = antes, hi = t;
-                if (t > 0) for (int i = 0; i < 20; i++) { float m = (lo + hi) / 2; if (Distancia(c, origem + dir * m) <= raio) hi = m; else lo = m; }
+                if (t > 0) for (int i = 0; i < 20; i++) { float m = (lo + hi) / 2; if (Distancia(c, origem + dir * m) <= raio || Cruza(c, origem + dir * lo, origem + dir * m)) hi = m; else lo = m; }
                 else hi = 0;
                 var centro = origem + dir * hi;
                 // A normal sai de um ponto um pouco antes do contato (no contato a distância não tem direção).
@@ -222,6 +222,22 @@ namespace UnityEngine
             }
             return hits.OrderBy(h => h.distance).ToList();
         }
+
+        /// <summary>Se o passo de a até b atravessa uma linha do contorno (uma linha fina não tem distância menor que zero para a marcha achar).</summary>
+        static bool Cruza(Collider2D c, Vector2 a, Vector2 b)
+        {
+            var cont = c.Contorno();
+            int n = c.Solido ? cont.Count : cont.Count - 1;
+            for (int i = 0; i < n; i++)
+            {
+                Vector2 p = cont[i], q = cont[(i + 1) % cont.Count];
+                float d1 = Cruz(q - p, a - p), d2 = Cruz(q - p, b - p), d3 = Cruz(b - a, p - a), d4 = Cruz(b - a, q - a);
+                if (d1 * d2 < 0 && d3 * d4 < 0) return true;
+            }
+            return false;
+        }
+
+        static float Cruz(Vector2 u, Vector2 v) => u.x * v.y - u.y * v.x;
 
         static Vector2 Normal(Collider2D c, Vector2 p)
         {

@@ -1,0 +1,191 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Testes;
+
+/// <summary>
+/// 002, as mãos de garra pelo carregador do anfitrião de exemplo: o F6 e os tiros (parede, alça e corda),
+/// o corpo (a queda no buraco e a volta), a pista do jogo livre (alavanca, missões, barra, mapa e
+/// sabotagem), e as regras debaixo delas (a corda, os buracos que seguram no chão).
+/// </summary>
+[Collection("cena")]
+public class Parte002GarraTestes : IDisposable
+{
+    readonly StringWriter _saida = new();
+    readonly Anfitriao.Anfitriao _a;
+    readonly int _erros = Motor.Laco.Erros;
+    readonly System.Text.StringBuilder _log = new();
+
+    public Parte002GarraTestes()
+    {
+        Sair();
+        BepInEx.Logging.ManualLogSource.Linha += Anotar;
+        var pasta = Path.Combine(Path.GetTempPath(), "parte002garra-" + Guid.NewGuid().ToString("N"), "BepInEx");
+        _a = new Anfitriao.Anfitriao(_saida);
+        _a.Carregar(pasta);
+        E("cena menu");
+    }
+
+    static readonly Assembly Jt = typeof(JalveTro.Plugin).Assembly;
+    static Type T(string nome) => Jt.GetType("JalveTro." + nome)!;
+
+    /// <summary>
+    /// O pulso do plug-in, as teclas e a vista são da cena e do processo: saem como num jogo aberto de
+    /// novo (a escolha do F5 volta a ser lida do .cfg, a vista olha para a frente, o corpo no chão).
+    /// </summary>
+    static void Sair()
+    {
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        var pp = T("PrimeiraPessoa");
+        pp.GetField("_ligadoIni", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        pp.GetField("Yaw")!.SetValue(null, 0f);
+        pp.GetField("Pitch")!.SetValue(null, 0f);
+        T("Corpo").GetMethod("Soltar")!.Invoke(null, null);
+        T("Corpo").GetMethod("EsquecerFirme")!.Invoke(null, null);
+        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        UnityEngine.Application.platform = UnityEngine.RuntimePlatform.WindowsPlayer;
+    }
+
+    void Anotar(string linha) { lock (_log) _log.AppendLine(linha); }
+
+    /// <summary>O registro dos plug-ins (o que o carregador escreve na saída padrão).</summary>
+    string Registro { get { lock (_log) return _log.ToString(); } }
+
+    public void Dispose()
+    {
+        BepInEx.Logging.ManualLogSource.Linha -= Anotar;
+        Sair();
+        Assert.Equal(_erros, Motor.Laco.Erros);
+    }
+
+    void E(params string[] linhas) { foreach (var l in linhas) Assert.True(_a.Executar(l), l); }
+
+    /// <summary>A última linha do "mostrar" para o caminho exato (ou a do quadro, se ele não está ativo).</summary>
+    string Linha(string caminho)
+    {
+        E("mostrar " + caminho);
+        return _saida.ToString().Split('\n').Last(l => l.StartsWith(caminho + "  pos=") || l.StartsWith("-- quadro"));
+    }
+
+    static float[] Nums(string linha, string campo)
+    {
+        var m = Regex.Match(linha, Regex.Escape(campo) + @"=\(([^)]*)\)");
+        Assert.True(m.Success, $"{campo} em: {linha}");
+        return m.Groups[1].Value.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+    }
+
+    /// <summary>Jogo livre no Skeld em primeira pessoa, com as mãos de lançar ligadas pelo F6.</summary>
+    void Garras()
+    {
+        E("partida skeld 1", "quadros 30");
+        if (!Linha("JalveTro_Camera").Contains("[Camera ligada")) E("tecla F5", "quadros 30");
+        E("tecla F6", "quadros 30");
+        Assert.Contains("Maos de lancar LIGADAS", Registro);
+    }
+
+    /// <summary>Na beira do buraco das alças (o corredor de cima), olhando a alça do meio.</summary>
+    void NaBeiraDoBuraco() => E("andar 0 -10.9 1.31", "mexer -40.9091 9.0909", "quadros 5");
+
+    // ── um teste por tarefa ──
+
+    [Fact]
+    public void F6LigaAsGarrasUmTiroBateNaParedeEVoltaOutroPrendeNaAlcaEPuxaPelaCorda()
+    {
+        Garras();
+        // Olhando a parede de cima do Refeitório (y = 4): a mão voa, bate e volta ao punho.
+        E("segurar Mouse0", "quadros 12");
+        Assert.Contains("[fp] garra: E:superficie", Registro);
+        Assert.Contains("JalveTro_GarraMundo/MaoE  pos=", Linha("JalveTro_GarraMundo/MaoE"));
+        E("soltar Mouse0", "quadros 30");
+        Assert.Contains("-- quadro", Linha("JalveTro_GarraMundo/MaoE"));
+        Assert.Contains("GarraPunhoE/ponta/MaoE  pos=", Linha("JalveTro_GarraVista/GarraPunhoE/ponta/MaoE"));
+        // A alça sobre o buraco: a mão prende, a corda encurta e leva a jogadora para cima do buraco.
+        NaBeiraDoBuraco();
+        E("segurar Mouse0", "quadros 45");
+        Assert.Contains("[fp] garra: E:Alca:Meio", Registro);
+        Assert.Contains("GarraCaboE  pos=", Linha("JalveTro_GarraMundo/GarraCaboE"));
+        float x = Nums(Linha("Jogador Voce"), "pos")[0];
+        Assert.True(x < -11.3f, x.ToString(CultureInfo.InvariantCulture)); // sobre o buraco (de -13,6 a -11,2)
+        Assert.True(Nums(Linha("JalveTro_Camera"), "pos")[1] > -5000f + 0.52f + 0.1f); // pendurada, acima do chão
+        E("segurar Mouse0", "quadros 20", "soltar Mouse0", "quadros 60");
+    }
+
+    [Fact]
+    public void SoltarSobreOBuracoCaiEscureceEVoltaAoChaoFirme()
+    {
+        Garras();
+        NaBeiraDoBuraco();
+        E("segurar Mouse0", "quadros 20", "soltar Mouse0", "quadros 35");
+        Assert.Contains("GarraEscuro  pos=", Linha("JalveTro_GarraVista/GarraEscuro"));
+        E("quadros 25");
+        Assert.Contains("[fp] garra: caiu no buraco", Registro);
+        Assert.Contains("texto=\"Caiu no buraco! Voltou pro chao firme\"", Linha("Hud/JalveTro_Aviso"));
+        Assert.Equal(new[] { 2f, 0f }, Nums(Linha("Jogador Voce"), "pos")[..2]); // o último chão firme: onde começou
+    }
+
+    [Fact]
+    public void PistaDoJogoLivreAlavancaConcluiMissaoEnchendoABarraEOImpostorSabotaPeloMapa()
+    {
+        Garras();
+        Assert.Contains("JalveTro_Pista/GeradorPrincipal  pos=", Linha("JalveTro_Mundo/JalveTro_Pista/GeradorPrincipal"));
+        Assert.Contains("texto=\"ENERGIA DA NAVE (0/10)", Linha("Hud/TaskPanel/TaskText_TMP"));
+        // A alavanca do gerador, na Elétrica: a mão segura a puxada até a rede ligar.
+        E("andar 0 -9.87 -7", "mexer 81.8182 5.9", "quadros 5", "segurar Mouse0", "quadros 90", "soltar Mouse0", "quadros 10");
+        Assert.Contains("[fp] missão concluída: Elétrica: puxar a ALAVANCA do gerador", Registro);
+        Assert.Contains("texto=\"ENERGIA DA NAVE (1/10)", Linha("Hud/TaskPanel/TaskText_TMP"));
+        Assert.Contains("tiras=1/10", Linha("Hud/ProgressTracker"));
+        // O mapa mostra a pista; o impostor tem os botões de sabotagem e derruba a rede.
+        E("mapa", "quadros 2");
+        Assert.Contains("JalveTro_MapaMarca0  pos=", Linha("MapBehaviour/JalveTro_MapaPista/JalveTro_MapaMarca0"));
+        E("mapa", "papel 0 Impostor", "sabotagem", "quadros 2");
+        var botao = Nums(Linha("MapBehaviour/JalveTro_MapaPista/JalveTro_Sabotagem_rede"), "pos");
+        var tela = UnityEngine.Object.FindObjectsOfType<HudManager>().First().UICamera.WorldToScreenPoint(new UnityEngine.Vector3(botao[0], botao[1], 0f));
+        E(string.Create(CultureInfo.InvariantCulture, $"mouse {tela.x:0} {tela.y:0}"), "clique 0", "quadros 2", "sabotagem", "quadros 2");
+        Assert.Contains("[fp] mapa: sabotagem rede pelo mapa", Registro);
+        Assert.Contains("texto=\"ENERGIA DA NAVE (0/10)\\nSABOTAGEM: a rede caiu!", Linha("Hud/TaskPanel/TaskText_TMP"));
+    }
+
+    // ── as regras debaixo ──
+
+    [Fact]
+    public void NoChaoOBuracoSeguraComoParedeNoArAJogadoraPassa()
+    {
+        Garras();
+        NaBeiraDoBuraco();
+        E("segurar W", "quadros 40");
+        float x = Nums(Linha("Jogador Voce"), "pos")[0];
+        Assert.True(x > -11.2f - 0.05f, x.ToString(CultureInfo.InvariantCulture)); // parou na beira (o buraco começa em -11,2)
+        // A mão de salto pula (a direita, com o tipo trocado por fora): no ar o buraco não segura.
+        T("Garra").GetMethod("TrocarPara")!.Invoke(null, new[] { Enum.ToObject(T("TipoMao"), 1) });
+        E("segurar Mouse1", "quadros 2", "soltar Mouse1", "quadros 30");
+        Assert.Contains("[fp] corpo: pulo 0.90", Registro);
+        Assert.True(Nums(Linha("Jogador Voce"), "pos")[0] < -11.3f);
+        E("soltar W", "quadros 60");
+    }
+
+    [Fact]
+    public void ACordaNasceDoOmbroAteAAncoraNuncaMenorQueOOmbroEEncurtaRecolhendo()
+    {
+        var corpo = T("Corpo");
+        corpo.GetMethod("Soltar")!.Invoke(null, null);
+        float ombro = (float)corpo.GetField("Ombro")!.GetValue(null)!;
+        // Sem jogadora, o ombro fica em (0, 0, Ombro): a âncora a 3 dele dá corda de 3; colada, a do ombro.
+        var longe = corpo.GetMethod("Agarrar")!.Invoke(null, new object[] { new UnityEngine.Vector3(3f, 0f, ombro) })!;
+        var perto = corpo.GetMethod("Agarrar")!.Invoke(null, new object[] { new UnityEngine.Vector3(0f, 0f, ombro + 0.1f) })!;
+        float L(object c) => (float)c.GetType().GetField("L")!.GetValue(c)!;
+        Assert.Equal(3f, L(longe), 3);
+        Assert.Equal(ombro, L(perto), 3);
+        Assert.Equal("Pendurado", corpo.GetField("Estado")!.GetValue(null)!.ToString());
+        // Largar a penúltima deixa pendurada; a última, no ar.
+        corpo.GetMethod("Largar")!.Invoke(null, new[] { longe });
+        Assert.Equal("Pendurado", corpo.GetField("Estado")!.GetValue(null)!.ToString());
+        corpo.GetMethod("Largar")!.Invoke(null, new[] { perto });
+        Assert.Equal("Ar", corpo.GetField("Estado")!.GetValue(null)!.ToString());
+        corpo.GetMethod("Soltar")!.Invoke(null, null);
+    }
+}
