@@ -21,11 +21,18 @@ public class Parte002GarraTestes : IDisposable
     readonly int _erros = Motor.Laco.Erros;
     readonly System.Text.StringBuilder _log = new();
 
-    public Parte002GarraTestes()
+    public Parte002GarraTestes() : this(null) { }
+
+    Parte002GarraTestes(string cfg)
     {
         Sair();
         BepInEx.Logging.ManualLogSource.Linha += Anotar;
         var pasta = Path.Combine(Path.GetTempPath(), "parte002garra-" + Guid.NewGuid().ToString("N"), "BepInEx");
+        if (cfg != null)
+        {
+            Directory.CreateDirectory(Path.Combine(pasta, "config"));
+            File.WriteAllText(Path.Combine(pasta, "config", "com.belreren.primeirapessoa.cfg"), cfg);
+        }
         _a = new Anfitriao.Anfitriao(_saida);
         _a.Carregar(pasta);
         E("cena menu");
@@ -148,6 +155,27 @@ public class Parte002GarraTestes : IDisposable
         E(string.Create(CultureInfo.InvariantCulture, $"mouse {tela.x:0} {tela.y:0}"), "clique 0", "quadros 2", "sabotagem", "quadros 2");
         Assert.Contains("[fp] mapa: sabotagem rede pelo mapa", Registro);
         Assert.Contains("texto=\"ENERGIA DA NAVE (0/10)\\nSABOTAGEM: a rede caiu!", Linha("Hud/TaskPanel/TaskText_TMP"));
+    }
+
+    [Fact]
+    public void ComOArmsNo3DOsBracosDeTodosAMiraPublicadaEOAnelNoAlvoDoAgarrao()
+    {
+        using var t = new Parte002GarraTestes("[Arms]\nBracosNo3D = true\n");
+        t.E("partida skeld 3", "quadros 60");
+        // Os braços de cada jogador, do estado que o 001 publica, na cor do traje dele.
+        Assert.Contains("cor=(198, 17, 17)", t.Linha("JalveTro_Bracos/BracoMao0E/BracoMao0E_palma"));
+        Assert.Contains("cor=(19, 46, 210)", t.Linha("JalveTro_Bracos/BracoMao1D/BracoMao1D_palma"));
+        Assert.Contains("[fp] mundo do Arms: porão=não furos=0 tampas=3", t.Registro);
+        // A mira em 3D vai ao 001: ligada, pronta, à frente do olho (olhando +y).
+        var mira = (float[])AppDomain.CurrentDomain.GetData("belreren.fp.mira")!;
+        Assert.Equal(new[] { 1f, 1f, 0f, 1f }, new[] { mira[2], mira[3], mira[4], mira[5] });
+        Assert.True(mira[1] > 0.36f + 1f, string.Join(" ", mira));
+        // O alvo do agarrão que o 001 escolhe (o jogador 1, à direita) ganha o anel no chão, que some ao agarrar.
+        var anel = Nums(t.Linha("JalveTro_AlvoArms/anel"), "pos");
+        Assert.Equal(2.8f, anel[0], 2);
+        t.E("segurar Space", "quadros 20");
+        Assert.Contains("-- quadro", t.Linha("JalveTro_AlvoArms/anel"));
+        t.E("soltar Space", "quadros 5");
     }
 
     // ── as regras debaixo ──
