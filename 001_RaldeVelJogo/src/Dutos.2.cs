@@ -17,6 +17,8 @@ internal static partial class Dutos
             if (_tampas.Count > 0 || _quedas.Count > 0) Limpar();
             return;
         }
+        // Navio novo: as tampas do anterior (e quem caía nelas) saem antes de listar as deste.
+        if (ss.Pointer != _navio && _navio != System.IntPtr.Zero) Limpar();
         if (ss.Pointer != _navio || Time.unscaledTime >= _proxLista) Listar(ss);
         SemAnimacaoDeEntrar();
         foreach (BracosDoJogador b in Bracos.Todos)

@@ -1,0 +1,29 @@
+// O que o anfitrião de exemplo mostra e faz para o ambiente da nave do 001 (RaldeVel): no "mostrar", no
+// pulso "RaldeVel", os resumos que o próprio código tem das tampas dos dutos, dos presos nos buracos, das
+// portas seguradas, das decorações arrancadas, das câmeras de segurança e das tarefas feitas com o braço.
+// Comando: mudar uma regra do 001 no .cfg dele com o jogo aberto (o que o jogador faz no arquivo).
+using System;
+using System.Runtime.CompilerServices;
+using RaldeVel.Jogo;
+
+namespace Anfitriao
+{
+    static class Comandos001Dutos
+    {
+        [ModuleInitializer]
+        internal static void Ligar()
+        {
+            Anfitriao.Detalhes.Add(c => c is PulsoBracos
+                ? $"{Dutos.Resumo()} | {Presos.Resumo()} [{Presos.Ultimo}] | {Portas.Resumo()} | {Decoracoes.Resumo()} | {CamerasDeSeguranca.Resumo()} | {TarefasComBraco.Resumo()}"
+                : null);
+        }
+
+        [Comando("regra", "NOME sim|nao: liga ou desliga a regra do 001 no .cfg dele (SoBracos, DutosFisicos, PortasComResistencia, ...)")]
+        static void Regra(Anfitriao a, string arg)
+        {
+            var p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var r = typeof(Ajustes).GetField(p[0])?.GetValue(null) as RegraDoMundo ?? throw new ArgumentException($"não há regra {p[0]}");
+            r.Cfg.Value = p.Length < 2 || p[1] != "nao";
+        }
+    }
+}

@@ -1,0 +1,165 @@
+using System.IO;
+using System.Linq;
+using RaldeVel.Jogo;
+using Xunit;
+
+namespace Testes;
+
+/// <summary>
+/// O ambiente da nave do 001 pelo anfitrião: a tampa do duto arrancada com a mão e o buraco aberto (quem
+/// pisa entra, usa a habilidade ou fica preso), o preso que afunda, é resgatado ou cai de vez.
+/// </summary>
+[Collection("cena")]
+public class Parte001DutosTestes
+{
+    static Anfitriao.Anfitriao Carregar(StringWriter saida)
+    {
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        // Quem um teste anterior deixou pendurado no porão não segura as mãos deste.
+        Porao.LimparDentro();
+        var a = new Anfitriao.Anfitriao(saida);
+        a.Carregar(Path.Combine(Path.GetTempPath(), "parte001-dutos-testes", "BepInEx"));
+        // O 002 na 1ª pessoa (sem BracosNo3D) desliga os braços do 001: aqui fica em 2D.
+        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")
+            .GetProperty("LigadoPeloJogador").SetValue(null, false);
+        return a;
+    }
+
+    /// <summary>
+    /// Jogo livre no Skeld: o local impostor ao lado do duto 0 (em -3 -2) arranca a tampa com a mão esquerda e
+    /// solta longe do encaixe (o buraco fica aberto); o 1 e o 2 longe. "Só braços" como pedido.
+    /// </summary>
+    static Anfitriao.Anfitriao TampaArrancada(StringWriter saida, bool soBracos)
+    {
+        var a = Carregar(saida);
+        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
+        foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Impostor", $"regra SoBracos {(soBracos ? "sim" : "nao")}",
+                                  "andar 0 -2 -1.3", "andar 1 6 0", "andar 2 6 2", "quadros 30",
+                                  "tecla Space", "quadros 2", "mirar -3 -2", "segurar Mouse0", "quadros 30",
+                                  "mirar -1.5 -2.3", "quadros 40", "soltar Mouse0", "tecla Space", "quadros 10" })
+            Assert.True(a.Executar(l));
+        Assert.True(Dutos.AbertoDoDuto(0));
+        return a;
+    }
+
+    static BracosDoJogador Do(byte id) => Bracos.Todos.First(b => b.Pc.PlayerId == id);
+
+    [Fact]
+    public void OImpostorArrancaATampaEEntraNoDutoAoPassarPeloBuraco()
+    {
+        var saida = new StringWriter();
+        var a = TampaArrancada(saida, soBracos: false);
+        Assert.True(a.Executar("mostrar RaldeVel_"));
+        var cena = saida.ToString();
+        // A tampa (a cópia solta) longe do encaixe e o buraco no lugar dela; a tampa do jogo escondida.
+        Assert.Contains("RaldeVel_buraco  pos=(-3.00, -2.00", cena);
+        Assert.DoesNotContain("RaldeVel_tampa  pos=(-3.00, -2.00", cena);
+        Assert.False(ShipStatus.Instance.AllVents[0].myRend.enabled);
+
+        foreach (var l in new[] { "caminhar 0 -3 -2 1", "quadros 120" }) Assert.True(a.Executar(l));
+        Assert.True(PlayerControl.LocalPlayer.inVent);
+        Assert.Equal("impostor caiu no buraco do duto 0 (fingindo)", Dutos.Ultimo);
+        Assert.Contains("0 imp duto 0", Presos.Resumo());
+    }
+
+    [Fact]
+    public void OTripulanteQuePisaNoBuracoFicaPresoAfundaECaiNoPorao()
+    {
+        var a = TampaArrancada(new StringWriter(), soBracos: false);
+        int quedas = Presos.Quedas;
+        foreach (var l in new[] { "papel 0 Crewmate", "caminhar 0 -3 -2 1", "quadros 120" }) Assert.True(a.Executar(l));
+        var eu = Do(0);
+        Assert.True(Presos.EstaPreso(eu));
+        Assert.False(eu.Pc.Visible);
+        Assert.False(eu.Pc.inVent);
+        Assert.True(Presos.Afundado(Presos.De(eu)) > 0f);
+
+        Assert.True(a.Executar($"quadros {(int)(Presos.TempoParaCair * 60)}"));
+        Assert.Equal(quedas + 1, Presos.Quedas);
+        Assert.False(Presos.EstaPreso(eu));
+        Assert.EndsWith("caiu por completo no duto 0 → porão", Presos.Ultimo);
+    }
+
+    [Fact]
+    public void QuemFechaAMaoNaMaoLevantadaDoPresoEPuxaOTiraDoBuraco()
+    {
+        var a = TampaArrancada(new StringWriter(), soBracos: false);
+        int resgates = Presos.Resgates;
+        foreach (var l in new[] { "papel 0 Crewmate", "andar 0 -2.2 -0.8", "andar 1 -1.5 -2.5", "caminhar 1 -3 -2 1", "quadros 120" })
+            Assert.True(a.Executar(l));
+        var preso = Presos.De(Do(1));
+        Assert.NotNull(preso);
+        var mao = Do(1).D.Mao;
+        foreach (var l in new[] { "tecla Space", "quadros 2", $"mirar {mao.X.ToString(System.Globalization.CultureInfo.InvariantCulture)} {mao.Y.ToString(System.Globalization.CultureInfo.InvariantCulture)}",
+                                  "segurar Mouse0", "quadros 30" })
+            Assert.True(a.Executar(l));
+        Assert.Same(Do(0), preso.Salvador);
+        foreach (var l in new[] { "mirar -1 0.5", "quadros 40", "soltar Mouse0" }) Assert.True(a.Executar(l));
+        Assert.Equal(resgates + 1, Presos.Resgates);
+        Assert.False(Presos.EstaPreso(Do(1)));
+        Assert.True(Do(1).Pc.Visible);
+        Assert.True(Do(1).Pc.transform.position.y > -1.5f);
+    }
+
+    [Fact]
+    public void OEngenheiroEntraPelaHabilidadeSoForaDaRecarga()
+    {
+        var a = TampaArrancada(new StringWriter(), soBracos: false);
+        Assert.True(a.Executar("papel 0 Engineer"));
+        var eng = (EngineerRole)PlayerControl.LocalPlayer.Data.Role;
+        eng.cooldownSecondsRemaining = 30f;
+        foreach (var l in new[] { "caminhar 0 -3 -2 1", "quadros 120" }) Assert.True(a.Executar(l));
+        Assert.False(PlayerControl.LocalPlayer.inVent);
+        Assert.StartsWith("engenheiro: duto em recarga", Dutos.Ultimo);
+
+        // Recarregado, ainda em cima do buraco e andando: entra pela habilidade.
+        eng.cooldownSecondsRemaining = 0f;
+        foreach (var l in new[] { "caminhar 0 -2.9 -2 1", "quadros 20" }) Assert.True(a.Executar(l));
+        Assert.True(PlayerControl.LocalPlayer.inVent);
+        Assert.Equal("engenheiro caiu no buraco e entrou no duto 0", Dutos.Ultimo);
+    }
+
+    [Fact]
+    public void SoBracosNinguemFicaPresoOBuracoCospeQuemCai()
+    {
+        var a = TampaArrancada(new StringWriter(), soBracos: true);
+        foreach (var l in new[] { "papel 0 Crewmate", "caminhar 0 -3 -2 1", "quadros 150" }) Assert.True(a.Executar(l));
+        Assert.False(Presos.EstaPreso(Do(0)));
+        Assert.Equal("boneco 0 foi cuspido pelo duto", Dutos.Ultimo);
+        Assert.True(UnityEngine.Vector2.Distance(PlayerControl.LocalPlayer.GetTruePosition(), new UnityEngine.Vector2(-3, -2)) > 0.4f);
+    }
+
+    [Fact]
+    public void SemDireitoADutoAMaoNaoArrancaATampaFechada()
+    {
+        var a = Carregar(new StringWriter());
+        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", "andar 0 -2 -1.3", "quadros 30",
+                                  "tecla Space", "quadros 2", "mirar -3 -2", "segurar Mouse0", "quadros 30",
+                                  "mirar -1.5 -2.3", "quadros 40", "soltar Mouse0", "tecla Space", "quadros 2" })
+            Assert.True(a.Executar(l));
+        Assert.False(Dutos.AbertoDoDuto(0));
+        Assert.True(ShipStatus.Instance.AllVents[0].myRend.enabled);
+    }
+
+    [Fact]
+    public void OAvisoDeLivreTiraDoBuracoQuemOMandou()
+    {
+        // Presos.cs:127 e :190: quem saiu do buraco avisa com Queda.Livre (Alvo = o duto); quem recebe solta o remetente.
+        var a = TampaArrancada(new StringWriter(), soBracos: false);
+        foreach (var l in new[] { "papel 0 Crewmate", "andar 1 -1.5 -2.5", "caminhar 1 -3 -2 1", "quadros 120" }) Assert.True(a.Executar(l));
+        Assert.True(Presos.EstaPreso(Do(1)));
+        var ev = new RaldeVel.Nucleo.Rede.Evento
+        {
+            Tipo = RaldeVel.Nucleo.Rede.TipoMensagem.Queda, Quem = 1, Alvo = 0, Detalhe = (byte)RedeBracos.Queda.Livre, Seq = 1,
+        };
+        var b = new byte[RaldeVel.Nucleo.Rede.Evento.Tamanho];
+        ev.Escrever(b, 0);
+        RedeBracos.FingirRecebida = true;
+        try { RedeBracos.ReceberDe(1, b, b.Length); }
+        finally { RedeBracos.FingirRecebida = false; }
+        Assert.False(Presos.EstaPreso(Do(1)));
+        Assert.True(Do(1).Pc.Visible);
+    }
+}
