@@ -92,4 +92,69 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
             SalaApi.TrocarChave(null);
         }
     }
+
+    [Fact]
+    public void OHostMandaAsRegrasACada3sEQuemSegueOHostAdotaAsDele()
+    {
+        var saida = new StringWriter();
+        var a = Carregar(saida);
+        try
+        {
+            SalaComBracos(a, "REGRAS");
+            int mandadas = RegrasDaSala.Mandadas;
+            foreach (var l in new[] { "esperar 6.5", "mostrar RaldeVel" }) Assert.True(a.Executar(l), l);
+            Assert.True(RegrasDaSala.Mandadas >= mandadas + 2);
+            Assert.True(Evento.Ler(UltimoLido(saida, (int)TipoMensagem.Gigante), 0, 12, out var regras));
+            Assert.Equal(25, regras.Detalhe);
+            // O bit 10 (ParasitaNoDuto) ligado no .cfg do host; o preset (bits 8-9 do C) e a intensidade (A).
+            Assert.NotEqual(0, regras.C & (1 << 2));
+            Assert.Equal((int)RegrasDaSala.PresetAgora, (regras.C >> 8) & 3);
+            Assert.Equal(1f, Evento.DQ(regras.A));
+
+            // Quem hospeda agora é o 1: as regras dele (ParasitaNoDuto desligado, preset Leve, força 2, caos com
+            // braços infinitos, câmeras presas e pegar tudo) valem aqui; antes de ele hospedar, as mesmas são recusadas.
+            var dele = new Evento { Tipo = TipoMensagem.Gigante, Quem = 1, Alvo = 0xFF, Detalhe = 25, Seq = 1,
+                                    A = Evento.Q(2f), B = Evento.Q(1.14f), C = (short)(0xFB & 0xFF) };
+            int recusadas = RegrasDaSala.Recusadas, recebidas = RegrasDaSala.Recebidas;
+            foreach (var l in new[] { "quadro-br 1 " + Hex(dele), "esperar 1.5" }) Assert.True(a.Executar(l), l);
+            Assert.Equal(recusadas + 1, RegrasDaSala.Recusadas);
+            foreach (var l in new[] { "dono 1", "quadro-br 1 " + Hex(dele), "esperar 1.5", "mostrar RaldeVel" }) Assert.True(a.Executar(l), l);
+            Assert.Equal(recebidas + 1, RegrasDaSala.Recebidas);
+            Assert.True(RegrasDaSala.SeguindoHost);
+            Assert.False(Ajustes.ParasitaNoDuto.Value);
+            Assert.True(Ajustes.PermitirAgarrar.Value);
+            Assert.Equal(Preset.Leve, RegrasDaSala.PresetAgora);
+            Assert.Equal(2f, RegrasDaSala.IntensidadeAgora);
+            Assert.False(OpcoesDoAnfitriao.CamerasMexem);
+            Assert.True(OpcoesDoAnfitriao.Infinitos);
+            Assert.Equal(OpcoesDoAnfitriao.Pegar.Tudo, OpcoesDoAnfitriao.PegarAgora);
+        }
+        finally { SalaApi.TrocarChave(null); }
+    }
+
+    [Fact]
+    public void AMinhaAparenciaVaiPelaPonteQuandoMudaEADoOutroPintaOsBracosDele()
+    {
+        var saida = new StringWriter();
+        var a = Carregar(saida);
+        try
+        {
+            SalaComBracos(a, "ROUPAS");
+            Ajustes.TamanhoDaMao.Value = 125;
+            foreach (var l in new[] { "esperar 1.5", "mostrar RaldeVel" }) Assert.True(a.Executar(l), l);
+            Assert.True(Evento.Ler(UltimoLido(saida, (int)TipoMensagem.Maromba), 0, 12, out var minha));
+            Assert.Equal(Aparencia.Versao, minha.Detalhe);
+            Assert.Equal(Aparencias.Minha.Codigo(), Aparencia.Desempacotar(minha.A, minha.B));
+            Assert.Equal(9, Aparencia.DoCodigo(Aparencia.Desempacotar(minha.A, minha.B)).Mao);
+
+            var dele = Aparencia.Padrao;
+            dele.Manga = 5; dele.Luva = 2; dele.Grossura = 8;
+            Aparencia.Empacotar(dele.Codigo(), out short pa, out short pb);
+            var ev = new Evento { Tipo = TipoMensagem.Maromba, Quem = 1, Alvo = 255, Detalhe = Aparencia.Versao, Seq = 7, A = pa, B = pb };
+            foreach (var l in new[] { "quadro-br 1 " + Hex(ev), "esperar 1.5" }) Assert.True(a.Executar(l), l);
+            Assert.Equal(dele.Codigo(), Aparencias.De(Do(1).Pc).Codigo());
+            Assert.Equal(Aparencia.Padrao.Codigo(), Aparencias.De(Do(2).Pc).Codigo());
+        }
+        finally { SalaApi.TrocarChave(null); }
+    }
 }
