@@ -157,4 +157,69 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
         }
         finally { SalaApi.TrocarChave(null); }
     }
+
+    /// <summary>Jogo livre com três jogadores, o 1 perto do local e o 2 longe.</summary>
+    static Anfitriao.Anfitriao Partida(StringWriter saida)
+    {
+        var a = Carregar(saida);
+        Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
+        foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", "andar 1 2.9 0", "andar 2 6 0", "quadros 30" })
+            Assert.True(a.Executar(l), l);
+        return a;
+    }
+
+    [Fact]
+    public void NoReplayDeOutroPacoteSoOsGravadosTemBracosComAPoseGravadaEDepoisVoltamOsAoVivo()
+    {
+        var a = Partida(new StringWriter());
+        try
+        {
+            // A partida grava; o 1 com a mão esquerda estendida (o estado dele como chegaria da rede).
+            var estendida = new EstadoCompacto { Jogador = 1, Bits = BitsDoEstado.ControlaE, AnguloE = 64, AlcanceE = 150, AnguloD = 192, AlcanceD = 40 };
+            Do(1).AplicarRemoto(in estendida, true);
+            // O replay anda no tempo da gravação: em 1,5 s chega à mão estendida.
+            foreach (var l in new[] { "quadros 60", "replay", "quadros 90" }) Assert.True(a.Executar(l), l);
+            Assert.True(TocarReplay.Ativo);
+            Assert.Null(Bracos.Local);
+            Assert.Equal(new byte[] { 1, 2 }, Bracos.Todos.Select(b => b.Pc.PlayerId).OrderBy(x => x).ToArray());
+            var e = Do(1).E;
+            Assert.True(e.Mao.Y - e.Ombro.Y > 0.3f);
+            foreach (var l in new[] { "replay fim", "quadros 30" }) Assert.True(a.Executar(l), l);
+            Assert.False(TocarReplay.Ativo);
+            Assert.Equal(3, Bracos.Quantos);
+            Assert.NotNull(Bracos.Local);
+        }
+        finally { AppDomain.CurrentDomain.SetData("belreren.replay.tocando", null); }
+    }
+
+    [Fact]
+    public void OsBracosDeTodosVaoAo3DACadaQuadroEAMiraDo3DGuiaAMao()
+    {
+        var a = Partida(new StringWriter());
+        var antes = AppDomain.CurrentDomain.GetData("belreren.fp.mira");
+        try
+        {
+            foreach (var l in new[] { "mirar 3 1.2", "segurar Mouse0", "quadros 20" }) Assert.True(a.Executar(l), l);
+            var estado = (float[])AppDomain.CurrentDomain.GetData("belreren.arms.estado");
+            var mundo = (float[])AppDomain.CurrentDomain.GetData("belreren.arms.mundo");
+            var eu = Do(0);
+            Assert.Equal(eu.E.Mao.X, estado[0]);
+            Assert.Equal(eu.D.Mao.Y, estado[3]);
+            Assert.Equal(new[] { 1f, 1f, 1f, 0f }, new[] { estado[15], estado[16 + 15], estado[32 + 15], estado[48 + 15] });
+            float quadro = mundo[1];
+            Assert.True(a.Executar("quadros 1"));
+            Assert.Equal(quadro + 1, mundo[1]);
+            // Guiada pelo mouse, a mão vai para a direita; com a mira do 3D ligada (x, y, ligada), vai aonde ela diz.
+            var guiada = eu.E.Controlado ? eu.E : eu.D;
+            Assert.True(guiada.Mao.X > eu.Pc.transform.position.x);
+            AppDomain.CurrentDomain.SetData("belreren.fp.mira", new float[] { 0.5f, 1f, 1f, 0f, 0f, 0f });
+            Assert.True(a.Executar("quadros 30"));
+            Assert.True(guiada.Mao.X < eu.Pc.transform.position.x - 0.2f);
+        }
+        finally
+        {
+            AppDomain.CurrentDomain.SetData("belreren.fp.mira", antes);
+            a.Executar("soltar Mouse0");
+        }
+    }
 }
