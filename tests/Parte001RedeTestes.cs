@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using GarroTo.Servidor;
+using RaldeVel.Jogo;
+using RaldeVel.Nucleo;
+using RaldeVel.Nucleo.Rede;
+using Xunit;
+
+namespace Testes;
+
+/// <summary>
+/// O 001 em rede pelo anfitrião, contra o serviço na 443: a ponte dos braços com a chave do 003, os
+/// quadros de estado e de evento de ida e de volta (o outro jogador é um cliente que o anfitrião faz),
+/// as regras do host e quem as segue, a aparência, o replay.
+/// </summary>
+[Collection("cena")]
+public class Parte001RedeTestes : IClassFixture<ServidorNa443>
+{
+    static Anfitriao.Anfitriao Carregar(StringWriter saida)
+    {
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        var a = new Anfitriao.Anfitriao(saida);
+        a.Carregar(Path.Combine(Path.GetTempPath(), "parte001rede-" + Guid.NewGuid().ToString("N"), "BepInEx"));
+        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa").GetProperty("LigadoPeloJogador").SetValue(null, false);
+        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        return a;
+    }
+
+    /// <summary>Do menu até um saguão do BELREREN BR com a conta ligada pelo jogo e os braços ligados na sala; o jogador 1 com o mod noutro PC.</summary>
+    static void SalaComBracos(Anfitriao.Anfitriao a, string codigo)
+    {
+        Assert.True(a.Executar("cena menu"));
+        EOSManager.Instance.ProductUserId = "rede-" + codigo.ToLowerInvariant();
+        foreach (var l in new[] { "quadros 90", "regiao BelreRen BR", "sala 4 " + codigo, "esperar 8", "opcao-br bracos on", "cliente-br 1", "esperar 3" })
+            Assert.True(a.Executar(l), l);
+        Assert.True(SalaApi.TemChave);
+    }
+
+    static BracosDoJogador Do(byte id) => Bracos.Todos.First(b => b.Pc.PlayerId == id);
+
+    /// <summary>O último quadro desse tipo que o cliente do jogador 1 leu da ponte, no "mostrar".</summary>
+    static byte[] UltimoLido(StringWriter saida, int tipo)
+    {
+        var s = saida.ToString();
+        int i = s.LastIndexOf($"tipo{tipo}=");
+        Assert.True(i >= 0, $"o cliente 1 não leu quadro do tipo {tipo}");
+        var hex = s[(s.IndexOf("último=", i) + 7)..].Split(' ', ')')[0];
+        return Convert.FromHexString(hex);
+    }
+
+    /// <summary>Um evento como o jogo o escreve, em hexadecimal para o quadro-br.</summary>
+    static string Hex(Evento ev)
+    {
+        var b = new byte[12];
+        ev.Escrever(b, 0);
+        return Convert.ToHexString(b);
+    }
+
+    [Fact]
+    public void OHostLigaARedeMandaOsBracosPelaPonteEOsDoOutroChegamNosBracosDele()
+    {
+        var saida = new StringWriter();
+        var a = Carregar(saida);
+        var log = new List<string>();
+        Action<string> ouvir = l => { lock (log) log.Add(l); };
+        BepInEx.Logging.ManualLogSource.Linha += ouvir;
+        try
+        {
+            SalaComBracos(a, "BRACOS");
+            lock (log) Assert.Contains(log, l => l.Contains("[arms] rede dos braços LIGADA (ponte do servidor)"));
+            Assert.True(a.Executar("mostrar RaldeVel_dicas"));
+            Assert.Contains("Braços online LIGADOS", saida.ToString());
+            int antes = RedeBracos.AplicadosEstado;
+            // O jogador 1 devolve como seus os quadros do local: os braços dele vão aonde o mouse leva os do local.
+            foreach (var l in new[] { "ecoar-br 1", "mirar -1 1", "segurar Mouse0", "esperar 3", "mostrar RaldeVel" })
+                Assert.True(a.Executar(l), l);
+            Assert.True(a.Executar("soltar Mouse0"));
+            var estado = UltimoLido(saida, 1);
+            Assert.Equal(8, estado.Length);
+            Assert.Equal(0, estado[1]);
+            Assert.True(RedeBracos.AplicadosEstado > antes);
+            var eu = Do(0).E.Controlado ? Do(0).E : Do(0).D;
+            var ele = Do(1).E.Controlado ? Do(1).E : Do(1).D;
+            Assert.True(Math.Abs((eu.Mao - eu.Ombro).Angulo - (ele.Mao - ele.Ombro).Angulo) < 0.3f);
+        }
+        finally
+        {
+            BepInEx.Logging.ManualLogSource.Linha -= ouvir;
+            File.WriteAllText("/tmp/rede-saida.txt", saida.ToString());
+            SalaApi.TrocarChave(null);
+        }
+    }
+
+    [Fact]
+    public void OHostMandaAsRegrasACada3sEQuemSegueOHostAdotaAsDele()
+    {
+        var saida = new StringWriter();
+        var a = Carregar(saida);
+        try
+        {
+            SalaComBracos(a, "REGRAS");
+            int mandadas = RegrasDaSala.Mandadas;
+            foreach (var l in new[] { "esperar 6.5", "mostrar RaldeVel" }) Assert.True(a.Executar(l), l);
+            Assert.True(RegrasDaSala.Mandadas >= mandadas + 2);
+            Assert.True(Evento.Ler(UltimoLido(saida, (int)TipoMensagem.Gigante), 0, 12, out var regras));
+            Assert.Equal(25, regras.Detalhe);
+            // O bit 10 (ParasitaNoDuto) ligado no .cfg do host; o preset (bits 8-9 do C) e a intensidade (A).
+            Assert.NotEqual(0, regras.C & (1 << 2));
+            Assert.Equal((int)RegrasDaSala.PresetAgora, (regras.C >> 8) & 3);
+            Assert.Equal(1f, Evento.DQ(regras.A));
+
+            // Quem hospeda agora é o 1: as regras dele (ParasitaNoDuto desligado, preset Leve, força 2, caos com
+            // braços infinitos, câmeras presas e pegar tudo) valem aqui; antes de ele hospedar, as mesmas são recusadas.
+            var dele = new Evento { Tipo = TipoMensagem.Gigante, Quem = 1, Alvo = 0xFF, Detalhe = 25, Seq = 1,
+                                    A = Evento.Q(2f), B = Evento.Q(1.14f), C = (short)(0xFB & 0xFF) };
+            int recusadas = RegrasDaSala.Recusadas, recebidas = RegrasDaSala.Recebidas;
+            foreach (var l in new[] { "quadro-br 1 " + Hex(dele), "esperar 1.5" }) Assert.True(a.Executar(l), l);
+            Assert.Equal(recusadas + 1, RegrasDaSala.Recusadas);
+            foreach (var l in new[] { "dono 1", "quadro-br 1 " + Hex(dele), "esperar 1.5", "mostrar RaldeVel" }) Assert.True(a.Executar(l), l);
+            Assert.Equal(recebidas + 1, RegrasDaSala.Recebidas);
+            Assert.True(RegrasDaSala.SeguindoHost);
+            Assert.False(Ajustes.ParasitaNoDuto.Value);
+            Assert.True(Ajustes.PermitirAgarrar.Value);
+            Assert.Equal(Preset.Leve, RegrasDaSala.PresetAgora);
+            Assert.Equal(2f, RegrasDaSala.IntensidadeAgora);
+            Assert.False(OpcoesDoAnfitriao.CamerasMexem);
+            Assert.True(OpcoesDoAnfitriao.Infinitos);
+            Assert.Equal(OpcoesDoAnfitriao.Pegar.Tudo, OpcoesDoAnfitriao.PegarAgora);
+        }
+        finally { SalaApi.TrocarChave(null); }
+    }
+
+    [Fact]
+    public void AMinhaAparenciaVaiPelaPonteQuandoMudaEADoOutroPintaOsBracosDele()
+    {
+        var saida = new StringWriter();
+        var a = Carregar(saida);
+        try
+        {
+            SalaComBracos(a, "ROUPAS");
+            Ajustes.TamanhoDaMao.Value = 125;
+            foreach (var l in new[] { "esperar 1.5", "mostrar RaldeVel" }) Assert.True(a.Executar(l), l);
+            Assert.True(Evento.Ler(UltimoLido(saida, (int)TipoMensagem.Maromba), 0, 12, out var minha));
+            Assert.Equal(Aparencia.Versao, minha.Detalhe);
+            Assert.Equal(Aparencias.Minha.Codigo(), Aparencia.Desempacotar(minha.A, minha.B));
+            Assert.Equal(9, Aparencia.DoCodigo(Aparencia.Desempacotar(minha.A, minha.B)).Mao);
+
+            var dele = Aparencia.Padrao;
+            dele.Manga = 5; dele.Luva = 2; dele.Grossura = 8;
+            Aparencia.Empacotar(dele.Codigo(), out short pa, out short pb);
+            var ev = new Evento { Tipo = TipoMensagem.Maromba, Quem = 1, Alvo = 255, Detalhe = Aparencia.Versao, Seq = 7, A = pa, B = pb };
+            foreach (var l in new[] { "quadro-br 1 " + Hex(ev), "esperar 1.5" }) Assert.True(a.Executar(l), l);
+            Assert.Equal(dele.Codigo(), Aparencias.De(Do(1).Pc).Codigo());
+            Assert.Equal(Aparencia.Padrao.Codigo(), Aparencias.De(Do(2).Pc).Codigo());
+        }
+        finally { SalaApi.TrocarChave(null); }
+    }
+
+    /// <summary>Jogo livre com três jogadores, o 1 perto do local e o 2 longe.</summary>
+    static Anfitriao.Anfitriao Partida(StringWriter saida)
+    {
+        var a = Carregar(saida);
+        Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
+        foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", "andar 1 2.9 0", "andar 2 6 0", "quadros 30" })
+            Assert.True(a.Executar(l), l);
+        return a;
+    }
+
+    [Fact]
+    public void NoReplayDeOutroPacoteSoOsGravadosTemBracosComAPoseGravadaEDepoisVoltamOsAoVivo()
+    {
+        var a = Partida(new StringWriter());
+        try
+        {
+            // A partida grava; o 1 com a mão esquerda estendida (o estado dele como chegaria da rede).
+            var estendida = new EstadoCompacto { Jogador = 1, Bits = BitsDoEstado.ControlaE, AnguloE = 64, AlcanceE = 150, AnguloD = 192, AlcanceD = 40 };
+            Do(1).AplicarRemoto(in estendida, true);
+            // O replay anda no tempo da gravação: em 1,5 s chega à mão estendida.
+            foreach (var l in new[] { "quadros 60", "replay", "quadros 90" }) Assert.True(a.Executar(l), l);
+            Assert.True(TocarReplay.Ativo);
+            Assert.Null(Bracos.Local);
+            Assert.Equal(new byte[] { 1, 2 }, Bracos.Todos.Select(b => b.Pc.PlayerId).OrderBy(x => x).ToArray());
+            var e = Do(1).E;
+            Assert.True(e.Mao.Y - e.Ombro.Y > 0.3f);
+            foreach (var l in new[] { "replay fim", "quadros 30" }) Assert.True(a.Executar(l), l);
+            Assert.False(TocarReplay.Ativo);
+            Assert.Equal(3, Bracos.Quantos);
+            Assert.NotNull(Bracos.Local);
+        }
+        finally { AppDomain.CurrentDomain.SetData("belreren.replay.tocando", null); }
+    }
+
+    [Fact]
+    public void OsBracosDeTodosVaoAo3DACadaQuadroEAMiraDo3DGuiaAMao()
+    {
+        var a = Partida(new StringWriter());
+        var antes = AppDomain.CurrentDomain.GetData("belreren.fp.mira");
+        try
+        {
+            foreach (var l in new[] { "mirar 3 1.2", "segurar Mouse0", "quadros 20" }) Assert.True(a.Executar(l), l);
+            var estado = (float[])AppDomain.CurrentDomain.GetData("belreren.arms.estado");
+            var mundo = (float[])AppDomain.CurrentDomain.GetData("belreren.arms.mundo");
+            var eu = Do(0);
+            Assert.Equal(eu.E.Mao.X, estado[0]);
+            Assert.Equal(eu.D.Mao.Y, estado[3]);
+            Assert.Equal(new[] { 1f, 1f, 1f, 0f }, new[] { estado[15], estado[16 + 15], estado[32 + 15], estado[48 + 15] });
+            float quadro = mundo[1];
+            Assert.True(a.Executar("quadros 1"));
+            Assert.Equal(quadro + 1, mundo[1]);
+            // Guiada pelo mouse, a mão vai para a direita; com a mira do 3D ligada (x, y, ligada), vai aonde ela diz.
+            var guiada = eu.E.Controlado ? eu.E : eu.D;
+            Assert.True(guiada.Mao.X > eu.Pc.transform.position.x);
+            AppDomain.CurrentDomain.SetData("belreren.fp.mira", new float[] { 0.5f, 1f, 1f, 0f, 0f, 0f });
+            Assert.True(a.Executar("quadros 30"));
+            Assert.True(guiada.Mao.X < eu.Pc.transform.position.x - 0.2f);
+        }
+        finally
+        {
+            AppDomain.CurrentDomain.SetData("belreren.fp.mira", antes);
+            a.Executar("soltar Mouse0");
+        }
+    }
+}
