@@ -1,0 +1,207 @@
+using System.IO;
+using System.Linq;
+using RaldeVel.Jogo;
+using Xunit;
+
+namespace Testes;
+
+/// <summary>
+/// As mãos do 001 pelo anfitrião: paredes e portas fechadas param a mão, o braço-corda contorna a parede,
+/// o escuro em volta do duto proibido, o tapa no braço de quem segura solta, o celular (arrastar, gesto
+/// de dois dedos, canhoto, editor do HUD) e o agarrão longe demais recusado.
+/// </summary>
+[Collection("cena")]
+public class Parte001MaosTestes
+{
+    static Anfitriao.Anfitriao Carregar(StringWriter saida)
+    {
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        var a = new Anfitriao.Anfitriao(saida);
+        a.Carregar(Path.Combine(Path.GetTempPath(), "parte001-maos-testes", "BepInEx"));
+        // O 002 na 1ª pessoa (sem BracosNo3D) desliga os braços do 001: aqui fica em 2D.
+        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")
+            .GetProperty("LigadoPeloJogador").SetValue(null, false);
+        // Nenhuma tecla nem dedo de um teste anterior; o mouse no meio da tela.
+        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        Motor.Entrada.Toques.Clear();
+        Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
+        return a;
+    }
+
+    /// <summary>Partida livre com três tripulantes: eu no ponto dado, os outros longe.</summary>
+    static Anfitriao.Anfitriao Partida(StringWriter saida, string ondeEu, string ondeO1 = "-3 2", params string[] antes)
+    {
+        var a = Carregar(saida);
+        foreach (var l in antes.Concat(new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", $"andar 0 {ondeEu}", $"andar 1 {ondeO1}",
+                                               "andar 2 -3 -2", "quadros 30" }))
+            Assert.True(a.Executar(l));
+        return a;
+    }
+
+    static BracosDoJogador Do(byte id) => Bracos.Todos.First(b => b.Pc.PlayerId == id);
+
+    [Fact]
+    public void AParedeEAPortaFechadaParamAMao()
+    {
+        var a = Partida(new StringWriter(), "-4.8 2.5");
+        // A parede da esquerda da sala está em x = -5, de y = 1 a 4; entre -1 e 1 fica o vão do corredor.
+        foreach (var l in new[] { "mirar -7 2.5", "segurar Mouse0", "quadros 40" }) Assert.True(a.Executar(l));
+        Assert.True(Do(0).E.Controlado);
+        Assert.True(Do(0).E.Mao.X > -5.3f);
+        foreach (var l in new[] { "andar 0 -4.8 0", "mirar -7 0", "quadros 40" }) Assert.True(a.Executar(l));
+        Assert.True(Do(0).E.Mao.X < -5.5f);
+        // A porta 0 fecha o corredor entre x = 5 e 7: fechada, a mão para antes; aberta, passa.
+        foreach (var l in new[] { "soltar Mouse0", "andar 0 4.7 0", "porta 0 fechar", "quadros 10", "mirar 8 0", "segurar Mouse0", "quadros 40" })
+            Assert.True(a.Executar(l));
+        Assert.True(Do(0).E.Mao.X < 5f);
+        foreach (var l in new[] { "porta 0 abrir", "quadros 40", "soltar Mouse0" }) Assert.True(a.Executar(l));
+        Assert.True(Do(0).E.Mao.X > 5.05f);
+    }
+
+    [Fact]
+    public void ComBracosInfinitosOBracoViraCordaEContornaAParede()
+    {
+        var a = Partida(new StringWriter(), "3 -2");
+        try
+        {
+            // O ponto (9, 3) fica na sala vizinha, atrás da parede x = 7: só se chega pelo corredor.
+            foreach (var l in new[] { "ajuste-bracos Sala ModoCaos true", "ajuste-bracos Sala BracosInfinitos true", "quadros 2",
+                                      "mirar 9 3", "segurar Mouse0", "quadros 120" })
+                Assert.True(a.Executar(l));
+            var e = Do(0).E;
+            Assert.True(float.IsPositiveInfinity(e.CordaMax));
+            Assert.True(e.Mao.X > 7f && e.Mao.Y > 1f);
+            Assert.True(Interacoes.Paredes.Livre(e.Ombro, e.Mao) < 1f);
+            // Sem os braços infinitos a corda acaba e a mão volta para perto do corpo.
+            foreach (var l in new[] { "ajuste-bracos Sala BracosInfinitos false", "quadros 60" }) Assert.True(a.Executar(l));
+            Assert.Equal(0f, e.CordaMax);
+            Assert.True(e.Mao.X < 4f);
+        }
+        finally
+        {
+            a.Executar("soltar Mouse0");
+            a.Executar("ajuste-bracos Sala ModoCaos false");
+            a.Executar("ajuste-bracos Sala BracosInfinitos false");
+        }
+    }
+
+    [Fact]
+    public void OTripulanteNoDutoFicaNoEscuroEOImpostorNao()
+    {
+        var saida = new StringWriter();
+        var a = Partida(saida, "-3 -2");
+        foreach (var l in new[] { "duto 0", "quadros 20", "mostrar RaldeVel_escuro" }) Assert.True(a.Executar(l));
+        Assert.Contains("RaldeVel_escuro  pos=(-3.00, -2.00", saida.ToString());
+        foreach (var l in new[] { "duto sair", "papel 0 Impostor", "duto 0", "quadros 20" }) Assert.True(a.Executar(l));
+        Assert.False(UnityEngine.GameObject.Find("RaldeVel_escuro")?.activeInHierarchy ?? false);
+    }
+
+    [Fact]
+    public void DoisTapasNoBracoDeQuemMeSeguraMeSoltam()
+    {
+        var a = Partida(new StringWriter(), "0 0", "1.1 0");
+        var ele = Do(1);
+        int escapes = Interacoes.Escapes;
+        ele.E.PegadaFechada = true;
+        Interacoes.AgarradoPorOutro(ele, ele.E, new RaldeVel.Nucleo.V2(0.25f, 0f));
+        Assert.True(a.Executar("quadros 10"));
+        Assert.True(Interacoes.MeSegura(ele));
+        // A mão direita (botão direito) passa rápido, de cima para baixo e de volta, pelo braço dele.
+        foreach (var l in new[] { "mirar 0.6 0.7", "segurar Mouse1", "quadros 20", "mirar 0.6 -0.7", "quadros 20", "mirar 0.6 0.7", "quadros 20" })
+            Assert.True(a.Executar(l));
+        Assert.True(a.Executar("soltar Mouse1"));
+        Assert.Equal(escapes + 1, Interacoes.Escapes);
+        Assert.False(Interacoes.MeSegura(ele));
+    }
+
+    [Fact]
+    public void AgarrarLongeDemaisERecusadoPelaDistancia()
+    {
+        var a = Partida(new StringWriter(), "0 0", "1.5 0");
+        int antes = Interacoes.Agarroes;
+        foreach (var l in new[] { "tecla Space", "quadros 10" }) Assert.True(a.Executar(l));
+        Assert.Equal(antes, Interacoes.Agarroes);
+        Assert.StartsWith("agarrar recusado: ForaDeAlcance", Interacoes.UltimoEvento);
+    }
+
+    /// <summary>Partida livre no celular, com o local no meio e o 1 perto.</summary>
+    static Anfitriao.Anfitriao NoCelular(StringWriter saida)
+    {
+        var a = Carregar(saida);
+        foreach (var l in new[] { "cena menu", "celular", "partida skeld 3", "papel 0 Crewmate", "andar 0 0 0", "andar 1 -3 2", "andar 2 -3 -2",
+                                  "quadros 30" })
+            Assert.True(a.Executar(l));
+        return a;
+    }
+
+    [Fact]
+    public void NoCelularArrastarNaTelaGuiaOBracoDaquelaMetadeEOCanhotoTroca()
+    {
+        var a = NoCelular(new StringWriter());
+        try
+        {
+            // Um dedo na metade esquerda, acima dos analógicos, arrasta para a esquerda: o braço esquerdo vai junto.
+            float x0 = Do(0).E.Mao.X;
+            foreach (var l in new[] { "dedo 1 700 700", "dedo 1 600 700", "dedo 1 500 700", "quadros 20" }) Assert.True(a.Executar(l));
+            Assert.True(Do(0).E.Controlado);
+            Assert.False(Do(0).D.Controlado);
+            Assert.True(Do(0).E.Mao.X < x0 - 0.3f);
+            Assert.True(a.Executar("tirar 1"));
+            // Canhoto: a mesma metade da tela guia o braço direito.
+            Ajustes.Canhoto.Value = true;
+            foreach (var l in new[] { "quadros 20", "dedo 1 700 700", "dedo 1 600 700", "quadros 5" }) Assert.True(a.Executar(l));
+            Assert.True(Do(0).D.Controlado);
+            Assert.False(Do(0).E.Controlado);
+            Assert.True(a.Executar("tirar 1"));
+        }
+        finally
+        {
+            Ajustes.Canhoto.Value = false;
+            a.Executar("celular nao");
+        }
+    }
+
+    [Fact]
+    public void NoCelularOsDoisDedosSubindoJuntosFechamAsMaos()
+    {
+        var a = NoCelular(new StringWriter());
+        try
+        {
+            foreach (var l in new[] { "dedo 1 700 650", "dedo 2 1300 650", "dedo 1 700 750", "dedo 2 1300 750" }) Assert.True(a.Executar(l));
+            // Subiram só 9% da tela: ainda não.
+            Assert.False(Do(0).E.PegadaFechada);
+            foreach (var l in new[] { "dedo 1 700 850", "dedo 2 1300 850" }) Assert.True(a.Executar(l));
+            Assert.True(Do(0).E.PegadaFechada && Do(0).D.PegadaFechada);
+            Assert.Equal("AGARRAR: fechou as mãos", AgarrarAlvo.Ultimo);
+            foreach (var l in new[] { "tirar 1", "tirar 2" }) Assert.True(a.Executar(l));
+        }
+        finally { a.Executar("celular nao"); }
+    }
+
+    [Fact]
+    public void NoCelularOEditorDoHudMudaOAnalogicoEAbertoIgnoraOsDedos()
+    {
+        var a = NoCelular(new StringWriter());
+        try
+        {
+            float raio = HudCelular.Entrada.E.Raio;
+            foreach (var l in new[] { "editor-hud fechado arms_analogico_e:-3:1:1.5:0.5", "quadros 2" }) Assert.True(a.Executar(l));
+            var onde = HudManager.Instance.UICamera.WorldToScreenPoint(new UnityEngine.Vector3(-3f, 1f, 0f));
+            var e = HudCelular.Entrada.E;
+            Assert.Equal(onde.x, e.Centro.X, 1f);
+            Assert.Equal(onde.y, e.Centro.Y, 1f);
+            Assert.Equal(raio * 1.5f, e.Raio, 0.01f);
+            Assert.Equal(0.5f, e.Opacidade);
+            // Com o editor aberto o dedo no analógico não guia o braço.
+            foreach (var l in new[] { "editor-hud aberto", $"dedo 1 {e.Centro.X:0} {e.Centro.Y:0}", $"dedo 1 {e.Centro.X + 80:0} {e.Centro.Y:0}", "quadros 5" })
+                Assert.True(a.Executar(l));
+            Assert.False(Do(0).E.Controlado);
+            Assert.True(a.Executar("tirar 1"));
+        }
+        finally
+        {
+            a.Executar("editor-hud fechado");
+            a.Executar("celular nao");
+        }
+    }
+}
