@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using RaldeVel.Jogo;
+using RaldeVel.Nucleo;
 using Xunit;
 
 namespace Testes;
@@ -28,11 +29,14 @@ public class Parte001MaosTestes
         return a;
     }
 
-    /// <summary>Partida livre com três tripulantes: eu no ponto dado, os outros longe.</summary>
+    /// <summary>
+    /// Partida livre com três tripulantes: eu no ponto dado, os outros longe. Uns quadros no menu antes, como
+    /// no jogo: sem a nave, os braços (ainda na folga de 4 s) esquecem as tampas dos dutos da partida anterior.
+    /// </summary>
     static Anfitriao.Anfitriao Partida(StringWriter saida, string ondeEu, string ondeO1 = "-3 2", params string[] antes)
     {
         var a = Carregar(saida);
-        foreach (var l in antes.Concat(new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", $"andar 0 {ondeEu}", $"andar 1 {ondeO1}",
+        foreach (var l in antes.Concat(new[] { "cena menu", "quadros 5", "partida skeld 3", "papel 0 Crewmate", $"andar 0 {ondeEu}", $"andar 1 {ondeO1}",
                                                "andar 2 -3 -2", "quadros 30" }))
             Assert.True(a.Executar(l));
         return a;
@@ -64,14 +68,17 @@ public class Parte001MaosTestes
         var a = Partida(new StringWriter(), "3 -2");
         try
         {
-            // O ponto (9, 3) fica na sala vizinha, atrás da parede x = 7: só se chega pelo corredor.
+            // O ponto (9, 3) fica na sala vizinha, atrás da parede x = 7: a ponta da corda só anda onde a linha
+            // até o mouse está livre, então o mouse a leva pelo corredor e depois sobe.
             foreach (var l in new[] { "ajuste-bracos Sala ModoCaos true", "ajuste-bracos Sala BracosInfinitos true", "quadros 2",
-                                      "mirar 9 3", "segurar Mouse0", "quadros 120" })
+                                      "mirar 9 3", "segurar Mouse0", "quadros 60" })
                 Assert.True(a.Executar(l));
             var e = Do(0).E;
             Assert.True(float.IsPositiveInfinity(e.CordaMax));
-            Assert.True(e.Mao.X > 7f && e.Mao.Y > 1f);
-            Assert.True(Interacoes.Paredes.Livre(e.Ombro, e.Mao) < 1f);
+            Assert.True(e.Mao.X < 7f);
+            foreach (var l in new[] { "mirar 6 0", "quadros 60", "mirar 8.5 0", "quadros 60", "mirar 9 3", "quadros 60" }) Assert.True(a.Executar(l));
+            Assert.True(V2.Dist(e.Mao, new V2(9f, 3f)) < 0.4f);
+            Assert.True(Interacoes.Paredes.Livre(e.Ombro + e.Chao, e.Mao + e.Chao) < 1f);
             // Sem os braços infinitos a corda acaba e a mão volta para perto do corpo.
             foreach (var l in new[] { "ajuste-bracos Sala BracosInfinitos false", "quadros 60" }) Assert.True(a.Executar(l));
             Assert.Equal(0f, e.CordaMax);
@@ -103,7 +110,7 @@ public class Parte001MaosTestes
         var ele = Do(1);
         int escapes = Interacoes.Escapes;
         ele.E.PegadaFechada = true;
-        Interacoes.AgarradoPorOutro(ele, ele.E, new RaldeVel.Nucleo.V2(0.25f, 0f));
+        Interacoes.AgarradoPorOutro(ele, ele.E, new V2(0.25f, 0f));
         Assert.True(a.Executar("quadros 10"));
         Assert.True(Interacoes.MeSegura(ele));
         // A mão direita (botão direito) passa rápido, de cima para baixo e de volta, pelo braço dele.
@@ -128,7 +135,7 @@ public class Parte001MaosTestes
     static Anfitriao.Anfitriao NoCelular(StringWriter saida)
     {
         var a = Carregar(saida);
-        foreach (var l in new[] { "cena menu", "celular", "partida skeld 3", "papel 0 Crewmate", "andar 0 0 0", "andar 1 -3 2", "andar 2 -3 -2",
+        foreach (var l in new[] { "cena menu", "quadros 5", "celular", "partida skeld 3", "papel 0 Crewmate", "andar 0 0 0", "andar 1 -3 2", "andar 2 -3 -2",
                                   "quadros 30" })
             Assert.True(a.Executar(l));
         return a;

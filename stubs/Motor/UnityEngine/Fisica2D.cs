@@ -203,6 +203,13 @@ namespace UnityEngine
                 float passo = Math.Max(0.01f, Math.Min(0.05f, raio > 0 ? raio * 0.5f : 0.05f));
                 float antes = 0f; bool achou = Distancia(c, origem) <= raio;
                 float t = 0f;
+                // Raio fino contra uma linha sem espessura (parede de EdgeCollider2D): o cruzamento exato,
+                // que a marcha em passos pularia num raio inclinado.
+                if (!achou && raio <= 0f && !c.Solido && c.Espessura < passo * 0.5f)
+                {
+                    if (Cruzamento(c.Contorno(), origem, dir, max) is not float tc) continue;
+                    achou = true; t = antes = tc;
+                }
                 if (!achou)
                     for (t = passo; t <= max + passo * 0.5f; t += passo)
                     {
@@ -221,6 +228,21 @@ namespace UnityEngine
                 hits.Add(new RaycastHit2D { collider = c, distance = hi, fraction = max > 0 ? hi / max : 0, point = centro - normal * raio, normal = normal, centroid = centro });
             }
             return hits.OrderBy(h => h.distance).ToList();
+        }
+
+        /// <summary>A menor distância no raio até cruzar um lado do contorno (aberto), ou nula.</summary>
+        static float? Cruzamento(List<Vector2> cont, Vector2 o, Vector2 dir, float max)
+        {
+            float? melhor = null;
+            for (int i = 0; i + 1 < cont.Count; i++)
+            {
+                Vector2 a = cont[i], ab = cont[i + 1] - a, ao = a - o;
+                float den = dir.x * ab.y - dir.y * ab.x;
+                if (Math.Abs(den) < 1e-9f) continue;
+                float t = (ao.x * ab.y - ao.y * ab.x) / den, u = (ao.x * dir.y - ao.y * dir.x) / den;
+                if (t >= 0f && t <= max && u >= 0f && u <= 1f && (melhor == null || t < melhor)) melhor = t;
+            }
+            return melhor;
         }
 
         static Vector2 Normal(Collider2D c, Vector2 p)
