@@ -146,9 +146,5 @@ namespace Anfitriao
 
         [Comando("dono", "ID: o jogador ID passa a hospedar a sala (o servidor do jogo troca o anfitrião)")]
         static void Dono(Anfitriao a, string arg) => Mundo.Cliente().HostId = Jogador(arg).OwnerId;
-
-        [Comando("replay", "[fim]: outro pacote toca o replay da partida (belreren.replay.tocando no domínio); fim, acaba")]
-        static void Replay(Anfitriao a, string arg) =>
-            AppDomain.CurrentDomain.SetData("belreren.replay.tocando", arg != "fim");
     }
 }

@@ -71,13 +71,13 @@ namespace Anfitriao
             m.infectedOverlay = camada.AddComponent<MapInfectedOverlay>();
         }
 
-        [Comando("replay", "ESTILO QUEM BONECO | olhar ID YAW PITCH [FLAGS] | fim: o pacote de replay toca (belreren.replay.tocando e .camera, estilo primeira|atras), manda uma amostra do olhar gravado ao receptor publicado (belreren.mod.pp.tocar), ou para")]
+        [Comando("replay", "[ESTILO QUEM BONECO] | olhar ID YAW PITCH [FLAGS] | fim: o pacote de replay toca (belreren.replay.tocando e .camera, estilo primeira|atras), manda uma amostra do olhar gravado ao receptor publicado (belreren.mod.pp.tocar), ou para")]
         static void Replay(Anfitriao a, string arg)
         {
             var p = Args(arg);
             var dominio = AppDomain.CurrentDomain;
             var receptor = dominio.GetData("belreren.mod.pp.tocar") as Action<string, string>;
-            if (p[0] == "olhar")
+            if (p.Length > 0 && p[0] == "olhar")
             {
                 // Uma amostra de 5 bytes: jogador, rumo em 16 bits (o byte baixo primeiro), marcas, inclinação (±90° em ±127).
                 int rumo = (int)Math.Round(((F(p[2]) % 360f + 360f) % 360f) / 360f * 65536f) & 0xFFFF;
@@ -86,7 +86,7 @@ namespace Anfitriao
                 receptor?.Invoke("o", Convert.ToBase64String(b));
                 return;
             }
-            if (p[0] == "fim")
+            if (p.Length > 0 && p[0] == "fim")
             {
                 receptor?.Invoke("fim", "");
                 dominio.SetData("belreren.replay.tocando", false);
@@ -94,7 +94,7 @@ namespace Anfitriao
                 return;
             }
             receptor?.Invoke("inicio", "");
-            dominio.SetData("belreren.replay.camera", $"v=1;estilo={p[0]};quem={p[1]};boneco={p[2]}");
+            dominio.SetData("belreren.replay.camera", p.Length < 3 ? null : $"v=1;estilo={p[0]};quem={p[1]};boneco={p[2]}");
             dominio.SetData("belreren.replay.tocando", true);
         }
     }

@@ -359,20 +359,6 @@ namespace Anfitriao
             mais.SetActive(false);
         }
 
-        [Comando("tocar", "ROTULO: clica onde está escrito ROTULO (o botão mais à frente naquele ponto; o último texto assim, se há vários)")]
-        static void Tocar(Anfitriao a, string arg)
-        {
-            var texto = Motor.Laco.Objetos().Where(g => g.activeInHierarchy).Select(g => g.GetComponent<TMPro.TextMeshPro>())
-                            .LastOrDefault(t => t != null && t.text == arg)
-                        ?? throw new ArgumentException($"nada escrito {arg} na tela");
-            Vector2 ponto = texto.transform.position;
-            var b = Motor.Laco.Objetos().Where(g => g.activeInHierarchy).Select(g => g.GetComponent<PassiveButton>())
-                        .Where(x => x != null && x.enabled && x.GetComponents<Collider2D>().Any(c => c.enabled && c.OverlapPoint(ponto)))
-                        .OrderBy(x => x.transform.position.z).FirstOrDefault()
-                    ?? throw new ArgumentException($"{arg} não é botão");
-            b.OnClick.Invoke();
-        }
-
         [Comando("digitar", "TEXTO: o jogador digita na caixa de texto que tem o foco (o texto dela passa a ser esse)")]
         static void Digitar(Anfitriao a, string arg)
         {
