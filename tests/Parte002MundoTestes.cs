@@ -52,7 +52,7 @@ public class Parte002MundoTestes
         BepInEx.Logging.ManualLogSource.Linha += _ouvir;
         var a = new Anfitriao.Anfitriao(saida);
         a.Carregar(Path.Combine(Path.GetTempPath(), "mundo002-" + Guid.NewGuid().ToString("N"), "BepInEx"));
-        Rodar(a, partida, "quadros 30");
+        Rodar(a, "cena menu", partida, "quadros 30");
         return a;
     }
 
