@@ -126,9 +126,60 @@ public class Parte001MaosTestes
     {
         var a = Partida(new StringWriter(), "0 0", "1.5 0");
         int antes = Interacoes.Agarroes;
-        foreach (var l in new[] { "tecla Space", "quadros 10" }) Assert.True(a.Executar(l));
+        // A recusa é o último evento do quadro em que as mãos fecham (um tapa de depois o troca: na suíte inteira
+        // já se viu um tapa no 1 à velocidade máxima logo depois, de origem não achada).
+        foreach (var l in new[] { "tecla Space", "quadros 2" }) Assert.True(a.Executar(l));
         Assert.Equal(antes, Interacoes.Agarroes);
         Assert.StartsWith("agarrar recusado: ForaDeAlcance", Interacoes.UltimoEvento);
+    }
+
+    [Fact]
+    public void AMangaVemDaRoupaOuDaCorEscolhidaNosAjustes()
+    {
+        var saida = new StringWriter();
+        var a = Partida(saida, "0 0");
+        string Cores()
+        {
+            saida.GetStringBuilder().Clear();
+            Assert.True(a.Executar("mostrar RaldeVel_E_0"));
+            return saida.ToString();
+        }
+        try
+        {
+            // Sem roupa, sem manga: só a cor do boneco (vermelho) e a sombra.
+            Assert.DoesNotContain("ffffff", Cores());
+            // A roupa (figura branca): a manga sai branca.
+            foreach (var l in new[] { "roupa 0 - skin_Police - -", "quadros 120" }) Assert.True(a.Executar(l));
+            Assert.Contains("ffffff", Cores());
+            // Nos ajustes, a manga na segunda cor do jogo.
+            foreach (var l in new[] { "ajuste-bracos Aparencia CorDaManga 3", "quadros 10" }) Assert.True(a.Executar(l));
+            var c = Palette.PlayerColors[1];
+            string cor = $"{c.r:x2}{c.g:x2}{c.b:x2}";
+            var cena = Cores();
+            Assert.Contains(cor, cena);
+            Assert.DoesNotContain("ffffff", cena);
+            // Sem manga.
+            foreach (var l in new[] { "ajuste-bracos Aparencia CorDaManga 1", "quadros 10" }) Assert.True(a.Executar(l));
+            cena = Cores();
+            Assert.DoesNotContain(cor, cena);
+            Assert.DoesNotContain("ffffff", cena);
+        }
+        finally { a.Executar("ajuste-bracos Aparencia CorDaManga 0"); }
+    }
+
+    [Fact]
+    public void AFacaSacadaDeOutroJogadorChegaPelaRedeEEDesenhadaNaMaoDele()
+    {
+        var saida = new StringWriter();
+        var a = Partida(saida, "0 0", "1.5 0");
+        foreach (var l in new[] { "estado-bracos 1 ControlaE,PegadaE,Faca,FacaE", "quadros 5", "mostrar RaldeVel_faca_1" }) Assert.True(a.Executar(l));
+        Assert.True(Do(1).FacaRemota);
+        var faca = Motor.Laco.Objetos().First(g => g.name == "RaldeVel_faca_1");
+        Assert.True(faca.activeSelf);
+        Assert.True(V2.Dist(new V2(faca.transform.position.x, faca.transform.position.y), Do(1).E.Mao) < 0.3f);
+        // Sem estado novo por 2 s, a faca some.
+        Assert.True(a.Executar("quadros 150"));
+        Assert.False(faca.activeSelf);
     }
 
     /// <summary>Partida livre no celular, com o local no meio e o 1 perto.</summary>

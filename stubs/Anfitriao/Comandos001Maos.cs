@@ -45,6 +45,24 @@ namespace Anfitriao
             if (!string.Equals(e.GetSerializedValue(), p[2], StringComparison.OrdinalIgnoreCase)) throw new ArgumentException($"valor não aceito: {p[2]}");
         }
 
+        static byte _seq;
+
+        [Comando("estado-bracos", "ID BITS [ANGE ALCE ANGD ALCD]: chega pela rede o estado dos braços do jogador ID (BITS: ControlaE,PegadaD,Faca,FacaE...; ângulo em 1/256 de volta, alcance 0-255)")]
+        static void EstadoBracos(Anfitriao a, string arg)
+        {
+            var p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            byte id = byte.Parse(p[0], System.Globalization.CultureInfo.InvariantCulture);
+            var bits = Enum.Parse<RaldeVel.Nucleo.Rede.BitsDoEstado>(p[1]);
+            byte B(int i, byte padrao) => p.Length > i ? byte.Parse(p[i], System.Globalization.CultureInfo.InvariantCulture) : padrao;
+            // O quadro de estado como o transporte o entrega: [1][Jogador][Seq][Bits][AngE][AlcE][AngD][AlcD].
+            var quadro = new byte[] { 1, id, ++_seq, (byte)bits, B(2, 128), B(3, 100), B(4, 0), B(5, 100) };
+            // Fora de uma sala online a rede dos braços está desligada: o anfitrião faz o papel dela.
+            bool fingia = RaldeVel.Jogo.RedeBracos.FingirRecebida;
+            RaldeVel.Jogo.RedeBracos.FingirRecebida = true;
+            try { RaldeVel.Jogo.RedeBracos.ReceberDe(id, quadro, quadro.Length); }
+            finally { RaldeVel.Jogo.RedeBracos.FingirRecebida = fingia; }
+        }
+
         [Comando("editor-hud", "aberto|fechado [CHAVE:X:Y:ESCALA:OPACIDADE ...]: o que o editor de HUD publica (belreren.hud.editor, .layout)")]
         static void EditorHud(Anfitriao a, string arg)
         {
