@@ -182,6 +182,29 @@ public class Parte001MaosTestes
         Assert.False(faca.activeSelf);
     }
 
+    [Fact]
+    public void DeDentroDoDutoAFacaMataQuemEstaPresoNoMesmoBuraco()
+    {
+        var a = Partida(new StringWriter(), "-3 -2", "-2 -2", "ajuste-bracos Ambiente SoBracos false");
+        try
+        {
+            int kills = Faca.Kills;
+            foreach (var l in new[] { "papel 0 Impostor", "duto 0", "quadros 20", "tecla F", "quadros 30" }) Assert.True(a.Executar(l));
+            Assert.True(Faca.Sacada);
+            Assert.False(Faca.NaEsquerda);
+            // O 1 caiu no buraco do mesmo duto (o que a queda do tripulante faz).
+            var duto = Dutos.VentPorId(0, out var lugar);
+            Presos.Prender(Do(1), duto, lugar, false);
+            Assert.True(Presos.EstaPreso(Do(1)));
+            // A mão da faca (a direita, botão direito) sacode dentro do duto.
+            foreach (var l in new[] { "mirar -3.5 -2", "segurar Mouse1", "quadros 10", "mirar -2.5 -2", "quadros 10", "soltar Mouse1" })
+                Assert.True(a.Executar(l));
+            Assert.Equal(kills + 1, Faca.Kills);
+            Assert.True(Do(1).Pc.Data.IsDead);
+        }
+        finally { a.Executar("ajuste-bracos Ambiente SoBracos true"); }
+    }
+
     /// <summary>Partida livre no celular, com o local no meio e o 1 perto.</summary>
     static Anfitriao.Anfitriao NoCelular(StringWriter saida)
     {
