@@ -8,8 +8,9 @@ namespace Testes;
 
 /// <summary>
 /// As mãos do 001 pelo anfitrião: paredes e portas fechadas param a mão, o braço-corda contorna a parede,
-/// o escuro em volta do duto proibido, o tapa no braço de quem segura solta, o celular (arrastar, gesto
-/// de dois dedos, canhoto, editor do HUD) e o agarrão longe demais recusado.
+/// o escuro em volta do duto proibido, o tapa no braço de quem segura solta, a manga da roupa ou dos ajustes,
+/// a faca dos outros e a de dentro do duto, o celular (arrastar, gesto de dois dedos, canhoto, editor do
+/// HUD) e o agarrão longe demais recusado.
 /// </summary>
 [Collection("cena")]
 public class Parte001MaosTestes
