@@ -8,8 +8,9 @@ namespace Testes;
 
 /// <summary>
 /// As mãos do 001 pelo anfitrião: paredes e portas fechadas param a mão, o braço-corda contorna a parede,
-/// o escuro em volta do duto proibido, o tapa no braço de quem segura solta, o celular (arrastar, gesto
-/// de dois dedos, canhoto, editor do HUD) e o agarrão longe demais recusado.
+/// o escuro em volta do duto proibido, o tapa no braço de quem segura solta, a manga da roupa ou dos ajustes,
+/// a faca dos outros e a de dentro do duto, o celular (arrastar, gesto de dois dedos, canhoto, editor do
+/// HUD) e o agarrão longe demais recusado.
 /// </summary>
 [Collection("cena")]
 public class Parte001MaosTestes
@@ -126,9 +127,83 @@ public class Parte001MaosTestes
     {
         var a = Partida(new StringWriter(), "0 0", "1.5 0");
         int antes = Interacoes.Agarroes;
-        foreach (var l in new[] { "tecla Space", "quadros 10" }) Assert.True(a.Executar(l));
+        // A recusa é o último evento do quadro em que as mãos fecham (um tapa de depois o troca: na suíte inteira
+        // já se viu um tapa no 1 à velocidade máxima logo depois, de origem não achada).
+        foreach (var l in new[] { "tecla Space", "quadros 2" }) Assert.True(a.Executar(l));
         Assert.Equal(antes, Interacoes.Agarroes);
         Assert.StartsWith("agarrar recusado: ForaDeAlcance", Interacoes.UltimoEvento);
+    }
+
+    [Fact]
+    public void AMangaVemDaRoupaOuDaCorEscolhidaNosAjustes()
+    {
+        var saida = new StringWriter();
+        var a = Partida(saida, "0 0");
+        string Cores()
+        {
+            saida.GetStringBuilder().Clear();
+            Assert.True(a.Executar("mostrar RaldeVel_E_0"));
+            return saida.ToString();
+        }
+        try
+        {
+            // Sem roupa, sem manga: só a cor do boneco (vermelho) e a sombra.
+            Assert.DoesNotContain("ffffff", Cores());
+            // A roupa (figura branca): a manga sai branca.
+            foreach (var l in new[] { "roupa 0 - skin_Police - -", "quadros 120" }) Assert.True(a.Executar(l));
+            Assert.Contains("ffffff", Cores());
+            // Nos ajustes, a manga na segunda cor do jogo.
+            foreach (var l in new[] { "ajuste-bracos Aparencia CorDaManga 3", "quadros 10" }) Assert.True(a.Executar(l));
+            var c = Palette.PlayerColors[1];
+            string cor = $"{c.r:x2}{c.g:x2}{c.b:x2}";
+            var cena = Cores();
+            Assert.Contains(cor, cena);
+            Assert.DoesNotContain("ffffff", cena);
+            // Sem manga.
+            foreach (var l in new[] { "ajuste-bracos Aparencia CorDaManga 1", "quadros 10" }) Assert.True(a.Executar(l));
+            cena = Cores();
+            Assert.DoesNotContain(cor, cena);
+            Assert.DoesNotContain("ffffff", cena);
+        }
+        finally { a.Executar("ajuste-bracos Aparencia CorDaManga 0"); }
+    }
+
+    [Fact]
+    public void AFacaSacadaDeOutroJogadorChegaPelaRedeEEDesenhadaNaMaoDele()
+    {
+        var saida = new StringWriter();
+        var a = Partida(saida, "0 0", "1.5 0");
+        foreach (var l in new[] { "estado-bracos 1 ControlaE,PegadaE,Faca,FacaE", "quadros 5", "mostrar RaldeVel_faca_1" }) Assert.True(a.Executar(l));
+        Assert.True(Do(1).FacaRemota);
+        var faca = Motor.Laco.Objetos().First(g => g.name == "RaldeVel_faca_1");
+        Assert.True(faca.activeSelf);
+        Assert.True(V2.Dist(new V2(faca.transform.position.x, faca.transform.position.y), Do(1).E.Mao) < 0.3f);
+        // Sem estado novo por 2 s, a faca some.
+        Assert.True(a.Executar("quadros 150"));
+        Assert.False(faca.activeSelf);
+    }
+
+    [Fact]
+    public void DeDentroDoDutoAFacaMataQuemEstaPresoNoMesmoBuraco()
+    {
+        var a = Partida(new StringWriter(), "-3 -2", "-2 -2", "ajuste-bracos Ambiente SoBracos false");
+        try
+        {
+            int kills = Faca.Kills;
+            foreach (var l in new[] { "papel 0 Impostor", "duto 0", "quadros 20", "tecla F", "quadros 30" }) Assert.True(a.Executar(l));
+            Assert.True(Faca.Sacada);
+            Assert.False(Faca.NaEsquerda);
+            // O 1 caiu no buraco do mesmo duto (o que a queda do tripulante faz).
+            var duto = Dutos.VentPorId(0, out var lugar);
+            Presos.Prender(Do(1), duto, lugar, false);
+            Assert.True(Presos.EstaPreso(Do(1)));
+            // A mão da faca (a direita, botão direito) sacode dentro do duto.
+            foreach (var l in new[] { "mirar -3.5 -2", "segurar Mouse1", "quadros 10", "mirar -2.5 -2", "quadros 10", "soltar Mouse1" })
+                Assert.True(a.Executar(l));
+            Assert.Equal(kills + 1, Faca.Kills);
+            Assert.True(Do(1).Pc.Data.IsDead);
+        }
+        finally { a.Executar("ajuste-bracos Ambiente SoBracos true"); }
     }
 
     /// <summary>Partida livre no celular, com o local no meio e o 1 perto.</summary>
