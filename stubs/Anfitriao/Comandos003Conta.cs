@@ -118,7 +118,7 @@ namespace Anfitriao
             faixa.transform.localPosition = new Vector3(0f, -0.4f, 0f);
             faixa.activeBanner = new GameObject("NewRequestActive");
             faixa.inactiveBanner = new GameObject("NewRequestInactive");
-            foreach (var (b, texto) in new[] { (faixa.activeBanner, "NEW REQUEST"), (faixa.inactiveBanner, "Amigos online") })
+            foreach (var (b, texto) in new[] { (faixa.activeBanner, "NEW REQUEST"), (faixa.inactiveBanner, "NEW REQUEST") })
             {
                 b.transform.SetParent(faixa.transform, false);
                 Figura("Banner", b.transform, 1.6f, 0.3f);
@@ -359,16 +359,18 @@ namespace Anfitriao
             mais.SetActive(false);
         }
 
-        [Comando("tocar", "ROTULO: clica onde está escrito ROTULO (o botão mais à frente naquele ponto; o último texto assim, se há vários)")]
+        [Comando("tocar", "ROTULO: clica onde está escrito ROTULO (o botão mais à frente naquele ponto; do último texto assim que está num botão)")]
         static void Tocar(Anfitriao a, string arg)
         {
-            var texto = Motor.Laco.Objetos().Where(g => g.activeInHierarchy).Select(g => g.GetComponent<TMPro.TextMeshPro>())
-                            .LastOrDefault(t => t != null && t.text == arg)
-                        ?? throw new ArgumentException($"nada escrito {arg} na tela");
-            Vector2 ponto = texto.transform.position;
-            var b = Motor.Laco.Objetos().Where(g => g.activeInHierarchy).Select(g => g.GetComponent<PassiveButton>())
-                        .Where(x => x != null && x.enabled && x.GetComponents<Collider2D>().Any(c => c.enabled && c.OverlapPoint(ponto)))
-                        .OrderBy(x => x.transform.position.z).FirstOrDefault()
+            var textos = Motor.Laco.Objetos().Where(g => g.activeInHierarchy).Select(g => g.GetComponent<TMPro.TextMeshPro>())
+                .Where(t => t != null && t.text == arg).Reverse().ToList();
+            if (textos.Count == 0) throw new ArgumentException($"nada escrito {arg} na tela");
+            var botoes = Motor.Laco.Objetos().Where(g => g.activeInHierarchy).Select(g => g.GetComponent<PassiveButton>())
+                .Where(x => x != null && x.enabled).ToList();
+            var b = textos.Select(t => (Vector2)t.transform.position)
+                        .Select(p => botoes.Where(x => x.GetComponents<Collider2D>().Any(c => c.enabled && c.OverlapPoint(p)))
+                            .OrderBy(x => x.transform.position.z).FirstOrDefault())
+                        .FirstOrDefault(x => x != null)
                     ?? throw new ArgumentException($"{arg} não é botão");
             b.OnClick.Invoke();
         }

@@ -18,7 +18,7 @@ public partial class StatsPopup
         AbaDoJogo = aba;
         if (StatsText == null) return;
         var st = DataManager.Player.Stats;
-        string Par(string rotulo, uint valor) => "<align=left>" + rotulo + ":<line-height=0><align=right>" + valor.ToString(CultureInfo.InvariantCulture) + "\n";
+        string Par(string rotulo, uint valor) => "<align=left>" + rotulo + ":<line-height=0><align=right>" + valor.ToString(CultureInfo.InvariantCulture) + "<line-height=1em>\n";
         StatsText.text = aba == 0
             ? Par("Partidas", st.GetStat(StatID.GamesStarted)) + Par("Abates", st.GetStat(StatID.Kills)) + Par("Tarefas feitas", st.GetStat(StatID.TasksCompleted))
             : Par("A Função Engenheiro ganha", st.GetStat(StatID.CrewmateGamesWonByTasks)) + Par("A Função Impostor ganha", st.GetStat(StatID.ImpostorGamesWonByKill))
@@ -37,9 +37,21 @@ public partial class FriendsListUI
     }
 }
 
-/// <summary>A busca de jogos: um cartão tocado abre o painel de detalhes daquela sala.</summary>
+/// <summary>
+/// A busca de jogos: a lista das salas se refaz de tempos em tempos (cada cartão reescreve os seus
+/// textos), e um cartão tocado abre o painel de detalhes daquela sala.
+/// </summary>
 public partial class FindAGameManager
 {
+    public float ProximaLista;
+
+    void Update()
+    {
+        if (Time.unscaledTime < ProximaLista) return;
+        ProximaLista = Time.unscaledTime + 5f;
+        foreach (var c in gameContainers) if (c != null) c.SetupGameInfo();
+    }
+
     public void MostrarMais(GameContainer c)
     {
         if (findGameMoreInfoPopUp == null || c == null) return;
