@@ -117,6 +117,39 @@ public class Parte003ContaTestes : IClassFixture<ServidorNa443>
     }
 
     [Fact]
+    public void SuporteSugereADuvidaAntesAbreOPedidoMostraARespostaDaEquipeResponderEFechar()
+    {
+        var a = Carregar(new StringWriter(), Nick("Voce"));
+        Menu(a);
+        try
+        {
+            Rodar(a, "clicar AccountButton", "clicar BelreRenBr_ContaBelrerenBr", "esperar 1", "clicar BelreRenBr_AbaDaConta_2", "esperar 1",
+                "tocar Novo pedido", "esperar 1", "tocar Problema", "quadros 2",
+                "clicar BelreRenBr_CaixaDoTitulo/BelreRenBr_Toque", "digitar Minha conta sumiu",
+                "clicar BelreRenBr_CaixaDaMensagem/BelreRenBr_Toque", "digitar Liguei minha conta no jogo e ela sumiu do menu.",
+                "quadros 2", "tocar Enviar pedido", "esperar 1");
+            // A dúvida que fala da mesma coisa vem antes do pedido.
+            Assert.True(Escrito("BelreRenBr_JanelaDaConta", "RESPOSTA RÁPIDA"));
+            Assert.True(Escrito("BelreRenBr_JanelaDaConta", "Como ligo a minha conta no jogo?"));
+            Rodar(a, "tocar Não, enviar", "esperar 1");
+            Assert.True(Escrito("BelreRenBr_JanelaDaConta", "Pedido enviado!"));
+            Rodar(a, "equipe-br Ligue de novo pelo jogo num saguão.", "tocar Voltar", "esperar 1");
+            Assert.True(Escrito("BelreRenBr_JanelaDaConta", "RESPONDIDO"));
+            Rodar(a, "clicar BelreRenBr_JanelaDaConta/BelreRenBr_Toque", "esperar 1", "clicar BelreRenBr_CaixaDaResposta/BelreRenBr_Toque",
+                "digitar Obrigado, deu certo.", "tocar Enviar", "esperar 1");
+            Assert.True(Escrito("BelreRenBr_JanelaDaConta", "Ligue de novo pelo jogo num saguão."));
+            Assert.True(Escrito("BelreRenBr_JanelaDaConta", "Obrigado, deu certo."));
+            Rodar(a, "tocar Fechar pedido", "tocar Confirmar?", "esperar 1");
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.Authorization = new("Bearer", SalaApi.ChaveDeAgora);
+            var pedido = JsonDocument.Parse(http.GetStringAsync("https://salas.example/api/mod/suporte").Result).RootElement.GetProperty("pedidos")[0];
+            Assert.Equal("fechado", pedido.GetProperty("estado").GetString());
+            Assert.Equal(3, pedido.GetProperty("mensagens").GetInt32());
+        }
+        finally { SalaApi.TrocarChave(null); }
+    }
+
+    [Fact]
     public void EstatisticasGanhamAsAbasBelrerenBrERankingComAsSubAbas()
     {
         string voce = Nick("Voce");
