@@ -37,6 +37,13 @@ public class Parte002SaguaoTestes : IClassFixture<ServidorNa443>
             Assert.Contains("[fp] sala do BELREREN BR: fp=on", saida.ToString());
             Assert.Contains("[fp] mundo 3D de Lobby(Clone)", saida.ToString());
             Assert.Contains("JalveTro_Mundo/JalveTro_Saguao/saguao  pos=", saida.ToString());
+            // Fora do quadro do deck é o menu do saguão, em 2D.
+            Parte002ToqueTestes.Rodar(a, "andar 0 5 0", "quadros 2");
+            Assert.Contains("[fp] primeira pessoa pausada: menu do saguão (2D)", saida.ToString());
+            // Na partida da sala o mapa entra no lugar do deck.
+            Parte002ToqueTestes.Rodar(a, "partida skeld", "esperar 2");
+            Assert.Contains("[fp] primeira pessoa ativa em skeldShip(Clone)", saida.ToString());
+            Assert.DoesNotContain(Motor.Laco.Objetos(), g => g.name == "JalveTro_Saguao");
         }
         finally
         {
