@@ -33,9 +33,16 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
     {
         Assert.True(a.Executar("cena menu"));
         EOSManager.Instance.ProductUserId = "rede-" + codigo.ToLowerInvariant();
-        foreach (var l in new[] { "quadros 90", "regiao BelreRen BR", "sala 4 " + codigo, "esperar 8", "opcao-br bracos on", "cliente-br 1", "esperar 3" })
+        // Um pedido da ponte de um teste anterior ainda pode voltar "ativo" e ligar os braços por 6 s: no menu
+        // ele acaba, e a licença some.
+        Assert.True(a.Executar("esperar 4"));
+        SalaBelrerenBr.DesligadoPeloServidor();
+        foreach (var l in new[] { "regiao BelreRen BR", "sala 4 " + codigo, "esperar 8", "opcao-br bracos on", "cliente-br 1" })
             Assert.True(a.Executar(l), l);
         Assert.True(SalaApi.TemChave);
+        // As opções da sala chegam ao 003 em alguns segundos; a rede liga no quadro em que os braços valem.
+        for (int i = 0; i < 40 && !RedeBracos.Online; i++) Assert.True(a.Executar("esperar 0.25"));
+        Assert.True(RedeBracos.Online);
     }
 
     static BracosDoJogador Do(byte id) => Bracos.Todos.First(b => b.Pc.PlayerId == id);
@@ -70,6 +77,8 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
         {
             SalaComBracos(a, "BRACOS");
             lock (log) Assert.Contains(log, l => l.Contains("[arms] rede dos braços LIGADA (ponte do servidor)"));
+            // O aviso entra na fila das dicas (atrás do motivo de estar sem braços, se ele saiu antes).
+            for (int i = 0; i < 24 && !Dicas.TextoAgora.Contains("Braços online LIGADOS"); i++) Assert.True(a.Executar("esperar 0.5"));
             Assert.True(a.Executar("mostrar RaldeVel_dicas"));
             Assert.Contains("Braços online LIGADOS", saida.ToString());
             int antes = RedeBracos.AplicadosEstado;
@@ -88,7 +97,6 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
         finally
         {
             BepInEx.Logging.ManualLogSource.Linha -= ouvir;
-            File.WriteAllText("/tmp/rede-saida.txt", saida.ToString());
             SalaApi.TrocarChave(null);
         }
     }
@@ -221,5 +229,59 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
             AppDomain.CurrentDomain.SetData("belreren.fp.mira", antes);
             a.Executar("soltar Mouse0");
         }
+    }
+
+    [Fact]
+    public void OTransporteSeguraOComumAcimaDoTetoEOConfiavelEsperaNaFilaAteAJanelaSeguinte()
+    {
+        var t = new TransporteBelrerenBr();
+        var estado = new byte[8]; estado[0] = (byte)TipoMensagem.Estado;
+        var evento = new byte[12]; evento[0] = (byte)TipoMensagem.Impulso;
+        int segurados = TransporteBelrerenBr.Segurados, adiados = TransporteBelrerenBr.Adiados;
+        Motor.Laco.Quadro();
+        // Numa janela de 1 s: 24 comuns, depois só o estado (até 30), depois só o confiável (até 34).
+        for (int i = 0; i < 24; i++) t.Enviar(evento, 12, false);
+        t.Enviar(evento, 12, false);
+        Assert.Equal(segurados + 1, TransporteBelrerenBr.Segurados);
+        for (int i = 0; i < 6; i++) t.Enviar(estado, 8, false);
+        t.Enviar(estado, 8, false);
+        Assert.Equal(segurados + 2, TransporteBelrerenBr.Segurados);
+        for (int i = 0; i < 4; i++) t.Enviar(evento, 12, true);
+        Assert.Equal(adiados, TransporteBelrerenBr.Adiados);
+        t.Enviar(evento, 12, true);
+        Assert.Equal(adiados + 1, TransporteBelrerenBr.Adiados);
+        // Passado o segundo, a fila sai antes do confiável novo, que já não espera.
+        for (int i = 0; i < 61; i++) Motor.Laco.Quadro();
+        t.Enviar(evento, 12, true);
+        Assert.Equal(adiados + 1, TransporteBelrerenBr.Adiados);
+    }
+
+    [Fact]
+    public void QuemRecebeLimitaOsEstadosPorJogadorERecusaQuemFalaPorOutro()
+    {
+        RedeBracos.FingirRecebida = true;
+        try
+        {
+            Motor.Laco.Quadro();
+            var b = new byte[12];
+            int recusados = RedeBracos.Recusados, recebidos = RedeBracos.Recebidos;
+            new EstadoCompacto { Jogador = 7, Seq = 1 }.Escrever(b, 1);
+            b[0] = (byte)TipoMensagem.Estado;
+            for (int i = 0; i < 60; i++) RedeBracos.ReceberDe(7, b, 8);
+            Assert.Equal(recusados, RedeBracos.Recusados);
+            RedeBracos.ReceberDe(7, b, 8);
+            Assert.Equal(recusados + 1, RedeBracos.Recusados);
+            // O estado diz que é do 7, mas veio do 8; o evento diz que é do 9, mas veio do 8.
+            RedeBracos.ReceberDe(8, b, 8);
+            Assert.Equal("estado de 7 vindo de 8", RedeBracos.Ultimo);
+            new Evento { Tipo = TipoMensagem.Impulso, Quem = 9, Alvo = 1 }.Escrever(b, 0);
+            RedeBracos.ReceberDe(8, b, 12);
+            Assert.Equal("evento de 9 vindo de 8", RedeBracos.Ultimo);
+            Assert.Equal(recusados + 3, RedeBracos.Recusados);
+            // Mais de 32 bytes nem conta.
+            RedeBracos.ReceberDe(8, new byte[33], 33);
+            Assert.Equal(recebidos + 62, RedeBracos.Recebidos);
+        }
+        finally { RedeBracos.FingirRecebida = false; }
     }
 }

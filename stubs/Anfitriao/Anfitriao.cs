@@ -27,11 +27,17 @@ namespace Anfitriao
         {
             Paths.BepInExRootPath = Path.GetFullPath(pastaDoCarregador);
             Directory.CreateDirectory(Paths.ConfigPath);
+            // Os assemblies entram todos antes do primeiro Load: quem procura outro plug-in por reflexão no
+            // Load (o 001 procura o 003 uma vez por processo) o acha, seja qual for a ordem.
+            var carregados = new Dictionary<string, Assembly>();
             foreach (var nome in Assemblies)
             {
-                Assembly asm;
-                try { asm = Assembly.Load(nome); }
-                catch (Exception e) { _saida.WriteLine($"[anfitrião] {nome}: não carregou ({e.Message})"); continue; }
+                try { carregados[nome] = Assembly.Load(nome); }
+                catch (Exception e) { _saida.WriteLine($"[anfitrião] {nome}: não carregou ({e.Message})"); }
+            }
+            foreach (var nome in Assemblies)
+            {
+                if (!carregados.TryGetValue(nome, out var asm)) continue;
                 var tipos = asm.GetTypes().Where(t => typeof(BasePlugin).IsAssignableFrom(t) && !t.IsAbstract
                                                       && t.GetCustomAttribute<BepInPlugin>() != null).ToList();
                 if (tipos.Count == 0) _saida.WriteLine($"[anfitrião] {nome}: nenhum plug-in");
