@@ -284,4 +284,29 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
         }
         finally { RedeBracos.FingirRecebida = false; }
     }
+
+    [Fact]
+    public void AsOpcoesDaSalaQueOHostGravaNaAbaDo003ValemNosBracos()
+    {
+        var saida = new StringWriter();
+        var a = Carregar(saida);
+        try
+        {
+            SalaComBracos(a, "OPCOES");
+            foreach (var l in new[] { "abrir configuracoes", "quadros 2", "clicar GameSettingMenu/BelreRenBrAba", "esperar 1" })
+                Assert.True(a.Executar(l), l);
+            // Alcance: normal → curto; força: 0,5 → 0,75.
+            string Linha(string titulo) => Motor.Laco.Objetos()
+                .Where(g => g.activeInHierarchy && g.name.StartsWith("BelreRenBrLinha"))
+                .First(g => g.GetComponentsInChildren<TMPro.TextMeshPro>().Any(t => t.text == titulo)).name;
+            Assert.True(a.Executar($"clicar {Linha("Alcance")}/PlusButton"));
+            Assert.True(a.Executar($"clicar {Linha("Força")}/PlusButton"));
+            for (int i = 0; i < 20 && SalaBelrerenBr.Alcance != AlcanceBraco.Curto; i++) Assert.True(a.Executar("esperar 0.5"));
+            Assert.Equal(AlcanceBraco.Curto, SalaBelrerenBr.Alcance);
+            Assert.Equal(0.4f, Ajustes.Perfil.Comprimento);
+            Assert.Equal(0.75f, SalaBelrerenBr.ForcaDaSala);
+            Assert.Contains("bracos_forca=0.75;", SalaBelrerenBr.ResumoDasOpcoes());
+        }
+        finally { SalaApi.TrocarChave(null); }
+    }
 }
