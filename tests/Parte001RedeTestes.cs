@@ -18,7 +18,7 @@ namespace Testes;
 [Collection("cena")]
 public class Parte001RedeTestes : IClassFixture<ServidorNa443>
 {
-    static Anfitriao.Anfitriao Carregar(StringWriter saida)
+    internal static Anfitriao.Anfitriao Carregar(StringWriter saida)
     {
         foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
         var a = new Anfitriao.Anfitriao(saida);
@@ -166,10 +166,45 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
         finally { SalaApi.TrocarChave(null); }
     }
 
+    [Fact]
+    public void AsOpcoesDaSalaQueOHostGravaNaAbaDo003ValemNosBracos()
+    {
+        var saida = new StringWriter();
+        var a = Carregar(saida);
+        try
+        {
+            SalaComBracos(a, "OPCOES");
+            foreach (var l in new[] { "abrir configuracoes", "quadros 2", "clicar GameSettingMenu/BelreRenBrAba", "esperar 1" })
+                Assert.True(a.Executar(l), l);
+            // Alcance: normal → curto; força: 0,5 → 0,75.
+            string Linha(string titulo) => Motor.Laco.Objetos()
+                .Where(g => g.activeInHierarchy && g.name.StartsWith("BelreRenBrLinha"))
+                .First(g => g.GetComponentsInChildren<TMPro.TextMeshPro>().Any(t => t.text == titulo)).name;
+            Assert.True(a.Executar($"clicar {Linha("Alcance")}/PlusButton"));
+            Assert.True(a.Executar($"clicar {Linha("Força")}/PlusButton"));
+            for (int i = 0; i < 20 && SalaBelrerenBr.Alcance != AlcanceBraco.Curto; i++) Assert.True(a.Executar("esperar 0.5"));
+            Assert.Equal(AlcanceBraco.Curto, SalaBelrerenBr.Alcance);
+            Assert.Equal(0.4f, Ajustes.Perfil.Comprimento);
+            Assert.Equal(0.75f, SalaBelrerenBr.ForcaDaSala);
+            Assert.Contains("bracos_forca=0.75;", SalaBelrerenBr.ResumoDasOpcoes());
+        }
+        finally { SalaApi.TrocarChave(null); }
+    }
+}
+
+/// <summary>
+/// O 001 sem o serviço: o replay de outro pacote, o que vai ao 3D do 002 e vem dele, os limites do
+/// transporte e de quem recebe.
+/// </summary>
+[Collection("cena")]
+public class Parte001RedeSemServicoTestes
+{
+    static BracosDoJogador Do(byte id) => Bracos.Todos.First(b => b.Pc.PlayerId == id);
+
     /// <summary>Jogo livre com três jogadores, o 1 perto do local e o 2 longe.</summary>
     static Anfitriao.Anfitriao Partida(StringWriter saida)
     {
-        var a = Carregar(saida);
+        var a = Parte001RedeTestes.Carregar(saida);
         Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
         foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", "andar 1 2.9 0", "andar 2 6 0", "quadros 30" })
             Assert.True(a.Executar(l), l);
@@ -283,30 +318,5 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
             Assert.Equal(recebidos + 62, RedeBracos.Recebidos);
         }
         finally { RedeBracos.FingirRecebida = false; }
-    }
-
-    [Fact]
-    public void AsOpcoesDaSalaQueOHostGravaNaAbaDo003ValemNosBracos()
-    {
-        var saida = new StringWriter();
-        var a = Carregar(saida);
-        try
-        {
-            SalaComBracos(a, "OPCOES");
-            foreach (var l in new[] { "abrir configuracoes", "quadros 2", "clicar GameSettingMenu/BelreRenBrAba", "esperar 1" })
-                Assert.True(a.Executar(l), l);
-            // Alcance: normal → curto; força: 0,5 → 0,75.
-            string Linha(string titulo) => Motor.Laco.Objetos()
-                .Where(g => g.activeInHierarchy && g.name.StartsWith("BelreRenBrLinha"))
-                .First(g => g.GetComponentsInChildren<TMPro.TextMeshPro>().Any(t => t.text == titulo)).name;
-            Assert.True(a.Executar($"clicar {Linha("Alcance")}/PlusButton"));
-            Assert.True(a.Executar($"clicar {Linha("Força")}/PlusButton"));
-            for (int i = 0; i < 20 && SalaBelrerenBr.Alcance != AlcanceBraco.Curto; i++) Assert.True(a.Executar("esperar 0.5"));
-            Assert.Equal(AlcanceBraco.Curto, SalaBelrerenBr.Alcance);
-            Assert.Equal(0.4f, Ajustes.Perfil.Comprimento);
-            Assert.Equal(0.75f, SalaBelrerenBr.ForcaDaSala);
-            Assert.Contains("bracos_forca=0.75;", SalaBelrerenBr.ResumoDasOpcoes());
-        }
-        finally { SalaApi.TrocarChave(null); }
     }
 }
