@@ -93,6 +93,12 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
             var eu = Do(0).E.Controlado ? Do(0).E : Do(0).D;
             var ele = Do(1).E.Controlado ? Do(1).E : Do(1).D;
             Assert.True(Math.Abs((eu.Mao - eu.Ombro).Angulo - (ele.Mao - ele.Ombro).Angulo) < 0.3f);
+            // O serviço passa a dizer que a sala não tem braços: duas respostas assim e a rede cai (as opções da
+            // sala ainda não chegaram ao 001; quem ligava era a ponte).
+            Assert.True(a.Executar("opcao-br bracos off"));
+            for (int i = 0; i < 24 && RedeBracos.Online; i++) Assert.True(a.Executar("esperar 0.5"));
+            Assert.False(RedeBracos.Online);
+            Assert.True(PonteCelular.NaosSeguidos >= 2);
         }
         finally
         {
