@@ -18,7 +18,7 @@ namespace Testes;
 [Collection("cena")]
 public class Parte001RedeTestes : IClassFixture<ServidorNa443>
 {
-    static Anfitriao.Anfitriao Carregar(StringWriter saida)
+    internal static Anfitriao.Anfitriao Carregar(StringWriter saida)
     {
         foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
         var a = new Anfitriao.Anfitriao(saida);
@@ -33,9 +33,16 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
     {
         Assert.True(a.Executar("cena menu"));
         EOSManager.Instance.ProductUserId = "rede-" + codigo.ToLowerInvariant();
-        foreach (var l in new[] { "quadros 90", "regiao BelreRen BR", "sala 4 " + codigo, "esperar 8", "opcao-br bracos on", "cliente-br 1", "esperar 3" })
+        // Um pedido da ponte de um teste anterior ainda pode voltar "ativo" e ligar os braços por 6 s: no menu
+        // ele acaba, e a licença some.
+        Assert.True(a.Executar("esperar 4"));
+        SalaBelrerenBr.DesligadoPeloServidor();
+        foreach (var l in new[] { "regiao BelreRen BR", "sala 4 " + codigo, "esperar 8", "opcao-br bracos on", "cliente-br 1" })
             Assert.True(a.Executar(l), l);
         Assert.True(SalaApi.TemChave);
+        // As opções da sala chegam ao 003 em alguns segundos; a rede liga no quadro em que os braços valem.
+        for (int i = 0; i < 40 && !RedeBracos.Online; i++) Assert.True(a.Executar("esperar 0.25"));
+        Assert.True(RedeBracos.Online);
     }
 
     static BracosDoJogador Do(byte id) => Bracos.Todos.First(b => b.Pc.PlayerId == id);
@@ -70,6 +77,8 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
         {
             SalaComBracos(a, "BRACOS");
             lock (log) Assert.Contains(log, l => l.Contains("[arms] rede dos braços LIGADA (ponte do servidor)"));
+            // O aviso entra na fila das dicas (atrás do motivo de estar sem braços, se ele saiu antes).
+            for (int i = 0; i < 24 && !Dicas.TextoAgora.Contains("Braços online LIGADOS"); i++) Assert.True(a.Executar("esperar 0.5"));
             Assert.True(a.Executar("mostrar RaldeVel_dicas"));
             Assert.Contains("Braços online LIGADOS", saida.ToString());
             int antes = RedeBracos.AplicadosEstado;
@@ -84,11 +93,16 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
             var eu = Do(0).E.Controlado ? Do(0).E : Do(0).D;
             var ele = Do(1).E.Controlado ? Do(1).E : Do(1).D;
             Assert.True(Math.Abs((eu.Mao - eu.Ombro).Angulo - (ele.Mao - ele.Ombro).Angulo) < 0.3f);
+            // O serviço passa a dizer que a sala não tem braços: duas respostas assim e a rede cai (as opções da
+            // sala ainda não chegaram ao 001; quem ligava era a ponte).
+            Assert.True(a.Executar("opcao-br bracos off"));
+            for (int i = 0; i < 24 && RedeBracos.Online; i++) Assert.True(a.Executar("esperar 0.5"));
+            Assert.False(RedeBracos.Online);
+            Assert.True(PonteCelular.NaosSeguidos >= 2);
         }
         finally
         {
             BepInEx.Logging.ManualLogSource.Linha -= ouvir;
-            File.WriteAllText("/tmp/rede-saida.txt", saida.ToString());
             SalaApi.TrocarChave(null);
         }
     }
@@ -158,10 +172,45 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
         finally { SalaApi.TrocarChave(null); }
     }
 
+    [Fact]
+    public void AsOpcoesDaSalaQueOHostGravaNaAbaDo003ValemNosBracos()
+    {
+        var saida = new StringWriter();
+        var a = Carregar(saida);
+        try
+        {
+            SalaComBracos(a, "OPCOES");
+            foreach (var l in new[] { "abrir configuracoes", "quadros 2", "clicar GameSettingMenu/BelreRenBrAba", "esperar 1" })
+                Assert.True(a.Executar(l), l);
+            // Alcance: normal → curto; força: 0,5 → 0,75.
+            string Linha(string titulo) => Motor.Laco.Objetos()
+                .Where(g => g.activeInHierarchy && g.name.StartsWith("BelreRenBrLinha"))
+                .First(g => g.GetComponentsInChildren<TMPro.TextMeshPro>().Any(t => t.text == titulo)).name;
+            Assert.True(a.Executar($"clicar {Linha("Alcance")}/PlusButton"));
+            Assert.True(a.Executar($"clicar {Linha("Força")}/PlusButton"));
+            for (int i = 0; i < 20 && SalaBelrerenBr.Alcance != AlcanceBraco.Curto; i++) Assert.True(a.Executar("esperar 0.5"));
+            Assert.Equal(AlcanceBraco.Curto, SalaBelrerenBr.Alcance);
+            Assert.Equal(0.4f, Ajustes.Perfil.Comprimento);
+            Assert.Equal(0.75f, SalaBelrerenBr.ForcaDaSala);
+            Assert.Contains("bracos_forca=0.75;", SalaBelrerenBr.ResumoDasOpcoes());
+        }
+        finally { SalaApi.TrocarChave(null); }
+    }
+}
+
+/// <summary>
+/// O 001 sem o serviço: o replay de outro pacote, o que vai ao 3D do 002 e vem dele, os limites do
+/// transporte e de quem recebe.
+/// </summary>
+[Collection("cena")]
+public class Parte001RedeSemServicoTestes
+{
+    static BracosDoJogador Do(byte id) => Bracos.Todos.First(b => b.Pc.PlayerId == id);
+
     /// <summary>Jogo livre com três jogadores, o 1 perto do local e o 2 longe.</summary>
     static Anfitriao.Anfitriao Partida(StringWriter saida)
     {
-        var a = Carregar(saida);
+        var a = Parte001RedeTestes.Carregar(saida);
         Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
         foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", "andar 1 2.9 0", "andar 2 6 0", "quadros 30" })
             Assert.True(a.Executar(l), l);
@@ -221,5 +270,59 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
             AppDomain.CurrentDomain.SetData("belreren.fp.mira", antes);
             a.Executar("soltar Mouse0");
         }
+    }
+
+    [Fact]
+    public void OTransporteSeguraOComumAcimaDoTetoEOConfiavelEsperaNaFilaAteAJanelaSeguinte()
+    {
+        var t = new TransporteBelrerenBr();
+        var estado = new byte[8]; estado[0] = (byte)TipoMensagem.Estado;
+        var evento = new byte[12]; evento[0] = (byte)TipoMensagem.Impulso;
+        int segurados = TransporteBelrerenBr.Segurados, adiados = TransporteBelrerenBr.Adiados;
+        Motor.Laco.Quadro();
+        // Numa janela de 1 s: 24 comuns, depois só o estado (até 30), depois só o confiável (até 34).
+        for (int i = 0; i < 24; i++) t.Enviar(evento, 12, false);
+        t.Enviar(evento, 12, false);
+        Assert.Equal(segurados + 1, TransporteBelrerenBr.Segurados);
+        for (int i = 0; i < 6; i++) t.Enviar(estado, 8, false);
+        t.Enviar(estado, 8, false);
+        Assert.Equal(segurados + 2, TransporteBelrerenBr.Segurados);
+        for (int i = 0; i < 4; i++) t.Enviar(evento, 12, true);
+        Assert.Equal(adiados, TransporteBelrerenBr.Adiados);
+        t.Enviar(evento, 12, true);
+        Assert.Equal(adiados + 1, TransporteBelrerenBr.Adiados);
+        // Passado o segundo, a fila sai antes do confiável novo, que já não espera.
+        for (int i = 0; i < 61; i++) Motor.Laco.Quadro();
+        t.Enviar(evento, 12, true);
+        Assert.Equal(adiados + 1, TransporteBelrerenBr.Adiados);
+    }
+
+    [Fact]
+    public void QuemRecebeLimitaOsEstadosPorJogadorERecusaQuemFalaPorOutro()
+    {
+        RedeBracos.FingirRecebida = true;
+        try
+        {
+            Motor.Laco.Quadro();
+            var b = new byte[12];
+            int recusados = RedeBracos.Recusados, recebidos = RedeBracos.Recebidos;
+            new EstadoCompacto { Jogador = 7, Seq = 1 }.Escrever(b, 1);
+            b[0] = (byte)TipoMensagem.Estado;
+            for (int i = 0; i < 60; i++) RedeBracos.ReceberDe(7, b, 8);
+            Assert.Equal(recusados, RedeBracos.Recusados);
+            RedeBracos.ReceberDe(7, b, 8);
+            Assert.Equal(recusados + 1, RedeBracos.Recusados);
+            // O estado diz que é do 7, mas veio do 8; o evento diz que é do 9, mas veio do 8.
+            RedeBracos.ReceberDe(8, b, 8);
+            Assert.Equal("estado de 7 vindo de 8", RedeBracos.Ultimo);
+            new Evento { Tipo = TipoMensagem.Impulso, Quem = 9, Alvo = 1 }.Escrever(b, 0);
+            RedeBracos.ReceberDe(8, b, 12);
+            Assert.Equal("evento de 9 vindo de 8", RedeBracos.Ultimo);
+            Assert.Equal(recusados + 3, RedeBracos.Recusados);
+            // Mais de 32 bytes nem conta.
+            RedeBracos.ReceberDe(8, new byte[33], 33);
+            Assert.Equal(recebidos + 62, RedeBracos.Recebidos);
+        }
+        finally { RedeBracos.FingirRecebida = false; }
     }
 }
