@@ -178,6 +178,31 @@ public class Parte002GarraTestes : IDisposable
         t.E("soltar Space", "quadros 5");
     }
 
+    [Fact]
+    public void NoReplayACameraSegueOJogadorGravadoDeDentroOuDeTrasEOOlharAoVivoLevaAPostura()
+    {
+        E("partida skeld 3", "quadros 30");
+        if (!Linha("JalveTro_Camera").Contains("[Camera ligada")) E("tecla F5", "quadros 30");
+        // Ao vivo: o olhar publicado leva as marcas da postura (2 agachado).
+        E("segurar LeftControl", "quadros 30");
+        Assert.Equal(new[] { 0f, 0f, 2f }, (float[])AppDomain.CurrentDomain.GetData("belreren.pp.olhar")!);
+        E("soltar LeftControl", "quadros 30");
+        // O pacote de replay toca: a câmera vai ao olho do jogador 1 e olha como o olhar gravado dele.
+        E("replay primeira 1 1", "replay olhar 1 90 20", "quadros 30");
+        var c = Linha("JalveTro_Camera");
+        Assert.Equal(new[] { 2.8f, -0.36f }, new[] { Nums(c, "pos")[0], Nums(c, "pos")[2] });
+        Assert.Equal(90f, Nums(c, "rot")[1], 1);
+        Assert.Equal(340f, Nums(c, "rot")[0], 0);
+        Assert.Null(AppDomain.CurrentDomain.GetData("belreren.pp.olhar")); // tocando, o olhar ao vivo sai
+        Assert.Contains("-- quadro", Linha("JalveTro_Bonecos/JalveTro_Trip1")); // o seguido não aparece
+        // De trás: 1,5 atrás do olhar e 0,3 acima.
+        E("replay atras 1 1", "quadros 10");
+        Assert.Equal(2.8f - 1.5f, Nums(Linha("JalveTro_Camera"), "pos")[0], 2);
+        Assert.Contains("JalveTro_Trip1  pos=", Linha("JalveTro_Bonecos/JalveTro_Trip1"));
+        E("replay fim", "quadros 10");
+        Assert.Equal(2f, Nums(Linha("JalveTro_Camera"), "pos")[0], 2);
+    }
+
     // ── as regras debaixo ──
 
     [Fact]

@@ -279,9 +279,10 @@ internal static class ReplayFP
         }
         // One array is published once and then updated in place, so readers of the slot see new
         // values without another SetData.
-        _olhar ??= new float[2];
+        _olhar ??= new float[3];
         _olhar[0] = yaw;
         _olhar[1] = pitch;
+        _olhar[2] = flags;
         if (!_olharNoAr)
         {
             _olharNoAr = true;

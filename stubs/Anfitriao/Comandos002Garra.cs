@@ -1,10 +1,16 @@
 // O que o anfitrião de exemplo monta e mostra a mais para as mãos de garra do 002 e a pista delas: no HUD
 // da partida o painel de tarefas (o texto da lista) e a barra de progresso do jogo (o material dela com as
 // tiras); o mapa de sabotagem do impostor; o pacote de replay de fora (as chaves belreren.replay.* e as
-// amostras de olhar que ele manda ao receptor publicado). O "mostrar" ganha as tiras da barra.
+// amostras de olhar que ele manda ao receptor publicado); o jogo de outro jogador da sala, que manda ao
+// serviço, com a conta dele, o quadro das mãos de garra. O "mostrar" ganha as tiras da barra.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
 using UnityEngine;
 
 namespace Anfitriao
@@ -96,6 +102,47 @@ namespace Anfitriao
             receptor?.Invoke("inicio", "");
             dominio.SetData("belreren.replay.camera", $"v=1;estilo={p[0]};quem={p[1]};boneco={p[2]}");
             dominio.SetData("belreren.replay.tocando", true);
+        }
+
+        static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
+        // A chave de cada outro jogador no serviço (a conta dele, pelo nick = o nome no jogo).
+        static readonly Dictionary<string, string> _chaves = new();
+
+        static string Postar(string url, string corpo, string chave = null)
+        {
+            using var p = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(corpo, Encoding.UTF8, "application/json") };
+            if (chave != null) p.Headers.TryAddWithoutValidation("Authorization", "Bearer " + chave);
+            using var r = _http.Send(p);
+            var texto = new StreamReader(r.Content.ReadAsStream()).ReadToEnd();
+            if (!r.IsSuccessStatusCode) throw new InvalidOperationException($"{url}: {(int)r.StatusCode} {texto}");
+            return texto;
+        }
+
+        [Comando("garra-de", "ID X Y H YAW PITCH [agachado]: o jogo do jogador ID (com a conta dele no serviço, pelo nome) manda o quadro das mãos: a esquerda presa em X Y na altura H, o olhar e a postura")]
+        static void GarraDe(Anfitriao a, string arg)
+        {
+            var p = Args(arg);
+            var pc = PlayerControl.AllPlayerControls.FirstOrDefault(j => j.PlayerId == byte.Parse(p[0])) ?? throw new ArgumentException($"não há jogador {p[0]}");
+            string nome = pc.Data.PlayerName;
+            if (!_chaves.TryGetValue(nome, out var chave))
+            {
+                var c = JsonDocument.Parse(Postar("https://sala-api.example/api/anfitriao/contas", JsonSerializer.Serialize(new { nick = nome }))).RootElement;
+                _chaves[nome] = chave = c.GetProperty("chave").GetString();
+            }
+            // O quadro de 20 bytes: 'G'; a esquerda presa (2), a direita guardada; as posições em cm (x, y do jogo, altura);
+            // o corpo no chão; o olhar em 16 bits; as marcas (1 olhar, 2 agachado, 8 inclinação); a inclinação.
+            var q = new byte[20];
+            q[0] = 0x47; q[1] = 2;
+            void Cm(int i, float v) { short s = (short)Math.Clamp((int)Math.Round(v * 100f), short.MinValue, short.MaxValue); q[i] = (byte)(s & 255); q[i + 1] = (byte)(s >> 8 & 255); }
+            Cm(2, F(p[1])); Cm(4, F(p[2])); Cm(6, F(p[3]));
+            Vector2 pe = pc.transform.position;
+            Cm(8, pe.x); Cm(10, pe.y - 0.36f); Cm(12, 0.4f);
+            int rumo = (int)Math.Round(((F(p[4]) % 360f + 360f) % 360f) / 360f * 65536f) & 0xFFFF;
+            q[16] = (byte)(rumo & 255); q[17] = (byte)(rumo >> 8);
+            q[18] = (byte)(1 | 8 | (p.Length > 6 && p[6] == "agachado" ? 2 : 0));
+            q[19] = (byte)(sbyte)Math.Clamp((int)Math.Round(F(p[5]) / 90f * 127f), -127, 127);
+            var r = Postar("https://salas.example/api/mod/garra", JsonSerializer.Serialize(new { ler = false, eu = (int)pc.PlayerId, enviar = new[] { Convert.ToBase64String(q) } }), chave);
+            a.Saida.WriteLine($"[anfitrião] {nome} mandou o quadro da garra: {r}");
         }
     }
 }
