@@ -222,6 +222,28 @@ public class Parte002GarraTestes : IDisposable
     }
 
     [Fact]
+    public void OQuadroDaRedeGuardaPosicaoEmCentimetrosSaturadaOOlharEmDezesseisBitsEAInclinacaoEmUmByte()
+    {
+        var rede = T("RedeGarra");
+        var q = new byte[20];
+        rede.GetMethod("PorPos")!.Invoke(null, new object[] { q, 2, new UnityEngine.Vector3(1.234f, -5000f + 0.5f, -400f) });
+        Assert.Equal(new byte[] { 123, 0, 0x00, 0x80, 50, 0 }, q[2..8]); // x 123 cm, y do jogo -400 satura em -32768, altura 50 cm
+        var p = (UnityEngine.Vector3)rede.GetMethod("LerPos")!.Invoke(null, new object[] { q, 2 })!;
+        Assert.Equal(new[] { 1.23f, -5000f + 0.5f, -327.68f }, new[] { p.x, p.y, p.z });
+        rede.GetMethod("PorOlhar")!.Invoke(null, new object[] { q, -90f });
+        Assert.Equal(new byte[] { 0x00, 0xC0, 1 }, q[16..19]); // -90° = 270° = 49152
+        var args = new object[] { q, 0f };
+        Assert.True((bool)rede.GetMethod("LerOlhar")!.Invoke(null, args)!);
+        Assert.Equal(270f, (float)args[1], 2);
+        q[18] = 0; // sem a marca do olhar, não há olhar
+        Assert.False((bool)rede.GetMethod("LerOlhar")!.Invoke(null, args)!);
+        var replay = T("ReplayFP");
+        Assert.Equal((byte)64, (byte)replay.GetMethod("PitchByte")!.Invoke(null, new object[] { 45f })!);
+        Assert.Equal((byte)0x81, (byte)replay.GetMethod("PitchByte")!.Invoke(null, new object[] { -120f })!);
+        Assert.Equal(-90f, (float)replay.GetMethod("PitchDe")!.Invoke(null, new object[] { (byte)0x81 })!, 3);
+    }
+
+    [Fact]
     public void ACordaNasceDoOmbroAteAAncoraNuncaMenorQueOOmbroEEncurtaRecolhendo()
     {
         var corpo = T("Corpo");
@@ -242,3 +264,63 @@ public class Parte002GarraTestes : IDisposable
         corpo.GetMethod("Soltar")!.Invoke(null, null);
     }
 }
+
+/// <summary>
+/// 002, a rede das mãos contra o serviço de exemplo: numa sala do BELREREN BR com a primeira pessoa e a
+/// garra, os quadros vão a /api/mod/garra com a chave da conta e os de outra conta da sala chegam e
+/// desenham a mão dela.
+/// </summary>
+[Collection("cena")]
+public class Parte002GarraRedeTestes : IClassFixture<ServidorNa443>, IDisposable
+{
+    public Parte002GarraRedeTestes(ServidorNa443 _) { }
+
+    static readonly System.Net.Http.HttpClient Http = new();
+    readonly System.Text.StringBuilder _log = new();
+    readonly StringWriter _saida = new();
+    readonly int _erros = Motor.Laco.Erros;
+
+    void Anotar(string linha) { lock (_log) _log.AppendLine(linha); }
+    string Registro { get { lock (_log) return _log.ToString(); } }
+
+    public void Dispose()
+    {
+        BepInEx.Logging.ManualLogSource.Linha -= Anotar;
+        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        Assert.Equal(_erros, Motor.Laco.Erros);
+    }
+
+    [Fact]
+    public void NaSalaComGarraOsQuadrosVaoAoServicoEAMaoDeOutraContaChegaEApareceNoMundo()
+    {
+        var pasta = Path.Combine(Path.GetTempPath(), "parte002garra-rede-" + Guid.NewGuid().ToString("N"), "BepInEx");
+        BepInEx.Paths.BepInExRootPath = pasta;
+        string puid = "g-" + Guid.NewGuid().ToString("N");
+        using (var r = Http.PostAsync("https://sala-api.example/api/anfitriao/contas",
+                   new System.Net.Http.StringContent("{\"nick\":\"Voce\",\"puid\":\"" + puid + "\"}", System.Text.Encoding.UTF8, "application/json")).Result)
+            Assert.True(GarroTo.Servidor.PcCofre.Salvar(System.Text.Json.JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.GetProperty("chave").GetString()));
+        BepInEx.Logging.ManualLogSource.Linha += Anotar;
+        var a = new Anfitriao.Anfitriao(_saida);
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        a.Carregar(pasta);
+        void E(params string[] linhas) { foreach (var l in linhas) Assert.True(a.Executar(l), l + "\n" + _saida); }
+        E("cena menu", "quadros 90");
+        EOSManager.Instance.ProductUserId = puid;
+        // O outro jogador com um nome só dele: o serviço acha a conta dele pelo nome no saguão.
+        string outro = "Outro" + puid[2..8];
+        E("regiao BelreRen BR", "sala 2", "nome 1 " + outro, "servico-sala", "opcao-br fp on", "opcao-br garra on", "partida skeld", "servico-sala", "esperar 4");
+        Assert.Contains("[fp] rede da garra LIGADA", Registro);
+        Assert.Contains("[fp] garra pronta", Registro);
+        // O outro manda a mão esquerda presa em (3, 1) a 0,8 de altura; a nossa rede a traz e a desenha.
+        E("garra-de 1 3 1 0.8 90 10 agachado", "esperar 0.5");
+        Assert.Matches("leu os dos outros: 0×[1-9]", _saida.ToString()); // os nossos quadros estão no serviço
+        E("mostrar OutroMao");
+        var maos = _saida.ToString()[_saida.ToString().LastIndexOf("-- quadro", StringComparison.Ordinal)..].Split('\n')
+            .Where(l => l.Contains("/OutroMao  pos=")).Select(l => System.Text.RegularExpressions.Regex.Match(l, @"pos=\(([^)]*)\)").Groups[1].Value.Split(',')
+                .Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray()).ToList();
+        Assert.Equal(2, maos.Count); // a esquerda no alvo recebido; a direita, guardada, pendurada ao lado do corpo
+        Assert.Contains(maos, m => new[] { 3f, -5000f + 0.8f, 1f }.Zip(m).All(z => Math.Abs(z.First - z.Second) < 0.06f));
+        E("cena menu", "quadros 2");
+    }
+}
+

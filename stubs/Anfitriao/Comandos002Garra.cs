@@ -142,7 +142,10 @@ namespace Anfitriao
             q[18] = (byte)(1 | 8 | (p.Length > 6 && p[6] == "agachado" ? 2 : 0));
             q[19] = (byte)(sbyte)Math.Clamp((int)Math.Round(F(p[5]) / 90f * 127f), -127, 127);
             var r = Postar("https://salas.example/api/mod/garra", JsonSerializer.Serialize(new { ler = false, eu = (int)pc.PlayerId, enviar = new[] { Convert.ToBase64String(q) } }), chave);
-            a.Saida.WriteLine($"[anfitrião] {nome} mandou o quadro da garra: {r}");
+            // E lê, como o jogo dele, os quadros que os outros da sala mandaram ao serviço.
+            var lidos = JsonDocument.Parse(Postar("https://salas.example/api/mod/garra", JsonSerializer.Serialize(new { desde = 0, eu = (int)pc.PlayerId }), chave)).RootElement;
+            var de = lidos.TryGetProperty("quadros", out var qs) ? qs.EnumerateArray().GroupBy(x => x.GetProperty("j").GetInt32()).Select(g => $"{g.Key}×{g.Count()}") : Enumerable.Empty<string>();
+            a.Saida.WriteLine($"[anfitrião] {nome} mandou o quadro da garra ({r}) e leu os dos outros: {string.Join(" ", de)}");
         }
     }
 }
