@@ -141,6 +141,7 @@ public class Parte002GarraTestes : IDisposable
         Garras();
         Assert.Contains("JalveTro_Pista/GeradorPrincipal  pos=", Linha("JalveTro_Mundo/JalveTro_Pista/GeradorPrincipal"));
         Assert.Contains("texto=\"ENERGIA DA NAVE (0/10)", Linha("Hud/TaskPanel/TaskText_TMP"));
+        Assert.Contains("Moldura_Scanner1  pos=", Linha("JalveTro_ContornosPista/Moldura_Scanner1")); // a moldura do objetivo por fazer
         // A alavanca do gerador, na Elétrica: a mão segura a puxada até a rede ligar.
         E("andar 0 -9.87 -7", "mexer 81.8182 5.9", "quadros 5", "segurar Mouse0", "quadros 90", "soltar Mouse0", "quadros 10");
         Assert.Contains("[fp] missão concluída: Elétrica: puxar a ALAVANCA do gerador", Registro);
