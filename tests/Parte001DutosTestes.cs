@@ -162,4 +162,54 @@ public class Parte001DutosTestes
         Assert.False(Presos.EstaPreso(Do(1)));
         Assert.True(Do(1).Pc.Visible);
     }
+
+    /// <summary>Jogo livre com o local tripulante junto da porta 0 (em 6 0, aberta), os outros longe.</summary>
+    static Anfitriao.Anfitriao NaPorta(StringWriter saida)
+    {
+        var a = Carregar(saida);
+        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", "regra PortasComResistencia sim",
+                                  "andar 0 4.6 0", "andar 1 -1 0", "andar 2 -1 2", "quadros 30" })
+            Assert.True(a.Executar(l));
+        return a;
+    }
+
+    static PlainDoor Porta0 => (PlainDoor)ShipStatus.Instance.AllDoors[0];
+
+    [Fact]
+    public void AMaoFechadaNaPortaQueFechaASeguraAbertaComORangido()
+    {
+        var saida = new StringWriter();
+        var a = NaPorta(saida);
+        // As duas mãos fecham; a direita, parada no vão da porta, a segura.
+        foreach (var l in new[] { "tecla Space", "quadros 20", "porta 0 fechar", "quadros 60", "mostrar RaldeVel_sons" })
+            Assert.True(a.Executar(l));
+        Assert.True(Porta0.IsOpen);
+        Assert.Equal("porta 0 segurada (1 mão(s))", Portas.Ultimo);
+        Assert.Contains("clipe=RaldeVel_Esforco", saida.ToString());
+
+        // Soltou: a porta fecha.
+        foreach (var l in new[] { "tecla Space", "quadros 10" }) Assert.True(a.Executar(l));
+        Assert.False(Porta0.IsOpen);
+        Assert.Equal("porta 0: soltaram", Portas.Ultimo);
+    }
+
+    [Fact]
+    public void SemResistenciaAPortaFechaNaMaoEUmaMaoSoCansaEAPortaVence()
+    {
+        var a = NaPorta(new StringWriter());
+        foreach (var l in new[] { "regra PortasComResistencia nao", "tecla Space", "quadros 20", "porta 0 fechar", "quadros 10" })
+            Assert.True(a.Executar(l));
+        Assert.False(Porta0.IsOpen);
+        Assert.Contains("resistindo=0", Portas.Resumo());
+
+        foreach (var l in new[] { "porta 0 abrir", "regra PortasComResistencia sim", "quadros 20", "porta 0 fechar", "quadros 10" })
+            Assert.True(a.Executar(l));
+        Assert.True(Porta0.IsOpen);
+        Assert.True(a.Executar("quadros 300"));
+        Assert.False(Porta0.IsOpen);
+        Assert.Equal("porta 0: a porta venceu", Portas.Ultimo);
+        // A porta empurrou a mão para fora e a abriu.
+        Assert.False(Bracos.Local.D.PegadaFechada);
+    }
 }

@@ -16,9 +16,7 @@ namespace RaldeVel.Jogo
                 if (_portas.Count > 0) Limpar();
                 return;
             }
-            bool decide;
-            try { decide = Autoridade.Freeplay || FingirHostOnline || (AmongUsClient.Instance != null && AmongUsClient.Instance.AmHost); }
-            catch { decide = false; }
+            bool decide = PodeDecidir;
             float agora = UnityEngine.Time.unscaledTime;
             if (ss.Pointer != _navio || agora >= _proxLista) Listar(ss);
             foreach (var e in new System.Collections.Generic.List<Estado>(_portas.Values))

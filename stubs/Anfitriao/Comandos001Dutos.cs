@@ -1,6 +1,7 @@
 // O que o anfitrião de exemplo mostra e faz para o ambiente da nave do 001 (RaldeVel): no "mostrar", no
 // pulso "RaldeVel", os resumos que o próprio código tem das tampas dos dutos, dos presos nos buracos, das
-// portas seguradas, das decorações arrancadas, das câmeras de segurança e das tarefas feitas com o braço.
+// portas seguradas, das decorações arrancadas, das câmeras de segurança e das tarefas feitas com o braço;
+// se a porta do jogo está aberta; o som que os braços tocam.
 // Comando: mudar uma regra do 001 no .cfg dele com o jogo aberto (o que o jogador faz no arquivo).
 using System;
 using System.Runtime.CompilerServices;
@@ -16,6 +17,10 @@ namespace Anfitriao
             Anfitriao.Detalhes.Add(c => c is PulsoBracos
                 ? $"{Dutos.Resumo()} | {Presos.Resumo()} [{Presos.Ultimo}] | {Portas.Resumo()} | {Decoracoes.Resumo()} | {CamerasDeSeguranca.Resumo()} | {TarefasComBraco.Resumo()}"
                 : null);
+            // A porta do jogo (aberta ou fechada) e o som que os braços tocam.
+            Anfitriao.Detalhes.Add(c => c is PlainDoor d ? (d.IsOpen ? "aberta" : "fechada") : null);
+            Anfitriao.Detalhes.Add(c => c is UnityEngine.AudioSource s && s.clip != null && s.transform.parent?.name == "RaldeVel_sons"
+                ? $"clipe={s.clip.name}" : null);
         }
 
         [Comando("regra", "NOME sim|nao: liga ou desliga a regra do 001 no .cfg dele (SoBracos, DutosFisicos, PortasComResistencia, ...)")]
