@@ -212,4 +212,64 @@ public class Parte001DutosTestes
         // A porta empurrou a mão para fora e a abriu.
         Assert.False(Bracos.Local.D.PegadaFechada);
     }
+
+    /// <summary>Jogo livre com o local tripulante na Cafeteria, junto dos enfeites (a cadeira em 0.5 -1.5, o caixote em -1.5 1.5).</summary>
+    static Anfitriao.Anfitriao NaCafeteria(StringWriter saida, string ondeEu)
+    {
+        var a = Carregar(saida);
+        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", $"andar 0 {ondeEu}", "andar 1 -1.5 -1.5", "andar 2 6 2", "quadros 30" })
+            Assert.True(a.Executar(l));
+        return a;
+    }
+
+    static UnityEngine.SpriteRenderer Enfeite(string nome) =>
+        ShipStatus.Instance.GetComponentsInChildren<UnityEngine.SpriteRenderer>(true).Single(r => r.name == nome);
+
+    [Fact]
+    public void AMaoArrancaACadeiraEJogaNoOutroQueEmpurradoEElaVoltaOitoSegundosDepoisDeParar()
+    {
+        var saida = new StringWriter();
+        var a = NaCafeteria(saida, "1.2 -1");
+        int acertos = Decoracoes.Acertos, voltaram = Decoracoes.Voltaram;
+        var x1 = Do(1).Pc.transform.position.x;
+        foreach (var l in new[] { "tecla Space", "quadros 2", "mirar 0.5 -1.5", "segurar Mouse0", "quadros 30", "mostrar RaldeVel_decoracao" })
+            Assert.True(a.Executar(l));
+        Assert.False(Enfeite("cafeteria_chair").enabled);
+        Assert.Contains("RaldeVel_decoracao  pos=(0.", saida.ToString());
+        Assert.Equal("arrancou cafeteria_chair (peso 1.0)", Decoracoes.Ultimo);
+
+        // Embalo para trás e a mão abre no meio da varrida para o 1.
+        foreach (var l in new[] { "mirar 1.6 -0.6", "quadros 15", "mirar -0.6 -1.5", "quadros 4", "tecla Space", "quadros 30", "soltar Mouse0" })
+            Assert.True(a.Executar(l));
+        Assert.Equal(acertos + 1, Decoracoes.Acertos);
+        Assert.True(Do(1).Pc.transform.position.x < x1 - 0.2f);
+
+        Assert.True(a.Executar("quadros 560"));
+        Assert.Equal(voltaram + 1, Decoracoes.Voltaram);
+        Assert.True(Enfeite("cafeteria_chair").enabled);
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<UnityEngine.SpriteRenderer>().Where(r => r.name == "RaldeVel_decoracao"));
+    }
+
+    [Fact]
+    public void ComOConsertoNaReuniaoOCaixoteLargadoSoVoltaNaReuniaoESemOColisorAteLa()
+    {
+        var a = NaCafeteria(new StringWriter(), "-0.5 0.9");
+        OpcoesDoAnfitriao.CfgConserto.Value = (int)OpcoesDoAnfitriao.Conserto.Reuniao;
+        try
+        {
+            var colisor = Enfeite("crate").GetComponent<UnityEngine.BoxCollider2D>();
+            foreach (var l in new[] { "tecla Space", "quadros 2", "mirar -1.5 1.5", "segurar Mouse0", "quadros 30", "mirar -1.2 0.6", "quadros 40",
+                                      "tecla Space", "quadros 10", "soltar Mouse0", "quadros 600" })
+                Assert.True(a.Executar(l));
+            Assert.False(Enfeite("crate").enabled);
+            Assert.False(colisor.enabled);
+
+            foreach (var l in new[] { "reuniao", "quadros 2", "reuniao fim" }) Assert.True(a.Executar(l));
+            Assert.Equal("reunião: os objetos voltaram pro lugar", Decoracoes.Ultimo);
+            Assert.True(Enfeite("crate").enabled);
+            Assert.True(colisor.enabled);
+        }
+        finally { OpcoesDoAnfitriao.CfgConserto.Value = (int)OpcoesDoAnfitriao.Conserto.Oito; }
+    }
 }

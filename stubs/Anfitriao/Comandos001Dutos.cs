@@ -2,8 +2,10 @@
 // pulso "RaldeVel", os resumos que o próprio código tem das tampas dos dutos, dos presos nos buracos, das
 // portas seguradas, das decorações arrancadas, das câmeras de segurança e das tarefas feitas com o braço;
 // se a porta do jogo está aberta; o som que os braços tocam.
+// Na nave, os enfeites que o mapa desenha de cenário (uma cadeira e um caixote na Cafeteria).
 // Comando: mudar uma regra do 001 no .cfg dele com o jogo aberto (o que o jogador faz no arquivo).
 using System;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using RaldeVel.Jogo;
 
@@ -14,6 +16,7 @@ namespace Anfitriao
         [ModuleInitializer]
         internal static void Ligar()
         {
+            Mundo.MontouPartida += Enfeites;
             Anfitriao.Detalhes.Add(c => c is PulsoBracos
                 ? $"{Dutos.Resumo()} | {Presos.Resumo()} [{Presos.Ultimo}] | {Portas.Resumo()} | {Decoracoes.Resumo()} | {CamerasDeSeguranca.Resumo()} | {TarefasComBraco.Resumo()}"
                 : null);
@@ -21,6 +24,25 @@ namespace Anfitriao
             Anfitriao.Detalhes.Add(c => c is PlainDoor d ? (d.IsOpen ? "aberta" : "fechada") : null);
             Anfitriao.Detalhes.Add(c => c is UnityEngine.AudioSource s && s.clip != null && s.transform.parent?.name == "RaldeVel_sons"
                 ? $"clipe={s.clip.name}" : null);
+        }
+
+        /// <summary>Os enfeites de cenário: figuras do navio sem colisor de parede, longe de consoles, dutos e portas.</summary>
+        static void Enfeites()
+        {
+            var nave = ShipStatus.Instance;
+            var sala = nave?.AllRooms.FirstOrDefault(r => r.RoomId == SystemTypes.Cafeteria);
+            if (sala == null) return;
+            UnityEngine.SpriteRenderer Enfeite(string nome, float x, float y, int l, int h)
+            {
+                var sr = new UnityEngine.GameObject(nome).AddComponent<UnityEngine.SpriteRenderer>();
+                sr.transform.SetParent(sala.transform, false);
+                sr.transform.localPosition = new UnityEngine.Vector3(x, y, y / 1000f);
+                sr.sprite = Mundo.SpriteEmBranco(l, h);
+                return sr;
+            }
+            Enfeite("cafeteria_chair", 0.5f, -1.5f, 50, 60);
+            // O caixote tem corpo: o colisor dele some enquanto ele está fora do lugar.
+            Enfeite("crate", -1.5f, 1.5f, 80, 80).gameObject.AddComponent<UnityEngine.BoxCollider2D>().size = new UnityEngine.Vector2(0.8f, 0.8f);
         }
 
         [Comando("regra", "NOME sim|nao: liga ou desliga a regra do 001 no .cfg dele (SoBracos, DutosFisicos, PortasComResistencia, ...)")]
