@@ -272,4 +272,53 @@ public class Parte001DutosTestes
         }
         finally { OpcoesDoAnfitriao.CfgConserto.Value = (int)OpcoesDoAnfitriao.Conserto.Oito; }
     }
+
+    [Fact]
+    public void AMaoArrancaACameraDeSegurancaEAEncostaNaParedeEATelaAMostraLa()
+    {
+        var saida = new StringWriter();
+        var a = NaCafeteria(saida, "0.4 3.1");
+        var cam = ShipStatus.Instance.AllCameras[0];
+        foreach (var l in new[] { "tecla Space", "quadros 2", "mirar 0 3.5", "segurar Mouse0", "quadros 30" }) Assert.True(a.Executar(l));
+        Assert.Equal("arrancou a câmera 0 (Cafeteria)", CamerasDeSeguranca.Ultimo);
+        foreach (var l in new[] { "mirar -0.5 3.9", "quadros 40", "tecla Space", "quadros 10", "soltar Mouse0" }) Assert.True(a.Executar(l));
+        // Encostada na parede de cima (em y 4), onde a mão a soltou.
+        Assert.StartsWith("colocou a câmera 0 na parede", CamerasDeSeguranca.Ultimo);
+        Assert.InRange(cam.transform.position.y, 3.8f, 3.95f);
+        Assert.True(cam.transform.position.x < -0.1f);
+
+        foreach (var l in new[] { "cameras", "quadros 2", "mostrar SurveillanceMinigame/Camera 0" }) Assert.True(a.Executar(l));
+        Assert.Contains(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            $"SurveillanceMinigame/Camera 0  pos=({cam.transform.position.x:0.00}, {cam.transform.position.y:0.00}"), saida.ToString());
+        Assert.True(a.Executar("fechar"));
+    }
+
+    [Fact]
+    public void ATelaAbertaAcompanhaACameraQueOutroMudaEAReuniaoDevolveTodas()
+    {
+        var a = NaCafeteria(new StringWriter(), "2 0");
+        foreach (var l in new[] { "cameras", "quadros 2" }) Assert.True(a.Executar(l));
+        var vista = Minigame.Instance.GetComponentsInChildren<UnityEngine.Camera>(true)[1];
+        var antes = vista.transform.position;
+        int telas = CamerasDeSeguranca.TelasAtualizadas;
+        // O 1 põe a câmera 1 (em 24 3.5) noutro ponto: o evento que o cliente dele manda.
+        var ev = new RaldeVel.Nucleo.Rede.Evento
+        {
+            Tipo = RaldeVel.Nucleo.Rede.TipoMensagem.CameraDeSeguranca, Quem = 1, Alvo = 1, Detalhe = 2, Seq = 1,
+            A = RaldeVel.Nucleo.Rede.Evento.Q(23f), B = RaldeVel.Nucleo.Rede.Evento.Q(2.5f),
+        };
+        var b = new byte[RaldeVel.Nucleo.Rede.Evento.Tamanho];
+        ev.Escrever(b, 0);
+        RedeBracos.FingirRecebida = true;
+        try { RedeBracos.ReceberDe(1, b, b.Length); }
+        finally { RedeBracos.FingirRecebida = false; }
+        Assert.True(a.Executar("quadros 2"));
+        Assert.Equal(telas + 1, CamerasDeSeguranca.TelasAtualizadas);
+        Assert.Equal(antes.x - 1f, vista.transform.position.x, 2);
+        Assert.Equal(antes.y - 1f, vista.transform.position.y, 2);
+
+        foreach (var l in new[] { "fechar", "reuniao", "quadros 2", "reuniao fim" }) Assert.True(a.Executar(l));
+        Assert.Equal("reunião: as câmeras voltaram", CamerasDeSeguranca.Ultimo);
+        Assert.Equal(new UnityEngine.Vector3(24f, 3.5f, 0f), ShipStatus.Instance.AllCameras[1].transform.position);
+    }
 }

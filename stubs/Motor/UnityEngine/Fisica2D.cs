@@ -201,19 +201,21 @@ namespace UnityEngine
                 if (!Physics2D.queriesStartInColliders && Distancia(c, origem) <= raio) continue;
                 // Marcha: passos curtos, depois bisseção até o ponto do primeiro contato.
                 float passo = Math.Max(0.01f, Math.Min(0.05f, raio > 0 ? raio * 0.5f : 0.05f));
+                // Um raio fino (raio 0) acerta uma aresta, que não tem espessura, a menos de meio passo dela.
+                float toque = raio > 0 ? raio : passo * 0.5f;
                 float antes = 0f; bool achou = Distancia(c, origem) <= raio;
                 float t = 0f;
                 if (!achou)
                     for (t = passo; t <= max + passo * 0.5f; t += passo)
                     {
                         float tt = Math.Min(t, max);
-                        if (Distancia(c, origem + dir * tt) <= raio) { achou = true; t = tt; break; }
+                        if (Distancia(c, origem + dir * tt) <= toque) { achou = true; t = tt; break; }
                         antes = tt;
                         if (tt >= max) break;
                     }
                 if (!achou) continue;
                 float lo = antes, hi = t;
-                if (t > 0) for (int i = 0; i < 20; i++) { float m = (lo + hi) / 2; if (Distancia(c, origem + dir * m) <= raio) hi = m; else lo = m; }
+                if (t > 0) for (int i = 0; i < 20; i++) { float m = (lo + hi) / 2; if (Distancia(c, origem + dir * m) <= toque) hi = m; else lo = m; }
                 else hi = 0;
                 var centro = origem + dir * hi;
                 // A normal sai de um ponto um pouco antes do contato (no contato a distância não tem direção).
