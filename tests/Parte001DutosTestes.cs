@@ -321,4 +321,50 @@ public class Parte001DutosTestes
         Assert.Equal("reunião: as câmeras voltaram", CamerasDeSeguranca.Ultimo);
         Assert.Equal(new UnityEngine.Vector3(24f, 3.5f, 0f), ShipStatus.Instance.AllCameras[1].transform.position);
     }
+
+    /// <summary>A mão do painel agarra a alavanca do lixo (em 1.35 0.95 do painel, no meio da tela) e a puxa até embaixo, aos poucos.</summary>
+    static readonly string[] PuxarAAlavanca =
+    {
+        "mirar 1.35 0.95", "quadros 40", "segurar Mouse0", "quadros 5", "mirar 1.35 0.6", "quadros 10", "mirar 1.35 0.2", "quadros 10",
+        "mirar 1.35 -0.2", "quadros 10", "mirar 1.35 -0.6", "quadros 10", "mirar 1.35 -1.0", "quadros 10", "mirar 1.35 -1.4", "quadros 80", "soltar Mouse0",
+    };
+
+    [Fact]
+    public void OMinijogoDoLixoViraOPainelEOBracoPuxaAAlavancaEConcluiATarefa()
+    {
+        var a = NaCafeteria(new StringWriter(), "0 2.4");
+        int feitas = TarefasComBraco.Feitas;
+        foreach (var l in new[] { "minijogo lixo", "quadros 3" }) Assert.True(a.Executar(l));
+        // O minijogo do jogo fechou; o painel dos braços abriu no lugar.
+        Assert.Null(Minigame.Instance);
+        Assert.Equal("abriu Lixo com o braço", TarefasComBraco.Ultimo);
+        var tarefa = PlayerControl.LocalPlayer.GetComponentsInChildren<NormalPlayerTask>().Single(t => t.TaskType == TaskTypes.EmptyGarbage);
+        Assert.False(tarefa.IsComplete);
+
+        foreach (var l in PuxarAAlavanca.Concat(new[] { "quadros 60" })) Assert.True(a.Executar(l));
+        Assert.Equal(feitas + 1, TarefasComBraco.Feitas);
+        Assert.True(tarefa.IsComplete);
+        Assert.False(TarefasComBraco.Aberta);
+        Assert.True(PlayerControl.LocalPlayer.moveable);
+    }
+
+    [Fact]
+    public void OImpostorFingeATarefaNoConsoleSemTarefaDeVerdadeEOEscDesisteDaTarefa()
+    {
+        var a = NaCafeteria(new StringWriter(), "0 2.4");
+        int fingidas = TarefasComBraco.Fingidas, feitas = TarefasComBraco.Feitas;
+        // A mão fechada no console do lixo da Cafeteria (em 0 3).
+        foreach (var l in new[] { "papel 0 Impostor", "quadros 2", "tecla Space", "quadros 2", "mirar 0 3", "segurar Mouse0", "quadros 30", "soltar Mouse0", "quadros 2" })
+            Assert.True(a.Executar(l));
+        Assert.Equal("fingindo Lixo com o braço", TarefasComBraco.Ultimo);
+        foreach (var l in PuxarAAlavanca.Concat(new[] { "quadros 60" })) Assert.True(a.Executar(l));
+        Assert.Equal(fingidas + 1, TarefasComBraco.Fingidas);
+        Assert.Equal(feitas, TarefasComBraco.Feitas);
+
+        // O tripulante que desiste com Esc: o painel fecha e a tarefa fica como estava.
+        foreach (var l in new[] { "papel 0 Crewmate", "minijogo lixo", "quadros 3", "tecla Escape", "quadros 2" }) Assert.True(a.Executar(l));
+        Assert.False(TarefasComBraco.Aberta);
+        Assert.Equal(feitas, TarefasComBraco.Feitas);
+        Assert.False(PlayerControl.LocalPlayer.GetComponentsInChildren<NormalPlayerTask>().Single(t => t.TaskType == TaskTypes.EmptyGarbage).IsComplete);
+    }
 }

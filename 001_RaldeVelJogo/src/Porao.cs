@@ -475,6 +475,7 @@ internal static partial class Porao
         if (_escalada?.Br != null) _escalada.Br.Ancora = null;
         _raiz = null; _navio = IntPtr.Zero; _furos.Clear(); _dentro.Clear(); _caindo.Clear(); _poeira.Clear();
         _corpos.Clear(); Escalaveis.Clear(); _escalada = null;
+        _despenca.Clear();
         Parasitas.Limpar(); Ossos.Limpar(); CameraDoParasita.Limpar(); CorposDoPorao.Limpar();
         Ninhos.Clear(); TemSeguro = false; _luzSegura = null;
         _saiuNaReuniao = false;
