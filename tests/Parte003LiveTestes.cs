@@ -35,6 +35,9 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
         a.Carregar(pasta);
         Assert.True(SalaApi.TemChave);
         FilaApi.DiferencaDoServidorMs = 0;
+        // O que a fila guarda da conta é estático: o de um teste anterior (outra conta) sai.
+        foreach (var campo in new[] { "_eu", "_lista", "_dono", "_souDono" })
+            typeof(FilaDaLiveNoJogo).GetField(campo, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
         Rodar(a, "cena menu");
         EOSManager.Instance.ProductUserId = puid;
         return a;
@@ -50,6 +53,13 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
     static void Rodar(Anfitriao.Anfitriao a, params string[] linhas)
     {
         foreach (var l in linhas) Assert.True(a.Executar(l), l);
+    }
+
+    /// <summary>Roda no ritmo do relógio até o texto aparecer na tela (as respostas da rede chegam em segundos).</summary>
+    static void AteVer(Anfitriao.Anfitriao a, string texto, int segundos = 15)
+    {
+        for (int i = 0; i < segundos * 2 && !Textos("").Contains(texto); i++) Rodar(a, "esperar 0.5");
+        Assert.Contains(texto, Textos(""));
     }
 
     static UnityEngine.GameObject Ativo(string caminho) => Motor.Laco.Objetos()
@@ -105,6 +115,71 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
             Assert.Equal(InnerNet.InnerNetClient.GameStates.Joined, AmongUsClient.Instance.GameState);
             Assert.True(log.Tem("[fila] sua vez: entrando na sala da live"));
             Assert.True(log.Tem("-> nasala"));
+        }
+        finally { Fim(); }
+    }
+
+    [Fact]
+    public void NoSaguaoDaLiveAFaixaOBotaoDaFilaACapsulaEAsCadeiras()
+    {
+        try
+        {
+            var a = Carregar(new StringWriter());
+            Rodar(a, "live-br Caio QLIVEB", "fila-br 1", "esperar 2", "clicar BelreRenFila_JogarNaLive", "quadros 15",
+                "tocar ENTRAR NA FILA", "quadros 40");
+            // Quem foi chamado chega de cápsula, com o raio.
+            Assert.NotNull(Ativo("BelreRenFila_Capsula"));
+            AteVer(a, "FECHE A LIVE antes da partida: quem assiste vivo é expulso (morto pode)");
+            Assert.Contains(Textos("Hud/BelreRenFila_BotaoNave"), t => t.StartsWith("FILA", StringComparison.Ordinal));
+
+            // Perto de uma cadeira do saguão, SENTAR; sentado, LEVANTAR.
+            Rodar(a, "andar 0 2.4 0", "quadros 10");
+            Assert.Contains("SENTAR", Textos("Hud/BelreRenFila_Sentar"));
+            Rodar(a, "clicar BelreRenFila_Sentar", "quadros 30");
+            Assert.Equal(LobbyBehaviour.Instance.SpawnPositions[14], (UnityEngine.Vector2)PlayerControl.LocalPlayer.transform.position);
+            Assert.Contains("LEVANTAR", Textos("Hud/BelreRenFila_Sentar"));
+        }
+        finally { Fim(); }
+    }
+
+    static JsonElement MinhaFila()
+    {
+        using var p = new HttpRequestMessage(HttpMethod.Get, FilaApi.Servidor + "/api/mod/fila/dono");
+        p.Headers.Authorization = new("Bearer", SalaApi.ChaveDeAgora);
+        using var r = Http.Send(p);
+        return JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.Clone();
+    }
+
+    [Fact]
+    public void ODonoAbreAFilaCopiaOTelaoEncerraALiveComDoisToquesEGuardaAsCadeirasDaSala()
+    {
+        try
+        {
+            var a = Carregar(new StringWriter(), "\"canal\":\"voce\",\"criador\":true,\"aoVivo\":true");
+            // A fila do dono começa fechada: o cartão do menu a abre com dois toques.
+            AteVer(a, "ABRIR MINHA FILA");
+            Rodar(a, "tocar ABRIR MINHA FILA", "quadros 30", "tocar TOQUE DE NOVO: ABRIR", "esperar 1.5");
+            Assert.True(MinhaFila().GetProperty("aberta").GetBoolean());
+            Rodar(a, "clicar BelreRenFila_JogarNaLive", "quadros 30");
+            var painel = Textos("BelreRenFila_PainelLive");
+            foreach (var t in new[] { "VER A FILA", "FECHAR A FILA", "TELÃO OBS", "ENCERRAR A LIVE" }) Assert.Contains(t, painel);
+
+            Rodar(a, "tocar TELÃO OBS", "quadros 30");
+            Assert.Equal(MinhaFila().GetProperty("telao").GetString(), UnityEngine.GUIUtility.systemCopyBuffer);
+            Assert.Contains("TELÃO COPIADO: COLE NO OBS (FONTE NAVEGADOR)", Textos("BelreRenFila_PainelLive"));
+
+            // Um toque só arma; o segundo, dentro de 4 s, encerra: a fila fecha e esvazia.
+            Rodar(a, "tocar ENCERRAR A LIVE", "quadros 30");
+            Assert.True(MinhaFila().GetProperty("aberta").GetBoolean());
+            Rodar(a, "tocar TOQUE DE NOVO", "esperar 1");
+            Assert.False(MinhaFila().GetProperty("aberta").GetBoolean());
+            Assert.Equal(new[] { "SUA FILA", "FECHADA" }, Textos("BelreRenFila_Cartao").Skip(1).Take(2));
+
+            // Na tela de criar sala, o editor: uma cadeira da fila vira sorteada e SALVAR a manda ao serviço.
+            Rodar(a, "criar-sala", "esperar 1", "tocar CADEIRAS", "quadros 30", "tocar FILA", "quadros 30", "tocar SALVAR", "esperar 1");
+            var tipos = MinhaFila().GetProperty("cadeirasDaSala").EnumerateArray().Select(c => c.GetProperty("tipo").GetString()).ToArray();
+            Assert.Equal(new[] { "dono", "normal", "normal", "normal", "sorteada" }, tipos);
+            Assert.Contains("3 da fila + 1 sorteadas + a sua", Textos("BelreRenFila_Criar"));
         }
         finally { Fim(); }
     }

@@ -58,7 +58,7 @@ namespace Anfitriao
 
         static string Canal(string nick) => new string(nick.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
 
-        [Comando("conta-live", "NICK [criador] [twitch]: conta nova no serviço (com o id Epic do jogo), a chave guardada neste PC; criador = ao vivo com fila (aberta); twitch = canal ligado")]
+        [Comando("conta-live", "NICK [criador] [twitch]: conta nova no serviço (com o id Epic do jogo), a chave guardada neste PC; criador = ao vivo, com a fila (fechada); twitch = canal ligado")]
         static void Conta(Anfitriao a, string arg)
         {
             var p = Args(arg);
@@ -66,11 +66,10 @@ namespace Anfitriao
             var puid = EOSManager.InstanceExists ? EOSManager.Instance.ProductUserId : null;
             var c = Mandar(HttpMethod.Post, Servico + "contas", new { nick = p[0], puid, criador, aoVivo = criador, canal = twitch ? Canal(p[0]) : null });
             var chave = c.GetProperty("chave").GetString();
-            if (criador) Mandar(HttpMethod.Post, Api + "fila/dono/abrir", new { aberta = true }, chave);
             var arquivo = Path.Combine(Application.persistentDataPath, "BelreRen BR", "chave-da-conta.txt");
             Directory.CreateDirectory(Path.GetDirectoryName(arquivo));
             File.WriteAllText(arquivo, chave);
-            a.Saida.WriteLine($"[anfitrião] conta {c.GetProperty("id").GetString()} criada{(criador ? ", criador ao vivo com a fila aberta" : "")}; a chave ficou em {arquivo}");
+            a.Saida.WriteLine($"[anfitrião] conta {c.GetProperty("id").GetString()} criada{(criador ? ", criador ao vivo" : "")}; a chave ficou em {arquivo}");
         }
 
         [Comando("live-br", "NICK [CODIGO]: um criador entra ao vivo com a fila aberta; com CODIGO, hospeda esse saguão (o serviço o vê lá)")]
@@ -93,26 +92,36 @@ namespace Anfitriao
             a.Saida.WriteLine($"[anfitrião] {p[0]} ao vivo, fila aberta{(p.Length > 1 ? ", no saguão " + p[1].ToUpperInvariant() : "")}");
         }
 
-        [Comando("fila-br", "N [fechar|abrir|encerrar]: N pessoas (com a Twitch ligada) entram na fila do último criador; ou ele fecha, abre ou encerra a fila")]
+        [Comando("fila-br", "N|fechar|abrir|encerrar [eu]: N pessoas (com a Twitch ligada) entram na fila do último criador (eu: a deste PC); ou ele fecha, abre ou encerra a fila")]
         static void Fila(Anfitriao a, string arg)
         {
-            if (_live.Id == null) throw new InvalidOperationException("nenhum criador ao vivo (live-br)");
             var p = Args(arg);
+            var (nick, id, chave) = p.Length > 1 && p[1] == "eu" ? Eu() : (_live.Nick, _live.Id, _live.Chave);
+            if (id == null) throw new InvalidOperationException("nenhum criador ao vivo (live-br)");
             if (p[0] is "fechar" or "abrir")
             {
-                Mandar(HttpMethod.Post, Api + "fila/dono/abrir", new { aberta = p[0] == "abrir" }, _live.Chave);
+                Mandar(HttpMethod.Post, Api + "fila/dono/abrir", new { aberta = p[0] == "abrir" }, chave);
                 return;
             }
-            if (p[0] == "encerrar") { Mandar(HttpMethod.Post, Api + "fila/dono/encerrar", "{}", _live.Chave); return; }
+            if (p[0] == "encerrar") { Mandar(HttpMethod.Post, Api + "fila/dono/encerrar", "{}", chave); return; }
             int n = int.Parse(p[0], CultureInfo.InvariantCulture);
             for (int i = 0; i < n; i++)
             {
-                var nick = "Pessoa" + Estado.Proximo++;
-                var c = Mandar(HttpMethod.Post, Servico + "contas", new { nick, canal = Canal(nick) });
-                Mandar(HttpMethod.Post, Api + "fila/entrar", new { id = _live.Id }, c.GetProperty("chave").GetString());
+                var quem = "Pessoa" + Estado.Proximo++;
+                var c = Mandar(HttpMethod.Post, Servico + "contas", new { nick = quem, canal = Canal(quem) });
+                Mandar(HttpMethod.Post, Api + "fila/entrar", new { id }, c.GetProperty("chave").GetString());
             }
-            var lista = Mandar(HttpMethod.Get, Api + "fila/dono", null, _live.Chave);
-            a.Saida.WriteLine($"[anfitrião] fila de {_live.Nick}: {string.Join(", ", lista.GetProperty("linhas").EnumerateArray().Select(l => l.GetProperty("nome").GetString() + " " + l.GetProperty("estado").GetString()))}");
+            var lista = Mandar(HttpMethod.Get, Api + "fila/dono", null, chave);
+            a.Saida.WriteLine($"[anfitrião] fila de {nick}: {string.Join(", ", lista.GetProperty("linhas").EnumerateArray().Select(l => l.GetProperty("nome").GetString() + " " + l.GetProperty("estado").GetString()))}");
+        }
+
+        /// <summary>A conta deste PC (a chave guardada) como dona de fila.</summary>
+        static (string Nick, string Id, string Chave) Eu()
+        {
+            var arquivo = Path.Combine(Application.persistentDataPath, "BelreRen BR", "chave-da-conta.txt");
+            var chave = File.Exists(arquivo) ? File.ReadAllText(arquivo).Trim() : throw new InvalidOperationException("sem chave neste PC (conta-live)");
+            var f = Mandar(HttpMethod.Get, Api + "fila/dono", null, chave);
+            return (f.GetProperty("nick").GetString(), f.GetProperty("id").GetString(), chave);
         }
 
         static class Estado { public static int Proximo = 1; }
@@ -146,6 +155,27 @@ namespace Anfitriao
                 return;
             }
             throw new InvalidOperationException($"nenhum botão ativo sob {texto}");
+        }
+
+        [Comando("criar-sala", "[fechar]: no menu, abre a tela de criar sala do jogo (ou a fecha)")]
+        static void CriarSala(Anfitriao a, string arg)
+        {
+            var m = UnityEngine.Object.FindObjectOfType<MainMenuManager>() ?? throw new InvalidOperationException("não há menu");
+            m.createGameScreen.gameObject.SetActive(arg.Trim() != "fechar");
+        }
+
+        [Comando("apontar", "TEXTO|CAMINHO: põe o mouse sobre o texto escrito assim (ou o objeto ativo cujo caminho termina em CAMINHO), na tela da câmera que o vê")]
+        static void Apontar(Anfitriao a, string arg)
+        {
+            var alvo = arg.Trim();
+            var ativos = Motor.Laco.Objetos().Where(g => g.activeInHierarchy).ToList();
+            var g = ativos.LastOrDefault(x => x.GetComponent<TMPro.TextMeshPro>() is { } t && t.text == alvo)
+                    ?? ativos.LastOrDefault(x => Motor.Laco.Caminho(x).EndsWith(alvo, StringComparison.Ordinal))
+                    ?? throw new ArgumentException($"não há {alvo}");
+            var cam = Camera.allCameras.Where(c => c.isActiveAndEnabled && (c.cullingMask & (1 << g.layer)) != 0)
+                          .OrderByDescending(c => c.depth).FirstOrDefault() ?? Camera.main;
+            var t = cam.WorldToScreenPoint(g.transform.position);
+            Motor.Entrada.Mouse = new Vector3(t.x, t.y, 0);
         }
     }
 }
