@@ -43,10 +43,12 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
         return a;
     }
 
-    /// <summary>O criador do teste encerra a fila (a live some da lista dos outros testes) e a chave sai.</summary>
+    /// <summary>As lives do teste (a do criador de live-br e a da conta deste PC) acabam: somem da lista dos outros testes (o jogo só guarda as quatro primeiras). A chave sai.</summary>
     static void Fim()
     {
-        new Anfitriao.Anfitriao(new StringWriter()).Executar("fila-br encerrar");
+        var a = new Anfitriao.Anfitriao(new StringWriter());
+        a.Executar("fila-br fim");
+        a.Executar("fila-br fim eu");
         SalaApi.TrocarChave(null);
     }
 
@@ -74,9 +76,9 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
     {
         try
         {
-            var saida = new StringWriter();
-            var a = Carregar(saida);
-            Rodar(a, "live-br Cris", "fila-br 2", "esperar 2");
+            var a = Carregar(new StringWriter());
+            Rodar(a, "live-br Cris", "fila-br 2");
+            AteVer(a, "AO VIVO");
             Assert.NotNull(Ativo("BelreRenFila_JogarNaLive/BelreRenFila_AoVivo"));
             Rodar(a, "clicar BelreRenFila_JogarNaLive", "quadros 15");
             var painel = Textos("BelreRenFila_PainelLive");
@@ -180,6 +182,27 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
             var tipos = MinhaFila().GetProperty("cadeirasDaSala").EnumerateArray().Select(c => c.GetProperty("tipo").GetString()).ToArray();
             Assert.Equal(new[] { "dono", "normal", "normal", "normal", "sorteada" }, tipos);
             Assert.Contains("3 da fila + 1 sorteadas + a sua", Textos("BelreRenFila_Criar"));
+        }
+        finally { Fim(); }
+    }
+
+    [Fact]
+    public void ANaveDaFilaAbreNoSaguaoComAFilaDoDonoEOEscDesceDela()
+    {
+        try
+        {
+            var a = Carregar(new StringWriter(), "\"canal\":\"voce\",\"criador\":true,\"aoVivo\":true");
+            using (var p = new HttpRequestMessage(HttpMethod.Post, FilaApi.Servidor + "/api/mod/fila/dono/abrir") { Content = new StringContent("{\"aberta\":true}") })
+            {
+                p.Headers.Authorization = new("Bearer", SalaApi.ChaveDeAgora);
+                Http.Send(p).Dispose();
+            }
+            Rodar(a, "fila-br 3 eu", "quadros 90", "regiao BelreRen BR", "sala 4 QNAVE", "esperar 2", "clicar BelreRenFila_BotaoNave");
+            AteVer(a, "FILA  ·  3 PESSOAS");
+
+            // O ESC volta coisa por coisa, até descer da nave.
+            for (int i = 0; i < 5 && Ativo("BelreRenFila_Espaco") != null; i++) Rodar(a, "tecla Escape", "quadros 150");
+            Assert.Null(Ativo("BelreRenFila_Espaco"));
         }
         finally { Fim(); }
     }

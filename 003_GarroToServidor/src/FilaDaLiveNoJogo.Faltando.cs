@@ -48,6 +48,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         _dentro = -1;
         _partindo = false;
         _viagem = 1f;
+        // Vendo a fila, as duas listas vêm já (depois, no ritmo de quem está vendo).
+        _proxLista = _proxDono = 0f;
         SomDaNave.Tocar("subir", 0.8f);
         // A câmera sobe até a fila: do menu, saindo da janela da estação (onde NaveDescer a devolve);
         // do lobby, de cima do jogador.

@@ -92,7 +92,7 @@ namespace Anfitriao
             a.Saida.WriteLine($"[anfitrião] {p[0]} ao vivo, fila aberta{(p.Length > 1 ? ", no saguão " + p[1].ToUpperInvariant() : "")}");
         }
 
-        [Comando("fila-br", "N|fechar|abrir|encerrar [eu]: N pessoas (com a Twitch ligada) entram na fila do último criador (eu: a deste PC); ou ele fecha, abre ou encerra a fila")]
+        [Comando("fila-br", "N|fechar|abrir|encerrar|fim [eu]: N pessoas (com a Twitch ligada) entram na fila do último criador (eu: a deste PC); ou ele fecha, abre ou encerra a fila; fim: a live dele acaba")]
         static void Fila(Anfitriao a, string arg)
         {
             var p = Args(arg);
@@ -104,6 +104,8 @@ namespace Anfitriao
                 return;
             }
             if (p[0] == "encerrar") { Mandar(HttpMethod.Post, Api + "fila/dono/encerrar", "{}", chave); return; }
+            // A live acabou na Twitch: o criador sai da lista das lives.
+            if (p[0] == "fim") { Mandar(HttpMethod.Put, Servico + "contas/" + id, new { aoVivo = false }); return; }
             int n = int.Parse(p[0], CultureInfo.InvariantCulture);
             for (int i = 0; i < n; i++)
             {
