@@ -206,4 +206,35 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
         }
         finally { Fim(); }
     }
+
+    // ---- as regras ----
+
+    [Fact]
+    public void AContagemDaVezSegueORelogioDoServidor()
+    {
+        var falta = typeof(FilaDaLiveNoJogo).GetMethod("FaltaDaVez", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        long agora = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        try
+        {
+            // O servidor está 60 s adiantado: um prazo 90 s à frente no relógio dele deixa 30 s.
+            FilaApi.DiferencaDoServidorMs = 60_000;
+            Assert.InRange((long)falta.Invoke(null, new object[] { new FilaApi.Vez { PrazoMs = agora + 90_000 } }), 29, 30);
+            // Prazo vencido não fica negativo; sem prazo, zero.
+            Assert.Equal(0L, falta.Invoke(null, new object[] { new FilaApi.Vez { PrazoMs = agora + 30_000 } }));
+            Assert.Equal(0L, falta.Invoke(null, new object[] { new FilaApi.Vez() }));
+        }
+        finally { FilaApi.DiferencaDoServidorMs = 0; }
+    }
+
+    [Fact]
+    public void AListaDeLivesGuardaQuatroESoEnderecoDaTwitch()
+    {
+        var corpo = "{\"lives\":[" + string.Join(",", Enumerable.Range(1, 6).Select(i =>
+            $"{{\"id\":\"c{i}\",\"nick\":\"N{i}\",\"url\":\"{(i == 2 ? "https://outro.example/x" : "https://www.twitch.tv/n" + i)}\",\"aoVivo\":true,\"filaAberta\":{(i % 2 == 1 ? "true" : "false")},\"naFila\":{i}}}")) + "]}";
+        var lives = FilaApi.LerLives(corpo);
+        Assert.Equal(new[] { "c1", "c2", "c3", "c4" }, lives.Select(l => l.Id));
+        Assert.Null(lives[1].Url);
+        Assert.Equal(new[] { true, false, true, false }, lives.Select(l => l.Aberta));
+        Assert.Empty(FilaApi.LerLives("não é json"));
+    }
 }
