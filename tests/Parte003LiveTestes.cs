@@ -94,6 +94,25 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
         finally { Fim(); }
     }
 
+    [Fact]
+    public void ChamadoComAFilaFechadaOCartaoDizSuaVezComAContagemEOServicoRecusaSemSala()
+    {
+        try
+        {
+            var a = Carregar(new StringWriter());
+            Rodar(a, "live-br Edu");
+            AteVer(a, "AO VIVO");
+            Rodar(a, "clicar BelreRenFila_JogarNaLive", "quadros 30", "tocar ENTRAR NA FILA", "esperar 1.5", "fila-br chamar Voce", "fila-br fechar");
+            AteVer(a, "SUA VEZ!");
+            var conta = Textos("BelreRenFila_Cartao").First(t => t.StartsWith("entra quem chegar primeiro · ", StringComparison.Ordinal));
+            Assert.InRange(int.Parse(conta.Split('·')[1].Trim().Split(' ')[0]), 100, 120);
+            // O criador não está num saguão: o pedido da vez volta recusado e o cartão diz por quê.
+            AteVer(a, "O criador não está num saguão agora.");
+            Assert.Equal(InnerNet.InnerNetClient.GameStates.NotJoined, AmongUsClient.Instance.GameState);
+        }
+        finally { Fim(); }
+    }
+
     /// <summary>As linhas do log dos plug-ins enquanto o teste roda.</summary>
     sealed class Log : IDisposable
     {

@@ -92,11 +92,11 @@ namespace Anfitriao
             a.Saida.WriteLine($"[anfitrião] {p[0]} ao vivo, fila aberta{(p.Length > 1 ? ", no saguão " + p[1].ToUpperInvariant() : "")}");
         }
 
-        [Comando("fila-br", "N|fechar|abrir|encerrar|fim [eu]: N pessoas (com a Twitch ligada) entram na fila do último criador (eu: a deste PC); ou ele fecha, abre ou encerra a fila; fim: a live dele acaba")]
+        [Comando("fila-br", "N|fechar|abrir|encerrar|fim|chamar NICK [eu]: N pessoas (com a Twitch ligada) entram na fila do último criador (eu: a deste PC); ou ele fecha, abre, encerra a fila, chama alguém; fim: a live dele acaba")]
         static void Fila(Anfitriao a, string arg)
         {
             var p = Args(arg);
-            var (nick, id, chave) = p.Length > 1 && p[1] == "eu" ? Eu() : (_live.Nick, _live.Id, _live.Chave);
+            var (nick, id, chave) = p.Length > 1 && p[^1] == "eu" ? Eu() : (_live.Nick, _live.Id, _live.Chave);
             if (id == null) throw new InvalidOperationException("nenhum criador ao vivo (live-br)");
             if (p[0] is "fechar" or "abrir")
             {
@@ -104,6 +104,15 @@ namespace Anfitriao
                 return;
             }
             if (p[0] == "encerrar") { Mandar(HttpMethod.Post, Api + "fila/dono/encerrar", "{}", chave); return; }
+            if (p[0] == "chamar")
+            {
+                // O criador chama a pessoa pelo painel dele no site.
+                var linha = Mandar(HttpMethod.Get, Api + "fila/dono", null, chave).GetProperty("linhas").EnumerateArray()
+                    .FirstOrDefault(l => l.GetProperty("nome").GetString() == p[1]);
+                if (linha.ValueKind != JsonValueKind.Object) throw new ArgumentException($"{p[1]} não está na fila");
+                Mandar(HttpMethod.Post, Api + "fila/dono/pessoa", new { id = linha.GetProperty("id").GetString(), acao = "chamar" }, chave);
+                return;
+            }
             // A live acabou na Twitch: o criador sai da lista das lives.
             if (p[0] == "fim") { Mandar(HttpMethod.Put, Servico + "contas/" + id, new { aoVivo = false }); return; }
             int n = int.Parse(p[0], CultureInfo.InvariantCulture);
