@@ -127,11 +127,11 @@ internal static class Botoes
         _sair.Go.transform.position = Acima(hud.ImpostorVentButton);
         if (dentroDoDuto)
         {
-            // dentro do duto: só a faca (nos impostores) e o "sair do duto"
+            // dentro do duto: a faca e o porão (nos impostores) e o "sair do duto"
             Esconder(hud.UseButton, true);
             Esconder(hud.ReportButton, true);
             _faca.Go.SetActive(imp);
-            _porao.Go.SetActive(false);
+            _porao.Go.SetActive(imp);
             _sair.Go.SetActive(true);
             _agarrar.Go.SetActive(engenheiro);
             _camera.Go.SetActive(false);

@@ -108,7 +108,8 @@ namespace Anfitriao
             var pc = go.AddComponent<PlayerControl>();
             pc.PlayerId = id; pc.isDummy = boneco; pc.OwnerId = local ? 1 : 100 + id;
             go.AddComponent<Rigidbody2D>().isKinematic = true;
-            go.AddComponent<CircleCollider2D>().radius = 0.2234f;
+            var pe = go.AddComponent<CircleCollider2D>();
+            pe.radius = 0.2234f; pe.offset = new Vector2(0f, -0.3636f);   // o colisor do jogo fica nos pés
             go.AddComponent<PlayerPhysics>();
             go.AddComponent<CustomNetworkTransform>();
             pc.Data = go.AddComponent<NetworkedPlayerInfo>();

@@ -45,9 +45,10 @@ public partial class PlayerPhysics
         if (vel.sqrMagnitude < 1e-8f) return;
         Vector2 de = transform.position, passo = vel * Time.fixedDeltaTime;
         float raio = pc.Collider != null ? pc.Collider.radius : 0.2234f;
+        Vector2 pes = pc.Collider != null ? pc.Collider.offset : Vector2.zero;
         Vector2 ate = de + passo;
-        if (Bate(ate, raio)) ate = !Bate(de + new Vector2(passo.x, 0f), raio) ? de + new Vector2(passo.x, 0f)
-                                 : !Bate(de + new Vector2(0f, passo.y), raio) ? de + new Vector2(0f, passo.y) : de;
+        if (Bate(ate + pes, raio)) ate = !Bate(de + new Vector2(passo.x, 0f) + pes, raio) ? de + new Vector2(passo.x, 0f)
+                                 : !Bate(de + new Vector2(0f, passo.y) + pes, raio) ? de + new Vector2(0f, passo.y) : de;
         if (corpo != null) corpo.velocity = (ate - de) / Time.fixedDeltaTime;
         transform.position = new Vector3(ate.x, ate.y, ate.y / 1000f);
     }
