@@ -150,4 +150,38 @@ public class Parte001PoraoTestes
         }
         finally { Gigante.FingirDono = null; }
     }
+    [Fact]
+    public void NaReuniaoOParasitaBuscaOCorpoDaNaveQueNoPoraoViraParasitaEOsso()
+    {
+        var a = Partida(new StringWriter());
+        float antes = CorposDoPorao.TempoPraVirar;
+        try
+        {
+            CorposDoPorao.TempoPraVirar = 2f;
+            int viraram = CorposDoPorao.Viraram, nascidos = Parasitas.Nascidos;
+            foreach (var l in new[] { "andar 1 2.6 0", "matar 0 1", "quadros 60", "reuniao", "quadros 60" }) Assert.True(a.Executar(l));
+            Assert.Equal(0, CorposDoPorao.Quantos);
+            foreach (var l in new[] { "reuniao fim", "quadros 5" }) Assert.True(a.Executar(l));
+            // Acabada a reunião o corpo está no porão (conta para o gigante) e some da nave.
+            Assert.Equal(1, CorposDoPorao.Quantos);
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<DeadBody>(), c => c.ParentId == 1 && c.transform.position.y > -10f);
+            Assert.True(a.Executar("quadros 180"));
+            Assert.Equal(viraram + 1, CorposDoPorao.Viraram);
+            Assert.Equal(nascidos + 1, Parasitas.Nascidos);
+        }
+        finally { CorposDoPorao.TempoPraVirar = antes; }
+    }
+
+    [Fact]
+    public void OParasitaMataOTripulanteQueEncostaNoPorao()
+    {
+        var a = Partida(new StringWriter());
+        Descer(a);
+        int mortes = Parasitas.Mortes;
+        Assert.True(a.Executar("papel 0 Crewmate"));
+        var bicho = Parasitas.PosDe(Parasitas.IdPerto(Bracos.Local.Pes(), 99f)).Value;
+        foreach (var l in new[] { $"andar 0 {P(bicho.X)} {P(bicho.Y + 0.36f)}", "quadros 30" }) Assert.True(a.Executar(l));
+        Assert.Equal(mortes + 1, Parasitas.Mortes);
+        Assert.True(PlayerControl.LocalPlayer.Data.IsDead);
+    }
 }

@@ -144,6 +144,7 @@ internal static class Parasitas
         foreach (var b in _bichos) if (b.Vivo && !b.NoNavio && b.Levando == 255 && !b.Especial) { livre = b; break; }
         if (livre == null) return;
         livre.NoNavio = true;
+        livre.Levando = id;
         livre.Pos = livre.Alvo = naNave;
         Ultimo = "parasita " + livre.Id + " foi buscar o corpo de " + id;
         Avisar(0, livre);
@@ -155,10 +156,22 @@ internal static class Parasitas
         foreach (var b in _bichos)
         {
             if (!b.Vivo || !b.NoNavio) continue;
+            if (b.Levando != 255) { if (Decide) Trazer(b.Levando); b.Levando = 255; }
             b.NoNavio = false;
             b.Pos = b.Alvo = _ninhos.Count > 0 ? _ninhos[b.Id % _ninhos.Count] : b.Pos;
             Avisar(0, b);
         }
+    }
+
+    /// <summary>O corpo buscado sai da nave e fica no porão (lá ele ganha corpo próprio); os outros sabem pela rede.</summary>
+    private static void Trazer(byte id)
+    {
+        foreach (var c in UnityEngine.Object.FindObjectsOfType<DeadBody>())
+            if (c != null && c.ParentId == id && !Porao.DentroDaSala(new V2(c.transform.position.x, c.transform.position.y)))
+                UnityEngine.Object.Destroy(c.gameObject);
+        var onde = CorposDoPorao.ProximaVaga();
+        CorposDoPorao.Registrar(id, onde, null);
+        RedeBracos.MandarQueda(RedeBracos.Queda.CorpoTrazido, id, onde);
     }
 
     /// <summary>A bolha do gigante puxa todos pro centro (u de 0 a 1).</summary>
