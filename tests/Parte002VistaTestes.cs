@@ -211,7 +211,7 @@ public class Parte002VistaTestes : IDisposable
     {
         Ligada();
         float yaw0 = Nums(Linha("JalveTro_Camera"), "rot")[1];
-        E($"mexer {(-yaw0 / 2.2f).ToString(CultureInfo.InvariantCulture)} 0", "andar 0 12 2.2", "quadros 3");
+        E($"mexer {(-yaw0 / 2.2f).ToString(CultureInfo.InvariantCulture)} 0", "andar 0 12 2.56", "quadros 3");
         // Olhando para o console da tarefa: a seta fica logo acima dele, no meio da tela.
         var seta = Nums(Linha("Jogador Voce/Tarefa Admin/Arrow"), "tela");
         Assert.InRange(seta[0], 950f, 970f);
