@@ -129,6 +129,11 @@ public class Parte001PoraoTestes
         // Os braços dele caçam os tripulantes pelo caminho e os levam.
         Assert.True(a.Executar("quadros 900"));
         Assert.True(Gigante.Pegos > pegos);
+        // Na luta, o botão PORTA do impostor perto da porta puxa a alavanca dela: a porta fecha.
+        var porta = (PlainDoor)ShipStatus.Instance.AllDoors[0];
+        Assert.True(porta.IsOpen);
+        foreach (var l in new[] { "andar 0 4.9 0.36", "quadros 5", "botao RaldeVel_arms_porta", "quadros 5" }) Assert.True(a.Executar(l));
+        Assert.False(porta.IsOpen);
     }
 
     [Fact]

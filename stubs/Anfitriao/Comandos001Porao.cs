@@ -18,6 +18,7 @@ namespace Anfitriao
             Anfitriao.Detalhes.Add(c => c is PulsoBracos
                 ? $"{Porao.Resumo()} | {CameraDoParasita.Resumo()} | {Gigante.Resumo()} | luta: alarmes={Luta.Alarmes} correndo={Luta.Correndo} impulsos={Luta.Impulsos} ganchos={Luta.Ganchos} resgates={Luta.Resgates} | {Rachaduras.Resumo()} | {Ganchos.Resumo()} | {Balanco.Resumo()}"
                 : null);
+            Anfitriao.Detalhes.Add(c => c is PlainDoor d ? (d.IsOpen ? "aberta" : "fechada") : null);
         }
 
         static bool Mudar<T>(ConfigFile f, string secao, string chave, string valor)
