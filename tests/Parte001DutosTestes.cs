@@ -34,7 +34,7 @@ public class Parte001DutosTestes
         var a = Carregar(saida);
         foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
         Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
-        foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Impostor", $"regra SoBracos {(soBracos ? "sim" : "nao")}",
+        foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Impostor", $"ajuste-bracos Ambiente SoBracos {(soBracos ? "true" : "false")}",
                                   "andar 0 -2 -1.3", "andar 1 6 0", "andar 2 6 2", "quadros 30",
                                   "tecla Space", "quadros 2", "mirar -3 -2", "segurar Mouse0", "quadros 30",
                                   "mirar -1.5 -2.3", "quadros 40", "soltar Mouse0", "tecla Space", "quadros 10" })
@@ -168,7 +168,7 @@ public class Parte001DutosTestes
     {
         var a = Carregar(saida);
         foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
-        foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", "regra PortasComResistencia sim",
+        foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", "ajuste-bracos Ambiente PortasComResistencia true",
                                   "andar 0 4.6 0", "andar 1 -1 0", "andar 2 -1 2", "quadros 30" })
             Assert.True(a.Executar(l));
         return a;
@@ -198,12 +198,12 @@ public class Parte001DutosTestes
     public void SemResistenciaAPortaFechaNaMaoEUmaMaoSoCansaEAPortaVence()
     {
         var a = NaPorta(new StringWriter());
-        foreach (var l in new[] { "regra PortasComResistencia nao", "tecla Space", "quadros 20", "porta 0 fechar", "quadros 10" })
+        foreach (var l in new[] { "ajuste-bracos Ambiente PortasComResistencia false", "tecla Space", "quadros 20", "porta 0 fechar", "quadros 10" })
             Assert.True(a.Executar(l));
         Assert.False(Porta0.IsOpen);
         Assert.Contains("resistindo=0", Portas.Resumo());
 
-        foreach (var l in new[] { "porta 0 abrir", "regra PortasComResistencia sim", "quadros 20", "porta 0 fechar", "quadros 10" })
+        foreach (var l in new[] { "porta 0 abrir", "ajuste-bracos Ambiente PortasComResistencia true", "quadros 20", "porta 0 fechar", "quadros 10" })
             Assert.True(a.Executar(l));
         Assert.True(Porta0.IsOpen);
         Assert.True(a.Executar("quadros 300"));

@@ -34,7 +34,7 @@ public class Parte001PoraoTestes
         foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
         Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
         Gigante.FingirDono = null;
-        foreach (var l in new[] { "cena menu", $"ajuste-001 Ambiente SoBracos {(soBracos ? "true" : "false")}", "partida skeld 3",
+        foreach (var l in new[] { "cena menu", $"ajuste-bracos Ambiente SoBracos {(soBracos ? "true" : "false")}", "partida skeld 3",
                                   "papel 0 Impostor", "andar 1 6 0", "andar 2 12 0", "quadros 30" })
             Assert.True(a.Executar(l));
         return a;

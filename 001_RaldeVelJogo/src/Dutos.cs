@@ -469,7 +469,6 @@ internal static partial class Dutos
     private static void Listar(ShipStatus ss)
     {
         // Listing repeats at most every 3 seconds.
-        if (ss.Pointer != _navio) _tampas.Clear();   // navio novo: as tampas do outro foram junto com ele
         _navio = ss.Pointer;
         _proxLista = Time.unscaledTime + 3f;
         try

@@ -5,7 +5,6 @@
 // Na nave, os enfeites que o mapa desenha de cenário (uma cadeira e um caixote na Cafeteria) e as tarefas de
 // cada console (o lixo na Cafeteria, o cartão na Admin, os fios na Electrical).
 // Comando: o jogador local abre o minijogo de uma tarefa dele (o jogo o abre no console).
-// Comando: mudar uma regra do 001 no .cfg dele com o jogo aberto (o que o jogador faz no arquivo).
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -84,14 +83,6 @@ namespace Anfitriao
                 "lixo" => go.AddComponent<EmptyGarbageMinigame>(), "cartao" => go.AddComponent<CardSlideGame>(), _ => go.AddComponent<WireMinigame>(),
             };
             mg.MyTask = tarefa;
-        }
-
-        [Comando("regra", "NOME sim|nao: liga ou desliga a regra do 001 no .cfg dele (SoBracos, DutosFisicos, PortasComResistencia, ...)")]
-        static void Regra(Anfitriao a, string arg)
-        {
-            var p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            var r = typeof(Ajustes).GetField(p[0])?.GetValue(null) as RegraDoMundo ?? throw new ArgumentException($"não há regra {p[0]}");
-            r.Cfg.Value = p.Length < 2 || p[1] != "nao";
         }
     }
 }
