@@ -43,6 +43,8 @@ public sealed class ServidorNoLoopback : IAsyncLifetime
     }
 }
 
+// O estado do serviço é um só no processo: estes testes correm na vez deles, junto com os da cena.
+[Collection("cena")]
 public class ServidorBrTestes : IClassFixture<ServidorNoLoopback>
 {
     readonly ServidorNoLoopback s;
@@ -88,6 +90,8 @@ public class ServidorBrTestes : IClassFixture<ServidorNoLoopback>
         var (_, vez, _) = await s.Pedir(HttpMethod.Post, "/api/mod/fila/vez", v1.Chave, "{}");
         Assert.Equal("FILAAA", vez.GetProperty("codigo").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, (await s.Pedir(HttpMethod.Post, "/api/mod/fila/vez", v2.Chave, "{}")).Codigo);
+        // A live acaba: não fica na lista das lives dos outros testes (o jogo só guarda as quatro primeiras).
+        await s.Pedir(HttpMethod.Put, "/api/anfitriao/contas/" + dono.Id, json: "{\"aoVivo\":false}");
     }
 
     [Fact]
