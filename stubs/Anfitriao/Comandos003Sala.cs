@@ -85,7 +85,7 @@ namespace Anfitriao
         /// funções) e a aba do jogo com a sua lista (um cabeçalho, uma opção de ligar e uma de valor, que
         /// servem de molde). Montado desligado e ligado no fim: o OnEnable roda como no jogo.
         /// </summary>
-        static void MenuDoDono(Transform hud)
+        internal static GameSettingMenu MenuDoDono(Transform hud)
         {
             var go = new GameObject("GameSettingMenu");
             go.transform.SetParent(hud, false);
@@ -133,6 +133,7 @@ namespace Anfitriao
             tab.Children.Add(liga);
             tab.Children.Add(valor);
             go.SetActive(true);
+            return m;
         }
 
         /// <summary>O painel de ver as configurações de quem não hospeda: as duas abas e a lista de células.</summary>

@@ -43,8 +43,8 @@ namespace UnityEngine
 
     public partial class GameObject
     {
-        /// <summary>A cena do objeto: no stand-in, todo objeto vivo está na cena aberta.</summary>
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
+        /// <summary>A cena do objeto: no stand-in, todo objeto vivo está na cena aberta, menos um modelo fora de cena.</summary>
+        public SceneManagement.Scene scene => transform.root.gameObject.ForaDeCena ? default : SceneManagement.SceneManager.GetActiveScene();
     }
 
     public partial class MeshRenderer
