@@ -33,6 +33,16 @@ namespace Anfitriao
             var m = Comandos003Sala.MenuDoDono(_modelos.transform);
             m.GameSettingsTab.checkboxOrigin = m.GameSettingsTab.Children[0].Cast<ToggleOption>();
             m.GameSettingsTab.stringOptionOrigin = m.GameSettingsTab.Children[1].Cast<StringOption>();
+            // O título, a nota e o X do menu do jogo.
+            Texto("GameSettingsLabel", m.transform, "Configurações do jogo", -3.3f, 2f);
+            m.MenuDescriptionText = Texto("MenuDescriptionText", m.transform, "", 0.5f, 2.3f);
+            var x = new GameObject("CloseButton").AddComponent<PassiveButton>();
+            x.transform.SetParent(m.transform, false);
+            x.transform.localPosition = new Vector3(4.9f, 2.5f, 0);
+            Filho("Inactive", x.transform).sprite = Mundo.SpriteEmBranco(50, 50);
+            var xs = Filho("Active", x.transform);
+            xs.sprite = Mundo.SpriteEmBranco(50, 50);
+            xs.gameObject.SetActive(false);
             _bolinha = new GameObject("ColorChip").AddComponent<ColorChip>();
             _bolinha.transform.SetParent(_modelos.transform, false);
             _bolinha.gameObject.AddComponent<SpriteRenderer>().sprite = Mundo.SpriteEmBranco(45, 45);
