@@ -48,6 +48,9 @@ public class Parte001RoupaTestes
         Assert.True(TelaDePersonalizar.Aberta);
         Assert.True(TelaDePersonalizar.DoJogo);   // feita das peças do menu de opções do jogo
         TelaDePersonalizar.Fechar();
+        // Uma aba do jogo de volta fecha a página dos braços.
+        foreach (var l in new[] { "clicar HatTab", "quadros 2" }) Assert.True(a.Executar(l));
+        Assert.False(AbaDoInventario.Aberta);
     }
 
     [Fact]

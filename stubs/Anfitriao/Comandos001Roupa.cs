@@ -102,6 +102,7 @@ namespace Anfitriao
             Texto("Text_TMP", equipar.transform, "Equipar");
             m.equipButton = equipar;
             m.Tabs = new[] { Aba<PlayerTab>(go.transform, "Color", 0), Aba<HatsTab>(go.transform, "Hat", 1) };
+            foreach (var t in m.Tabs) t.Button.GetComponent<PassiveButton>().OnClick.AddListener((Action)(() => m.OpenTab(t.Tab)));
             // A prévia: o boneco do jogador, vestido com a cor escolhida.
             var boneco = new GameObject("PlayerPreview").AddComponent<PoolablePlayer>();
             boneco.transform.SetParent(go.transform, false);
