@@ -174,19 +174,5 @@ namespace Anfitriao
             var m = UnityEngine.Object.FindObjectOfType<MainMenuManager>() ?? throw new InvalidOperationException("não há menu");
             m.createGameScreen.gameObject.SetActive(arg.Trim() != "fechar");
         }
-
-        [Comando("apontar", "TEXTO|CAMINHO: põe o mouse sobre o texto escrito assim (ou o objeto ativo cujo caminho termina em CAMINHO), na tela da câmera que o vê")]
-        static void Apontar(Anfitriao a, string arg)
-        {
-            var alvo = arg.Trim();
-            var ativos = Motor.Laco.Objetos().Where(g => g.activeInHierarchy).ToList();
-            var g = ativos.LastOrDefault(x => x.GetComponent<TMPro.TextMeshPro>() is { } t && t.text == alvo)
-                    ?? ativos.LastOrDefault(x => Motor.Laco.Caminho(x).EndsWith(alvo, StringComparison.Ordinal))
-                    ?? throw new ArgumentException($"não há {alvo}");
-            var cam = Camera.allCameras.Where(c => c.isActiveAndEnabled && (c.cullingMask & (1 << g.layer)) != 0)
-                          .OrderByDescending(c => c.depth).FirstOrDefault() ?? Camera.main;
-            var t = cam.WorldToScreenPoint(g.transform.position);
-            Motor.Entrada.Mouse = new Vector3(t.x, t.y, 0);
-        }
     }
 }
