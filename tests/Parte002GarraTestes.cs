@@ -309,7 +309,7 @@ public class Parte002GarraRedeTestes : IClassFixture<ServidorNa443>, IDisposable
         EOSManager.Instance.ProductUserId = puid;
         // O outro jogador com um nome só dele: o serviço acha a conta dele pelo nome no saguão.
         string outro = "Outro" + puid[2..8];
-        E("regiao BelreRen BR", "sala 2", "nome 1 " + outro, "servico-sala", "opcao-br fp on", "opcao-br garra on", "partida skeld", "servico-sala", "esperar 4");
+        E("regiao BelreRen BR", "sala 2 GARRAS", "nome 1 " + outro, "servico-sala", "opcao-br fp on", "opcao-br garra on", "partida skeld", "servico-sala", "esperar 4");
         Assert.Contains("[fp] rede da garra LIGADA", Registro);
         Assert.Contains("[fp] garra pronta", Registro);
         // O outro manda a mão esquerda presa em (3, 1) a 0,8 de altura; a nossa rede a traz e a desenha.
