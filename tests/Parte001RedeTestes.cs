@@ -37,7 +37,8 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
         // ele acaba, e a licença some.
         Assert.True(a.Executar("esperar 4"));
         SalaBelrerenBr.DesligadoPeloServidor();
-        foreach (var l in new[] { "regiao BelreRen BR", "sala 4 " + codigo, "esperar 8", "opcao-br bracos on", "cliente-br 1" })
+        // O 1 com um nome só dele: o serviço acha a conta do outro PC pelo nome no saguão (outros testes deixam saguões com os nomes de sempre).
+        foreach (var l in new[] { "regiao BelreRen BR", "sala 4 " + codigo, "nome 1 Um" + codigo, "esperar 8", "opcao-br bracos on", "cliente-br 1" })
             Assert.True(a.Executar(l), l);
         Assert.True(SalaApi.TemChave);
         // As opções da sala chegam ao 003 em alguns segundos; a rede liga no quadro em que os braços valem.
