@@ -57,7 +57,7 @@ public class Parte001DutosTestes
         Assert.DoesNotContain("RaldeVel_tampa  pos=(-3.00, -2.00", cena);
         Assert.False(ShipStatus.Instance.AllVents[0].myRend.enabled);
 
-        foreach (var l in new[] { "caminhar 0 -3 -2 1", "quadros 120" }) Assert.True(a.Executar(l));
+        foreach (var l in new[] { "caminhar 0 -3 -1.64 1", "quadros 120" }) Assert.True(a.Executar(l));
         Assert.True(PlayerControl.LocalPlayer.inVent);
         Assert.Equal("impostor caiu no buraco do duto 0 (fingindo)", Dutos.Ultimo);
         Assert.Contains("0 imp duto 0", Presos.Resumo());
@@ -68,7 +68,7 @@ public class Parte001DutosTestes
     {
         var a = TampaArrancada(new StringWriter(), soBracos: false);
         int quedas = Presos.Quedas;
-        foreach (var l in new[] { "papel 0 Crewmate", "caminhar 0 -3 -2 1", "quadros 120" }) Assert.True(a.Executar(l));
+        foreach (var l in new[] { "papel 0 Crewmate", "caminhar 0 -3 -1.64 1", "quadros 120" }) Assert.True(a.Executar(l));
         var eu = Do(0);
         Assert.True(Presos.EstaPreso(eu));
         Assert.False(eu.Pc.Visible);
@@ -86,7 +86,7 @@ public class Parte001DutosTestes
     {
         var a = TampaArrancada(new StringWriter(), soBracos: false);
         int resgates = Presos.Resgates;
-        foreach (var l in new[] { "papel 0 Crewmate", "andar 0 -2.2 -0.8", "andar 1 -1.5 -2.5", "caminhar 1 -3 -2 1", "quadros 120" })
+        foreach (var l in new[] { "papel 0 Crewmate", "andar 0 -2.2 -0.8", "andar 1 -1.5 -2.5", "caminhar 1 -3 -1.64 1", "quadros 120" })
             Assert.True(a.Executar(l));
         var preso = Presos.De(Do(1));
         Assert.NotNull(preso);
@@ -109,13 +109,13 @@ public class Parte001DutosTestes
         Assert.True(a.Executar("papel 0 Engineer"));
         var eng = (EngineerRole)PlayerControl.LocalPlayer.Data.Role;
         eng.cooldownSecondsRemaining = 30f;
-        foreach (var l in new[] { "caminhar 0 -3 -2 1", "quadros 120" }) Assert.True(a.Executar(l));
+        foreach (var l in new[] { "caminhar 0 -3 -1.64 1", "quadros 120" }) Assert.True(a.Executar(l));
         Assert.False(PlayerControl.LocalPlayer.inVent);
         Assert.StartsWith("engenheiro: duto em recarga", Dutos.Ultimo);
 
         // Recarregado, ainda em cima do buraco e andando: entra pela habilidade.
         eng.cooldownSecondsRemaining = 0f;
-        foreach (var l in new[] { "caminhar 0 -2.9 -2 1", "quadros 20" }) Assert.True(a.Executar(l));
+        foreach (var l in new[] { "caminhar 0 -2.9 -1.64 1", "quadros 20" }) Assert.True(a.Executar(l));
         Assert.True(PlayerControl.LocalPlayer.inVent);
         Assert.Equal("engenheiro caiu no buraco e entrou no duto 0", Dutos.Ultimo);
     }
@@ -124,7 +124,7 @@ public class Parte001DutosTestes
     public void SoBracosNinguemFicaPresoOBuracoCospeQuemCai()
     {
         var a = TampaArrancada(new StringWriter(), soBracos: true);
-        foreach (var l in new[] { "papel 0 Crewmate", "caminhar 0 -3 -2 1", "quadros 150" }) Assert.True(a.Executar(l));
+        foreach (var l in new[] { "papel 0 Crewmate", "caminhar 0 -3 -1.64 1", "quadros 150" }) Assert.True(a.Executar(l));
         Assert.False(Presos.EstaPreso(Do(0)));
         Assert.Equal("boneco 0 foi cuspido pelo duto", Dutos.Ultimo);
         Assert.True(UnityEngine.Vector2.Distance(PlayerControl.LocalPlayer.GetTruePosition(), new UnityEngine.Vector2(-3, -2)) > 0.4f);
@@ -148,7 +148,7 @@ public class Parte001DutosTestes
     {
         // Presos.cs:127 e :190: quem saiu do buraco avisa com Queda.Livre (Alvo = o duto); quem recebe solta o remetente.
         var a = TampaArrancada(new StringWriter(), soBracos: false);
-        foreach (var l in new[] { "papel 0 Crewmate", "andar 1 -1.5 -2.5", "caminhar 1 -3 -2 1", "quadros 120" }) Assert.True(a.Executar(l));
+        foreach (var l in new[] { "papel 0 Crewmate", "andar 1 -1.5 -2.5", "caminhar 1 -3 -1.64 1", "quadros 120" }) Assert.True(a.Executar(l));
         Assert.True(Presos.EstaPreso(Do(1)));
         var ev = new RaldeVel.Nucleo.Rede.Evento
         {

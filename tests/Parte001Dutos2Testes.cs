@@ -1,0 +1,87 @@
+using System.IO;
+using System.Linq;
+using RaldeVel.Jogo;
+using Xunit;
+
+namespace Testes;
+
+/// <summary>
+/// O impostor no buraco do duto (001) do lado dele: a mão de quem o segura chega pela rede dos braços
+/// (AgarrarInicio com detalhe 2 ou 3, como o Presos.Segurar do outro manda), e a disputa de puxão
+/// (Presos.Disputar) corre só aqui.
+/// </summary>
+[Collection("cena")]
+public class Parte001ArrastarTestes
+{
+    static Anfitriao.Anfitriao Carregar(StringWriter saida)
+    {
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        Porao.LimparDentro();
+        var a = new Anfitriao.Anfitriao(saida);
+        a.Carregar(Path.Combine(Path.GetTempPath(), "parte001-arrastar-testes", "BepInEx"));
+        // O 002 na 1ª pessoa (sem BracosNo3D) desliga os braços do 001: aqui fica em 2D.
+        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")
+            .GetProperty("LigadoPeloJogador").SetValue(null, false);
+        return a;
+    }
+
+    /// <summary>
+    /// Jogo livre no Skeld: o local impostor arranca a tampa do duto 0 (em -3 -2), passa pelo buraco e fica
+    /// nele fingindo; fecha as mãos (Space) e leva a direita (botão 1) para o fundo do buraco. O 1 chega
+    /// perto com a mão direita fechada (o estado dos braços dele pela rede) e a segura (o evento). Sem puxar,
+    /// o impostor fica com as mãos soltas e o 1 chega pelo outro lado, junto da mão direita dele.
+    /// </summary>
+    static Anfitriao.Anfitriao ImpostorSegurado(StringWriter saida, bool puxando)
+    {
+        var a = Carregar(saida);
+        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
+        foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Impostor", "ajuste-bracos Ambiente SoBracos false",
+                                  "andar 0 -2 -1.3", "andar 1 6 0", "andar 2 6 2", "quadros 30",
+                                  "tecla Space", "quadros 2", "mirar -3 -2", "segurar Mouse0", "quadros 30",
+                                  "mirar -1.5 -2.3", "quadros 40", "soltar Mouse0", "tecla Space", "quadros 10",
+                                  "andar 0 -2 -1.3", "quadros 10", "caminhar 0 -3 -1.64 1", "quadros 120" })
+            Assert.True(a.Executar(l));
+        Assert.Contains("0 imp duto 0", Presos.Resumo());
+        if (puxando)
+            foreach (var l in new[] { "tecla Space", "quadros 2", "mirar -3 -2.1", "segurar Mouse1", "quadros 30" }) Assert.True(a.Executar(l));
+        foreach (var l in new[] { puxando ? "andar 1 -2.55 -2.0" : "andar 1 -2.6 -1.5", "quadros 10", "estado-bracos 1 ControlaD,PegadaD 128 100 128 150", "quadros 5",
+                                  "evento-bracos 1 AgarrarInicio 0 3", "quadros 2" })
+            Assert.True(a.Executar(l));
+        return a;
+    }
+
+    static BracosDoJogador Do(byte id) => Bracos.Todos.First(b => b.Pc.PlayerId == id);
+
+    [Fact]
+    public void OImpostorNoBuracoArrastaQuemOSeguraPelaRede()
+    {
+        var a = ImpostorSegurado(new StringWriter(), puxando: true);
+        var meu = Presos.De(Do(0));
+        Assert.Same(Do(1), meu.Salvador);
+        Assert.Same(Do(1).D, meu.MaoSalvador);
+        float forca = Do(0).Forca.Valor;
+
+        Assert.True(a.Executar("quadros 90"));
+        // O 1 desceu para o mesmo duto; o impostor segue nele, sem ninguém na mão, e gastou força.
+        Assert.True(Presos.EstaPreso(Do(1)));
+        Assert.Equal(0, Presos.De(Do(1)).Duto);
+        Assert.False(Do(1).Pc.Visible);
+        Assert.Null(meu.Salvador);
+        Assert.Same(meu, Presos.De(Do(0)));
+        Assert.True(Do(0).Forca.Valor < forca);
+    }
+
+    [Fact]
+    public void SemAMaoDoImpostorPuxandoQuemOSeguraOArrancaDoBuraco()
+    {
+        // As mãos do impostor abertas; a do 1, fechada na dele, estica para longe do buraco.
+        var a = ImpostorSegurado(new StringWriter(), puxando: false);
+        Assert.Same(Do(1), Presos.De(Do(0)).Salvador);
+        foreach (var l in new[] { "estado-bracos 1 ControlaD,PegadaD 128 100 0 200", "quadros 90" }) Assert.True(a.Executar(l));
+        Assert.False(Presos.EstaPreso(Do(0)));
+        Assert.False(Presos.EstaPreso(Do(1)));
+        Assert.False(PlayerControl.LocalPlayer.inVent);
+        Assert.Equal("1 arrancou o impostor do buraco", Presos.Ultimo);
+    }
+}
