@@ -2,6 +2,8 @@
 // que chega pela rede de outro jogador (o quadro de evento como o transporte o entrega, com a troca
 // FingirRecebida do próprio código, como o "estado-bracos"): quem segurou a mão de quem está no duto
 // (AgarrarInicio, detalhe 2 = mão E, 3 = mão D), quem largou (AgarrarFim 8), a queda, etc.
+// A câmera do jogo que segue o jogador (a FollowerCamera na Main Camera da partida): a cena do gigante do
+// 001 só mexe na câmera, e publica o foco para o 3D do 002 (belreren.arms.foco), quando ela existe.
 using System;
 using System.Globalization;
 using RaldeVel.Nucleo.Rede;
@@ -35,6 +37,18 @@ namespace Anfitriao
             RaldeVel.Jogo.RedeBracos.FingirRecebida = true;
             try { RaldeVel.Jogo.RedeBracos.ReceberDe(ev.Quem, quadro, quadro.Length); }
             finally { RaldeVel.Jogo.RedeBracos.FingirRecebida = fingia; }
+        }
+
+        [Comando("camera-segue", "[ID]: a Main Camera ganha a câmera que segue o jogador ID (padrão o local), como a da partida do jogo")]
+        static void CameraSegue(Anfitriao a, string arg)
+        {
+            var cam = UnityEngine.Camera.main ?? throw new InvalidOperationException("não há Main Camera");
+            var pc = string.IsNullOrWhiteSpace(arg) ? PlayerControl.LocalPlayer
+                : Array.Find(PlayerControl.AllPlayerControls.ToArray(), p => p.PlayerId == byte.Parse(arg, CultureInfo.InvariantCulture))
+                  ?? throw new ArgumentException($"não há jogador {arg}");
+            var seg = cam.GetComponent<FollowerCamera>() ?? cam.gameObject.AddComponent<FollowerCamera>();
+            seg.SetTarget(pc);
+            seg.SnapToTarget();
         }
     }
 }
