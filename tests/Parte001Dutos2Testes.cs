@@ -8,7 +8,7 @@ namespace Testes;
 /// <summary>
 /// O impostor no buraco do duto (001) do lado dele: a mão de quem o segura chega pela rede dos braços
 /// (AgarrarInicio com detalhe 2 ou 3, como o Presos.Segurar do outro manda), e a disputa de puxão
-/// (Presos.Disputar) corre só aqui.
+/// (Presos.Disputar) corre só aqui. E a tarefa do cartão feita com o braço (TarefasComBraco.Cartao).
 /// </summary>
 [Collection("cena")]
 public class Parte001ArrastarTestes
@@ -83,5 +83,51 @@ public class Parte001ArrastarTestes
         Assert.False(Presos.EstaPreso(Do(1)));
         Assert.False(PlayerControl.LocalPlayer.inVent);
         Assert.Equal("1 arrancou o impostor do buraco", Presos.Ultimo);
+    }
+
+    /// <summary>
+    /// Jogo livre, o local tripulante com o minijogo do cartão aberto (o painel dos braços no lugar): a mão
+    /// fecha embaixo do cartão na carteira, leva-o à ponta esquerda da fenda, espera ESPERA quadros lá e o
+    /// passa até a direita.
+    /// </summary>
+    static Anfitriao.Anfitriao PassarOCartao(StringWriter saida, int espera)
+    {
+        var a = Carregar(saida);
+        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", "andar 0 0 2.4", "andar 1 -1.5 -1.5", "andar 2 6 2", "quadros 30",
+                                  "minijogo cartao", "quadros 3", "mirar -1.2 -1.3", "quadros 40", "segurar Mouse0", "quadros 5",
+                                  "mirar -2.0 0.1", $"quadros {espera}", "mirar -1.0 0.25", "quadros 6", "mirar -0.3 0.25", "quadros 6",
+                                  "mirar 0.4 0.25", "quadros 6", "mirar 1.1 0.25", "quadros 6", "mirar 2.2 0.25", "quadros 20", "soltar Mouse0" })
+            Assert.True(a.Executar(l), l);
+        return a;
+    }
+
+    static NormalPlayerTask Tarefa(TaskTypes t) => PlayerControl.LocalPlayer.GetComponentsInChildren<NormalPlayerTask>().Single(x => x.TaskType == t);
+
+    [Fact]
+    public void OBracoPassaOCartaoNaFendaNoTempoEConcluiATarefa()
+    {
+        int feitas = TarefasComBraco.Feitas;
+        var a = PassarOCartao(new StringWriter(), espera: 30);
+        Assert.True(a.Executar("quadros 60"));
+        Assert.Equal(feitas + 1, TarefasComBraco.Feitas);
+        Assert.True(Tarefa(TaskTypes.SwipeCard).IsComplete);
+        Assert.False(TarefasComBraco.Aberta);
+    }
+
+    [Fact]
+    public void OCartaoPassadoDevagarNaoVale()
+    {
+        // Parado na ponta esquerda da fenda o tempo já corre: mais de 1,4 s até a direita é devagar demais.
+        int feitas = TarefasComBraco.Feitas;
+        var saida = new StringWriter();
+        var a = PassarOCartao(saida, espera: 90);
+        Assert.True(a.Executar("mostrar RaldeVel_task/texto"));
+        Assert.Contains("Muito devagar. Tente de novo", saida.ToString());
+        Assert.Equal(feitas, TarefasComBraco.Feitas);
+        Assert.False(Tarefa(TaskTypes.SwipeCard).IsComplete);
+        Assert.True(TarefasComBraco.Aberta);
+        foreach (var l in new[] { "tecla Escape", "quadros 2" }) Assert.True(a.Executar(l));
+        Assert.False(TarefasComBraco.Aberta);
     }
 }
