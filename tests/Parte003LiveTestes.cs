@@ -22,7 +22,7 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
     /// Do começo do programa: a conta deste PC no serviço (com a Twitch ligada, ou criador ao vivo), a
     /// chave guardada antes de carregar, e o menu com o id Epic da conta.
     /// </summary>
-    static Anfitriao.Anfitriao Carregar(StringWriter saida, string extra = "\"canal\":\"voce\"")
+    internal static Anfitriao.Anfitriao Carregar(StringWriter saida, string extra = "\"canal\":\"voce\"")
     {
         var pasta = Path.Combine(Path.GetTempPath(), "parte003-live-" + Guid.NewGuid().ToString("N"), "BepInEx");
         BepInEx.Paths.BepInExRootPath = pasta;
@@ -44,7 +44,7 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
     }
 
     /// <summary>As lives do teste (a do criador de live-br e a da conta deste PC) acabam: somem da lista dos outros testes (o jogo só guarda as quatro primeiras). A chave sai.</summary>
-    static void Fim()
+    internal static void Fim()
     {
         var a = new Anfitriao.Anfitriao(new StringWriter());
         a.Executar("fila-br fim");
@@ -52,22 +52,22 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
         SalaApi.TrocarChave(null);
     }
 
-    static void Rodar(Anfitriao.Anfitriao a, params string[] linhas)
+    internal static void Rodar(Anfitriao.Anfitriao a, params string[] linhas)
     {
         foreach (var l in linhas) Assert.True(a.Executar(l), l);
     }
 
     /// <summary>Roda no ritmo do relógio até o texto aparecer na tela (as respostas da rede chegam em segundos).</summary>
-    static void AteVer(Anfitriao.Anfitriao a, string texto, int segundos = 15)
+    internal static void AteVer(Anfitriao.Anfitriao a, string texto, int segundos = 15)
     {
         for (int i = 0; i < segundos * 2 && !Textos("").Contains(texto); i++) Rodar(a, "esperar 0.5");
         Assert.Contains(texto, Textos(""));
     }
 
-    static UnityEngine.GameObject Ativo(string caminho) => Motor.Laco.Objetos()
+    internal static UnityEngine.GameObject Ativo(string caminho) => Motor.Laco.Objetos()
         .LastOrDefault(g => g.activeInHierarchy && Motor.Laco.Caminho(g).EndsWith(caminho, StringComparison.Ordinal));
 
-    static string[] Textos(string sob) => Motor.Laco.Objetos()
+    internal static string[] Textos(string sob) => Motor.Laco.Objetos()
         .Where(g => g.activeInHierarchy && Motor.Laco.Caminho(g).Contains(sob, StringComparison.Ordinal))
         .Select(g => g.GetComponent<TMPro.TextMeshPro>()).Where(t => t != null).Select(t => t.text).ToArray();
 
@@ -114,7 +114,7 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
     }
 
     /// <summary>As linhas do log dos plug-ins enquanto o teste roda.</summary>
-    sealed class Log : IDisposable
+    internal sealed class Log : IDisposable
     {
         public readonly System.Collections.Concurrent.ConcurrentQueue<string> Linhas = new();
         public Log() => BepInEx.Logging.ManualLogSource.Linha += Linhas.Enqueue;
@@ -163,7 +163,7 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
         finally { Fim(); }
     }
 
-    static JsonElement MinhaFila()
+    internal static JsonElement MinhaFila()
     {
         using var p = new HttpRequestMessage(HttpMethod.Get, FilaApi.Servidor + "/api/mod/fila/dono");
         p.Headers.Authorization = new("Bearer", SalaApi.ChaveDeAgora);

@@ -17,12 +17,12 @@ namespace Anfitriao
 {
     static class Comandos003Live
     {
-        const string Servico = "https://servidor.example/api/anfitriao/";
-        const string Api = "https://servidor.example/api/mod/";
+        internal const string Servico = "https://servidor.example/api/anfitriao/";
+        internal const string Api = "https://servidor.example/api/mod/";
         static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
         /// <summary>O criador do último live-br: nick, id, chave e o código do saguão dele.</summary>
-        static (string Nick, string Id, string Chave, int Codigo) _live;
+        internal static (string Nick, string Id, string Chave, int Codigo) _live;
         /// <summary>Os saguões dos criadores (código → nick): quem entra neles pelo código encontra o criador hospedando.</summary>
         static readonly Dictionary<int, string> _saguoes = new();
 
@@ -45,7 +45,7 @@ namespace Anfitriao
 
         static string[] Args(string a) => a.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
-        static JsonElement Mandar(HttpMethod metodo, string url, object corpo, string chave = null)
+        internal static JsonElement Mandar(HttpMethod metodo, string url, object corpo, string chave = null)
         {
             using var p = new HttpRequestMessage(metodo, url);
             if (chave != null) p.Headers.TryAddWithoutValidation("Authorization", "Bearer " + chave);
@@ -127,7 +127,7 @@ namespace Anfitriao
         }
 
         /// <summary>A conta deste PC (a chave guardada) como dona de fila.</summary>
-        static (string Nick, string Id, string Chave) Eu()
+        internal static (string Nick, string Id, string Chave) Eu()
         {
             var arquivo = Path.Combine(Application.persistentDataPath, "BelreRen BR", "chave-da-conta.txt");
             var chave = File.Exists(arquivo) ? File.ReadAllText(arquivo).Trim() : throw new InvalidOperationException("sem chave neste PC (conta-live)");

@@ -44,6 +44,7 @@ public static partial class Programa
         RotasDosAmigos(app);
         RotasDaFila(app);
         RotasDaConta(app);
+        RotasDosPerdidos(app);
         return app;
     }
 
