@@ -51,4 +51,24 @@ public class Parte003PerdidosTestes : IClassFixture<ServidorNa443>
         }
         finally { Fim(); }
     }
+
+    [Fact]
+    public void QuemPassaDoPrazoDaVezFicaPerdidoNoCeuDoSaguaoDaLive()
+    {
+        try
+        {
+            // Este PC e mais uma pessoa são chamados; só este PC chega ao saguão da live.
+            var a = Carregar(new StringWriter());
+            Rodar(a, "live-br Fabi QPERDA", "fila-br 1", "esperar 2", "clicar BelreRenFila_JogarNaLive", "quadros 15",
+                "tocar ENTRAR NA FILA", "esperar 3");
+            Assert.Equal(InnerNet.InnerNetClient.GameStates.Joined, AmongUsClient.Instance.GameState);
+            var nome = AFilaEmQueEstou().GetProperty("linhas")[0].GetProperty("nome").GetString();
+            // Passam os 120 s: quem não chegou sai da fila e fica perdido, no céu do saguão.
+            Rodar(a, "prazo-br 125", "esperar 6");
+            Assert.Contains(AFilaEmQueEstou().GetProperty("perdidos").EnumerateArray(), p => p.GetProperty("nome").GetString() == nome);
+            Assert.Contains(Motor.Laco.Objetos().Where(g => Motor.Laco.Caminho(g).Contains("BelreRenFila_Perdidos", StringComparison.Ordinal))
+                .Select(g => g.GetComponent<TMPro.TextMeshPro>()).Where(t => t != null), t => t.text.StartsWith(nome + "\nperdido há", StringComparison.Ordinal));
+        }
+        finally { Fim(); }
+    }
 }
