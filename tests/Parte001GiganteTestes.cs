@@ -8,7 +8,8 @@ namespace Testes;
 
 /// <summary>
 /// O gigante do 001 na luta e o que anda com ela, pelo anfitrião com o "só braços" desligado no .cfg: as
-/// rachaduras que viram crateras (e o tempo delas); a câmera do parasita (pegar, grudar, o botão CÂMERA).
+/// rachaduras que viram crateras (e o tempo delas); a câmera do parasita (pegar, grudar, o botão CÂMERA);
+/// o tripulante pego que se debate e se solta.
 /// </summary>
 [Collection("cena")]
 public class Parte001GiganteTestes
@@ -82,5 +83,25 @@ public class Parte001GiganteTestes
         Assert.True(CameraDoParasita.Desloc(Bracos.Local.Pes()).HasValue);
         foreach (var l in new[] { "botao RaldeVel_arms_camera", "quadros 2" }) Assert.True(a.Executar(l));
         Assert.False(CameraDoParasita.Vendo);
+    }
+
+    [Fact]
+    public void PegoPeloGiganteOTripulanteSeSoltaApertandoAgarrarRapido()
+    {
+        var a = Partida(new StringWriter());
+        Soltar(a);
+        // O local passa a tripulante: os braços do gigante o caçam e o levam pelo pescoço.
+        foreach (var l in new[] { "papel 0 Crewmate", "andar 1 30 0", "andar 2 30 0" }) Assert.True(a.Executar(l));
+        for (int i = 0; i < 900 && !Gigante.SendoLevado(0); i++) Assert.True(a.Executar("quadros 2"));
+        Assert.True(Gigante.SendoLevado(0));
+        // Levado pelo pescoço, cada toque de AGARRAR enche a barra (que drena); cheia, ele se solta.
+        int soltaram = Gigante.Soltaram;
+        // Com o botão do mouse seguro, a tecla de pegada abre e fecha a mão.
+        Assert.True(a.Executar("segurar Mouse0"));
+        for (int i = 0; i < 60 && Gigante.SendoLevado(0); i++)
+            foreach (var l in new[] { "tecla Space", "quadros 3" }) Assert.True(a.Executar(l));
+        Assert.True(a.Executar("soltar Mouse0"));
+        Assert.False(Gigante.SendoLevado(0));
+        Assert.Equal(soltaram + 1, Gigante.Soltaram);
     }
 }
