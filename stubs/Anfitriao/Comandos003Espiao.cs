@@ -39,7 +39,7 @@ namespace Anfitriao
 
         static string ArquivoDaChave => Path.Combine(Application.persistentDataPath, "BelreRen BR", "chave-da-conta.txt");
 
-        static JsonElement Mandar(HttpMethod metodo, string url, object corpo, string chave = null)
+        internal static JsonElement Mandar(HttpMethod metodo, string url, object corpo, string chave = null)
         {
             using var p = new HttpRequestMessage(metodo, url);
             if (chave != null) p.Headers.TryAddWithoutValidation("Authorization", "Bearer " + chave);

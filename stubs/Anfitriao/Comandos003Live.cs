@@ -19,7 +19,6 @@ namespace Anfitriao
     {
         internal const string Servico = "https://servidor.example/api/anfitriao/";
         internal const string Api = "https://servidor.example/api/mod/";
-        static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
         /// <summary>O criador do último live-br: nick, id, chave e o código do saguão dele.</summary>
         internal static (string Nick, string Id, string Chave, int Codigo) _live;
@@ -45,16 +44,7 @@ namespace Anfitriao
 
         static string[] Args(string a) => a.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
-        internal static JsonElement Mandar(HttpMethod metodo, string url, object corpo, string chave = null)
-        {
-            using var p = new HttpRequestMessage(metodo, url);
-            if (chave != null) p.Headers.TryAddWithoutValidation("Authorization", "Bearer " + chave);
-            if (corpo != null) p.Content = new StringContent(corpo as string ?? JsonSerializer.Serialize(corpo), Encoding.UTF8, "application/json");
-            using var r = _http.Send(p);
-            var texto = new StreamReader(r.Content.ReadAsStream()).ReadToEnd();
-            if (!r.IsSuccessStatusCode) throw new InvalidOperationException($"{url}: {(int)r.StatusCode} {texto}");
-            return texto.Length > 0 ? JsonDocument.Parse(texto).RootElement.Clone() : default;
-        }
+        internal static JsonElement Mandar(HttpMethod metodo, string url, object corpo, string chave = null) => Comandos003Espiao.Mandar(metodo, url, corpo, chave);
 
         static string Canal(string nick) => new string(nick.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
 
