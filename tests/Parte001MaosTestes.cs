@@ -66,7 +66,7 @@ public class Parte001MaosTestes
     [Fact]
     public void ComBracosInfinitosOBracoViraCordaEContornaAParede()
     {
-        var a = Partida(new StringWriter(), "3 -2");
+        var a = Partida(new StringWriter(), "1 -2");
         try
         {
             // O ponto (9, 3) fica na sala vizinha, atrás da parede x = 7: a ponta da corda só anda onde a linha
