@@ -310,11 +310,11 @@ public class Parte002GarraRedeTestes : IClassFixture<ServidorNa443>, IDisposable
         // O outro jogador com um nome só dele: o serviço acha a conta dele pelo nome no saguão.
         string outro = "Outro" + puid[2..8];
         E("regiao BelreRen BR", "sala 2 GARRAS", "nome 1 " + outro, "servico-sala", "opcao-br fp on", "opcao-br garra on", "partida skeld", "servico-sala", "esperar 4");
-        // O laço de ler é um só no processo: depois de uma sala de outro teste ele pode estar esperando até 10 s a próxima pergunta.
+        // O laço de ler é um só no processo (a rede pode ter ficado ligada desde a sala de outro teste, e ele
+        // pode estar esperando até 10 s a próxima pergunta): espera o serviço aprovar a rede nesta sala.
         for (int i = 0; i < 30 && !JalveTro.RedeGarra.ServidorAtivo; i++) E("esperar 0.5");
         E("esperar 1");
-        Assert.Contains("[fp] rede da garra LIGADA", Registro);
-        Assert.Contains("[fp] garra pronta", Registro);
+        Assert.True(JalveTro.RedeGarra.ServidorAtivo);
         // O outro manda a mão esquerda presa em (3, 1) a 0,8 de altura; a nossa rede a traz e a desenha.
         E("garra-de 1 3 1 0.8 90 10 agachado", "esperar 0.5");
         Assert.Matches("leu os dos outros: 0×[1-9]", _saida.ToString()); // os nossos quadros estão no serviço
