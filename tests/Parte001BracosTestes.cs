@@ -14,16 +14,7 @@ namespace Testes;
 [Collection("cena")]
 public class Parte001BracosTestes
 {
-    static Anfitriao.Anfitriao Carregar(StringWriter saida)
-    {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        var a = new Anfitriao.Anfitriao(saida);
-        a.Carregar(Path.Combine(Path.GetTempPath(), "parte001-bracos-testes", "BepInEx"));
-        // O 002 na 1ª pessoa (sem BracosNo3D) desliga os braços do 001: aqui fica em 2D.
-        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")
-            .GetProperty("LigadoPeloJogador").SetValue(null, false);
-        return a;
-    }
+    static Anfitriao.Anfitriao Carregar(StringWriter saida) => Cena.Carregar001(saida, "parte001-bracos-testes");
 
     /// <summary>Partida livre com três tripulantes: o 1 no ponto dado, o 2 longe.</summary>
     static Anfitriao.Anfitriao Partida(StringWriter saida, string ondeO1)
@@ -31,8 +22,7 @@ public class Parte001BracosTestes
         var a = Carregar(saida);
         // O jogo abre no menu: um saguão que um teste anterior deixou aberto não vira a partida deste; nenhuma
         // tecla fica segura de antes.
-        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
-        Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
+        Cena.SoltarEntrada();
         foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", $"andar 1 {ondeO1}", "andar 2 6 0", "quadros 30" })
             Assert.True(a.Executar(l));
         return a;

@@ -13,17 +13,7 @@ namespace Testes;
 [Collection("cena")]
 public class Parte001ArrastarTestes
 {
-    static Anfitriao.Anfitriao Carregar(StringWriter saida)
-    {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        Porao.LimparDentro();
-        var a = new Anfitriao.Anfitriao(saida);
-        a.Carregar(Path.Combine(Path.GetTempPath(), "parte001-arrastar-testes", "BepInEx"));
-        // O 002 na 1ª pessoa (sem BracosNo3D) desliga os braços do 001: aqui fica em 2D.
-        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")
-            .GetProperty("LigadoPeloJogador").SetValue(null, false);
-        return a;
-    }
+    static Anfitriao.Anfitriao Carregar(StringWriter saida) => Cena.Carregar001(saida, "parte001-arrastar-testes", limparPorao: true);
 
     /// <summary>
     /// Jogo livre no Skeld: o local impostor arranca a tampa do duto 0 (em -3 -2), passa pelo buraco e fica
@@ -34,8 +24,7 @@ public class Parte001ArrastarTestes
     static Anfitriao.Anfitriao ImpostorSegurado(StringWriter saida, bool puxando)
     {
         var a = Carregar(saida);
-        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
-        Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
+        Cena.SoltarEntrada();
         foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Impostor", "ajuste-bracos Ambiente SoBracos false",
                                   "andar 0 -2 -1.3", "andar 1 6 0", "andar 2 6 2", "quadros 30",
                                   "tecla Space", "quadros 2", "mirar -3 -2", "segurar Mouse0", "quadros 30",
@@ -93,7 +82,7 @@ public class Parte001ArrastarTestes
     static Anfitriao.Anfitriao PassarOCartao(StringWriter saida, int espera)
     {
         var a = Carregar(saida);
-        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        Cena.SoltarEntrada(mouse: false);
         foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", "andar 0 0 2.4", "andar 1 -1.5 -1.5", "andar 2 6 2", "quadros 30",
                                   "minijogo cartao", "quadros 3", "mirar -1.2 -1.3", "quadros 40", "segurar Mouse0", "quadros 5",
                                   "mirar -2.0 0.1", $"quadros {espera}", "mirar -1.0 0.25", "quadros 6", "mirar -0.3 0.25", "quadros 6",

@@ -12,18 +12,7 @@ namespace Testes;
 [Collection("cena")]
 public class Parte001DutosTestes
 {
-    static Anfitriao.Anfitriao Carregar(StringWriter saida)
-    {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        // Quem um teste anterior deixou pendurado no porão não segura as mãos deste.
-        Porao.LimparDentro();
-        var a = new Anfitriao.Anfitriao(saida);
-        a.Carregar(Path.Combine(Path.GetTempPath(), "parte001-dutos-testes", "BepInEx"));
-        // O 002 na 1ª pessoa (sem BracosNo3D) desliga os braços do 001: aqui fica em 2D.
-        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")
-            .GetProperty("LigadoPeloJogador").SetValue(null, false);
-        return a;
-    }
+    static Anfitriao.Anfitriao Carregar(StringWriter saida) => Cena.Carregar001(saida, "parte001-dutos-testes", limparPorao: true);
 
     /// <summary>
     /// Jogo livre no Skeld: o local impostor ao lado do duto 0 (em -3 -2) arranca a tampa com a mão esquerda e
@@ -32,8 +21,7 @@ public class Parte001DutosTestes
     static Anfitriao.Anfitriao TampaArrancada(StringWriter saida, bool soBracos)
     {
         var a = Carregar(saida);
-        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
-        Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
+        Cena.SoltarEntrada();
         foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Impostor", $"ajuste-bracos Ambiente SoBracos {(soBracos ? "true" : "false")}",
                                   "andar 0 -2 -1.3", "andar 1 6 0", "andar 2 6 2", "quadros 30",
                                   "tecla Space", "quadros 2", "mirar -3 -2", "segurar Mouse0", "quadros 30",
@@ -167,7 +155,7 @@ public class Parte001DutosTestes
     static Anfitriao.Anfitriao NaPorta(StringWriter saida)
     {
         var a = Carregar(saida);
-        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        Cena.SoltarEntrada(mouse: false);
         foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", "ajuste-bracos Ambiente PortasComResistencia true",
                                   "andar 0 4.6 0", "andar 1 -1 0", "andar 2 -1 2", "quadros 30" })
             Assert.True(a.Executar(l));
@@ -217,7 +205,7 @@ public class Parte001DutosTestes
     static Anfitriao.Anfitriao NaCafeteria(StringWriter saida, string ondeEu)
     {
         var a = Carregar(saida);
-        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        Cena.SoltarEntrada(mouse: false);
         foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", $"andar 0 {ondeEu}", "andar 1 -1.5 -1.5", "andar 2 6 2", "quadros 30" })
             Assert.True(a.Executar(l));
         return a;

@@ -16,23 +16,13 @@ public class Parte001PoraoTestes
 {
     static string P(float v) => v.ToString("0.00", CultureInfo.InvariantCulture);
 
-    static Anfitriao.Anfitriao Carregar(StringWriter saida)
-    {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        var a = new Anfitriao.Anfitriao(saida);
-        a.Carregar(Path.Combine(Path.GetTempPath(), "parte001-porao-testes", "BepInEx"));
-        // O 002 na 1ª pessoa (sem BracosNo3D) desliga os braços do 001: aqui fica em 2D.
-        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")
-            .GetProperty("LigadoPeloJogador").SetValue(null, false);
-        return a;
-    }
+    static Anfitriao.Anfitriao Carregar(StringWriter saida) => Cena.Carregar001(saida, "parte001-porao-testes");
 
     /// <summary>Jogo livre com três jogadores, o local impostor; com ou sem o "só braços" (o padrão é com).</summary>
     static Anfitriao.Anfitriao Partida(StringWriter saida, bool soBracos = false)
     {
         var a = Carregar(saida);
-        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
-        Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
+        Cena.SoltarEntrada();
         Gigante.FingirDono = null;
         foreach (var l in new[] { "cena menu", $"ajuste-bracos Ambiente SoBracos {(soBracos ? "true" : "false")}", "partida skeld 3",
                                   "papel 0 Impostor", "andar 1 6 0", "andar 2 12 0", "quadros 30" })

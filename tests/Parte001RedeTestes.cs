@@ -20,11 +20,8 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
 {
     internal static Anfitriao.Anfitriao Carregar(StringWriter saida)
     {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        var a = new Anfitriao.Anfitriao(saida);
-        a.Carregar(Path.Combine(Path.GetTempPath(), "parte001rede-" + Guid.NewGuid().ToString("N"), "BepInEx"));
-        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa").GetProperty("LigadoPeloJogador").SetValue(null, false);
-        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        var a = Cena.Carregar001(saida, "parte001rede-" + Guid.NewGuid().ToString("N"));
+        Cena.SoltarEntrada(mouse: false);
         return a;
     }
 

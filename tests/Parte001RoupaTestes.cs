@@ -16,12 +16,12 @@ public class Parte001RoupaTestes
     /// <summary>Saguão do BELREREN BR com o inventário aberto; a pasta do carregador é nova (teclas de fábrica).</summary>
     static Anfitriao.Anfitriao Inventario(StringWriter saida)
     {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) Object.DestroyImmediate(g);
+        Cena.TirarPulsos();
         var pasta = Path.Combine(Path.GetTempPath(), "parte001-roupa-testes");
         if (Directory.Exists(pasta)) Directory.Delete(pasta, true);
         var a = new Anfitriao.Anfitriao(saida);
         a.Carregar(Path.Combine(pasta, "BepInEx"));
-        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        Cena.SoltarEntrada(mouse: false);
         TelaDePersonalizar.Fechar();
         foreach (var l in new[] { "cena menu", "quadros 90", "regiao BelreRen BR", "sala 2", "quadros 2", "guarda-roupa", "quadros 20" })
             Assert.True(a.Executar(l));

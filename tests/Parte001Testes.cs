@@ -12,13 +12,8 @@ public class Parte001Testes
     static Anfitriao.Anfitriao Carregar(StringWriter saida, List<string> log)
     {
         BepInEx.Logging.ManualLogSource.Linha += log.Add;
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        var a = new Anfitriao.Anfitriao(saida);
-        a.Carregar(Path.Combine(Path.GetTempPath(), "parte001-testes", "BepInEx"));
-        // O 002 carrega junto; na 1ª pessoa (sem BracosNo3D) ele desliga os braços do 001: aqui fica em 2D.
-        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")
-            .GetProperty("LigadoPeloJogador").SetValue(null, false);
-        return a;
+        // O 002 carrega junto; Carregar001 deixa os braços do 001 em 2D.
+        return Cena.Carregar001(saida, "parte001-testes");
     }
 
     [Fact]
