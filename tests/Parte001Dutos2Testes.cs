@@ -8,7 +8,7 @@ namespace Testes;
 /// <summary>
 /// O impostor no buraco do duto (001) do lado dele: a mão de quem o segura chega pela rede dos braços
 /// (AgarrarInicio com detalhe 2 ou 3, como o Presos.Segurar do outro manda), e a disputa de puxão
-/// (Presos.Disputar) corre só aqui. E a tarefa do cartão feita com o braço (TarefasComBraco.Cartao).
+/// (Presos.Disputar) corre só aqui. E as tarefas do cartão e dos fios feitas com o braço (TarefasComBraco.Cartao, .Fios).
 /// </summary>
 [Collection("cena")]
 public class Parte001ArrastarTestes
@@ -128,6 +128,41 @@ public class Parte001ArrastarTestes
         Assert.False(Tarefa(TaskTypes.SwipeCard).IsComplete);
         Assert.True(TarefasComBraco.Aberta);
         foreach (var l in new[] { "tecla Escape", "quadros 2" }) Assert.True(a.Executar(l));
+        Assert.False(TarefasComBraco.Aberta);
+    }
+
+    /// <summary>
+    /// Onde pôr o mouse para a mão do painel chegar a cada fileira (0.85, 0.30, -0.25, -0.80) das pontas da
+    /// esquerda (em -1.65 do painel): o ombro fica em 0.9 -2.65, e esticado o braço fica aquém do mouse; as duas
+    /// de cima só se alcançam com o mouse além delas. As tomadas da direita (em 1.75), com o mouse em cima.
+    /// </summary>
+    static readonly float[] Fileiras = { 0.85f, 0.30f, -0.25f, -0.80f };
+    static readonly string[] MouseNaPonta = { "mirar -2.76 2.37", "mirar -2.15 0.88", "mirar -1.65 -0.25", "mirar -1.65 -0.8" };
+    static readonly string[] MouseNaTomada = { "mirar 1.75 0.85", "mirar 1.75 0.3", "mirar 1.75 -0.25", "mirar 1.75 -0.8" };
+
+    [Fact]
+    public void OBracoLigaOsQuatroFiosNasTomadasDaMesmaCorEConcluiATarefa()
+    {
+        var a = Carregar(new StringWriter());
+        int feitas = TarefasComBraco.Feitas;
+        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        foreach (var l in new[] { "cena menu", "partida skeld 3", "papel 0 Crewmate", "andar 0 0 2.4", "andar 1 -1.5 -1.5", "andar 2 6 2", "quadros 30",
+                                  "minijogo fios", "quadros 3" })
+            Assert.True(a.Executar(l), l);
+        Assert.Equal("abriu Fios com o braço", TarefasComBraco.Ultimo);
+        // As tomadas vêm embaralhadas: cada ponta vai à tomada da cor dela.
+        var pecas = Motor.Laco.Objetos().Where(g => g.transform.parent?.name == "RaldeVel_task").ToArray();
+        UnityEngine.Color Cor(UnityEngine.GameObject g) => g.GetComponent<UnityEngine.SpriteRenderer>().color;
+        foreach (var ponta in pecas.Where(g => g.name == "pontaE"))
+        {
+            var tomada = pecas.Single(g => g.name == "tomada" && Cor(g) == Cor(ponta));
+            int i = System.Array.IndexOf(Fileiras, ponta.transform.localPosition.y), j = System.Array.IndexOf(Fileiras, tomada.transform.localPosition.y);
+            foreach (var l in new[] { MouseNaPonta[i], "quadros 60", "segurar Mouse0", "quadros 3", MouseNaTomada[j], "quadros 60", "soltar Mouse0", "quadros 3" })
+                Assert.True(a.Executar(l), l);
+        }
+        Assert.True(a.Executar("quadros 60"));
+        Assert.Equal(feitas + 1, TarefasComBraco.Feitas);
+        Assert.True(Tarefa(TaskTypes.FixWiring).IsComplete);
         Assert.False(TarefasComBraco.Aberta);
     }
 }
