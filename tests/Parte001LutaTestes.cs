@@ -1,0 +1,111 @@
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using RaldeVel.Jogo;
+using Xunit;
+
+namespace Testes;
+
+/// <summary>
+/// A luta do 001 contra o gigante pelo anfitrião, com o "só braços" desligado no .cfg: a sirene e os alarmes,
+/// a corrida mais rápida do tripulante; as argolas que puxam quem encosta a mão; o resgate de quem sai do
+/// mapa; e, no porão, quem está lá embaixo some para quem está em cima.
+/// </summary>
+[Collection("cena")]
+public class Parte001LutaTestes
+{
+    static string P(float v) => v.ToString("0.00", CultureInfo.InvariantCulture);
+
+    /// <summary>Jogo livre com três jogadores, o local impostor, o porão e o gigante ligados.</summary>
+    static Anfitriao.Anfitriao Partida(StringWriter saida)
+    {
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        var a = new Anfitriao.Anfitriao(saida);
+        a.Carregar(Path.Combine(Path.GetTempPath(), "parte001-luta-testes", "BepInEx"));
+        // O 002 na 1ª pessoa (sem BracosNo3D) desliga os braços do 001: aqui fica em 2D.
+        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")
+            .GetProperty("LigadoPeloJogador").SetValue(null, false);
+        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
+        Gigante.FingirDono = null;
+        foreach (var l in new[] { "cena menu", "ajuste-bracos Ambiente SoBracos false", "partida skeld 3",
+                                  "papel 0 Impostor", "andar 1 6 0", "andar 2 12 0", "quadros 30" })
+            Assert.True(a.Executar(l));
+        return a;
+    }
+
+    /// <summary>O impostor solta o gigante; passada a cena de 15 s, a luta, e o local passa a tripulante.</summary>
+    static void Lutar(Anfitriao.Anfitriao a)
+    {
+        foreach (var l in new[] { "botao RaldeVel_arms_gigante", "quadros 910", "papel 0 Crewmate", "quadros 2" }) Assert.True(a.Executar(l));
+        Assert.True(Gigante.Lutando);
+    }
+
+    static UnityEngine.Vector3 Onde => PlayerControl.LocalPlayer.transform.position;
+
+    [Fact]
+    public void NaLutaASireneTocaOsAlarmesAcendemEOTripulanteCorreMaisRapido()
+    {
+        var a = Partida(new StringWriter());
+        float base_ = PlayerControl.LocalPlayer.MyPhysics.Speed;
+        Lutar(a);
+        // Um alarme em cada uma das quatro salas e a sirene em laço.
+        Assert.Equal(4, Luta.Alarmes);
+        Assert.Contains(Motor.Laco.Objetos(), g => g.name == "RaldeVel_sirene"
+            && g.GetComponent<UnityEngine.AudioSource>() is { isPlaying: true, loop: true });
+        Assert.Equal(base_ * 1.35f, PlayerControl.LocalPlayer.MyPhysics.Speed, 3);
+        // O impostor não corre mais: volta a velocidade de antes (sem somar o aumento de novo).
+        foreach (var l in new[] { "papel 0 Impostor", "quadros 2" }) Assert.True(a.Executar(l));
+        Assert.Equal(base_, PlayerControl.LocalPlayer.MyPhysics.Speed, 3);
+    }
+
+    [Fact]
+    public void NaLutaAMaoQueEncostaNaArgolaPuxaOCorpoParaEla()
+    {
+        var a = Partida(new StringWriter());
+        // Fora da luta os pontos das argolas vão sendo calculados aos poucos, mas nenhuma está no navio.
+        Assert.True(a.Executar("quadros 90"));
+        Assert.Equal(4, Ganchos.CandidatosProntos);
+        Assert.Equal(0, Ganchos.Quantas);
+        Lutar(a);
+        // Três por sala.
+        Assert.Equal(12, Ganchos.Quantas);
+        int puxoes = Ganchos.Puxoes;
+        var argola = Ganchos.PontoMaisPerto(new RaldeVel.Nucleo.V2(1.2f, 0f)).Value;
+        foreach (var l in new[] { "andar 0 1.2 0", "quadros 5", $"mirar {P(argola.X)} {P(argola.Y)}", "segurar Mouse0", "quadros 30", "soltar Mouse0" })
+            Assert.True(a.Executar(l));
+        Assert.Equal(puxoes + 1, Ganchos.Puxoes);
+        Assert.True(Onde.x < argola.X);
+    }
+
+    [Fact]
+    public void NaLutaQuemFicaForaDoMapaVoltaAoUltimoPontoBom()
+    {
+        var a = Partida(new StringWriter());
+        // Fora da luta ninguém é levado de volta.
+        foreach (var l in new[] { "andar 0 6 8", "quadros 60" }) Assert.True(a.Executar(l));
+        Assert.Equal(8f, Onde.y, 2);
+        foreach (var l in new[] { "andar 0 2 0", "quadros 2" }) Assert.True(a.Executar(l));
+        Lutar(a);
+        int resgates = Luta.Resgates;
+        foreach (var l in new[] { "quadros 30", "andar 0 6 8", "quadros 40" }) Assert.True(a.Executar(l));
+        // Um instante fora é a borda: só depois de 0,8 s fora ele volta.
+        Assert.Equal(resgates, Luta.Resgates);
+        Assert.True(a.Executar("quadros 20"));
+        Assert.Equal(resgates + 1, Luta.Resgates);
+        Assert.Equal(new UnityEngine.Vector3(2f, 0f, 0f), Onde);
+    }
+
+    [Fact]
+    public void QuemEstaNoPoraoSomeParaQuemEstaEmCimaEApareceParaQuemDesce()
+    {
+        var a = Partida(new StringWriter());
+        var outro = PlayerControl.AllPlayerControls.First(p => p.PlayerId == 1);
+        foreach (var l in new[] { "andar 1 16 -82", "quadros 2" }) Assert.True(a.Executar(l));
+        Assert.False(outro.Visible);
+        // O local desce pelo duto 0 e o botão PORÃO: lá embaixo ele o vê.
+        foreach (var l in new[] { "duto 0", "quadros 5", "botao RaldeVel_arms_porao", "quadros 300" }) Assert.True(a.Executar(l));
+        Assert.True(Porao.ContemLocal);
+        Assert.True(outro.Visible);
+    }
+}
