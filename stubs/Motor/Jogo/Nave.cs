@@ -100,7 +100,7 @@ public partial class PolusShipStatus : ShipStatus { public PolusShipStatus() { }
 public partial class AirshipStatus : ShipStatus { public AirshipStatus() { } public AirshipStatus(IntPtr p) : base(p) { } }
 public partial class FungleShipStatus : ShipStatus { public FungleShipStatus() { } public FungleShipStatus(IntPtr p) : base(p) { } }
 
-public partial class LobbyBehaviour : MonoBehaviour
+public partial class LobbyBehaviour : InnerNet.InnerNetObject
 {
     public LobbyBehaviour() { }
     public LobbyBehaviour(IntPtr p) : base(p) { }
