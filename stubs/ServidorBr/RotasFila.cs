@@ -69,8 +69,8 @@ public static partial class Programa
     static IEnumerable<object> Perdidos(IEnumerable<Fila> filas, Conta c) =>
         filas.SelectMany(f => f.Perdidos).TakeLast(500).Select(p => new
         {
-            id = p.C.Id, nome = p.C.Nick, cor = -1, mapa = p.Mapa, impostor = false, eu = p.C == c,
-            quandoMs = new DateTimeOffset(p.Quando).ToUnixTimeMilliseconds(),
+            id = p.C.Id, nome = p.C.Nick, cor = Estado.Onde(p.C).Jogador?.Cor ?? -1, mapa = p.Mapa, impostor = false, eu = p.C == c,
+            quandoMs = new DateTimeOffset(p.Quando).ToUnixTimeMilliseconds(), rota = RotaDoPerdido(p.C, p.Quando),
         });
 
     static void SairDaFila(Conta c)
@@ -124,9 +124,10 @@ public static partial class Programa
         Get(app, "fila/universo", (c, _, _) => Json(new { id = "universo", nick = "", aberta = false, total = 0, perdidos = Perdidos(Estado.Filas.Values, c), proximaEmSeg = 60 }));
         Get(app, "fila/lembranca", (c, _, ctx) =>
         {
+            // Sem a fila (o jogo não tem lista nenhuma), o perdido é procurado em todas.
             var f = Estado.Filas.GetValueOrDefault(ctx.Request.Query["id"].ToString());
-            var p = f?.Perdidos.LastOrDefault(x => x.C.Id == ctx.Request.Query["perdido"].ToString());
-            if (p?.C.Lembranca is not JsonNode l) return Problema("sem-lembranca", "Não guardei a partida dessa pessoa.");
+            var p = (f?.Perdidos ?? Estado.Filas.Values.SelectMany(x => x.Perdidos)).LastOrDefault(x => x.C.Id == ctx.Request.Query["perdido"].ToString());
+            if (p.C?.Lembranca is not JsonNode l) return Problema("sem-lembranca", "Não guardei a partida dessa pessoa.");
             return Json(l);
         });
         Post(app, "fila/entrar", (c, corpo, _) =>
@@ -155,7 +156,6 @@ public static partial class Programa
             var (s, _) = Estado.Onde(f.Dono);
             if (s == null) return Problema("sem-sala", "O criador não está num saguão agora.");
             if (s.EmPartida) return Problema("em-partida", "A sala do criador está numa partida.");
-            v.Estado = "embarque";
             return Json(new { modo = "entrar", codigo = s.Codigo });
         });
         Post(app, "fila/dono/abrir", (c, corpo, _) =>

@@ -90,6 +90,7 @@ public partial class AmongUsClient
         mode = InnerNet.MatchMakerModes.Client;
         NetworkMode = NetworkModes.OnlineGame;
         yield return null;
+        if (Recusar(codigo)) yield break;
         GameId = codigo;
         GameState = GameStates.Joined;
         AoEntrar?.Invoke(codigo);
