@@ -30,21 +30,13 @@ public class Parte002BonecosTestes : IDisposable
     {
         BepInEx.Logging.ManualLogSource.Linha -= _ouvir;
         foreach (var k in Chaves) AppDomain.CurrentDomain.SetData(k, null);
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        Cena.TirarPulsos();
     }
 
     /// <summary>Carrega os plug-ins numa pasta nova (com um .cfg do 002, se dado) e roda o roteiro.</summary>
     Anfitriao.Anfitriao Rodar(string cfg, params string[] linhas)
     {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        string pasta = Path.Combine(Path.GetTempPath(), "parte002b-" + Guid.NewGuid().ToString("N"), "BepInEx");
-        if (cfg != null)
-        {
-            Directory.CreateDirectory(Path.Combine(pasta, "config"));
-            File.WriteAllText(Path.Combine(pasta, "config", Plugin.Id + ".cfg"), cfg);
-        }
-        var a = new Anfitriao.Anfitriao(_saida);
-        a.Carregar(pasta);
+        var a = Cena.Carregar(_saida, Cena.PastaNova("parte002b-", Plugin.Id + ".cfg", cfg));
         foreach (var l in linhas) Assert.True(a.Executar(l), l + "\n" + _saida);
         return a;
     }

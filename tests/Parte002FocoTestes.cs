@@ -21,20 +21,17 @@ public class Parte002FocoTestes : IDisposable
 
     static void Sair()
     {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        Cena.TirarPulsos();
         T("PrimeiraPessoa").GetField("_ligadoIni", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
-        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        Cena.SoltarEntrada(mouse: false);
         RaldeVel.Jogo.Gigante.FingirDono = null;
     }
 
     public Parte002FocoTestes()
     {
         Sair();
-        var pasta = Path.Combine(Path.GetTempPath(), "parte002foco-" + Guid.NewGuid().ToString("N"), "BepInEx");
-        Directory.CreateDirectory(Path.Combine(pasta, "config"));
-        File.WriteAllText(Path.Combine(pasta, "config", "com.belreren.primeirapessoa.cfg"), "[Arms]\nBracosNo3D = true\n");
         _a = new Anfitriao.Anfitriao(new StringWriter());
-        _a.Carregar(pasta);
+        _a.Carregar(Cena.PastaNova("parte002foco-", "com.belreren.primeirapessoa.cfg", "[Arms]\nBracosNo3D = true\n"));
     }
 
     public void Dispose()

@@ -27,14 +27,8 @@ public class Parte002GarraTestes : IDisposable
     {
         Sair();
         BepInEx.Logging.ManualLogSource.Linha += Anotar;
-        var pasta = Path.Combine(Path.GetTempPath(), "parte002garra-" + Guid.NewGuid().ToString("N"), "BepInEx");
-        if (cfg != null)
-        {
-            Directory.CreateDirectory(Path.Combine(pasta, "config"));
-            File.WriteAllText(Path.Combine(pasta, "config", "com.belreren.primeirapessoa.cfg"), cfg);
-        }
         _a = new Anfitriao.Anfitriao(_saida);
-        _a.Carregar(pasta);
+        _a.Carregar(Cena.PastaNova("parte002garra-", "com.belreren.primeirapessoa.cfg", cfg));
         E("cena menu");
     }
 
@@ -47,14 +41,14 @@ public class Parte002GarraTestes : IDisposable
     /// </summary>
     static void Sair()
     {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        Cena.TirarPulsos();
         var pp = T("PrimeiraPessoa");
         pp.GetField("_ligadoIni", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
         pp.GetField("Yaw")!.SetValue(null, 0f);
         pp.GetField("Pitch")!.SetValue(null, 0f);
         T("Corpo").GetMethod("Soltar")!.Invoke(null, null);
         T("Corpo").GetMethod("EsquecerFirme")!.Invoke(null, null);
-        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        Cena.SoltarEntrada(mouse: false);
         UnityEngine.Application.platform = UnityEngine.RuntimePlatform.WindowsPlayer;
     }
 
@@ -70,21 +64,12 @@ public class Parte002GarraTestes : IDisposable
         Assert.Equal(_erros, Motor.Laco.Erros);
     }
 
-    void E(params string[] linhas) { foreach (var l in linhas) Assert.True(_a.Executar(l), l); }
+    void E(params string[] linhas) => Cena.Rodar(_a, linhas);
 
     /// <summary>A última linha do "mostrar" para o caminho exato (ou a do quadro, se ele não está ativo).</summary>
-    string Linha(string caminho)
-    {
-        E("mostrar " + caminho);
-        return _saida.ToString().Split('\n').Last(l => l.StartsWith(caminho + "  pos=") || l.StartsWith("-- quadro"));
-    }
+    string Linha(string caminho) => Cena.Mostrado(_a, _saida, caminho);
 
-    static float[] Nums(string linha, string campo)
-    {
-        var m = Regex.Match(linha, Regex.Escape(campo) + @"=\(([^)]*)\)");
-        Assert.True(m.Success, $"{campo} em: {linha}");
-        return m.Groups[1].Value.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-    }
+    static float[] Nums(string linha, string campo) => Cena.Nums(linha, campo);
 
     /// <summary>Jogo livre no Skeld em primeira pessoa, com as mãos de lançar ligadas pelo F6.</summary>
     void Garras()

@@ -51,7 +51,7 @@ public class Parte002MundoTestes
         _ouvir = l => { lock (saida) saida.WriteLine(l); };
         BepInEx.Logging.ManualLogSource.Linha += _ouvir;
         var a = new Anfitriao.Anfitriao(saida);
-        a.Carregar(Path.Combine(Path.GetTempPath(), "mundo002-" + Guid.NewGuid().ToString("N"), "BepInEx"));
+        a.Carregar(Cena.PastaNova("mundo002-"));
         Rodar(a, "cena menu", partida, "quadros 30");
         return a;
     }
@@ -63,20 +63,13 @@ public class Parte002MundoTestes
     {
         if (_ouvir != null) BepInEx.Logging.ManualLogSource.Linha -= _ouvir;
         _ouvir = null;
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        Cena.TirarPulsos();
         // A vista é estática: um teste anterior que girou o olhar a deixa virada. Volta ao começo de um jogo novo.
         Tipo("PrimeiraPessoa").GetField("Yaw").SetValue(null, 0f);
         Tipo("PrimeiraPessoa").GetField("Pitch").SetValue(null, 0f);
     }
 
-    static void Rodar(Anfitriao.Anfitriao a, params string[] linhas)
-    {
-        foreach (var l in linhas)
-        {
-            a.Saida.WriteLine("> " + l);
-            Assert.True(a.Executar(l), l);
-        }
-    }
+    static void Rodar(Anfitriao.Anfitriao a, params string[] linhas) => Cena.Rodar(a, linhas, eco: true);
 
     static Type Tipo(string nome) => Type.GetType("JalveTro." + nome + ", JalveTro", true);
 

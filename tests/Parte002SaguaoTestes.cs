@@ -21,7 +21,7 @@ public class Parte002SaguaoTestes : IClassFixture<ServidorNa443>
         Parte002ToqueTestes.Sair();
         BepInEx.Logging.ManualLogSource.Linha += ouvir;
         var a = new Anfitriao.Anfitriao(saida);
-        a.Carregar(Path.Combine(Path.GetTempPath(), "parte002saguao-" + Guid.NewGuid().ToString("N"), "BepInEx"));
+        a.Carregar(Cena.PastaNova("parte002saguao-"));
         try
         {
             Parte002ToqueTestes.Rodar(a, "cena menu");
@@ -61,7 +61,7 @@ public class Parte002ToqueTestes
 {
     internal static void Sair()
     {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        Cena.TirarPulsos();
         var pp = Type.GetType("JalveTro.PrimeiraPessoa, JalveTro", true);
         pp.GetField("Yaw").SetValue(null, 0f);
         pp.GetField("Pitch").SetValue(null, 0f);
@@ -69,14 +69,7 @@ public class Parte002ToqueTestes
         UnityEngine.Application.platform = UnityEngine.RuntimePlatform.WindowsPlayer;
     }
 
-    internal static void Rodar(Anfitriao.Anfitriao a, params string[] linhas)
-    {
-        foreach (var l in linhas)
-        {
-            a.Saida.WriteLine("> " + l);
-            Assert.True(a.Executar(l), l);
-        }
-    }
+    internal static void Rodar(Anfitriao.Anfitriao a, params string[] linhas) => Cena.Rodar(a, linhas, eco: true);
 
     [Fact]
     public void NoCelularOToqueNaSetaDoDutoLevaAoVizinhoEOToqueLongeNao()
@@ -86,11 +79,8 @@ public class Parte002ToqueTestes
         Action<string> ouvir = l => { lock (saida) saida.WriteLine(l); };
         BepInEx.Logging.ManualLogSource.Linha += ouvir;
         // No celular o 001 tira do duto quem entra com a tampa fechada ([Ambiente] DutosFisicos): aqui, desligado.
-        var pasta = Path.Combine(Path.GetTempPath(), "parte002toque-" + Guid.NewGuid().ToString("N"), "BepInEx");
-        Directory.CreateDirectory(Path.Combine(pasta, "config"));
-        File.WriteAllText(Path.Combine(pasta, "config", RaldeVel.Jogo.Plugin.Id + ".cfg"), "[Ambiente]\nDutosFisicos = false\n");
         var a = new Anfitriao.Anfitriao(saida);
-        a.Carregar(pasta);
+        a.Carregar(Cena.PastaNova("parte002toque-", RaldeVel.Jogo.Plugin.Id + ".cfg", "[Ambiente]\nDutosFisicos = false\n"));
         try
         {
             Rodar(a, "cena menu", "celular", "partida skeld 3", "quadros 30", "papel 0 Impostor", "duto 0", "quadros 40");

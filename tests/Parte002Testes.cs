@@ -15,13 +15,7 @@ public class Parte002Testes
 
     /// <summary>Carrega os plug-ins numa pasta nova. Um carregamento anterior na mesma cena deixa o
     /// pulso dele vivo (DontDestroyOnLoad): sai antes, senão a tecla seria lida duas vezes.</summary>
-    static Anfitriao.Anfitriao Carregar(StringWriter saida)
-    {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        var a = new Anfitriao.Anfitriao(saida);
-        a.Carregar(Path.Combine(Path.GetTempPath(), "parte002-" + Guid.NewGuid().ToString("N"), "BepInEx"));
-        return a;
-    }
+    static Anfitriao.Anfitriao Carregar(StringWriter saida) => Cena.Carregar(saida, Cena.PastaNova("parte002-"));
 
     [Fact]
     public void ForaDoFreeplayATeclaRecusaEOJogoFicaEm2D()
@@ -77,7 +71,7 @@ public class Parte002Testes
         finally
         {
             BepInEx.Logging.ManualLogSource.Linha -= ouvir;
-            foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+            Cena.TirarPulsos();
         }
     }
 }

@@ -25,14 +25,8 @@ public class Parte002VistaTestes : IDisposable
     Parte002VistaTestes(string cfg)
     {
         Sair();
-        var pasta = Path.Combine(Path.GetTempPath(), "parte002vista-" + Guid.NewGuid().ToString("N"), "BepInEx");
-        if (cfg != null)
-        {
-            Directory.CreateDirectory(Path.Combine(pasta, "config"));
-            File.WriteAllText(Path.Combine(pasta, "config", "com.belreren.primeirapessoa.cfg"), cfg);
-        }
         _a = new Anfitriao.Anfitriao(_saida);
-        _a.Carregar(pasta);
+        _a.Carregar(Cena.PastaNova("parte002vista-", "com.belreren.primeirapessoa.cfg", cfg));
         E("cena menu"); // o jogo abre no menu, não no saguão online que outro teste deixou
     }
 
@@ -43,12 +37,11 @@ public class Parte002VistaTestes : IDisposable
     /// </summary>
     static void Sair()
     {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        Cena.TirarPulsos();
         var pp = typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")!;
         pp.GetField("_ligadoIni", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
         pp.GetField("Yaw")!.SetValue(null, 0f);
-        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
-        Motor.Entrada.Toques.Clear();
+        Cena.SoltarEntrada(toques: true, mouse: false);
         UnityEngine.Application.platform = UnityEngine.RuntimePlatform.WindowsPlayer;
     }
 
@@ -58,21 +51,12 @@ public class Parte002VistaTestes : IDisposable
         Assert.Equal(_erros, Motor.Laco.Erros);
     }
 
-    void E(params string[] linhas) { foreach (var l in linhas) Assert.True(_a.Executar(l), l); }
+    void E(params string[] linhas) => Cena.Rodar(_a, linhas);
 
     /// <summary>A última linha do "mostrar" para o caminho exato.</summary>
-    string Linha(string caminho)
-    {
-        E("mostrar " + caminho);
-        return _saida.ToString().Split('\n').Last(l => l.StartsWith(caminho + "  pos=") || l.StartsWith("-- quadro"));
-    }
+    string Linha(string caminho) => Cena.Mostrado(_a, _saida, caminho);
 
-    static float[] Nums(string linha, string campo)
-    {
-        var m = Regex.Match(linha, Regex.Escape(campo) + @"=\(([^)]*)\)");
-        Assert.True(m.Success, $"{campo} em: {linha}");
-        return m.Groups[1].Value.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-    }
+    static float[] Nums(string linha, string campo) => Cena.Nums(linha, campo);
 
     static float Num(string linha, string campo)
         => float.Parse(Regex.Match(linha, Regex.Escape(campo) + @"=([-0-9.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
