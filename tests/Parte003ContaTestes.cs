@@ -40,7 +40,7 @@ public class Parte003ContaTestes : IClassFixture<ServidorNa443>
         }
         if (visto != null) File.WriteAllText(Path.Combine(dados, "avisos-vistos.txt"), visto);
         var a = new Anfitriao.Anfitriao(saida);
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        Cena.TirarPulsos();
         // O que a janela da conta guarda por processo: a marca dos avisos vistos, os dados e as esperas da conta anterior.
         foreach (var (campo, valor) in new (string, object)[] { ("_avisoVisto", long.MinValue), ("_dados", null), ("_avisos", null), ("_avisosEm", -999f), ("_pedidoEm", -999f) })
             typeof(ContaBelrerenBr).GetField(campo, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, valor);
@@ -58,14 +58,9 @@ public class Parte003ContaTestes : IClassFixture<ServidorNa443>
         Rodar(a, "quadros 90", "regiao BelreRen BR");
     }
 
-    static void Rodar(Anfitriao.Anfitriao a, params string[] linhas)
-    {
-        foreach (var l in linhas) Assert.True(a.Executar(l), l);
-    }
+    static void Rodar(Anfitriao.Anfitriao a, params string[] linhas) => Cena.Rodar(a, linhas);
 
-    static TMPro.TextMeshPro[] Textos(string caminho) => Motor.Laco.Objetos()
-        .Where(g => g.activeInHierarchy && Motor.Laco.Caminho(g).Contains(caminho))
-        .Select(g => g.GetComponent<TMPro.TextMeshPro>()).Where(t => t != null).ToArray();
+    static TMPro.TextMeshPro[] Textos(string caminho) => Cena.Textos(caminho);
 
     static bool Escrito(string caminho, string texto) => Textos(caminho).Any(t => t.text.Contains(texto));
 

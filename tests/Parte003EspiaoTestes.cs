@@ -28,17 +28,8 @@ public class Parte003EspiaoTestes : IClassFixture<ServidorNa443>
     /// </summary>
     static Anfitriao.Anfitriao Partida(params string[] opcoes)
     {
-        var pasta = Path.Combine(Path.GetTempPath(), "parte003-espiao-" + Guid.NewGuid().ToString("N"), "BepInEx");
-        BepInEx.Paths.BepInExRootPath = pasta;
         string puid = "t-" + Guid.NewGuid().ToString("N");
-        using (var r = Http.PostAsync("https://sala-api.example/api/anfitriao/contas",
-                   new StringContent("{\"nick\":\"Voce\",\"puid\":\"" + puid + "\"}", Encoding.UTF8, "application/json")).Result)
-            Assert.True(PcCofre.Salvar(JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.GetProperty("chave").GetString()));
-
-        var a = new Anfitriao.Anfitriao(new StringWriter());
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        a.Carregar(pasta);
-        Assert.True(SalaApi.TemChave);
+        var a = Cena.CarregarComConta(Http, new StringWriter(), "parte003-espiao-", "sala-api.example", puid);
         Rodar(a, "cena menu", "quadros 90");
         EOSManager.Instance.ProductUserId = puid;
         Rodar(a, "regiao BelreRen BR", "sala 4", "servico-sala");
@@ -47,10 +38,7 @@ public class Parte003EspiaoTestes : IClassFixture<ServidorNa443>
         return a;
     }
 
-    static void Rodar(Anfitriao.Anfitriao a, params string[] linhas)
-    {
-        foreach (var l in linhas) Assert.True(a.Executar(l), l);
-    }
+    static void Rodar(Anfitriao.Anfitriao a, params string[] linhas) => Cena.Rodar(a, linhas);
 
     static T Achar<T>(string nome) where T : UnityEngine.Component =>
         Motor.Laco.Objetos().Where(g => g.name == nome && g.activeInHierarchy).Select(g => g.GetComponent<T>()).LastOrDefault(c => c != null);

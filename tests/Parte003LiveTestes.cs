@@ -24,16 +24,8 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
     /// </summary>
     internal static Anfitriao.Anfitriao Carregar(StringWriter saida, string extra = "\"canal\":\"voce\"")
     {
-        var pasta = Path.Combine(Path.GetTempPath(), "parte003-live-" + Guid.NewGuid().ToString("N"), "BepInEx");
-        BepInEx.Paths.BepInExRootPath = pasta;
         string puid = "l-" + Guid.NewGuid().ToString("N");
-        using (var r = Http.PostAsync("https://servidor.example/api/anfitriao/contas",
-                   new StringContent("{\"nick\":\"Voce\",\"puid\":\"" + puid + "\"," + extra + "}", Encoding.UTF8, "application/json")).Result)
-            Assert.True(PcCofre.Salvar(JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.GetProperty("chave").GetString()));
-        var a = new Anfitriao.Anfitriao(saida);
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        a.Carregar(pasta);
-        Assert.True(SalaApi.TemChave);
+        var a = Cena.CarregarComConta(Http, saida, "parte003-live-", "servidor.example", puid, extra);
         FilaApi.DiferencaDoServidorMs = 0;
         // O que a fila guarda da conta é estático: o de um teste anterior (outra conta) sai.
         foreach (var campo in new[] { "_eu", "_lista", "_dono", "_souDono" })
@@ -52,10 +44,7 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
         SalaApi.TrocarChave(null);
     }
 
-    internal static void Rodar(Anfitriao.Anfitriao a, params string[] linhas)
-    {
-        foreach (var l in linhas) Assert.True(a.Executar(l), l);
-    }
+    internal static void Rodar(Anfitriao.Anfitriao a, params string[] linhas) => Cena.Rodar(a, linhas);
 
     /// <summary>Roda no ritmo do relógio até o texto aparecer na tela (as respostas da rede chegam em segundos).</summary>
     internal static void AteVer(Anfitriao.Anfitriao a, string texto, int segundos = 15)
@@ -67,9 +56,7 @@ public class Parte003LiveTestes : IClassFixture<ServidorNa443>
     internal static UnityEngine.GameObject Ativo(string caminho) => Motor.Laco.Objetos()
         .LastOrDefault(g => g.activeInHierarchy && Motor.Laco.Caminho(g).EndsWith(caminho, StringComparison.Ordinal));
 
-    internal static string[] Textos(string sob) => Motor.Laco.Objetos()
-        .Where(g => g.activeInHierarchy && Motor.Laco.Caminho(g).Contains(sob, StringComparison.Ordinal))
-        .Select(g => g.GetComponent<TMPro.TextMeshPro>()).Where(t => t != null).Select(t => t.text).ToArray();
+    internal static string[] Textos(string sob) => Cena.Textos(sob).Select(t => t.text).ToArray();
 
     [Fact]
     public void NoMenuOBotaoJogarNaLiveLevaOSeloEAbreOPainelDaLive()

@@ -19,19 +19,9 @@ namespace Testes;
 [Collection("cena")]
 public class Parte003RegrasTestes : IClassFixture<ServidorNa443>
 {
-    static Anfitriao.Anfitriao Carregar(StringWriter saida)
-    {
-        var pasta = Path.Combine(Path.GetTempPath(), "parte003regras-" + Guid.NewGuid().ToString("N"), "BepInEx");
-        var a = new Anfitriao.Anfitriao(saida);
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        a.Carregar(pasta);
-        return a;
-    }
+    static Anfitriao.Anfitriao Carregar(StringWriter saida) => Cena.Carregar(saida, Cena.PastaNova("parte003regras-"));
 
-    static void Rodar(Anfitriao.Anfitriao a, params string[] linhas)
-    {
-        foreach (var l in linhas) Assert.True(a.Executar(l), l);
-    }
+    static void Rodar(Anfitriao.Anfitriao a, params string[] linhas) => Cena.Rodar(a, linhas);
 
     /// <summary>Do menu a um saguão da região do servidor, hospedado com o id Epic dado.</summary>
     static void Saguao(Anfitriao.Anfitriao a, string codigo, string puid)

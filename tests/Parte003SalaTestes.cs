@@ -37,14 +37,7 @@ public sealed class ServidorNa443 : IAsyncLifetime
 [Collection("cena")]
 public class Parte003SalaTestes : IClassFixture<ServidorNa443>
 {
-    static Anfitriao.Anfitriao Carregar(StringWriter saida)
-    {
-        var pasta = Path.Combine(Path.GetTempPath(), "parte003sala-" + Guid.NewGuid().ToString("N"), "BepInEx");
-        var a = new Anfitriao.Anfitriao(saida);
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        a.Carregar(pasta);
-        return a;
-    }
+    static Anfitriao.Anfitriao Carregar(StringWriter saida) => Cena.Carregar(saida, Cena.PastaNova("parte003sala-"));
 
     // Do começo do programa até a chave ligada pelo jogo, hospedando um saguão da região do servidor.
     // Cada teste no seu saguão (o servidor segura um segundo pedido de ligar no mesmo saguão por 10 s) e

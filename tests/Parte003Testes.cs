@@ -29,9 +29,7 @@ public class Parte003Testes
         try
         {
             var saida = new StringWriter();
-            var a = new Anfitriao.Anfitriao(saida);
-            foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-            a.Carregar(pasta);
+            var a = Cena.Carregar(saida, pasta);
             Assert.Contains("carregou BelreRen Mods - servidor BELREREN BR", saida.ToString());
             Assert.Contains(linhas, l => l.Contains("BelreRen Mods servidor 0.5.0") && l.Contains("sem chave"));
 
