@@ -8,7 +8,7 @@ namespace Testes;
 
 /// <summary>
 /// A luta do 001 contra o gigante pelo anfitrião, com o "só braços" desligado no .cfg: a sirene e os alarmes,
-/// a corrida mais rápida do tripulante; as argolas que puxam quem encosta a mão; o resgate de quem sai do
+/// a corrida mais rápida do tripulante; as argolas e a ponta da corda que puxam o corpo; o resgate de quem sai do
 /// mapa; e, no porão, quem está lá embaixo some para quem está em cima.
 /// </summary>
 [Collection("cena")]
@@ -60,7 +60,7 @@ public class Parte001LutaTestes
     }
 
     [Fact]
-    public void NaLutaAMaoQueEncostaNaArgolaPuxaOCorpoParaEla()
+    public void NaLutaAMaoPuxaOCorpoNaArgolaENaPontaDaCorda()
     {
         var a = Partida(new StringWriter());
         // Fora da luta os pontos das argolas vão sendo calculados aos poucos, mas nenhuma está no navio.
@@ -76,6 +76,20 @@ public class Parte001LutaTestes
             Assert.True(a.Executar(l));
         Assert.Equal(puxoes + 1, Ganchos.Puxoes);
         Assert.True(Onde.x < argola.X);
+        // Com os braços infinitos (corda), a ponta que bate na parede de cima e fica lá puxa o corpo para ela.
+        int ganchos = Luta.Ganchos;
+        try
+        {
+            foreach (var l in new[] { "ajuste-bracos Sala ModoCaos true", "ajuste-bracos Sala BracosInfinitos true", "andar 0 34 0",
+                                      "quadros 5", "mirar 34.5 7", "segurar Mouse0", "quadros 150" })
+                Assert.True(a.Executar(l));
+            Assert.Equal(ganchos + 1, Luta.Ganchos);
+            Assert.True(Onde.y > 2f);
+        }
+        finally
+        {
+            foreach (var l in new[] { "soltar Mouse0", "ajuste-bracos Sala ModoCaos false", "ajuste-bracos Sala BracosInfinitos false" }) a.Executar(l);
+        }
     }
 
     [Fact]
