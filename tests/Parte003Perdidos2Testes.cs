@@ -51,7 +51,36 @@ public class Parte003Perdidos2Testes : IClassFixture<ServidorNa443>
         }
         finally { Fim(); }
     }
+
+    [Fact]
+    public void OPerdidoFalaComQuemEleFoiNoSaguaoEMostraALembrancaDaEjecao()
+    {
+        using var log = new Log();
+        try
+        {
+            // Este PC espera na fila atrás de quatro e vai jogar em outra sala; lá a reunião o ejeta, e a vez dele passa.
+            var saida = new StringWriter();
+            var a = Carregar(saida);
+            Rodar(a, "live-br Ivo QLEMBA", "fila-br 4", "esperar 2", "clicar BelreRenFila_JogarNaLive", "quadros 15",
+                "tocar ENTRAR NA FILA", "esperar 2", "sala 4 QJOGOA", "partida skeld", "quadros 60", "andar 0 2 1", "quadros 30",
+                "prazo-br 125", "esperar 2", "reuniao", "votar 1 0", "votar 2 0", "votar 3 pular", "exilar 0", "esperar 1", "prazo-br 125",
+                "exilar fim");
+            Assert.Contains("lembrança da partida QJOGOA no serviço:", saida.ToString());
+            Assert.Contains(", 3 votos", saida.ToString());
+            // De volta ao menu (o céu do menu se renova a cada minuto), e depois ao saguão da live pelo código: o perdido
+            // dele vem até ele e fala.
+            Rodar(a, "cena menu", "quadros 3600", "esperar 2", "entrar QLEMBA", "quadros 2", "nome 0 Voce");
+            for (int i = 0; i < 20 && !Textos("Fala").Any(); i++) Rodar(a, "esperar 0.5");
+            Assert.Contains(Textos("Fala"), t => t.Length > 0);
+            // O botão dele lembra os últimos momentos: o mapa da partida, a gente andando e a ejeção.
+            AteVer(a, "SOU EU LÁ FORA: LEMBRAR");
+            Rodar(a, "tocar SOU EU LÁ FORA: LEMBRAR", "esperar 3");
+            Assert.NotNull(Ativo("MolduraDaLembranca"));
+        }
+        finally { Fim(); }
+    }
 }
+
 
 // A regra da lembrança de um perdido (fila/lembranca): os quadros em base64, dois shorts por jogador em
 // centésimos, o que sobra de um quadro incompleto cai, a duração vai só até o último quadro, e o pacote que

@@ -67,7 +67,7 @@ sealed class Fila
     public string Telao = Estado.Aleatorio(43, "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789-_");
     public List<(string Tipo, string Id)> Cadeiras = new() { ("dono", null), ("normal", null), ("normal", null), ("normal", null), ("normal", null) };
     public readonly List<Vez> Linhas = new();
-    public readonly List<(Conta C, int Mapa, DateTime Quando)> Perdidos = new();
+    public readonly List<(Conta C, int Mapa, DateTime Quando, int Cor)> Perdidos = new();
     public int Jogaram, Faltas;
     public readonly List<double> TemposParaLotar = new();
     public DateTime? ComecouALotar;
@@ -233,7 +233,7 @@ static class Estado
             else if ((v.Estado == "chamado" || v.Estado == "embarque") && agora > v.PrazoMs)
             {
                 f.Linhas.Remove(v); f.Faltas++;
-                f.Perdidos.Add((v.C, sala?.Mapa ?? 0, DateTime.UtcNow));
+                f.Perdidos.Add((v.C, sala?.Mapa ?? 0, DateTime.UtcNow, Onde(v.C).Jogador?.Cor ?? -1));
                 if (f.Perdidos.Count > 500) f.Perdidos.RemoveAt(0);
             }
         }

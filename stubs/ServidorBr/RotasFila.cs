@@ -69,7 +69,7 @@ public static partial class Programa
     static IEnumerable<object> Perdidos(IEnumerable<Fila> filas, Conta c) =>
         filas.SelectMany(f => f.Perdidos).TakeLast(500).Select(p => new
         {
-            id = p.C.Id, nome = p.C.Nick, cor = Estado.Onde(p.C).Jogador?.Cor ?? -1, mapa = p.Mapa, impostor = false, eu = p.C == c,
+            id = p.C.Id, nome = p.C.Nick, cor = p.Cor, mapa = p.Mapa, impostor = false, eu = p.C == c,
             quandoMs = new DateTimeOffset(p.Quando).ToUnixTimeMilliseconds(), rota = RotaDoPerdido(p.C, p.Quando),
         });
 
