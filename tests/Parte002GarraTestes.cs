@@ -265,3 +265,77 @@ public class Parte002GarraTestes : IDisposable
         corpo.GetMethod("Soltar")!.Invoke(null, null);
     }
 }
+
+/// <summary>
+/// 002, a rede das mãos contra o serviço de exemplo: numa sala do BELREREN BR com a primeira pessoa e a
+/// garra, os quadros vão a /api/mod/garra com a chave da conta e os de outra conta da sala chegam e
+/// desenham a mão dela.
+/// </summary>
+[Collection("cena")]
+public class Parte002GarraRedeTestes : IClassFixture<ServidorNa443>, IDisposable
+{
+    public Parte002GarraRedeTestes(ServidorNa443 _) { }
+
+    static readonly System.Net.Http.HttpClient Http = new();
+    readonly System.Text.StringBuilder _log = new();
+    readonly StringWriter _saida = new();
+    readonly int _erros = Motor.Laco.Erros;
+
+    void Anotar(string linha) { lock (_log) _log.AppendLine(linha); }
+    string Registro { get { lock (_log) return _log.ToString(); } }
+
+    public void Dispose()
+    {
+        BepInEx.Logging.ManualLogSource.Linha -= Anotar;
+        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+        Assert.Equal(_erros, Motor.Laco.Erros);
+    }
+
+    [Fact]
+    public void NaSalaComGarraOsQuadrosVaoAoServicoEAMaoDeOutraContaChegaEApareceNoMundo()
+    {
+        var pasta = Path.Combine(Path.GetTempPath(), "parte002garra-rede-" + Guid.NewGuid().ToString("N"), "BepInEx");
+        BepInEx.Paths.BepInExRootPath = pasta;
+        string puid = "g-" + Guid.NewGuid().ToString("N");
+        using (var r = Http.PostAsync("https://sala-api.example/api/anfitriao/contas",
+                   new System.Net.Http.StringContent("{\"nick\":\"Voce\",\"puid\":\"" + puid + "\"}", System.Text.Encoding.UTF8, "application/json")).Result)
+            Assert.True(GarroTo.Servidor.PcCofre.Salvar(System.Text.Json.JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.GetProperty("chave").GetString()));
+        BepInEx.Logging.ManualLogSource.Linha += Anotar;
+        var a = new Anfitriao.Anfitriao(_saida);
+        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        a.Carregar(pasta);
+        void E(params string[] linhas) { foreach (var l in linhas) Assert.True(a.Executar(l), l + "\n" + _saida); }
+        E("cena menu", "quadros 90");
+        EOSManager.Instance.ProductUserId = puid;
+        // O outro jogador com um nome só dele, dado depois que a partida refaz os jogadores: o serviço acha a conta
+        // dele pelo nome, na primeira sala com esse nome (com "Jogador1", a de um teste anterior). E um código de sala
+        // só deste teste: o estado do serviço é um só no processo, e a porta é de quem chegar primeiro.
+        string outro = "Outro" + puid[2..8], codigo = new(puid[2..8].Select(c => (char)('A' + c % 26)).ToArray());
+        try
+        {
+            E("regiao BelreRen BR", "sala 2 " + codigo, "servico-sala", "opcao-br fp on", "opcao-br garra on", "partida skeld", "nome 1 " + outro, "servico-sala", "esperar 4");
+            // O laço de ler é um só no processo (a rede pode ter ficado ligada desde a sala de outro teste, e ele
+            // pode estar esperando até 10 s a próxima pergunta): espera o serviço aprovar a rede nesta sala.
+            for (int i = 0; i < 30 && !JalveTro.RedeGarra.ServidorAtivo; i++) E("esperar 0.5");
+            Assert.True(JalveTro.RedeGarra.ServidorAtivo);
+            // O outro manda a mão esquerda presa em (3, 1) a 0,8 de altura; a nossa rede a traz e a desenha. A mão
+            // recebida só vale 1 s: como o jogo dele (a cada 0,1 s), ele manda de novo até ela chegar.
+            bool NoAlvo(float[] m) => new[] { 3f, -5000f + 0.8f, 1f }.Zip(m).All(z => Math.Abs(z.First - z.Second) < 0.06f);
+            System.Collections.Generic.List<float[]> maos;
+            int vezes = 0;
+            do
+            {
+                E("garra-de 1 3 1 0.8 90 10 agachado", "esperar 0.3", "mostrar OutroMao");
+                maos = _saida.ToString()[_saida.ToString().LastIndexOf("-- quadro", StringComparison.Ordinal)..].Split('\n')
+                    .Where(l => l.Contains("/OutroMao  pos=")).Select(l => Regex.Match(l, @"pos=\(([^)]*)\)").Groups[1].Value.Split(',')
+                        .Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray()).ToList();
+            } while (!maos.Any(NoAlvo) && ++vezes < 20);
+            Assert.Matches("leu os dos outros: 0×[1-9]", _saida.ToString()); // os nossos quadros estão no serviço
+            Assert.Equal(2, maos.Count); // a esquerda no alvo recebido; a direita, guardada, pendurada ao lado do corpo
+            Assert.Contains(maos, NoAlvo);
+        }
+        finally { GarroTo.Servidor.SalaApi.TrocarChave(null); GarroTo.Servidor.OpcoesDaSalaPublicas.Esquecer(); }
+        E("cena menu", "quadros 2");
+    }
+}
+
