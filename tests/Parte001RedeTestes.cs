@@ -197,6 +197,52 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
         }
         finally { SalaApi.TrocarChave(null); }
     }
+
+    /// <summary>
+    /// Numa partida online o local impostor fica no buraco do duto 0 (a tampa arrancada, como no jogo livre) com
+    /// a mão direita fechada no fundo; o 1, de outro PC, segura a mão dele pela ponte (o estado e o evento do
+    /// cliente dele). Quem ganha a disputa não move o 1 daqui: manda o puxão ao dono dele (Queda.PuxadoProBuraco,
+    /// o duto no C), e o que o dono manda de volta (Queda.Preso) o põe no duto.
+    /// </summary>
+    [Fact]
+    public void OImpostorNoBuracoPuxaOJogadorDeOutroPcPelaPonteEODonoDeleOPoeNoDuto()
+    {
+        var saida = new StringWriter();
+        var a = Carregar(saida);
+        try
+        {
+            SalaComBracos(a, "BURACO");
+            // As tampas dos dutos e o agarrar, ligados nas opções da sala; na partida o 1 volta ao nome pelo qual o
+            // serviço acha a conta do PC dele.
+            foreach (var l in new[] { "opcao-br bracos_dutos on", "opcao-br bracos_agarrar on", "esperar 4", "partida skeld", "nome 1 UmBURACO", "papel 0 Impostor", "ajuste-bracos Ambiente SoBracos false",
+                                      "andar 0 -2 -1.3", "andar 1 6 0", "andar 2 6 2", "andar 3 6 -2", "quadros 30",
+                                      "tecla Space", "quadros 2", "mirar -3 -2", "segurar Mouse0", "quadros 30",
+                                      "mirar -1.5 -2.3", "quadros 40", "soltar Mouse0", "tecla Space", "quadros 10",
+                                      "andar 0 -2 -1.3", "quadros 10", "caminhar 0 -3 -1.64 1", "quadros 120",
+                                      "tecla Space", "quadros 2", "mirar -3 -2.1", "segurar Mouse1", "quadros 30", "andar 1 -2.55 -2.0",
+                                      "quadro-br 1 0101010A80648096", "esperar 0.5",
+                                      "quadro-br 1 " + Hex(new Evento { Tipo = TipoMensagem.AgarrarInicio, Quem = 1, Alvo = 0, Detalhe = 3, Seq = 1 }), "esperar 0.5" })
+                Assert.True(a.Executar(l), l);
+            Assert.True(RedeBracos.Online);
+            Assert.Same(Do(1), Presos.De(Do(0)).Salvador);
+
+            foreach (var l in new[] { "quadros 90", "esperar 1.5", "mostrar RaldeVel" }) Assert.True(a.Executar(l), l);
+            Assert.Equal("impostor puxou 1 pro buraco", Presos.Ultimo);
+            Assert.False(Presos.EstaPreso(Do(1)));
+            Assert.True(Evento.Ler(UltimoLido(saida, (int)TipoMensagem.Queda), 0, 12, out var puxao));
+            Assert.Equal((0, 1, (byte)RedeBracos.Queda.PuxadoProBuraco, 0), (puxao.Quem, puxao.Alvo, puxao.Detalhe, (int)puxao.C));
+
+            var preso = new Evento { Tipo = TipoMensagem.Queda, Quem = 1, Alvo = 0, Detalhe = (byte)RedeBracos.Queda.Preso, Seq = 2 };
+            foreach (var l in new[] { "quadro-br 1 " + Hex(preso), "esperar 1" }) Assert.True(a.Executar(l), l);
+            Assert.Equal(0, Presos.De(Do(1)).Duto);
+            Assert.False(Do(1).Pc.Visible);
+        }
+        finally
+        {
+            foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
+            SalaApi.TrocarChave(null);
+        }
+    }
 }
 
 /// <summary>
