@@ -16,25 +16,13 @@ namespace Testes;
 [Collection("cena")]
 public class Parte001Gigante2Testes
 {
-    static string P(float v) => v.ToString("0.00", CultureInfo.InvariantCulture);
+    static string P(float v) => Parte001GiganteTestes.P(v);
 
-    /// <summary>Jogo livre com três jogadores, o local impostor, o porão e o gigante ligados.</summary>
+    /// <summary>Jogo livre com três jogadores, o local impostor, o porão e o gigante ligados, e o gigante já solto na luta.</summary>
     static Anfitriao.Anfitriao Partida(StringWriter saida)
     {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        var a = new Anfitriao.Anfitriao(saida);
-        a.Carregar(Path.Combine(Path.GetTempPath(), "parte001-gigante2-testes", "BepInEx"));
-        // O 002 na 1ª pessoa (sem BracosNo3D) desliga os braços do 001: aqui fica em 2D.
-        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")
-            .GetProperty("LigadoPeloJogador").SetValue(null, false);
-        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
-        Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
-        Gigante.FingirDono = null;
-        foreach (var l in new[] { "cena menu", "ajuste-bracos Ambiente SoBracos false", "partida skeld 3",
-                                  "papel 0 Impostor", "andar 1 6 0", "andar 2 12 0", "quadros 30",
-                                  "botao RaldeVel_arms_gigante", "quadros 910" })
-            Assert.True(a.Executar(l));
-        Assert.True(Gigante.Lutando);
+        var a = Parte001GiganteTestes.Partida(saida, "parte001-gigante2-testes");
+        Parte001GiganteTestes.Soltar(a);
         return a;
     }
 

@@ -14,12 +14,12 @@ namespace Testes;
 [Collection("cena")]
 public class Parte001GiganteTestes
 {
-    static string P(float v) => v.ToString("0.00", CultureInfo.InvariantCulture);
+    internal static string P(float v) => v.ToString("0.00", CultureInfo.InvariantCulture);
 
     /// <summary>Jogo livre com três jogadores, o local impostor, o porão e o gigante ligados.</summary>
-    static Anfitriao.Anfitriao Partida(StringWriter saida)
+    internal static Anfitriao.Anfitriao Partida(StringWriter saida, string pasta = "parte001-gigante-testes")
     {
-        var a = Cena.Carregar001(saida, "parte001-gigante-testes");
+        var a = Cena.Carregar001(saida, pasta);
         Cena.SoltarEntrada();
         Gigante.FingirDono = null;
         foreach (var l in new[] { "cena menu", "ajuste-bracos Ambiente SoBracos false", "partida skeld 3",
@@ -29,7 +29,7 @@ public class Parte001GiganteTestes
     }
 
     /// <summary>Solto pelo botão, passada a cena de 15 s, o gigante está na luta.</summary>
-    static void Soltar(Anfitriao.Anfitriao a)
+    internal static void Soltar(Anfitriao.Anfitriao a)
     {
         foreach (var l in new[] { "botao RaldeVel_arms_gigante", "quadros 910" }) Assert.True(a.Executar(l));
         Assert.True(Gigante.Lutando);

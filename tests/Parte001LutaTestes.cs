@@ -14,31 +14,16 @@ namespace Testes;
 [Collection("cena")]
 public class Parte001LutaTestes
 {
-    static string P(float v) => v.ToString("0.00", CultureInfo.InvariantCulture);
+    static string P(float v) => Parte001GiganteTestes.P(v);
 
     /// <summary>Jogo livre com três jogadores, o local impostor, o porão e o gigante ligados.</summary>
-    static Anfitriao.Anfitriao Partida(StringWriter saida)
-    {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
-        var a = new Anfitriao.Anfitriao(saida);
-        a.Carregar(Path.Combine(Path.GetTempPath(), "parte001-luta-testes", "BepInEx"));
-        // O 002 na 1ª pessoa (sem BracosNo3D) desliga os braços do 001: aqui fica em 2D.
-        typeof(JalveTro.Plugin).Assembly.GetType("JalveTro.PrimeiraPessoa")
-            .GetProperty("LigadoPeloJogador").SetValue(null, false);
-        foreach (var k in Motor.Entrada.Seguradas.ToArray()) Motor.Entrada.Soltar(k);
-        Motor.Entrada.Mouse = new UnityEngine.Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
-        Gigante.FingirDono = null;
-        foreach (var l in new[] { "cena menu", "ajuste-bracos Ambiente SoBracos false", "partida skeld 3",
-                                  "papel 0 Impostor", "andar 1 6 0", "andar 2 12 0", "quadros 30" })
-            Assert.True(a.Executar(l));
-        return a;
-    }
+    static Anfitriao.Anfitriao Partida(StringWriter saida) => Parte001GiganteTestes.Partida(saida, "parte001-luta-testes");
 
     /// <summary>O impostor solta o gigante; passada a cena de 15 s, a luta, e o local passa a tripulante.</summary>
     static void Lutar(Anfitriao.Anfitriao a)
     {
-        foreach (var l in new[] { "botao RaldeVel_arms_gigante", "quadros 910", "papel 0 Crewmate", "quadros 2" }) Assert.True(a.Executar(l));
-        Assert.True(Gigante.Lutando);
+        Parte001GiganteTestes.Soltar(a);
+        foreach (var l in new[] { "papel 0 Crewmate", "quadros 2" }) Assert.True(a.Executar(l));
     }
 
     static UnityEngine.Vector3 Onde => PlayerControl.LocalPlayer.transform.position;
