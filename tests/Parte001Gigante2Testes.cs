@@ -55,23 +55,17 @@ public class Parte001Gigante2Testes
     }
 
     [Fact]
-    public void APedraJogadaNoGiganteTiraVida()
-    {
-        var a = Partida(new StringWriter());
-        int acertos = Gigante.Acertos;
-        JogarPedra(a);
-        Assert.Equal(acertos + 1, Gigante.Acertos);
-        Assert.True(Gigante.Vida01 < 1f);
-        Assert.StartsWith("dano ", Gigante.Ultimo);
-    }
-
-    [Fact]
-    public void JogadasAteAVidaAcabarOGiganteMorreEExplode()
+    public void APedraJogadaNoGiganteTiraVidaEJogadasAteElaAcabarOMatamEExplodem()
     {
         var saida = new StringWriter();
         var a = Partida(saida);
         // Sem tripulantes, o gigante não engole ninguém (cada um lhe daria mais vida).
         foreach (var l in new[] { "papel 1 Impostor", "papel 2 Impostor" }) Assert.True(a.Executar(l));
+        int acertos = Gigante.Acertos;
+        JogarPedra(a);
+        Assert.Equal(acertos + 1, Gigante.Acertos);
+        Assert.True(Gigante.Vida01 < 1f);
+        Assert.StartsWith("dano ", Gigante.Ultimo);
         for (int i = 0; i < 12 && !Gigante.Morreu; i++) JogarPedra(a);
         Assert.True(Gigante.Morreu);
         Assert.Equal(0f, Gigante.Vida01);
