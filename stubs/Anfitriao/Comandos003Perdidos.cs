@@ -100,9 +100,10 @@ namespace Anfitriao
         {
             var p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             int codigo = GameCode.GameNameToInt(p[0].ToUpperInvariant());
-            if (p.Length > 1 && p[1] == "nao") AmongUsClient.SalasCheias.Remove(codigo);
+            bool deixa = p.Length > 1 && p[1] == "nao";
+            if (deixa) AmongUsClient.SalasCheias.Remove(codigo);
             else AmongUsClient.SalasCheias.Add(codigo);
-            a.Saida.WriteLine($"[anfitrião] saguão {p[0].ToUpperInvariant()} {(p.Length > 1 && p[1] == "nao" ? "aceita quem entra" : "cheio: recusa quem entra")}");
+            a.Saida.WriteLine($"[anfitrião] saguão {p[0].ToUpperInvariant()} {(deixa ? "aceita quem entra" : "cheio: recusa quem entra")}");
         }
 
         static TMPro.TextMeshPro Texto(string nome, Transform pai, string texto, float y)
