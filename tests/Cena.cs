@@ -19,10 +19,14 @@ static class Cena
     /// </summary>
     public static bool Pulso(string nome) => nome is "RaldeVel" or "VelveTra" or "BelreZa";
 
-    /// <summary>Tira os objetos de quadro (<see cref="Pulso"/>) que um carregamento anterior deixou.</summary>
+    /// <summary>
+    /// Tira os objetos de quadro (<see cref="Pulso"/>) que um carregamento anterior deixou, e os ganchos do Harmony:
+    /// cada Load prende os seus de novo, e cada prefixo rodaria uma vez por carregamento.
+    /// </summary>
     public static void TirarPulsos()
     {
         foreach (var g in Motor.Laco.Objetos().Where(g => Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        new HarmonyLib.Harmony("testes").UnpatchAll();
     }
 
     /// <summary>Uma pasta do carregador nova sob a temporária (o prefixo e um guid), com o .cfg dado, se houver.</summary>

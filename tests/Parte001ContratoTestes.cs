@@ -22,7 +22,7 @@ public class Parte001ContratoTestes
     /// logo à direita do local, o 2 longe.</summary>
     static Anfitriao.Anfitriao Partida(string cfg002, params string[] antes)
     {
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        Cena.TirarPulsos();
         var pasta = Path.Combine(Path.GetTempPath(), "parte001-contrato-" + Guid.NewGuid().ToString("N"), "BepInEx");
         Directory.CreateDirectory(Path.Combine(pasta, "config"));
         File.WriteAllText(Path.Combine(pasta, "config", "com.belreren.primeirapessoa.cfg"), cfg002);

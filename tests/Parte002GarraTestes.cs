@@ -287,7 +287,7 @@ public class Parte002GarraRedeTestes : IClassFixture<ServidorNa443>, IDisposable
             Assert.True(GarroTo.Servidor.PcCofre.Salvar(System.Text.Json.JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.GetProperty("chave").GetString()));
         BepInEx.Logging.ManualLogSource.Linha += Anotar;
         var a = new Anfitriao.Anfitriao(_saida);
-        foreach (var g in Motor.Laco.Objetos().Where(g => Cena.Pulso(g.name)).ToArray()) UnityEngine.Object.DestroyImmediate(g);
+        Cena.TirarPulsos();
         a.Carregar(pasta);
         void E(params string[] linhas) { foreach (var l in linhas) Assert.True(a.Executar(l), l + "\n" + _saida); }
         E("cena menu", "quadros 90");

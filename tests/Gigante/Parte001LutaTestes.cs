@@ -48,8 +48,10 @@ public class Parte001LutaTestes
     public void NaLutaAMaoPuxaOCorpoNaArgolaENaPontaDaCorda()
     {
         var a = Partida(new StringWriter());
-        // Fora da luta os pontos das argolas vão sendo calculados aos poucos, mas nenhuma está no navio.
+        // Fora da luta os pontos das argolas vão sendo calculados aos poucos (1,5 ms de relógio por quadro; numa
+        // máquina ocupada, mais quadros), mas nenhuma está no navio.
         Assert.True(a.Executar("quadros 90"));
+        for (int i = 0; i < 60 && Ganchos.CandidatosProntos != 4; i++) Assert.True(a.Executar("quadros 5"));
         Assert.Equal(4, Ganchos.CandidatosProntos);
         Assert.Equal(0, Ganchos.Quantas);
         Lutar(a);
