@@ -7,7 +7,8 @@ namespace RaldeVel.Jogo
     internal static partial class Gigante
     {
         /// <summary>
-        /// O quadro do gigante. O navio que acabou (ou os braços desligados) desfaz tudo. A luta, as
+        /// O quadro do gigante. O navio que acabou (ou os braços desligados, ou o "só braços" ligado, ou o
+        /// gigante desligado nos ajustes) desfaz tudo. A luta, as
         /// rachaduras, a música e os cabos de balanço andam sempre (cada um sabe o que fazer fora da
         /// luta). Na cena de entrada, a cena e o corpo; solto, o corpo anda, as pernas e os braços
         /// caçam, as portas e as alavancas, os objetos e os pedaços, as mãos, as viagens; morto, a
@@ -17,7 +18,8 @@ namespace RaldeVel.Jogo
         {
             float agora = Time.unscaledTime;
             var ss = ShipStatus.Instance;
-            if (_fase != Fase.Nada && (ss == null || ss.Pointer != _navio || !Bracos.Ativos)) Limpar();
+            if (_fase != Fase.Nada && (ss == null || ss.Pointer != _navio || !Bracos.Ativos
+                                       || Ajustes.SoBracos.Value || !Ajustes.GiganteLigado.Value)) Limpar();
 
             bool lutando = Lutando;
             Passo("luta", () => Luta.Quadro(dt, lutando));

@@ -92,7 +92,7 @@ namespace Anfitriao
         {
             c => c is TMPro.TMP_Text t ? $"texto=\"{t.TextoVisivel.Replace("\n", "\\n")}\"" : null,
             c => c is SpriteRenderer r && r.sprite != null ? $"sprite={r.size.x:0.##}x{r.size.y:0.##}{(r.enabled ? "" : " (desligado)")}" : null,
-            c => c is PlayerControl p ? $"jogador {p.PlayerId}{(p == PlayerControl.LocalPlayer ? " (eu)" : "")}{(p.Data != null && p.Data.IsDead ? " morto" : "")}" : null,
+            c => c is PlayerControl p ? $"jogador {p.PlayerId}{(p == PlayerControl.LocalPlayer ? " (eu)" : "")}{(p.Data != null && p.Data.IsDead ? " morto" : "")}{(p.inVent ? " no duto" : "")}" : null,
         };
 
         /// <summary>Imprime a cena: cada objeto ativo, sua posição, seus componentes e o estado deles.</summary>

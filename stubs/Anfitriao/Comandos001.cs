@@ -1,6 +1,7 @@
 // O que o jogo teria aberto para o 001 (RaldeVel) no anfitrião de exemplo: na partida, os botões do HUD
 // (matar, usar, denunciar, sabotar, duto, habilidade, opções...), o teclado que trata o HUD, o
-// gerenciador do jogo com o molde do corpo. E o que "mostrar" diz das malhas dos braços.
+// gerenciador do jogo com o molde do corpo. E o que "mostrar" diz das malhas dos braços e dos alvos dos
+// botões do impostor.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -14,6 +15,12 @@ namespace Anfitriao
             Mundo.MontouPartida += MontarHud;
             Mundo.MontouSala += MontarHud;
             Anfitriao.Detalhes.Add(c => c is MeshFilter f && f.sharedMesh != null ? $"malha={f.sharedMesh.vertexCount}v" : null);
+            Anfitriao.Detalhes.Add(c => c switch
+            {
+                KillButton k => "alvo=" + (k.currentTarget != null ? k.currentTarget.name : "-"),
+                VentButton v => "alvo=" + (v.currentTarget != null ? v.currentTarget.name : "-"),
+                _ => null,
+            });
         }
 
         static T Botao<T>(HudManager hud, string nome, Vector3 onde) where T : Component
@@ -50,21 +57,30 @@ namespace Anfitriao
             hud.ReportButton = Botao<ActionButton>(hud, "ReportButton", new Vector3(4.5f, -1.1f, -9f));
             hud.SabotageButton = Botao<ActionButton>(hud, "SabotageButton", new Vector3(3.3f, -1.1f, -9f));
             hud.ImpostorVentButton = Botao<VentButton>(hud, "ImpostorVentButton", new Vector3(2.1f, -2.3f, -9f));
+            // Os cliques dos botões do impostor (os alvos o jogador local põe a cada passo).
+            hud.KillButton.GetComponent<PassiveButton>().OnClick.AddListener((System.Action)hud.KillButton.DoClick);
+            hud.ImpostorVentButton.GetComponent<PassiveButton>().OnClick.AddListener((System.Action)hud.ImpostorVentButton.DoClick);
             hud.AbilityButton = Botao<ActionButton>(hud, "AbilityButton", new Vector3(2.1f, -1.1f, -9f));
             hud.SettingsButton = Botao<PassiveButton>(hud, "MenuButton", new Vector3(4.6f, 2.6f, -9f));
             if (GameManager.Instance == null)
-            {
-                var gm = new GameObject("GameManager").AddComponent<GameManager>();
-                var molde = new GameObject("DeadBody").AddComponent<DeadBody>();
-                molde.transform.SetParent(gm.transform, false);
-                molde.gameObject.AddComponent<CircleCollider2D>().radius = 0.3f;
-                var r = new GameObject("Sprite").AddComponent<SpriteRenderer>();
-                r.transform.SetParent(molde.transform, false);
-                r.sprite = Mundo.SpriteEmBranco(80, 60);
-                molde.bodyRenderers = new[] { r };
-                molde.gameObject.SetActive(false);
-                gm.deadBodyPrefab = new[] { molde };
-            }
+                new GameObject("GameManager").AddComponent<GameManager>().deadBodyPrefab = new[] { MoldeDoCorpo() };
+        }
+
+        static DeadBody _moldeDoCorpo;
+
+        /// <summary>O molde do corpo: um modelo (prefab) ativo que o jogo guarda fora de cena; a cópia nasce ativa.</summary>
+        static DeadBody MoldeDoCorpo()
+        {
+            if (_moldeDoCorpo != null) return _moldeDoCorpo;
+            var go = new GameObject("DeadBody") { ForaDeCena = true };
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            _moldeDoCorpo = go.AddComponent<DeadBody>();
+            go.AddComponent<CircleCollider2D>().radius = 0.3f;
+            var r = new GameObject("Sprite").AddComponent<SpriteRenderer>();
+            r.transform.SetParent(go.transform, false);
+            r.sprite = Mundo.SpriteEmBranco(80, 60);
+            _moldeDoCorpo.bodyRenderers = new[] { r };
+            return _moldeDoCorpo;
         }
     }
 }

@@ -24,7 +24,12 @@ namespace Anfitriao
             if (c != null) return c;
             var go = new GameObject("AmongUsClient");
             UnityEngine.Object.DontDestroyOnLoad(go);
-            return go.AddComponent<AmongUsClient>();
+            var novo = go.AddComponent<AmongUsClient>();
+            // O modelo (prefab) do jogador que o cliente guarda fora de cena: física, animações e roupa.
+            novo.PlayerPrefab = Jogador(0, "Molde", false, false, Vector2.zero, molde: true);
+            novo.PlayerPrefab.name = "PlayerPrefab";
+            UnityEngine.Object.DontDestroyOnLoad(novo.PlayerPrefab);
+            return novo;
         }
 
         public static void Menu()
@@ -101,9 +106,10 @@ namespace Anfitriao
             return Sprite.Create(t, new Rect(0, 0, largura, altura), new Vector2(0.5f, 0.5f), 100f);
         }
 
-        public static PlayerControl Jogador(byte id, string nome, bool local, bool boneco, Vector2 onde)
+        /// <summary>Um jogador na cena; com <paramref name="molde"/>, o modelo fora de cena, sem papel e fora da lista.</summary>
+        public static PlayerControl Jogador(byte id, string nome, bool local, bool boneco, Vector2 onde, bool molde = false)
         {
-            var go = new GameObject($"Jogador {nome}") { layer = LayerMask.NameToLayer("Players") };
+            var go = new GameObject($"Jogador {nome}") { layer = LayerMask.NameToLayer("Players"), ForaDeCena = molde };
             go.transform.position = new Vector3(onde.x, onde.y, onde.y / 1000f);
             var pc = go.AddComponent<PlayerControl>();
             pc.PlayerId = id; pc.isDummy = boneco; pc.OwnerId = local ? 1 : 100 + id;
@@ -126,9 +132,12 @@ namespace Anfitriao
             cos.nameText.transform.SetParent(cos.transform, false);
             cos.nameText.transform.localPosition = new Vector3(0, 0.7f, -0.5f);
             cos.nameText.text = nome;
-            DarPapel(pc, RoleTypes.Crewmate);
-            PlayerControl.AllPlayerControls.Add(pc);
-            if (local) PlayerControl.LocalPlayer = pc;
+            if (!molde)
+            {
+                DarPapel(pc, RoleTypes.Crewmate);
+                PlayerControl.AllPlayerControls.Add(pc);
+                if (local) PlayerControl.LocalPlayer = pc;
+            }
             MontouJogador?.Invoke(pc);
             return pc;
         }

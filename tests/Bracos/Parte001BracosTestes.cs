@@ -227,13 +227,9 @@ public class Parte001BracosTestes
     public void ComOsDutosFisicosOTecladoDoJogoPerdeOAlvoDoDuto()
     {
         var a = Partida(new StringWriter(), "2.9 0");
-        foreach (var l in new[] { "papel 0 Impostor", "quadros 5" }) Assert.True(a.Executar(l));
-        var hud = HudManager.Instance;
-        var duto = ShipStatus.Instance.AllVents[0];
-        // O jogo põe no botão de duto o duto mais perto; o V do teclado o usaria.
-        hud.ImpostorVentButton.currentTarget = duto;
-        foreach (var l in new[] { "tecla V", "quadros 2" }) Assert.True(a.Executar(l));
-        Assert.Null(hud.ImpostorVentButton.currentTarget);
+        // O impostor em cima do duto 0: o jogo põe o duto no botão de duto a cada passo; o V do teclado o usaria.
+        foreach (var l in new[] { "papel 0 Impostor", "andar 0 -3 -1.64", "quadros 5", "tecla V", "quadros 2" }) Assert.True(a.Executar(l));
+        Assert.Null(HudManager.Instance.ImpostorVentButton.currentTarget);
         Assert.False(PlayerControl.LocalPlayer.inVent);
     }
 

@@ -61,11 +61,13 @@ public class Parte001Testes
             Assert.True(a.Executar("papel 0 Impostor"));
             Assert.True(a.Executar("andar 1 2.4 0"));
             Assert.True(a.Executar("quadros 30"));
-            var eu = PlayerControl.LocalPlayer;
             var alvo = PlayerControl.AllPlayerControls.First(p => p.PlayerId == 1);
 
-            // O botão MATAR do jogo pede a kill: o gancho a barra.
-            eu.CmdCheckMurder(alvo);
+            // O botão MATAR do jogo (com o 1 por alvo) pede a kill: o gancho a barra.
+            Assert.Same(alvo, HudManager.Instance.KillButton.currentTarget);
+            int barradas = RaldeVel.Jogo.Bloqueios.KillsBloqueadas;
+            Assert.True(a.Executar("botao KillButton"));
+            Assert.Equal(barradas + 1, RaldeVel.Jogo.Bloqueios.KillsBloqueadas);
             Assert.False(alvo.Data.IsDead);
 
             // A faca: F saca, F de novo perto de alguém mata (o mesmo pedido, agora permitido).

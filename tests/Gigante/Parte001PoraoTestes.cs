@@ -117,7 +117,7 @@ public class Parte001PoraoTestes
         Assert.True(Luta.Alarmes > 0);
         Assert.True(Balanco.Quantas > 0);
         // Os braços dele caçam os tripulantes pelo caminho e os levam.
-        Assert.True(a.Executar("quadros 900"));
+        for (int i = 0; i < 90 && Gigante.Pegos == pegos; i++) Assert.True(a.Executar("quadros 10"));
         Assert.True(Gigante.Pegos > pegos);
         // Na luta, o botão PORTA do impostor perto da porta puxa a alavanca dela: a porta fecha.
         var porta = (PlainDoor)ShipStatus.Instance.AllDoors[0];
@@ -142,6 +142,9 @@ public class Parte001PoraoTestes
             Gigante.Soltar();
             Assert.False(Gigante.Liberado(out falta));
             Assert.Equal("já foi usada nesta partida", falta);
+            // Ligado o "só braços" no meio da cena de entrada, o gigante sai com o porão.
+            foreach (var l in new[] { "quadros 2", "ajuste-bracos Ambiente SoBracos true", "quadros 2" }) Assert.True(a.Executar(l));
+            Assert.False(Gigante.Ativo);
         }
         finally { Gigante.FingirDono = null; }
     }

@@ -19,6 +19,13 @@ public partial class KillButton : ActionButton
     public KillButton() { }
     public KillButton(IntPtr p) : base(p) { }
     public PlayerControl currentTarget;
+    public void SetTarget(PlayerControl alvo) => currentTarget = alvo;
+    /// <summary>O clique do botão MATAR: o jogador local pede a kill do alvo do botão.</summary>
+    public void DoClick()
+    {
+        var eu = PlayerControl.LocalPlayer;
+        if (eu != null && currentTarget != null) eu.CmdCheckMurder(currentTarget);
+    }
 }
 
 public partial class VentButton : ActionButton
@@ -26,6 +33,9 @@ public partial class VentButton : ActionButton
     public VentButton() { }
     public VentButton(IntPtr p) : base(p) { }
     public Vent currentTarget;
+    public void SetTarget(Vent alvo) => currentTarget = alvo;
+    /// <summary>O clique do botão de duto: o jogador local usa o duto do alvo do botão.</summary>
+    public void DoClick() { if (currentTarget != null) currentTarget.Use(); }
 }
 
 public partial class PassiveButton

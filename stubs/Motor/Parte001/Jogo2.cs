@@ -100,6 +100,27 @@ public partial class PlayerControl
     public void SetPlayerMaterialColors(Renderer r) => PlayerMaterial.SetColors(Data != null ? Data.DefaultOutfit.ColorId : 0, r);
 }
 
+public partial class PlayerControl
+{
+    /// <summary>
+    /// Os alvos dos botões do impostor vivo, a cada passo do jogador local: no MATAR, o vivo mais perto ao
+    /// alcance da kill; no de duto, o duto em que ele está (ao alcance de uso). Fora disso, nenhum.
+    /// </summary>
+    void AlvosDoImpostor(HudManager hud)
+    {
+        var papel = Data != null && !Data.IsDead ? Data.Role : null;
+        bool imp = papel != null && papel.IsImpostor;
+        if (hud.KillButton != null) hud.KillButton.SetTarget(imp && CanMove ? papel.FindClosestTarget() : null);
+        if (hud.ImpostorVentButton == null) return;
+        Vent duto = null;
+        var nave = ShipStatus.Instance;
+        if (imp && nave != null)
+            foreach (var v in nave.AllVents)
+                if (v != null && Vector2.Distance(GetTruePosition(), v.transform.position) <= v.UsableDistance) { duto = v; break; }
+        hud.ImpostorVentButton.SetTarget(duto);
+    }
+}
+
 public partial class PlayerPhysics
 {
     public PlayerAnimations Animations => GetComponentInChildren<PlayerAnimations>(true);
@@ -193,6 +214,8 @@ public partial class Vent
 {
     /// <summary>O duto em que o jogador local está.</summary>
     public static Vent currentVent;
+    /// <summary>Até onde (dos pés do jogador) o duto se usa.</summary>
+    public float UsableDistance = 0.75f;
     public bool Contorno, ContornoPrincipal;
     public void SetOutline(bool ligado, bool principal) { Contorno = ligado; ContornoPrincipal = principal; }
     /// <summary>O jogador local usa o duto: entra, ou sai se já estava dentro.</summary>

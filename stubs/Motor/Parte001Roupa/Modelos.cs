@@ -4,7 +4,10 @@ namespace UnityEngine
 {
     public partial class GameObject
     {
-        /// <summary>Raiz de um modelo carregado (asset), fora de cena; a cópia (Instantiate) nasce em cena.</summary>
+        /// <summary>
+        /// Raiz de um modelo carregado (asset), fora de cena: ativo, mas sem mensagens nem buscas de cena
+        /// (activeInHierarchy falso); a cópia (Instantiate) nasce em cena.
+        /// </summary>
         public bool ForaDeCena;
     }
 }

@@ -71,13 +71,15 @@ public partial class PlayerControl
 {
     /// <summary>
     /// O jogador local procura, a cada passo, o console mais perto de uma tarefa sua ainda não feita,
-    /// ao alcance dele, e o põe no botão USAR do HUD.
+    /// ao alcance dele, e o põe no botão USAR do HUD (e os alvos dos botões do impostor).
     /// </summary>
     void FixedUpdate()
     {
         if (this != LocalPlayer) return;
         var hud = HudManager.Instance;
-        if (hud == null || hud.UseButton == null) return;
+        if (hud == null) return;
+        AlvosDoImpostor(hud);
+        if (hud.UseButton == null) return;
         Console melhor = null;
         float perto = float.MaxValue;
         var nave = ShipStatus.Instance;

@@ -213,8 +213,11 @@ namespace UnityEngine
     public partial class SpriteRenderer : Renderer
     {
         Sprite _sprite; Vector2 _tam;
-        public SpriteRenderer() { }
-        public SpriteRenderer(IntPtr p) : base(p) { }
+        static Material _padrao;
+        /// <summary>O motor dá a todo SpriteRenderer novo o mesmo material padrão (Sprites-Default).</summary>
+        static Material Padrao => _padrao ??= new Material(Shader.Find("Sprites/Default")) { name = "Sprites-Default" };
+        public SpriteRenderer() { sharedMaterial = Padrao; }
+        public SpriteRenderer(IntPtr p) : base(p) { sharedMaterial = Padrao; }
         public Sprite sprite { get => _sprite; set { _sprite = value; if (value != null) _tam = new Vector2(value.rect.width / value.pixelsPerUnit, value.rect.height / value.pixelsPerUnit); } }
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }

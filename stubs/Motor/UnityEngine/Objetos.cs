@@ -85,7 +85,8 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _ativo;
-        public bool activeInHierarchy => _ativo && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        /// <summary>Ativo e em cena: um modelo carregado (ForaDeCena) não está na hierarquia de cena nenhuma.</summary>
+        public bool activeInHierarchy => _ativo && (transform.parent == null ? !ForaDeCena : transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool ativo)
         {
