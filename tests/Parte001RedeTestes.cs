@@ -74,7 +74,10 @@ public class Parte001RedeTestes : IClassFixture<ServidorNa443>
         try
         {
             SalaComBracos(a, "BRACOS");
-            lock (log) Assert.Contains(log, l => l.Contains("[arms] rede dos braços LIGADA (ponte do servidor)"));
+            // O Online vale assim que as opções da sala chegam (noutro fio); a linha sai no quadro seguinte.
+            bool ligada() { lock (log) return log.Any(l => l.Contains("[arms] rede dos braços LIGADA (ponte do servidor)")); }
+            for (int i = 0; i < 8 && !ligada(); i++) Assert.True(a.Executar("esperar 0.25"));
+            Assert.True(ligada());
             // O aviso entra na fila das dicas (atrás do motivo de estar sem braços, se ele saiu antes).
             for (int i = 0; i < 24 && !Dicas.TextoAgora.Contains("Braços online LIGADOS"); i++) Assert.True(a.Executar("esperar 0.5"));
             Assert.True(a.Executar("mostrar RaldeVel_dicas"));

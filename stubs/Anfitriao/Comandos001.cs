@@ -73,7 +73,6 @@ namespace Anfitriao
         {
             if (_moldeDoCorpo != null) return _moldeDoCorpo;
             var go = new GameObject("DeadBody") { ForaDeCena = true };
-            UnityEngine.Object.DontDestroyOnLoad(go);
             _moldeDoCorpo = go.AddComponent<DeadBody>();
             go.AddComponent<CircleCollider2D>().radius = 0.3f;
             var r = new GameObject("Sprite").AddComponent<SpriteRenderer>();

@@ -29,7 +29,6 @@ namespace Anfitriao
             if (_modelos != null) return;
             _modelos = new GameObject("Modelos") { ForaDeCena = true };
             _modelos.SetActive(false);
-            UnityEngine.Object.DontDestroyOnLoad(_modelos);
             var m = Comandos003Sala.MenuDoDono(_modelos.transform);
             m.GameSettingsTab.checkboxOrigin = m.GameSettingsTab.Children[0].Cast<ToggleOption>();
             m.GameSettingsTab.stringOptionOrigin = m.GameSettingsTab.Children[1].Cast<StringOption>();

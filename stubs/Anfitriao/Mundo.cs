@@ -28,7 +28,6 @@ namespace Anfitriao
             // O modelo (prefab) do jogador que o cliente guarda fora de cena: física, animações e roupa.
             novo.PlayerPrefab = Jogador(0, "Molde", false, false, Vector2.zero, molde: true);
             novo.PlayerPrefab.name = "PlayerPrefab";
-            UnityEngine.Object.DontDestroyOnLoad(novo.PlayerPrefab);
             return novo;
         }
 

@@ -148,10 +148,10 @@ namespace Motor
             _acordados.Remove(c); _iniciados.Remove(c);
         }
 
-        /// <summary>Troca de cena: some tudo o que não foi marcado com DontDestroyOnLoad.</summary>
+        /// <summary>Troca de cena: some tudo o que não foi marcado com DontDestroyOnLoad (um modelo fora de cena fica).</summary>
         public static void TrocarDeCena()
         {
-            foreach (var g in Objetos().Where(g => g.transform.parent == null && !g._fica).ToArray()) DestruirJa(g);
+            foreach (var g in Objetos().Where(g => g.transform.parent == null && !g._fica && !g.ForaDeCena).ToArray()) DestruirJa(g);
         }
 
         // Rotinas: yield null espera um quadro, WaitForSeconds espera o tempo, uma rotina dentro de

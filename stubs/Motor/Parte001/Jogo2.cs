@@ -106,14 +106,13 @@ public partial class PlayerControl
     /// Os alvos dos botões do impostor vivo, a cada passo do jogador local: no MATAR, o vivo mais perto ao
     /// alcance da kill; no de duto, o duto em que ele está (ao alcance de uso). Fora disso, nenhum.
     /// </summary>
-    void AlvosDoImpostor(HudManager hud)
+    void AlvosDoImpostor(HudManager hud, ShipStatus nave)
     {
         var papel = Data != null && !Data.IsDead ? Data.Role : null;
         bool imp = papel != null && papel.IsImpostor;
         if (hud.KillButton != null) hud.KillButton.SetTarget(imp && CanMove ? papel.FindClosestTarget() : null);
         if (hud.ImpostorVentButton == null) return;
         Vent duto = null;
-        var nave = ShipStatus.Instance;
         if (imp && nave != null)
             foreach (var v in nave.AllVents)
                 if (v != null && Vector2.Distance(GetTruePosition(), v.transform.position) <= v.UsableDistance) { duto = v; break; }

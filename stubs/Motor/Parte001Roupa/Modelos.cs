@@ -6,7 +6,7 @@ namespace UnityEngine
     {
         /// <summary>
         /// Raiz de um modelo carregado (asset), fora de cena: ativo, mas sem mensagens nem buscas de cena
-        /// (activeInHierarchy falso); a cópia (Instantiate) nasce em cena.
+        /// (activeInHierarchy falso), e a troca de cena não o leva; a cópia (Instantiate) nasce em cena.
         /// </summary>
         public bool ForaDeCena;
     }

@@ -78,11 +78,11 @@ public partial class PlayerControl
         if (this != LocalPlayer) return;
         var hud = HudManager.Instance;
         if (hud == null) return;
-        AlvosDoImpostor(hud);
+        var nave = ShipStatus.Instance;
+        AlvosDoImpostor(hud, nave);
         if (hud.UseButton == null) return;
         Console melhor = null;
         float perto = float.MaxValue;
-        var nave = ShipStatus.Instance;
         if (nave != null && CanMove && Data != null && !Data.IsDead)
             foreach (var c in nave.AllConsoles)
             {
