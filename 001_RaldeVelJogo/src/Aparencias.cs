@@ -82,7 +82,7 @@ internal static partial class Aparencias
             var eu = PlayerControl.LocalPlayer;
             // Entries from the replay carry int.MinValue as their client, so they have to be
             // accepted here, before the owner test below.
-            if (eu != null && id == eu.PlayerId) return Minha;   // a minha roupa eu conheço de verdade: não preciso da mensagem
+            if (eu != null && id == eu.PlayerId && !(_doReplay.Contains((byte)id) && TocarReplay.Ativo)) return Minha;   // a minha roupa eu conheço de verdade: não preciso da mensagem
 
             // No message has arrived for this id yet.
             if (!_outros.TryGetValue((byte)id, out var f)) return Aparencia.Padrao;
