@@ -184,6 +184,14 @@ namespace RaldeVel.Jogo
             return false;
         }
 
+        private static bool OutroEsperaMais(Pego p)
+        {
+            foreach (var x in _pegos)
+                if (x.Quem.Local && x.Corpo != null && x.Corpo.Pointer != p.Corpo.Pointer && x.Enviado < p.Enviado)
+                    return true;
+            return false;
+        }
+
         /// <summary>Lista de corpos do mapa.</summary>
         internal static DeadBody[] Lista { get { return _corpos; } }
 
@@ -284,10 +292,12 @@ namespace RaldeVel.Jogo
 
             p.Braco.Ancora = Centro(p.Corpo) + p.Offset;
             // The timer is shared by all held bodies. Across all of them, at most one unreliable
-            // move message goes out every 0.1 s, and only the local holder sends it.
-            if (p.Quem.Local && Time.unscaledTime > _proxRede)
+            // move message goes out every 0.1 s, and only the local holder sends it. The body
+            // whose last message is oldest goes first.
+            if (p.Quem.Local && Time.unscaledTime > _proxRede && !OutroEsperaMais(p))
             {
                 _proxRede = Time.unscaledTime + 0.1f;
+                p.Enviado = Time.unscaledTime;
                 MandarCorpo(p.Corpo, 0, false);
             }
 
@@ -381,6 +391,7 @@ namespace RaldeVel.Jogo
             public BracosDoJogador Quem;
             public BracoFisica Braco;
             public V2 Offset;
+            public float Enviado;
         }
 
         private sealed class Caindo
