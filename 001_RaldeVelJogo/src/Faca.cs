@@ -695,7 +695,7 @@ namespace RaldeVel.Jogo
                 return;
             }
             // Em que buraco o impostor esta: a estocada e POR ELE — qualquer um
-            // preso ali e morto. A posicao dos outros foi abolida nos dois lados
+            // preso ali, menos impostor, e morto. A posicao dos outros foi abolida nos dois lados
             // (a faca no duto nao se fia em onde o preso tava; arquivo 47).
             int dutoEu = -1;
             try
@@ -723,7 +723,9 @@ namespace RaldeVel.Jogo
                 return;
             }
             // Acerto na faca: o que tem dentro do mesmo duto, do mais perto.
-            BracosDoJogador alvo = presos[0];
+            BracosDoJogador alvo = presos.Find(p => !(p.Pc != null && p.Pc.Data != null && p.Pc.Data.Role != null && p.Pc.Data.Role.IsImpostor));
+            if (alvo == null)
+                return;
             // Anyone other than freeplay goes through the server with case 1 and the vent
             // location. If the lookup fails, the point is V2.Zero.
             if (!Autoridade.Freeplay)

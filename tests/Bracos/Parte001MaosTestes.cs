@@ -186,8 +186,11 @@ public class Parte001MaosTestes
             foreach (var l in new[] { "papel 0 Impostor", "duto 0", "quadros 20", "tecla F", "quadros 30" }) Assert.True(a.Executar(l));
             Assert.True(Faca.Sacada);
             Assert.False(Faca.NaEsquerda);
-            // O 1 caiu no buraco do mesmo duto (o que a queda do tripulante faz).
+            // Antes, o 2, impostor, caiu como boneco no mesmo buraco (o que o boneco de outro PC faz); depois o 1
+            // (o que a queda do tripulante faz). A faca não mata o outro impostor.
+            Assert.True(a.Executar("papel 2 Impostor"));
             var duto = Dutos.VentPorId(0, out var lugar);
+            Presos.Prender(Do(2), duto, lugar, false);
             Presos.Prender(Do(1), duto, lugar, false);
             Assert.True(Presos.EstaPreso(Do(1)));
             // A mão da faca (a direita, botão direito) sacode dentro do duto.
@@ -195,6 +198,7 @@ public class Parte001MaosTestes
                 Assert.True(a.Executar(l));
             Assert.Equal(kills + 1, Faca.Kills);
             Assert.True(Do(1).Pc.Data.IsDead);
+            Assert.False(Do(2).Pc.Data.IsDead);
         }
         finally { a.Executar("ajuste-bracos Ambiente SoBracos true"); }
     }
