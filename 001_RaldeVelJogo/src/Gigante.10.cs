@@ -380,6 +380,10 @@ internal static partial class Gigante
         {
             try { if (j != null) { j.Visible = true; if (j.AmOwner) j.moveable = true; } } catch { }
         }
+        foreach (Pele p in _peles)
+        {
+            try { if (p.Go != null) Object.Destroy(p.Go); } catch { }
+        }
         _viagens.Clear(); _peles.Clear(); _vivosDentro.Clear(); _ids.Clear(); _marcados.Clear();
         // Unlike Soltos, this also empties the basement lists.
         _noPorao.Clear(); _impostoresNoPorao.Clear();
