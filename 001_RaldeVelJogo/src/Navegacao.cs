@@ -67,6 +67,7 @@ internal static class Navegacao
         _w = System.Math.Min(400, (int)((x1 - x0 + 6f) / Celula) + 1);
         _h = System.Math.Min(400, (int)((y1 - y0 + 6f) / Celula) + 1);
         _livre = new sbyte[_w * _h];
+        _renovar = 0;
         // -1 means not yet probed. Livre writes 0 for blocked and 1 for free on first use.
         for (int i = 0; i < _livre.Length; i++) _livre[i] = -1;
         return true;
