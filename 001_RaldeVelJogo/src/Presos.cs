@@ -584,6 +584,7 @@ internal static class Presos
         var p = De(me);
         if (p == null || !p.Caiu) return;
         try { me.Pc.MyPhysics.RpcExitVent(p.Duto); me.ArmadoDuto = false; } catch { }
+        Sumir(me, p.Lugar, false);
         Soltar(me.Pc.PlayerId);
     }
 

@@ -70,6 +70,26 @@ public class Parte001DutosTestes
     }
 
     [Fact]
+    public void SemPoraoQuemCaiuPorCompletoSaiDoDutoPeloBotaoEVoltaAAndar()
+    {
+        var a = TampaArrancada(new StringWriter(), soBracos: false);
+        try
+        {
+            foreach (var l in new[] { "ajuste-bracos Ambiente Porao false", "papel 0 Crewmate", "caminhar 0 -3 -1.64 1", "quadros 120",
+                                      $"quadros {(int)(Presos.TempoParaCair * 60)}" })
+                Assert.True(a.Executar(l));
+            var eu = Do(0);
+            Assert.True(Presos.De(eu).Caiu);
+            Assert.False(eu.Pc.moveable);
+            Assert.True(a.Executar("botao RaldeVel_arms_sair"));
+            Assert.False(Presos.EstaPreso(eu));
+            Assert.True(eu.Pc.Visible);
+            Assert.True(eu.Pc.moveable);
+        }
+        finally { a.Executar("ajuste-bracos Ambiente Porao true"); }
+    }
+
+    [Fact]
     public void QuemFechaAMaoNaMaoLevantadaDoPresoEPuxaOTiraDoBuraco()
     {
         var a = TampaArrancada(new StringWriter(), soBracos: false);
