@@ -269,12 +269,12 @@ namespace RaldeVel.Nucleo {
             Tubo(d, 0f, 1f, raioOmbro, raioPunho, Cor, V2.Zero, 1f, false);
             Circulo(d.Ombro, raioOmbro, Cor);
             Tubo(d, System.Math.Min(inicioContorno, fimSombra), fimSombra, raioOmbro, raioPunho, Sombra, d.SombraDir, 0.52f, true);
-            Tubo(d, 0f, fimManga, raioOmbro * folgaManga, raioPunho * folgaManga, MangaCor, V2.Zero, 1f, false);
+            Tubo(d, 0f, fimManga, temManga ? raioOmbro * folgaManga : 0f, temManga ? raioPunho * folgaManga : 0f, MangaCor, V2.Zero, 1f, false);
             Circulo(d.Ombro, temManga ? raioOmbroManga : 0f, MangaCor);
-            Tubo(d, 0f, fimManga, raioOmbro * folgaManga, raioPunho * folgaManga, MangaSombra, d.SombraDir, 0.5f, true);
+            Tubo(d, 0f, fimManga, temManga ? raioOmbro * folgaManga : 0f, temManga ? raioPunho * folgaManga : 0f, MangaSombra, d.SombraDir, 0.5f, true);
             // This is the ring at the end of the sleeve, covering the last 0.025 of t and 5%
             // wider. Without a sleeve it collapses to zero length.
-            Tubo(d, System.Math.Max(0f, fimManga - 0.025f), fimManga, raioOmbro * folgaManga * 1.05f, raioPunho * folgaManga * 1.05f, Punho, V2.Zero, 1f, false);
+            Tubo(d, System.Math.Max(0f, fimManga - 0.025f), fimManga, temManga ? raioOmbro * folgaManga * 1.05f : 0f, temManga ? raioPunho * folgaManga * 1.05f : 0f, Punho, V2.Zero, 1f, false);
 
             // Punho da luva, perto da mão, com largura por tipo de luva.
             float inicioLuva = 0f;
