@@ -173,6 +173,7 @@ namespace JalveTro
             foreach (Mesh m in new[] { _iOvo, _iCima, _iBaixo, _iDentroCima, _iDentroBaixo })
                 Espaco.Destruir(m);
             _raiz = null;
+            _cor = new Color(-1, 0, 0, 0);
         }
 
         private static void Liga(GameObject g, bool v)
