@@ -1325,6 +1325,7 @@ internal sealed class Pista
         {
             p.Aberta = false;
             p.Abre = 0f;
+            if (p.Folha != null) p.Folha.localPosition = Espaco.P(p.Area.center, 0f);
             if (p.Col != null) p.Col.enabled = true;
             foreach (var s in p.Scanners) s.Progresso = 0f;
         }
