@@ -212,7 +212,12 @@ namespace JalveTro
             long chave = r.sprite.Pointer.ToInt64() * 31 + (r.flipX ? 7 : 3) + corChave * 1000003L;
             // An entry with no texture is taken again. This covers a failed photo, since
             // Fotografar returns one with Tex null.
-            if (_fotos.TryGetValue(chave, out var f) && f.Tex != null) return f;
+            if (_fotos.TryGetValue(chave, out var f) && f.Tex != null)
+            {
+                var b = r.bounds;
+                f.Mundo = Rect.MinMaxRect(b.min.x, b.min.y, b.max.x, b.max.y);
+                return f;
+            }
             // Past 400 entries every cached texture is destroyed and the cache starts empty.
             // Cascas holding an old photo rebuild, because the new photo is a different object.
             if (_fotos.Count > 400)
@@ -235,6 +240,7 @@ namespace JalveTro
         private Vector3[] _chapeuBase;
         private float[] _chapeuLado, _chapeuCentroZ;
         private Foto _chapeuFoto, _chapeuFeitoDe;
+        private float _chapeuAlfa = -1f;
 
         public Roupa3D(Transform corpoT, Transform pernaE, Transform pernaD)
         {
@@ -492,10 +498,12 @@ namespace JalveTro
             // FazerChapeu may throw or find no opaque band, leaving no hat object.
             if (_chapeuGo == null) return;
 
-            // UVs and colours are refreshed only when a different photo object arrives.
-            if (f != _chapeuFoto)
+            // UVs and colours are refreshed only when a different photo object arrives or alpha
+            // changes by more than 0.01.
+            if (f != _chapeuFoto || Mathf.Abs(alfa - _chapeuAlfa) > 0.01f)
             {
                 _chapeuFoto = f;
+                _chapeuAlfa = alfa;
                 int n = _chapeuBase.Length;
                 var uvs = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector2>(n);
                 var cor = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Color32>(n);
