@@ -32,10 +32,10 @@ namespace JalveTro
         private const float MorteCorte = 0.1f;
         private const float MorteVoo = 0.707f;
         /// <summary>
-        /// A 0.1 s kick plus a 0.707 s flight leaves 0.45 s of landing. The top starts fading 0.3 s
+        /// A 0.1 s kick plus a 0.707 s flight leaves 0.5 s of landing. The top starts fading 0.3 s
         /// into the landing.
         /// </summary>
-        private const float MorteFim = 1.257f;
+        private const float MorteFim = MorteCorte + MorteVoo + 0.5f;
 
         // ---------------------------------------------------------------- partes
         private readonly GameObject _go;
