@@ -557,6 +557,9 @@ internal sealed class ContaBelrerenBr : MonoBehaviour
         // DestroyImmediate makes sure StatsPopup is gone before the copy is ever activated.
         // Otherwise it would keep refilling the text.
         Object.DestroyImmediate(copia.GetComponent<StatsPopup>());
+        // The game's popup may already carry our extra tabs and drawn pieces; the copy drops them.
+        for (int i = copia.transform.childCount - 1; i >= 0; i--)
+            if (copia.transform.GetChild(i).name.StartsWith("BelreRenBr_", StringComparison.Ordinal)) Object.DestroyImmediate(copia.transform.GetChild(i).gameObject);
         foreach (var t in copia.GetComponentsInChildren<TextTranslatorTMP>(true)) Object.Destroy(t);
         Alargar(copia.transform);
         var titulo = copia.transform.Find("Title_TMP")?.GetComponent<TextMeshPro>();
