@@ -443,8 +443,8 @@ internal sealed partial class FilaDaLiveNoJogo
         {
             rotulo!.text = texto;
         }
-        // In a narrow copy, every "Icon" sprite is hidden. A single new icon is made from the
-        // first one under "Inactive" and placed at the left edge.
+        // In a narrow copy, every "Icon" sprite is hidden. A single new icon, the given one or
+        // else the first one under "Inactive", is placed at the left edge.
         if (escala < 0.99f)
         {
             Sprite? iconeInativo = null;
@@ -466,7 +466,7 @@ internal sealed partial class FilaDaLiveNoJogo
                 novoIcone.transform.SetParent(copia.transform, false);
                 novoIcone.transform.localPosition = new Vector3(-largura / 2f + 0.42f, 0.04f, -1.5f);
                 novoIcone.transform.localScale = Vector3.one * 0.5f;
-                novoIcone.AddComponent<SpriteRenderer>().sprite = iconeInativo;
+                novoIcone.AddComponent<SpriteRenderer>().sprite = icone ? icone : iconeInativo;
             }
             // This reads the label after texto was applied, so the replacement text keeps the
             // given text, upper-cased.
