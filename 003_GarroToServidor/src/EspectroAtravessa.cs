@@ -146,7 +146,7 @@ internal sealed partial class EspectroAtravessa : MonoBehaviour
         corpo.velocity = Vector2.zero;
     }
 
-    private void Aparecendo(PlayerControl eu, Rigidbody2D corpo, Grade grade, Vector2 aqui, bool semServidor)
+    private void Aparecendo(PlayerControl eu, Rigidbody2D corpo, Grade grade, Vector2 aqui, bool foraDaReuniao)
     {
         // This is set first so FixedUpdate leaves the body alone while it is moved here.
         _aparecendo = true;
@@ -154,7 +154,7 @@ internal sealed partial class EspectroAtravessa : MonoBehaviour
         _viuParado = false;
         // fora do chao: volta para o chao mais perto de onde apareceu — pela
         // rede quando houver NetTransform
-        if (semServidor && !grade.Alcancavel(aqui.x, aqui.y))
+        if (foraDaReuniao && !grade.Alcancavel(aqui.x, aqui.y))
         {
             if (grade.ChaoMaisPerto(aqui.x, aqui.y, RaioDaVolta, out Vector2 chao))
             {
