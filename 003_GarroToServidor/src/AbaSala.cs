@@ -216,7 +216,7 @@ internal sealed class AbaSala : MonoBehaviour
                     if (_opcoes.Count >= MaximoDeOpcoes) break;
                     if (o.ValueKind != JsonValueKind.Object) continue;
                     var op = LerOpcao(o);
-                    if (op.Id.Length > 0 && op.Id.Length <= MaximoDeOpcoes) _opcoes.Add(op);
+                    if (op.Id.Length > 0 && op.Id.Length <= 64) _opcoes.Add(op);
                 }
 
             _valores.Clear();
@@ -1396,7 +1396,7 @@ internal sealed class AbaSala : MonoBehaviour
                     Frase = TextoPuro.De(Texto(e, "frase"), 90),
                     Texto = TextoPuro.De(Texto(e, "texto"), 320),
                 };
-                if (preset.Id.Length > 0 && preset.Id.Length <= MaximoDeEscolhas && preset.Nome.Length > 0)
+                if (preset.Id.Length > 0 && preset.Id.Length <= 32 && preset.Nome.Length > 0)
                     _presets.Add(preset);
             }
         if (raiz.TryGetProperty("preset", out var atual) && atual.ValueKind == JsonValueKind.String)

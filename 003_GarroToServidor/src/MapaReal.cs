@@ -185,7 +185,7 @@ namespace GarroTo.Servidor
                     // Map 4's art is a fixed 1024 × 640 and does not use the downscaled photo.
                     if (id == 4) return (GarroTo.Servidor.ArteDoCeu.PxDirigivel(1024, 640), 1024, 640);
                     if (id == 0) return (GarroTo.Servidor.ArteDoCeu.PxCasco(mn, mw, mh, c1, c2, 7 + id), mw, mh);
-                    return (GarroTo.Servidor.ArteDoCeu.PxPlanetaDoMapa(mn, mw, mh, 720, c1, c2, c3, CamadaDaFoto + id, ZoomDoPlaneta, id == 5, c4), 720, 720);
+                    return (GarroTo.Servidor.ArteDoCeu.PxPlanetaDoMapa(mn, mw, mh, 720, c1, c2, c3, 31 + id, ZoomDoPlaneta, id == 5, c4), 720, 720);
                 });
             }
             catch (Exception e)
