@@ -19,7 +19,7 @@ internal static class IconesDasFuncoes
         // rebuilt rather than returned.
         if (_feitos.TryGetValue(id, out var cacheado) && cacheado != null) return cacheado;
         Sprite? criado = null;
-        try { criado = Montar(128, ImagemDoEspiao.Dados); }
+        try { criado = Montar(ImagemDoEspiao.Lado, ImagemDoEspiao.Dados); }
         catch (Exception e) { Plugin.Registro.LogWarning($"[funcoes] icone {id}: {e.GetType().Name}: {e.Message}"); }
         // Failures are not cached, so each later call retries the decode.
         if (criado != null) _feitos[id] = criado;
