@@ -183,9 +183,9 @@ namespace GarroTo.Servidor
                         mn[y * mw + x] = q;
                     }
                     // Map 4's art is a fixed 1024 × 640 and does not use the downscaled photo.
-                    if (id == 4) return (GarroTo.Servidor.ArteDoCeu.PxDirigivel(1024, 640), 1024, 640);
-                    if (id == 0) return (GarroTo.Servidor.ArteDoCeu.PxCasco(mn, mw, mh, c1, c2, 7 + id), mw, mh);
-                    return (GarroTo.Servidor.ArteDoCeu.PxPlanetaDoMapa(mn, mw, mh, 720, c1, c2, c3, 31 + id, ZoomDoPlaneta, id == 5, c4), 720, 720);
+                    if (id == 4) return (ArteDoCeu.PxDirigivel(1024, 640), 1024, 640);
+                    if (id == 0) return (ArteDoCeu.PxCasco(mn, mw, mh, c1, c2, 7 + id), mw, mh);
+                    return (ArteDoCeu.PxPlanetaDoMapa(mn, mw, mh, 720, c1, c2, c3, 31 + id, ZoomDoPlaneta, id == 5, c4), 720, 720);
                 });
             }
             catch (Exception e)
@@ -232,19 +232,19 @@ namespace GarroTo.Servidor
             switch (_id)
             {
                 case 1:
-                    _planeta = Desenho(_raiz, GarroTo.Servidor.ArteDoCeu.Planeta(1, 11, new Color(.08f, .30f, .75f), new Color(.20f, .58f, .28f)), new Vector3(0, -3f, 2f), Vector3.one * 13f, Color.white, -6);
-                    _torre = Desenho(_raiz, GarroTo.Servidor.ArteDoCeu.FazerSprite(GarroTo.Servidor.ArteDoCeu.PxTorre(256), 256), new Vector3(0, 1.9f, 1.6f), new Vector3(4.4f, 6f, 1f), Color.white, -5);
+                    _planeta = Desenho(_raiz, ArteDoCeu.Planeta(1, 11, new Color(.08f, .30f, .75f), new Color(.20f, .58f, .28f)), new Vector3(0, -3f, 2f), Vector3.one * 13f, Color.white, -6);
+                    _torre = Desenho(_raiz, ArteDoCeu.FazerSprite(ArteDoCeu.PxTorre(256), 256), new Vector3(0, 1.9f, 1.6f), new Vector3(4.4f, 6f, 1f), Color.white, -5);
                     break;
                 case 2:
-                    _planeta = Desenho(_raiz, GarroTo.Servidor.ArteDoCeu.Planeta(2, 21, new Color(.36f, .24f, .62f), new Color(.95f, .92f, 1.0f)), new Vector3(0, 0, 2f), Vector3.one * NoPlaneta, Color.white, -6);
+                    _planeta = Desenho(_raiz, ArteDoCeu.Planeta(2, 21, new Color(.36f, .24f, .62f), new Color(.95f, .92f, 1.0f)), new Vector3(0, 0, 2f), Vector3.one * NoPlaneta, Color.white, -6);
                     break;
                 case 4:
-                    _portal = Desenho(_raiz, GarroTo.Servidor.ArteDaNave.Brilho(), new Vector3(0, 0, 3f), new Vector3(21f, 17f, 1f), new Color(1f, .55f, .20f, .75f), -8);
-                    _ceuDoPortal = Desenho(_raiz, GarroTo.Servidor.ArteDoCeu.Disco(), new Vector3(0, 0, 2.6f), new Vector3(15.5f, 12.4f, 1f), new Color(.35f, .68f, .95f), -7);
-                    _portalFrente = Desenho(_raiz, GarroTo.Servidor.ArteDoCeu.Aro(), new Vector3(0, 0, .2f), new Vector3(17f, 13.7f, 1f), new Color(1f, .72f, .35f), 12);
+                    _portal = Desenho(_raiz, ArteDaNave.Brilho(), new Vector3(0, 0, 3f), new Vector3(21f, 17f, 1f), new Color(1f, .55f, .20f, .75f), -8);
+                    _ceuDoPortal = Desenho(_raiz, ArteDoCeu.Disco(), new Vector3(0, 0, 2.6f), new Vector3(15.5f, 12.4f, 1f), new Color(.35f, .68f, .95f), -7);
+                    _portalFrente = Desenho(_raiz, ArteDoCeu.Aro(), new Vector3(0, 0, .2f), new Vector3(17f, 13.7f, 1f), new Color(1f, .72f, .35f), 12);
                     break;
                 case 5:
-                    _planeta = Desenho(_raiz, GarroTo.Servidor.ArteDoCeu.Planeta(1, 51, new Color(.05f, .45f, .55f), new Color(.93f, .66f, .30f)), new Vector3(0, 0, 2f), Vector3.one * 13.5f, Color.white, -6);
+                    _planeta = Desenho(_raiz, ArteDoCeu.Planeta(1, 51, new Color(.05f, .45f, .55f), new Color(.93f, .66f, .30f)), new Vector3(0, 0, 2f), Vector3.one * 13.5f, Color.white, -6);
                     break;
             }
             // The roof is a child of the photo so it follows the photo's scale and position.
@@ -268,7 +268,7 @@ namespace GarroTo.Servidor
                 // sprite's width.
                 if (fora != null) { _telhado.sprite = fora; _telhado.transform.localScale = Vector3.one * (_foto.sprite.bounds.size.x / fora.bounds.size.x); }
             }
-            if (_planeta != null && (_id == 2 || _id == 5) && !_planetaDeVerdade && _planeta != null)
+            if (_planeta != null && (_id == 2 || _id == 5) && !_planetaDeVerdade)
             {
                 Sprite planeta = ForaDe(_id);
                 if (planeta != null) { _planeta.sprite = planeta; _planetaDeVerdade = true; }
@@ -527,9 +527,9 @@ namespace GarroTo.Servidor
                     Transform o = new GameObject("BelreRenNave_Fogo") { layer = 0 }.transform;
                     o.SetParent(_raiz, false);
                     o.localPosition = new Vector3((p.x - _area.center.x) * _escala, (p.y - _area.center.y) * _escala, 1.4f);
-                    Transform tr = Desenho(o, GarroTo.Servidor.ArteDaNave.De("fogo"), new Vector3(-.95f, 0, 0), new Vector3(.62f, .75f, 1f), Color.white, -3).transform;
+                    Transform tr = Desenho(o, ArteDaNave.De("fogo"), new Vector3(-.95f, 0, 0), new Vector3(.62f, .75f, 1f), Color.white, -3).transform;
                     tr.localRotation = Quaternion.identity;
-                    Desenho(o, GarroTo.Servidor.ArteDaNave.Brilho(), new Vector3(-.5f, 0, .1f), new Vector3(2.4f, 1.3f, 1f), new Color(.30f, .75f, 1f, .5f), -4);
+                    Desenho(o, ArteDaNave.Brilho(), new Vector3(-.5f, 0, .1f), new Vector3(2.4f, 1.3f, 1f), new Color(.30f, .75f, 1f, .5f), -4);
                     _fogos.Add(o);
                 }
             }
