@@ -601,11 +601,11 @@ namespace GarroTo.Servidor
             GameObject camObj = null;
             try
             {
-                const int TamMin = 1536;
+                const int Largura = 1536;
                 // Width is fixed at 1536 and height follows the area's shape: a 60 × 30 area gives
                 // 1536 × 768. orthographicSize is half the area height, so the area fills the
                 // frame.
-                int w = TamMin, h = Mathf.RoundToInt(TamMin * _area.height / _area.width);
+                int w = Largura, h = Mathf.RoundToInt(Largura * _area.height / _area.width);
                 rt = new RenderTexture(w, h, 24);
                 camObj = new GameObject("BelreRenNave_CamDaFoto");
                 // The camera sits over the copy built at LugarDaFoto, 60 units back, well inside
@@ -669,7 +669,7 @@ namespace GarroTo.Servidor
                 // The texture stays readable so that EncodeToPNG below can still read it.
                 tx.Apply(true, false);
                 _fotos[_id] = Montar(tx);
-                try { string cam2 = Arquivo(_id); Directory.CreateDirectory(Path.GetDirectoryName(cam2)); File.WriteAllBytes(cam2, ImageConversion.EncodeToPNG(tx)); }
+                try { string caminho = Arquivo(_id); Directory.CreateDirectory(Path.GetDirectoryName(caminho)); File.WriteAllBytes(caminho, ImageConversion.EncodeToPNG(tx)); }
                 catch (Exception e) { Plugin.Registro.LogWarning("[fila] guardar a foto do mapa: " + e.GetType().Name); }
                 MostrarFoto();
             }
