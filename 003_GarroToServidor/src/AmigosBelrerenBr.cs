@@ -529,11 +529,10 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
             else s.gameObject.SetActive(false);
         }
         PassiveButton botao = aba.GetComponentInChildren<PassiveButton>(true);
-        int indice = i;
         if (botao != null)
         {
             botao.OnClick = new Button.ButtonClickedEvent();
-            botao.OnClick.AddListener((System.Action)(() => Selecionar(indice)));
+            botao.OnClick.AddListener((System.Action)(() => Selecionar(i)));
         }
         // Rótulo com o nome da aba, copiado do título da lista.
         GameObject t = Object.Instantiate(titulo, aba.transform);
@@ -949,7 +948,7 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
         if (b == null) return;
         // Substitui o OnClick inteiro: nada do que o jogo ligou ali fica.
         b.OnClick = new Button.ButtonClickedEvent();
-        b.OnClick.AddListener((System.Action)acao);
+        b.OnClick.AddListener(acao);
         if (_mascara != null) b.ClickMask = _mascara;
     }
 
@@ -1128,7 +1127,7 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
     // O selo de verificado, à esquerda do nick e um pouco acima dele.
     private void DesenharSelo(Transform linha, TMPro.TextMeshPro nome, AmigosApi.Pessoa a)
     {
-        float algura = ((TMPro.TMP_Text)nome).GetPreferredValues(TextoPuro.De(a.Nome, 40)).x;
+        float algura = nome.GetPreferredValues(TextoPuro.De(a.Nome, 40)).x;
         Vector3 nl = nome.transform.localPosition;
         GameObject m = new GameObject("BelreRenBrSelo") { layer = linha.gameObject.layer };
         m.transform.SetParent(linha, false);
@@ -1989,7 +1988,7 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
         b.localPosition = new Vector3(x, p.y, p.z);
         PassiveButton pb = b.GetComponent<PassiveButton>();
         pb.OnClick = new Button.ButtonClickedEvent();
-        pb.OnClick.AddListener((System.Action)acao);
+        pb.OnClick.AddListener(acao);
     }
 
     private sealed class Visivel
