@@ -162,7 +162,7 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
             // A new FriendsListUI means every reference to the old panel is dropped before it is
             // used.
             if (_ui != ui) { Esquecer(); _ui = ui; }
-            bool aCena = _ctxRegiao;
+            bool naRegiao = _ctxRegiao;
             bool aberto = ui.IsOpen;
             _vistoAberto = aberto;
             // Sem a rota de amigos no ar, só sonda de vez em quando.
@@ -170,20 +170,20 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
             {
                 // Probing needs our region and a stored key, plus the panel open or the banner
                 // visible. Sondar waits 60 s between probes.
-                if (aCena && !_sondando && agora >= _proxSonda && SalaApi.TemChave
+                if (naRegiao && !_sondando && agora >= _proxSonda && SalaApi.TemChave
                     && (aberto || PlacaNaTela()))
                     Sondar();
                 return;
             }
             // With the panel closed, the banner count comes from LerContagem; with it open, the
             // count comes from Lido.
-            if (!aberto & aCena && !_doJogo) LerContagem();
+            if (!aberto & naRegiao && !_doJogo) LerContagem();
             // Any exception caught below sets _falhou, and building is not tried again until
             // Esquecer runs for a new panel.
-            if (!_montado & aberto & aCena & !_falhou) Montar();
+            if (!_montado & aberto & naRegiao & !_falhou) Montar();
             if (!_montado) return;
-            if (_troca != null && _troca.activeSelf != aCena) _troca.SetActive(aCena);
-            bool aqui = aCena && !_doJogo;
+            if (_troca != null && _troca.activeSelf != naRegiao) _troca.SetActive(naRegiao);
+            bool aqui = naRegiao && !_doJogo;
             if (aqui != _aqui)
             {
                 Alternar(aqui);
@@ -413,9 +413,9 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
     {
         FriendsListUI ui = _ui;
         _abas = ui.transform.Find("Menu/Tabs");
-        Transform mascote = _abas != null ? _abas.Find("AUFriendsTab") : null;
+        Transform abaDoJogo = _abas != null ? _abas.Find("AUFriendsTab") : null;
         GameObject moldura = ui.Tabs[0].tabObject;
-        if (mascote == null || moldura == null)
+        if (abaDoJogo == null || moldura == null)
         {
             Falhar("painel sem as pecas esperadas");
             return;
@@ -456,7 +456,7 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
         foreach (TextTranslatorTMP l in tituloObj.GetComponents<TextTranslatorTMP>()) Object.DestroyImmediate(l);
         _titulo = tituloObj.GetComponent<TMPro.TextMeshPro>();
 
-        for (int i = 0; i < NomesDasAbas.Length; i++) MontarAba(i, mascote.gameObject, tituloObj.gameObject);
+        for (int i = 0; i < NomesDasAbas.Length; i++) MontarAba(i, abaDoJogo.gameObject, tituloObj.gameObject);
         _sub = TextoNovo(tituloObj.gameObject, "BelreRenBrSub", new Vector3(2.03f, 0.02f, -10f), 0.5f);
         _vazio = TextoNovo(tituloObj.gameObject, "BelreRenBrVazio", new Vector3(2.03f, -1.2f, -10f), 0.5f);
         _vazio.color = new Color32(70, 76, 84, 255);
@@ -769,10 +769,10 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
         if (_rotulos[PEDIDOS] != null)
         {
             // Counts above 9 show "9+".
-            string conjunto = _nPedidos > 0 ? "Pedidos " + (_nPedidos > 9 ? "9+" : _nPedidos.ToString()) : "Pedidos";
-            if (_rotulos[PEDIDOS].text != conjunto)
+            string texto = _nPedidos > 0 ? "Pedidos " + (_nPedidos > 9 ? "9+" : _nPedidos.ToString()) : "Pedidos";
+            if (_rotulos[PEDIDOS].text != texto)
             {
-                _rotulos[PEDIDOS].text = conjunto;
+                _rotulos[PEDIDOS].text = texto;
                 CaberNaAba(PEDIDOS);
             }
         }
@@ -1127,12 +1127,12 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
     // O selo de verificado, à esquerda do nick e um pouco acima dele.
     private void DesenharSelo(Transform linha, TMPro.TextMeshPro nome, AmigosApi.Pessoa a)
     {
-        float algura = nome.GetPreferredValues(TextoPuro.De(a.Nome, 40)).x;
+        float largura = nome.GetPreferredValues(TextoPuro.De(a.Nome, 40)).x;
         Vector3 nl = nome.transform.localPosition;
         GameObject m = new GameObject("BelreRenBrSelo") { layer = linha.gameObject.layer };
         m.transform.SetParent(linha, false);
         // The name is centred, so the badge goes half the text width plus 0.22 to its left.
-        m.transform.localPosition = new Vector3(nl.x - algura / 2 - 0.22f, nl.y + 0.14f, -2f);
+        m.transform.localPosition = new Vector3(nl.x - largura / 2 - 0.22f, nl.y + 0.14f, -2f);
         m.transform.localScale = Vector3.one * 0.3f;
         SpriteRenderer sr = m.AddComponent<SpriteRenderer>();
         sr.sprite = SpriteDoSelo(a.Selo);
@@ -1185,12 +1185,12 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
                 Color c;
                 if (ouro)
                 {
-                    float vault = dx + dy;
+                    float losango = dx + dy;
                     // Scaling the diamond distance by 0.7071 turns it into a straight-line
                     // distance, and multiplying by 96 turns it into pixels, so the edge fades over
                     // about one pixel.
-                    float aro = Mathf.Clamp01((0.5f - vault) * 0.7071f * 96f);
-                    float fundo = Mathf.Clamp01((0.36f - vault) * 0.7071f * 96f);
+                    float aro = Mathf.Clamp01((0.5f - losango) * 0.7071f * 96f);
+                    float fundo = Mathf.Clamp01((0.36f - losango) * 0.7071f * 96f);
                     float tira = Mathf.Min(Segmento(px, py, 0.37f, 0.5f, 0.46f, 0.41f),
                                            Segmento(px, py, 0.46f, 0.41f, 0.63f, 0.6f));
                     float traco = Mathf.Clamp01((0.045f - tira) * 96f);
@@ -1199,9 +1199,9 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
                 }
                 else
                 {
-                    float margem = Mathf.Sqrt(dx * dx + dy * dy);
+                    float distancia = Mathf.Sqrt(dx * dx + dy * dy);
                     // The circle has radius 0.5 with a one-pixel soft edge.
-                    float borda = Mathf.Clamp01((0.5f - margem) * 96f);
+                    float borda = Mathf.Clamp01((0.5f - distancia) * 96f);
                     float tique = Mathf.Min(Segmento(px, py, 0.27f, 0.52f, 0.44f, 0.33f),
                                             Segmento(px, py, 0.44f, 0.33f, 0.74f, 0.68f));
                     float dentro = Mathf.Clamp01((0.07f - tique) * 96f);
@@ -1233,13 +1233,13 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
     private void CortarLinhas(bool todasDaJanela = false)
     {
         if (_mascara == null || _area == null || _interno == null) return;
-        float bola = _interno.lossyScale.y, pulo = _ui.YOffset * bola;
+        float escala = _interno.lossyScale.y, pulo = _ui.YOffset * escala;
         float meio = pulo * 0.42f;
         // This point is the ceiling that a row's top must stay under, and the mask's bottom edge
         // below is the floor its bottom must stay over.
-        float inferior = _area.transform.TransformPoint(0f, -0.33f, 0f).y;
-        float superior = _mascara.bounds.min.y;
-        float topo = _interno.position.y + _ui.YStart * bola;
+        float teto = _area.transform.TransformPoint(0f, -0.33f, 0f).y;
+        float piso = _mascara.bounds.min.y;
+        float topo = _interno.position.y + _ui.YStart * escala;
         // With a zero step every row would get the same y, so the rows are left as they are.
         if (Mathf.Abs(pulo) < 0.0001f) return;
         int montadas = 0;
@@ -1248,7 +1248,7 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
             float y = topo - i * pulo;
             // A row is shown only when it fits wholly between the two limits. Its half-height is
             // taken as 0.42 of the row step; for example, a step of 0.6 gives 0.252.
-            bool dentro = y + meio <= inferior && y - meio >= superior;
+            bool dentro = y + meio <= teto && y - meio >= piso;
             GameObject g = _linhas[i];
             // ReferenceEquals is true only for a slot that was never built. Unity's overloaded ==
             // is also true for a row already destroyed, and such a slot is skipped at the next
@@ -1257,7 +1257,7 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
             {
                 // Rows are built one row step beyond each edge of the window, so a row already
                 // exists by the time scrolling brings it inside.
-                if (!(y + meio <= inferior + pulo && y - meio >= superior - pulo)) continue;
+                if (!(y + meio <= teto + pulo && y - meio >= piso - pulo)) continue;
                 // Each call builds at most 8 rows on a full redraw and 2 otherwise, which spreads
                 // the cost of a long list over several frames.
                 if (montadas >= (todasDaJanela ? 8 : 2) || _listaDesenhada == null || i >= _listaDesenhada.Count) continue;
@@ -1967,10 +1967,10 @@ internal sealed class AmigosBelrerenBr : MonoBehaviour
         Transform ok = c.transform.Find("OkayButton");
         // The second button is cloned from OK before either is configured, so both start from the
         // same original.
-        Transform fora = Object.Instantiate(ok.gameObject, ok.parent).transform;
-        fora.name = "RecusarButton";
+        Transform recusar = Object.Instantiate(ok.gameObject, ok.parent).transform;
+        recusar.name = "RecusarButton";
         ConfigurarBotaoPopup(ok, sim, -1.7f, acaoSim);
-        ConfigurarBotaoPopup(fora, nao, 1.7f, acaoNao);
+        ConfigurarBotaoPopup(recusar, nao, 1.7f, acaoNao);
         return c;
     }
 
