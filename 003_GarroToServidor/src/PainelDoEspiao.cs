@@ -303,8 +303,7 @@ namespace GarroTo.Servidor
             // A new event replaces the listeners copied from the chat-field button, so a click
             // only calls Clicou.
             pb.OnClick = new UnityEngine.UI.Button.ButtonClickedEvent();
-            int numeroClicado = numero;
-            pb.OnClick.AddListener((Action)(() => Clicou(numeroClicado)));
+            pb.OnClick.AddListener((Action)(() => Clicou(numero)));
             try { pb.ClickMask = chat.scroller != null ? chat.scroller.Hitbox : null; } catch { }
             if (cb.text != null) { cb.text.text = "Analisar"; try { cb.UpdateSize(); } catch { } }
             Mascarar(go, b);
