@@ -86,16 +86,16 @@ namespace GarroTo.Servidor
             if (meeting == null || me == null || me.Data == null || meeting.playerStates == null) return;
             string euSou = EtiquetaDoEspiao(me.Data.PlayerName);
             if (euSou == null) return;
-            foreach (var noCardPC in meeting.playerStates)
+            foreach (var cartao in meeting.playerStates)
             {
-                if (noCardPC == null || (byte)noCardPC.PlayerId != me.PlayerId || noCardPC.NameText == null) continue;
-                string noCard = noCardPC.NameText.text;
-                string preCard = EtiquetaDoEspiao(noCard);
+                if (cartao == null || (byte)cartao.PlayerId != me.PlayerId || cartao.NameText == null) continue;
+                string noCartao = cartao.NameText.text;
+                string etiquetaNoCartao = EtiquetaDoEspiao(noCartao);
                 // Only the player's own card is touched: no tag on it, or the same tag, leaves it
                 // as it is.
-                if (preCard == null || preCard == euSou) break;
-                noCardPC.NameText.text = noCard.Replace(preCard, euSou);
-                Log.LogInfo("[espiao] cartao da reuniao: " + TextoPuro(preCard) + " -> " + TextoPuro(euSou));
+                if (etiquetaNoCartao == null || etiquetaNoCartao == euSou) break;
+                cartao.NameText.text = noCartao.Replace(etiquetaNoCartao, euSou);
+                Log.LogInfo("[espiao] cartao da reuniao: " + TextoPuro(etiquetaNoCartao) + " -> " + TextoPuro(euSou));
                 break;
             }
         }
@@ -273,13 +273,13 @@ namespace GarroTo.Servidor
                 _botoes[numero] = bt;
             }
             // Aceso só com análise disponível e nenhuma em andamento.
-            int min;
-            if (EstadoDoEspiao.Analises > 0 && _analisando == 0) min = 1; else min = 0;
+            int aceso;
+            if (EstadoDoEspiao.Analises > 0 && _analisando == 0) aceso = 1; else aceso = 0;
             // Aceso starts at -1, so the first call always applies the state.
-            if (bt.Aceso != min)
+            if (bt.Aceso != aceso)
             {
-                bt.Aceso = min;
-                try { bt.Cb.SetButtonEnabled(min == 1); } catch { }
+                bt.Aceso = aceso;
+                try { bt.Cb.SetButtonEnabled(aceso == 1); } catch { }
                 if (bt.Pb != null) bt.Pb.enabled = true;
             }
             Posicionar(bt, b);
