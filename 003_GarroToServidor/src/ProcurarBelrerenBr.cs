@@ -524,11 +524,11 @@ internal sealed class ProcurarBelrerenBr : MonoBehaviour
             Transform? arte = c.transform.Find("Container/BorderBackground");
             if (arte != null)
             {
-                var precisa = arte.GetComponent<SpriteRenderer>();
+                var desenho = arte.GetComponent<SpriteRenderer>();
                 // The renderer's size is only used in sliced or tiled mode. Otherwise a fallback
                 // of 9.6 × 0.7 units is used.
-                Vector2 tamanho = precisa != null && precisa.drawMode != SpriteDrawMode.Simple
-                    ? precisa.size : new Vector2(9.6f, 0.7f);
+                Vector2 tamanho = desenho != null && desenho.drawMode != SpriteDrawMode.Simple
+                    ? desenho.size : new Vector2(9.6f, 0.7f);
                 // 0.045 larger on each side than the art. Frame and glow sit 0.05 on opposite
                 // sides of the art in depth.
                 f.Moldura = Pedaco("BelreRenBrMoldura", arte.parent,
@@ -634,12 +634,12 @@ internal sealed class ProcurarBelrerenBr : MonoBehaviour
 
             if (f.Brilho != null)
             {
-                var vidro = f.Brilho.GetComponent<SpriteRenderer>();
+                var brilho = f.Brilho.GetComponent<SpriteRenderer>();
                 // Ultra alpha swings 0.10–0.80 at 4.2 rad/s (about 1.5 s per pulse). Limited
                 // swings 0.05–0.55 at 2.6 rad/s (about 2.4 s).
                 float forca = (f.Efeito > 1 ? 0.45f : 0.30f)
                     + (f.Efeito > 1 ? 0.35f : 0.25f) * Mathf.Sin(t * (f.Efeito > 1 ? 4.2f : 2.6f));
-                vidro.color = new Color(f.CorDoEfeito.r, f.CorDoEfeito.g, f.CorDoEfeito.b, Mathf.Clamp01(forca));
+                brilho.color = new Color(f.CorDoEfeito.r, f.CorDoEfeito.g, f.CorDoEfeito.b, Mathf.Clamp01(forca));
             }
 
             if (f.Faixa != null)
@@ -882,7 +882,7 @@ internal sealed class ProcurarBelrerenBr : MonoBehaviour
         if (_brilho != null) return _brilho;
 
         const int n = 64;
-        const float juizo = 24f, queda = 3f;
+        const float raio = 24f, queda = 3f;
 
         var tex = new Texture2D(n, n, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave };
         tex.wrapMode = TextureWrapMode.Clamp;
@@ -891,10 +891,10 @@ internal sealed class ProcurarBelrerenBr : MonoBehaviour
         for (int y = 0; y < n; y++)
         for (int x = 0; x < n; x++)
         {
-            float dist = DistanciaAoRetangulo(x + 0.5f, y + 0.5f, n, juizo);
+            float dist = DistanciaAoRetangulo(x + 0.5f, y + 0.5f, n, raio);
             // Zero outside. Inside, it rises over the first 3 px and fades out 22 px in. At 3 px
             // in: 0.864 squared ≈ 0.75, alpha 190.
-            float forca = dist > 0 ? 0 : Mathf.Clamp01(1 + dist / (juizo - 2)) * Mathf.Clamp01(-dist / queda);
+            float forca = dist > 0 ? 0 : Mathf.Clamp01(1 + dist / (raio - 2)) * Mathf.Clamp01(-dist / queda);
             cores[y * n + x] = new Color32(255, 255, 255, (byte)(255f * forca * forca));
         }
 
@@ -902,7 +902,7 @@ internal sealed class ProcurarBelrerenBr : MonoBehaviour
         tex.Apply(false, true);
 
         _brilho = Sprite.Create(tex, new Rect(0, 0, n, n), new Vector2(0.5f, 0.5f), 100f, 0,
-            SpriteMeshType.FullRect, new Vector4(juizo + 4, juizo + 4, juizo + 4, juizo + 4));
+            SpriteMeshType.FullRect, new Vector4(raio + 4, raio + 4, raio + 4, raio + 4));
         _brilho.hideFlags = HideFlags.HideAndDontSave;
         return _brilho;
     }
