@@ -367,7 +367,7 @@ internal sealed class ContaBelrerenBr : MonoBehaviour
         d.Xp = Inteiro(r, "xp") ?? 0; d.XpDoNivel = Inteiro(r, "xpDoNivel") ?? 0; d.XpDoProximo = Inteiro(r, "xpDoProximo") ?? 0;
         // Only a literal true counts. A missing or non-boolean field reads as "name off the
         // ranking" and shows that notice.
-        d.NomeNoRanking = r.TryGetProperty("nomeNoRanking", out var sumiu) && sumiu.ValueKind == JsonValueKind.True;
+        d.NomeNoRanking = r.TryGetProperty("nomeNoRanking", out var noRanking) && noRanking.ValueKind == JsonValueKind.True;
         var selo = Texto(r, "selo", 12);
         // Any seal other than these two values is dropped, so the tag list only ever shows the two
         // known seals.
@@ -497,8 +497,8 @@ internal sealed class ContaBelrerenBr : MonoBehaviour
         var fundo = popup.Find("Background");
         if (fundo != null)
         {
-            var fim = fundo.GetComponent<SpriteRenderer>();
-            if (fim != null && fim.drawMode != SpriteDrawMode.Simple) fim.size = new Vector2(8.8f, 5.4f);
+            var desenho = fundo.GetComponent<SpriteRenderer>();
+            if (desenho != null && desenho.drawMode != SpriteDrawMode.Simple) desenho.size = new Vector2(8.8f, 5.4f);
             var area = fundo.GetComponent<BoxCollider2D>();
             if (area != null) area.size = new Vector2(8.8f, 5.4f);
         }
@@ -1091,27 +1091,27 @@ internal sealed class ContaBelrerenBr : MonoBehaviour
         foreach (var t in g.GetComponentsInChildren<TextTranslatorTMP>(true)) Object.Destroy(t); // senão o tradutor do jogo troca o texto
         g.transform.localPosition = pos;
         g.transform.localScale = Vector3.one;
-        var virou = g.GetComponent<TextMeshPro>();
+        var rotulo = g.GetComponent<TextMeshPro>();
         var fonte = Fonte(molde);
         // Font and material are swapped together so the shared material matches the new font
         // atlas.
-        if (fonte != null && virou.font != fonte) { virou.font = fonte; virou.fontSharedMaterial = fonte.material; }
-        virou.text = texto;
-        virou.fontSize = tam;
+        if (fonte != null && rotulo.font != fonte) { rotulo.font = fonte; rotulo.fontSharedMaterial = fonte.material; }
+        rotulo.text = texto;
+        rotulo.fontSize = tam;
         // Auto-sizing between half and the full requested size lets long text shrink to fit its
         // box instead of overflowing. For example, size 1.4 can drop as low as 0.7.
-        virou.enableAutoSizing = true;  // encolhe se for maior que a caixa
-        virou.fontSizeMax = tam;        // mas nunca passa do tamanho pedido
-        virou.fontSizeMin = tam * 0.5f;
-        virou.color = cor;
-        virou.alignment = alin;
-        virou.fontStyle = forte ? FontStyles.Bold : FontStyles.Normal;
+        rotulo.enableAutoSizing = true;  // encolhe se for maior que a caixa
+        rotulo.fontSizeMax = tam;        // mas nunca passa do tamanho pedido
+        rotulo.fontSizeMin = tam * 0.5f;
+        rotulo.color = cor;
+        rotulo.alignment = alin;
+        rotulo.fontStyle = forte ? FontStyles.Bold : FontStyles.Normal;
         // Only boxes taller than 0.45 wrap. Shorter ones stay on one line and rely on auto-size;
         // Paragrafo turns wrapping back on for any height.
-        virou.enableWordWrapping = caixa.y > 0.45f;   // texto em caixa baixa é uma linha só
-        virou.rectTransform.sizeDelta = caixa;
+        rotulo.enableWordWrapping = caixa.y > 0.45f;   // texto em caixa baixa é uma linha só
+        rotulo.rectTransform.sizeDelta = caixa;
         p.Add(g);
-        return virou;
+        return rotulo;
     }
 
     private static void Limpar(List<GameObject> p)
@@ -1404,12 +1404,12 @@ internal sealed class ContaBelrerenBr : MonoBehaviour
             // The badge draws 5 and its number 6 above the highest sorting order in the button, so
             // nothing in the button covers it.
             foreach (var r in _botao.GetComponentsInChildren<Renderer>(true)) ordem = Math.Max(ordem, r.sortingOrder);
-            var boneco = _bolinha.AddComponent<SpriteRenderer>();
-            boneco.sprite = ProcurarBelrerenBr.Pilula();
-            boneco.drawMode = SpriteDrawMode.Sliced;
-            boneco.size = new Vector2(0.34f, 0.34f);
-            boneco.color = Vermelho;
-            boneco.sortingOrder = ordem + 5;          // na frente de tudo o que o botão desenha
+            var fundo = _bolinha.AddComponent<SpriteRenderer>();
+            fundo.sprite = ProcurarBelrerenBr.Pilula();
+            fundo.drawMode = SpriteDrawMode.Sliced;
+            fundo.size = new Vector2(0.34f, 0.34f);
+            fundo.color = Vermelho;
+            fundo.sortingOrder = ordem + 5;          // na frente de tudo o que o botão desenha
             // o número é uma cópia do texto do próprio botão, para manter a mesma fonte
             var numero = Object.Instantiate(texto.gameObject, _bolinha.transform);
             numero.name = "Numero";
@@ -2090,8 +2090,8 @@ internal sealed class ContaBelrerenBr : MonoBehaviour
         {
             if (c == null || c.Raiz == null || c.Dica == null || !c.Raiz.activeSelf) continue;
             // The hint shows only while the box is empty and has no focus.
-            bool esconder = string.IsNullOrEmpty(c.Caixa!.text) && !c.Caixa.hasFocus;
-            if (c.Dica.activeSelf != esconder) c.Dica.SetActive(esconder);
+            bool mostrar = string.IsNullOrEmpty(c.Caixa!.text) && !c.Caixa.hasFocus;
+            if (c.Dica.activeSelf != mostrar) c.Dica.SetActive(mostrar);
         }
     }
     // Esconder a caixa tira o foco dela antes.
@@ -2129,8 +2129,8 @@ internal sealed class ContaBelrerenBr : MonoBehaviour
             // The copy keeps the field's on-screen scale. For example, a world scale of 0.5 under
             // a root scaled 1.25 gives a local scale of 0.4.
             var escala = origem.transform.lossyScale;  // mantém o tamanho de tela do original
-            var celula = raiz.transform.lossyScale;
-            copia.transform.localScale = new Vector3(escala.x / celula.x, escala.y / celula.y, 1f);
+            var escalaDaRaiz = raiz.transform.lossyScale;
+            copia.transform.localScale = new Vector3(escala.x / escalaDaRaiz.x, escala.y / escalaDaRaiz.y, 1f);
             copia.transform.localPosition = new Vector3(0f, 0f, -0.2f);
             var caixa = copia.GetComponent<TextBoxTMP>();
             if (caixa == null)
@@ -2143,9 +2143,9 @@ internal sealed class ContaBelrerenBr : MonoBehaviour
             foreach (var plano in copia.GetComponentsInChildren<SpriteRenderer>(true)) plano.enabled = false;
             // Inner buttons are switched off. The field's own PassiveButton is only disabled,
             // since it sits on the object that must stay.
-            foreach (var pronto in copia.GetComponentsInChildren<PassiveButton>(true))
-                if (pronto.gameObject != copia) pronto.gameObject.SetActive(false);
-                else pronto.enabled = false;
+            foreach (var passivo in copia.GetComponentsInChildren<PassiveButton>(true))
+                if (passivo.gameObject != copia) passivo.gameObject.SetActive(false);
+                else passivo.enabled = false;
             var rt = copia.GetComponent<RectTransform>();
             if (rt != null)
             {
@@ -2156,22 +2156,22 @@ internal sealed class ContaBelrerenBr : MonoBehaviour
             }
             // Positions are worked out in world space. Text starts 0.12 in from the left edge, at
             // the top for multi-line boxes or centred for single-line ones.
-            var pontoTopoEsq = raiz.transform.TransformPoint(Vector3.zero);
+            var centro = raiz.transform.TransformPoint(Vector3.zero);
             var inicioDoTexto = raiz.transform.TransformPoint(new Vector3(-tam.x / 2f + 0.12f, linhas ? tam.y / 2f - 0.06f : 0f, 0f));
             var areaDoTexto = raiz.transform.TransformVector(new Vector3(tam.x - 0.24f, tam.y - 0.10f, 0f));
             foreach (var texto in new[] { caixa.outputText, caixa.placeholderText })
             {
                 if (texto == null) continue;
-                var escalaDoNivel = texto.transform.lossyScale;
+                var escalaDoTexto = texto.transform.lossyScale;
                 texto.rectTransform.pivot = linhas ? new Vector2(0f, 1f) : new Vector2(0f, 0.5f);
                 // World sizes are divided by each text's own world scale to get its local size.
-                texto.rectTransform.sizeDelta = new Vector2(Mathf.Abs(areaDoTexto.x / escalaDoNivel.x), Mathf.Abs(areaDoTexto.y / escalaDoNivel.y));
-                texto.transform.position = new Vector3(inicioDoTexto.x, inicioDoTexto.y, pontoTopoEsq.z - 0.05f);
+                texto.rectTransform.sizeDelta = new Vector2(Mathf.Abs(areaDoTexto.x / escalaDoTexto.x), Mathf.Abs(areaDoTexto.y / escalaDoTexto.y));
+                texto.transform.position = new Vector3(inicioDoTexto.x, inicioDoTexto.y, centro.z - 0.05f);
                 texto.alignment = linhas ? TextAlignmentOptions.TopLeft : TextAlignmentOptions.Left;
                 texto.enableWordWrapping = linhas;
                 texto.enableAutoSizing = false;
                 // 1.45 is in the root's units, converted to the text's own scale.
-                texto.fontSize = 1.45f * raiz.transform.lossyScale.y / escalaDoNivel.y;
+                texto.fontSize = 1.45f * raiz.transform.lossyScale.y / escalaDoTexto.y;
                 texto.color = texto == caixa.placeholderText ? new Color32(136, 147, 160, 255) : Color.white;
                 var material = texto.fontMaterial;
                 // Stencil testing is turned off on this text's material, so the text draws
@@ -2203,10 +2203,10 @@ internal sealed class ContaBelrerenBr : MonoBehaviour
             origem.gameObject.SetActive(origemEstava);
             // This is our own grey hint, separate from the field's placeholder. OlharDicas toggles
             // it.
-            var aviso = _moldeDoTexto != null ? Texto(raiz.transform, _moldeDoTexto, p, new Vector3(0f, linhas ? tam.y / 2f - 0.18f : 0f, -0.3f), dica, 1.35f, new Color32(136, 147, 160, 255), TextAlignmentOptions.Left, new Vector2(tam.x - 0.24f, 0.26f), false) : null;
+            var textoDaDica = _moldeDoTexto != null ? Texto(raiz.transform, _moldeDoTexto, p, new Vector3(0f, linhas ? tam.y / 2f - 0.18f : 0f, -0.3f), dica, 1.35f, new Color32(136, 147, 160, 255), TextAlignmentOptions.Left, new Vector2(tam.x - 0.24f, 0.26f), false) : null;
             // The box starts hidden; UsarCaixas decides when to show it.
             raiz.SetActive(false);  // quem mostra é o UsarCaixas
-            return new Caixinha { Raiz = raiz, Caixa = caixa, Dica = aviso != null ? aviso.gameObject : null };
+            return new Caixinha { Raiz = raiz, Caixa = caixa, Dica = textoDaDica != null ? textoDaDica.gameObject : null };
         }
         catch (Exception e)
         {
