@@ -135,19 +135,19 @@ internal static class ArteDosIcones
                             if (lc > -0.035f) { R = G = B = 0.03f; }
                         }
                         float x1 = u + 0.30f, y1 = v + 0.30f;
-                        float mudinho = (float)Math.Sqrt(x1 * x1 / 0.0961f + y1 * y1 / 0.0144f) - 1f;
-                        float luaninho = (float)Math.Sqrt(x1 * x1 / 0.0225f + (y1 - 0.08f) * (y1 - 0.08f) / 0.0196f) - 1f;
-                        if (luaninho < 0f && y1 > 0.02f)
+                        float casco = (float)Math.Sqrt(x1 * x1 / 0.0961f + y1 * y1 / 0.0144f) - 1f;
+                        float cupula = (float)Math.Sqrt(x1 * x1 / 0.0225f + (y1 - 0.08f) * (y1 - 0.08f) / 0.0196f) - 1f;
+                        if (cupula < 0f && y1 > 0.02f)
                         {
                             R = 0.6f; G = 1f; B = 0.85f;
-                            if (luaninho > -0.18f) { R = G = B = 0.03f; }
+                            if (cupula > -0.18f) { R = G = B = 0.03f; }
                         }
                         // Drawn after the small ellipse and before the stars, so later shapes
                         // overwrite earlier ones.
-                        if (mudinho < 0f)
+                        if (casco < 0f)
                         {
                             R = 0.72f; G = 0.78f; B = 0.82f;
-                            if (mudinho > -0.16f) { R = G = B = 0.03f; }
+                            if (casco > -0.16f) { R = G = B = 0.03f; }
                             else if (Math.Abs(y1 + 0.010f) < 0.03f && (int)Math.Floor((x1 + 1f) * 12) % 2 == 0)
                             { R = 0.4f; G = 1f; B = 0.5f; }
                         }
