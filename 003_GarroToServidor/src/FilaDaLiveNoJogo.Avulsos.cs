@@ -291,12 +291,12 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     private void CopiarControlos()
     {
         if (_tempoDaReuniao != null) Destroy(_tempoDaReuniao.gameObject);
-        new ee { yf = this }.CriarTempoDaReuniao();
+        new ControlosDaReuniao { tela = this }.CriarTempoDaReuniao();
     }
 
-    private sealed partial class ee
+    private sealed partial class ControlosDaReuniao
     {
-        internal FilaDaLiveNoJogo yf = null!;
+        internal FilaDaLiveNoJogo tela = null!;
     }
 
     // ------------------------------------------------------------------ o código do dono

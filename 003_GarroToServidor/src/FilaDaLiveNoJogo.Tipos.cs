@@ -11,12 +11,12 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     /// </summary>
     enum Cena { Nada, Pedindo, Entrando, Carregando, Passos, Reportado, Reuniao, Ejecao, Saindo }
 
-    private sealed partial class ee
+    private sealed partial class ControlosDaReuniao
     {
         /// <summary>
         /// The meeting timer is parented to the meeting placard and starts with empty text.
         /// </summary>
-        internal void CriarTempoDaReuniao() { yf._tempoDaReuniao = Texto(yf._placaDaReuniao, new Vector3(EscalaDaNave, -2.13f, -2f), "", 1.9f, Color.white, (TMPro.TextAlignmentOptions)516, new Vector2(3.4f, EscFila), true, false); }
+        internal void CriarTempoDaReuniao() { tela._tempoDaReuniao = Texto(tela._placaDaReuniao, new Vector3(EscalaDaNave, -2.13f, -2f), "", 1.9f, Color.white, (TMPro.TextAlignmentOptions)516, new Vector2(3.4f, EscFila), true, false); }
     }
 
     /// <summary>
