@@ -329,14 +329,14 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             _astros.Add(new Astro { Sr = pl, Base = pl.transform.localPosition, Paralaxe = r2, Alfa = 1f });
             if (anel)
             {
-                foreach (bool detras in new[] { false, true })
+                foreach (bool frente in new[] { false, true })
                 {
-                    SpriteRenderer an = Peca(_ceuRaiz, ArteDoCeu.Anel(detras), new Vector3(m.x, m.y, 44f), new Vector3(d * 1.9f, d * 1.9f, 1f), new Color(c.r, c.g, c.b, 0f));
+                    SpriteRenderer an = Peca(_ceuRaiz, ArteDoCeu.Anel(frente), new Vector3(m.x, m.y, 44f), new Vector3(d * 1.9f, d * 1.9f, 1f), new Color(c.r, c.g, c.b, 0f));
                     an.transform.localRotation = Quaternion.Euler(0f, 0f, 14f);
-                    // Anel(true) sorts at -27, just above the planet's -28, and Anel(false) at
-                    // -29, just below it. The planet sits between the two ring pieces, which are
-                    // 1.9× its size.
-                    an.sortingOrder = detras ? -27 : -29;
+                    // Anel(true), the front piece, sorts at -27, just above the planet's -28, and
+                    // Anel(false), the back piece, at -29, just below it. The planet sits between
+                    // the two ring pieces, which are 1.9× its size.
+                    an.sortingOrder = frente ? -27 : -29;
                     _astros.Add(new Astro { Sr = an, Base = an.transform.localPosition, Paralaxe = r2, Alfa = .85f });
                 }
             }
