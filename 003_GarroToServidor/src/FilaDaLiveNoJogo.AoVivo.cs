@@ -232,7 +232,7 @@ internal sealed partial class FilaDaLiveNoJogo
     private void BarraDaLembranca()
     {
         // Scene values up to 3 have no replay bar.
-        if (_lem == null || (int)_cena <= 3)
+        if (_lem == null || _cena <= Cena.Carregando)
         {
             return;
         }

@@ -69,8 +69,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             _cartaoNave = Filho(_ui, "Cartao", new Vector3(0, -2.2f, -0.1f));
             if (cod == atual)
             {
-                ((TMPro.TMP_Text)Texto(_cartaoNave, Vector3.zero, nomeDoMapa + ": é o mapa desta sala",
-                    2.4f, Verde, tam: new Vector2(6f, 0.5f))).enableWordWrapping = false;
+                Texto(_cartaoNave, Vector3.zero, nomeDoMapa + ": é o mapa desta sala",
+                    2.4f, Verde, tam: new Vector2(6f, 0.5f)).enableWordWrapping = false;
             }
             else if (SouHostNoLobby())
             {
@@ -80,9 +80,9 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             }
             else
             {
-                ((TMPro.TMP_Text)Texto(_cartaoNave, Vector3.zero,
+                Texto(_cartaoNave, Vector3.zero,
                     "Só o dono da sala escolhe o mapa",
-                    2.0f, Branco, tam: new Vector2(7f, EscFila))).enableWordWrapping = false;
+                    2.0f, Branco, tam: new Vector2(7f, EscFila)).enableWordWrapping = false;
             }
             return;
         }
@@ -109,14 +109,14 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         _ordem = 660;
         Boneco(_cartaoNave, new Vector3(-L / 2 + 0.68f, borda - 0.64f, -0.01f), f, 0.33f);
         _ordem = 720;
-        ((TMPro.TMP_Text)Texto(_cartaoNave, new Vector3(0.5f, borda - 0.47f, 0), f.Nome, 2.9f,
-            Branco, TMPro.TextAlignmentOptions.Left, new Vector2(L - 1.55f, EscFila), true, true)).enableWordWrapping = false;
+        Texto(_cartaoNave, new Vector3(0.5f, borda - 0.47f, 0), f.Nome, 2.9f,
+            Branco, TMPro.TextAlignmentOptions.Left, new Vector2(L - 1.55f, EscFila), true, true).enableWordWrapping = false;
         string estado = f.Estado == "chamado" ? "ENTRANDO AGORA"
             : f.Estado == "embarque" ? "JOGA A PRÓXIMA"
             : f.Posicao + "º DA FILA";
-        ((TMPro.TMP_Text)Texto(_cartaoNave, new Vector3(0.5f, borda - 0.83f, 0), (f.Vaga == "sorteada" ? "★ " : "") + estado,
+        Texto(_cartaoNave, new Vector3(0.5f, borda - 0.83f, 0), (f.Vaga == "sorteada" ? "★ " : "") + estado,
             1.7f, f.Estado == "chamado" ? Verde : Ouro, TMPro.TextAlignmentOptions.Left,
-            new Vector2(L - 1.55f, 0.28f), true, false)).enableWordWrapping = false;
+            new Vector2(L - 1.55f, 0.28f), true, false).enableWordWrapping = false;
 
         // Espera, pontos e faltas: de relance, sem abrir aba nenhuma. Três caixinhas
         // iguais e estreitas, os valores em cima e os rótulos embaixo.
@@ -146,10 +146,10 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             _ordem = 650;
             Placa(_cartaoNave, "Ficha", new Vector3(ox, faixa, 0), new Vector2(X - 0.04f, 0.56f), FundoClaro);
             _ordem = 720;
-            ((TMPro.TMP_Text)Texto(_cartaoNave, new Vector3(ox, faixa + 0.09f, 0), itens[i].valor,
-                2.2f, itens[i].cor, tam: new Vector2(X - 0.15f, 0.3f))).enableWordWrapping = false;
-            ((TMPro.TMP_Text)Texto(_cartaoNave, new Vector3(ox, faixa - 0.16f, 0), itens[i].rotulo,
-                1.05f, Cinza, tam: new Vector2(X - 0.12f, 0.2f))).enableWordWrapping = false;
+            Texto(_cartaoNave, new Vector3(ox, faixa + 0.09f, 0), itens[i].valor,
+                2.2f, itens[i].cor, tam: new Vector2(X - 0.15f, 0.3f)).enableWordWrapping = false;
+            Texto(_cartaoNave, new Vector3(ox, faixa - 0.16f, 0), itens[i].rotulo,
+                1.05f, Cinza, tam: new Vector2(X - 0.12f, 0.2f)).enableWordWrapping = false;
         }
         faixa -= 0.62f;
         if (!acoes)

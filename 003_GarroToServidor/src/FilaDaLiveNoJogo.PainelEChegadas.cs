@@ -336,7 +336,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         if (lista is not null) foreach (var linha in lista.Linhas)
                 if (linha.Estado == "chamado") _chamadosVistos[linha.Nome] = agora;
         // Sala nova: todos os presentes voltam a ser desconhecidos e a contagem recomeça.
-        var salaAtual = ((InnerNet.InnerNetClient)AmongUsClient.Instance).GameId;
+        var salaAtual = AmongUsClient.Instance.GameId;
         // A new game id means a new room, which restarts the 2-second grace window used below.
         if (salaAtual != _salaDasChegadas) { _salaDasChegadas = salaAtual; _noLobbyJa.Clear(); _chegadasDesde = agora; }
 

@@ -592,7 +592,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         return LarguraDoMapa / MapasDaFila[i].Item3.width;
     }
 
-    private bool NaveAberta => _lugar != default(Lugar);
+    private bool NaveAberta => _lugar != Lugar.Fechada;
 
     private bool VendoAFila => _janelaAberta || NaveAberta;
 

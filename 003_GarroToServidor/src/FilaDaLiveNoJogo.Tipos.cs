@@ -16,7 +16,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         /// <summary>
         /// The meeting timer is parented to the meeting placard and starts with empty text.
         /// </summary>
-        internal void CriarTempoDaReuniao() { tela._tempoDaReuniao = Texto(tela._placaDaReuniao, new Vector3(EscalaDaNave, -2.13f, -2f), "", 1.9f, Color.white, (TMPro.TextAlignmentOptions)516, new Vector2(3.4f, EscFila), true, false); }
+        internal void CriarTempoDaReuniao() { tela._tempoDaReuniao = Texto(tela._placaDaReuniao, new Vector3(EscalaDaNave, -2.13f, -2f), "", 1.9f, Color.white, TextAlignmentOptions.Right, new Vector2(3.4f, EscFila), true, false); }
     }
 
     /// <summary>
@@ -50,11 +50,11 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         /// The sorting order is set after creation; a higher value draws over lower ones in the
         /// same layer.
         /// </summary>
-        internal SpriteRenderer PorPeca(Vector3 p, Vector3 e, Color c, int o) { SpriteRenderer peca = Peca(j!, ArteDaNave.Branco(), p, e, c); ((Renderer)peca).sortingOrder = o; return peca; }
+        internal SpriteRenderer PorPeca(Vector3 p, Vector3 e, Color c, int o) { SpriteRenderer peca = Peca(j!, ArteDaNave.Branco(), p, e, c); peca.sortingOrder = o; return peca; }
         /// <summary>
         /// Word wrapping is turned off so each title stays on one line whatever the box width.
         /// </summary>
-        internal void Letreiros() { ((TMP_Text)Texto(j!, new Vector3(-9.5f, 3.1f, 0.5f), "AMONG US", 7.2f, Color.white, (TMPro.TextAlignmentOptions)514, new Vector2(5.4f, 1.2f), true, true)).enableWordWrapping = false; ((TMP_Text)Texto(j!, new Vector3(4.6f, 4.35f, 0.5f), "AMIZADES", 3.2f, C(0.8f, 0.92f, 0.9f, 1f), (TMPro.TextAlignmentOptions)514, new Vector2(Clarao, 0.6f), true, true)).enableWordWrapping = false; }
+        internal void Letreiros() { Texto(j!, new Vector3(-9.5f, 3.1f, 0.5f), "AMONG US", 7.2f, Color.white, TextAlignmentOptions.Center, new Vector2(5.4f, 1.2f), true, true).enableWordWrapping = false; Texto(j!, new Vector3(4.6f, 4.35f, 0.5f), "AMIZADES", 3.2f, C(0.8f, 0.92f, 0.9f, 1f), TextAlignmentOptions.Center, new Vector2(Clarao, 0.6f), true, true).enableWordWrapping = false; }
         /// <summary>
         /// The ship card is closed and _mapaVisto reset to -1 before the trip back. The trip ends
         /// at LugarDoMenu shifted by -2.4 in x and +EscFila in y.
@@ -68,7 +68,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         public string? nome;
         public bool forte;
         public Estacao estacao;
-        internal void Escrever() { ((TMP_Text)Texto(estacao.j!, new Vector3(-9.5f, y, 0.5f), nome, 3.4f, forte ? C(0.05f, 0.2f, 0.18f, 1f) : C(0.75f, 0.9f, 0.88f, 1f), (TMPro.TextAlignmentOptions)514, new Vector2(4f, 0.6f), true, true)).enableWordWrapping = false; }
+        internal void Escrever() { Texto(estacao.j!, new Vector3(-9.5f, y, 0.5f), nome, 3.4f, forte ? C(0.05f, 0.2f, 0.18f, 1f) : C(0.75f, 0.9f, 0.88f, 1f), TextAlignmentOptions.Center, new Vector2(4f, 0.6f), true, true).enableWordWrapping = false; }
     }
 
     private sealed class VoltaDaEstacao
@@ -92,12 +92,12 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     {
         public Transform nave;
         public int i;
-        internal SpriteRenderer PorPeca(Vector3 p, Vector3 e, Color c, int o) { SpriteRenderer peca = Peca(nave, ArteDaNave.Branco(), p, e, c); ((Renderer)peca).sortingOrder = o; return peca; }
+        internal SpriteRenderer PorPeca(Vector3 p, Vector3 e, Color c, int o) { SpriteRenderer peca = Peca(nave, ArteDaNave.Branco(), p, e, c); peca.sortingOrder = o; return peca; }
         internal void PorPlaca(int o, Vector3 p, Vector2 t, Color c) { NaOrdem(o, () => Placa(nave, "PorFora", p, t, c)); }
         /// <summary>
         /// The label is "NAVE " plus the index, so i = 3 shows "NAVE 3".
         /// </summary>
-        internal void Nome() { ((TMP_Text)Texto(nave, new Vector3(0f, -5.2f, 3f), "NAVE " + i, 7f, C(0.85f, 0.92f, 0.95f, 0.85f), (TMPro.TextAlignmentOptions)514, new Vector2(LobbyZ, 1.2f), true, true)).enableWordWrapping = false; }
+        internal void Nome() { Texto(nave, new Vector3(0f, -5.2f, 3f), "NAVE " + i, 7f, C(0.85f, 0.92f, 0.95f, 0.85f), TextAlignmentOptions.Center, new Vector2(LobbyZ, 1.2f), true, true).enableWordWrapping = false; }
     }
 
     private sealed class BonecoDoJogador
