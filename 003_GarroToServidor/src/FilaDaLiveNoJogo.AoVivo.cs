@@ -270,13 +270,13 @@ internal sealed partial class FilaDaLiveNoJogo
                 2.2f, new Color(0.85f, 0.92f, 1f), TextAlignmentOptions.Center, new Vector2(7f, 0.36f), true, true)
                 .enableWordWrapping = false;
             BotaoDaNave(_barraDaLembranca, _cenaParada ? "TOCAR" : "PARAR", new Vector3(-largura / 2f + 0.68f, 0f, 0f),
-                new Vector2(Disparo, 0.38f), BotaoNeutro, () => _cenaParada = !_cenaParada, 1.5f);
+                new Vector2(1.1f, 0.38f), BotaoNeutro, () => _cenaParada = !_cenaParada, 1.5f);
             BotaoDaNave(_barraDaLembranca, _cenaVel > 1f ? "2x" : "1x", new Vector3(-largura / 2f + 1.62f, 0f, 0f),
                 new Vector2(0.6f, 0.38f), BotaoNeutro, () => _cenaVel = _cenaVel > 1f ? 1f : 2f, 1.5f);
             BotaoDaNave(_barraDaLembranca, "PULAR", new Vector3(largura / 2f - 1.85f, 0f, 0f),
                 new Vector2(0.95f, 0.38f), BotaoNeutro, PularNaLembranca, 1.5f);
             BotaoDaNave(_barraDaLembranca, "SAIR", new Vector3(largura / 2f - 0.72f, 0f, 0f),
-                new Vector2(Disparo, 0.38f), BotaoForte, () => FecharLembranca(true), 1.5f);
+                new Vector2(1.1f, 0.38f), BotaoForte, () => FecharLembranca(true), 1.5f);
             var inicio = -largura / 2f + 2.1f;
             // The track is drawn at 672; the filled part and the death marks at 674, above it.
             _ordem = 672;
@@ -310,7 +310,7 @@ internal sealed partial class FilaDaLiveNoJogo
                 {
                     var fatia = (n + 0.5f) / 24f;
                     AoClicar(Filho(_barraDaLembranca, "Fatia", new Vector3(inicio + trilho * fatia, -0.06f, 0f)),
-                        new Vector2(trilho / 24f, EscFila), () => _cenaT = fatia * lem.DuracaoMs, 19, false, true);
+                        new Vector2(trilho / 24f, 0.4f), () => _cenaT = fatia * lem.DuracaoMs, 19, false, true);
                 }
             }
         });
@@ -540,11 +540,11 @@ internal sealed partial class FilaDaLiveNoJogo
             var bolinha = ImagensDaFila.Bolinha();
             if (bolinha)
             {
-                Imagem(alvo, "SeloAoVivo", bolinha, new Vector3(1.22f, 0.36f, -3f), new Vector2(Disparo, 0.34f), 0, true);
+                Imagem(alvo, "SeloAoVivo", bolinha, new Vector3(1.22f, 0.36f, -3f), new Vector2(1.1f, 0.34f), 0, true);
             }
             else
             {
-                Placa(alvo, "SeloAoVivo", new Vector3(1.22f, 0.36f, -3f), new Vector2(Disparo, 0.3f), Vermelho);
+                Placa(alvo, "SeloAoVivo", new Vector3(1.22f, 0.36f, -3f), new Vector2(1.1f, 0.3f), Vermelho);
             }
             var rotulo = bolinha
                 ? Texto(alvo, new Vector3(1.43f, 0.36f, -3.1f), "AO VIVO", 2.1f, Color.white, TextAlignmentOptions.Center,

@@ -207,7 +207,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             a = _partindo ? 1f : 0.03f;
             _tremor = _partindo ? new Vector2(Mathf.Sin(_faseDaNave * 71f), Mathf.Sin(_faseDaNave * 83f)) * 0.04f : Vector2.zero;
         }
-        _clarao = Mathf.MoveTowards(_clarao, 0f, dt * PassoX);
+        _clarao = Mathf.MoveTowards(_clarao, 0f, dt * 1.3f);
         if (_veu != null && !NaLembranca)
         {
             _veu.color = new Color(0.85f, 0.95f, 1f, _clarao * _clarao);
@@ -224,7 +224,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             if (_ceus[i] == null) continue;
             float te = _ceuTam[i];
             Vector3 p = _ceus[i].localPosition;
-            p.y -= (veloz ? 4f : 1f) * dt * (EscFila + 3.2f * te) * mover;
+            p.y -= (veloz ? 4f : 1f) * dt * (0.4f + 3.2f * te) * mover;
             // A star below -60 wraps up by 125 units, to about 65.
             if (p.y < -60f) p.y += 125f;
             _ceus[i].localPosition = p;
@@ -240,7 +240,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             if (riscos <= 0.01f) continue;
             Vector3 q = f.transform.localPosition;
             // Speeds come from the index, so each streak keeps its own speed.
-            q.y -= dt * (60f + 130f * ((i * 37 % 100) / 100f)) * (EscFila + riscos);
+            q.y -= dt * (60f + 130f * ((i * 37 % 100) / 100f)) * (0.4f + riscos);
             if (q.y < -32f) { q.y = 42f; q.x = UnityEngine.Random.Range(-34f, 34f); }
             f.transform.localPosition = q;
             f.transform.localScale = new Vector3(0.09f + 0.09f * (i % 3), (4f + 9f * ((i * 53 % 100) / 100f)) * riscos, 1f);
@@ -265,7 +265,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
 
     private void Rotulo(Transform pai, Vector3 pos, string titulo, Color cor)
     {
-        NaOrdem(CamadaDaTela, () => Texto(pai, pos, titulo, 14f, cor, TextAlignmentOptions.Center, new Vector2(18f, 1.8f), true, true).enableWordWrapping = false);
+        NaOrdem(30, () => Texto(pai, pos, titulo, 14f, cor, TextAlignmentOptions.Center, new Vector2(18f, 1.8f), true, true).enableWordWrapping = false);
     }
 
     /// <summary>Usa esta ordem de desenho enquanto <paramref name="desenhar"/> roda.</summary>

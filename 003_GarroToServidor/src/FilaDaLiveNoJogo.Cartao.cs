@@ -498,7 +498,7 @@ sealed partial class FilaDaLiveNoJogo : MonoBehaviour
 
         if (_aviso != null)
         {
-            Texto(raiz, new Vector3(0f, y - 0.14f, 0f), _aviso, PassoX, Ouro, TextAlignmentOptions.Center, new Vector2(largura - 0.3f, 0.28f), false, false);
+            Texto(raiz, new Vector3(0f, y - 0.14f, 0f), _aviso, 1.3f, Ouro, TextAlignmentOptions.Center, new Vector2(largura - 0.3f, 0.28f), false, false);
             y -= 0.3f;
         }
 
@@ -656,7 +656,7 @@ sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     private void Ficha(Transform r, Vector3 pos, string rotulo, string valor, Color cor, float largura = 1.65f)
     {
         Placa(r, "Ficha", pos + new Vector3(0f, 0f, 0.01f), new Vector2(largura, 0.5f), new Color(0f, 0f, 0f, 0.35f));
-        Texto(r, pos + new Vector3(0f, 0.12f, 0f), rotulo, Disparo, Cinza, TextAlignmentOptions.Center, new Vector2(largura - 0.1f, 0.18f), true, true);
+        Texto(r, pos + new Vector3(0f, 0.12f, 0f), rotulo, 1.1f, Cinza, TextAlignmentOptions.Center, new Vector2(largura - 0.1f, 0.18f), true, true);
         Texto(r, pos + new Vector3(0f, -0.09f, 0f), valor, 2.4f, cor, TextAlignmentOptions.Center, new Vector2(largura - 0.1f, 0.3f), true, true);
     }
 
@@ -672,7 +672,7 @@ sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         {
             (string texto, bool forte, Action acao) = botoes[i];
             float x = -largura / 2f + 0.15f + cada / 2f + i * (cada + 0.08f);
-            Botao(r, texto, new Vector3(x, y, -0.01f), new Vector2(cada, EscFila), forte ? BotaoForte : BotaoNeutro, acao, 1.5f, null);
+            Botao(r, texto, new Vector3(x, y, -0.01f), new Vector2(cada, 0.4f), forte ? BotaoForte : BotaoNeutro, acao, 1.5f, null);
         }
     }
 

@@ -82,7 +82,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             {
                 Texto(_cartaoNave, Vector3.zero,
                     "Só o dono da sala escolhe o mapa",
-                    2.0f, Branco, tam: new Vector2(7f, EscFila)).enableWordWrapping = false;
+                    2.0f, Branco, tam: new Vector2(7f, 0.4f)).enableWordWrapping = false;
             }
             return;
         }
@@ -110,7 +110,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         Boneco(_cartaoNave, new Vector3(-L / 2 + 0.68f, borda - 0.64f, -0.01f), f, 0.33f);
         _ordem = 720;
         Texto(_cartaoNave, new Vector3(0.5f, borda - 0.47f, 0), f.Nome, 2.9f,
-            Branco, TMPro.TextAlignmentOptions.Left, new Vector2(L - 1.55f, EscFila), true, true).enableWordWrapping = false;
+            Branco, TMPro.TextAlignmentOptions.Left, new Vector2(L - 1.55f, 0.4f), true, true).enableWordWrapping = false;
         string estado = f.Estado == "chamado" ? "ENTRANDO AGORA"
             : f.Estado == "embarque" ? "JOGA A PRÓXIMA"
             : f.Posicao + "º DA FILA";
@@ -128,8 +128,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         float X = (L - 0.5f) / 3f;
         string esperaTxt = f.EsperaMin == null
             ? "—"
-            : f.EsperaMin >= MaxPerdidosNaTela
-                ? f.EsperaMin / MaxPerdidosNaTela + "h" + (f.EsperaMin.Value % MaxPerdidosNaTela).ToString("00")
+            : f.EsperaMin >= 60
+                ? f.EsperaMin / 60 + "h" + (f.EsperaMin.Value % 60).ToString("00")
                 : f.EsperaMin + " min";
         (string rotulo, string valor, Color cor)[] itens =
         {
@@ -165,25 +165,25 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         {
             int pos = f.Posicao.Value;
             BotaoDaNave(_cartaoNave, "CHAMAR AGORA", new Vector3(0, faixa, 0),
-                new Vector2(L - EscFila, EscalaDoBoneco), new Color(0.13f, 0.62f, 0.32f),
+                new Vector2(L - 0.4f, 0.46f), new Color(0.13f, 0.62f, 0.32f),
                 () => MexerNaPessoa(nome, "chamar", 0), 2.0f);
             faixa -= 0.52f;
             // SUBIR never goes above position 1. DESCER has no upper bound here.
             BotaoDaNave(_cartaoNave, "SUBIR", new Vector3(-X - 0.04f, faixa, 0),
-                new Vector2(X - 0.06f, EscFila), BotaoNeutro,
+                new Vector2(X - 0.06f, 0.4f), BotaoNeutro,
                 () => MexerNaPessoa(nome, "mover", Math.Max(1, pos - 1)), 1.6f);
             BotaoDaNave(_cartaoNave, "DESCER", new Vector3(0, faixa, 0),
-                new Vector2(X - 0.06f, EscFila), BotaoNeutro,
+                new Vector2(X - 0.06f, 0.4f), BotaoNeutro,
                 () => MexerNaPessoa(nome, "mover", pos + 1), 1.6f);
             BotaoDaNave(_cartaoNave, "MOVER", new Vector3(X + 0.04f, faixa, 0),
-                new Vector2(X - 0.06f, EscFila), BotaoNeutro,
+                new Vector2(X - 0.06f, 0.4f), BotaoNeutro,
                 () => { _movendo = nome; _cartaoFeito = null; Apagar(ref _cartaoNave); }, 1.6f);
-            faixa -= EscOvni;
+            faixa -= 0.48f;
         }
         // Confirmar toda vez era burocracia: a primeira vez ARMA o botão e só o
         // segundo toque tira da fila.
         BotaoDaNave(_cartaoNave, Time.unscaledTime < _confirmarTirarAte ? "CLIQUE DE NOVO" : "TIRAR DA FILA",
-            new Vector3(0, faixa, 0), new Vector2(L - EscFila, EscFila), BotaoForte, () =>
+            new Vector3(0, faixa, 0), new Vector2(L - 0.4f, 0.4f), BotaoForte, () =>
             {
                 // The second tap within the window removes the person and disarms. The first only
                 // arms it, and the signature change redraws the label.
@@ -213,7 +213,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         }
         if (t.L.EsperaMin == null)
         {
-            return PassoX;
+            return 1.3f;
         }
         return 2f;
     }
@@ -460,8 +460,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     /// perto o bastante.</summary>
     private int MapaPerto()
     {
-        // Returns -1 when zoomed out past LobbyZ or inside a cabin.
-        if (_cam == null || _dentro >= 0 || _cam.orthographicSize > LobbyZ)
+        // Returns -1 when zoomed out past size 10 or inside a cabin.
+        if (_cam == null || _dentro >= 0 || _cam.orthographicSize > 10f)
         {
             return -1;   // dentro de uma cabine a gente está vendo a sala dela
         }
@@ -513,7 +513,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             for (int h = 0; h < 2; h++)
             {
                 if (((Vector2)(_cam.transform.position - PortaDaNave(h))).magnitude
-                    < (h == 0 ? 3.4f : Clarao))
+                    < (h == 0 ? 3.4f : 3.6f))
                 {
                     IrANave(h);
                     return;

@@ -77,7 +77,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
 
         float ladoDaPlaca = TamanhoDoMenu.x / 2f;
         float altura = TamanhoDoMenu.y / 2f;
-        foreach (float tx in new[] { -9.4f, Clarao })   // um motor embaixo de cada lado
+        foreach (float tx in new[] { -9.4f, 3.6f })   // um motor embaixo de cada lado
         {
             Motor(raiz, new Vector3(tx, -altura - 1f, 1f), 1.5f);
         }
@@ -93,7 +93,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         {
             float t = lado < 0 ? -14.2f : 9.2f;
             Bloco(new Vector3(lado < 0 ? -12.2f : 7.3f, .3f, 1.2f), new Vector3(1.6f, .3f, 1f), new Color(0.20f, 0.24f, 0.24f, 1f), -17);
-            Chapa(-17, new Vector3(t, .3f, Disparo), new Vector2(3.2f, 5.6f), new Color(0.06f, 0.09f, 0.12f, 1f));
+            Chapa(-17, new Vector3(t, .3f, 1.1f), new Vector2(3.2f, 5.6f), new Color(0.06f, 0.09f, 0.12f, 1f));
             for (int hx = 0; hx < 2; hx++)
             {
                 for (int hy = 0; hy < 4; hy++)
@@ -116,7 +116,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             float y = 1.55f - i * .92f;
             bool forte = i < 3;
             Chapa(-11, new Vector3(-9.5f, y, .6f), new Vector2(4.2f, 0.78f), new Color(0.03f, 0.05f, 0.05f, 1f));
-            Chapa(-10, new Vector3(-9.5f, y, .55f), new Vector2(4.1f, 0.68f), forte ? new Color(0.16f, 0.93f, 0.8f, 1f) : new Color(0.28f, EscOvni, 0.45f, 1f));
+            Chapa(-10, new Vector3(-9.5f, y, .55f), new Vector2(4.1f, 0.68f), forte ? new Color(0.16f, 0.93f, 0.8f, 1f) : new Color(0.28f, 0.48f, 0.45f, 1f));
             // The copy is taken per iteration. A lambda that read botões[i] would share the loop's
             // i and see 6 when clicked.
             string nome = botões[i];
@@ -125,9 +125,9 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         NaOrdem(-9, () => AoClicar(raiz, new Vector2(4.1f, 0.68f), () => Ajudante.Abrir("FRENTE"), ordemAcima: -9, ecoar: false));
 
         // o monitor
-        Chapa(-13, new Vector3(0f, 0f, .7f), new Vector2(2 * ladoDaPlaca + Disparo, 2 * altura + Disparo), new Color(0.05f, 0.07f, 0.07f, 1f));
+        Chapa(-13, new Vector3(0f, 0f, .7f), new Vector2(2 * ladoDaPlaca + 1.1f, 2 * altura + 1.1f), new Color(0.05f, 0.07f, 0.07f, 1f));
         Chapa(-12, new Vector3(0f, 0f, .65f), new Vector2(2 * ladoDaPlaca + 0.9f, 2 * altura + 0.9f), new Color(0.52f, 0.56f, 0.57f, 1f));
-        Chapa(-11, new Vector3(0f, 0f, .6f), new Vector2(2 * ladoDaPlaca + EscFila, 2 * altura + EscFila), new Color(0.23f, 0.26f, 0.27f, 1f));
+        Chapa(-11, new Vector3(0f, 0f, .6f), new Vector2(2 * ladoDaPlaca + 0.4f, 2 * altura + 0.4f), new Color(0.23f, 0.26f, 0.27f, 1f));
         Chapa(-10, new Vector3(0f, 0f, .55f), new Vector2(2 * ladoDaPlaca, 2 * altura), new Color(0.005f, 0.008f, 0.02f, 1f));
         // a estrelada desta janela: poeirinhas miúdas e espaçadas
         for (int i = 0; i < 46; i++)
@@ -142,14 +142,14 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         }
         // Two faint diagonal glare strips. Widths under 3 get 1.5 thick, the others 0.6. Order 6
         // puts them over everything in the window.
-        foreach (float largura in new[] { 1.8f, Clarao }) { Bloco(new Vector3(largura, 0f, .2f), new Vector3(largura < 3f ? 1.5f : .6f, 2f * altura * .96f, 1f), new Color(1f, 1f, 1f, .05f), 6).transform.localRotation = Quaternion.Euler(0f, 0f, -22f); }
+        foreach (float largura in new[] { 1.8f, 3.6f }) { Bloco(new Vector3(largura, 0f, .2f), new Vector3(largura < 3f ? 1.5f : .6f, 2f * altura * .96f, 1f), new Color(1f, 1f, 1f, .05f), 6).transform.localRotation = Quaternion.Euler(0f, 0f, -22f); }
 
         // os bonecos que flutuam na janela
         for (int i = 0; i < 6; i++)
         {
             Transform b = Filho(raiz, "Flutua", Vector3.zero);
             int cor = (i * 3 + 1) % 18;
-            NaOrdem(-7, () => Boneco(b, new Vector3(0f, 0f, EscFila), new Linha(), EscalaDoBoneco, false));
+            NaOrdem(-7, () => Boneco(b, new Vector3(0f, 0f, 0.4f), new Linha(), EscalaDoBoneco, false));
             // The float phase 0, 17.3, 34.6 … is later used as i. Cast to int, it gives the
             // Sorte01 keys 0, 17, 34, 51, 69, 86.
             _bonecosDaEstacao.Add((b, i * 17.3f));
@@ -198,7 +198,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             // Hidden 0.55 before the edge, so no floater is drawn over the bezel.
             bool ativo = Math.Abs(x) < ladoDaPlaca - .55f && (bonecoUsado || b.gameObject.activeSelf);
             if (b.gameObject.activeSelf != ativo) { b.gameObject.SetActive(ativo); }
-            b.localPosition = new Vector3(x, y, EscFila);
+            b.localPosition = new Vector3(x, y, 0.4f);
             // Spin speed is 14 + i % 20 degrees per time unit. For example, i = 17.3 spins at
             // 31.3.
             b.localRotation = Quaternion.Euler(0f, 0f, (float)((agora * (14 + i % 20)) % 360.0));

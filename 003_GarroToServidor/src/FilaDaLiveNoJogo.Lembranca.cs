@@ -61,7 +61,7 @@ namespace GarroTo.Servidor
                 _exilioExtra = Filho(_exilio.transform, "BelreRenFila_SePerdendo", Vector3.zero);
                 int ca = p.gameObject.layer;
                 _exilioExtra.gameObject.layer = ca;
-                _exilioRastro = Peca(_exilioExtra, ArteDaNave.Brilho(), Vector3.zero, Vector3.one, C(EscFila, 0.85f, 1f, 0f));
+                _exilioRastro = Peca(_exilioExtra, ArteDaNave.Brilho(), Vector3.zero, Vector3.one, C(0.4f, 0.85f, 1f, 0f));
                 _exilioRastro.gameObject.layer = ca;
                 _exilioRastro.sortingOrder = -1;
                 _exilioEstrela = Peca(_exilioExtra, ArteDaNave.Brilho(), Vector3.zero, Vector3.zero, C(0.9f, 0.98f, 1f, 0f));
@@ -70,7 +70,7 @@ namespace GarroTo.Servidor
                 {
                     _exilioTexto = Texto(_exilioExtra, new Vector3(0f, -1.35f, -6f),
                         TextoPuro.De(_quemSai, 40) + " ficou perdido no espaço para sempre...",
-                        EscalaDaNave, C(0.5f, 0.9f, 1f, 0f), TextAlignmentOptions.Center, new Vector2(9f, 0.5f), true, false);
+                        2.6f, C(0.5f, 0.9f, 1f, 0f), TextAlignmentOptions.Center, new Vector2(9f, 0.5f), true, false);
                 });
                 _exilioTexto.enableWordWrapping = false;
                 SomDaNave.Tocar("viagem", 0.5f);
@@ -100,9 +100,9 @@ namespace GarroTo.Servidor
             // trail sits 0.5 behind, the star 0.2 in front.
             Vector3 no = pai != null ? pai.TransformPoint(pos) : pos;
             _exilioRastro.transform.position = new Vector3(no.x, no.y, no.z + 0.5f);
-            _exilioRastro.transform.localScale = Vector3.one * Mathf.Lerp(2.4f, EscFila, ainda);
+            _exilioRastro.transform.localScale = Vector3.one * Mathf.Lerp(2.4f, 0.4f, ainda);
             // Trail alpha ramps up to 0.22 over the first quarter, 1.25 s.
-            _exilioRastro.color = C(EscFila, 0.85f, 1f, 0.22f * Mathf.Clamp01(f * 4f));
+            _exilioRastro.color = C(0.4f, 0.85f, 1f, 0.22f * Mathf.Clamp01(f * 4f));
             // The star lights only in the last 28% of the flight, 3.6 s to 5 s, then pulses at 9
             // rad/s around 0.28 ± 0.14.
             float cal = Mathf.Clamp01((f - 0.72f) / 0.28f);
@@ -153,9 +153,9 @@ namespace GarroTo.Servidor
                         Id = "j",
                         Nome = T(g, "nome", 20),
                         Cor = I(g, "cor", 0),
-                        Chapeu = T(g, "chapeu", MaxPerdidosNaTela),
-                        Roupa = T(g, "roupa", MaxPerdidosNaTela),
-                        Visor = T(g, "visor", MaxPerdidosNaTela),
+                        Chapeu = T(g, "chapeu", 60),
+                        Roupa = T(g, "roupa", 60),
+                        Visor = T(g, "visor", 60),
                         Impostor = g.TryGetProperty("impostor", out var im) && im.ValueKind == System.Text.Json.JsonValueKind.True
                     });
                     // MortoAntes stays parallel to Gente by index.
@@ -196,7 +196,7 @@ namespace GarroTo.Servidor
                     foreach (var f in fa.EnumerateArray())
                     {
                         if (f.ValueKind != System.Text.Json.JsonValueKind.String || l.Falas.Count >= 3) continue;
-                        string fala = TextoPuro.De(f.GetString(), MaxTripulantes).Trim();
+                        string fala = TextoPuro.De(f.GetString(), 120).Trim();
                         if (fala.Length > 0) l.Falas.Add(fala);
                     }
                 return l;
@@ -502,7 +502,7 @@ namespace GarroTo.Servidor
             {
                 case Cena.Entrando:
                     // The veil fades in from 0.75 s, and the scene switches at 1.2 s.
-                    _veuDaLembranca = Mathf.Clamp01((_cenaT - 0.75f) / EscFila);
+                    _veuDaLembranca = Mathf.Clamp01((_cenaT - 0.75f) / 0.4f);
                     if (_cenaT >= 1.2f)
                     {
                         _cena = Cena.Carregando;

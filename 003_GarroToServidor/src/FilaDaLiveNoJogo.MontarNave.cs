@@ -13,7 +13,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     private void PorFora(Transform daNave, ModeloDaFrota m, int i)
     {
         Transform f = Filho(daNave, "PorFora", Vector3.zero);
-        f.localScale = new Vector3(PassoX, PassoX, 1f);
+        f.localScale = new Vector3(1.3f, 1.3f, 1f);
 
         void Retangulo(int ordem, Vector3 onde, Vector2 tam, Color cor) =>
             Peca(f, ArteDaNave.Branco(), onde, new Vector3(tam.x, tam.y, 1f), cor).sortingOrder = ordem;
@@ -26,7 +26,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
                 {
                     float x = lado * 10.4f;
                     Peca(f, ArteDaNave.Branco(), new Vector3(x, 4.6f, 13f),
-                        new Vector3(EscalaDaNave, 0.34f, 1f), C(0.20f, 0.24f, 0.25f, 1f)).sortingOrder = -8;
+                        new Vector3(2.6f, 0.34f, 1f), C(0.20f, 0.24f, 0.25f, 1f)).sortingOrder = -8;
                     Retangulo(-8, new Vector3(lado * 13.2f, 4.6f, 12.9f), new Vector2(3.5f, 5.4f), C(0.05f, 0.08f, 0.10f, 1f));
                     for (int j = 0; j < 2; j++)
                         for (int k = 0; k < 4; k++)
@@ -51,7 +51,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
                     float x = lado * 7.2f;
                     Peca(f, ArteDaNave.Branco(), new Vector3(x, 10.6f, 13f), new Vector3(0.2f, 3.4f, 1f), C(0.2f, 0.24f, 0.25f, 1f)).sortingOrder = -8;
                     Peca(f, ArteDaNave.Branco(), new Vector3(x, 11.4f, 13f), new Vector3(1.5f, 0.16f, 1f), C(0.2f, 0.24f, 0.25f, 1f)).sortingOrder = -8;
-                    Peca(f, ArteDaNave.Brilho(), new Vector3(x, 12.4f, 12.9f), Vector3.one * PassoX, C(1f, 0.25f, 0.2f, 1f)).sortingOrder = -7;
+                    Peca(f, ArteDaNave.Brilho(), new Vector3(x, 12.4f, 12.9f), Vector3.one * 1.3f, C(1f, 0.25f, 0.2f, 1f)).sortingOrder = -7;
                     break;
                 }
             }
@@ -96,10 +96,10 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
 
         if (!aVista)
         {
-            // The scene-wide searches run at most once every EscFila seconds.
+            // The scene-wide searches run at most once every 0.4 seconds.
             if (Time.unscaledTime >= _proxCantos)
             {
-                _proxCantos = Time.unscaledTime + EscFila;
+                _proxCantos = Time.unscaledTime + 0.4f;
                 List<GameObject> cantos = new List<GameObject>();
                 if (hud.SettingsButton != null) cantos.Add(hud.SettingsButton.gameObject);
                 if (hud.MapButton != null) cantos.Add(hud.MapButton.gameObject);
@@ -293,12 +293,12 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             foreach (MeshRenderer mr in LobbyBehaviour.Instance.GetComponentsInChildren<MeshRenderer>(false))
                 if (mr != null && mr.name == "starfield") _ceuDoLobby = mr;
         _ceuTam.Clear();
-        // 170 stars: about 12% large (EscFila to 0.75), the rest 0.1 to 0.34. _ceus and _ceuTam
+        // 170 stars: about 12% large (0.4 to 0.75), the rest 0.1 to 0.34. _ceus and _ceuTam
         // stay index-aligned.
         for (int i = 0; i < 170; i++)
         {
             float tamanho = UnityEngine.Random.value < 0.12f
-                ? UnityEngine.Random.Range(EscFila, 0.75f) : UnityEngine.Random.Range(0.1f, 0.34f);
+                ? UnityEngine.Random.Range(0.4f, 0.75f) : UnityEngine.Random.Range(0.1f, 0.34f);
             SpriteRenderer estrela = Peca(_ceuRaiz, ArteDaNave.Brilho(),
                 new Vector3(UnityEngine.Random.Range(-95f, 100f), UnityEngine.Random.Range(-55f, 65f), 45f),
                 Vector3.one * tamanho,
@@ -335,7 +335,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             CascoDaFila(casco, new ModeloDaFrota { Casco = Color.white }, 1f);
         }
         Transform clique = Filho(_nave.transform, "CliqueNossa", new Vector3(0f, 0.6f, 0f));
-        AoClicar(clique, new Vector2(11.5f, LobbyZ), NaveDescer);
+        AoClicar(clique, new Vector2(11.5f, 10f), NaveDescer);
         MontarJanelaDoMenu();
 
         MontarFila(NavesPara(ListaDaNave()));
@@ -359,7 +359,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
                 () => IrAoMapa(go));
             Transform rotulo = Filho(raizDoMapa, "Rotulo", new Vector3(0f, -Mathf.Max(cm / 2f, 7f) - 0.9f, -25f));
             Rotulo(rotulo, Vector3.zero, nome, Branco);
-            NaOrdem(CamadaDaTela, () => { Texto(rotulo, new Vector3(0f, -1.15f, 0f), ficha, 7f, Cinza, TextAlignmentOptions.Center,
+            NaOrdem(30, () => { Texto(rotulo, new Vector3(0f, -1.15f, 0f), ficha, 7f, Cinza, TextAlignmentOptions.Center,
                             new Vector2(16f, 1f)).enableWordWrapping = false; });
             _mapas[i].Rotulo = rotulo;
         }
@@ -390,10 +390,10 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     private static void AjustarLotacao(int naFila)
     {
         // Capacity by count of positioned people: up to 40 gives 8x5 = 40 seats, from 41 up to
-        // MaxPerdidosNaTela gives 10x6 = 60, and above that 12x10 = 120.
+        // 60 gives 10x6 = 60, and above that 12x10 = 120.
         if (naFila > 40)
         {
-            if (naFila > MaxPerdidosNaTela)
+            if (naFila > 60)
             {
                 _colunasDaFila = 12; _fileirasDaFila = 10; return;
             }

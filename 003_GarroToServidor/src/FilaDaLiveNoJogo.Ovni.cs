@@ -258,7 +258,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
                             // +1.4.
                             Vector3 z = Vector3.Lerp(LugarDaNave(1) + new Vector3((v.OrdemNoOvni % 5 - 2) * 0.7f, 1.6f, 0f), _ovni.localPosition + new Vector3(0f, -2.2f, 0f), x);
                             v.Raiz.localPosition = new Vector3(Mathf.Lerp(z.x, _ovni.localPosition.x, x), z.y, -3f);
-                            v.Raiz.localScale = Vector3.one * Mathf.Lerp(0.75f, EscFila, x);
+                            v.Raiz.localScale = Vector3.one * Mathf.Lerp(0.75f, 0.4f, x);
                         }
                         // Spins up to 300° at mid-rise and returns to 0 at the end. The direction
                         // alternates by OrdemNoOvni parity.

@@ -24,9 +24,9 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         r.position = new Vector3((b.min.x + bordaJanela) / 2f, b.center.y, r.position.z);
         Placa(r, "Vidro", new Vector3(0f, 0f, 0.02f), new Vector2(janelaL - 0.08f, janelaA - 0.08f), new Color(0.11f, 0.12f, 0.15f, 0.97f));
         var topo = janelaA / 2f;
-        Texto(r, new Vector3(janelaL / 2f - 2f, topo - EscalaDoBoneco, 0f), "LIVE " + live.Nick.ToUpperInvariant(), 4.4f, Branco, TextAlignmentOptions.Right, new Vector2(Clarao, 0.62f), true, true);
+        Texto(r, new Vector3(janelaL / 2f - 2f, topo - 0.46f, 0f), "LIVE " + live.Nick.ToUpperInvariant(), 4.4f, Branco, TextAlignmentOptions.Right, new Vector2(3.6f, 0.62f), true, true);
         Placa(r, "Linha", new Vector3(0f, topo - 0.88f, 0f), new Vector2(janelaL - 0.3f, 0.025f), new Color(0.44f, 0.44f, 0.44f));
-        BotaoVoltar(r, m, new Vector3(-janelaL / 2f + 1.15f, topo - EscalaDoBoneco, -0.01f));
+        BotaoVoltar(r, m, new Vector3(-janelaL / 2f + 1.15f, topo - 0.46f, -0.01f));
         // AO VIVO: a bolinha iluminada no topo, à esquerda. Sem o asset, uma placa vermelha pintada.
         if (live.AoVivo)
         {
@@ -34,13 +34,13 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             if (bolinha is not null)
             {
                 // A ARTE LEVA O TEXTO: uma placa vermelha embaixo vazaria por trás da transparência do sprite.
-                Imagem(r, "AoVivo", bolinha, new Vector3(-janelaL / 2f + 2.75f, topo - EscalaDoBoneco, -0.01f), new Vector2(PassoX, EscFila), _ordem, esticar: true);
-                Texto(r, new Vector3(-janelaL / 2f + 2.99f, topo - EscalaDoBoneco, -0.02f), "AO VIVO", 2.4f, Branco, TextAlignmentOptions.Center, new Vector2(0.78f, 0.32f), true, true);
+                Imagem(r, "AoVivo", bolinha, new Vector3(-janelaL / 2f + 2.75f, topo - 0.46f, -0.01f), new Vector2(1.3f, 0.4f), _ordem, esticar: true);
+                Texto(r, new Vector3(-janelaL / 2f + 2.99f, topo - 0.46f, -0.02f), "AO VIVO", 2.4f, Branco, TextAlignmentOptions.Center, new Vector2(0.78f, 0.32f), true, true);
             }
             else
             {
-                Placa(r, "AoVivo", new Vector3(-janelaL / 2f + 2.75f, topo - EscalaDoBoneco, -0.01f), new Vector2(1.2f, 0.36f), Vermelho);
-                Texto(r, new Vector3(-janelaL / 2f + 2.75f, topo - EscalaDoBoneco, -0.02f), "● AO VIVO", 1.8f, Branco, TextAlignmentOptions.Center, new Vector2(1.14f, 0.3f), true, true);
+                Placa(r, "AoVivo", new Vector3(-janelaL / 2f + 2.75f, topo - 0.46f, -0.01f), new Vector2(1.2f, 0.36f), Vermelho);
+                Texto(r, new Vector3(-janelaL / 2f + 2.75f, topo - 0.46f, -0.02f), "● AO VIVO", 1.8f, Branco, TextAlignmentOptions.Center, new Vector2(1.14f, 0.3f), true, true);
             }
         }
         // Cada botão da painelzinha é um LADRILHO: faixa colorida embaixo, legenda na fonte do jogo e a arte ocupando o resto.
@@ -88,9 +88,9 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             : live.NaFila + " NA FILA AGORA · ENTRE E ESPERE A SUA VEZ");
         // Quem está na fila vê a linha em ciano, deslocada para dar lugar ao SAIR DA FILA.
         Texto(r, new Vector3(v is not null && !minha ? -0.9f : 0f, -janelaA / 2f + 0.42f, 0f), status, 2.4f, v is not null && !minha ? Ciano : Branco,
-            TextAlignmentOptions.Center, new Vector2(v is not null && !minha ? janelaL - EscalaDaNave : janelaL - 0.6f, EscFila), true, true);
+            TextAlignmentOptions.Center, new Vector2(v is not null && !minha ? janelaL - 2.6f : janelaL - 0.6f, 0.4f), true, true);
         if (v is not null && !minha)
-            Botao(r, "SAIR DA FILA", new Vector3(janelaL / 2f - 1.15f, -janelaA / 2f + 0.42f, -0.01f), new Vector2(1.9f, EscalaDoBoneco), BotaoNeutro, SairDaFila, 1.5f);
+            Botao(r, "SAIR DA FILA", new Vector3(janelaL / 2f - 1.15f, -janelaA / 2f + 0.42f, -0.01f), new Vector2(1.9f, 0.46f), BotaoNeutro, SairDaFila, 1.5f);
     }
     /// <summary>Sprite centralizado na caixa dada. ESTICAR: a arte é fatiada até a largura da caixa, com a altura
     /// limitada pela caixa; sem esticar, a arte cabe inteira na caixa sem distorcer.</summary>
@@ -136,7 +136,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         if (arteCartao is not null)
         {
             // The icon square is never smaller than 0.6.
-            var lado = Math.Max(0.6f, Math.Min(tam.x - 0.35f, tam.y - Disparo));
+            var lado = Math.Max(0.6f, Math.Min(tam.x - 0.35f, tam.y - 1.1f));
             Imagem(raiz, "Icone", arteCartao, arte, new Vector2(lado, lado), _ordem + 3, esticar: false);
             // Clearing desenho makes the switch below draw nothing over the card's own art.
             desenho = "";
@@ -156,7 +156,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             {
                 // A TELEZINHA: moldura, tela escura, um boneco dentro e a etiqueta AO VIVO.
                 var latela = Math.Min(1f, (tam.x - 0.3f) / 1.7f);
-                Placa(raiz, "Tv", arte + new Vector3(0f, 0f, 0.005f), new Vector2(1.7f * latela, Disparo * latela), new Color(0.62f, 0.65f, 0.7f, 1f));
+                Placa(raiz, "Tv", arte + new Vector3(0f, 0f, 0.005f), new Vector2(1.7f * latela, 1.1f * latela), new Color(0.62f, 0.65f, 0.7f, 1f));
                 Placa(raiz, "TvTela", arte, new Vector2(1.56f * latela, 0.96f * latela), new Color(0.05f, 0.06f, 0.08f, 1f));
                 Boneco(raiz, arte + new Vector3(-0.3f * latela, -0.08f * latela, -0.01f), new FilaApi.Linha(), 0.22f * latela, true);
                 Placa(raiz, "TvAoVivo", arte + new Vector3(0.38f * latela, 0.28f * latela, -0.01f), new Vector2(0.7f * latela, 0.24f * latela), Vermelho);

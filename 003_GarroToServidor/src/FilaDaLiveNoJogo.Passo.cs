@@ -275,7 +275,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             _mudanca = para < de ? $"▲ subiu {de - para}: {vez.Motivo}" :
                        para == de ? $"▲ {vez.Motivo}" :
                        $"▼ {vez.Motivo}";
-            _mudancaAte = Time.unscaledTime + LobbyZ;
+            _mudancaAte = Time.unscaledTime + 10f;
         }
         // A missing turn counts as the empty state, so losing the turn still logs a change, shown
         // as "-".
@@ -398,7 +398,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         {
         var raiz = _explicacao.Raiz.transform;
         Moldura(raiz, Vector3.zero, new Vector2(7.8f, 4.9f));
-        Texto(raiz, new Vector3(0, 2f, 0), "SUA VEZ FORA DO JOGO", Clarao, Branco,
+        Texto(raiz, new Vector3(0, 2f, 0), "SUA VEZ FORA DO JOGO", 3.6f, Branco,
             TextAlignmentOptions.Center, new Vector2(7.2f, 0.55f), true, true);
         Texto(raiz, new Vector3(0, 1.5f, 0), "Veja a sua posição na fila por cima de outros apps.", 2f, Cinza,
             TextAlignmentOptions.Center, new Vector2(7, 0.36f), false, false);
@@ -425,21 +425,21 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
                 Texto(raiz, p + new Vector3(0, -0.2f, -0.02f), "PERMITIR", 1.7f, Branco,
                     TextAlignmentOptions.Center, new Vector2(1, 0.3f), true, true);
                 Texto(raiz, p + new Vector3(0.3f, -0.62f, -0.02f), "▲", 3f, Ouro,
-                    TextAlignmentOptions.Center, new Vector2(0.5f, EscFila), true, false);
+                    TextAlignmentOptions.Center, new Vector2(0.5f, 0.4f), true, false);
                 Texto(raiz, p + new Vector3(0, 0.45f, -0.02f), "SUA VEZ FORA DO JOGO", 1f, Cinza,
                     TextAlignmentOptions.Center, new Vector2(1.2f, 0.2f), true, true);
             }
             else if (i == 1) // a chave de sobrepor a outros apps
             {
-                Texto(raiz, p + new Vector3(0, 0.62f, -0.02f), "Sobrepor a outros apps", Disparo, Cinza,
-                    TextAlignmentOptions.Center, new Vector2(PassoX, 0.22f), false, false);
+                Texto(raiz, p + new Vector3(0, 0.62f, -0.02f), "Sobrepor a outros apps", 1.1f, Cinza,
+                    TextAlignmentOptions.Center, new Vector2(1.3f, 0.22f), false, false);
                 Placa(raiz, "Linha", p + new Vector3(0, 0.05f, -0.01f), new Vector2(1.26f, 0.5f), FundoClaro);
                 Texto(raiz, p + new Vector3(-0.22f, 0.05f, -0.02f), "BelreRen Mods", 1.2f, Branco,
                     TextAlignmentOptions.Left, new Vector2(0.75f, 0.24f), true, false);
                 Placa(raiz, "Chave", p + new Vector3(0.38f, 0.05f, -0.02f), new Vector2(0.44f, 0.24f), Verde);
-                Placa(raiz, "Bolinha", p + new Vector3(EscOvni, 0.05f, -0.03f), new Vector2(0.2f, 0.2f), Branco);
+                Placa(raiz, "Bolinha", p + new Vector3(0.48f, 0.05f, -0.03f), new Vector2(0.2f, 0.2f), Branco);
                 Texto(raiz, p + new Vector3(0.38f, -0.34f, -0.02f), "▲", 3f, Ouro,
-                    TextAlignmentOptions.Center, new Vector2(0.5f, EscFila), true, false);
+                    TextAlignmentOptions.Center, new Vector2(0.5f, 0.4f), true, false);
             }
             else // a posição por cima dos outros apps
             {
@@ -455,9 +455,9 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
 
             Placa(raiz, "Numero", p + new Vector3(-0.68f, 0.92f, -0.04f), new Vector2(0.42f, 0.42f), Ouro);
             Texto(raiz, p + new Vector3(-0.68f, 0.92f, -0.05f), (i + 1).ToString(), 2.2f,
-                new Color(0.1f, 0.08f, 0), TextAlignmentOptions.Center, new Vector2(EscFila, 0.36f), true, true);
+                new Color(0.1f, 0.08f, 0), TextAlignmentOptions.Center, new Vector2(0.4f, 0.36f), true, true);
             Texto(raiz, p + new Vector3(0, -1.28f, 0), passos[i], 2.3f, i == 2 ? Verde : Branco,
-                TextAlignmentOptions.Center, new Vector2(2.3f, EscFila), true, true);
+                TextAlignmentOptions.Center, new Vector2(2.3f, 0.4f), true, true);
         }
 
         Botao(raiz, "AGORA NÃO", new Vector3(-1.6f, -1.95f, -0.01f), new Vector2(2.2f, 0.55f), BotaoNeutro,

@@ -355,7 +355,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         // This aims at the position 1.1 s ahead, since the figure keeps moving while the camera
         // flies.
         Vector2 onde = LugarDoPerdido(id, HoraDoEspaco() + 1.1);
-        Viajar(new Vector3(onde.x, onde.y, 0), 3.4f, Disparo, null);
+        Viajar(new Vector3(onde.x, onde.y, 0), 3.4f, 1.1f, null);
     }
 
     /// <summary>Carrega uma vez a pose da ejeção do jogo, do primeiro
@@ -527,12 +527,12 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             // VER ROTA (o mapinha de longe) e VER LEMBRANÇAS (as
             // câmeras/gravações dela).
             BotaoDaNave(_cartaoNave, "VER ROTA", new Vector3(-1.35f, -0.775f, 0),
-                new Vector2(1.5f, EscalaDoBoneco), new Color(0.7f, 0.28f, 0.1f),
+                new Vector2(1.5f, 0.46f), new Color(0.7f, 0.28f, 0.1f),
                 () => VerRota(quem), 2f);
             // Lembranças só fora do menu.
             if (!_modoMenu)
                 BotaoDaNave(_cartaoNave, "VER LEMBRANÇAS", new Vector3(0.85f, -0.775f, 0),
-                    new Vector2(EscalaDaNave, EscalaDoBoneco), new Color(0.35f, 0.22f, 0.62f),
+                    new Vector2(2.6f, 0.46f), new Color(0.35f, 0.22f, 0.62f),
                     () => VerLembranca(quem), 2f);
         });
     }

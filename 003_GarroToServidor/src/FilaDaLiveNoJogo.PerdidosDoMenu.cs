@@ -26,9 +26,9 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             {
             }
 
-            // The capsule waits while the game's spawn animation plays or Espera is below Disparo,
+            // The capsule waits while the game's spawn animation plays or Espera is below 1.1,
             // but never more than 6 s. The body stays hidden meanwhile and T stays at zero.
-            if (capsula.T <= 0f && capsula.Espera < 6f && (nascendo || capsula.Espera < Disparo))
+            if (capsula.T <= 0f && capsula.Espera < 6f && (nascendo || capsula.Espera < 1.1f))
             {
                 capsula.Espera += Time.unscaledDeltaTime;
                 capsula.Corpo.gameObject.SetActive(false);
@@ -121,9 +121,9 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             }
 
             float onda = Mathf.Clamp01((capsula.T - 1.4f) / 0.8f);
-            float apaga = Mathf.Clamp01((capsula.T - PassoX) / 0.6f);
+            float apaga = Mathf.Clamp01((capsula.T - 1.3f) / 0.6f);
             capsula.Feixe.color = new Color(0.5f, 1f, 0.6f, Mathf.Clamp01(capsula.T * 3f) * (1f - apaga) * 0.5f);
-            capsula.Anel.transform.localScale = capsula.Pousou ? new Vector3(0.5f + onda * 3.4f, 0.2f + onda * PassoX, 1f) : Vector3.zero;
+            capsula.Anel.transform.localScale = capsula.Pousou ? new Vector3(0.5f + onda * 3.4f, 0.2f + onda * 1.3f, 1f) : Vector3.zero;
             capsula.Anel.color = new Color(0.6f, 0.95f, 1f, 0.8f * (1f - onda));
             if (capsula.Nome != null)
             {
@@ -234,7 +234,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
                     break;
                 default:
                     tamanho = UnityEngine.Random.Range(0.05f, 0.12f);
-                    velocidade = new Vector3(-UnityEngine.Random.Range(EscFila, 1.6f), 0f, 0f);
+                    velocidade = new Vector3(-UnityEngine.Random.Range(0.4f, 1.6f), 0f, 0f);
                     cor = new Color(1f, 1f, 1f, 0.9f);
                     break;
             }
@@ -279,7 +279,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         FilaApi.Universo(resposta =>
         {
             _pedUniverso = false;
-            _proxUniverso = Time.unscaledTime + (resposta.Codigo == 200 ? 60f : Espera(resposta, MaxPerdidosNaTela));
+            _proxUniverso = Time.unscaledTime + (resposta.Codigo == 200 ? 60f : Espera(resposta, 60));
             if (resposta.Codigo != 200)
             {
                 return;
@@ -547,7 +547,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     {
         PerdidoNaTela novo = new PerdidoNaTela { P = p, Raiz = Filho(pai, "Perdido", Vector3.zero) };
         novo.Raiz.localScale = Vector3.one * TamanhoDoPerdido(p.Id);
-        SpriteRenderer halo = Peca(novo.Raiz, ArteDaNave.Brilho(), new Vector3(0f, 0f, 0.5f), Vector3.one * EscalaDaNave, p.Eu ? C(1f, 0.82f, 0.25f, 0.5f) : p.Impostor ? C(1f, 0.2f, 0.2f, 0.22f) : C(0.5f, 0.8f, 1f, 0.22f));
+        SpriteRenderer halo = Peca(novo.Raiz, ArteDaNave.Brilho(), new Vector3(0f, 0f, 0.5f), Vector3.one * 2.6f, p.Eu ? C(1f, 0.82f, 0.25f, 0.5f) : p.Impostor ? C(1f, 0.2f, 0.2f, 0.22f) : C(0.5f, 0.8f, 1f, 0.22f));
         halo.sortingOrder = -2;
         if (p.Eu)
         {
@@ -580,7 +580,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         t.Anel.transform.localScale = Vector3.one * (2.1f + 0.22f * pulso);
         // Turns 24 degrees per second, one full turn every 15 s.
         t.Anel.transform.localRotation = Quaternion.Euler(0f, 0f, (float)(hora * 24d % 360d));
-        t.Anel.color = C(1f, 0.85f, 0.3f, 0.6f + EscFila * pulso);
+        t.Anel.color = C(1f, 0.85f, 0.3f, 0.6f + 0.4f * pulso);
         if (t.Halo != null)
         {
             t.Halo.color = C(1f, 0.82f, 0.25f, 0.35f + 0.25f * pulso);

@@ -408,8 +408,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             r.gameObject.layer = _placaDaReuniao.gameObject.layer;
         foreach (var mat in go.GetComponentsInChildren<Renderer>(true))
         {
-            // Card renderers land in 600..600 + CamadaDaTela, above every tablet part.
-            mat.sortingOrder = 600 + Math.Max(0, Math.Min(CamadaDaTela, mat.sortingOrder));
+            // Card renderers land in 600..630, above every tablet part.
+            mat.sortingOrder = 600 + Math.Max(0, Math.Min(30, mat.sortingOrder));
             var sr = mat.TryCast<SpriteRenderer>();
             if (sr != null) sr.maskInteraction = SpriteMaskInteraction.None;
         }

@@ -217,13 +217,13 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     }
 
     /// <summary>
-    /// Like CadeiraPerto but limited to PassoX and skips taken seats.
+    /// Like CadeiraPerto but limited to 1.3 and skips taken seats.
     /// </summary>
     private static int CadeiraLivre(Vector2 p)
     {
         var lugares = LobbyBehaviour.Instance.SpawnPositions;
         int achada = -1;
-        float melhor = PassoX;
+        float melhor = 1.3f;
         for (int i = 0; lugares != null && i < lugares.Length; i++)
         {
             float distancia = (lugares[i] - p).magnitude;

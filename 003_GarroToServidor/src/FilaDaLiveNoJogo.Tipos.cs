@@ -16,7 +16,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         /// <summary>
         /// The meeting timer is parented to the meeting placard and starts with empty text.
         /// </summary>
-        internal void CriarTempoDaReuniao() { tela._tempoDaReuniao = Texto(tela._placaDaReuniao, new Vector3(EscalaDaNave, -2.13f, -2f), "", 1.9f, Color.white, TextAlignmentOptions.Right, new Vector2(3.4f, EscFila), true, false); }
+        internal void CriarTempoDaReuniao() { tela._tempoDaReuniao = Texto(tela._placaDaReuniao, new Vector3(2.6f, -2.13f, -2f), "", 1.9f, Color.white, TextAlignmentOptions.Right, new Vector2(3.4f, 0.4f), true, false); }
     }
 
     /// <summary>
@@ -54,12 +54,12 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         /// <summary>
         /// Word wrapping is turned off so each title stays on one line whatever the box width.
         /// </summary>
-        internal void Letreiros() { Texto(j!, new Vector3(-9.5f, 3.1f, 0.5f), "AMONG US", 7.2f, Color.white, TextAlignmentOptions.Center, new Vector2(5.4f, 1.2f), true, true).enableWordWrapping = false; Texto(j!, new Vector3(4.6f, 4.35f, 0.5f), "AMIZADES", 3.2f, C(0.8f, 0.92f, 0.9f, 1f), TextAlignmentOptions.Center, new Vector2(Clarao, 0.6f), true, true).enableWordWrapping = false; }
+        internal void Letreiros() { Texto(j!, new Vector3(-9.5f, 3.1f, 0.5f), "AMONG US", 7.2f, Color.white, TextAlignmentOptions.Center, new Vector2(5.4f, 1.2f), true, true).enableWordWrapping = false; Texto(j!, new Vector3(4.6f, 4.35f, 0.5f), "AMIZADES", 3.2f, C(0.8f, 0.92f, 0.9f, 1f), TextAlignmentOptions.Center, new Vector2(3.6f, 0.6f), true, true).enableWordWrapping = false; }
         /// <summary>
         /// The ship card is closed and _mapaVisto reset to -1 before the trip back. The trip ends
-        /// at LugarDoMenu shifted by -2.4 in x and +EscFila in y.
+        /// at LugarDoMenu shifted by -2.4 in x and +0.4 in y.
         /// </summary>
-        internal void Voltar() { tela!.FecharCartaoDaNave(); tela._mapaVisto = -1; SomDaNave.Tocar("viagem", 0.8f); tela.Viajar(new Vector3(LugarDoMenu.x - 2.4f, LugarDoMenu.y + EscFila, 0f), 6.6f, 1.2f, null!, 0); }
+        internal void Voltar() { tela!.FecharCartaoDaNave(); tela._mapaVisto = -1; SomDaNave.Tocar("viagem", 0.8f); tela.Viajar(new Vector3(LugarDoMenu.x - 2.4f, LugarDoMenu.y + 0.4f, 0f), 6.6f, 1.2f, null!, 0); }
     }
 
     private sealed class LinhaDaEstacao
@@ -97,7 +97,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         /// <summary>
         /// The label is "NAVE " plus the index, so i = 3 shows "NAVE 3".
         /// </summary>
-        internal void Nome() { Texto(nave, new Vector3(0f, -5.2f, 3f), "NAVE " + i, 7f, C(0.85f, 0.92f, 0.95f, 0.85f), TextAlignmentOptions.Center, new Vector2(LobbyZ, 1.2f), true, true).enableWordWrapping = false; }
+        internal void Nome() { Texto(nave, new Vector3(0f, -5.2f, 3f), "NAVE " + i, 7f, C(0.85f, 0.92f, 0.95f, 0.85f), TextAlignmentOptions.Center, new Vector2(10f, 1.2f), true, true).enableWordWrapping = false; }
     }
 
     private sealed class BonecoDoJogador

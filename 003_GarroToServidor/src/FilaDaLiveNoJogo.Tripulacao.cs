@@ -41,14 +41,14 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         }
         // These step sizes depend on the queue grid's column and row counts. Any count other than
         // 10, 8, 6 or 5 falls back to the last value.
-        float passo = colunas == 10 ? 1.16f : colunas == 8 ? PassoY : 0.97f;
+        float passo = colunas == 10 ? 1.16f : colunas == 8 ? 1.42f : 0.97f;
         float degrau = fileiras == 6 ? 1.38f : fileiras == 5 ? 1.64f : 0.83f;
         float encurtada = colunas == 10 ? 0.8f : colunas == 8 ? 0.97f : 0.55f;
         // As duas metades da fila se afastam, abrindo um corredor no meio.
         float lado = colunas == 8 ? 0.42f : 0.36f;
         float altura = MeioDoChao + (((fileiras - 1) / 2f) - fileira) * degrau;
         // Columns from colunas / 2 onward shift right by lado and the rest shift left. With 8
-        // columns, the gap between columns 3 and 4 is PassoY + 0.84. The z here uses the same rule
+        // columns, the gap between columns 3 and 4 is 1.42 + 0.84. The z here uses the same rule
         // as the walking step below, so a person keeps the same depth on arrival.
         return (DentroDaFila + new Vector3(
                (coluna - ((colunas - 1) / 2f)) * passo  + (coluna >= colunas / 2 ? lado : -lado),
@@ -115,7 +115,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
                     // stays silent.
                     if (_todosChegaram) SomDaNave.Tocar("chegou", 0.5f);
                     string chave = ch;
-                    t.Clique = AoClicar(t.Raiz, new Vector2(Disparo, 1.25f), () => ClicarNoTripulante(chave), 5, true, false);
+                    t.Clique = AoClicar(t.Raiz, new Vector2(1.1f, 1.25f), () => ClicarNoTripulante(chave), 5, true, false);
                 }
                 t.L = l;
                 if (t.Tam != tam) { t.Tam = tam; t.Raiz.localScale = Vector3.one * tam; if (t.Clique != null) t.Clique.Escala = Vector3.one * tam; }
@@ -200,7 +200,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
                 // stands still while it is.
                 float sa = (_faseDaNave - t.Nasceu) / 1.5f;
                 if (sa >= 1f) { UnityEngine.Object.Destroy(t.Raiz.gameObject); _tirar.Add(kv.Key); continue; }
-                _ovniSacode = Math.Max(_ovniSacode, sa < EscFila ? 0.9f : 0f);
+                _ovniSacode = Math.Max(_ovniSacode, sa < 0.4f ? 0.9f : 0f);
                 if (_dentro == 0)
                 {
                     // The person spins 900° per unit and shrinks to zero at sa = 0.625.
@@ -223,7 +223,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             else if (t.Saindo)
             {
                 // Quem estava na fila sai voando pra cima, girando.
-                float s = (_faseDaNave - t.Nasceu) / EscalaDaNave;
+                float s = (_faseDaNave - t.Nasceu) / 2.6f;
                 if (s >= 1f) { UnityEngine.Object.Destroy(t.Raiz.gameObject); _tirar.Add(kv.Key); continue; }
                 // The speed grows from 0.6 to 2.6 times the base vector. During the first tenth,
                 // the z term sets z to −2, in front of the queue at about −0.5.
@@ -243,9 +243,9 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
                 t.Raiz.localPosition = vai;
                 // The walk bob is |sin(12t)| × 0.08, repeating about every 0.26 s.
                 float anda = falta > 0.02f ? Math.Abs(Mathf.Sin(_faseDaNave * 12f)) * 0.08f : 0f;
-                // For the first 0.6 s the person drops from Disparo height. Quique runs from 0 to
+                // For the first 0.6 s the person drops from a height of 1.1. Quique runs from 0 to
                 // 1, so 1 − Quique lands at 0.
-                float pula = velho < 0.6f ? (1f - Quique(velho / 0.6f)) * Disparo : 0f;
+                float pula = velho < 0.6f ? (1f - Quique(velho / 0.6f)) * 1.1f : 0f;
                 if (t.Raiz.childCount > 0)
                 {
                     Transform body = t.Raiz.GetChild(0);
@@ -263,8 +263,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     private static void NomeDoJogo(Transform pai, string nome, FilaApi.Linha l)
     {
         // Cada um com a cor do que é: o Eu, quem foi chamado, quem está perto de entrar.
-        Color fundo = l.Eu ? new Color(0.55f, EscFila, 0.02f) : l.Estado == "chamado" ? new Color(0.06f, 0.45f, 0.2f) : l.Estado == "embarque" ? new Color(0.1f, 0.25f, 0.16f) : new Color(0.05f, 0.08f, 0.14f);
-        NaOrdem(MaxPerdidosNaTela, () =>
+        Color fundo = l.Eu ? new Color(0.55f, 0.4f, 0.02f) : l.Estado == "chamado" ? new Color(0.06f, 0.45f, 0.2f) : l.Estado == "embarque" ? new Color(0.1f, 0.25f, 0.16f) : new Color(0.05f, 0.08f, 0.14f);
+        NaOrdem(60, () =>
         {
             Placa(pai, "Placa", new Vector3(0f, -0.56f, -0.3f), new Vector2(1.16f, 0.29f), fundo);
             TMPro.TMP_Text t = Texto(pai, new Vector3(0f, -0.56f, -0.4f), nome, 1.9f, Color.white, TMPro.TextAlignmentOptions.Center, new Vector2(1.06f, 0.26f), true, false);
@@ -467,7 +467,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             {
                 Placa(_barra, "Fechada", new Vector3(0f, -2.45f, 0.05f), new Vector2(4.6f, 0.66f), new Color(0.03f, 0.04f, 0.07f, 0.92f));
                 _ordem += 2;
-                TMPro.TMP_Text tf = Texto(_barra, new Vector3(0f, -2.45f, 0f), "FILA FECHADA", Clarao, Vermelho, TMPro.TextAlignmentOptions.Center, new Vector2(4.4f, 0.6f), true, true);
+                TMPro.TMP_Text tf = Texto(_barra, new Vector3(0f, -2.45f, 0f), "FILA FECHADA", 3.6f, Vermelho, TMPro.TextAlignmentOptions.Center, new Vector2(4.4f, 0.6f), true, true);
                 tf.enableWordWrapping = false;
             });
         });

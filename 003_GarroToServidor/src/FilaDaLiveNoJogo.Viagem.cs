@@ -305,8 +305,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             // tenth of that while it flies up.
             float s = Mathf.Lerp(1f, 0.5f, chamada) * (1f - 0.9f * Suave(fecho));
             _naveViagem.localScale = new Vector3(s, s, 1f);
-            _naveViagem.localPosition = new Vector3(Mathf.Sin(_viagemT * PassoX) * 0.5f, Mathf.Lerp(-3f, -6.5f, chamada) + Suave(fecho) * 11f + Mathf.Sin(_viagemT * 2.1f) * 0.15f, 0);
-            _naveViagem.localRotation = Quaternion.Euler(0, 0, Mathf.Sin(_viagemT * PassoX + 1f) * 3f);
+            _naveViagem.localPosition = new Vector3(Mathf.Sin(_viagemT * 1.3f) * 0.5f, Mathf.Lerp(-3f, -6.5f, chamada) + Suave(fecho) * 11f + Mathf.Sin(_viagemT * 2.1f) * 0.15f, 0);
+            _naveViagem.localRotation = Quaternion.Euler(0, 0, Mathf.Sin(_viagemT * 1.3f + 1f) * 3f);
         }
         if (_mapaViagem != null)
         {
@@ -335,7 +335,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             if (_brilhoViagem != null) //o brilho atrás do mapa, crescendo junto
             {
                 _brilhoViagem.transform.localPosition = _mapaViagem.localPosition + new Vector3(0, 0, 1);
-                _brilhoViagem.transform.localScale = new Vector3(ampl * 1.7f, ampl * PassoX, 1f) * (1f + 0.04f * Mathf.Sin(_viagemT * 2f));
+                _brilhoViagem.transform.localScale = new Vector3(ampl * 1.7f, ampl * 1.3f, 1f) * (1f + 0.04f * Mathf.Sin(_viagemT * 2f));
             }
         }
         for (int i = 0; i < _fogosViagem.Count; i++)
