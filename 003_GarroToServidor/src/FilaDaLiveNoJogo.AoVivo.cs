@@ -291,10 +291,10 @@ internal sealed partial class FilaDaLiveNoJogo
             }
             foreach (var morte in lem.Mortes)
             {
-                // Item1 is a time in ms, placed on the track as a fraction of the duration and
+                // quando is a time in ms, placed on the track as a fraction of the duration and
                 // clamped to its ends.
                 Placa(_barraDaLembranca, "Morte",
-                    new Vector3(inicio + trilho * Mathf.Clamp01((float)morte.Item1 / System.Math.Max(1, lem.DuracaoMs)), -0.1f, 0f),
+                    new Vector3(inicio + trilho * Mathf.Clamp01((float)morte.quando / System.Math.Max(1, lem.DuracaoMs)), -0.1f, 0f),
                     new Vector2(0.1f, 0.22f), Vermelho);
             }
             var legenda = _cena == Cena.Passos ? $"{seg} s antes da reunião"

@@ -106,7 +106,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         if (atual == _mapaPerto && !jaLa) return;
         _mapaPerto = atual;
         int vaga = 1;
-        bool naFila = Array.Exists(MapasDaFila, m => m.Item1 == atual);
+        bool naFila = Array.Exists(MapasDaFila, m => m.m == atual);
         for (int i = 0; i < MapasDaFila.Length; i++)
         {
             // The trip starts from wherever each map is now, so a trip that is cut short does not
@@ -116,7 +116,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             // in list order. If the room's map is not in the list, entry 0 takes the centre
             // instead. For ids [A,B,C] with B current, A gets slot 1, B slot 0 and C slot 2. Vagas
             // needs at least as many entries as MapasDaFila.
-            _paraMapa[i] = MapasDaFila[i].Item1 != atual && (naFila || i != 0) ? Vagas[vaga++] : Vagas[0];
+            _paraMapa[i] = MapasDaFila[i].m != atual && (naFila || i != 0) ? Vagas[vaga++] : Vagas[0];
             if (jaLa)
             {
                 _ondeMapa[i] = _paraMapa[i];

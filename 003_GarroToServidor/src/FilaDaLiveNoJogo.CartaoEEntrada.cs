@@ -475,7 +475,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             // A map counts as in front within 7.84 horizontally, and vertically within 58% of its
             // scaled height, but never less than 5.
             if (Math.Abs(d.x) < 7.84f
-                && Math.Abs(d.y) < Mathf.Max(5f, MapasDaFila[i].Item3.height * EscalaDoMapa(i) * 0.58f))
+                && Math.Abs(d.y) < Mathf.Max(5f, MapasDaFila[i].lugar.height * EscalaDoMapa(i) * 0.58f))
             {
                 return i;
             }

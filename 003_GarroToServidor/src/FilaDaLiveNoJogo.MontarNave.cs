@@ -341,7 +341,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         MontarFila(NavesPara(ListaDaNave()));
 
         // All positions are filled first so every map root can read its own.
-        for (int i = 0; i < MapasDaFila.Length; i++) _ondeMapa[i] = MapasDaFila[i].Item4;
+        for (int i = 0; i < MapasDaFila.Length; i++) _ondeMapa[i] = MapasDaFila[i].vaga;
         for (int i = 0; i < MapasDaFila.Length; i++)
         {
             (int qual, string nome, Rect gizmos, Vector3 onde, string ficha) = MapasDaFila[i];

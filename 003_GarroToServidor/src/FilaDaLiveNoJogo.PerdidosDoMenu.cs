@@ -403,7 +403,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         }
         // Sorting by id fixes the pair order of the push-apart passes, so the same inputs settle
         // to the same layout every frame.
-        _lugaresNoMenu.Sort((a, b) => string.CompareOrdinal(a.Item1, b.Item1));
+        _lugaresNoMenu.Sort((a, b) => string.CompareOrdinal(a.nome, b.nome));
 
         for (int passada = 0; passada < 4; passada++)
         {
@@ -589,7 +589,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
 
     private static float EscalaDoMapa(int i)
     {
-        return LarguraDoMapa / MapasDaFila[i].Item3.width;
+        return LarguraDoMapa / MapasDaFila[i].lugar.width;
     }
 
     private bool NaveAberta => _lugar != Lugar.Fechada;

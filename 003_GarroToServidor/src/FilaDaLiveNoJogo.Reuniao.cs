@@ -20,7 +20,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             int morreu = -1;
             // A player with several matching entries keeps the last one's time, and every match
             // adds to the death count.
-            foreach (var m in _lem.Mortes) if (m.Item2 == i && m.Item1 <= ms) { morreu = m.Item1; mortes++; }
+            foreach (var m in _lem.Mortes) if (m.morto == i && m.quando <= ms) { morreu = m.quando; mortes++; }
 
             // A dead player's position is taken at the moment of death, so the body lies where the
             // walk stopped. Players dead before the scene are never shown at all.
@@ -253,7 +253,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     /// Any death entry counts here whatever its time, so in the meeting every listed death shows as
     /// dead.
     /// </summary>
-    private bool Morto(int i) => _lem.MortoAntes[i] || _lem.Mortes.Exists(m => m.Item2 == i);
+    private bool Morto(int i) => _lem.MortoAntes[i] || _lem.Mortes.Exists(m => m.morto == i);
 
     /// <summary>
     /// Copia para a placa os desenhos da mesa de reunião do jogo, sem os botões, os cartões e o que

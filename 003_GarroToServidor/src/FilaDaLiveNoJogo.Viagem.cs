@@ -52,7 +52,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         new(50f, -8f, 0),
         new(26f, -2f, 0),
     };
-    static readonly (int m, string nome, Rect lugar, Vector3 toppat, string texto)[] MapasDaFila =
+    static readonly (int m, string nome, Rect lugar, Vector3 vaga, string texto)[] MapasDaFila =
     {
         (0, "THE SKELD", new Rect(-28f, -19f, 47f, 27f), Vagas[0], "a nave da tripulação"),
         (1, "MIRA HQ", new Rect(-13f, -5f, 44f, 34f), Vagas[1], "a sede, acima da Terra"),
@@ -411,8 +411,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         public short[] Pos;
         public readonly List<FilaApi.Perdido> Gente = new();
         public readonly List<bool> MortoAntes = new();
-        public readonly List<(int q, int morto, int assassino)> Mortes = new();
-        public readonly List<(int q, int de)> Votos = new();
+        public readonly List<(int quando, int morto, int assassino)> Mortes = new();
+        public readonly List<(int de, int em)> Votos = new();
         public readonly List<string> Falas = new();
     }
 

@@ -47,7 +47,7 @@ internal static class RotaDoPerdido
     /// <summary>
     /// Per id, the segment length and phase, computed once.
     /// </summary>
-    private static readonly Dictionary<string, (int dur, long tempox)> _ritmos = new Dictionary<string, (int, long)>();
+    private static readonly Dictionary<string, (int dur, long fase)> _ritmos = new Dictionary<string, (int, long)>();
     /// <summary>
     /// Per id, the segment whose four control points q holds as x,y pairs.
     /// </summary>
@@ -111,7 +111,7 @@ internal static class RotaDoPerdido
         }
         // The phase is added before splitting into segments, as in Fazer, so both agree on the
         // point for a given time.
-        var tempoMs = (long)(segundos * 1000) + r.tempox;
+        var tempoMs = (long)(segundos * 1000) + r.fase;
         // Segment g runs from Destino(g) to Destino(g + 1). Destinations g − 1 and g + 2 only
         // shape the curve.
         var grade = tempoMs / r.dur;
