@@ -457,9 +457,9 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         if (_mapaVisto == qual) return;
         _mapaVisto = qual; FecharCartaoDaNave();
         SomDaNave.Tocar("viagem", 0.8f);
-        var (_, _, Enche, _, _) = MapasDaFila[qual];
+        var (_, _, lugar, _, _) = MapasDaFila[qual];
         Viajar(_ondeMapa[qual],
-            Mathf.Max(Enche.height * EscalaDoMapa(qual) * 0.62f, 7.7000003f / Mathf.Max(1f, _cam.aspect)), 1.4f, null);
+            Mathf.Max(lugar.height * EscalaDoMapa(qual) * 0.62f, 7.7000003f / Mathf.Max(1f, _cam.aspect)), 1.4f, null);
     }
 
     private static float Suave(float t) => t < 0.5f ? 4f * t * t * t : 1f - Mathf.Pow(-2f * t + 2f, 3f) / 2f;
@@ -562,13 +562,13 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
                     ? 1f - (1f - _viagem) * (1f - _viagem)
                     : Suave(_viagem);
             // O zoom interpola em logaritmo, e a posição acompanha o zoom.
-            float kk = Mathf.Exp(Mathf.Lerp(Mathf.Log(_deH), Mathf.Log(_paraH), t));
+            float altura = Mathf.Exp(Mathf.Lerp(Mathf.Log(_deH), Mathf.Log(_paraH), t));
             // t2 is the share of the height change already done, so the position keeps pace with
             // the logarithmic zoom. Below a 0.5 height difference the plain t is used, which
             // avoids dividing by a tiny number.
-            float t2 = Mathf.Abs(_paraH - _deH) > 0.5f ? Mathf.Clamp01((kk - _deH) / (_paraH - _deH)) : t;
+            float t2 = Mathf.Abs(_paraH - _deH) > 0.5f ? Mathf.Clamp01((altura - _deH) / (_paraH - _deH)) : t;
             _cam.transform.position = Vector3.Lerp(_deP, _paraP, t2);
-            _cam.orthographicSize = kk;
+            _cam.orthographicSize = altura;
             if (_viagem >= 1f)
             {
                 // The callback is cleared before it runs, so a callback that starts a new trip
@@ -582,8 +582,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         _tremorPosto = _tremor;
         _cam.transform.position += (Vector3)_tremor;
 
-        bool dezGeracoes = _cam.orthographicSize > 9f;
-        if (_rotuloDaNossa != null) _rotuloDaNossa.gameObject.SetActive(dezGeracoes);
+        bool longe = _cam.orthographicSize > 9f;
+        if (_rotuloDaNossa != null) _rotuloDaNossa.gameObject.SetActive(longe);
     }
 
     private void Balancar()

@@ -244,9 +244,9 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     /// o clique aciona o alvo debaixo do ponteiro.</summary>
     private void EntradaDaNave(float dt)
     {
-        bool no = _lugar == Lugar.Livre && !_partindo && _voo >= 1f && !NaLembranca;
+        bool livre = _lugar == Lugar.Livre && !_partindo && _voo >= 1f && !NaLembranca;
         // ESC volta coisa por coisa: o cartão, a rota e por fim desce da nave.
-        if (no && Input.GetKeyDown(KeyCode.Escape))
+        if (livre && Input.GetKeyDown(KeyCode.Escape))
         {
             if (_escolhido != null || _movendo != null || _perdidoVisto != null)
             {
@@ -287,7 +287,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             }
             catch { }
         }
-        if (no && olhar.sqrMagnitude > 0.01f)
+        if (livre && olhar.sqrMagnitude > 0.01f)
         {
             // Input during the last 65% of a trip skips the rest of it. Earlier input is ignored.
             if (_viagem < 1f && _viagem > 0.35f)
@@ -311,14 +311,14 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             }
         }
         float roda = Input.mouseScrollDelta.y;
-        if (no && _viagem >= 1f && Math.Abs(roda) > 0.01f)
+        if (livre && _viagem >= 1f && Math.Abs(roda) > 0.01f)
         {
             // One notch up gives 0.88, so the size shrinks 12% and the view gets closer. One notch
             // down gives about 1.136.
             Zoom(Mathf.Pow(0.88f, roda), Input.mousePosition);   // movimento PRA CIMA = mais perto
         }
         // Dois dedos: aproxima e afasta o que o dedo está olhando.
-        if (no && _viagem >= 1f && Input.touchCount == 2)
+        if (livre && _viagem >= 1f && Input.touchCount == 2)
         {
             Vector2 t0 = Input.GetTouch(0).position;
             Vector2 t1 = Input.GetTouch(1).position;
@@ -339,14 +339,14 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
 
         // O cartão acompanha a pessoa escolhida.
         if (_cartaoNave != null && _escolhido != null
-            && _tripulantes.TryGetValue(_escolhido, out Tripulante? aviso) && aviso.Raiz != null)
+            && _tripulantes.TryGetValue(_escolhido, out Tripulante? escolhido) && escolhido.Raiz != null)
         {
             UnityEngine.Camera? camHud = CamDoHud();
             // The UI half-width is 3 × aspect, for example about 5.33 at 16:9.
             float meiaV = 3f * ((camHud != null ? camHud : _cam).aspect);
-            Vector3 cheio = LugarDoCartao(aviso, LarguraDoCracha,
-                AlturaDoCracha(aviso, _souDono == true && aviso.L.Id != null), meiaV);
-            _cartaoNave.localPosition = cheio;
+            Vector3 lugar = LugarDoCartao(escolhido, LarguraDoCracha,
+                AlturaDoCracha(escolhido, _souDono == true && escolhido.L.Id != null), meiaV);
+            _cartaoNave.localPosition = lugar;
             // Estufa até o tamanho cheio, no mesmo relógio que faz a nave girar.
             float e = Mathf.Clamp01((_faseDaNave - _cartaoNasceu) / 0.28f) - 1f;
             _cartaoNave.localScale = Vector3.one
@@ -367,7 +367,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         }
         bool clicavel = NaLembranca && _lugar == Lugar.Livre;
         // With the memory view open, only screen targets are tested.
-        AlvoDoClique? alvo = no || clicavel ? AlvoEm(ponteiro, clicavel) : null;
+        AlvoDoClique? alvo = livre || clicavel ? AlvoEm(ponteiro, clicavel) : null;
         if (alvo != _sobre)
         {
             // Um tic baixinho quando o ponteiro pousa num alvo de verdade.
@@ -397,7 +397,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             // Panning happens only for a real drag that started off the game's buttons, with the
             // view free, travel finished and no stick input. Otherwise only the last point is
             // tracked.
-            if (!(_arrastou && !_naTela) || !no || _viagem < 1f || olhar.sqrMagnitude >= 0.01f)
+            if (!(_arrastou && !_naTela) || !livre || _viagem < 1f || olhar.sqrMagnitude >= 0.01f)
             {
                 _ultimoPonto = ponteiro;
                 return;
@@ -410,7 +410,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         else if (_apertado)
         {
             _apertado = false;
-            if (_arrastou || (!no && !clicavel))
+            if (_arrastou || (!livre && !clicavel))
             {
                 return;
             }

@@ -71,7 +71,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         _bonecosDaEstacao.Clear();
         _luzesDaEstacao.Clear();
         Transform raiz = _estacao = Filho(_nave.transform, "JanelaDoMenu", new Vector3(LugarDoMenu.x, LugarDoMenu.y, 22f));
-        var estacao = new Estacao { j = raiz, tela = this };
+        var estacao = new Estacao { raiz = raiz, tela = this };
         SpriteRenderer Bloco(Vector3 p, Vector3 e, Color c, int o) => estacao.PorPeca(p, e, c, o);
         void Chapa(int o, Vector3 p, Vector2 t, Color c) => estacao.PorPlaca(o, p, t, c);
 
@@ -323,10 +323,10 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         foreach ((int r, int v, Color p, Color c, Vector2 m, float d, bool anel) in orbitados)
         {
             // Big planets (size over 15) get parallax 0.5 and small ones 0.35. Clouds use 0.72.
-            float r2 = d > 15f ? .5f : .35f;
+            float paralaxe = d > 15f ? .5f : .35f;
             SpriteRenderer pl = Peca(_ceuRaiz, ArteDoCeu.Planeta(r, v, p, c), new Vector3(m.x, m.y, 44f), Vector3.one * d, new Color(1f, 1f, 1f, 0f));
             pl.sortingOrder = -28;
-            _astros.Add(new Astro { Sr = pl, Base = pl.transform.localPosition, Paralaxe = r2, Alfa = 1f });
+            _astros.Add(new Astro { Sr = pl, Base = pl.transform.localPosition, Paralaxe = paralaxe, Alfa = 1f });
             if (anel)
             {
                 foreach (bool frente in new[] { false, true })
@@ -337,7 +337,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
                     // Anel(false), the back piece, at -29, just below it. The planet sits between
                     // the two ring pieces, which are 1.9× its size.
                     an.sortingOrder = frente ? -27 : -29;
-                    _astros.Add(new Astro { Sr = an, Base = an.transform.localPosition, Paralaxe = r2, Alfa = .85f });
+                    _astros.Add(new Astro { Sr = an, Base = an.transform.localPosition, Paralaxe = paralaxe, Alfa = .85f });
                 }
             }
         }

@@ -74,26 +74,26 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
                      + (_mudanca != null ? "  " + _mudanca : "");
                 break;
         }
-        var ligada2 = minha.Estado == "chamado";
+        var chamado = minha.Estado == "chamado";
 
         // This signature decides when the banner is rebuilt. A change in the phrase, in Saindo, or
         // in the halved countdown rebuilds it. Outside "chamado" the -1 keeps the countdown out of
         // the signature.
         if (!Refazer(_faixa, hud, "BelreRenFila_Faixa",
-            frase + "|" + minha.Saindo + "|" + (ligada2 ? FaltaDaVez(minha) / 2 : -1)))
+            frase + "|" + minha.Saindo + "|" + (chamado ? FaltaDaVez(minha) / 2 : -1)))
             return;
 
         var c = _faixa.Raiz!.transform;
-        var fundo = ligada2 ? Verde : minha.Estado is "embarque" or "nasala" ? Ouro : Branco;
+        var fundo = chamado ? Verde : minha.Estado is "embarque" or "nasala" ? Ouro : Branco;
         // A faixa cresce quando a vez chegou, para caber a barra do prazo.
-        var altura = ligada2 ? 0.66f : 0.50f;
+        var altura = chamado ? 0.66f : 0.50f;
         Moldura(c, new Vector3(0, -altura / 2, 0.02f), new Vector2(4.8f, altura));
         // The dot is cyan only while waiting; otherwise it follows the banner colour.
-        Placa(c, "Bolinha", new Vector3(-2.10f, ligada2 ? -0.22f : -altura / 2), new Vector2(0.16f, 0.16f),
+        Placa(c, "Bolinha", new Vector3(-2.10f, chamado ? -0.22f : -altura / 2), new Vector2(0.16f, 0.16f),
             minha.Estado == "esperando" ? Ciano : fundo);
-        Texto(c, new Vector3(0.12f, ligada2 ? -0.23f : -altura / 2, 0), frase, 2.10f, fundo,
+        Texto(c, new Vector3(0.12f, chamado ? -0.23f : -altura / 2, 0), frase, 2.10f, fundo,
             TextAlignmentOptions.Center, new Vector2(4.05f, 0.34f), true, true);
-        if (ligada2) BarraDoPrazo(c, new Vector3(0, -0.49f, 0), 4.2f, minha);
+        if (chamado) BarraDoPrazo(c, new Vector3(0, -0.49f, 0), 4.2f, minha);
         Ancorar(_faixa.Raiz!, AspectPosition.EdgeAlignments.Bottom, new Vector3(0, 0.62f, -40));
     }
 
@@ -101,16 +101,16 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     {
         // An owner who is host in the lobby sees their own queue. Everyone else sees the fetched
         // list, falling back to the owner's.
-        var eu = _souDono is true && SouHostNoLobby() ? _dono : _lista ?? _dono;
-        var assin = eu == null ? "carregando"
-            : eu.Total + "|" + eu.Aberta + "|" + string.Join(",", eu.Linhas.ConvertAll(l => l.Nome + l.Estado + l.Posicao))
+        var lista = _souDono is true && SouHostNoLobby() ? _dono : _lista ?? _dono;
+        var assin = lista == null ? "carregando"
+            : lista.Total + "|" + lista.Aberta + "|" + string.Join(",", lista.Linhas.ConvertAll(l => l.Nome + l.Estado + l.Posicao))
               + "|" + Assinatura(null, _eu?.Vez)
               + "|" + (Time.unscaledTime < _confirmarAte);
         if (!Refazer(_janela, pai, "BelreRenFila_Janela", assin)) return;
         // The window's pieces are drawn at order 300, so they sort above the banner's 200. The
         // finally block restores 200 even if drawing throws.
         _ordem = 300;
-        try { DesenharJanelaDentro(eu); }
+        try { DesenharJanelaDentro(lista); }
         finally { _ordem = 200; }
     }
 

@@ -22,33 +22,33 @@ namespace GarroTo.Servidor
                 // Enquanto o jogo ainda anima a ejeção, mede-se a velocidade e o giro de quem sai, para continuar o voo
                 // dali sem tranco.
                 float dtA = Mathf.Max(0.001f, Time.deltaTime);
-                Vector3 atacouA = p.localPosition;
+                Vector3 posA = p.localPosition;
                 float angA = p.localEulerAngles.z;
                 if (_exilioMediu)
                 {
                     // Exponential average with weight 0.3 smooths frame jitter. The first frame
                     // only records a sample, since there is nothing to difference against.
-                    _exilioVel = Vector3.Lerp(_exilioVel, (atacouA - _exilioAntes) / dtA, 0.3f);
+                    _exilioVel = Vector3.Lerp(_exilioVel, (posA - _exilioAntes) / dtA, 0.3f);
                     _exilioAngVel = Mathf.Lerp(_exilioAngVel, Mathf.DeltaAngle(_exilioAngAntes, angA) / dtA, 0.3f);
                 }
                 _exilioMediu = true;
-                _exilioAntes = atacouA;
+                _exilioAntes = posA;
                 _exilioAngAntes = angA;
                 // Flight takes over only after 0.2 s plus 42% of Duration, so 1.46 s for a
                 // Duration of 3. Until then the game's own ejection keeps moving the player.
                 if (_exilioT < 0.2f + _exilio.Duration * 0.42f) return;
                 _exilioPronto = true;
                 _perdendoT = 0f;
-                _exilioDe = atacouA;
+                _exilioDe = posA;
                 _exilioAng = angA;
                 // Zeroing z keeps the curve's z fixed, because start and target share the same z.
                 _exilioVel.z = 0f;
                 // Outside ±3.4 × ±2.4 the start is pulled back inside. The measured velocity
                 // belongs to the unclamped path, so it is discarded.
-                if (Math.Abs(atacouA.x) > 3.4f || Math.Abs(atacouA.y) > 2.4f)
+                if (Math.Abs(posA.x) > 3.4f || Math.Abs(posA.y) > 2.4f)
                 {
-                    _exilioDe = new Vector3(Mathf.Clamp(atacouA.x, -3.4f, 3.4f),
-                        Mathf.Clamp(atacouA.y, -2.4f, 2.4f), atacouA.z);
+                    _exilioDe = new Vector3(Mathf.Clamp(posA.x, -3.4f, 3.4f),
+                        Mathf.Clamp(posA.y, -2.4f, 2.4f), posA.z);
                     _exilioVel = Vector3.zero;
                 }
                 _exilioVel = Vector3.ClampMagnitude(_exilioVel, 4.0f);
@@ -59,13 +59,13 @@ namespace GarroTo.Servidor
 
                 // Junto de quem sai, um rastro de brilho e uma estrela que acende no fim, mais o aviso escrito.
                 _exilioExtra = Filho(_exilio.transform, "BelreRenFila_SePerdendo", Vector3.zero);
-                int ca = p.gameObject.layer;
-                _exilioExtra.gameObject.layer = ca;
+                int camada = p.gameObject.layer;
+                _exilioExtra.gameObject.layer = camada;
                 _exilioRastro = Peca(_exilioExtra, ArteDaNave.Brilho(), Vector3.zero, Vector3.one, C(0.4f, 0.85f, 1f, 0f));
-                _exilioRastro.gameObject.layer = ca;
+                _exilioRastro.gameObject.layer = camada;
                 _exilioRastro.sortingOrder = -1;
                 _exilioEstrela = Peca(_exilioExtra, ArteDaNave.Brilho(), Vector3.zero, Vector3.zero, C(0.9f, 0.98f, 1f, 0f));
-                _exilioEstrela.gameObject.layer = ca;
+                _exilioEstrela.gameObject.layer = camada;
                 NaOrdem(20, () =>
                 {
                     _exilioTexto = Texto(_exilioExtra, new Vector3(0f, -1.35f, -6f),
@@ -107,8 +107,8 @@ namespace GarroTo.Servidor
             // rad/s around 0.28 ± 0.14.
             float cal = Mathf.Clamp01((f - 0.72f) / 0.28f);
             _exilioEstrela.transform.position = new Vector3(no.x, no.y, no.z - 0.2f);
-            float to = cal * (0.28f + 0.14f * Mathf.Sin(_perdendoT * 9f));
-            _exilioEstrela.transform.localScale = new Vector3(to, to, 1f);
+            float tam = cal * (0.28f + 0.14f * Mathf.Sin(_perdendoT * 9f));
+            _exilioEstrela.transform.localScale = new Vector3(tam, tam, 1f);
             _exilioEstrela.color = C(0.9f, 0.98f, 1f, cal);
             if (_exilioTexto != null)
                 _exilioTexto.alpha = Mathf.Clamp01((_perdendoT - 0.7f) / 0.8f);
@@ -468,16 +468,16 @@ namespace GarroTo.Servidor
             int i = (int)f, j = Math.Min(_lem.Quadros - 1, i + 1);
             // Pos is laid out as (frame * n + player) * 2, x first, in hundredths of a world unit.
             short ax = _lem.Pos[(i * n + quem) * 2], ay = _lem.Pos[(i * n + quem) * 2 + 1];
-            short bx2 = _lem.Pos[(j * n + quem) * 2], by2 = _lem.Pos[(j * n + quem) * 2 + 1];
+            short bx = _lem.Pos[(j * n + quem) * 2], by = _lem.Pos[(j * n + quem) * 2 + 1];
             pos = default;
             // This order matters. A missing next frame copies the current one, then a missing
             // current frame copies the next. Only when both are missing is the player treated as
             // absent.
-            if (bx2 == -32768) { bx2 = ax; by2 = ay; }
-            if (ax == -32768) { ax = bx2; ay = by2; }
+            if (bx == -32768) { bx = ax; by = ay; }
+            if (ax == -32768) { ax = bx; ay = by; }
             if (ax == -32768) return false;
             Vector2 a = new Vector2(ax / 100f, ay / 100f);
-            Vector2 b = new Vector2(bx2 / 100f, by2 / 100f);
+            Vector2 b = new Vector2(bx / 100f, by / 100f);
             // A jump of more than 3 units (squared 9) is shown as a jump, not a slide across the
             // map.
             pos = (b - a).sqrMagnitude > 9f ? b : Vector2.Lerp(a, b, f - i);

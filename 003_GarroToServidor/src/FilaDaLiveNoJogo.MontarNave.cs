@@ -344,19 +344,19 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         for (int i = 0; i < MapasDaFila.Length; i++) _ondeMapa[i] = MapasDaFila[i].vaga;
         for (int i = 0; i < MapasDaFila.Length; i++)
         {
-            (int qual, string nome, Rect gizmos, Vector3 onde, string ficha) = MapasDaFila[i];
+            (int qual, string nome, Rect lugar, Vector3 onde, string ficha) = MapasDaFila[i];
             // The loop variable i is shared by every iteration, so the click handler captures this
             // per-iteration copy; capturing i would send every map's click to the final value of
             // i.
-            int go = i;
+            int indice = i;
             Transform raizDoMapa = Filho(_nave.transform, "Mapa" + qual, _ondeMapa[i] + new Vector3(0f, 0f, 20f));
             _raizDoMapa[i] = raizDoMapa;
-            _mapas[i] = new MapaReal(qual, gizmos, raizDoMapa, EscalaDoMapa(i));
+            _mapas[i] = new MapaReal(qual, lugar, raizDoMapa, EscalaDoMapa(i));
             // Map height in scene units. The click area is at least 13 tall and the label sits at
             // least 7.9 below center, e.g. cm 20 puts it at -10.9.
-            float cm = gizmos.height * EscalaDoMapa(i);
+            float cm = lugar.height * EscalaDoMapa(i);
             AoClicar(raizDoMapa, new Vector2(LarguraDoMapa, Mathf.Max(cm, 13f)),
-                () => IrAoMapa(go));
+                () => IrAoMapa(indice));
             Transform rotulo = Filho(raizDoMapa, "Rotulo", new Vector3(0f, -Mathf.Max(cm / 2f, 7f) - 0.9f, -25f));
             Rotulo(rotulo, Vector3.zero, nome, Branco);
             NaOrdem(30, () => { Texto(rotulo, new Vector3(0f, -1.15f, 0f), ficha, 7f, Cinza, TextAlignmentOptions.Center,
@@ -366,7 +366,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
 
         // Labels start hidden.
         _rotuloDaNossa.gameObject.SetActive(false);
-        foreach (var em in _mapas) em.Rotulo.gameObject.SetActive(false);
+        foreach (var mapa in _mapas) mapa.Rotulo.gameObject.SetActive(false);
     }
 
     private void MontarUi()
@@ -520,8 +520,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
 
         bool espaco = NaveAberta && _dentro < 0 && !NaLembranca;
         // Fora da nave o disco continua ligado enquanto joga ou não voltou para casa.
-        bool forado = !NaveAberta && (_faseDoOvni == FaseDoOvni.Jogando || (_ovniOnde - CasaDoOvni).sqrMagnitude > 0.05f);
-        Ligar(_foraOvni, forado || Visto(espaco, _ovniOnde, raioX: 8f, raioY: 8f));
+        bool foraDeCasa = !NaveAberta && (_faseDoOvni == FaseDoOvni.Jogando || (_ovniOnde - CasaDoOvni).sqrMagnitude > 0.05f);
+        Ligar(_foraOvni, foraDeCasa || Visto(espaco, _ovniOnde, raioX: 8f, raioY: 8f));
         Ligar(_foraFila, Visto(espaco, LugarDaNave(1), raioX: 9f, raioY: 8f));
         // Each room is active only while the player is inside that ship.
         Ligar(_salaOvni, NaveAberta && _dentro == 0);

@@ -245,20 +245,20 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
                         if (!v.Subindo) continue;
                         v.SobeT += dt / 1.15f;
                         float w = Mathf.Clamp01(v.SobeT);
-                        float x = w * w * (3f - 2f * w);
+                        float suave = w * w * (3f - 2f * w);
                         if (_dentro == 1)
                         {
-                            Vector3 y = v.SobeDe + new Vector3(0f, x * 9f, -2f);
-                            v.Raiz.localPosition = new Vector3(Mathf.Lerp(y.x, DentroDaFila.x, x * 0.8f), y.y, -3f);
-                            v.Raiz.localScale = Vector3.one * v.Tam * (1f - 0.6f * x);
+                            Vector3 acima = v.SobeDe + new Vector3(0f, suave * 9f, -2f);
+                            v.Raiz.localPosition = new Vector3(Mathf.Lerp(acima.x, DentroDaFila.x, suave * 0.8f), acima.y, -3f);
+                            v.Raiz.localScale = Vector3.one * v.Tam * (1f - 0.6f * suave);
                         }
                         else
                         {
                             // Passengers are spread in groups of five, with x offsets from -1.4 to
                             // +1.4.
-                            Vector3 z = Vector3.Lerp(LugarDaNave(1) + new Vector3((v.OrdemNoOvni % 5 - 2) * 0.7f, 1.6f, 0f), _ovni.localPosition + new Vector3(0f, -2.2f, 0f), x);
-                            v.Raiz.localPosition = new Vector3(Mathf.Lerp(z.x, _ovni.localPosition.x, x), z.y, -3f);
-                            v.Raiz.localScale = Vector3.one * Mathf.Lerp(0.75f, 0.4f, x);
+                            Vector3 rumo = Vector3.Lerp(LugarDaNave(1) + new Vector3((v.OrdemNoOvni % 5 - 2) * 0.7f, 1.6f, 0f), _ovni.localPosition + new Vector3(0f, -2.2f, 0f), suave);
+                            v.Raiz.localPosition = new Vector3(Mathf.Lerp(rumo.x, _ovni.localPosition.x, suave), rumo.y, -3f);
+                            v.Raiz.localScale = Vector3.one * Mathf.Lerp(0.75f, 0.4f, suave);
                         }
                         // Spins up to 300° at mid-rise and returns to 0 at the end. The direction
                         // alternates by OrdemNoOvni parity.

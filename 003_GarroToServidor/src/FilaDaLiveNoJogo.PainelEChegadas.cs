@@ -69,7 +69,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         var alturaImagemLadrilho = Math.Min(2.7f, janelaA - 2.1f);
         // The tile centre sits 0.25 below the header line at topo − 0.88, minus half the tile
         // height.
-        var auraLadrilho = topo - 0.88f - 0.25f - alturaImagemLadrilho / 2f;
+        var meioDoLadrilho = topo - 0.88f - 0.25f - alturaImagemLadrilho / 2f;
         var faixaDoJogo = FaixaDoJogo(m);
         var letraDoJogo = LetraDoJogo(m);
         for (int i = 0; i < qtd; i++)
@@ -77,7 +77,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             // Tiles are centred on x = 0 with stride tamLadrilho + 0.3; 3 tiles of 2.5 sit at
             // −2.8, 0 and 2.8.
             var x = (i - (qtd - 1) / 2f) * (tamLadrilho + 0.3f);
-            Ladrilho(r, new Vector3(x, auraLadrilho, -0.01f), new Vector2(tamLadrilho, alturaImagemLadrilho), itens[i].Rotulo, itens[i].Desenho, itens[i].Acao, faixaDoJogo, letraDoJogo);
+            Ladrilho(r, new Vector3(x, meioDoLadrilho, -0.01f), new Vector2(tamLadrilho, alturaImagemLadrilho), itens[i].Rotulo, itens[i].Desenho, itens[i].Acao, faixaDoJogo, letraDoJogo);
         }
         // A pending _aviso replaces every other status text.
         var status = _aviso ??
@@ -185,17 +185,17 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         }
         // The strip is 0.6 high and centred 0.34 above the card's bottom, so it ends 0.04 above
         // the edge.
-        var base_ = pos.y - tam.y / 2f + 0.34f;
+        var yDaFaixa = pos.y - tam.y / 2f + 0.34f;
         // FAIXA do botão do jogo, esticada na parte de baixo do cartão, sob a legenda.
         if (faixa is not null)
         {
             var s = new GameObject("BelreRenFila_Faixa") { layer = raiz.gameObject.layer };
-            s.transform.SetParent(raiz, false); s.transform.localPosition = new Vector3(pos.x, base_, pos.z - 0.03f);
+            s.transform.SetParent(raiz, false); s.transform.localPosition = new Vector3(pos.x, yDaFaixa, pos.z - 0.03f);
             var sp = s.AddComponent<SpriteRenderer>(); sp.sprite = faixa; sp.drawMode = SpriteDrawMode.Sliced; sp.size = new Vector2(tam.x - 0.08f, 0.6f);
             sp.sortingOrder = _ordem + 2;
         }
-        else Placa(raiz, "FaixaSimples", new Vector3(pos.x, base_, pos.z - 0.03f), new Vector2(tam.x - 0.08f, 0.6f), new Color(0.18f, 0.78f, 0.66f)); // sem a arte: faixa verde-água lisa
-        var legenda = Texto(raiz, new Vector3(pos.x, base_, pos.z - 0.05f), rotulo, 3f, new Color(0.08f, 0.14f, 0.14f, 1f),
+        else Placa(raiz, "FaixaSimples", new Vector3(pos.x, yDaFaixa, pos.z - 0.03f), new Vector2(tam.x - 0.08f, 0.6f), new Color(0.18f, 0.78f, 0.66f)); // sem a arte: faixa verde-água lisa
+        var legenda = Texto(raiz, new Vector3(pos.x, yDaFaixa, pos.z - 0.05f), rotulo, 3f, new Color(0.08f, 0.14f, 0.14f, 1f),
             TextAlignmentOptions.Center, new Vector2(tam.x - 0.3f, 0.5f), letra is null, true);
         // Texto can return null; the game font is applied only when both the caption and the model
         // exist.
@@ -265,7 +265,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         // O clone perde o tradutor de texto e o posicionamento automático, que o levariam de volta ao lugar do original.
         var go = UnityEngine.Object.Instantiate(voltar.gameObject, raiz);
         go.name = "BelreRenFila_Voltar"; go.SetActive(true);
-        foreach (var offset in go.GetComponentsInChildren<TextTranslatorTMP>(true)) UnityEngine.Object.DestroyImmediate(offset);
+        foreach (var tradutor in go.GetComponentsInChildren<TextTranslatorTMP>(true)) UnityEngine.Object.DestroyImmediate(tradutor);
         foreach (var aspecto in go.GetComponentsInChildren<AspectPosition>(true)) UnityEngine.Object.DestroyImmediate(aspecto);
         // The original's world scale becomes the clone's local scale.
         go.transform.localPosition = pos; go.transform.localScale = voltar.transform.lossyScale;

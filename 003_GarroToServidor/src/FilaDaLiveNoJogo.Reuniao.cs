@@ -87,18 +87,18 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             var corpo = GameManager.Instance != null ? GameManager.Instance.deadBodyPrefab : null;
             if (corpo == null || corpo.Length == 0 || corpo[0] == null) return null;
             // nasce num pai inativo e pinta-se antes de ir para o palco
-            var dt = Object.Instantiate<DeadBody>(corpo[0], Inativo().transform);
+            var cadaver = Object.Instantiate<DeadBody>(corpo[0], Inativo().transform);
             // The colour index is clamped to the palette, so an out-of-range value picks an edge
             // colour instead of failing.
             int cor = Mathf.Clamp(g.Cor, 0, Palette.PlayerColors.Length - 1);
-            foreach (var r in dt.bodyRenderers) if (r != null) PlayerMaterial.SetColors(cor, r);
-            if (dt.bloodSplatter != null) PlayerMaterial.SetColors(cor, dt.bloodSplatter);
+            foreach (var r in cadaver.bodyRenderers) if (r != null) PlayerMaterial.SetColors(cor, r);
+            if (cadaver.bloodSplatter != null) PlayerMaterial.SetColors(cor, cadaver.bloodSplatter);
             // fica só o cadáver: sem colisão ser apanhado nem a tecla de “Reportar”
-            var go = dt.gameObject;
+            var go = cadaver.gameObject;
             foreach (var c in go.GetComponentsInChildren<UnityEngine.Collider2D>(true)) Object.DestroyImmediate(c);
             foreach (var b in go.GetComponentsInChildren<PassiveButton>(true)) Object.DestroyImmediate(b);
             // With DeadBody gone, only the drawings are left.
-            Object.DestroyImmediate(dt);
+            Object.DestroyImmediate(cadaver);
             go.transform.SetParent(_palco, false);
             // The z offset is -0.9 against -1 for a live player at the same y, so a body sits just
             // behind anyone standing there.
@@ -138,9 +138,9 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             // otherwise the ejected player.
             int quem = comCorpo ? l.Corpo : l.Chamou >= 0 && l.Chamou < l.Gente.Count ? l.Chamou : l.Ejetado;
             var modelo = comCorpo ? naveReal.ReportOverlay : naveReal.EmergencyOverlay;
-            var bola = DestroyableSingleton<HudManager>.Instance.KillOverlay;
-            bola.gameObject.SetActive(true); // pode vir desligado
-            bola.ShowMeeting(modelo, Roupa(l.Gente[quem]));
+            var aviso = DestroyableSingleton<HudManager>.Instance.KillOverlay;
+            aviso.gameObject.SetActive(true); // pode vir desligado
+            aviso.ShowMeeting(modelo, Roupa(l.Gente[quem]));
             // This flag limits FecharAviso to an alert that was actually shown.
             _avisoLigado = true;
         }
@@ -183,19 +183,19 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         _avisoLigado = false;
         try
         {
-            var bola = DestroyableSingleton<HudManager>.Instance.KillOverlay;
+            var aviso = DestroyableSingleton<HudManager>.Instance.KillOverlay;
             // já fechado: nada a limpar
-            if (!bola.IsOpen) return;
+            if (!aviso.IsOpen) return;
             // Stopping the coroutines and emptying the queue keeps any queued alert from starting
             // after this.
-            bola.StopAllCoroutines();
-            bola.showAll = null;
-            bola.showOne = null;
-            bola.queue.Clear();
-            foreach (var m in bola.GetComponentsInChildren<MeetingCalledAnimation>(true))
+            aviso.StopAllCoroutines();
+            aviso.showAll = null;
+            aviso.showOne = null;
+            aviso.queue.Clear();
+            foreach (var m in aviso.GetComponentsInChildren<MeetingCalledAnimation>(true))
                 if (m != null) Object.Destroy(m.gameObject);
-            if (bola.background != null) bola.background.enabled = false;
-            if (bola.flameParent != null) bola.flameParent.SetActive(false);
+            if (aviso.background != null) aviso.background.enabled = false;
+            if (aviso.flameParent != null) aviso.flameParent.SetActive(false);
         }
         catch (Exception ex) { Log.LogWarning($"[fila] fechar o aviso: {ex.GetType().Name}"); }
     }
@@ -272,9 +272,9 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         if (mh.judgeOverruleDisplay != null) fora.Add(mh.judgeOverruleDisplay.transform);
         // Renderers are matched by native pointer, so the same renderer is recognised across the
         // two lookups.
-        var quenteis = new HashSet<nint>();
+        var coloridas = new HashSet<nint>();
         if (mh.PlayerColoredParts != null)
-            foreach (var r in mh.PlayerColoredParts) if (r != null) quenteis.Add(r.Pointer);
+            foreach (var r in mh.PlayerColoredParts) if (r != null) coloridas.Add(r.Pointer);
         // Tablet parts take the ejected player's colour, clamped to the palette.
         int corDoTablete = Mathf.Clamp(_lem.Gente[_lem.Ejetado].Cor, 0, Palette.PlayerColors.Length - 1);
         foreach (var f in mh.GetComponentsInChildren<SpriteRenderer>(true))
@@ -303,7 +303,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             r.transform.localPosition = new Vector3(r.transform.localPosition.x, r.transform.localPosition.y,
                 4f + r.transform.localPosition.z * 0.1f); // atrás dos cartões e à frente do fundo
             // o que o jogo pinta com a cor do jogador leva a cor do ejetado
-            if (quenteis.Contains(f.Pointer))
+            if (coloridas.Contains(f.Pointer))
             {
                 // The source material is needed for SetColors to recolour this copy.
                 r.sharedMaterial = f.sharedMaterial;
@@ -406,11 +406,11 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         // tudo na camada da placa e por cima do tablet
         foreach (var r in go.GetComponentsInChildren<Transform>(true))
             r.gameObject.layer = _placaDaReuniao.gameObject.layer;
-        foreach (var mat in go.GetComponentsInChildren<Renderer>(true))
+        foreach (var desenho in go.GetComponentsInChildren<Renderer>(true))
         {
             // Card renderers land in 600..630, above every tablet part.
-            mat.sortingOrder = 600 + Math.Max(0, Math.Min(30, mat.sortingOrder));
-            var sr = mat.TryCast<SpriteRenderer>();
+            desenho.sortingOrder = 600 + Math.Max(0, Math.Min(30, desenho.sortingOrder));
+            var sr = desenho.TryCast<SpriteRenderer>();
             if (sr != null) sr.maskInteraction = SpriteMaskInteraction.None;
         }
         // as letras por cima de tudo e sem o corte da máscara
@@ -418,8 +418,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         {
             try
             {
-                var lp = t.GetComponent<MeshRenderer>();
-                if (lp != null) lp.sortingOrder = 640;
+                var mr = t.GetComponent<MeshRenderer>();
+                if (mr != null) mr.sortingOrder = 640;
                 // Always makes the stencil test pass, so the mask never clips the text.
                 if (t.fontMaterial != null && t.fontMaterial.HasProperty("_StencilComp"))
                     t.fontMaterial.SetFloat("_StencilComp", (float)UnityEngine.Rendering.CompareFunction.Always);

@@ -43,18 +43,18 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
 
     private sealed class Estacao
     {
-        public Transform j;
+        public Transform raiz;
         public FilaDaLiveNoJogo tela;
-        internal void PorPlaca(int ordem, Vector3 p, Vector2 t, Color c) { NaOrdem(ordem, () => Placa(j!, "Estacao", p, t, c)); }
+        internal void PorPlaca(int ordem, Vector3 p, Vector2 t, Color c) { NaOrdem(ordem, () => Placa(raiz!, "Estacao", p, t, c)); }
         /// <summary>
         /// The sorting order is set after creation; a higher value draws over lower ones in the
         /// same layer.
         /// </summary>
-        internal SpriteRenderer PorPeca(Vector3 p, Vector3 e, Color c, int o) { SpriteRenderer peca = Peca(j!, ArteDaNave.Branco(), p, e, c); peca.sortingOrder = o; return peca; }
+        internal SpriteRenderer PorPeca(Vector3 p, Vector3 e, Color c, int o) { SpriteRenderer peca = Peca(raiz!, ArteDaNave.Branco(), p, e, c); peca.sortingOrder = o; return peca; }
         /// <summary>
         /// Word wrapping is turned off so each title stays on one line whatever the box width.
         /// </summary>
-        internal void Letreiros() { Texto(j!, new Vector3(-9.5f, 3.1f, 0.5f), "AMONG US", 7.2f, Color.white, TextAlignmentOptions.Center, new Vector2(5.4f, 1.2f), true, true).enableWordWrapping = false; Texto(j!, new Vector3(4.6f, 4.35f, 0.5f), "AMIZADES", 3.2f, C(0.8f, 0.92f, 0.9f, 1f), TextAlignmentOptions.Center, new Vector2(3.6f, 0.6f), true, true).enableWordWrapping = false; }
+        internal void Letreiros() { Texto(raiz!, new Vector3(-9.5f, 3.1f, 0.5f), "AMONG US", 7.2f, Color.white, TextAlignmentOptions.Center, new Vector2(5.4f, 1.2f), true, true).enableWordWrapping = false; Texto(raiz!, new Vector3(4.6f, 4.35f, 0.5f), "AMIZADES", 3.2f, C(0.8f, 0.92f, 0.9f, 1f), TextAlignmentOptions.Center, new Vector2(3.6f, 0.6f), true, true).enableWordWrapping = false; }
         /// <summary>
         /// The ship card is closed and _mapaVisto reset to -1 before the trip back. The trip ends
         /// at LugarDoMenu shifted by -2.4 in x and +0.4 in y.
@@ -68,7 +68,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         public string? nome;
         public bool forte;
         public Estacao estacao;
-        internal void Escrever() { Texto(estacao.j!, new Vector3(-9.5f, y, 0.5f), nome, 3.4f, forte ? C(0.05f, 0.2f, 0.18f, 1f) : C(0.75f, 0.9f, 0.88f, 1f), TextAlignmentOptions.Center, new Vector2(4f, 0.6f), true, true).enableWordWrapping = false; }
+        internal void Escrever() { Texto(estacao.raiz!, new Vector3(-9.5f, y, 0.5f), nome, 3.4f, forte ? C(0.05f, 0.2f, 0.18f, 1f) : C(0.75f, 0.9f, 0.88f, 1f), TextAlignmentOptions.Center, new Vector2(4f, 0.6f), true, true).enableWordWrapping = false; }
     }
 
     private sealed class VoltaDaEstacao

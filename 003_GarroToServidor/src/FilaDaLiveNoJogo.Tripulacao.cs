@@ -18,19 +18,19 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     private static (Vector3 Pos, float Tam) LugarDaPessoa(bool embarque, int n, int total)
     {
         // No embarque, com pouca gente cada um aparece maior; com mais gente a grade aperta.
-        bool uVaria = embarque && total <= 15;
-        int colunas = embarque ? (uVaria ? 5 : 8) : _colunasDaFila;
-        int fileiras = embarque ? (uVaria ? 3 : 5) : _fileirasDaFila;
+        bool poucos = embarque && total <= 15;
+        int colunas = embarque ? (poucos ? 5 : 8) : _colunasDaFila;
+        int fileiras = embarque ? (poucos ? 3 : 5) : _fileirasDaFila;
         // Anyone past the last slot is stacked on the last slot. With 20 people boarding the grid
         // is 8×5, so n is capped at 39. With 15 or fewer it is 5×3, so n is capped at 14.
-        int enche = Math.Min(n, (colunas * fileiras) - 1);
-        int fileira = enche / colunas;
-        int coluna = enche % colunas;
+        int vaga = Math.Min(n, (colunas * fileiras) - 1);
+        int fileira = vaga / colunas;
+        int coluna = vaga % colunas;
         if (embarque)
         {
-            float passoX = uVaria ? 2.5f : 1.45f;
-            float passoY = uVaria ? 2.45f : 1.55f;
-            float boneco = uVaria ? 1.45f : 0.9f;
+            float passoX = poucos ? 2.5f : 1.45f;
+            float passoY = poucos ? 2.45f : 1.55f;
+            float boneco = poucos ? 1.45f : 0.9f;
             // X is centred on the grid. With 5 columns, column 0 sits at (0 − 2) × 2.5 × 1.09 =
             // −5.45. Each lower row gets a slightly smaller z, so it is drawn in front of the row
             // above.

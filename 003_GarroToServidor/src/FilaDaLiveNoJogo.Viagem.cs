@@ -161,8 +161,8 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             _estrelasViagem.Add(e.transform);
         }
         var mapa = MapaDaSala();
-        var (ceuDeCima, ceuDeBaixo, planeta, enfeites) = TemaDoCeu(mapa);
-        _camViagem.backgroundColor = ceuDeCima;
+        var (fundo, nuvens, estrelas, orbitados) = TemaDoCeu(mapa);
+        _camViagem.backgroundColor = fundo;
 
         //umas manchas grandes no céu, atrás das estrelas, para o céu não ficar liso
         _nuvensViagem.Clear();
@@ -170,7 +170,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         {
             var nuvem = Peca(_viagemTela.transform, ArteDoCeu.Nuvem(),
                 new Vector3((i - 2) * 11f, (i % 2 == 0 ? 6f : -5f) + i, 46f),
-                new Vector3(38f, 30f, 1f), i % 2 == 0 ? ceuDeBaixo : planeta);
+                new Vector3(38f, 30f, 1f), i % 2 == 0 ? nuvens : estrelas);
             nuvem.transform.localRotation = Quaternion.Euler(0, 0, i * 71f);
             nuvem.gameObject.layer = CamadaDaTela;
             nuvem.sortingOrder = -60;
@@ -178,14 +178,14 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         }
 
         //um planeta de lado, com o tema do céu do mapa
-        var (lisoPl, lisoC, listraPl, lisoL, _, _, _) = enfeites[0];
-        var pl = Peca(_viagemTela.transform, ArteDoCeu.Planeta(lisoPl, lisoC, listraPl, lisoL), new Vector3(-17f, 7f, 45f), Vector3.one * 9f, Color.white);
+        var (tipo, semente, cor, cor2, _, _, _) = orbitados[0];
+        var pl = Peca(_viagemTela.transform, ArteDoCeu.Planeta(tipo, semente, cor, cor2), new Vector3(-17f, 7f, 45f), Vector3.one * 9f, Color.white);
         pl.gameObject.layer = CamadaDaTela;
         pl.sortingOrder = -55;
         _nuvensViagem.Add(pl.transform); //mesmo caminho do resto do céu: desce na rolagem
 
-        // The glow uses the planet colour of the sky theme at 0.7 alpha.
-        _brilhoViagem = Peca(_viagemTela.transform, ArteDaNave.Brilho(), new Vector3(0, 12, 31), Vector3.one, new Color(planeta.r, planeta.g, planeta.b, 0.7f));
+        // The glow uses the star colour of the sky theme at 0.7 alpha.
+        _brilhoViagem = Peca(_viagemTela.transform, ArteDaNave.Brilho(), new Vector3(0, 12, 31), Vector3.one, new Color(estrelas.r, estrelas.g, estrelas.b, 0.7f));
         _brilhoViagem.gameObject.layer = CamadaDaTela;
         _brilhoViagem.sortingOrder = -45;
 
@@ -209,7 +209,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             // would treat a photo as a planet or a planet as a photo.
             if (daqui is 1 or 2 or 5 )
             {
-                var (pl2, c2, l2, ls2, _, _, _) = enfeites[0];
+                var (pl2, c2, l2, ls2, _, _, _) = orbitados[0];
                 _foraViagem = Peca(_viagemTela.transform, mapa == 5 ? ArteDoCeu.Planeta(1, 51, new Color(0.05f, 0.45f, 0.55f), new Color(0.93f, 0.66f, 0.3f)) : ArteDoCeu.Planeta(pl2, c2, l2, ls2), new Vector3(0, 30, 29), Vector3.one, Color.white);
             }
             else
