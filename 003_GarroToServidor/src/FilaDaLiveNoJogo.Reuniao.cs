@@ -64,7 +64,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         }
 
         // cada morto novo acende a tela e toca o som de matar do jogo
-        if (mortes > _mortesTocadas && _cena == FilaDaLiveNoJogo.Cena.Passos)
+        if (mortes > _mortesTocadas && _cena == Cena.Passos)
         {
             try
             {
@@ -120,7 +120,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     private void IrParaAReuniao()
     {
         // os bonecos em cena param de andar
-        _cena = FilaDaLiveNoJogo.Cena.Reportado;
+        _cena = Cena.Reportado;
         _cenaT = 0f;
         foreach (var a in _atores)
             if (a.Raiz != null && a.Raiz.gameObject.activeSelf) Animar(a, false);
@@ -203,7 +203,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
     private void MontarReuniao()
     {
         FecharAviso();
-        _cena = FilaDaLiveNoJogo.Cena.Reuniao;
+        _cena = Cena.Reuniao;
         _cenaT = 0f;
         _votosMostrados = 0;
         _votosNaTela.Clear();

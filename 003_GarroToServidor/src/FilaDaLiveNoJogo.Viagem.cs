@@ -209,8 +209,7 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             // would treat a photo as a planet or a planet as a photo.
             if (daqui is 1 or 2 or 5 )
             {
-                var (pl2, c2, l2, ls2, _, _, _) = orbitados[0];
-                _foraViagem = Peca(_viagemTela.transform, mapa == 5 ? ArteDoCeu.Planeta(1, 51, new Color(0.05f, 0.45f, 0.55f), new Color(0.93f, 0.66f, 0.3f)) : ArteDoCeu.Planeta(pl2, c2, l2, ls2), new Vector3(0, 30, 29), Vector3.one, Color.white);
+                _foraViagem = Peca(_viagemTela.transform, mapa == 5 ? ArteDoCeu.Planeta(1, 51, new Color(0.05f, 0.45f, 0.55f), new Color(0.93f, 0.66f, 0.3f)) : ArteDoCeu.Planeta(tipo, semente, cor, cor2), new Vector3(0, 30, 29), Vector3.one, Color.white);
             }
             else
                 _foraViagem = Peca(_viagemTela.transform, fotoDoMapa, new Vector3(0, 30, 29), Vector3.one, daqui == 0 ? new Color(0.2f, 0.26f, 0.28f, 0.86f) : new Color(0.4f, 0.1f, 0.11f, 0.84f));
