@@ -81,10 +81,10 @@ internal static class ImagensDaFila
                 borda);
             sprite.hideFlags = HideFlags.HideAndDontSave;
         }
-        catch (System.Exception duvida)
+        catch (System.Exception erro)
         {
             Plugin.Registro.LogWarning(
-                $"[fila] imagem {id}: {duvida.GetType().Name}: {duvida.Message}");
+                $"[fila] imagem {id}: {erro.GetType().Name}: {erro.Message}");
         }
         if (sprite != null)
         {
@@ -99,26 +99,26 @@ internal static class ImagensDaFila
         // Starts fully transparent, so skipped or unfilled pixels stay (0,0,0,0). A 160x160 card
         // has 25600 pixels.
         var pixels = new Color32[largura * altura];
-        var guarda = 0;
+        var lido = 0;
         var escrito = 0;
         // A block needs both header bytes. Decoding stops once every pixel is written, even if
         // data remains.
-        while (guarda + 1 < d.Length && escrito < pixels.Length)
+        while (lido + 1 < d.Length && escrito < pixels.Length)
         {
-            byte quantos = d[guarda];
-            int cor = d[guarda + 1];
-            guarda += 2;
-            if (quantos == 0)
+            byte tipo = d[lido];
+            int quantos = d[lido + 1];
+            lido += 2;
+            if (tipo == 0)
             {
-                escrito += cor;
+                escrito += quantos;
                 continue;
             }
             // A run ends early if fewer than 4 bytes remain. For example, 0,5,1,2 followed by 8
             // colour bytes gives 5 clear pixels and then 2 coloured ones.
-            for (var i = 0; i < cor && escrito < pixels.Length && guarda + 3 < d.Length;
-                i++, guarda += 4)
+            for (var i = 0; i < quantos && escrito < pixels.Length && lido + 3 < d.Length;
+                i++, lido += 4)
             {
-                pixels[escrito++] = new Color32(d[guarda], d[guarda + 1], d[guarda + 2], d[guarda + 3]);
+                pixels[escrito++] = new Color32(d[lido], d[lido + 1], d[lido + 2], d[lido + 3]);
             }
         }
         return pixels;
