@@ -146,7 +146,7 @@ namespace GarroTo.Servidor
                 for (int x = 0; x < n; x++)
                 {
                     float nx = x / (n - 1f) * 2f - 1f, ny = y / (n - 1f) * 2f - 1f;
-                    // caber is 1 at the center and 0 at radius 1. It is squared at 130, so the
+                    // caber is 1 at the center and 0 at radius 1. It is squared, so the
                     // cloud thins toward the rim.
                     float caber = Lim(1f - (float)Math.Sqrt(nx * nx + ny * ny));
                     if (caber <= 0) continue;
@@ -430,7 +430,7 @@ namespace GarroTo.Servidor
             for (int i = 0; i < d.Length; i++) d[i] = foto[i].a > 90 ? 1e6f : 0f;
             // The mask is grown by 9 px: distance from the silhouette, kept where it is at most 9.
             // It is then inverted and measured inward, with the image edge counting as outside.
-            // Subtracting 9 at 363 brings the outline back near the silhouette, while gaps
+            // Subtracting 9 brings the outline back near the silhouette, while gaps
             // narrower than about 18 px stay filled.
             d = Distancia(Inverso(Maior(Distancia(Inverso(d), w, h, false), 9f)), w, h, true);
             var px = new Color32[w * h];
@@ -756,7 +756,7 @@ namespace GarroTo.Servidor
                         float gomo = (float)Math.Atan2(y + 4.9f, x) / 6.2832f * 20f;
                         if (Math.Abs(gomo - (float)Math.Round(gomo)) < 0.03f) { cr *= 0.6f; cg *= 0.6f; cb *= 0.6f; }
                         if (frC > -0.18f) { cr = 0.03f; cg = 0.04f; cb = 0.05f; }
-                        // This block repeats the farol branch at 631, so a change to the lamp
+                        // This block repeats the farol branch, so a change to the lamp
                         // belongs in both.
                         if (caC <= 0)
                         {
@@ -912,7 +912,7 @@ namespace GarroTo.Servidor
                         }
                     float r = (float)Math.Sqrt(x * x + (y - 2.15f) * (y - 2.15f));
                     // The hatch is drawn after the windows, so it covers any that overlap it. The
-                    // outline at 767 then goes over everything.
+                    // outline then goes over everything.
                     if (r < 0.46f)
                     {
                         cr = 0.45f; cg = 0.5f; cb = 0.52f;
