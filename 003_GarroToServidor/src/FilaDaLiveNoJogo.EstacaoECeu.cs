@@ -36,16 +36,16 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
         _pontosDaRota.Clear();
 
         // c.Px must hold exactly 248 × 160 = 39680 pixels to fill this texture.
-        var tex = new Texture2D(248, 160, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave, wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
+        var tex = new Texture2D(RotaDoPerdido.Larg, RotaDoPerdido.Alt, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave, wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
         tex.SetPixels32(c.Px);
         // No mipmaps, and the CPU copy is dropped, so the pixels cannot be read back after this.
         tex.Apply(false, true);
         // At 1.8181818 pixels per unit the sprite is 136.4 × 88 units. With a bottom-left pivot, x
         // = -68.2 centres it horizontally, and it spans y -42 to 46.
-        Sprite s = Sprite.Create(tex, new Rect(0f, 0f, 248f, 160f), Vector2.zero, 1.8181818f);
+        Sprite s = Sprite.Create(tex, new Rect(0f, 0f, RotaDoPerdido.Larg, RotaDoPerdido.Alt), Vector2.zero, 1f / RotaDoPerdido.Celula);
         s.hideFlags = HideFlags.HideAndDontSave;
         // It starts fully transparent, like the route dots below.
-        _calor = Peca(_nave.transform, s, new Vector3(-68.200005f, -42f, 30f), Vector3.one, new Color(1f, 1f, 1f, 0f));
+        _calor = Peca(_nave.transform, s, new Vector3(RotaDoPerdido.X0, RotaDoPerdido.Y0, 30f), Vector3.one, new Color(1f, 1f, 1f, 0f));
         _calor.sortingOrder = -18;
 
         // Points in Antes are gold and points in Depois are white.
