@@ -167,7 +167,7 @@ namespace GarroTo.Servidor
         internal static Sprite Planeta(int tipo, int semente, Color a, Color b)
         {
             int chave = tipo * 1000 + semente;
-            if (_planetas.TryGetValue(chave, out var atras) && atras != null) return atras;
+            if (_planetas.TryGetValue(chave, out var pronto) && pronto != null) return pronto;
             // The sprite is keyed by tipo and semente only, so the colors passed on the first call
             // for a key are the ones kept. Later a and b are ignored.
             return _planetas[chave] = Fazer(Px("p" + chave, () => PxPlaneta(tipo, semente, a, b)), 160);
@@ -370,10 +370,10 @@ namespace GarroTo.Servidor
                     float nx = cx * amplia * zoom, ny = cy * amplia * zoom;
                     // A cor do chão, em ruído.
                     float chao = Fbm(nx * 2.6f + semente, ny * 2.6f, semente, 5);
-                    float var = Fbm(nx * 9f, ny * 9f + semente, semente + 4, 5);
+                    float variacao = Fbm(nx * 9f, ny * 9f + semente, semente + 4, 5);
                     float frac = Lim((chao - 0.35f) * 2.6f);
                     float pr = chao1.r + (chao2.r - chao1.r) * frac, pg = chao1.g + (chao2.g - chao1.g) * frac, pb = chao1.b + (chao2.b - chao1.b) * frac;
-                    float albedo = 0.86f + 0.28f * var;
+                    float albedo = 0.86f + 0.28f * variacao;
                     pr *= albedo; pg *= albedo; pb *= albedo;
                     // A lava color with zero alpha switches the veins off entirely.
                     if (lava.a > 0) // o veio da lava, onde o mundo o tem
