@@ -242,10 +242,10 @@ internal sealed partial class FilaDaLiveNoJogo : MonoBehaviour
             _proxPerdido = Time.unscaledTime + 0.08f;
             // Only the last MaxPerdidosNaTela entries are considered, and at most one is created
             // every 0.08 s because of the break. That spreads the instantiation cost over frames.
-            for (int ing = Math.Max(0, lista.Perdidos.Count - MaxPerdidosNaTela);
-                 ing < lista.Perdidos.Count; ing++)
+            for (int i = Math.Max(0, lista.Perdidos.Count - MaxPerdidosNaTela);
+                 i < lista.Perdidos.Count; i++)
             {
-                FilaApi.Perdido p = lista.Perdidos[ing];
+                FilaApi.Perdido p = lista.Perdidos[i];
                 if (_perdidos.ContainsKey(p.Id)) continue;
                 var novo = NovoPerdido(_raizDosPerdidos!, p, 0.55f);
                 _perdidos[p.Id] = novo;
