@@ -120,7 +120,7 @@ namespace RaldeVel.Jogo
             Ultimo = quem + (fechar ? " puxou a alavanca pra BAIXO: porta fechada"
                                     : " puxou a alavanca pra CIMA: porta aberta");
             Sons.Tocar(Som.Clank, new Vector2(a.Pos.X, a.Pos.Y), 1.0f, fechar ? 0.85f : 1.1f);
-            Sons.Tocar(Som.Rangido, new Vector2(a.Vao.X, a.Vao.Y), ExplodeAte, fechar ? 0.9f : 1.15f);
+            Sons.Tocar(Som.Rangido, new Vector2(a.Vao.X, a.Vao.Y), 0.55f, fechar ? 0.9f : 1.15f);
         }
 
         private static bool BotaoNaAlavanca()
@@ -275,8 +275,8 @@ namespace RaldeVel.Jogo
                 {
                     a.Cabo.transform.localEulerAngles = new Vector3(0f, 0f, a.Ang * 180f + tremida);
                     a.Luz.color = aberta ? new Color(0.3f, 1f, 0.35f, 1f) : new Color(1f, 0.25f, 0.2f, 1f);
-                    float brilho = Math.Max(a.Toque, a.Segurada ? AlavancaTempo : 0f);
-                    a.Halo.color = new Color(1f, 0.85f, 0.25f, ExplodeAte * brilho);
+                    float brilho = Math.Max(a.Toque, a.Segurada ? 0.8f : 0f);
+                    a.Halo.color = new Color(1f, 0.85f, 0.25f, 0.55f * brilho);
                 }
                 catch { }
                 // Decays at 0.5/s, so the giant's pull shows only while PuxandoAlavanca keeps
@@ -297,17 +297,17 @@ namespace RaldeVel.Jogo
             // Mesma entrada, mesma resposta por um tempo.
             float agora = Time.unscaledTime;
             // Four 16-bit fields packed into one key: the start snapped to cells of 0.8 units
-            // (×1.25), the destination scaled by AlavancaTempo. Example: de.X = 3.3 gives
+            // (×1.25), the destination scaled by 0.8. Example: de.X = 3.3 gives
             // floor(4.125) = 4 in the low 16 bits. The & 0xFFFF wraps negative cells, so points
             // 65536 cells apart share a key.
             long ck = ((long)Math.Floor(de.X * 1.25f) & 0xFFFF) | (((long)Math.Floor(de.Y * 1.25f) & 0xFFFF) << 16)
-                    | (((long)Math.Floor(para.X * AlavancaTempo) & 0xFFFF) << 32) | (((long)Math.Floor(para.Y * AlavancaTempo) & 0xFFFF) << 48);
+                    | (((long)Math.Floor(para.X * 0.8f) & 0xFFFF) << 32) | (((long)Math.Floor(para.Y * 0.8f) & 0xFFFF) << 48);
             if (_bloqueioCache.TryGetValue(ck, out var hit) && agora < hit.Item2) return hit.Item1;
             // Bounds memory by dropping the whole cache past 400 entries rather than evicting
             // single entries.
             if (_bloqueioCache.Count > 400) _bloqueioCache.Clear();
             var r = PortaQueBloqueiaAgora(de, para);
-            _bloqueioCache[ck] = (r, agora + Escala0);
+            _bloqueioCache[ck] = (r, agora + 1.2f);
             return r;
         }
         private static PlainDoor PortaQueBloqueiaAgora(V2 de, V2 para)
@@ -424,7 +424,7 @@ namespace RaldeVel.Jogo
                 {
                     Desistiu++;
                     Ultimo = "seguraram a alavanca: o gigante desistiu dessa porta";
-                    Sons.Tocar(Som.Rugido, new Vector2(_pos.X, _pos.Y), AlavancaTempo, 1.3f);
+                    Sons.Tocar(Som.Rugido, new Vector2(_pos.X, _pos.Y), 0.8f, 1.3f);
                     b.Estado = 3; b.Porta = null; b.Espera = 2.5f;
                 }
                 return;
@@ -575,7 +575,7 @@ namespace RaldeVel.Jogo
                 Avisar(Rede.Buff, id, pd.Linha[0], (short)Math.Min(30000f, total * 100f), true);
             V2 onde = mao != null ? mao.Mao : quem.Centro;
             Sons.Tocar(Som.Gosma, new Vector2(onde.X, onde.Y), 1f, 0.9f);
-            Sons.Tocar(Som.Pop, new Vector2(onde.X, onde.Y), AlavancaTempo, 0.7f);
+            Sons.Tocar(Som.Pop, new Vector2(onde.X, onde.Y), 0.8f, 0.7f);
             Ultimo = "o " + id + " pegou um pedaço do braço do gigante: braços +" + total.ToString("0.0");
             if (quem.Local)
             {

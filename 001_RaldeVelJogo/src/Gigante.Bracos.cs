@@ -75,7 +75,7 @@ namespace RaldeVel.Jogo
                 if (!devem) { p.Des.Esconder(); continue; }
                 var raiz = _pos + p.Off * Esc + new V2(0f, _subida);
                 // a perna se fixa onde o pé fica — só sai do lugar quando o corpo já se afastou demais
-                if (p.TPasso < 0 && V2.Dist(p.Pe, raiz) > ExplodeAte * Esc)
+                if (p.TPasso < 0 && V2.Dist(p.Pe, raiz) > 0.55f * Esc)
                 {
                     p.TPasso = 0;
                     p.PeDe = p.Pe;
@@ -105,7 +105,7 @@ namespace RaldeVel.Jogo
                         }
                     }
                 }
-                var ombro = Centro() + new V2(p.Off.X * ExplodeAte * Esc, -0.55f * Esc);
+                var ombro = Centro() + new V2(p.Off.X * 0.55f * Esc, -0.55f * Esc);
                 var joelho = V2.Lerp(ombro, p.Pe, 0.5f) + new V2(p.Off.X * 0.35f, 0.35f);
                 var linha = new List<V2> { ombro, V2.Lerp(ombro, joelho, 0.5f), joelho, V2.Lerp(joelho, p.Pe, 0.5f), p.Pe };
                 var cor = new Color32(112, 46, 132, 255);
@@ -156,8 +156,8 @@ namespace RaldeVel.Jogo
                         if (b.Espera <= 0f)
                         {
                             // The wait is reset before the checks, so an arm skipped by the
-                            // hunting limit checks again after AlavancaTempo.
-                            b.Espera = AlavancaTempo;
+                            // hunting limit checks again after 0.8 s.
+                            b.Espera = 0.8f;
                             int puxando = 0;
                             // States 1 (reaching) and 4 (pulling a lever) both count as hunting.
                             foreach (var o in _bracos) if (o.Estado == 1 || o.Estado == 4) puxando++;
@@ -419,7 +419,7 @@ namespace RaldeVel.Jogo
             if (alvo == null || !AlvoValido(alvo) || Viajando(alvo.PlayerId)) return;
             b.Estado = 6; b.Puxando = alvo.PlayerId; b.TEstado = agora;
             Sons.Tocar(Som.Gosma, new Vector2(_pos.X, _pos.Y), 1f, 0.8f);
-            Sons.Tocar(Som.Rugido, new Vector2(_pos.X, _pos.Y), 0.7f, Escala0);
+            Sons.Tocar(Som.Rugido, new Vector2(_pos.X, _pos.Y), 0.7f, 1.2f);
             Ultimo = $"o gigante agarrou {alvo.PlayerId}";
             Pego(alvo.PlayerId, true, b.Cor, b.Sombra);
         }
@@ -591,9 +591,9 @@ namespace RaldeVel.Jogo
             if (vis < 0.05f) { b.Des.Esconder(); Encaixar(b, false, 0); return; }
             var o = Ombro(b);
             float ang = b.Ang * (float)Math.PI / 180f;
-            // The vertical part is scaled by AlavancaTempo. A zero direction falls back to
+            // The vertical part is scaled by 0.8. A zero direction falls back to
             // pointing toward the arm's side.
-            var dir = new V2((float)Math.Cos(ang), (float)Math.Sin(ang) * AlavancaTempo).Norm(new V2(b.Lado, 0));
+            var dir = new V2((float)Math.Cos(ang), (float)Math.Sin(ang) * 0.8f).Norm(new V2(b.Lado, 0));
             float sen = (float)Math.Sin(agora * 2.2f + b.Ang * 0.11f);
             var lat = new V2(-dir.Y, dir.X);
             // The length swings between 0.65 and 1.05 times Esc, scaled by visibility.

@@ -76,11 +76,11 @@ internal static partial class Gigante
             }
             var corpo = pc.Linha;
             float idade = agora - pc.T0;
-            if (idade < BrancoAte && pc.AbsT < 0) // recém-largado: ondula enquanto a luz não acaba
+            if (idade < 1.6f && pc.AbsT < 0) // recém-largado: ondula enquanto a luz não acaba
             {
                 if (pc.Temp == null) pc.Temp = new List<V2>();
                 pc.Temp.Clear();
-                float amp = 0.11f * (1 - idade / BrancoAte);
+                float amp = 0.11f * (1 - idade / 1.6f);
                 var n = pc.Linha.Count;
                 for (int i2 = 0; i2 < n; i2++)
                 {
@@ -110,7 +110,7 @@ internal static partial class Gigante
                 // o contorno fica maior que o pedaço
                 var pc1 = pc0;
                 pc1.Escala = 1.656f;
-                float pulso = ExplodeAte + 0.35f * (float)System.Math.Sin(agora * 5.5f);
+                float pulso = 0.55f + 0.35f * (float)System.Math.Sin(agora * 5.5f);
                 var cor = new Color32(255, 214, 60, 255);
                 pc.Contorno.Desenhar(Ajustes.Perfil, pc1, pc.Z + 8E-05f, cor, cor, pulso, 0, 0);
             }
@@ -139,7 +139,7 @@ internal static partial class Gigante
         // so negative results are moved up by 1. For example, p = (1, 0) gives 0.7, so k = 1.1 and
         // Giro = 252.
         float escala = (float)((p.X * 13.7f + p.Y * 7.3f) % 1f); if (escala < 0) escala += 1f;
-        var o = NovoObjeto(PoraoArte.Pedra(), p, BrancoAte + Escala0 * escala, "a pedra");
+        var o = NovoObjeto(PoraoArte.Pedra(), p, 1.6f + 1.2f * escala, "a pedra");
         float k = 0.75f + 0.5f * escala;
         o.Escala = new Vector3(k, k, 1);
         o.Giro = escala * 360f;
@@ -193,7 +193,7 @@ internal static partial class Gigante
         // 0.9.
         if (_fase != Fase.Ativo || velMao.Len < 0.9f) return basico;
         var para = Centro() - o.Pos; float d = para.Len;
-        if (d < 0.3f || d > DuracaoDaCena) return basico;
+        if (d < 0.3f || d > 15f) return basico;
         var aponta = velMao.Norm(V2.Zero);
         // The hand must point within 60° of the creature, because cos 60° = 0.5.
         if (V2.Dot(aponta, para / d) < 0.5f) return basico;
@@ -289,9 +289,9 @@ internal static partial class Gigante
         // back to the first nest, or to the bottom middle of the room.
         _nasceuDeOvo = tirado == null;
         var onde = tirado ?? (Porao.Ninhos.Count > 0 ? Porao.Ninhos[0] : posReal);
-        // The position stays inside the room: BrancoAte from the sides, 0.9 above the floor, 2.2
+        // The position stays inside the room: 1.6 from the sides, 0.9 above the floor, 2.2
         // below the ceiling.
-        _posPorao = new V2(Mathf.Clamp(onde.X, sr.xMin + BrancoAte, sr.xMax - BrancoAte),
+        _posPorao = new V2(Mathf.Clamp(onde.X, sr.xMin + 1.6f, sr.xMax - 1.6f),
                            Mathf.Clamp(onde.Y, sr.yMin + 0.9f, sr.yMax - 2.2f));
         _pos = _posPorao;
         _forma = FormaInicial;
@@ -352,8 +352,8 @@ internal static partial class Gigante
         // The body fades out over 0.35 s. The cut window then hides it.
         if (t < ParedeFim) return 1f - M.Suave((t - 8.049999f) / 0.35f);
         if (t < CorteFim) return 0f;
-        // This is 1 when _subida ≥ 0 and 0 when _subida ≤ −BrancoAte.
-        return M.Clamp01((_subida + BrancoAte) / BrancoAte);
+        // This is 1 when _subida ≥ 0 and 0 when _subida ≤ −1.6.
+        return M.Clamp01((_subida + 1.6f) / 1.6f);
     }
 
     // A cena. Tempo fixo, corte fixo, uma vez por rodada: não compensa lentidão e não repete.
@@ -382,21 +382,21 @@ internal static partial class Gigante
                 long p = Perf.Ini();
                 TerminarPorao();
                 Perf.Fim("g.cena.terminarPorao", p);
-                Sons.Tocar(Som.Rugido, new Vector2(_pos.X, _pos.Y), Escala0, 0.75f);
+                Sons.Tocar(Som.Rugido, new Vector2(_pos.X, _pos.Y), 1.2f, 0.75f);
                 Tremer(0.5f, 0.3f);           // uma vez, só aí
             }
             if (!_furou && t >= 6.75f)
             {
                 _furou = true;
-                Sons.Tocar(Som.Bonk, new Vector2(_posPorao.X, _paredeTopo), Escala0, 0.6f);
+                Sons.Tocar(Som.Bonk, new Vector2(_posPorao.X, _paredeTopo), 1.2f, 0.6f);
                 Sons.Tocar(Som.Rangido, new Vector2(_posPorao.X, _paredeTopo), 1f, 0.5f);
                 Tremer(0.35f, 0.25f);
                 Gotas(new V2(_posPorao.X, _paredeTopo - 0.6f), 10);
             }
             if (_furoParede != null)
             {
-                float k = 0.9f * M.Suave(M.Clamp01((t - SobeIni - ExplodeAte) / 0.25f));
-                _furoParede.transform.localScale = new Vector3(k * Escala0, k, 1);
+                float k = 0.9f * M.Suave(M.Clamp01((t - SobeIni - 0.55f) / 0.25f));
+                _furoParede.transform.localScale = new Vector3(k * 1.2f, k, 1);
             }
             // The climb runs over 1.6 s, starting 0.6 s after SobeIni, as three steps. Each step
             // eases in and is done when frac reaches 1/1.4 ≈ 0.71, then holds until the next step.
@@ -447,23 +447,23 @@ internal static partial class Gigante
             pc = Perf.Ini();
             if (!_trocou) Trocar();
             float cl = M.Clamp01((t - 9.3f) / 1.3f);
-            float raio = BrancoAte * M.Suave(cl);
+            float raio = 1.6f * M.Suave(cl);
             if (_crateraSr != null) _crateraSr.transform.localScale = new Vector3(raio * 1.15f, raio, 1);
             if (t >= CorteFim)
             {
                 _pos = _cratera; float e = M.Clamp01((t - CorteFim) / 2.1999998f);
-                // In the first half the body rises to ExplodeAte. In the second half it adds up to
+                // In the first half the body rises to 0.55. In the second half it adds up to
                 // 0.45 more.
-                float f = e < 0.5f ? ExplodeAte * M.Suave(e / 0.5f)
-                                : ExplodeAte + 0.45f * M.Suave((e - 0.5f) / 0.5f);
-                _subida = -1.6f + BrancoAte * f;
+                float f = e < 0.5f ? 0.55f * M.Suave(e / 0.5f)
+                                : 0.55f + 0.45f * M.Suave((e - 0.5f) / 0.5f);
+                _subida = -1.6f + 1.6f * f;
                 // This is true once each time t crosses a multiple of 1/3 s, so the rumbles come
                 // three per second whatever the frame rate. The check at 436 does the same at
                 // eight per second.
                 if ((int)(t * 3) != (int)((t - dt) * 3))
                 {
                     Sons.Tocar(Som.Rangido, new Vector2(_cratera.X, _cratera.Y),
-                        AlavancaTempo, ExplodeAte + e * 0.3f);
+                        0.8f, 0.55f + e * 0.3f);
                     Gotas(_cratera, 1);
                     Tremer(0.15f, 0.07f);     // a massa abrindo devagar
                 }
@@ -471,7 +471,7 @@ internal static partial class Gigante
             if (!_rugiu3 && t > 11.6f)
             {
                 _rugiu3 = true;
-                Sons.Tocar(Som.Rugido, new Vector2(_cratera.X, _cratera.Y), 1.3f, AlavancaTempo);
+                Sons.Tocar(Som.Rugido, new Vector2(_cratera.X, _cratera.Y), 1.3f, 0.8f);
                 Tremer(0.6f, 0.35f);
                 Geleia(0.3f);
             }
@@ -487,7 +487,7 @@ internal static partial class Gigante
             {
                 _desmoronou = true;
                 Sons.Tocar(Som.Rangido, new Vector2(_cratera.X, _cratera.Y - 1.5f), 1f, 0.4f);
-                Sons.Tocar(Som.Bonk, new Vector2(_cratera.X, _cratera.Y - 1.5f), AlavancaTempo, 0.5f);
+                Sons.Tocar(Som.Bonk, new Vector2(_cratera.X, _cratera.Y - 1.5f), 0.8f, 0.5f);
             }
             foreach (var s in _corteB.GetComponentsInChildren<SpriteRenderer>())
                 if (s != null) { var cc = s.color; cc.a = 1f - u; s.color = cc; }
@@ -553,18 +553,18 @@ internal static partial class Gigante
         if (!_rugiu1 && t > 0.15f)
         {
             _rugiu1 = true;
-            Sons.Tocar(Som.Rugido, new Vector2(_pos.X, _pos.Y), 0.6f, BrancoAte);
+            Sons.Tocar(Som.Rugido, new Vector2(_pos.X, _pos.Y), 0.6f, 1.6f);
             Geleia(0.3f);                     // o parasita grande se formando
         }
         var cray = Centro();
         int eng = Parasitas.EngolirNo(cray, M.Clamp01((t - 0.4f) / 2.8f));
-        int ov = Porao.PuxarOvos(cray, M.Clamp01((t - AlavancaTempo) / 2.6f));
+        int ov = Porao.PuxarOvos(cray, M.Clamp01((t - 0.8f) / 2.6f));
         if (eng > 0) { _engoliuParasitas += eng; Geleia(0.16f);
             Sons.Tocar(Som.Gosma, new Vector2(cray.X, cray.Y), 0.9f, 0.7f);
             Sons.Tocar(Som.Plop, new Vector2(cray.X, cray.Y), 0.7f, 0.6f); }
         if (ov > 0)  { _engoliuOvos += ov; Geleia(0.08f);
             Sons.Tocar(Som.Plop, new Vector2(cray.X, cray.Y), 0.6f, 0.9f); }
-        if (t >= BrancoAte) AgarrarNoPorao(t, dt);
+        if (t >= 1.6f) AgarrarNoPorao(t, dt);
         // Tamanho no fim = o que ele comeu (corpo inteiro vale 2, ovo 0,4)
         float tudo = _totalParasitas * 1f + _totalOvos * 0.4f + _totalCorpos * 2f;
         float pego = _engoliuParasitas * 1f + _engoliuOvos * 0.4f + _engoliuCorpos * 2f;
@@ -572,7 +572,7 @@ internal static partial class Gigante
         // eggs and 1 body give tudo = 14. Eating 7 parasites and 5 eggs gives 9, so frac ≈ 0.64.
         float frac = tudo > 0.01f ? M.Clamp01(pego / tudo) : M.Suave(M.Clamp01(t / 5f));
         // a partir de 4,5 s o formado cresce com o tempo também
-        frac = Math.Max(frac, M.Clamp01((t - 4.5f) / BrancoAte));
+        frac = Math.Max(frac, M.Clamp01((t - 4.5f) / 1.6f));
         // Size goes from FormaInicial up to FormaInicial + 0.76.
         float alvo = FormaInicial + 0.76f * frac;
         _forma = M.Aproxima(_forma, alvo, 3.5f, dt);
@@ -604,7 +604,7 @@ internal static partial class Gigante
             V2 alvo;
             if (t < SobeIni) alvo = _pos + new V2(0, 1f * Esc + 0.2f);      // de baixo: o porão por fora
             else if (t < Troca) alvo = new V2(_pos.X, _pos.Y + 1f * Esc + Math.Max(-1.2f, _subida) + 0.5f);  // a caverna: o focinho
-            else if (t < SocoIni) alvo = _cratera + new V2(0, Escala0);           // a cratera antes do soco
+            else if (t < SocoIni) alvo = _cratera + new V2(0, 1.2f);           // a cratera antes do soco
             else alvo = V2.Lerp(_cratera + new V2(0, 1.1f), BotaoPos(), 0.45f);   // chega na parede
             // On the first frame the focus jumps to the target instead of easing from a stale
             // point.

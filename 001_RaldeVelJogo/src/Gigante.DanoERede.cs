@@ -50,7 +50,7 @@ namespace RaldeVel.Jogo
                     {
                         o.Vel *= -0.35f;
                         passo = V2.Zero;
-                        Sons.Tocar(Som.Clank, new Vector2(o.Pos.X, o.Pos.Y), 0.4f, Escala0);
+                        Sons.Tocar(Som.Clank, new Vector2(o.Pos.X, o.Pos.Y), 0.4f, 1.2f);
                     }
                     o.Pos += passo;
                     o.Giro += o.VelGiro * dt;
@@ -67,8 +67,8 @@ namespace RaldeVel.Jogo
                         // After one second an aimed object keeps about 64% of its speed and an
                         // unaimed one about 27%.
                         o.Vel *= (float)Math.Exp(-0.45f * dt);
-                        // Aiming ends once the object slows below Escala0.
-                        if (vel < Escala0) o.Mirado = false;
+                        // Aiming ends once the object slows below 1.2.
+                        if (vel < 1.2f) o.Mirado = false;
                     }
                     else
                         o.Vel *= (float)Math.Exp(-1.3f * dt);
@@ -101,9 +101,9 @@ namespace RaldeVel.Jogo
                         // straight up if it is exactly on the centre.
                         V2 reco = (o.Pos - alvo).Norm(new V2(0, 1));
                         o.Vel = reco * (velNova * 0.35f);
-                        Gotas(alvo + reco * raio * AlavancaTempo, 4 + (int)(o.Massa * 2f));
+                        Gotas(alvo + reco * raio * 0.8f, 4 + (int)(o.Massa * 2f));
                         Sons.Tocar(Som.Tapa, new Vector2(o.Pos.X, o.Pos.Y), 1f, 0.5f);
-                        Sons.Tocar(Som.Rugido, new Vector2(o.Pos.X, o.Pos.Y), AlavancaTempo, 1.3f);
+                        Sons.Tocar(Som.Rugido, new Vector2(o.Pos.X, o.Pos.Y), 0.8f, 1.3f);
                         Tremer(0.2f, 0.12f + 0.03f * o.Massa);
                     }
                 }
@@ -147,10 +147,10 @@ namespace RaldeVel.Jogo
             Musica.Parar(true);
             V2 centro = Centro();
             Gotas(centro, 70);
-            Sons.Tocar(Som.Rugido, new Vector2(centro.X, centro.Y), Escala0, 0.5f);
-            Sons.Tocar(Som.Bonk, new Vector2(centro.X, centro.Y), Escala0, 0.4f);
-            Sons.Tocar(Som.Plop, new Vector2(centro.X, centro.Y), Escala0, 0.35f);
-            Tremer(Escala0, 0.7f);
+            Sons.Tocar(Som.Rugido, new Vector2(centro.X, centro.Y), 1.2f, 0.5f);
+            Sons.Tocar(Som.Bonk, new Vector2(centro.X, centro.Y), 1.2f, 0.4f);
+            Sons.Tocar(Som.Plop, new Vector2(centro.X, centro.Y), 1.2f, 0.35f);
+            Tremer(1.2f, 0.7f);
             // Starts the explosion clock. _normalizado = false lets Explosao run VoltarAoNormal
             // again for this death.
             _explosaoT0 = Time.unscaledTime;
@@ -200,9 +200,9 @@ namespace RaldeVel.Jogo
                 float f = M.Clamp01(t / ExplodeAte);
                 _brancoSr.color = new Color(1f, 0.85f + 0.15f * f, 1f, M.Clamp01(forca));
             }
-            // A burst spawns each time t × SaiFim crosses an integer between frames. This gives
-            // SaiFim bursts per second whatever the frame rate.
-            if (t < ExplodeAte && (int)(t * SaiFim) != (int)((t - Time.deltaTime) * SaiFim))
+            // A burst spawns each time t × 12 crosses an integer between frames. This gives
+            // 12 bursts per second whatever the frame rate.
+            if (t < ExplodeAte && (int)(t * 12f) != (int)((t - Time.deltaTime) * 12f))
                 Gotas(Centro() + new V2((float)Math.Sin(t * 40) * 1.5f, (float)Math.Cos(t * 33)), 6);
             // normaliza o mundo por trás do branco
             if (t >= 0.85f && !_normalizado)
@@ -277,9 +277,9 @@ namespace RaldeVel.Jogo
             {
                 SpriteRenderer sr = PoraoArte.Peca(_raiz.transform, "gota", PoraoArte.Brilho(),
                     new Vector3(onde.X, onde.Y, onde.Y / 1000f - 0.001f), 0.25f + (float)rnd.NextDouble() * 0.2f, 0f);
-                sr.color = new Color(0.5f, 0.2f, ExplodeAte, 1);
+                sr.color = new Color(0.5f, 0.2f, 0.55f, 1);
                 float a = (float)(rnd.NextDouble() * Math.PI * 2);
-                float v = Escala0 + (float)rnd.NextDouble() * 2.2f;
+                float v = 1.2f + (float)rnd.NextDouble() * 2.2f;
                 // Each drop gets a random direction, plus an upward push of 1.
                 _gotas.Add((sr, onde, new V2((float)Math.Cos(a) * v, (float)Math.Sin(a) * v + 1f), Time.unscaledTime));
             }
@@ -294,14 +294,14 @@ namespace RaldeVel.Jogo
                 var g = _gotas[i];
                 float t = agora - g.Item4;
                 if (g.Item1 == null) { _gotas.RemoveAt(i); continue; }
-                float te = Math.Min(t, ExplodeAte);
-                // Motion is a parabola, p0 + v·t − 3.2·t², frozen once t reaches ExplodeAte.
+                float te = Math.Min(t, 0.55f);
+                // Motion is a parabola, p0 + v·t − 3.2·t², frozen once t reaches 0.55.
                 V2 p = g.Item2 + g.Item3 * te + new V2(0, -3.2f * te * te);
                 // Once settled, the drop moves behind things at its own y.
-                g.Item1.transform.position = new Vector3(p.X, p.Y, p.Y / 1000f + (t > ExplodeAte ? 0.001f : -0.001f));
+                g.Item1.transform.position = new Vector3(p.X, p.Y, p.Y / 1000f + (t > 0.55f ? 0.001f : -0.001f));
                 // After settling, the drop fades out linearly over 20 s.
-                float forca = t < ExplodeAte ? 1f : Math.Max(0f, 1f - (t - ExplodeAte) / 20f) * AlavancaTempo;
-                g.Item1.color = new Color(0.5f, 0.2f, ExplodeAte, forca);
+                float forca = t < 0.55f ? 1f : Math.Max(0f, 1f - (t - 0.55f) / 20f) * 0.8f;
+                g.Item1.color = new Color(0.5f, 0.2f, 0.55f, forca);
                 if (forca <= 0f) { UnityEngine.Object.Destroy(g.Item1.gameObject); _gotas.RemoveAt(i); }
             }
         }

@@ -163,11 +163,11 @@ namespace RaldeVel.Jogo
         static V2 OmbroMaisPerto(V2 p)
         {
             // The point lies on an ellipse around the centre: the horizontal offset is scaled by
-            // Esc and the vertical by AlavancaTempo*Esc, so with Esc 2 and AlavancaTempo 0.8 a
+            // Esc and the vertical by 0.8*Esc, so with Esc 2 a
             // target straight above gives centre + (0, 1.6).
             var pivot = Centro();
             var d = (p - pivot).Norm(new V2(1, 0));
-            return pivot + new V2(d.X * 1f * Esc, d.Y * AlavancaTempo * Esc);
+            return pivot + new V2(d.X * 1f * Esc, d.Y * 0.8f * Esc);
         }
 
         static void BracoPeloResto(Viagem v, V2 baseDoBraco)
@@ -210,7 +210,7 @@ namespace RaldeVel.Jogo
             var pose = new PoseDesenho {
                 Ombro = linha[0], C1 = linha[linha.Count / 3], C2 = linha[2 * linha.Count / 3], Mao = linha[linha.Count - 1],
                 DirMao = dirM, Linha = linha,
-                Escala = Escala0, Lado = 1, Fechamento = fecha, Virada = 1f, Tensao = AlavancaTempo,
+                Escala = Escala0, Lado = 1, Fechamento = fecha, Virada = 1f, Tensao = 0.8f,
                 SombraDir = new V2(.5f, -.86f).Norm(new V2(0, -1)),
             };
             // profundidade pelo ponto mais baixo da linha
@@ -278,9 +278,9 @@ namespace RaldeVel.Jogo
         static void Encostar()
         {
             var c = Centro();
-            // The catch radius is Raio() scaled by AlavancaTempo, tested against a point 0.3 above
+            // The catch radius is Raio() scaled by 0.8, tested against a point 0.3 above
             // each player's true position.
-            float r = Raio() * AlavancaTempo;
+            float r = Raio() * 0.8f;
             try
             {
                 // An exception on any player ends the loop for the rest of this call.

@@ -70,7 +70,7 @@ namespace RaldeVel.Jogo
             }
             b.DesA.Esconder(); b.DesP.Esconder();
             // Arms are paired, so i 0 and 1 share dup 0. For example, i 5 gives dup 2, which is
-            // 0.76 beyond ExplodeAte and 0.95 below the wall top once the 0.35 is added.
+            // 0.76 beyond 0.55 and 0.95 below the wall top once the 0.35 is added.
             int i = _bracos.IndexOf(b), dup = Math.Max(0, i / 2); float lado = b.Lado; var ombro = Ombro(b);
             V2 dest;
             float t = 1f;
@@ -79,7 +79,7 @@ namespace RaldeVel.Jogo
                 // SOBE: o braço vai do ombro ao topo da parede do porão
                 float p = M.Suave(M.Clamp01((dt - SobeIni) / 0.5f));
                 dest = new V2(
-                    _posPorao.X + lado * (ExplodeAte + 0.38f * (dup % 4)),
+                    _posPorao.X + lado * (0.55f + 0.38f * (dup % 4)),
                     _paredeTopo - 0.35f - 0.30f * (dup % 3));
                 dest = V2.Lerp(ombro + new V2(lado * 0.6f, 0.4f), dest, p);
             }
@@ -90,7 +90,7 @@ namespace RaldeVel.Jogo
                 // Dividing by the span minus 0.3 makes the hand reach the crater 0.3 s before
                 // CorteFim and rest there. This needs CorteFim - ParedeFim above 0.3.
                 float q = M.Suave(M.Clamp01((dt - ParedeFim) / (CorteFim - ParedeFim - 0.3f)));
-                dest = V2.Lerp(new V2(_pos.X + lado * (ExplodeAte + 0.38f * (dup % 4)), _pos.Y + 2.4f), fim + new V2(lado * (0.4f + 0.3f * (dup % 4)), -0.2f), q);
+                dest = V2.Lerp(new V2(_pos.X + lado * (0.55f + 0.38f * (dup % 4)), _pos.Y + 2.4f), fim + new V2(lado * (0.4f + 0.3f * (dup % 4)), -0.2f), q);
             }
             else if (dt < SocoIni)
             {
@@ -496,7 +496,7 @@ namespace RaldeVel.Jogo
                     // Only hands in states 1, 4 and 6 can be slapped.
                     if (b.Estado != 1 && b.Estado != 4 && b.Estado != 6) continue;
                     V2 mao = b.Estado == 6 ? MaoDoPuxador(b) : MaoAtual(b);
-                    if (V2.Dist(mao, m.Mao) > 0.5f * Math.Max(0.7f, l.Escala * Escala0) || agora < b.AtordoaCD) continue;
+                    if (V2.Dist(mao, m.Mao) > 0.5f * Math.Max(0.7f, l.Escala * 1.2f) || agora < b.AtordoaCD) continue;
                     Sons.Tocar(Som.Tapa, new Vector2(mao.X, mao.Y), 1f, 0.9f);
                     bool forte = ForcaDoBraco(l.Pc.PlayerId) > 1f;
                     if (SouDono || !Online) TapaNaMao(k, agora, forte);

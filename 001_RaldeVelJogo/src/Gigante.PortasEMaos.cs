@@ -270,7 +270,7 @@ namespace RaldeVel.Jogo
                 Cortes++;
                 Ultimo = "a porta cortou um braço do gigante (perdeu " + comp.ToString("0.0") + ")";
                 Sons.Tocar(Som.Tapa, new Vector2(lado.X, lado.Y), 1f, 0.5f);
-                Sons.Tocar(Som.Rugido, new Vector2(lado.X, lado.Y), AlavancaTempo, 1.4f);
+                Sons.Tocar(Som.Rugido, new Vector2(lado.X, lado.Y), 0.8f, 1.4f);
                 Gotas(lado, 5);
             }
 
@@ -317,7 +317,7 @@ namespace RaldeVel.Jogo
                 }
                 Cortes++;
                 Sons.Tocar(Som.Tapa, new Vector2(lado.X, lado.Y), 1f, 0.5f);
-                Sons.Tocar(Som.Rugido, new Vector2(lado.X, lado.Y), AlavancaTempo, 1.4f);
+                Sons.Tocar(Som.Rugido, new Vector2(lado.X, lado.Y), 0.8f, 1.4f);
                 Gotas(lado, 5);
                 SoltarVitima(v.Id, true);
                 Ultimo = "a porta cortou o braço que levava o " + v.Id + ": ele está livre";
@@ -616,7 +616,7 @@ namespace RaldeVel.Jogo
                             // The lid becomes a 2.4 mass object, already held by this hand.
                             NovoObjeto(sv, o, 2.4f, "a tampa do duto").Mao = br;
                             Ultimo = "arrancou a tampa do duto " + v.Id;
-                            Sons.Tocar(Som.Clank, new Vector2(o.X, o.Y), 1f, AlavancaTempo);
+                            Sons.Tocar(Som.Clank, new Vector2(o.X, o.Y), 1f, 0.8f);
                             // Only one lid per closing of the hand.
                             break;
                         }
@@ -679,7 +679,7 @@ namespace RaldeVel.Jogo
                     // Um enfeite grande só conta se tiver um collider sólido pequeno.
                     var paret = false;
                     // A solid, non-trigger, non-edge collider under 3 on both sides lets a sprite
-                    // larger than Escala0 through.
+                    // larger than 1.2 through.
                     foreach (var ce in sr.GetComponentsInChildren<Collider2D>(false))
                     {
                         if (ce == null || ce.isTrigger || ce.TryCast<EdgeCollider2D>() != null)
@@ -692,7 +692,7 @@ namespace RaldeVel.Jogo
                             break;
                         }
                     }
-                    if (!paret && (b.size.x > Escala0 || b.size.y > Escala0))
+                    if (!paret && (b.size.x > 1.2f || b.size.y > 1.2f))
                     {
                         continue;
                     }

@@ -347,7 +347,7 @@ internal static partial class Gigante
             if (j == null) continue;
             // Cada um num lado pra nΘo voltar a cair em cima dos outros.
             float ang = i++ * 0.9f;
-            V2 lado = _pos + new V2(MathF.Cos(ang) * 1.5f, MathF.Sin(ang) * AlavancaTempo - 0.3f);
+            V2 lado = _pos + new V2(MathF.Cos(ang) * 1.5f, MathF.Sin(ang) * 0.8f - 0.3f);
             try
             {
                 j.Visible = true;
@@ -437,14 +437,14 @@ internal static partial class Gigante
             // k is at least 1 so the timing math never divides by zero.
             int k = Math.Max(1, _bracos.Count);
             // Heads go out in waves, one per arm at a time: i / k is integer division, so with 3
-            // arms the fifth (i = 4) waits BrancoAte + 1 * 1.15 + 1 * .15 = BrancoAte + 1.3.
-            float dali = BrancoAte + i / k * 1.15f + (i % k) * .15f;
+            // arms the fifth (i = 4) waits 1.6 + 1 * 1.15 + 1 * .15 = 1.6 + 1.3.
+            float dali = 1.6f + i / k * 1.15f + (i % k) * .15f;
             if (t < dali) continue;
             if (n.B == null)
             {
                 n.B = _bracos[i % _bracos.Count];
                 n.T0 = dali;
-                Sons.Tocar(Som.Estica, new Vector2(_pos.X, _pos.Y), AlavancaTempo, .7f);
+                Sons.Tocar(Som.Estica, new Vector2(_pos.X, _pos.Y), 0.8f, .7f);
                 try { if (n.Corpo != null) n.Esc0 = n.Corpo!.transform.localScale; } catch { }
                 var p = n.Corpo != null ? BracosDosMortos.MaoDe(n.Corpo!, Centro()) : null;
                 // Grab offset from the body's position to its hand; zero when there is no body.
@@ -456,12 +456,12 @@ internal static partial class Gigante
             // spot.
             V2 alvo = (n.Pc != null ? PosDe(n.Pc, n.Pos) : n.Pos) + n.Pega;
             V2 ponta;
-            if (k2 < ExplodeAte)
+            if (k2 < 0.55f)
                 // Esticando o braτo: a caveira ainda parada na cratera.
-                ponta = V2.Lerp(o, alvo, M.Suave(k2 / ExplodeAte));
+                ponta = V2.Lerp(o, alvo, M.Suave(k2 / 0.55f));
             else
             {
-                float f = M.Clamp01((k2 - ExplodeAte) / .75f);
+                float f = M.Clamp01((k2 - 0.55f) / .75f);
                 V2 l = Centro();
                 // f * f eases in: halfway through the lift only a quarter of the distance is done.
                 ponta = V2.Lerp(alvo, l, f * f);
@@ -475,7 +475,7 @@ internal static partial class Gigante
                         // The depth is held just in front of the giant's own Y / 1000 depth, so
                         // the body never passes behind it while rising.
                         n.Corpo.transform.position = new Vector3(topoDoCorpo.X, topoDoCorpo.Y - 0.2f, Math.Min(topoDoCorpo.Y / 1000f, _pos.Y / 1000f - 0.0001f));
-                        float encolhe = f > ExplodeAte ? 1f - (f - ExplodeAte) / .45f * .85f : 1f;
+                        float encolhe = f > 0.55f ? 1f - (f - 0.55f) / .45f * .85f : 1f;
                         if (n.Esc0.sqrMagnitude > 0)
                             n.Corpo.transform.localScale = new Vector3(n.Esc0.x * encolhe, n.Esc0.y * encolhe * (1f + .3f * f), n.Esc0.z);
                     }

@@ -91,7 +91,7 @@ internal static partial class Gigante
                     Som.Escapa,
                     new Vector2(v.Pos.X, v.Pos.Y),
                     vol: 1f,
-                    pitch: AlavancaTempo
+                    pitch: 0.8f
                 );
             }
         }
@@ -321,7 +321,7 @@ internal static partial class Gigante
                     V2 v = (p - r.Pos) * (1f / dt);
                     // Zeroing the reading, rather than skipping it, lets the smoothed velocity
                     // decay after a jump.
-                    if (v.Len > SaiFim)
+                    if (v.Len > 12f)
                         v = V2.Zero; // teletransportou (respawn/desconectou): pulso, não deslocamento
                     // Each sample moves the estimate 40% toward the new reading. Starting from 0
                     // with a steady 5, it goes 2, 3.2, 3.92.
@@ -445,7 +445,7 @@ internal static partial class Gigante
                 float preso = (c.dono != null ? agora - c.dono.TEstado : 0f); // o caçador demorando
                 // aberto means at least 5 of the 8 probe directions are open. demorando means the
                 // first chasing arm has been in its state for over 2.5 s.
-                bool fugindo = vel > Escala0,
+                bool fugindo = vel > 1.2f,
                     aberto = saidas >= 5,
                     demorando = preso > 2.5f;
                 bool urgente = fugindo || aberto || demorando;
@@ -789,7 +789,7 @@ internal static partial class Gigante
                             Som.Cano,
                             new Vector2(v.Pos.X, v.Pos.Y),
                             vol: 1f,
-                            pitch: AlavancaTempo
+                            pitch: 0.8f
                         );
                 }
                 break;
@@ -849,8 +849,8 @@ internal static partial class Gigante
                     Sons.Tocar(
                         Som.Esforco,
                         new Vector2(v.Pos.X, v.Pos.Y),
-                        vol: AlavancaTempo,
-                        pitch: AlavancaTempo
+                        vol: 0.8f,
+                        pitch: 0.8f
                     );
                 }
                 break;
@@ -909,9 +909,9 @@ internal static partial class Gigante
                 SnapPes(v.Pc!, v.Pos);
                 // braço reto do ombro mais perto até o jogador
                 BracoReto(v, OmbroMaisPerto(v.Pos), v.Pos + new V2(0f, 0.35f));
-                // The swallow waits for both 0.6 s and a mouth opened past AlavancaTempo. Until
+                // The swallow waits for both 0.6 s and a mouth opened past 0.8. Until
                 // then the trip stays in stage 5.
-                if (k >= 1f && _boca > AlavancaTempo)
+                if (k >= 1f && _boca > 0.8f)
                 {
                     v.Etapa = 6;
                     v.T = 0f;
@@ -967,7 +967,7 @@ internal static partial class Gigante
 
                     v.Copia = null;
                     Sons.Tocar(Som.Bonk, new Vector2(boca.X, boca.Y), vol: 0.9f, pitch: 0.7f);
-                    Sons.Tocar(Som.Gosma, new Vector2(boca.X, boca.Y), vol: 1f, pitch: ExplodeAte);
+                    Sons.Tocar(Som.Gosma, new Vector2(boca.X, boca.Y), vol: 1f, pitch: 0.55f);
                     Geleia(0.2f);
                     Tremer(0.2f, 0.08f);
                     Acabar(v, true);
