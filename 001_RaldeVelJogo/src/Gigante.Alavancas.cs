@@ -420,7 +420,7 @@ namespace RaldeVel.Jogo
                 // Plays the strain sound once every half second of contest, when Disputa·2 crosses
                 // an integer.
                 if ((int)(b.Disputa * 2) != (int)((b.Disputa - dt) * 2)) Sons.Tocar(Som.Esforco, new Vector2(a.Pos.X, a.Pos.Y), 0.6f, 0.7f);
-                if (b.Disputa > (a.SeguradaForte ? 2.6999998f : 6f))
+                if (b.Disputa > (a.SeguradaForte ? 2.6999998f : AlavancaDesiste))
                 {
                     Desistiu++;
                     Ultimo = "seguraram a alavanca: o gigante desistiu dessa porta";
@@ -564,7 +564,7 @@ namespace RaldeVel.Jogo
             float antes = BonusDoBraco(id);
             // Each piece adds half its length, with the total capped at 3. Example: 2.5 before
             // plus a length-2 piece gives min(3, 3.5) = 3.
-            float total = Math.Min(3f, antes + pd.Comp * 0.5f);
+            float total = Math.Min(BonusMax, antes + pd.Comp * 0.5f);
             _bonus[id] = total;
             _corBonus[id] = pd.Cor;
             _sombraBonus[id] = pd.Sombra;

@@ -36,7 +36,7 @@ internal static partial class Gigante
         }
         // The bonus is given and counted even when no piece was close enough. It is capped at 3,
         // so a total of 4.2 gives 3.
-        _bonus[id] = Math.Min(3f, total);
+        _bonus[id] = Math.Min(BonusMax, total);
         _bonusT0[id] = Time.unscaledTime;
         Buffs++;
     }
@@ -271,7 +271,7 @@ internal static partial class Gigante
     /// <summary>
     /// The band is 9 tall, the same height as the tiled cut sprites (40 × 9).
     /// </summary>
-    private static float B1Topo => B1Base + 9f;
+    private static float B1Topo => B1Base + CorteAlto;
 
     // Zera o estado da cena a cada rodada.
     private static void ZerarCena()

@@ -212,7 +212,7 @@ namespace RaldeVel.Jogo
                 _normalizado = true;
                 VoltarAoNormal();
             }
-            if (t >= 3f)
+            if (t >= SomeAte)
             {
                 // -1 means no explosion is running; Limpar uses the same value.
                 _explosaoT0 = -1f;
