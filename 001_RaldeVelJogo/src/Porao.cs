@@ -86,7 +86,7 @@ internal static partial class Porao
     public static bool Pronto => _raiz != null && _furos.Count > 0;
     internal static Rect Sala => _sala;
     internal static float ZParede => _zParede;
-    internal static float AlturaDaParedeV => 6f;
+    internal static float AlturaDaParedeV => AlturaDaParede;
 
     /// <summary>
     /// This writes the header at cab+2..cab+9 and then 6 floats per hole starting at ini. For
@@ -1157,8 +1157,8 @@ internal static partial class Porao
                     if (u >= 1f)
                     {
                         d.Fase = 2; d.TFase = agora;
-                        // Amassa is set to the fall time on landing.
-                        r.Amassa = TempoQueda;
+                        // Amassa is set to 0.6 on landing.
+                        r.Amassa = 0.6f;
                         Sons.Tocar(Som.Bonk, new UnityEngine.Vector2(baixo.X, baixo.Y), 1.2f, 0.45f);
                         Sons.Tocar(Som.Tapa, new UnityEngine.Vector2(baixo.X, baixo.Y), 1f, 0.6f);
                         // poeira no chão e tremor na tela
