@@ -96,7 +96,7 @@ namespace RaldeVel.Jogo { internal static class Rachaduras {
   }
   private static void Quebrar(Racha r){
     r.F=Fase.Cratera;
-    if(r.Risco!=null) r.Risco.color=new Color(1f,1f,1f,RaioCratera);      // fraco, sugestivo diante da cratera persistente
+    if(r.Risco!=null) r.Risco.color=new Color(1f,1f,1f,0.55f);      // fraco, sugestivo diante da cratera persistente
     r.Buraco=PoraoArte.Peca(r.Go.transform,"cratera",PoraoArte.Cratera(),new Vector3(r.Pos.X,r.Pos.Y,r.Pos.Y/1000f+0.0035f),1f,0f);
     r.Buraco.transform.localScale=new Vector3(0.62f,0.5f,1f);
     Quebradas++;
