@@ -316,10 +316,10 @@ namespace RaldeVel.Jogo
             float linha = V2.Dist(de, para);
             // 8 ms budget in Stopwatch ticks. When it runs out, the remaining levers are not
             // checked, so the result may be a worse door or null.
-            long t0s = Stopwatch.GetTimestamp(); long ordemTick = Stopwatch.Frequency * 8 / 1000;
+            long t0s = Stopwatch.GetTimestamp(); long orcamento = Stopwatch.Frequency * 8 / 1000;
             foreach (var a in _alavancas)
             {
-                if (Stopwatch.GetTimestamp() - t0s > ordemTick) break;
+                if (Stopwatch.GetTimestamp() - t0s > orcamento) break;
                 // Porta aberta não bloqueia nada.
                 bool aberta; try { aberta = a.Porta.IsOpen; } catch { continue; }
                 if (aberta) continue;
@@ -347,13 +347,13 @@ namespace RaldeVel.Jogo
         {
             Alavanca a = AlavancaDe(p);
             if (a == null) return false;
-            V2 ind = Ombro(b);
+            V2 ombro = Ombro(b);
             V2 dir = a.Vertical ? new V2(1, 0) : new V2(0, 1);
             List<V2> rota = null; float rd = float.MaxValue;
             // O caminho mais curto até um dos dois lados do vão.
             for (int s = -1; s <= 1; s += 2)
             {
-                List<V2> r0 = Navegacao.Caminho(ind, a.Vao + dir * (0.6f * s), out float d0, 7000, 6, true);
+                List<V2> r0 = Navegacao.Caminho(ombro, a.Vao + dir * (0.6f * s), out float d0, 7000, 6, true);
                 if (r0 != null && d0 < rd) { rd = d0; rota = r0; }
             }
             if (rota == null) return false;

@@ -667,14 +667,14 @@ namespace RaldeVel.Jogo
         {
             // A line with fewer than two points cannot be drawn.
             if (linha.Count < 2) { des.Esconder(); return 0f; }
-            var tip = linha[0];
+            var ombro = linha[0];
             var mao = linha[linha.Count - 1];
             // The direction is taken from up to three points back to smooth the hand. The index is
             // clamped for two-point lines.
             var dirMao = (mao - linha[Math.Max(0, linha.Count - 3)]).Norm(new V2(b.Lado, 0));
             var pose = new PoseDesenho
             {
-                Ombro = tip,
+                Ombro = ombro,
                 C1 = linha[linha.Count / 3],
                 C2 = linha[2 * linha.Count / 3],
                 Mao = mao,
@@ -688,7 +688,7 @@ namespace RaldeVel.Jogo
                 Tensao = 0.4f,
                 SombraDir = new V2(0.5f, -0.86f).Norm(new V2(0, -1))
             };
-            float ys = tip.Y;
+            float ys = ombro.Y;
             foreach (var q in linha) ys = Math.Min(ys, q.Y);
             // Depth is the smaller of the arm's lowest point and the body's, each with its own
             // offset.

@@ -138,11 +138,11 @@ internal static partial class Gigante
         // A repeatable pseudo-random value in [0, 1) taken from the position. C# % keeps the sign,
         // so negative results are moved up by 1. For example, p = (1, 0) gives 0.7, so k = 1.1 and
         // Giro = 252.
-        float escala = (float)((p.X * 13.7f + p.Y * 7.3f) % 1f); if (escala < 0) escala += 1f;
-        var o = NovoObjeto(PoraoArte.Pedra(), p, 1.6f + 1.2f * escala, "a pedra");
-        float k = 0.75f + 0.5f * escala;
+        float acaso = (float)((p.X * 13.7f + p.Y * 7.3f) % 1f); if (acaso < 0) acaso += 1f;
+        var o = NovoObjeto(PoraoArte.Pedra(), p, 1.6f + 1.2f * acaso, "a pedra");
+        float k = 0.75f + 0.5f * acaso;
         o.Escala = new Vector3(k, k, 1);
-        o.Giro = escala * 360f;
+        o.Giro = acaso * 360f;
         o.Vel = vel; o.VelGiro = vel.Len * 60f; o.EhPedra = true;
         PedrasCriadas++;
     }
@@ -267,11 +267,11 @@ internal static partial class Gigante
     // Se o botão de emergência já foi quebrado.
     public static bool BotaoQuebrado => _botaoQuebrado;
 
-    private static float B1Base => _paredeTopo + 0.2f;
+    private static float FaixaBase => _paredeTopo + 0.2f;
     /// <summary>
     /// The band is 9 tall, the same height as the tiled cut sprites (40 × 9).
     /// </summary>
-    private static float B1Topo => B1Base + CorteAlto;
+    private static float FaixaTopo => FaixaBase + CorteAlto;
 
     // Zera o estado da cena a cada rodada.
     private static void ZerarCena()
@@ -312,7 +312,7 @@ internal static partial class Gigante
             _paredeTopo = Porao.Sala.yMax + Porao.AlturaDaParedeV;
             _corteA = new GameObject("RaldeVel_corte_porao");
             var cb = PoraoArte.Peca(_corteA.transform, "corte", PoraoArte.Corte(),
-                new Vector3(_posPorao.X, (B1Base + B1Topo) / 2f, 1f), 1f, 0f);
+                new Vector3(_posPorao.X, (FaixaBase + FaixaTopo) / 2f, 1f), 1f, 0f);
             cb.drawMode = SpriteDrawMode.Tiled; cb.size = new Vector2(40f, 9f);
             _furoParede = PoraoArte.Peca(_corteA.transform, "furo", PoraoArte.Cratera(),
                 new Vector3(_posPorao.X, _paredeTopo - 0.7f, Porao.ZParede - 0.0005f));
@@ -322,7 +322,7 @@ internal static partial class Gigante
             float piso = _cratera.Y - 0.35f;
             // _desloc maps the top of the basement cut band onto the cave floor, so the body keeps
             // its motion across the swap.
-            _desloc = new V2(_cratera.X - _posPorao.X, piso - B1Topo);
+            _desloc = new V2(_cratera.X - _posPorao.X, piso - FaixaTopo);
             _corteB = new GameObject("RaldeVel_corte_cratera");
             var ccb = PoraoArte.Peca(_corteB.transform, "corte", PoraoArte.Corte(),
                 new Vector3(_cratera.X, piso - 4.5f, -0.06f));
@@ -556,14 +556,14 @@ internal static partial class Gigante
             Sons.Tocar(Som.Rugido, new Vector2(_pos.X, _pos.Y), 0.6f, 1.6f);
             Geleia(0.3f);                     // o parasita grande se formando
         }
-        var cray = Centro();
-        int eng = Parasitas.EngolirNo(cray, M.Clamp01((t - 0.4f) / 2.8f));
-        int ov = Porao.PuxarOvos(cray, M.Clamp01((t - 0.8f) / 2.6f));
+        var centro = Centro();
+        int eng = Parasitas.EngolirNo(centro, M.Clamp01((t - 0.4f) / 2.8f));
+        int ov = Porao.PuxarOvos(centro, M.Clamp01((t - 0.8f) / 2.6f));
         if (eng > 0) { _engoliuParasitas += eng; Geleia(0.16f);
-            Sons.Tocar(Som.Gosma, new Vector2(cray.X, cray.Y), 0.9f, 0.7f);
-            Sons.Tocar(Som.Plop, new Vector2(cray.X, cray.Y), 0.7f, 0.6f); }
+            Sons.Tocar(Som.Gosma, new Vector2(centro.X, centro.Y), 0.9f, 0.7f);
+            Sons.Tocar(Som.Plop, new Vector2(centro.X, centro.Y), 0.7f, 0.6f); }
         if (ov > 0)  { _engoliuOvos += ov; Geleia(0.08f);
-            Sons.Tocar(Som.Plop, new Vector2(cray.X, cray.Y), 0.6f, 0.9f); }
+            Sons.Tocar(Som.Plop, new Vector2(centro.X, centro.Y), 0.6f, 0.9f); }
         if (t >= 1.6f) AgarrarNoPorao(t, dt);
         // Tamanho no fim = o que ele comeu (corpo inteiro vale 2, ovo 0,4)
         float tudo = _totalParasitas * 1f + _totalOvos * 0.4f + _totalCorpos * 2f;
@@ -581,7 +581,7 @@ internal static partial class Gigante
     // Se o foco da câmera está no corte do porão.
     private static bool TelaSoDeCorte()
     {
-        float meio = (B1Base + B1Topo) / 2f;
+        float meio = (FaixaBase + FaixaTopo) / 2f;
         // The focus must be within 1.25 of the band middle vertically and within 14 horizontally.
         return System.Math.Abs(_foco.Y - meio) <= 1.25f && System.Math.Abs(_foco.X - _posPorao.X) < 14f;
     }

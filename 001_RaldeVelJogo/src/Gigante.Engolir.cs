@@ -125,10 +125,10 @@ namespace RaldeVel.Jogo
             // Draws the helper arm from the creature's nearest shoulder down to the vent; with no
             // route the arm is hidden instead.
             var aoDuto = PosDoDuto(v.VentB >= 0 ? v.VentB : DutoMaisPerto(_pos, -1));
-            var cnc = Navegacao.Caminho(OmbroMaisPerto(aoDuto), aoDuto, out var ctam, 7000, 6, true);
-            if (cnc == null) { v.PuxadorA.Esconder(); return; }
+            var cam = Navegacao.Caminho(OmbroMaisPerto(aoDuto), aoDuto, out var comp, 7000, 6, true);
+            if (cam == null) { v.PuxadorA.Esconder(); return; }
             // Trecho fills LinhaA from the found path using the length it returned.
-            Navegacao.Trecho(cnc, ctam, v.LinhaA);
+            Navegacao.Trecho(cam, comp, v.LinhaA);
             DesenharLinha(v.PuxadorA, v.LinhaA, v, .3f);
         }
 
@@ -361,14 +361,14 @@ namespace RaldeVel.Jogo
             // These defaults are kept when the sprite is missing; sizes taken from the sprite are
             // clamped to at least 0.1.
             float alto = 1f;
-            float altoLado = .8f;             // largura do sprite
+            float largura = .8f;             // largura do sprite
             var bc = V2.Zero;                 // o centro do sprite inteiro no corpo
             var cortada = false;
             try
             {
                 if (sr.sprite != null)
                 {
-                    var b = sr.sprite.bounds; alto = Math.Max(.1f, b.size.y); altoLado = Math.Max(.1f, b.size.x); bc = new V2(b.center.x, b.center.y);
+                    var b = sr.sprite.bounds; alto = Math.Max(.1f, b.size.y); largura = Math.Max(.1f, b.size.x); bc = new V2(b.center.x, b.center.y);
                     // Outfit pieces are copied only when the body can be halved, and they are cut
                     // from the full model sprite, not from the half.
                     var metade = Metade(sr.sprite, cima);
@@ -401,7 +401,7 @@ namespace RaldeVel.Jogo
             // The slime sits slightly in front of the skin, at the sprite centre, 1.3 times the
             // sprite width and 0.34 times its height, with its height flipped for bottom halves.
             gosma.transform.localPosition = new Vector3(bc.X, bc.Y, -.0003f);
-            gosma.transform.localScale = new Vector3(altoLado * 1.3f / 1.125f, esc * alto * .34f / .6875f, 1f);
+            gosma.transform.localScale = new Vector3(largura * 1.3f / 1.125f, esc * alto * .34f / .6875f, 1f);
 
             // Tilt cycles through -25 to 24: slot 0 gives -25, slot 1 gives -22, slot 2 gives -19.
             float tilt = (slot * 53) % 50 - 25;   // cada pele abre um pouquinho para um lado
@@ -453,12 +453,12 @@ namespace RaldeVel.Jogo
                 float ppu2 = s.pixelsPerUnit;
                 float altoTex = rt.height;
                 // onde cortar a fatia na imagem do item
-                float _srcY = (eixoY - p.y) / ez * ppu2 + s.pivot.y;
+                float corteY = (eixoY - p.y) / ez * ppu2 + s.pivot.y;
                 float z0, z1;                         // o corte da fatia na imagem do item
                 // Top halves keep rows from the cut to the top and bottom halves from 0 to the
                 // cut, both clamped; slices under one pixel are dropped.
-                if (cima) { z0 = Mathf.Clamp(_srcY, 0f, altoTex); z1 = altoTex; }
-                else { z0 = 0f; z1 = Mathf.Clamp(_srcY, 0f, altoTex); }
+                if (cima) { z0 = Mathf.Clamp(corteY, 0f, altoTex); z1 = altoTex; }
+                else { z0 = 0f; z1 = Mathf.Clamp(corteY, 0f, altoTex); }
                 if (z1 - z0 < 1f) continue;
                 var fatia = new Rect(rt.x, rt.y + z0, rt.width, z1 - z0);
                 // The pivot is given in slice coordinates of the same pixel, so the piece keeps

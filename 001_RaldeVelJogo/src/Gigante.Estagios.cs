@@ -100,14 +100,14 @@ namespace RaldeVel.Jogo
             {
                 // o soco: as garras sobem acima do corpo e descem cravando no botão
                 V2 alvo = BotaoPos();
-                V2 botao = Centro();
-                int dugm = Math.Max(1, _bracos.Count);
+                V2 centro = Centro();
+                int quantos = Math.Max(1, _bracos.Count);
                 // The claws are spread evenly on an ellipse of radius 0.16, flattened to 0.7
                 // vertically, so they do not all land on one point.
-                float angugm = i * 2f * (float)Math.PI / dugm;
-                V2 crav = new V2((float)Math.Cos(angugm), (float)Math.Sin(angugm) * 0.7f) * 0.16f;
+                float angulo = i * 2f * (float)Math.PI / quantos;
+                V2 crav = new V2((float)Math.Cos(angulo), (float)Math.Sin(angulo) * 0.7f) * 0.16f;
                 V2 tocoIni = _cratera + new V2(lado * (1.45f + 0.42f * (dup % 4)), 0.10f);
-                V2 tocoFim = botao + new V2(lado * 0.35f + crav.X * 2f, 1.9f * Esc + crav.Y * 2f);
+                V2 tocoFim = centro + new V2(lado * 0.35f + crav.X * 2f, 1.9f * Esc + crav.Y * 2f);
                 // The rise runs until dt is 13.0, but its fraction counts 0.4 s from SocoIni. The
                 // two only line up when SocoIni is 12.6.
                 if (dt < 13.0f) { dest = V2.Lerp(tocoIni, tocoFim, M.Suave((dt - SocoIni) / 0.4f)); }
@@ -126,8 +126,8 @@ namespace RaldeVel.Jogo
             // Nine points. The bow follows sin, so it is zero at shoulder and hand and reaches the
             // full knee at the middle.
             for (int k = 0; k <= n; k++) { float f = k / (float)n, ang = f * (float)Math.PI; b.Linha.Add(V2.Lerp(ombro, dest, f) + knee * (float)Math.Sin(ang)); }
-            float prog = Traçar(b.Des, b.Linha, b, t);
-            Encaixar(b, vis > 0.3f && dt < SocoFim, prog);
+            float z = Traçar(b.Des, b.Linha, b, t);
+            Encaixar(b, vis > 0.3f && dt < SocoFim, z);
         }
         private static V2 BotaoPos()
         {

@@ -677,7 +677,7 @@ namespace RaldeVel.Jogo
                         continue;
                     }
                     // Um enfeite grande só conta se tiver um collider sólido pequeno.
-                    var paret = false;
+                    var solido = false;
                     // A solid, non-trigger, non-edge collider under 3 on both sides lets a sprite
                     // larger than 1.2 through.
                     foreach (var ce in sr.GetComponentsInChildren<Collider2D>(false))
@@ -688,11 +688,11 @@ namespace RaldeVel.Jogo
                         }
                         if (ce.bounds.size.x < 3f && ce.bounds.size.y < 3f)
                         {
-                            paret = true;
+                            solido = true;
                             break;
                         }
                     }
-                    if (!paret && (b.size.x > 1.2f || b.size.y > 1.2f))
+                    if (!solido && (b.size.x > 1.2f || b.size.y > 1.2f))
                     {
                         continue;
                     }

@@ -420,13 +420,13 @@ internal static partial class Gigante
         foreach (Braco o in _bracos)
             if (o.Estado == 0)
                 cacando++;
-        int encherrando = 0;
+        int livres = 0;
         foreach (var c in cand)
             if (c.ocupado == 0)
-                encherrando++;
+                livres++;
         // sobra means more arms are hunting (state 0) than there are players nobody is going for
         // yet.
-        bool sobra = cacando > encherrando;
+        bool sobra = cacando > livres;
 
         PlayerControl? escolhido = null;
         float melhor = float.MaxValue;
@@ -451,7 +451,7 @@ internal static partial class Gigante
                 bool urgente = fugindo || aberto || demorando;
                 // só corta com motivo ou com braço sobrando; havendo alvo livre e nenhum braço sobrando,
                 // só quando o caçador está demorando e o alvo está perto
-                if ((!urgente && !sobra) || (encherrando > 0 && !sobra && (!demorando || !(c.d < 6f))))
+                if ((!urgente && !sobra) || (livres > 0 && !sobra && (!demorando || !(c.d < 6f))))
                     continue;
 
                 // A second hand scores distance × 1.25, minus 1.5 when urgent. An urgent target at
@@ -644,19 +644,19 @@ internal static partial class Gigante
 
         // Caminho direto até o gigante, e o alternativo: até o duto mais perto dele, pelo porão, e do
         // outro duto (o mais perto do gigante, diferente da entrada) até o destino.
-        List<V2>? dutoTodos = Navegacao.Caminho(onde, destino, out float custoTodos);
+        List<V2>? direto = Navegacao.Caminho(onde, destino, out float custoDireto);
 
         int ventA = DutoMaisPerto(onde, -1);
         // The exit duct is the one nearest the giant, excluding the entry duct.
         int ventB = DutoMaisPerto(_pos, ventA);
-        List<V2>? sObra = null;
-        float cSurf = float.PositiveInfinity,
-            cObra = float.PositiveInfinity;
+        List<V2>? ateODuto = null;
+        float custoA = float.PositiveInfinity,
+            custoB = float.PositiveInfinity;
         if (ventA >= 0 && ventB >= 0 && Porao.Pronto)
         {
-            sObra = Navegacao.Caminho(onde, PosDoDuto(ventA), out cSurf);
+            ateODuto = Navegacao.Caminho(onde, PosDoDuto(ventA), out custoA);
             // Only the cost of the exit leg is used here; that path itself is discarded.
-            Navegacao.Caminho(PosDoDuto(ventB), destino, out cObra);
+            Navegacao.Caminho(PosDoDuto(ventB), destino, out custoB);
         }
         Viagem v = new()
         {
@@ -669,12 +669,12 @@ internal static partial class Gigante
             VentB = ventB,
         };
         // 4 s de margem: só desvia pelo porão se for claramente melhor
-        bool porDuto = !float.IsInfinity(cSurf + cObra) && cSurf + 4f + cObra < custoTodos;
+        bool porDuto = !float.IsInfinity(custoA + custoB) && custoA + 4f + custoB < custoDireto;
         // With no direct path and no duct route, the player is pulled along a straight segment.
-        if (!porDuto && dutoTodos == null)
-            dutoTodos = [onde, destino]; // caminho inválido: vai direto até ele
+        if (!porDuto && direto == null)
+            direto = [onde, destino]; // caminho inválido: vai direto até ele
         v.PorDuto = porDuto;
-        v.Cam = porDuto ? sObra : dutoTodos;
+        v.Cam = porDuto ? ateODuto : direto;
         v.FA = porDuto ? Porao.FuroDoDuto(ventA) : null;
         v.FB = porDuto ? Porao.FuroDoDuto(ventB) : null;
         v.Puxador = new DesenhoDoBraco(
