@@ -458,7 +458,7 @@ internal static partial class Gigante
                                 : 0.55f + 0.45f * M.Suave((e - 0.5f) / 0.5f);
                 _subida = -1.6f + 1.6f * f;
                 // This is true once each time t crosses a multiple of 1/3 s, so the rumbles come
-                // three per second whatever the frame rate. The check at 436 does the same at
+                // three per second whatever the frame rate. The check further down does the same at
                 // eight per second.
                 if ((int)(t * 3) != (int)((t - dt) * 3))
                 {
