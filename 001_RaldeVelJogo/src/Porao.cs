@@ -138,7 +138,7 @@ internal static partial class Porao
         {
             var mh = MeetingHud.Instance;
             if (mh == null || mh.playerStates == null || mh.playerStates.Length == 0) return;
-            var vivo = Bracos.Local;
+            var eu = Bracos.Local;
             // marca só os que estão no porão (menos eu)
             foreach (var q in mh.playerStates)
             {
@@ -146,7 +146,7 @@ internal static partial class Porao
                 byte idd = q.PlayerId.Value;
                 if (!_dentro.ContainsKey(idd)) continue;
                 // The local player is never relabelled on their own screen.
-                if (vivo != null && idd == vivo.Pc.PlayerId) continue;
+                if (eu != null && idd == eu.Pc.PlayerId) continue;
                 if (q.NameText != null) { q.NameText.text = "DESAPARECIDO"; q.NameText.color = new Color(0.55f, 0.55f, 0.55f, 1f); }
                 try { q.SetDisabled(); } catch { }
             }
@@ -311,12 +311,12 @@ internal static partial class Porao
     internal static void Fundir(float u)
     {
         if (!Pronto) return;
-        var mais = new V2(_sala.center.x, _sala.center.y);
-        Parasitas.Fundir(mais, u);
+        var centro = new V2(_sala.center.x, _sala.center.y);
+        Parasitas.Fundir(centro, u);
         if (_bolha == null)
         {
             _bolha = PoraoArte.Peca(_raiz.transform, "bolha", PoraoArte.Parasita(),
-                new Vector3(mais.X, mais.Y - 0.6f, (mais.Y - 0.6f) / 1000f - 0.002f));
+                new Vector3(centro.X, centro.Y - 0.6f, (centro.Y - 0.6f) / 1000f - 0.002f));
         }
         float t = Time.unscaledTime;
         // The bubble grows smoothly from 0.3 to 2.9 as u goes from 0 to 1. Its x and y pulse in
@@ -332,12 +332,12 @@ internal static partial class Porao
             var de = b.Pes();
             // Each call moves feet 3% to 8% of the remaining way, so the pull speed depends on how
             // often Fundir is called.
-            Snap(b, V2.Lerp(de, mais + new V2(0, -0.4f), Math.Min(1f, 0.03f + 0.05f * u)));
+            Snap(b, V2.Lerp(de, centro + new V2(0, -0.4f), Math.Min(1f, 0.03f + 0.05f * u)));
             Movel(b, false);
         }
         // The whole part of t·4 changes about four times a second, which spaces the goo sound.
         if ((int)(t * 4f) != (int)((t - Time.deltaTime) * 4f))
-            Sons.Tocar(Som.Gosma, new Vector2(mais.X, mais.Y), 0.5f + 0.5f * u, 0.5f + 0.4f * u);
+            Sons.Tocar(Som.Gosma, new Vector2(centro.X, centro.Y), 0.5f + 0.5f * u, 0.5f + 0.4f * u);
     }
 
     /// <summary>
