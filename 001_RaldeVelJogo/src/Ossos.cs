@@ -243,9 +243,9 @@ internal static class Ossos
         _antes[br] = agora;
 
         if (Faca.EhMaoDaFaca(l, br)) return;
-        var eu = NaMaoDe(br);
+        var segurado = NaMaoDe(br);
         // A held bone is let go only on the falling edge (closed last frame, open now).
-        if (eu != null) { if (!agora && antes) Largar(l, eu, br); return; }
+        if (segurado != null) { if (!agora && antes) Largar(l, segurado, br); return; }
         if (!agora) return;
 
         // Já está pendurado por ela: a mão itá agarrada no osso da parede, não
@@ -274,11 +274,11 @@ internal static class Ossos
         {
             // Pegar do chão sempre funciona, também pendurado: é assim que se
             // reúne os três ossos pra subir mais de um passo.
-            var quem = cand.Pos;
+            var onde = cand.Pos;
             cand.E = Estado.NaMao; cand.Mao = br;
             if (cand.Furo != null) cand.Furo.gameObject.SetActive(false);
             Pegos++; Ultimo = "pegou um osso do chão";
-            RedeBracos.MandarQueda(RedeBracos.Queda.OssoTirado, 0, quem);
+            RedeBracos.MandarQueda(RedeBracos.Queda.OssoTirado, 0, onde);
             Sons.Tocar(Som.Pop, new Vector2(br.Mao.X, br.Mao.Y), 0.6f, 1.2f);
             return;
         }
@@ -286,11 +286,11 @@ internal static class Ossos
         // Fincado abaixo do osso em que está pendurado: arranca pra levar junto.
         if (_pend != null && cand.Pos.Y <= _pend.O.Pos.Y + 0.3f)
         {
-            var quem = cand.Pos;
+            var onde = cand.Pos;
             cand.E = Estado.NaMao; cand.Mao = br;
             if (cand.Furo != null) cand.Furo.gameObject.SetActive(true);
             Arrancados++;
-            RedeBracos.MandarQueda(RedeBracos.Queda.OssoTirado, 0, quem);
+            RedeBracos.MandarQueda(RedeBracos.Queda.OssoTirado, 0, onde);
             Ultimo = "arrancou o osso de baixo";
             Sons.Tocar(Som.Escapa, new Vector2(br.Mao.X, br.Mao.Y), 0.8f, 1.1f);
             return;
