@@ -934,11 +934,11 @@ internal static class PoraoArte
             }
             float ruido = R(x / 5f, y / 5f, 73);
             float fundoV = Mathf.Clamp01((y - 40) / 40f);
-            float peH = 70 + fundoV * 40 + ruido * 18, peG = 28 + fundoV * 20 + ruido * 10, peB = 82 + fundoV * 46 + ruido * 18;
+            float pr = 70 + fundoV * 40 + ruido * 18, pg = 28 + fundoV * 20 + ruido * 10, pb = 82 + fundoV * 46 + ruido * 18;
             // pintas claras
-            if (R(x / 4f + 9f, y / 4f, 75) > 0.78f && y > 40) { peH += 40; peG += 50; peB += 10; }
-            if (y < 34) { peH -= 18; peG -= 8; peB -= 14; } // parte de baixo escurecida
-            return C(peH, peG, peB);
+            if (R(x / 4f + 9f, y / 4f, 75) > 0.78f && y > 40) { pr += 40; pg += 50; pb += 10; }
+            if (y < 34) { pr -= 18; pg -= 8; pb -= 14; } // parte de baixo escurecida
+            return C(pr, pg, pb);
         }, 3, Preto), pivoX: .5f, pivoY: 0.02f);
         return _parasita;
     }
@@ -1213,9 +1213,9 @@ internal static class PoraoArte
             if (Math.Abs(r - 57) < 2.2f && (int)Math.Floor((ang + Math.PI) / (Math.PI * 2) * 36) % 2 == 0)
                 return C(235, 235, 225, 215 + 30 * R(x / 3f, y / 3f, 91));
             // pontos de brilho esparsos perto do anel
-            int var = (x * 131 + y * 71) % 97;
+            int hash = (x * 131 + y * 71) % 97;
             if (Math.Abs(r - 57) < 7 &&
-            var < 4) return
+            hash < 4) return
             C(250, 250, 245, 230);
             if (r < 55) return C(255, 225, 160, 22); // miolo amarelado quase transparente
             return Vazio;
@@ -1233,14 +1233,14 @@ internal static class PoraoArte
             // argola de cima
             float dx = x - 11.5f, dy = y - 32;
             // The upper half of a ring with radius 4.5 centred at (11.5, 32).
-            bool abraco = Math.Abs(Math.Sqrt(dx * dx + dy * dy) - 4.5) < 1.3 && y >= 32;
+            bool argola = Math.Abs(Math.Sqrt(dx * dx + dy * dy) - 4.5) < 1.3 && y >= 32;
             // base afunilada entre a argola e o corpo
             bool baseL = y >= 26 && y < 32 && Math.Abs(x - 11.5f) <= 3 + (32 - y) * 0.9f;
             // corpo de luz
-            bool pe = y >= 7 && y < 26 && Math.Abs(x - 11.5f) <= 7;
+            bool corpo = y >= 7 && y < 26 && Math.Abs(x - 11.5f) <= 7;
             // aba de baixo
             bool brim = y >= 2 && y < 7 && Math.Abs(x - 11.5f) <= 9;
-            return abraco || baseL || pe || brim;
+            return argola || baseL || corpo || brim;
         }, (x, y) =>
         {
             if (y >= 26 || y < 7) return C(70, 66, 60); // partes escuras de metal
