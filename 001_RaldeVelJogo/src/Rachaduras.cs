@@ -140,7 +140,7 @@ namespace RaldeVel.Jogo { internal static class Rachaduras {
       }
     }
   }
-  public static string Resumo(){ int fis=0,mor=0; foreach(var b in _lista) if(b.F==Fase.Rachando) fis++; else mor++;
-    return "rachaduras: rachando="+fis+" crateras="+mor+" caidos="+Caidos+" | "+Ultimo; }
+  public static string Resumo(){ int rachando=0,crateras=0; foreach(var b in _lista) if(b.F==Fase.Rachando) rachando++; else crateras++;
+    return "rachaduras: rachando="+rachando+" crateras="+crateras+" caidos="+Caidos+" | "+Ultimo; }
   private static string ResumoVelho(){ return "rachaduras: crateras="+Quebradas+" caidos="+Caidos+" | "+Ultimo; }
 }}
