@@ -260,7 +260,7 @@ namespace RaldeVel.Jogo
                 // Doors are matched by the native pointer, which is what _trancadas is keyed by.
                 // Only doors recorded there are reopened.
                 foreach (PlainDoor d in Portas.Todas())
-                    if (((Il2CppObjectBase)d).Pointer == p) { try { d.SetDoorway(true); } catch { } }
+                    if (d.Pointer == p) { try { d.SetDoorway(true); } catch { } }
             }
             _trancadas.Clear();
             Sombra(liga: true);
@@ -424,7 +424,7 @@ namespace RaldeVel.Jogo
                         // past the cap are ignored.
                         if (alvo < _bracos.Count)
                         {
-                            Braco b = _bracos[(int)alvo];
+                            Braco b = _bracos[alvo];
                             // c packs the arm state: bits 0–3 are Estado, bit 4 is PorDuto, and
                             // bits 8 and up hold VentT plus one, so 0 there means -1. Example: c =
                             // 0x0315 gives Estado 5, PorDuto true, VentT 2.

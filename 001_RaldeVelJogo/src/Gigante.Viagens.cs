@@ -72,7 +72,7 @@ internal static partial class Gigante
                     }
                     // Movement is given back only on the owning device, the same condition under
                     // which ComecarViagem froze it.
-                    if (v.Pc != null && ((InnerNetObject)v.Pc).AmOwner)
+                    if (v.Pc != null && v.Pc.AmOwner)
                         v.Pc.moveable = true;
 
                     if (v.Pc != null)
@@ -114,7 +114,7 @@ internal static partial class Gigante
         Viagem vit = null;
         if (nos != null)
             foreach (Viagem v in _viagens)
-                if (v.Pc != null && ((InnerNetObject)v.Pc).AmOwner && (v.Etapa == 0 || v.Etapa == 4))
+                if (v.Pc != null && v.Pc.AmOwner && (v.Etapa == 0 || v.Etapa == 4))
                 {
                     vit = v; // só enquanto ele está sendo levado pelo pescoço
                     break;
@@ -277,16 +277,16 @@ internal static partial class Gigante
             {
                 // Color32 channels are bytes, scaled here to 0..1. Alpha is always sent as 1.
                 m[ci] = b.Cor.r / 255f;
-                m[ci + 1] = (float)b.Cor.g / 255f;
-                m[ci + 2] = (float)b.Cor.b / 255f;
+                m[ci + 1] = b.Cor.g / 255f;
+                m[ci + 2] = b.Cor.b / 255f;
                 m[ci + 3] = 1f;
             }
             int cj = 1408 + n * 4;
             if (cj + 3 < m.Length)
             {
                 m[cj] = b.Sombra.r / 255f;
-                m[cj + 1] = (float)b.Sombra.g / 255f;
-                m[cj + 2] = (float)b.Sombra.b / 255f;
+                m[cj + 1] = b.Sombra.g / 255f;
+                m[cj + 2] = b.Sombra.b / 255f;
                 m[cj + 3] = 1f;
             }
             n++;
@@ -583,7 +583,7 @@ internal static partial class Gigante
                 if (
                     (v.Etapa == 2 || v.Etapa == 3)
                     && v.Pc != null
-                    && ((InnerNetObject)v.Pc).AmOwner
+                    && v.Pc.AmOwner
                 )
                     return true;
             return false;
@@ -694,7 +694,7 @@ internal static partial class Gigante
         );
         try
         {
-            if (((InnerNetObject)pc).AmOwner)
+            if (pc.AmOwner)
                 pc.moveable = false;
         }
         catch
