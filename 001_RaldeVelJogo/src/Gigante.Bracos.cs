@@ -193,8 +193,8 @@ namespace RaldeVel.Jogo
                         // The reach times out 10 s after it started.
                         if (!AlvoValido(b.Alvo) || agora - b.TEstado > 10f) { b.Estado = 3; break; }
                         {
-                            var near = b.Alvo.GetTruePosition();
-                            var pontoCorpo = new V2(near.x, near.y + 0.3f);
+                            var pos = b.Alvo.GetTruePosition();
+                            var pontoCorpo = new V2(pos.x, pos.y + 0.3f);
                             if (agora >= b.ProxCaminho && PodeBuscar())
                             {
                                 b.ProxCaminho = agora + 0.5f;

@@ -95,8 +95,8 @@ internal static partial class Gigante
             }
             var ombro = corpo[0]; var mao = corpo[corpo.Count - 1];
             var tan = mao - corpo[Math.Max(0, corpo.Count - 3)];
-            var muq = mao - ombro;
-            var dirMao = tan.Norm(muq.Norm(new V2(1, 0)));
+            var ombroMao = mao - ombro;
+            var dirMao = tan.Norm(ombroMao.Norm(new V2(1, 0)));
             pc.Z = pc.Linha[0].Y / 1000f + 0.0003f;
             var pc0 = new PoseDesenho { Ombro = ombro, C1 = corpo[corpo.Count / 3],
                 C2 = corpo[2 * corpo.Count / 3], Mao = mao, DirMao = dirMao, Linha = corpo, Escala = Escala0,

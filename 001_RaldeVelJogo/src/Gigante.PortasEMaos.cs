@@ -469,33 +469,33 @@ namespace RaldeVel.Jogo
                 }
 
                 // Solta: se essa mão estava segurando algo, joga.
-                Objeto mia = null;
+                Objeto segurado = null;
                 // If several objects claim this hand, the last one wins.
                 foreach (var o in _objetos)
                 {
                     if (o.Mao == br)
                     {
-                        mia = o;
+                        segurado = o;
                     }
                 }
-                if (mia != null)
+                if (segurado != null)
                 {
                     // The throw happens on release: closed last frame, open now.
                     if (!now && fechada)
                     {
-                        mia.Mao = null;
+                        segurado.Mao = null;
                         bool mira;
-                        mia.Vel = Arremesso(mia, br.Vel, out mira);
-                        mia.Mirado = mira;
-                        mia.Jogado = true;
+                        segurado.Vel = Arremesso(segurado, br.Vel, out mira);
+                        segurado.Mirado = mira;
+                        segurado.Jogado = true;
                         // The spin is opposite to the horizontal direction and grows with speed.
                         // Speed 2 moving right gives -360.
-                        mia.VelGiro = (br.Vel.X >= 0 ? -1f : 1f) * (240f + 60f * br.Vel.Len);
+                        segurado.VelGiro = (br.Vel.X >= 0 ? -1f : 1f) * (240f + 60f * br.Vel.Len);
                         if (Online)
                         {
-                            Avisar(Rede.ObjJogado, bracos.Pc.PlayerId, mia.Vel, (short)(mira ? 1 : 0), true);
+                            Avisar(Rede.ObjJogado, bracos.Pc.PlayerId, segurado.Vel, (short)(mira ? 1 : 0), true);
                         }
-                        Ultimo = "jogou " + mia.Nome + " (vel " + mia.Vel.Len.ToString("0.0") + (mira ? ", mirado nele" : "") + ")";
+                        Ultimo = "jogou " + segurado.Nome + " (vel " + segurado.Vel.Len.ToString("0.0") + (mira ? ", mirado nele" : "") + ")";
                         Sons.Tocar(Som.Whoosh, new Vector2(br.Mao.X, br.Mao.Y), 0.6f + 0.05f * br.Vel.Len, 1f);
                     }
                     // A hand that holds something never grabs anything else.

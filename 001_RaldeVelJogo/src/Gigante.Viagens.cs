@@ -519,8 +519,8 @@ internal static partial class Gigante
                 }
             // Without a holding arm in state 1, the giant's centre is the side to oppose. (1,0) is
             // used if the target sits exactly on it.
-            V2 ond = pegador != null ? MaoAtual(pegador) : Centro();
-            V2 frente = (alvoP - ond).Norm(new V2(1f, 0f));
+            V2 origem = pegador != null ? MaoAtual(pegador) : Centro();
+            V2 frente = (alvoP - origem).Norm(new V2(1f, 0f));
             alvo = alvoP + frente * 0.95f;
             if (Interacoes.Paredes.Livre(alvoP, alvo) < 0.95f)
             {
