@@ -177,9 +177,9 @@ internal static class PoraoArte
         // A bottom pivot stands the wall on its placement point.
         _parede = Fazer(64, 96, 64f, (x, y) =>
         {
-            float las = R(x / 7f, y / 7f, 21);
-            float viV = 46 + las * 12;
-            float r = viV, g = viV + 2, b = viV + 8;
+            float n = R(x / 7f, y / 7f, 21);
+            float v = 46 + n * 12;
+            float r = v, g = v + 2, b = v + 8;
             // pedras grandes com juntas: parede de cave, não de calçada
             if (x % 32 == 0 || y == 30 || y == 62) { r -= 18; g -= 18; b -= 18; }
             // furinhos claros em alvéolos de pedra
@@ -273,7 +273,7 @@ internal static class PoraoArte
                          + (float)Math.Sin(Math.Atan2(dyG, dxG) * 7) * 0.025f;
             return dxG * dxG + dyG * dyG < borda && y > 6;
         };
-        Func<float, float, float, float, float> olho1 = (x, y, cx, cy) =>
+        Func<float, float, float, float, float> dist2 = (x, y, cx, cy) =>
             (x - cx) * (x - cx) + (y - cy) * (y - cy);
         _gigante = Fazer(256, 208, 100f, ComContorno(256, 208, formaG,
         (x, y) =>
@@ -283,7 +283,7 @@ internal static class PoraoArte
             // their 4 px halos are far enough apart not to overlap.
             for (int o = 0; o < 3; o++)
             {
-                float d2 = olho1(x, y, cx[o], cy[o]);
+                float d2 = dist2(x, y, cx[o], cy[o]);
                 float r0 = rr[o];
                 if (d2 < r0 * r0)
                 {
@@ -593,9 +593,9 @@ internal static class PoraoArte
         // Seven arms spread evenly around the centre (48, 48), each with a random twist of up to
         // 0.5 rad. Each arm has 4–6 segments of 5–11 px, so an arm can reach the texture edge and
         // be cut there.
-        for (int rmod = 0; rmod < 7; rmod++)
+        for (int braco = 0; braco < 7; braco++)
         {
-            double ang = rmod * Math.PI * 2 / 7.0 + rnd.NextDouble() * .5;
+            double ang = braco * Math.PI * 2 / 7.0 + rnd.NextDouble() * .5;
             float x = 48, y = 48, wdt = 2.6f;
             int comp = 4 + rnd.Next(3);
             for (int i = 0; i < comp; i++)
