@@ -184,7 +184,7 @@ internal static partial class AgarrarAlvo
             if (t != null)
                 Cand(Tipo.Tampa, vid, posT, 0.25f * l.Escala, posT, null, null, t, null);
         }
-        // No porão (#7): ossos e a câmera do parasita também são pegáveis.
+        // No porão: ossos e a câmera do parasita também são pegáveis.
         if (Porao.ContemLocal)
         {
             int oi = Ossos.MaisPertoPraAgarrar(l.Centro, alcance + 0.5f, out V2 posO);
@@ -312,7 +312,7 @@ internal static partial class AgarrarAlvo
         return false;
     }
 
-    // A mão está em cima da tampa aberta do duto? O gesto REBAIXA a tampa ao invés de agarrar (#8).
+    // A mão está em cima da tampa aberta do duto? O gesto REBAIXA a tampa ao invés de agarrar.
     internal static bool EncostaNaTampa(BracosDoJogador l, BracoFisica br)
     {
         // A null hand or any exception gives false.
@@ -394,7 +394,7 @@ internal static class AgarravelPerto
             if (!toca && Decoracoes.Ligado) toca = Decoracoes.Perto(mao, 0.1f * escala);
             if (!toca && !soCoisas && CamerasDeSeguranca.Ligado) toca = CamerasDeSeguranca.Perto(mao, 0.1f * escala);
 
-            // Ossos e camera no porao (#7)
+            // Ossos e camera no porao
             if (!toca && Porao.ContemLocal)
                 toca = Ossos.OssoPerto(mao, 0.3f * escala) || CameraDoParasita.NoChaoPerto(mao, 0.36f * escala);
         }

@@ -7,12 +7,12 @@ using UnityEngine;
 namespace RaldeVel.Jogo
 {
     /// <summary>
-    /// A faca do impostor no braço (arquivo 16): fisica, com estocada de verdade.
+    /// A faca do impostor no braço: fisica, com estocada de verdade.
     ///
-    /// O kit nativo (Sabotador da v47) nao serve: a estocada do jogo e so um
+    /// O kit nativo (Sabotador) nao serve: a estocada do jogo e so um
     /// deslocamento (estilhaco de espelho estica no vazio e a faca atravessa o
     /// corpo no display), o botao de matar teleporta o impostor ATE o alvo, e o
-    /// Sabotar TIRA o botao de matar. Aqui e o arquivo 01 ao reves: o jogo faz
+    /// Sabotar TIRA o botao de matar. Aqui e ao reves: o jogo faz
     /// o papel de entrada e o de regra, e quem decide a estocada e a FISICA.
     ///
     /// Como funciona:
@@ -378,7 +378,7 @@ namespace RaldeVel.Jogo
                     m.Vel += (new V2(pa.x, pa.y) - m.Mao).Norm(new V2(1f, 0f)) * (8f * b.Escala);
                 }
                 // So repete o pedido logo depois do anterior: cada CmdCheckMurder
-                // negado pelo jogo abre um kit (arquivo 20). O primeiro e imediato
+                // negado pelo jogo abre um kit. O primeiro e imediato
                 // (tem que ser, a mao ja esta LA) e cada nega manda repetir grudada
                 // no teleporte ate matar.
                 if (Time.unscaledTime < _proxPedido || !PodeUsarAgora())
@@ -441,7 +441,7 @@ namespace RaldeVel.Jogo
         }
 
         /// <summary>Impostor de celular pergunta uma vez como matar
-        /// (TAB saca a faca — arquivo 06). So pergunta, nunca recusa.</summary>
+        /// (TAB saca a faca). So pergunta, nunca recusa.</summary>
         private static IntPtr _dicaNaNave = IntPtr.Zero;
 
         private static void DicaDeMatar()
@@ -478,7 +478,7 @@ namespace RaldeVel.Jogo
                     continue;
                 byte id = l.Pc.PlayerId;
                 _outras.TryGetValue(id, out GameObject go);
-                // FacaRemota sozinho e que nem sump (arquivo 59): mao perto e
+                // FacaRemota sozinho e que nem sump: mao perto e
                 // longe que nenhum corpo cobre largada teleportando 8u pra la
                 // e voltando. Corpo nenhum cobre a mao longe paralisada, e sem
                 // desenhar ela aparece e some em toda mesa de manutencao —
@@ -584,12 +584,12 @@ namespace RaldeVel.Jogo
             // frame the knife gets holstered.
             NaoTeleporta(l);
             // Quando o matar nativo etemporadamente valido, o faca saca sozinha
-            // (arquivo 22: um teclado so, no teto e no chao, Q e TAB). So entra
+            // (um teclado so, no teto e no chao, Q e TAB). So entra
             // na sacada com o cooldown zerado e sai de novo no instante que ele
             // volta a contar — a faca nunca e desenhada, nem aceita toque, com o
             // botao de matar em cooldown. Q manual continua liberado (e um tapa).
-            // Guardada, ela so fica pronta JUNTO com o botao (arquivo 45);
-            // sacada de antes (arquivo 22) e que guarda no instante do cooldown.
+            // Guardada, ela so fica pronta JUNTO com o botao;
+            // sacada de antes e que guarda no instante do cooldown.
             if (Sacada && TimerDaKill() > 0.05f && !_segurando)
             {
                 Sacada = false;
@@ -696,7 +696,7 @@ namespace RaldeVel.Jogo
             }
             // Em que buraco o impostor esta: a estocada e POR ELE — qualquer um
             // preso ali, menos impostor, e morto. A posicao dos outros foi abolida nos dois lados
-            // (a faca no duto nao se fia em onde o preso tava; arquivo 47).
+            // (a faca no duto nao se fia em onde o preso tava).
             int dutoEu = -1;
             try
             {
@@ -712,7 +712,7 @@ namespace RaldeVel.Jogo
             if (presos.Count == 0)
                 return;
             // Janela contra repeticao e kill em burst da sacudida da mao no
-            // ar por 0 ms: metade do kill timer de espera (o multar do v52 ja
+            // ar por 0 ms: metade do kill timer de espera (o multar ja
             // bate quando o timer esta maduro).
             if (Time.unscaledTime < _proxPedido)
                 return;
@@ -731,7 +731,7 @@ namespace RaldeVel.Jogo
             if (!Autoridade.Freeplay)
             {
                 // Caso igual do fora do duto: a mao ja esta DENTRO (o usuario foi
-            // AO duto de proposito, entrou no lugar certo na mao — arquivo 32),
+            // AO duto de proposito, entrou no lugar certo na mao),
             // entao nada de teleporte de 7m de cada vez: pede a morte como estando
             // no mesmo balde. Caso 0 (a mao saiu do duto e foi estocar o de fora,
             // que e outro lugar: leva e morre) continua indo ate o alvo.
@@ -742,7 +742,7 @@ namespace RaldeVel.Jogo
             }
             // Host: o multar cobra pelo mesmo Murder dos nativos — com o timer
             // que realmente manda nesse caminho (raspagem ZERADA bloqueia TODO
-            // Murder, arquivo v36; timer de cona rejeita no host).
+            // Murder; timer de cona rejeita no host).
             try
             {
                 // The target is released before the kill.
@@ -759,8 +759,8 @@ namespace RaldeVel.Jogo
         }
 
         /// <summary>Cliente online: a faca de dentro do duto mata pelo canal
-        /// dos bracos (RpcMurderDeb faltando tambem ZERA o Murder deste cliente,
-        /// arquivo v36). O servidor faz a conta que ja faz a estocada com a mao
+        /// dos bracos (RpcMurderDeb faltando tambem ZERA o Murder deste cliente).
+        /// O servidor faz a conta que ja faz a estocada com a mao
         /// de fora do duto — busca e arrasto andam nele — e o desenho do duto
         /// ja entra la; o celular desenha igual no chao.</summary>
         private static void PedirAoServidor(PlayerControl eu, BracosDoJogador alvo, byte caso, V2 ponta)
@@ -808,7 +808,7 @@ namespace RaldeVel.Jogo
 
         /// <summary>O RpcAcausaKill do host/solo vai pelo MESMO caminho do
         /// multar: morre, o corpo nasce no porão (Porao.CriarCorpo rastreia e dá
-        /// Die() nele — arquivo 34), sai do duto com animacao e cai lento; o
+        /// Die() nele), sai do duto com animacao e cai lento; o
         /// vivo mata sem animacao de kill e o timer responde na hora
         /// (RpcSetKillTimer do host). O bloqueio dos RpcMurder de cobra do
         /// impostor nao se aplica (a faca nao e o botao nem estoca do chao).
@@ -837,7 +837,7 @@ namespace RaldeVel.Jogo
             try { corpoJogo = Porao.CriarCorpo(pc, false); } catch { }
             // reason so pra assinatura (RpcAcausaKill): CheckDeathRpc via
             // PlayPlayerRpc(noCheck) nao confere quem manda, entao serve
-            // pra host E cliente (celular faz igual no arquivo 13).
+            // pra host E cliente (celular faz igual).
             pc.Die(DeathReason.Kill, false);
             if (dutoDoAlvo >= 0 && corpoJogo != null)
             {
@@ -869,7 +869,7 @@ namespace RaldeVel.Jogo
             // pedido real segue na velocidade absoluta da Onda.
             // No duto a faca sai DO buraco — a mao tem que arfar, o jogador
             // nao anda mais: estocando parado na retida (ou repartindo o
-            // impulso, com a faca sacada) nunca atingia (arquivo 38).
+            // impulso, com a faca sacada) nunca atingia.
             if (NoDuto())
             {
                 if (!m.Controlado || m.VelRelativa.Len / l.Escala < LimiarFacada)
@@ -896,17 +896,17 @@ namespace RaldeVel.Jogo
                     continue;
                 if (Toca(t, cab) || Toca(t, V2.Lerp(m.Mao, cab, 0.5f)) || Toca(t, m.Mao))
                 {
-                    // Arquivo 44.1: atravessar parede worldgen NAO acerta —
+                    // Atravessar parede worldgen NAO acerta —
                     // origem na face da parede como a Cama/Pendurar
                     // (OrigemDaParede). Travas que impediriam a morte vizinha
                     // tambem barram a estocada: raio do braco ate 1 (exclusivo;
                     // na face em si segue acertando) e o quadro da Porta
-                    // fechada (arquivo 47.9 — a mao atravessava a porta
+                    // fechada (a mao atravessava a porta
                     // fechada e o corpo caia no proprio passeio do impostor,
                     // a porta de lugar nenhum). Livre e 0 pra cima, sem custo.
                     if (Interacoes.Paredes.Livre(Interacoes.OrigemDaParede(l, m), t.Pes()) < 1f)
                         continue;
-                    // Resfriado pelo timer de kill (RODADA-t31): o override do
+                    // Resfriado pelo timer de kill: o override do
                     // PerformKill dessa flag rejeita em silencio e a mao da faca
                     // ficava congelada 2 minutos. Resfriado, a estocada na mao
                     // espera calada (o cooldown apaga de uma vez); agarrar e na
@@ -918,7 +918,7 @@ namespace RaldeVel.Jogo
                     }
                     try
                     {
-                        // Arquivo 44.6/47.9: NUNCA um impostor (eu nem o alvo).
+                        // NUNCA um impostor (eu nem o alvo).
                         // O caso do 9/8: a estocada matou outro impostor e a
                         // punicao Uno Reverse ZEROU o cooldown do atacante (fim
                         // de todo Murder mais o meu Refresh), e o defuncto atenuou
