@@ -197,13 +197,13 @@ internal static class BarrasNaTela
             ngo.transform.SetParent(b.Go.transform, false);
             ngo.transform.localPosition = new Vector3(-L / 2 - 0.55f, 0f, -0.005f);
             b.Nome = ngo.AddComponent<TMPro.TextMeshPro>();
-            if ((UnityEngine.Object)f0 != (UnityEngine.Object)null) b.Nome.font = f0;
-            if ((UnityEngine.Object)m0 != (UnityEngine.Object)null) b.Nome.fontSharedMaterial = m0;
+            if (f0 != null) b.Nome.font = f0;
+            if (m0 != null) b.Nome.fontSharedMaterial = m0;
             b.Nome.text = nome;
             b.Nome.fontSize = 1.7f;
             b.Nome.alignment = TMPro.TextAlignmentOptions.Right;
             b.Nome.rectTransform.sizeDelta = new Vector2(1.6f, 0.4f);
-            var rm = ((UnityEngine.Component)b.Nome).GetComponent<UnityEngine.MeshRenderer>();
+            var rm = b.Nome.GetComponent<UnityEngine.MeshRenderer>();
             if (rm != null) { rm.sortingLayerID = camada; rm.sortingOrder = ordem + 5; }
         }
         catch { }

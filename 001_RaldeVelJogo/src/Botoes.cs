@@ -219,7 +219,7 @@ internal static class Botoes
         // missing or throws. Example: a height of 1.0 gives a point 1.12 units above Report.
         var denunciar = hud.ReportButton;
         var w = 1.1f;
-        try { if (((ActionButton)denunciar).graphic != null) w = ((ActionButton)denunciar).graphic.bounds.size.y * 1.12f; }
+        try { if (denunciar.graphic != null) w = denunciar.graphic.bounds.size.y * 1.12f; }
         catch { }
         var p = denunciar.transform.position;
         p.y += w;
@@ -238,9 +238,9 @@ internal static class Botoes
         try
         {
             var usar = DestroyableSingleton<HudManager>.Instance.UseButton;
-            if (usar != null && ((ActionButton)usar).graphic != null)
+            if (usar != null && usar.graphic != null)
             {
-                var hh = ((ActionButton)usar).graphic.bounds.size.y;
+                var hh = usar.graphic.bounds.size.y;
                 if (hh > 0.1f) h = hh * 1.22f;
             }
         }
@@ -499,7 +499,7 @@ internal static class Botoes
         // Same as AcimaDoDenunciar, measured from the Use button.
         var usar = hud.UseButton;
         var w = 1.1f;
-        try { if (((ActionButton)usar).graphic != null) w = ((ActionButton)usar).graphic.bounds.size.y * 1.12f; }
+        try { if (usar.graphic != null) w = usar.graphic.bounds.size.y * 1.12f; }
         catch { }
         var p = usar.transform.position;
         p.y += w;
@@ -556,7 +556,7 @@ internal static class Botoes
             {
                 if (sr == null) continue;
                 // The kept graphic is matched by native pointer.
-                if (botao.G != null && sr.Pointer == ((Component)botao.G).Pointer) continue;
+                if (botao.G != null && sr.Pointer == botao.G.Pointer) continue;
                 var p = sr.transform;
                 var segura = p == go.transform;
                 foreach (var m in meus)

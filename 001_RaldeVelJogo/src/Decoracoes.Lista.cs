@@ -11,7 +11,7 @@ internal static partial class Decoracoes
         var ss = ShipStatus.Instance;
         if (ss == null) return;
         var nivel = OpcoesDoAnfitriao.PegarAgora;
-        if (_navio == ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)ss).Pointer && _nivelDaLista == nivel) return;
+        if (_navio == ss.Pointer && _nivelDaLista == nivel) return;
         ListarJa(ss, nivel);
     }
 }

@@ -171,7 +171,7 @@ internal static partial class Decoracoes
     private static void ListarJa(ShipStatus ss, OpcoesDoAnfitriao.Pegar nivel)
     {
         Limpar();
-        _navio = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)ss).Pointer;
+        _navio = ss.Pointer;
         _nivelDaLista = nivel;
         var nosDois = nivel != OpcoesDoAnfitriao.Pegar.Decoracoes;
         var tudo = nivel == OpcoesDoAnfitriao.Pegar.Tudo;

@@ -991,7 +991,7 @@ namespace RaldeVel.Jogo
             {
                 float t = Time.unscaledTime;
                 PlayerControl eu = PlayerControl.LocalPlayer;
-                Vector2 agora = (Vector2)eu.transform.position;
+                Vector2 agora = eu.transform.position;
                 if (_esperaAceite)
                 {
                     bool levouKill = TimerDaKill() > 0.3f || (_vitima != null && _vitima.Data != null && _vitima.Data.IsDead);
