@@ -158,8 +158,8 @@ internal static partial class AgarrarAlvo
             {
                 if (q == null || q == l || q.Destruido || !q.Visivel || q.Pc == null || Presos.EstaPreso(q)) continue;
                 int id; try { id = q.Pc.PlayerId; } catch { continue; }
-                // A player's grab radius is 60% of its width, reusing FolgaDoFechar as the factor.
-                Cand(Tipo.Jogador, id, q.Centro, q.RaioX * FolgaDoFechar, q.Pes(), q, null, null, null);
+                // A player's grab radius is 60% of its width.
+                Cand(Tipo.Jogador, id, q.Centro, q.RaioX * 0.6f, q.Pes(), q, null, null, null);
             }
         // Corpos, se carregar corpos está permitido.
         DeadBody[] corpos = Ajustes.PermitirCarregarCorpos.Value ? Corpos.Lista : null;
@@ -290,7 +290,7 @@ internal static partial class AgarrarAlvo
         if (!ctrl || !toca) return;
 
         // Mão rápida demais parece um TAPA: não agarra. Encostando mais devagar, vale.
-        if (br.VelRelativa.Len > 2.2f * Math.Max(FolgaDoFechar, l.Escala))
+        if (br.VelRelativa.Len > 2.2f * Math.Max(0.6f, l.Escala))
         { Rapidas++; return; }
         br.PegadaFechada = true;
         _segura.Add(br);
@@ -316,7 +316,7 @@ internal static partial class AgarrarAlvo
     internal static bool EncostaNaTampa(BracosDoJogador l, BracoFisica br)
     {
         // A null hand or any exception gives false.
-        try { return Ajustes.DutosFisicos.Value && Dutos.TampaPerto(br.Mao, 0.04f * Math.Max(FolgaDoFechar, l.Escala), Dutos.PodeVentar(l)) != null; }
+        try { return Ajustes.DutosFisicos.Value && Dutos.TampaPerto(br.Mao, 0.04f * Math.Max(0.6f, l.Escala), Dutos.PodeVentar(l)) != null; }
         catch { }
         return false;
     }

@@ -40,9 +40,6 @@ internal static partial class Decoracoes
     /// </summary>
     private const byte Arrancou = 1, Jogou = 2, Voltou = 3, PegouSolta = 4, Derrubou = 5, Empurrou = 6;
 
-    /// <summary>
-    /// This is also the pitch of the wall bonk.
-    /// </summary>
     private const float VelDoBoliche = 1.2f;
 
     // Depois de voltar o enfeite fica quieto esse tanto. Sem isso a cadeira acertava a mão de novo,
@@ -575,7 +572,7 @@ internal static partial class Decoracoes
                 else { s.Vel = s.Vel * -0.3f; }
                 // The prop stays where it was this frame and only its velocity changes.
                 desejo = s.Pos;
-                Sons.Tocar(Som.Bonk, P(s.Pos), 0.35f, VelDoBoliche);
+                Sons.Tocar(Som.Bonk, P(s.Pos), 0.35f, 1.2f);
             }
             s.Pos = desejo;
             // Damping depends on frame time. With bouncing on, about 89% of the speed is left

@@ -34,10 +34,6 @@ namespace RaldeVel.Jogo
         private static V2 _empurraJunto = V2.Zero;
         private static float _proxEmpurra;
 
-        /// <summary>
-        /// This value is also the pitch of the escape and bonk sounds and the per-step movement cap
-        /// in Mover (0.8 × foot radius). Changing it changes all of them.
-        /// </summary>
         public const float FolgaEntreTapas = 0.8f;
         private static float _imuneAte;
         private static float _proxTapaEmMim;
@@ -698,7 +694,7 @@ namespace RaldeVel.Jogo
                     AgarrarAlvo.Largar(ag.Braco);
                 }
 
-                Sons.Tocar(Som.Escapa, P(b.Centro), 1f, FolgaEntreTapas);
+                Sons.Tocar(Som.Escapa, P(b.Centro), 1f, 0.8f);
                 UltimoEvento = "SOLTOU-SE com tapas no braço de " + ag.Quem.Pc.PlayerId;
                 return true;
             }
@@ -812,11 +808,11 @@ namespace RaldeVel.Jogo
             if (desl.Len2 > 1e-10f) Mover(b, desl);
             if (rs.Pousou)
             {
-                Sons.Tocar(Som.Bonk, P(b.Centro), FolgaEntreTapas, 1);
+                Sons.Tocar(Som.Bonk, P(b.Centro), 0.8f, 1);
                 var ps = b.Corpo();
                 if (ps) Efeitos.Poeira(P(b.Posicao), ps.transform.position.z - 0.003f, ps.sortingLayerID, ps.sortingOrder);
             }
-            if (rs.Bateu) Sons.Tocar(Som.Bonk, P(b.Centro), 0.7f, FolgaEntreTapas);
+            if (rs.Bateu) Sons.Tocar(Som.Bonk, P(b.Centro), 0.7f, 0.8f);
 
             b.AplicarVisual();
         }
@@ -848,7 +844,7 @@ namespace RaldeVel.Jogo
             b.UltimoSeguro = p0;
 
             // Anything above 0.8 × foot radius is dropped, not carried to the next frame.
-            desl = desl.Limita(r * FolgaEntreTapas);
+            desl = desl.Limita(r * 0.8f);
             float f = Paredes.Varrer(p0, desl, r, out var n);
 
             V2 passo = desl;

@@ -413,8 +413,8 @@ namespace RaldeVel.Jogo
                             Ultimo = "morte pedida ao servidor";
                         }
                     }
-                    // The sender waits 40 ms between requests, using MaxPorPedido as milliseconds.
-                    await Task.Delay(MaxPorPedido);
+                    // The sender waits 40 ms between requests.
+                    await Task.Delay(40);
                 }
                 catch (Exception e)
                 {
