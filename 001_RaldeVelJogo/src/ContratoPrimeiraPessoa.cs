@@ -211,7 +211,7 @@ namespace RaldeVel.Jogo
                 // Slots 10–15 hold the count each writer returns. A writer that throws leaves its
                 // count at 0.
                 try { _mundo[10] = Porao.ParaO3D(_mundo, 0, Furos, MaxFuros); } catch { }
-                try { _mundo[11] = Dutos.ParaO3D(_mundo, 32, MaxTampas); } catch { }
+                try { _mundo[11] = Dutos.ParaO3D(_mundo, Tampas, MaxTampas); } catch { }
                 try { _mundo[12] = Parasitas.ParaO3D(_mundo, ParasitasIni, MaxParasitas); } catch { }
                 try { _mundo[13] = Ossos.ParaO3D(_mundo, OssosIni, MaxOssos); } catch { }
                 try { _mundo[15] = Jogo.Gigante.ParaO3D(_mundo, 0, BracosGigante, MaxBracosGigante, PontosGigante); } catch { }

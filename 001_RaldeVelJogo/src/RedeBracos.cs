@@ -173,7 +173,7 @@ internal static class RedeBracos
     /// One 12-byte buffer serves every outgoing event from Mandar and MandarCru. The transport
     /// copies it before queuing.
     /// </summary>
-    private static readonly byte[] _buf = new byte[12];
+    private static readonly byte[] _buf = new byte[Evento.Tamanho];
     // Por jogador: início da janela de 1s e quantos estados chegaram nela.
     private static readonly Dictionary<byte, (float, int)> _limite = new();
 
@@ -486,7 +486,7 @@ internal static class RedeBracos
 
             case TipoMensagem.Maromba:
                 // Only detail 201 is handled; every other Maromba detail is ignored.
-                if (ev.Detalhe == 201) Aparencias.Receber(ev.Quem, ev.A, ev.B);
+                if (ev.Detalhe == Aparencia.Versao) Aparencias.Receber(ev.Quem, ev.A, ev.B);
                 return;
 
             case TipoMensagem.Gigante:
@@ -519,7 +519,7 @@ internal static class RedeBracos
             };
             ev.Escrever(_buf, 0);
             // The whole 12-byte buffer is always sent, whatever Escrever filled.
-            Transporte.Enviar(_buf, 12, garantido);
+            Transporte.Enviar(_buf, Evento.Tamanho, garantido);
         }
         catch (Exception ex) { Ultimo = "mandar: " + ex.Message; }
     }
@@ -544,7 +544,7 @@ internal static class RedeBracos
                 C = c,
             };
             ev.Escrever(_buf, 0);
-            Transporte.Enviar(_buf, 12, true);
+            Transporte.Enviar(_buf, Evento.Tamanho, true);
         }
         catch (Exception ex) { Ultimo = "mandar: " + ex.Message; }
     }
