@@ -980,9 +980,8 @@ internal static partial class AbaDoInventario
             // comparison comes from StencilComp.
             if (_matTexto == null)
             {
-                var mac = new Material(t.fontSharedMaterial);
-                mac.hideFlags = HideFlags.HideAndDontSave;
-                _matTexto = mac;
+                _matTexto = new Material(t.fontSharedMaterial);
+                _matTexto.hideFlags = HideFlags.HideAndDontSave;
                 _matTexto.SetFloat("_Stencil", 1f);
                 _matTexto.SetFloat("_StencilComp", StencilComp);
             }
@@ -1457,13 +1456,12 @@ internal static partial class AbaDoInventario
 
     private static Texture2D NovaTextura(int w, int h)
     {
-        var t = new Texture2D(w, h, TextureFormat.RGBA32, false)
+        return new Texture2D(w, h, TextureFormat.RGBA32, false)
         {
             hideFlags = HideFlags.HideAndDontSave,
             wrapMode = TextureWrapMode.Clamp,
             filterMode = FilterMode.Bilinear,
         };
-        return t;
     }
 
     /// <summary>A malha do braço, uma com luva e uma sem, reaproveitadas.</summary>

@@ -340,9 +340,8 @@ namespace RaldeVel.Nucleo
             // Under control, speed scales from 50 % to 100 % with vigor.
             float velMax = a.VelMax * escala * (e.Controlado ? 0.5f + 0.5f * M.Clamp01(Vigor) : 1f);
 
-            var perfil = p;
-            float alcance    = modelo.AlcanceMax(perfil, escala, tenacidade * a.Elasticidade);
-            float minimo = perfil.Minimo * escala;
+            float alcance    = modelo.AlcanceMax(p, escala, tenacidade * a.Elasticidade);
+            float minimo = p.Minimo * escala;
 
             BateuParede = false;
             int passos = (int)Math.Ceiling(dt / PassoFixo);
