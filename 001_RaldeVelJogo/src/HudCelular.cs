@@ -230,7 +230,7 @@ static partial class HudCelular
             Fechamento = br.Fechamento, Aponta = 0f, Virada = 1f, Tensao = 0f, SombraDir = new V2(0.5f, -0.86f),
         };
         _mao.Montar(Ajustes.Perfil, pse);
-        Color32 deb = default; deb.a = cor.a; // camada 0 em preto
+        Color32 preto = default; preto.a = cor.a; // camada 0 em preto
         // The darker layers use 70% of the player color.
         Color32 fun = cor; fun.r = (byte)(cor.r * 0.7f); fun.g = (byte)(cor.g * 0.7f); fun.b = (byte)(cor.b * 0.7f);
         for (int i = 0; i < _mao.NumPontos; i++)
@@ -238,7 +238,7 @@ static partial class HudCelular
             byte camE = _mao.Camada[i];
             _pts[v] = Local(cam, tr, new V2(_mao.X[i], _mao.Y[i]));
             // camadas 1, 6 e 7 na cor cheia; as demais escurecidas
-            _cores[v] = camE == 0 ? deb
+            _cores[v] = camE == 0 ? preto
                       : (camE == 1 || camE == 6 || camE == 7) ? cor : fun;
             v++;
         }

@@ -429,7 +429,7 @@ namespace RaldeVel.Jogo
             // Exactly one AgarrarFim goes out per release. A throw skips it here and sends its own
             // message with velocity further down. If the target is destroyed or still held by
             // another grip, the throw path returns early, so the message is sent here instead.
-            if (remotoMeu && (!arremessa || a.Alvo.Destruido || Indice2(a.Alvo) >= 0))
+            if (remotoMeu && (!arremessa || a.Alvo.Destruido || IndiceDoAlvo(a.Alvo) >= 0))
                 RedeBracos.Mandar(Nucleo.Rede.TipoMensagem.AgarrarFim, a.Alvo.Pc.PlayerId, br, V2.Zero);
             // soltou por outro motivo: a mão abre, pra não pegar de novo no quadro seguinte
             if (motivo != "abriu a mão" && motivo != "sumiu")
@@ -443,7 +443,7 @@ namespace RaldeVel.Jogo
                 return;
             }
             // If the target is still held by another grip, there is no throw, only a sound.
-            if (Indice2(a.Alvo) >= 0) { Sons.Tocar(Som.Plop, P(a.Braco.Mao), 0.6f, 1f); return; }
+            if (IndiceDoAlvo(a.Alvo) >= 0) { Sons.Tocar(Som.Plop, P(a.Braco.Mao), 0.6f, 1f); return; }
 
             float esc = a.Quem.Escala;
             // o embalo da mão ao soltar vira a velocidade do solto
@@ -482,7 +482,7 @@ namespace RaldeVel.Jogo
             }
         }
 
-        private static int Indice2(BracosDoJogador alvo)
+        private static int IndiceDoAlvo(BracosDoJogador alvo)
         {
             for (int i = 0; i < _agarroes.Count; i++) if (ReferenceEquals(_agarroes[i].Alvo, alvo)) return i;
             return -1;
@@ -532,11 +532,11 @@ namespace RaldeVel.Jogo
                 // o boneco é de outro: aqui só se gasta o fôlego de quem segura
                 if (!a.Remoto)
                 {
-                    // and measures how far the grip point is from where the arm wants it,
+                    // desvio measures how far the grip point is from where the arm wants it,
                     // normalized by half a scale and capped at 1. A bigger mismatch drains more
                     // stamina.
-                    float and = Mathf.Min(1f, V2.Dist(anchor + (braco.Desejado - anchor).Limita(range * 0.95f), dedo) / Math.Max(0.05f, 0.5f * esc));
-                    quem.Forca.Gastar(dt * (0.035f + 0.11f * and) / Mathf.Sqrt(meus));
+                    float desvio = Mathf.Min(1f, V2.Dist(anchor + (braco.Desejado - anchor).Limita(range * 0.95f), dedo) / Math.Max(0.05f, 0.5f * esc));
+                    quem.Forca.Gastar(dt * (0.035f + 0.11f * desvio) / Mathf.Sqrt(meus));
                 }
                 return;
             }
@@ -547,16 +547,16 @@ namespace RaldeVel.Jogo
             // mola amortecida puxando o ponto preso até onde o braço quer
             const float w = 15.079646f;
             float kp = w * w, kd = 1.9f * w;
-            const float litingua = 1f;
+            const float massa = 1f;
             // The force cap is 20% higher when holding with more than one hand.
             float limite = 80f * esc * quem.Forca.Fator * (meus > 1 ? 1.2f : 1f);
-            // retromold keeps the unclamped force so stamina cost reflects what was asked, not
+            // pedida keeps the unclamped force so stamina cost reflects what was asked, not
             // what was applied.
-            V2 usado = (want - dedo) * kp - (alvo.Reacao.Vel - quem.Vel) * kd, retromold = usado;
+            V2 usado = (want - dedo) * kp - (alvo.Reacao.Vel - quem.Vel) * kd, pedida = usado;
             usado = usado.Limita(limite);
             // Each hand adds 1/meus of its pull, and the resulting velocity is capped at 7
             // scales/s.
-            alvo.Reacao.Vel = (alvo.Reacao.Vel + usado * (dt / litingua / meus)).Limita(7f * esc);
+            alvo.Reacao.Vel = (alvo.Reacao.Vel + usado * (dt / massa / meus)).Limita(7f * esc);
 
             // não deixa o segurado atravessar o corpo de quem segura
             {
@@ -576,8 +576,8 @@ namespace RaldeVel.Jogo
             }
 
             // cansaço proporcional à força pedida
-            float and2 = Mathf.Min(1f, retromold.Len / limite);
-            quem.Forca.Gastar(dt * (0.035f + 0.11f * and2) * litingua / Mathf.Sqrt(meus));
+            float esforco = Mathf.Min(1f, pedida.Len / limite);
+            quem.Forca.Gastar(dt * (0.035f + 0.11f * esforco) * massa / Mathf.Sqrt(meus));
 
             // segurado com as duas mãos sai um pouco do chão
             if (meus >= 2) alvo.Reacao.AlturaSegurado = 0.12f;
@@ -655,10 +655,10 @@ namespace RaldeVel.Jogo
                 if (!ReferenceEquals(ag.Alvo, b) || ReferenceEquals(ag.Quem, b) || ag.Quem == null) continue;
 
                 // a mão anda rápido: testa vários pontos do trajeto deste quadro contra o segmento do braço
-                V2 m0 = br.Mao - br.Vel * Time.deltaTime; float defloc = float.MaxValue;
-                for (int k = 0; k <= 4; k++) defloc = Math.Min(defloc, DistAoSegmento(V2.Lerp(m0, br.Mao, k / 4f), ag.Braco.Ombro, ag.Braco.Mao));
+                V2 m0 = br.Mao - br.Vel * Time.deltaTime; float dist = float.MaxValue;
+                for (int k = 0; k <= 4; k++) dist = Math.Min(dist, DistAoSegmento(V2.Lerp(m0, br.Mao, k / 4f), ag.Braco.Ombro, ag.Braco.Mao));
                 // Tolerance is the palm radius plus 0.1 scale.
-                if (defloc > palma + 0.1f * b.Escala) continue;
+                if (dist > palma + 0.1f * b.Escala) continue;
 
                 var chaveBraco = ((long)br.GetHashCode() << 32) ^ (uint)ag.Braco.GetHashCode();
                 // Even during cooldown, a touch returns true, so it never becomes a body slap.

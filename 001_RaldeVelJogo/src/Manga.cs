@@ -16,7 +16,7 @@ internal static class Manga
     /// Channel sum of a packed 0xRRGGBB value, used as the brightness sort key. 0x804020 gives
     /// 128+64+32 = 224.
     /// </summary>
-    internal static int ec(int c) => ((c >> 16) & 255) + ((c >> 8) & 255) + (c & 255);
+    internal static int SomaDosCanais(int c) => ((c >> 16) & 255) + ((c >> 8) & 255) + (c & 255);
 
     private sealed class Guardada
     {
@@ -177,7 +177,7 @@ internal static class Manga
         foreach (var lst in grupos.Values) if (best == null || lst.Count > best.Count) best = lst;
         if (best == null || best.Count < 20) return null;
         _suporte = best.Count;
-        best.Sort((a, b) => ec(a).CompareTo(ec(b)));
+        best.Sort((a, b) => SomaDosCanais(a).CompareTo(SomaDosCanais(b)));
         long ar = 0, ag = 0, ab = 0; int n = 0;
         // This takes the middle half of the brightness-sorted list. With 20 pixels it averages
         // indices 5 to 14, which is ten pixels.

@@ -161,56 +161,56 @@ namespace RaldeVel.Jogo
             bool[] menorDoCompasso = { true, true, false, false, false, false, false, false };
             // The fixed seed makes the noise, and so the whole track, identical on every build.
             var rnd = new System.Random(77);
-            int az = (int)(notaSeg * Taxa);
+            int porPasso = (int)(notaSeg * Taxa);
             for (int c = 0; c < notas; c++)
             {
                 float raizC = raiz[c];
                 for (int s = 0; s < 8; s++) // 8 passos por compasso
                 {
-                    int ini = (c * 8 + s) * az;
+                    int ini = (c * 8 + s) * porPasso;
                     float freq = (s == 2 || s == 5 || s == 7) ? raizC * 2f : raizC; // oitava acima nos passos 2, 5 e 7
                     float f = freq, lp = 0;
-                    for (int i = 0; i < az && ini + i < total; i++) // baixo em dente-de-serra
+                    for (int i = 0; i < porPasso && ini + i < total; i++) // baixo em dente-de-serra
                     {
                         float t = i / (float)Taxa;
                         float raw = (f * t) % 1f * 2f - 1f;
                         lp += (raw - lp) * 0.18f; // passa-baixa de leve
                         d[ini + i] += lp * 0.32f * Mathf.Exp(-t * 6f);
                     }
-                    bool tem = s == 0 || s == 4 || s == 7, semS = (s == 2 || s == 6); // bumbo e caixa
-                    for (int i = 0; i < az && ini + i < total; i++)
+                    bool bumbo = s == 0 || s == 4 || s == 7, caixa = (s == 2 || s == 6); // bumbo e caixa
+                    for (int i = 0; i < porPasso && ini + i < total; i++)
                     {
                         float t = i / (float)Taxa; float v = 0;
                         // The kick's pitch sweeps down from 140 Hz toward 50 Hz.
-                        if (tem) v += Mathf.Sin(2f * Mathf.PI * (50f + 90f * Mathf.Exp(-t * 30f)) * t) * Mathf.Exp(-t * 18f) * 0.8f;
-                        float som = (float)rnd.NextDouble() * 2f - 1f;
-                        if (semS) v += (som * 0.6f + Mathf.Sin(2f * Mathf.PI * 190f * t) * 0.4f) * Mathf.Exp(-t * 22f) * 0.55f; // caixa
-                        v += som * Mathf.Exp(-t * 90f) * ((s % 2 == 0) ? 0.12f : 0.07f); // chimbal
+                        if (bumbo) v += Mathf.Sin(2f * Mathf.PI * (50f + 90f * Mathf.Exp(-t * 30f)) * t) * Mathf.Exp(-t * 18f) * 0.8f;
+                        float ruido = (float)rnd.NextDouble() * 2f - 1f;
+                        if (caixa) v += (ruido * 0.6f + Mathf.Sin(2f * Mathf.PI * 190f * t) * 0.4f) * Mathf.Exp(-t * 22f) * 0.55f; // caixa
+                        v += ruido * Mathf.Exp(-t * 90f) * ((s % 2 == 0) ? 0.12f : 0.07f); // chimbal
                         d[ini + i] += v;
                     }
                 }
                 // acorde do compasso: raiz, terça (menor ou maior) e quinta, duas oitavas acima
-                int compassoAJ = c * 8 * az;
+                int inicioDoCompasso = c * 8 * porPasso;
                 // The thirds and the 1.4983 fifth are equal-tempered ratios of 4, 3 and 7
                 // semitones.
                 float r = menorDoCompasso[c] ? 1.1892f : 1.2599f; // 3ª menor ou maior (temperadas)
                 var notasArp = new[] { raizC * 4f, raizC * 4f * r, raizC * 4f * 1.4983f };
-                for (int i = 0; i < az * 3 && compassoAJ + i < total; i++)
+                for (int i = 0; i < porPasso * 3 && inicioDoCompasso + i < total; i++)
                 {
                     float t = i / (float)Taxa, o = 0;
                     // A second copy detuned by 0.7% thickens each saw.
                     foreach (float fr in notasArp) o += ((fr * t) % 1f * 2f - 1f) + ((fr * 1.007f * t) % 1f * 2f - 1f);
-                    d[compassoAJ + i] += o * 0.045f * Mathf.Exp(-t * 3.2f);
+                    d[inicioDoCompasso + i] += o * 0.045f * Mathf.Exp(-t * 3.2f);
                 }
                 if (c >= 4) // da metade em diante, arpejo em onda quadrada
                 {
                     for (int n = 0; n < 16; n++) // colcheias do arpejo
                     {
-                        // There are 16 eighth notes of az/2 samples each, which covers the 8 steps
+                        // There are 16 eighth notes of porPasso/2 samples each, which covers the 8 steps
                         // of the bar.
-                        int ini = compassoAJ + n * az / 2;
+                        int ini = inicioDoCompasso + n * porPasso / 2;
                         float fr = notasArp[n % 3] * 2f;
-                        for (int i = 0; i < az / 2 && ini + i < total; i++)
+                        for (int i = 0; i < porPasso / 2 && ini + i < total; i++)
                         {
                             float t = i / (float)Taxa;
                             float q = (fr * t) % 1f < 0.5f ? 1f : -1f;
