@@ -271,7 +271,7 @@ namespace RaldeVel.Nucleo
 
             // ── 1. Quem puxa ──────────────────────────────────────────
             V2 alvo;
-            float tenacidade = 0f;
+            float puxao = 0f;
             float freq, amort;
             // Priority order: anchor, then snake mode, then finger control, then rest.
             if (Ancora.HasValue)
@@ -280,7 +280,7 @@ namespace RaldeVel.Nucleo
                 freq = a.FreqControlado * 1.6f;
                 amort = 0.8f;
                 // Grows from 0 at Comprimento to 1 at 1.4 × Comprimento from the shoulder.
-                tenacidade = M.Clamp01((V2.Dist(alvo, ombro) - p.Comprimento * escala) / (0.4f * p.Comprimento * escala));
+                puxao = M.Clamp01((V2.Dist(alvo, ombro) - p.Comprimento * escala) / (0.4f * p.Comprimento * escala));
             }
             // Passo de cobra: entra quando o alvo foge além do alcance.
             else if (e.Controlado && e.Alvo.Valido && CordaMax > 0f
@@ -296,22 +296,22 @@ namespace RaldeVel.Nucleo
             {
                 alvo = e.Alvo;
                 float vigor = M.Clamp01(Vigor);
-                float decol = p.Comprimento * escala;
-                float folgaMax = decol * (p.EsticaMax - 1f);
+                float comp = p.Comprimento * escala;
+                float folgaMax = comp * (p.EsticaMax - 1f);
                 float estica = folgaMax * Math.Min(1f, a.Elasticidade) * (0.3f + 0.7f * vigor);
                 V2 rel = e.Alvo - ombro;
                 float distAlvo = rel.Len;
                 Esforco = 0f;
                 // Além do comprimento o braço estica com saturação exponencial.
-                if (distAlvo > decol && estica > 0.0001f)
+                if (distAlvo > comp && estica > 0.0001f)
                 {
-                    // extra approaches estica without reaching it. Example: decol 0.52, estica
-                    // 0.312, target 0.312 beyond decol: extra = 0.312 × (1 − e^−0.77) ≈ 0.167, so
+                    // extra approaches estica without reaching it. Example: comp 0.52, estica
+                    // 0.312, target 0.312 beyond comp: extra = 0.312 × (1 − e^−0.77) ≈ 0.167, so
                     // Esforco ≈ 0.54.
-                    float extra = estica * (1f - (float)Math.Exp(-(distAlvo - decol) / (estica * 1.3f)));
-                    alvo = ombro + rel / distAlvo * (decol + extra);
+                    float extra = estica * (1f - (float)Math.Exp(-(distAlvo - comp) / (estica * 1.3f)));
+                    alvo = ombro + rel / distAlvo * (comp + extra);
                     Esforco = extra / estica;
-                    tenacidade = M.Clamp01(extra / Math.Max(0.0001f, folgaMax) + 0.02f) / Math.Max(0.01f, a.Elasticidade);
+                    puxao = M.Clamp01(extra / Math.Max(0.0001f, folgaMax) + 0.02f) / Math.Max(0.01f, a.Elasticidade);
                 }
                 // Weak vigor slows the spring by up to 60 %, and full effort slows it by 35 %.
                 freq = a.FreqControlado * (0.4f + 0.6f * vigor) * (1f - 0.35f * Esforco);
@@ -340,7 +340,7 @@ namespace RaldeVel.Nucleo
             // Under control, speed scales from 50 % to 100 % with vigor.
             float velMax = a.VelMax * escala * (e.Controlado ? 0.5f + 0.5f * M.Clamp01(Vigor) : 1f);
 
-            float alcance    = modelo.AlcanceMax(p, escala, tenacidade * a.Elasticidade);
+            float alcance    = modelo.AlcanceMax(p, escala, puxao * a.Elasticidade);
             float minimo = p.Minimo * escala;
 
             BateuParede = false;
@@ -349,10 +349,10 @@ namespace RaldeVel.Nucleo
             if (passos < 1) passos = 1;
             float h = dt / passos;
             // O ombro anda dentro do quadro, interpolado da posição anterior.
-            V2 ombroPessoalAnterior = ombro - corpoVel * dt;
+            V2 ombroAnterior = ombro - corpoVel * dt;
             for (int n = 1; n <= passos; n++)
             {
-                V2 ombroSubpasso = V2.Lerp(ombroPessoalAnterior, ombro, (float)n / passos);
+                V2 ombroSubpasso = V2.Lerp(ombroAnterior, ombro, (float)n / passos);
                 // Damping is taken relative to 85 % of the body velocity, so the hand is carried
                 // along with the body.
                 V2 acel = (alvo - Mao) * k1 - (Vel - corpoVel * 0.85f) * k2;
@@ -392,10 +392,10 @@ namespace RaldeVel.Nucleo
                 }
                 else if (dist < minimo)
                 {
-                    V2 forasteiro = new V2(Lado, -1f);
+                    V2 fora = new V2(Lado, -1f);
                     // If the hand is on the shoulder, it is pushed diagonally down and out on its
                     // own side.
-                    V2 dir = d2.Norm(forasteiro.Norm(new V2(0f, -1f)));   // sem travar no ombro
+                    V2 dir = d2.Norm(fora.Norm(new V2(0f, -1f)));   // sem travar no ombro
                     Mao = ombroSubpasso + dir * minimo;
                     float radial = V2.Dot(Vel - corpoVel, dir);
                     if (radial < 0f) Vel -= dir * radial;
@@ -408,9 +408,9 @@ namespace RaldeVel.Nucleo
             // Teste de parede depois do passo, com bisseção para achar o ponto livre.
             if (Paredes != null && !Cobra)
             {
-                V2 aAncora  = ombro + Chao;
+                V2 pes  = ombro + Chao;
                 V2 segmento = Mao - ombro;
-                if (!PassaParede(aAncora, ombro, segmento, escala))
+                if (!PassaParede(pes, ombro, segmento, escala))
                 {
                     float len    = segmento.Len;
                     V2 axial     = segmento.Norm(new V2(0f, -1f));
@@ -418,11 +418,11 @@ namespace RaldeVel.Nucleo
                     // anyway. Eight halvings settle the point to within 1/256 of the segment.
                     float okA    = len > 0.0001f ? Math.Min(1f, minimo / len) : 1f;
                     float okB    = 1f;
-                    if (PassaParede(aAncora, ombro, segmento * okA, escala))
+                    if (PassaParede(pes, ombro, segmento * okA, escala))
                         for (int n = 0; n < 8; n++)
                         {
                             float meio = (okA + okB) * 0.5f;
-                            if (PassaParede(aAncora, ombro, segmento * meio, escala)) okA = meio; else okB = meio;
+                            if (PassaParede(pes, ombro, segmento * meio, escala)) okA = meio; else okB = meio;
                         }
                     Mao = ombro + segmento * okA;
                     float radial = V2.Dot(Vel - corpoVel, axial);
@@ -452,23 +452,23 @@ namespace RaldeVel.Nucleo
             }
             else
             {
-                float repouso = (e.Controlado || Ancora.HasValue) ? 1f : 0f;
+                float emUso = (e.Controlado || Ancora.HasValue) ? 1f : 0f;
                 // Use ramps up at a rate of 10 and drops at 2.5.
-                _uso = M.Aproxima(_uso, repouso, repouso > _uso ? 10f : 2.5f, dt);
-                float decol = p.Comprimento * escala;
+                _uso = M.Aproxima(_uso, emUso, emUso > _uso ? 10f : 2.5f, dt);
+                float comp = p.Comprimento * escala;
                 // Em uso a corda tende ao comprimento do braço; solta, à distância atual.
                 float distMao = V2.Dist(ombro, Mao);
-                // Example: decol 0.52, distance 0.3 and _uso 0.5 give 0.41.
-                float cordaTamanho = distMao >= decol ? decol : distMao + (decol - distMao) * _uso;
+                // Example: comp 0.52, distance 0.3 and _uso 0.5 give 0.41.
+                float cordaTamanho = distMao >= comp ? comp : distMao + (comp - distMao) * _uso;
                 Corda.PassoNormal(dt, ombro, Mao, cordaTamanho, new V2(0f, -2.2f * escala));
             }
 
             V2 tend = Mao - ombro;
             float tlen = tend.Len;
-            float xmomento = p.Comprimento * escala;
+            float comprimento = p.Comprimento * escala;
             // 0 at Comprimento and 1 at full stretch. With EsticaMax 1, the floor on the divisor
             // avoids dividing by zero.
-            Tensao = M.Clamp01((tlen - xmomento) / Math.Max(0.0001f, xmomento * (p.EsticaMax - 1f)));
+            Tensao = M.Clamp01((tlen - comprimento) / Math.Max(0.0001f, comprimento * (p.EsticaMax - 1f)));
             VelRelativa = Vel - corpoVel;
             // Angular speed in radians per second around the shoulder.
             VelAngular = tlen > 0.0001f ? V2.Cross(tend, VelRelativa) / (tlen * tlen) : 0f;
@@ -484,7 +484,7 @@ namespace RaldeVel.Nucleo
             Fechamento = M.Aproxima(Fechamento, PegadaFechada ? 1f : 0f, 24f, dt);
 
             // Braço esticado e parado por meio segundo passa a apontar.
-            bool alongado  = tlen > 0.8f * xmomento;
+            bool alongado  = tlen > 0.8f * comprimento;
             bool quieto    = VelRelativa.Len < 0.9f * escala;
             // Any motion, a closed grip or loss of control resets the timer.
             if (e.Controlado && !PegadaFechada && alongado && quieto) _parado += dt; else _parado = 0f;
@@ -492,8 +492,8 @@ namespace RaldeVel.Nucleo
             Aponta = M.Aproxima(Aponta, querApontar, 13f, dt);
 
             // Troca de lado olhando para onde a mão aponta, com histerese.
-            float alado = Lado < 0 ? 1f : -1f;
-            float lateral = V2.Dot(DirMao.Perp * alado, new V2(0f, 1f));
+            float lado = Lado < 0 ? 1f : -1f;
+            float lateral = V2.Dot(DirMao.Perp * lado, new V2(0f, 1f));
             // The ±0.38 band gives hysteresis, so flipping back needs a crossing past the opposite
             // threshold.
             if (_virAlvo > 0f && lateral < -0.38f) _virAlvo = -1f;

@@ -61,8 +61,8 @@ public sealed class Corda
         Segmento = Repouso / (NosNormal - 1);
 
         // A gravidade pesa mais quanto mais folgada a corda está ((L-d)/L).
-        float imposs = M.Clamp01((comprimento - d) / System.Math.Max(0.0001f, comprimento * 0.15f));
-        Verlet(dt, queda * (0.08f + 0.92f * imposs), 5f);
+        float folga = M.Clamp01((comprimento - d) / System.Math.Max(0.0001f, comprimento * 0.15f));
+        Verlet(dt, queda * (0.08f + 0.92f * folga), 5f);
         // Each pass only shortens overstretched links, so several passes are needed for a
         // correction to travel along all 11 nodes.
         for (int i = 0; i < 14; i++)
@@ -187,14 +187,14 @@ public sealed class Corda
         {
             V2 a = P[i - 1], b = P[i];
             float d = V2.Dist(a, b);
-            float acordo = 0f; // distância já coberta dentro deste trecho
-            while (d - acordo >= acumulado)
+            float coberto = 0f; // distância já coberta dentro deste trecho
+            while (d - coberto >= acumulado)
             {
-                acordo += acumulado;
-                rep.Add(V2.Lerp(a, b, acordo / d));
+                coberto += acumulado;
+                rep.Add(V2.Lerp(a, b, coberto / d));
                 acumulado = seg;
             }
-            acumulado -= d - acordo;
+            acumulado -= d - coberto;
         }
         V2 final = P[P.Count - 1];
         // A last sample within 30% of seg is replaced by the endpoint, avoiding a tiny final link.
