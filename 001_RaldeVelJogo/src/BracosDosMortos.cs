@@ -122,11 +122,11 @@ continue;
 // Afundou no chão ou acabou de ser engolido pela cratera: o braço some junto.
 if (Vibora.AfundandoOuFoi(m.Id)) { m.DesE?.Esconder(); m.DesD?.Esconder(); continue; }
 // Corpo inativo ou encolhido: esconde o braço.
-bool cheio = false;
-try { cheio = m.Corpo.transform.localScale.y < 0.6f; } catch {}
+bool encolhido = false;
+try { encolhido = m.Corpo.transform.localScale.y < 0.6f; } catch {}
 // Hidden arms are not stepped, so AntesE and AntesD keep their old values until the body shows
 // again.
-if (!ativo || cheio) { m.DesE?.Esconder(); m.DesD?.Esconder(); continue; }
+if (!ativo || encolhido) { m.DesE?.Esconder(); m.DesD?.Esconder(); continue; }
 Passo(m, dt);
 }
 if (remover != null) foreach (var k in remover) _mortos.Remove(k);
@@ -142,18 +142,18 @@ if (_mortos.ContainsKey(ptr)) continue;
 byte id;
 try { id = c.ParentId; } catch { continue; }
 // The photo is used up whether or not a body is built from it.
-_fotos.TryGetValue(id, out Foto birth); _fotos.Remove(id);
+_fotos.TryGetValue(id, out Foto foto); _fotos.Remove(id);
 // The vanished body's pose is used only when there is no photo.
-Foto forma; if (birth == null && _formas.TryGetValue(id, out forma)) { birth = forma; _formas.Remove(id); }
+Foto forma; if (foto == null && _formas.TryGetValue(id, out forma)) { foto = forma; _formas.Remove(id); }
 var m = new Morto { Corpo = c, Id = id };
 Ombros(c, out V2 oe, out V2 od, out _, out _, out _);
-float Hh = birth != null ? birth.H : 0.8f;
+float Hh = foto != null ? foto.H : 0.8f;
 m.H = Hh;
-if (birth != null) { m.Cor = birth.Cor; m.Sombra = birth.Sombra; }
+if (foto != null) { m.Cor = foto.Cor; m.Sombra = foto.Sombra; }
 else CoresDe(id, out m.Cor, out m.Sombra);
 // Sem foto, o braço sai esticado para fora do corpo.
-Montar(m.E, birth?.E, birth != null ? birth.OmbroE : V2.Zero, oe, new V2(-0.32f * Hh, -0.12f * Hh));
-Montar(m.D, birth?.D, birth != null ? birth.OmbroD : V2.Zero, od, new V2( 0.32f * Hh, -0.12f * Hh));
+Montar(m.E, foto?.E, foto != null ? foto.OmbroE : V2.Zero, oe, new V2(-0.32f * Hh, -0.12f * Hh));
+Montar(m.D, foto?.D, foto != null ? foto.OmbroD : V2.Zero, od, new V2( 0.32f * Hh, -0.12f * Hh));
 m.AntesE = oe; m.AntesD = od;
 var q = Desempenho.Qualidade;
 m.DesE = new DesenhoDoBraco("RaldeVel_mortoE_" + id, q, 24);

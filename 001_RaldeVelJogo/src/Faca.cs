@@ -735,9 +735,9 @@ namespace RaldeVel.Jogo
             // entao nada de teleporte de 7m de cada vez: pede a morte como estando
             // no mesmo balde. Caso 0 (a mao saiu do duto e foi estocar o de fora,
             // que e outro lugar: leva e morre) continua indo ate o alvo.
-            V2 ostaEu = V2.Zero;
-            try { Vector3 pEu = eu.transform.position; if (Dutos.DutoEmQueEsta(new V2(pEu.x, pEu.y), out Dutos.InfoDoDuto infEu)) ostaEu = infEu.Lugar; } catch { }
-            PedirAoServidor(eu, alvo, 1, ostaEu);
+            V2 lugarDoDuto = V2.Zero;
+            try { Vector3 pEu = eu.transform.position; if (Dutos.DutoEmQueEsta(new V2(pEu.x, pEu.y), out Dutos.InfoDoDuto infEu)) lugarDoDuto = infEu.Lugar; } catch { }
+            PedirAoServidor(eu, alvo, 1, lugarDoDuto);
                 return;
             }
             // Host: o multar cobra pelo mesmo Murder dos nativos — com o timer
@@ -1021,8 +1021,8 @@ namespace RaldeVel.Jogo
                     return;
                 }
                 // Being unable to move marks the kill animation.
-                bool livre = !eu.moveable;
-                if (!livre && !_viuParado)
+                bool parado = !eu.moveable;
+                if (!parado && !_viuParado)
                 {
                     // If the player stays movable for 0.3 s without ever being frozen, there is no
                     // kill teleport to undo.
@@ -1039,7 +1039,7 @@ namespace RaldeVel.Jogo
                         return;
                     }
                 }
-                if (livre)
+                if (parado)
                     _viuParado = true;
                 // Drift up to 0.08 is tolerated so network jitter is not fought.
                 if (Vector2.Distance(agora, _posAntes) > 0.08f)
@@ -1049,7 +1049,7 @@ namespace RaldeVel.Jogo
                     Ultimo = Ultimo + " | sem teleporte: voltei " + Vector2.Distance(agora, _posAntes).ToString("0.00");
                 }
                 // Movable again after being seen frozen: the animation is over and the hold ends.
-                if (!livre && _viuParado)
+                if (!parado && _viuParado)
                     Desistir();
             }
             catch
@@ -1076,7 +1076,7 @@ namespace RaldeVel.Jogo
             {
                 for (int fx = 0; fx < W; fx++)
                 {
-                    int r = 0, g = 0, b = 0, meio = 0;
+                    int r = 0, g = 0, b = 0, a = 0;
                     for (int sub = 0; sub < 4; sub++)
                     {
                         float u = fx + (((sub % 2) + 0.5f) / 2f);
@@ -1090,16 +1090,16 @@ namespace RaldeVel.Jogo
                         r += c.r * c.a;
                         g += c.g * c.a;
                         b += c.b * c.a;
-                        meio += c.a;
+                        a += c.a;
                     }
                     Color32 px = default;
-                    if (meio > 0)
+                    if (a > 0)
                     {
-                        px.r = (byte)(r / meio);
-                        px.g = (byte)(g / meio);
-                        px.b = (byte)(b / meio);
+                        px.r = (byte)(r / a);
+                        px.g = (byte)(g / a);
+                        px.b = (byte)(b / a);
                     }
-                    px.a = (byte)(meio / 4);
+                    px.a = (byte)(a / 4);
                     pixels[fy * W + fx] = px;
                 }
             }

@@ -153,12 +153,12 @@ namespace RaldeVel.Jogo
         /// </summary>
         private static void Conta()
         {
-            int fim = Time.frameCount;
-            if (fim == _quadro)
+            int quadro = Time.frameCount;
+            if (quadro == _quadro)
             {
                 return;
             }
-                        _quadro = fim;
+                        _quadro = quadro;
             // When following the host, the host's code wins, or 0 if none has arrived yet.
             // Otherwise the local config is used only under Autoridade.Freeplay, else 0.
             int v = RegrasDaSala.SeguindoHost
@@ -177,15 +177,15 @@ namespace RaldeVel.Jogo
             string ds = "";
             // Room values override the decoded code. Unrecognised or absent values leave the
             // code's choice in place.
-            string iropcao = SalaBelrerenBr.ValorDaSala(IdPegar);
-            if (iropcao == "decoracao") { pegar = Pegar.Decoracoes; ds += "pegar "; }
-            else if (iropcao == "pesados") { pegar = Pegar.Pesados; ds += "pegar "; }
-            else if (iropcao == "tudo") { pegar = Pegar.Tudo; ds += "pegar "; }
-            iropcao = SalaBelrerenBr.ValorDaSala(IdConserto);
-            if (iropcao == "8") { conserto = Conserto.Oito; ds += "conserto "; }
-            else if (iropcao == "30") { conserto = Conserto.Trinta; ds += "conserto "; }
-            else if (iropcao == "reuniao") { conserto = Conserto.Reuniao; ds += "conserto "; }
-            else if (iropcao == "nunca") { conserto = Conserto.Nunca; ds += "conserto "; }
+            string valor = SalaBelrerenBr.ValorDaSala(IdPegar);
+            if (valor == "decoracao") { pegar = Pegar.Decoracoes; ds += "pegar "; }
+            else if (valor == "pesados") { pegar = Pegar.Pesados; ds += "pegar "; }
+            else if (valor == "tudo") { pegar = Pegar.Tudo; ds += "pegar "; }
+            valor = SalaBelrerenBr.ValorDaSala(IdConserto);
+            if (valor == "8") { conserto = Conserto.Oito; ds += "conserto "; }
+            else if (valor == "30") { conserto = Conserto.Trinta; ds += "conserto "; }
+            else if (valor == "reuniao") { conserto = Conserto.Reuniao; ds += "conserto "; }
+            else if (valor == "nunca") { conserto = Conserto.Nunca; ds += "conserto "; }
             Liga(IdCameras, ref cameras, ref ds);
             Liga(IdCaos, ref caos, ref ds);
             Liga(IdInfinitos, ref infinitos, ref ds);

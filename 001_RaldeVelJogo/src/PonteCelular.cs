@@ -53,18 +53,18 @@ namespace RaldeVel.Jogo
             _procurou = true;
             try
             {
-                foreach (var assemblage in AppDomain.CurrentDomain.GetAssemblies())
+                foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
-                    var ourTy = assemblage.GetType("GarroTo.Servidor.SalaApi", false);
-                    if (ourTy == null) continue;
-                    _chaveP = ourTy.GetProperty("ChaveDeAgora",
+                    var tipo = asm.GetType("GarroTo.Servidor.SalaApi", false);
+                    if (tipo == null) continue;
+                    _chaveP = tipo.GetProperty("ChaveDeAgora",
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-                    var siteFi = ourTy.GetField("Site",
+                    var campoSite = tipo.GetField("Site",
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
                     // This handles the value being either a const or a plain static field.
-                    var s = siteFi?.IsLiteral == true
-                        ? siteFi.GetRawConstantValue() as string
-                        : siteFi?.GetValue(null) as string;
+                    var s = campoSite?.IsLiteral == true
+                        ? campoSite.GetRawConstantValue() as string
+                        : campoSite?.GetValue(null) as string;
                     // Só o endereço autorizado, com ou sem porta.
                     if (s == "https://salas.example"
                         || (s ?? "").StartsWith("https://salas.example:", StringComparison.Ordinal))
@@ -305,7 +305,7 @@ namespace RaldeVel.Jogo
             // older ones follow. Old ones are re-checked for age and for the bridge being off.
             var jogados = _devolvidos.ToArray();
             _devolvidos.Clear();
-            void Ed((byte[] b, long t) q, bool novo)
+            void Repor((byte[] b, long t) q, bool novo)
             {
                 // Only frames whose first byte is 2 or 4 expire, after more than 3000 ms from when
                 // they were first queued. All other frames stay until the cap below or until the
@@ -321,9 +321,9 @@ namespace RaldeVel.Jogo
                     Devolvidos++;
             }
             foreach (var q in eventos)
-                Ed(q, true);
+                Repor(q, true);
             foreach (var q in jogados)
-                Ed(q, false);
+                Repor(q, false);
             // The retry queue is capped at 60, dropping from the front, and each drop is counted
             // in DevolvidosFora.
             while (_devolvidos.Count > MaxDevolvidos)
