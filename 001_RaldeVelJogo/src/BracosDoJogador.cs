@@ -230,8 +230,8 @@ internal sealed class BracosDoJogador
             var pos = cam.transform.position; var pj = Pc.transform.position;
             // Half the view height is orthographicSize, and half the width is that times aspect.
             // Each gets a 3-unit margin.
-            float hz = cam.orthographicSize + 3f, vt = cam.orthographicSize * cam.aspect + 3f;
-            return Math.Abs(pj.x - pos.x) > vt || Math.Abs(pj.y - pos.y) > hz;
+            float meiaAltura = cam.orthographicSize + 3f, meiaLargura = cam.orthographicSize * cam.aspect + 3f;
+            return Math.Abs(pj.x - pos.x) > meiaLargura || Math.Abs(pj.y - pos.y) > meiaAltura;
         }
         catch { return false; }
     }
@@ -304,7 +304,7 @@ internal sealed class BracosDoJogador
         // In a vent only after the walk into it ends. Dead players never count.
         try { emDuto = (presoAgora || Pc.inVent && !Pc.walkingToVent) && Pc.Data != null && !Pc.Data.IsDead; } catch { }
         // Not found inside a vent: the normal frame runs.
-        if (emDuto) { var pp = Pc.transform.position; if (Dutos.DutoEmQueEsta(new V2(pp.x, pp.y), out var di4)) { QuadroNoDuto(dt, cmd, di4); return; } }
+        if (emDuto) { var pp = Pc.transform.position; if (Dutos.DutoEmQueEsta(new V2(pp.x, pp.y), out var duto)) { QuadroNoDuto(dt, cmd, duto); return; } }
 
         bool cp = Local && Porao.Contem(this);
         // The camera is put back only when neither the basement nor the parasite is using it.
@@ -325,8 +325,8 @@ internal sealed class BracosDoJogador
             {
                 Cores(out var corM, out var sombraM);
                 var am = AparenciaAgora();
-                Aparencias.CorDoBraco(in am, corM, sombraM, _temManga, _manga, _mangaSombra, out var coE, out var coD);
-                try { BracosDosMortos.Guardar(Pc.PlayerId, E, D, Escala, coE, coD); } catch { }
+                Aparencias.CorDoBraco(in am, corM, sombraM, _temManga, _manga, _mangaSombra, out var cor, out var sombra);
+                try { BracosDosMortos.Guardar(Pc.PlayerId, E, D, Escala, cor, sombra); } catch { }
                 _fotoDaMorte = true;
             }
             if (!morto) _fotoDaMorte = false;
@@ -429,7 +429,7 @@ internal sealed class BracosDoJogador
 
         // Repouso fixo so neste quadro.
         bool repE = false, repD = false;
-        bool irmaoParado = false, irmaoParadoD = false;
+        bool paradoE = false, paradoD = false;
         if (Local)
         {
             var bot = Gigante.AlvoDaMaoNoBotao();   // a mao mais perto do botao vai ate ele, se estiver livre
@@ -438,9 +438,9 @@ internal sealed class BracosDoJogador
                 // The hand nearer the button goes to it, and a tie goes to the right arm. If that
                 // nearer hand is being controlled, neither hand is sent, because the farther one
                 // is never tried.
-                bool eMaisPerto_pr = V2.Dist(OmbroD, bot.Value) <= V2.Dist(OmbroE, bot.Value);
-                if (eMaisPerto_pr && !eD.Controlado) { D.RepousoFixo = bot; repD = true; }
-                else if (!eMaisPerto_pr && !eE.Controlado) { E.RepousoFixo = bot; repE = true; }
+                bool dMaisPerto = V2.Dist(OmbroD, bot.Value) <= V2.Dist(OmbroE, bot.Value);
+                if (dMaisPerto && !eD.Controlado) { D.RepousoFixo = bot; repD = true; }
+                else if (!dMaisPerto && !eE.Controlado) { E.RepousoFixo = bot; repE = true; }
             }
         }
         // Gesto da primeira pessoa: as maos nao seguem o comando.
@@ -462,13 +462,13 @@ internal sealed class BracosDoJogador
                 repE = true;
                 // A free arm that holds nothing is eased to the rest point after Passo and its
                 // velocity zeroed.
-                irmaoParado = !Segura(E);
+                paradoE = !Segura(E);
             }
             if (!eD.Controlado && D.RepousoFixo == null && D.Ancora == null)
             {
                 D.RepousoFixo = OmbroD + _frente3D * (0.1f * m);
                 repD = true;
-                irmaoParadoD = !Segura(D);
+                paradoD = !Segura(D);
             }
         }
 
@@ -477,12 +477,12 @@ internal sealed class BracosDoJogador
         E.Passo(dt, OmbroE, Vel, Escala, eE, perfil, Ajustes.Modelo, fisica);
         D.Passo(dt, OmbroD, Vel, Escala, eD, perfil, Ajustes.Modelo, fisica);
         if (Local) { Arremesso.Amostrar(E); Arremesso.Amostrar(D); }
-        if (irmaoParado)
+        if (paradoE)
         {
             E.Mao = M.Aproxima(maoEAntes, E.RepousoFixo.Value, 14f, dt);
             E.Vel = V2.Zero;
         }
-        if (irmaoParadoD)
+        if (paradoD)
         {
             D.Mao = M.Aproxima(maoDAntes, D.RepousoFixo.Value, 14f, dt);
             D.Vel = V2.Zero;
@@ -525,9 +525,9 @@ internal sealed class BracosDoJogador
         if (!Local && !info.Aberto) info.Aberto = true;
         var eE = default(EntradaDoBraco); var eD = default(EntradaDoBraco);
         LerComandos(cmd, dt, ref eE, ref eD);
-        var prePres = Presos.De(this);
+        var preso = Presos.De(this);
         // A stuck non-impostor loses control of both arms.
-        if (prePres != null && !prePres.Impostor) { eE.Controlado = false; eD.Controlado = false; }  // preso que nao eh impostor nao controla os bracos
+        if (preso != null && !preso.Impostor) { eE.Controlado = false; eD.Controlado = false; }  // preso que nao eh impostor nao controla os bracos
 
         // Tampa fechada: so a mao da faca segue o comando.
         if (!info.Aberto)
@@ -550,7 +550,7 @@ internal sealed class BracosDoJogador
         D.RepousoFixo = info.Lugar;
         // Stuck, not fallen and lid open: the right hand reaches for the rescuer's target, or is
         // raised when there is no rescuer.
-        if (prePres != null && !prePres.Caiu && info.Aberto) D.RepousoFixo = prePres.Salvador != null ? prePres.MaoAlvo : Presos.MaoLevantada(prePres, es);
+        if (preso != null && !preso.Caiu && info.Aberto) D.RepousoFixo = preso.Salvador != null ? preso.MaoAlvo : Presos.MaoLevantada(preso, es);
         // Corda no duto: so impostor, com a opcao da sala ligada e a tampa aberta.
         bool impBraco = false; try { impBraco = Pc.Data.Role != null && Pc.Data.Role.IsImpostor && SalaBelrerenBr.ImpostorUsaBracoNoDuto; } catch { }
         float corpoD = Ajustes.Perfil.Comprimento * es;
@@ -585,17 +585,17 @@ internal sealed class BracosDoJogador
         if (Local) CameraNaMao(alvo, dt);
         Visivel = true;
         Cores(out var cor, out var sombra);
-        var relSom = new V2(0.5f, -0.86f).Norm(new V2(0, -1));
+        var sombraDir = new V2(0.5f, -0.86f).Norm(new V2(0, -1));
         float elRx = info.Meia.X * 0.75f, elRy = info.Meia.Y * 0.75f;
         // Just in front of the vent's depth.
         float zDuto = info.Z - 0.001f;
 
         // An arm resting on the vent within 0.2·es, uncontrolled and unanchored, is not drawn.
-        bool aAberto = info.Aberto && (E.Controlado || E.Ancora != null || V2.Dist(E.Mao, info.Lugar) > 0.2f * es);
+        bool eAberto = info.Aberto && (E.Controlado || E.Ancora != null || V2.Dist(E.Mao, info.Lugar) > 0.2f * es);
         bool dAberto = info.Aberto && (D.Controlado || D.Ancora != null || V2.Dist(D.Mao, info.Lugar) > 0.2f * es);
-        if (aAberto) Montar(_desE, E, perfil, relSom, info.Lugar, elRx, elRy, zDuto, cor, sombra, 1f, info.Camada, info.Ordem);
+        if (eAberto) Montar(_desE, E, perfil, sombraDir, info.Lugar, elRx, elRy, zDuto, cor, sombra, 1f, info.Camada, info.Ordem);
         else _desE.Esconder();
-        if (dAberto) Montar(_desD, D, perfil, relSom, info.Lugar, elRx, elRy, zDuto, cor, sombra, 1f, info.Camada, info.Ordem);
+        if (dAberto) Montar(_desD, D, perfil, sombraDir, info.Lugar, elRx, elRy, zDuto, cor, sombra, 1f, info.Camada, info.Ordem);
         else { _desD.Esconder(); }   // braco em repouso dentro do duto: nao aparece
     }
 

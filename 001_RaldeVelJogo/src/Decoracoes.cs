@@ -174,9 +174,9 @@ internal static partial class Decoracoes
         var tudo = nivel == OpcoesDoAnfitriao.Pegar.Tudo;
 
         // Três níveis: quanto mais aberto, maiores as decorações aceitas.
-        var baixoMovel = tudo ? 7f : (nosDois ? 4.5f : MaiorMovel);
-        var baixoLado = tudo ? 7f : (nosDois ? 2.6f : MaiorLado);
-        var baixoArea = tudo ? 30f : (nosDois ? 12f : 6f);
+        var maiorMovel = tudo ? 7f : (nosDois ? 4.5f : MaiorMovel);
+        var maiorLado = tudo ? 7f : (nosDois ? 2.6f : MaiorLado);
+        var maiorArea = tudo ? 30f : (nosDois ? 12f : 6f);
         // No Tudo só os pontos de andar barram uma decoração.
         var pontosDoJogo = tudo ? PontosDeAndar() : PontosDoJogo();
         try
@@ -186,8 +186,8 @@ internal static partial class Decoracoes
                 if (sr == null || !sr.enabled || sr.sprite == null) continue;
                 var b = sr.bounds;
                 if (b.size.x < 0.2f || b.size.y < 0.2f) continue;
-                if (b.size.x > baixoMovel || b.size.y > baixoMovel) continue;
-                if (b.size.x * b.size.y > baixoArea) continue;
+                if (b.size.x > maiorMovel || b.size.y > maiorMovel) continue;
+                if (b.size.x * b.size.y > maiorArea) continue;
                 // Mostly transparent renderers are skipped.
                 if (sr.color.a < 0.3f) continue;                              // sombra, escurecido, só cor
                 var n = (sr.gameObject.name ?? "").ToLowerInvariant();
@@ -220,8 +220,8 @@ internal static partial class Decoracoes
                 // Only a solid, non-edge collider smaller than the move limit counts.
                 foreach (var c in sr.GetComponentsInChildren<Collider2D>(false))
                     if (c != null && !c.isTrigger && c.TryCast<EdgeCollider2D>() == null
-                        && c.bounds.size.x < baixoMovel && c.bounds.size.y < baixoMovel) { temCollider = true; break; }
-                if (!temCollider && (b.size.x > baixoLado || b.size.y > baixoLado)) continue;
+                        && c.bounds.size.x < maiorMovel && c.bounds.size.y < maiorMovel) { temCollider = true; break; }
+                if (!temCollider && (b.size.x > maiorLado || b.size.y > maiorLado)) continue;
                 if (sr.GetComponentInParent<Vent>() != null || sr.GetComponentInParent<OpenableDoor>() != null) continue;
                 if (!tudo && sr.GetComponentInParent<Console>() != null) continue;
                 if (!tudo && (sr.GetComponentInParent<SystemConsole>() != null || sr.GetComponentInParent<MapConsole>() != null)) continue;
@@ -371,13 +371,13 @@ internal static partial class Decoracoes
             _antes[br] = agora;
             if (Faca.EhMaoDaFaca(l, br)) continue;
 
-            Solta niSegurando = null;
+            Solta segurada = null;
             // Only the last match is kept, because a hand holds one prop.
-            foreach (var s in _soltas) if (ReferenceEquals(s.Mao, br)) niSegurando = s;
+            foreach (var s in _soltas) if (ReferenceEquals(s.Mao, br)) segurada = s;
 
-            if (niSegurando != null)
+            if (segurada != null)
             {
-                if (!agora) Jogar(niSegurando, br, l);
+                if (!agora) Jogar(segurada, br, l);
                 continue;
             }
 
@@ -386,22 +386,22 @@ internal static partial class Decoracoes
                 // A fresh close reaches further than a grip already held. At scale 1 that is 0.36
                 // against 0.24, and loose props get another 0.12.
                 var alcanceSolta = (fechada ? 0.18f : 0.3f) * l.Escala + 0.06f;
-                Solta niSolta = null;
+                Solta solta = null;
                 // Só UMA por vez: a mais perto.
                 var melhor = alcanceSolta + 0.12f;
                 foreach (var s in _soltas)
                     if (s.Mao == null && s.Dono == 255)
                     {
                         var d = V2.Dist(s.Pos, br.Mao);
-                        if (d < melhor) { melhor = d; niSolta = s; }
+                        if (d < melhor) { melhor = d; solta = s; }
                     }
-                if (niSolta != null)
+                if (solta != null)
                 {
-                    niSolta.Mao = br; niSolta.Vel = V2.Zero; niSolta.Parada = 0f; niSolta.ParouEm = -1; niSolta.Segurada = 0f; niSolta.Minha = true;
+                    solta.Mao = br; solta.Vel = V2.Zero; solta.Parada = 0f; solta.ParouEm = -1; solta.Segurada = 0f; solta.Minha = true;
                     if (RedeBracos.Online)
-                        RedeBracos.Mandar(TipoMensagem.Decoracao, (byte)(ReferenceEquals(br, l.D) ? 1 : 0), PegouSolta, niSolta.Pos, 0, true);
+                        RedeBracos.Mandar(TipoMensagem.Decoracao, (byte)(ReferenceEquals(br, l.D) ? 1 : 0), PegouSolta, solta.Pos, 0, true);
                     Sons.Tocar(Som.Pop, P(br.Mao), 0.6f, 0.9f);
-                    Ultimo = "pegou de novo a " + Nome(niSolta.E);
+                    Ultimo = "pegou de novo a " + Nome(solta.E);
                     continue;
                 }
 
@@ -625,14 +625,14 @@ internal static partial class Decoracoes
         // For example, speed 5 and mass 4 give (0.5+1.1)·2 = 3.2, which is then scaled by the
         // target's size. Pressure reaches 1 at speed 9.6.
         var forca = Mathf.Clamp((0.5f + 0.22f * vel) * Mathf.Sqrt(s.Massa), 0.6f, 6f) * t.Escala;
-        float presso = Mathf.Clamp01((vel - 1.6f) / 8f);
-        Interacoes.Empurrar(t, s.Vel.Norm(new V2(1, 0)), forca, presso);
+        float pressao = Mathf.Clamp01((vel - 1.6f) / 8f);
+        Interacoes.Empurrar(t, s.Vel.Norm(new V2(1, 0)), forca, pressao);
         // The prop loses 65% of its speed on each player hit.
         s.Vel = s.Vel * 0.35f;
         Acertos++;
         Ultimo = "a " + Nome(s.E) + " acertou o " + t.Pc.PlayerId + " (vel " + vel.ToString("0.0") + ")";
         Sons.Tocar(Som.Bonk, P(s.Pos), 0.6f + 0.05f * vel, 1f);
-        try { Efeitos.Impacto(P(s.Pos), 0f, presso, 0, 0, false); } catch { }
+        try { Efeitos.Impacto(P(s.Pos), 0f, pressao, 0, 0, false); } catch { }
     }
 
     private static float Raio(Enfeite e)

@@ -361,8 +361,8 @@ internal static partial class Dutos
             if (!b.ArmadoDuto) continue;
             // Scale is floored at 0.05. At scale 1, feet must move at least 0.2 units per second,
             // so a player standing still on the hole does not drop in.
-            float vel = Math.Max(0.05f, b.Escala);
-            if (b.Vel.Len < 0.2f * vel) continue;
+            float esc = Math.Max(0.05f, b.Escala);
+            if (b.Vel.Len < 0.2f * esc) continue;
             bool vivo = false;
             try { vivo = b.Pc.Data != null && !b.Pc.Data.IsDead; } catch { }
             if (!vivo) continue;

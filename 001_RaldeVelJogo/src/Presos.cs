@@ -141,15 +141,15 @@ internal static class Presos
         var esc = Math.Max(0.05f, quem.Escala);
         var comp = Ajustes.Perfil.Comprimento * esc;
         // quanto do braço do tripulante já está PARA FORA do buraco (na mão do outro)
-        var parouComp = M.Clamp01((V2.Dist(maoSal.Desejado, p.Lugar) - comp) / comp);
+        var foraDoBuraco = M.Clamp01((V2.Dist(maoSal.Desejado, p.Lugar) - comp) / comp);
         // quanto do braço do impostor ESTICA PARA o buraco (a mão passou do volume do corpo)
         var melhor = quem.D.PegadaFechada ? quem.D : quem.E;
         var puxandoBuraco = melhor.PegadaFechada
             ? M.Clamp01(1f - V2.Dist(melhor.Desejado, p.Lugar) / comp) * quem.Forca.Fator : 0f;
         // Disputa drifts toward +1 (impostor wins) or -1 (crewmate wins). Example: puxandoBuraco
-        // 0.8 with Forca.Fator 1 against parouComp 0.2 adds 0.66 per second, so the impostor wins
+        // 0.8 with Forca.Fator 1 against foraDoBuraco 0.2 adds 0.66 per second, so the impostor wins
         // in about 1.5 s.
-        p.Disputa += (puxandoBuraco - parouComp) * dt * 1.1f;
+        p.Disputa += (puxandoBuraco - foraDoBuraco) * dt * 1.1f;
         // Strength drains only while the pull toward the hole is above 0.05.
         if (puxandoBuraco > 0.05f) quem.Forca.Gastar(dt * 0.06f * puxandoBuraco);
 
@@ -242,8 +242,8 @@ internal static class Presos
                 {
                     // The 0.15 tolerance avoids snapping the player to the vent again on every
                     // frame.
-                    var pes = V2.Dist(b.Pes(), lugar) > 0.15f;
-                    if (pes) Interacoes.PorNoLugar(b.Pc, new Vector2(lugar.X, lugar.Y + 0.36f));
+                    var longe = V2.Dist(b.Pes(), lugar) > 0.15f;
+                    if (longe) Interacoes.PorNoLugar(b.Pc, new Vector2(lugar.X, lugar.Y + 0.36f));
                 }
             }
             else
@@ -270,9 +270,9 @@ internal static class Presos
     /// <summary>Desligado no meio do jogo: quem caiu volta a aparecer; o Local sai do duto se houver mapa.</summary>
     internal static void Desligar()
     {
-        var fumaAqui = false;
+        var temNavio = false;
         // A live ShipStatus is the condition for calling RpcExitVent here.
-        try { fumaAqui = ShipStatus.Instance != null; } catch { }
+        try { temNavio = ShipStatus.Instance != null; } catch { }
         foreach (var p in _presos.Values)
         {
             try
@@ -284,7 +284,7 @@ internal static class Presos
                 if (p.Impostor) { if (b.Local) b.Pc.moveable = true; continue; }   // o impostor nem sumia; só destrava
                 if (b.Local)
                 {
-                    if (fumaAqui && b.Pc.inVent) b.Pc.MyPhysics.RpcExitVent(p.Duto);
+                    if (temNavio && b.Pc.inVent) b.Pc.MyPhysics.RpcExitVent(p.Duto);
                     b.Pc.Visible = true;
                     b.Pc.moveable = true;
                     b.ArmadoDuto = false;
