@@ -60,16 +60,16 @@ internal static class BarrasNaTela
         bool temAlc = false;
         if (vivo && !trancado)
         {
-            foreach (var perna in new[] { br!.E, br.D })
+            foreach (var braco in new[] { br!.E, br.D })
             {
                 // Arms with no positive, finite rope limit have no reach to show.
-                if (perna.CordaMax <= 0 || float.IsInfinity(perna.CordaMax)) continue;
+                if (braco.CordaMax <= 0 || float.IsInfinity(braco.CordaMax)) continue;
                 // Inside a vent an unstretched arm counts with no rope used, so it reads as full.
-                if (perna.Cobra || (perna.CordaMax > 0 && br.Pc.inVent))
+                if (braco.Cobra || (braco.CordaMax > 0 && br.Pc.inVent))
                 {
-                    var sobra = perna.Cobra ? perna.Corda.Repouso : 0f;
+                    var sobra = braco.Cobra ? braco.Corda.Repouso : 0f;
                     // Example: Repouso 3 with CordaMax 4 gives 1 - 0.75 = 0.25.
-                    var f = Math.Clamp(1f - sobra / perna.CordaMax, 0f, 1f);
+                    var f = Math.Clamp(1f - sobra / braco.CordaMax, 0f, 1f);
                     // The bar shows the arm closest to its limit.
                     if (!temAlc || f < alc) alc = f;
                     temAlc = true;

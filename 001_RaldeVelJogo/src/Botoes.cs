@@ -304,10 +304,10 @@ internal static class Botoes
             var vao = lado && Math.Abs(x - 64f) < 2f; // a fresta entre as duas folhas
             var (dx, dy) = (x - 64f, y - 58f);
             // chave dourada: o corpo e o aro
-            var aro = Math.Abs(dx) < 16f && dy > -18f && dy < 6f;
+            var corpo = Math.Abs(dx) < 16f && dy > -18f && dy < 6f;
             // Ring of radius 10 and thickness 6 around (64,64), kept only above the key body.
             var cabeca = dy >= 6f && dy < 22f && Math.Abs(Math.Sqrt(dx * dx + (dy - 6f) * (dy - 6f)) - 10f) < 3f;
-            if (aro || cabeca)
+            if (corpo || cabeca)
             {
                 o.a = 255; o.r = 255; o.g = 205; o.b = 40;
                 // Dark slot down the middle of the key body.
@@ -587,11 +587,11 @@ internal static class Botoes
 
         // a escala sai do próprio botão do matar dividida pela do HUD; com o matar escondido,
         // vale a escala guardada dele
-        var acima = kill.transform.lossyScale;
+        var escala = kill.transform.lossyScale;
         var hudS = hud.transform.lossyScale;
-        if (acima.x == 0 && _escalaOrig.TryGetValue(kill.Pointer, out var orig))
-            acima = Vector3.Scale(orig, kill.transform.parent != null ? kill.transform.parent.lossyScale : Vector3.one);
-        botao.Escala = new Vector3(acima.x / (hudS.x != 0 ? hudS.x : 1f), acima.y / (hudS.y != 0 ? hudS.y : 1f), 1f);
+        if (escala.x == 0 && _escalaOrig.TryGetValue(kill.Pointer, out var orig))
+            escala = Vector3.Scale(orig, kill.transform.parent != null ? kill.transform.parent.lossyScale : Vector3.one);
+        botao.Escala = new Vector3(escala.x / (hudS.x != 0 ? hudS.x : 1f), escala.y / (hudS.y != 0 ? hudS.y : 1f), 1f);
 
         // os ícones saem em pixels da textura deles; o botão do matar é maior que isso, então o
         // desenho redimensiona até ficar do mesmo tamanho dos colegas
@@ -786,7 +786,7 @@ internal static class Botoes
         // quatro dedos em cima, com a ponta arredondada; aberta, eles esticados e fechada,
         // recolhidos.
         var angs = new float[] { 132f, 100f, 78f, 56f };
-        var alca = fechada ? new[] { 14f, 10f, 10f, 9f } : new[] { 30f, 40f, 44f, 38f };
+        var compDedos = fechada ? new[] { 14f, 10f, 10f, 9f } : new[] { 30f, 40f, 44f, 38f };
         for (var i = 0; i < 4; i++)
         {
             // Degrees are converted to radians. Each finger starts at 0.62 of the palm radius, and
@@ -794,7 +794,7 @@ internal static class Botoes
             var ang = angs[i] * 0.017453292f;
             var dir = new V2(Mathf.Cos(ang), Mathf.Sin(ang));
             var raiz = palma + dir * (corpo * 0.62f);
-            var ponta = raiz + dir * alca[i];
+            var ponta = raiz + dir * compDedos[i];
             var sdd = DistSegmento(p, raiz, ponta) - 11f;
             sd = Math.Min(sd, sdd);
         }

@@ -282,9 +282,9 @@ internal static class Bracos
                     };
                     // The mirror also looks at Local, so the input must come from the local entry
                     // only.
-                    var clica = EntradaForcada ?? Entrada; // a entrada forçada tem a vez
+                    var entrada = EntradaForcada ?? Entrada; // a entrada forçada tem a vez
                     // With the arms hidden, no input is read and the commands keep their defaults.
-                    if (b.Visivel) clica.Ler(ref c, in corpo);
+                    if (b.Visivel) entrada.Ler(ref c, in corpo);
                     if (b.Visivel && HudCelular.Ligado && ContratoPrimeiraPessoa.Frente3D(out var frente))
                         Girar3D(ref c, b, frente);
                     com = c;
@@ -312,17 +312,17 @@ internal static class Bracos
     /// (TocarReplay.TemDado), com a pose da gravação e sem entrada.</summary>
     private static void QuadroDoReplay(float dt)
     {
-        bool aereo;
+        bool emCena;
         try
         {
-            aereo = PlayerControl.LocalPlayer != null && (ShipStatus.Instance != null || LobbyBehaviour.Instance != null);
+            emCena = PlayerControl.LocalPlayer != null && (ShipStatus.Instance != null || LobbyBehaviour.Instance != null);
         }
         catch
         {
-            aereo = false;
+            emCena = false;
         }
 
-        if (!aereo)
+        if (!emCena)
         {
             Limpar();
             return;

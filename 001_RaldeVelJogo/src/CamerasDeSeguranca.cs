@@ -362,13 +362,13 @@ internal static partial class CamerasDeSeguranca
             // With no local player, or on any exception, placement is allowed; a point under 0.05
             // units from the feet always passes.
             if (l == null) return true;
-            var ombro = l.Pes();
-            float d = V2.Dist(ombro, p);
+            var pes = l.Pes();
+            float d = V2.Dist(pes, p);
             if (d < 0.05f) return true;
             // Only the wall-blocked share of the distance from the feet counts. For example, d = 2
             // with Livre 0.75 gives 0.5, which passes against 1.05 × max(0.6, Escala), that is
             // 1.05 at scale 1.
-            return (1f - System.Math.Min(1f, Paredes.Livre(ombro, p))) * d
+            return (1f - System.Math.Min(1f, Paredes.Livre(pes, p))) * d
                 <= 1.05f * System.Math.Max(0.6f, l.Escala);
         }
         catch { return true; }

@@ -186,27 +186,27 @@ internal sealed class EntradaCelular : IEntradaBracos
         // Capped at 0.05 s so a hitch can't make a cursor jump.
         float dt = UnityEngine.Mathf.Clamp(Time.unscaledDeltaTime, 0f, 0.05f);
         float corpoEscala = System.Math.Max(0.05f, corpo.Escala);
-        float lado = Ajustes.Perfil.Comprimento * corpoEscala * 1.05f * UnityEngine.Mathf.Clamp(Ajustes.Sensibilidade.Value, 0.5f, 2f); // alcance: comprimento do braço na escala do corpo
+        float alcance = Ajustes.Perfil.Comprimento * corpoEscala * 1.05f * UnityEngine.Mathf.Clamp(Ajustes.Sensibilidade.Value, 0.5f, 2f); // alcance: comprimento do braço na escala do corpo
         float velocidade = 2.6f * corpoEscala * UnityEngine.Mathf.Clamp(Ajustes.Sensibilidade.Value, 0.5f, 2f);
         if (ComAnalogicos)
         {
             BracosDoJogador donoCelular = Bracos.Local;
-            float maxE = MaxDoCursor(lado, donoCelular != null ? donoCelular.E : null);
-            float maxD = MaxDoCursor(lado, donoCelular != null ? donoCelular.D : null);
+            float maxE = MaxDoCursor(alcance, donoCelular != null ? donoCelular.E : null);
+            float maxD = MaxDoCursor(alcance, donoCelular != null ? donoCelular.D : null);
             // The triple stick overrides both single sticks while dragging. Each arm keeps its own
             // cursor and cap.
             if (A.Arrastando)
             {
                 // triplo: os dois braços juntos
                 c.CtrlE = c.CtrlD = true;
-                c.AlvoE = AlvoAnalogico(corpo.OmbroE, A.Direcao, ref _cursorE, ref _temCursorE, lado, velocidade, dt, maxE);
-                c.AlvoD = AlvoAnalogico(corpo.OmbroD, A.Direcao, ref _cursorD, ref _temCursorD, lado, velocidade, dt, maxD);
+                c.AlvoE = AlvoAnalogico(corpo.OmbroE, A.Direcao, ref _cursorE, ref _temCursorE, alcance, velocidade, dt, maxE);
+                c.AlvoD = AlvoAnalogico(corpo.OmbroD, A.Direcao, ref _cursorD, ref _temCursorD, alcance, velocidade, dt, maxD);
             }
             else
             {
-                if (E.Arrastando) { c.CtrlE = true; c.AlvoE = AlvoAnalogico(corpo.OmbroE, E.Direcao, ref _cursorE, ref _temCursorE, lado, velocidade, dt, maxE); }
+                if (E.Arrastando) { c.CtrlE = true; c.AlvoE = AlvoAnalogico(corpo.OmbroE, E.Direcao, ref _cursorE, ref _temCursorE, alcance, velocidade, dt, maxE); }
                 else _temCursorE = false;
-                if (D.Arrastando) { c.CtrlD = true; c.AlvoD = AlvoAnalogico(corpo.OmbroD, D.Direcao, ref _cursorD, ref _temCursorD, lado, velocidade, dt, maxD); }
+                if (D.Arrastando) { c.CtrlD = true; c.AlvoD = AlvoAnalogico(corpo.OmbroD, D.Direcao, ref _cursorD, ref _temCursorD, alcance, velocidade, dt, maxD); }
                 else _temCursorD = false;
             }
             if (E.PegarToque()) c.TrocarE = true;

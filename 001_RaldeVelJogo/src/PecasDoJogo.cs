@@ -499,23 +499,23 @@ internal static partial class PecasDoJogo
         var modelo = Chip();
         if (modelo == null) return null;
         var go = Nascer(modelo.gameObject);
-        var cor = go.GetComponent<ColorChip>();
+        var chip = go.GetComponent<ColorChip>();
         var b = new Bolinha
         {
             Go = go,
             Cor = go.GetComponent<SpriteRenderer>(),
-            Anel = cor.SelectionHighlight,
-            Certo = cor.PlayerEquippedForeground,
+            Anel = chip.SelectionHighlight,
+            Certo = chip.PlayerEquippedForeground,
         };
         // The sounds are read before Limpar removes the chip's button.
-        if (cor.Button != null)
+        if (chip.Button != null)
         {
-            b.SomClique = cor.Button.ClickSound;
-            b.SomSobre = cor.Button.HoverSound;
+            b.SomClique = chip.Button.ClickSound;
+            b.SomSobre = chip.Button.HoverSound;
         }
         // These are plain objects holding only kept renderers, so Limpar would leave them; they
         // are deleted by hand.
-        if (cor.InUseForeground != null) Apagar(cor.InUseForeground.transform);
+        if (chip.InUseForeground != null) Apagar(chip.InUseForeground.transform);
         var ctr = go.transform.Find("ControllerHighlight");
         if (ctr != null) Apagar(ctr);
         Limpar(go);
