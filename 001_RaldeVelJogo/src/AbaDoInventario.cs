@@ -298,10 +298,10 @@ internal static partial class AbaDoInventario
         if (_abaFundo != null && _abaFundo.sprite != null)
         {
             var tr = _abaFundo.transform;
-            var meio = _abaFundo.sprite.bounds.size;
+            var tam = _abaFundo.sprite.bounds.size;
             var esc = tr.lossyScale;
-            return new Bounds(tr.position, new Vector3(Math.Abs(meio.x * esc.x),
-                                                       Math.Abs(meio.y * esc.y), 1));
+            return new Bounds(tr.position, new Vector3(Math.Abs(tam.x * esc.x),
+                                                       Math.Abs(tam.y * esc.y), 1));
         }
         if (_abaIcone != null) return _abaIcone.bounds;
         return new Bounds(Vector3.zero, Vector3.zero);
@@ -481,10 +481,10 @@ internal static partial class AbaDoInventario
         {
             if (_apertoAlvo == 2 && Aberta)
             {
-                float dx = pos.y - _apertoEm.y;
+                float dy = pos.y - _apertoEm.y;
                 // The drag threshold scales with the menu: 0.12 world units at scale 1, 0.06 at
                 // scale 0.5. Below it, the press still counts as a click.
-                if (!_arrastou && Math.Abs(dx) > 0.12f * Math.Abs(_menu!.transform.lossyScale.y))
+                if (!_arrastou && Math.Abs(dy) > 0.12f * Math.Abs(_menu!.transform.lossyScale.y))
                 {
                     _arrastou = true;
                     _sobre = null;
@@ -493,7 +493,7 @@ internal static partial class AbaDoInventario
                 // The drag distance is in world units, so it is divided by the parent's world
                 // scale to get Inner's local units. Max keeps a zero scale from dividing by zero.
                 // Dragging up raises _rol and moves the list up.
-                if (_arrastou) Rolar(_rolNoAperto + dx / Math.Max(0.0001f, Math.Abs(_dentro!.parent.lossyScale.y)), false);
+                if (_arrastou) Rolar(_rolNoAperto + dy / Math.Max(0.0001f, Math.Abs(_dentro!.parent.lossyScale.y)), false);
             }
         }
         // A click acts only when there was no drag and the button is released over the same target
@@ -662,15 +662,15 @@ internal static partial class AbaDoInventario
         // value returned by Copia, not to Ajustes.Perfil.
         if (!_temPerfil || !a.Equals(_perfilDe))
         {
-            float mt, pun, palma, dedo;
-            Aparencias.Medidas(a, out mt, out pun, out palma, out dedo);
+            float mOmbro, mPunho, mMao, mCont;
+            Aparencias.Medidas(a, out mOmbro, out mPunho, out mMao, out mCont);
             _perfilP = Ajustes.Perfil.Copia();
-            _perfilP.RaioOmbro     *= mt;
-            _perfilP.RaioPunho     *= pun;
-            _perfilP.RaioPalma     *= palma;
-            _perfilP.RaioDedo      *= palma;
-            _perfilP.ComprimentoDedo *= palma;
-            _perfilP.Contorno      *= dedo;
+            _perfilP.RaioOmbro     *= mOmbro;
+            _perfilP.RaioPunho     *= mPunho;
+            _perfilP.RaioPalma     *= mMao;
+            _perfilP.RaioDedo      *= mMao;
+            _perfilP.ComprimentoDedo *= mMao;
+            _perfilP.Contorno      *= mCont;
             _perfilDe = a;
             _temPerfil = true;
         }
@@ -1000,12 +1000,12 @@ internal static partial class AbaDoInventario
         float meio = 0.5f * _yPasso, titPasso = 0.62f * _yPasso;
         // The title box is the column range plus one step wide, half a cell beyond each outer
         // column.
-        float y = _yStart + meio, dtc = _xMax - _xMin + _yPasso;
+        float y = _yStart + meio, largTitulo = _xMax - _xMin + _yPasso;
         foreach (var s in _secoes)
         {
             s.Y = y - titPasso * 0.5f;
             s.T = NovoTexto(s.Titulo, _dentro!, TextAlignmentOptions.MidlineLeft, 2.6f,
-                            new Vector2(dtc, titPasso));
+                            new Vector2(largTitulo, titPasso));
             s.T.transform.localPosition = new Vector3((_xMin + _xMax) * 0.5f, s.Y, -1);
             y -= titPasso;
             int c = 0;
@@ -1441,9 +1441,9 @@ internal static partial class AbaDoInventario
         // No cut at the bottom; 4 px margin on each side.
         Caixa(m, float.MinValue, out float ox, out float oy, out float k, W, H, 4f);
         var vermelho = new Color32(198, 17, 17, 255);
-        var sComb = new Color32(122, 8, 56, 255);
+        var sombra = new Color32(122, 8, 56, 255);
         var branco = new Color32(246, 248, 252, 255);
-        var cores = CoresDoBraco.Iguais(vermelho, sComb);
+        var cores = CoresDoBraco.Iguais(vermelho, sombra);
         cores.Mao = cores.Dedo = branco;
         cores.MaoSombra = new Color32(196, 202, 214, 255);
         cores.PunhoDaLuva = new Color32(222, 226, 234, 255);
@@ -1473,14 +1473,14 @@ internal static partial class AbaDoInventario
     /// <summary>O perfil do braço com as medidas da aparência.</summary>
     private static PerfilDoBraco Perfil(in Aparencia a)
     {
-        Aparencias.Medidas(a, out float mt, out float pun, out float palma, out float dedo);
+        Aparencias.Medidas(a, out float mOmbro, out float mPunho, out float mMao, out float mCont);
         var p = Ajustes.Perfil.Copia();
-        p.RaioOmbro = p.RaioOmbro * mt;
-        p.RaioPunho = p.RaioPunho * pun;
-        p.RaioPalma = p.RaioPalma * palma;
-        p.RaioDedo = p.RaioDedo * palma;
-        p.ComprimentoDedo = p.ComprimentoDedo * palma;
-        p.Contorno = p.Contorno * dedo;
+        p.RaioOmbro = p.RaioOmbro * mOmbro;
+        p.RaioPunho = p.RaioPunho * mPunho;
+        p.RaioPalma = p.RaioPalma * mMao;
+        p.RaioDedo = p.RaioDedo * mMao;
+        p.ComprimentoDedo = p.ComprimentoDedo * mMao;
+        p.Contorno = p.Contorno * mCont;
         return p;
     }
 
@@ -1652,7 +1652,7 @@ internal static partial class AbaDoInventario
         int minY = Math.Max(0, (int)Math.Floor(Math.Min(y0, Math.Min(y1, y2))));
         int maxY = Math.Min(_sh - 1, (int)Math.Ceiling(Math.Max(y0, Math.Max(y1, y2))));
         if (minX > maxX || minY > maxY) return;
-        bool uno = c0.r == c1.r && c0.g == c1.g && c0.b == c1.b
+        bool mesmaCor = c0.r == c1.r && c0.g == c1.g && c0.b == c1.b
                 && c0.r == c2.r && c0.g == c2.g && c0.b == c2.b;
         float inv = 1f / area;
         for (int y = minY; y <= maxY; y++)
@@ -1672,7 +1672,7 @@ internal static partial class AbaDoInventario
                 if (a2 < -1e-4f) continue;
                 // When all three colors match, the vertex color is copied as is; its alpha is 255
                 // from _vc.
-                if (uno) { _ss[linha + x] = c0; continue; }
+                if (mesmaCor) { _ss[linha + x] = c0; continue; }
                 _ss[linha + x] = new Color32(
                     (byte)Mathf.Clamp(c0.r * a0 + c1.r * a1 + c2.r * a2, 0, 255),
                     (byte)Mathf.Clamp(c0.g * a0 + c1.g * a1 + c2.g * a2, 0, 255),

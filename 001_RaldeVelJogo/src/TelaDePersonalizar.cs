@@ -108,7 +108,7 @@ internal static class TelaDePersonalizar
     private static readonly Color CorEspera = new(0.72f, 0.56f, 0.16f, 1f);
     private static readonly string[] NomesDaLuva = { "nenhuma", "clássica", "sem dedos", "comprida", "bandagem", "pulseira" };
     private static readonly string[] NomesDoContorno = { "normal", "fino", "grosso" };
-    private static readonly string[] Botoes_ = { "esquerdo", "direito", "do meio" };
+    private static readonly string[] NomesDosBotoes = { "esquerdo", "direito", "do meio" };
     private static readonly string[] ProntosComuns = { "RECOMENDADO", "LEVE", "CANHOTO", "RESTAURAR" };
 
     // Contadores para diagnóstico.
@@ -341,13 +341,13 @@ internal static class TelaDePersonalizar
         // This scale fits the LARG × ALT window into 98.5% of the view along whichever side is
         // tighter. E.g. with orthographicSize 3 at 16:9, the width gives 10.67 × 0.985 / 10.4 ≈
         // 1.010 and the height gives 6 × 0.985 / 5.7 ≈ 1.037, so the scale is 1.010.
-        float depois = System.Math.Min(viewH * _cam.aspect * 0.985f / LARG, viewH * 0.985f / ALT);
+        float escala = System.Math.Min(viewH * _cam.aspect * 0.985f / LARG, viewH * 0.985f / ALT);
 
         var p = _cam.transform.position;
         float frente = _cam.transform.forward.z >= 0 ? 1f : -1f;
         // Placed 1.2 beyond the near plane, in whichever z direction the camera looks.
         _raiz.transform.position = new Vector3(p.x, p.y, p.z + frente * (_cam.nearClipPlane + 1.2f));
-        _raiz.transform.localScale = new Vector3(depois, depois, depois);
+        _raiz.transform.localScale = new Vector3(escala, escala, escala);
         _raiz.transform.rotation = Quaternion.identity;
     }
 
@@ -552,11 +552,11 @@ internal static class TelaDePersonalizar
                     // because picking the other arm's button hands it this arm's old one.
                     l.Add(Roda("Braço esquerdo: mouse", () => Mathf.Clamp(Ajustes.BotaoEsquerdo.Value, 0, 2),
                         v => TrocarMouse(Ajustes.BotaoEsquerdo, Ajustes.BotaoDireito, v), 3,
-                        v => Botoes_[v]));
+                        v => NomesDosBotoes[v]));
                     l.Add(Roda("Braço direito: mouse",
                         () => Mathf.Clamp(Ajustes.BotaoDireito.Value, 0, 2),
                         v => TrocarMouse(Ajustes.BotaoDireito, Ajustes.BotaoEsquerdo, v), 3,
-                        v => Botoes_[v]));
+                        v => NomesDosBotoes[v]));
                     l.Add(Roda("A tecla de agarrar", () => (int)Ajustes.Pegada.Value,
                         v => Ajustes.Pegada.Value = (ModoPegada)v, 2,
                         v => v == 0 ? "um toque fecha" : "segurar apertada"));
@@ -1098,11 +1098,11 @@ internal static class TelaDePersonalizar
         if (Mathf.Abs(fator - 1f) > 0.01f)
             t.localScale = new Vector3(t.localScale.x * fator, t.localScale.y * fator, 1f);
 
-        var puro = _raiz.transform.TransformPoint(new Vector3(cx, cy, PreviaZ));
+        var alvo = _raiz.transform.TransformPoint(new Vector3(cx, cy, PreviaZ));
         var b = corpo.bounds; var c0 = b.center;
         // Moves the whole copy so the centre of the body sprite lands on (cx, cy) of the window,
         // at depth PreviaZ.
-        t.position += new Vector3(puro.x - c0.x, puro.y - c0.y, puro.z - t.position.z);
+        t.position += new Vector3(alvo.x - c0.x, alvo.y - c0.y, alvo.z - t.position.z);
 
         // Todo o boneco vai para a frente do painel.
         int topo = int.MaxValue;
@@ -1159,17 +1159,17 @@ internal static class TelaDePersonalizar
             // = 0.5 facing right, the back shoulder is 0.24 left of centre and the front one 0.36
             // right. When flipped they become 0.36 left and 0.24 right, so the back shoulder
             // always stays on the left.
-            var ombO = cl + new V2(dir * 0.72f * hw, 0);
-            var braO = cl + new V2(-dir * 0.48f * hw, 0.02f * hh);
-            var ombro = dir > 0 ? braO : ombO;                            // o ombro de trás
-            var pulso = dir > 0 ? ombO : braO;                            // o ombro da frente
+            var ombroE = cl + new V2(dir * 0.72f * hw, 0);
+            var ombroD = cl + new V2(-dir * 0.48f * hw, 0.02f * hh);
+            var ombro = dir > 0 ? ombroD : ombroE;                            // o ombro de trás
+            var omDaFrente = dir > 0 ? ombroE : ombroD;                            // o ombro da frente
 
             // O braço de trás sobe atrás do corpo; o da frente balança.
             float tSeg = Time.unscaledTime;
             // Hand offsets are fractions of the body height h. The back hand bobs ±0.05h at 3.1
             // rad/s and the front hand ±0.03h at 1.9 rad/s.
             var maoT = ombro + new V2(-0.36f, 0.22f + 0.05f * Mathf.Sin(tSeg * 3.1f)) * h;
-            var maoF = pulso + new V2(0.40f, -0.02f + 0.03f * Mathf.Sin(tSeg * 1.9f)) * h;
+            var maoF = omDaFrente + new V2(0.40f, -0.02f + 0.03f * Mathf.Sin(tSeg * 1.9f)) * h;
             // Arm depth is the root z plus PreviaZ - 0.10, taken along the direction the camera
             // looks.
             float zR = _raiz.transform.position.z
@@ -1204,14 +1204,14 @@ internal static class TelaDePersonalizar
             // O perfil só é recalculado quando a aparência muda, para a prévia não tremer.
             if (!_temPerfil || !a.Equals(_perfilDe))
             {
-                Aparencias.Medidas(in a, out float larg, out float alto, out float mao, out float cont);
+                Aparencias.Medidas(in a, out float mOmbro, out float mPunho, out float mMao, out float mCont);
                 _perfilP = Ajustes.Perfil.Copia();
-                _perfilP.RaioOmbro *= larg;
-                _perfilP.RaioPunho *= alto;
-                _perfilP.RaioPalma *= mao;
-                _perfilP.RaioDedo *= mao;
-                _perfilP.ComprimentoDedo *= mao;
-                _perfilP.Contorno *= cont;
+                _perfilP.RaioOmbro *= mOmbro;
+                _perfilP.RaioPunho *= mPunho;
+                _perfilP.RaioPalma *= mMao;
+                _perfilP.RaioDedo *= mMao;
+                _perfilP.ComprimentoDedo *= mMao;
+                _perfilP.Contorno *= mCont;
                 _perfilDe = a;
                 _temPerfil = true;
             }
@@ -1221,7 +1221,7 @@ internal static class TelaDePersonalizar
             Braco(_pe, ombro, maoT, -1, h, in a, in cores, temManga, cl, hw, hh, dir, zR, 0f, Mathf.Sin(t * 3.1f) * 0.35f);
             // The front hand closes only during the positive half of the sine and is fully closed
             // from sin = 0.625 up. For the other half it stays open.
-            Braco(_pd, pulso, maoF, 1, h, in a, in cores, temManga, cl, hw, hh, dir, zR,
+            Braco(_pd, omDaFrente, maoF, 1, h, in a, in cores, temManga, cl, hw, hh, dir, zR,
                 Mathf.Clamp01(Mathf.Sin(t * 1.3f) * 1.6f), 0);
         }
         catch (System.Exception e) { Ultimo = "prévia: " + e.Message; }
@@ -1428,7 +1428,7 @@ internal static class TelaDePersonalizar
 
         if (_mold.X != null)
         {
-            Caixa_(_mold.X, out float cx, out float cy, out float cw, out float ch);
+            CaixaDe(_mold.X, out float cx, out float cy, out float cw, out float ch);
             var m = _mold;
             // The X is clickable only when it has visible sprites, and its hit box is at least
             // 0.62 on each side.
@@ -1467,7 +1467,7 @@ internal static class TelaDePersonalizar
     /// Union of the enabled sprites of go, converted to window units. Everything stays zero when no
     /// sprite is found.
     /// </summary>
-    private static void Caixa_(GameObject go, out float cx, out float cy, out float w, out float h)
+    private static void CaixaDe(GameObject go, out float cx, out float cy, out float w, out float h)
     {
         cx = cy = w = h = 0f;
         bool primeiro = false;
@@ -1539,7 +1539,7 @@ internal static class TelaDePersonalizar
         float lOut = VX0 + (ap ? 0f : 0.12f);
         float rOut = ap ? 2.06f : 4.40f;
         float h = ap ? 0.60f : 0.64f;
-        float estep = ap ? 0.45f : 0.47f;
+        float passoLinha = ap ? 0.45f : 0.47f;
 
         // As máscaras cobrem a área da lista.
         foreach (var camada in new[] { _mold.Mascara, _mold.MascaraFundo })
@@ -1555,20 +1555,20 @@ internal static class TelaDePersonalizar
         float y = 2.06f;
         foreach (var l in linhas)
         {
-            // Each row takes one estep. The color row takes half a step, and the dots below it
+            // Each row takes one passoLinha. The color row takes half a step, and the dots below it
             // take as much height as their rows need.
-            y -= estep * 0.5f;
+            y -= passoLinha * 0.5f;
             if (l.Especiais != null)
             {
                 LinhaDeCor(l, lOut, rOut, y, h);
-                y -= estep * 0.5f;
+                y -= passoLinha * 0.5f;
                 Bolinhas(l, lOut, rOut, ref y);
             }
             else
             {
                 if (l.Liga != null) LinhaDeMarca(l, lOut, rOut, y, h);
                 else LinhaDeValor(l, lOut, rOut, y, h);
-                y -= estep * 0.5f;
+                y -= passoLinha * 0.5f;
             }
         }
         // y now sits below the last row, and its overflow past the bottom of the visible band is
@@ -1669,7 +1669,7 @@ internal static class TelaDePersonalizar
         PorLinha(p.Go, cx, y, esc);
 
         // Altura clicável da linha.
-        float ALT = 0.45f * System.Math.Max(1f, esc / 0.6f);
+        float altClique = 0.45f * System.Math.Max(1f, esc / 0.6f);
         if (caixaUnica)
         {
             System.Action<bool> sobreCaixa = s =>
@@ -1679,7 +1679,7 @@ internal static class TelaDePersonalizar
             };
             // The key box takes the whole value cell. Clicking it starts a capture with the same
             // 0.15 s guard as in the old drawing.
-            Clicavel(l.Nome + ":tecla", cx + cxv * esc, y, lv * esc, ALT,
+            Clicavel(l.Nome + ":tecla", cx + cxv * esc, y, lv * esc, altClique,
                      () => { _capturando = l; _ignoraAte = Time.unscaledTime + 0.15f; },
                      sobreCaixa, p.Mais.SomClique, p.Mais.SomSobre, true);
             _atualiza.Add(() =>
@@ -1693,9 +1693,9 @@ internal static class TelaDePersonalizar
             return;
         }
         float w = (botao + passo) * esc;   // a área clicável do < e do >
-        Clicavel(l.Nome + ":-", cx + (lado - lv + botao * 0.5f) * esc, y, w + 0.08f, ALT,
+        Clicavel(l.Nome + ":-", cx + (lado - lv + botao * 0.5f) * esc, y, w + 0.08f, altClique,
                  () => l.Mudar(-1), p.Menos.Pintar, p.Menos.SomClique, p.Menos.SomSobre, true);
-        Clicavel(l.Nome + ":+", cx + (lado - botao * 0.5f) * esc, y, w + 0.08f, ALT,
+        Clicavel(l.Nome + ":+", cx + (lado - botao * 0.5f) * esc, y, w + 0.08f, altClique,
                  () => l.Mudar(1), p.Mais.Pintar, p.Mais.SomClique, p.Mais.SomSobre, true);
         _atualiza.Add(() => { if (p.Valor != null) p.Valor.text = l.Valor(); });
     }
