@@ -1,233 +1,129 @@
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
 namespace JalveTro;
 
-internal static class Setas
-{
-    private static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<ArrowBehaviour> _setas;
-    private static float _prox;
-
-    // Acompanha as setas do jogo. Cada uma é levada para a nossa tela: ao lado
-    // do alvo, se ele está à vista, ou na borda, na direção dele. A imagem não
-    // é tocada: só a posição, o ângulo e o tamanho.
-    /// <summary>quantas setas conduzimos no último quadro, para o diagnóstico</summary>
-    public static int Movidas;
-
-    public static void Quadro(Camera fp)
-    {
-        if (fp == null) return;
-        // Refresh the arrow list at most every half second of unscaled time, or at once when no
-        // list is held. A failed search leaves it null, and the frame moves nothing.
-        if (Time.unscaledTime >= _prox || _setas == null)
-        {
-            _prox = Time.unscaledTime + 0.5f;
-            try { _setas = Object.FindObjectsOfType<ArrowBehaviour>(); }
-            catch { _setas = null; }
-        }
-
-        Movidas = 0;
-        if (_setas == null) return;
-        // A value of -1 marks the layer as not looked up yet, so the name lookup runs only once.
-        if (_camadaUi < 0) _camadaUi = LayerMask.NameToLayer("UI");
-        float w = Screen.width, h = Screen.height;
-        // The safe-area margin is 9% of the shorter side. For example, 1920x1080 gives 97.2 px.
-        float margem = Mathf.Min(w, h) * 0.09f;
-
-        foreach (ArrowBehaviour seta in _setas)
-        {
-            try
-            {
-                if (seta == null || !seta.isActiveAndEnabled) continue;
-
-                // a câmera que desenha essa seta: a da HUD, se ela é da HUD, ou a
-                // principal quando o jogo a colocou no mundo
-                Camera cam = (seta.gameObject.layer == _camadaUi && DestroyableSingleton<HudManager>.InstanceExists)
-                    ? DestroyableSingleton<HudManager>.Instance.UICamera
-                    : Camera.main;
-                if (cam == null) continue;
-
-                Vector3 alvo = Espaco.P(seta.target, 0.45f);
-                Vector3 tela = fp.WorldToScreenPoint(alvo);
-
-                Vector2 centro = new(w * 0.5f, h * 0.5f);
-                Vector2 posicao;
-                Vector2 direcao;
-                // x and y only mean a place on screen when z is positive. Points at z 0.1 or less
-                // always go to the edge branch.
-                if (tela.z > 0.1f && tela.x >= margem && tela.x <= w - margem &&
-                    tela.y >= margem && tela.y <= h - margem)
-                {
-                    // o alvo está à vista: a seta vai logo ao lado dele, um pouco
-                    // acima, apontando para baixo
-                    posicao = new Vector2(tela.x, Mathf.Min(h - margem, tela.y + h * 0.06f));
-                    direcao = Vector2.down;
-                }
-                else
-                {
-                    // o alvo está atrás, ao lado ou acima: a seta vai para a borda
-                    // da área segura, na direção dele, apontando para ele
-                    direcao = new Vector2(tela.x, tela.y) - centro;
-                    // A point behind the camera projects mirrored through the centre, so the
-                    // direction is flipped to face it.
-                    if (tela.z < 0f) direcao = -direcao;
-                    // This avoids normalizing a near-zero vector when the target projects onto the
-                    // centre.
-                    if (direcao.sqrMagnitude < 1f) direcao = Vector2.down;
-                    direcao = direcao.normalized;
-
-                    float limX = w * 0.5f - margem;
-                    float limY = h * 0.5f - margem;
-                    // The unit direction is stretched until it first touches the safe rectangle.
-                    // The 0.001 floor stops a division by zero on a purely horizontal or vertical
-                    // direction. For example, at 1920x1080 with direction (1,0), t is 862.8 and
-                    // the arrow lands at x 1822.8.
-                    float t = Mathf.Min(
-                        limX / Mathf.Max(0.001f, Mathf.Abs(direcao.x)),
-                        limY / Mathf.Max(0.001f, Mathf.Abs(direcao.y)));
-                    posicao = centro + direcao * t;
-                }
-                Vector3 zAtual = seta.transform.position;
-                Vector3 no = cam.ScreenToWorldPoint(new Vector3(posicao.x, posicao.y, 0f));
-                // Only x and y come from the screen point; the arrow keeps its own z.
-                seta.transform.position = new Vector3(no.x, no.y, zAtual.z);
-
-                // ─── ângulo apontando para o alvo ───
-                seta.transform.rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(direcao.y, direcao.x) * Mathf.Rad2Deg);
-
-                // ─── tamanho invariante ───
-                // a altura da seta fica em 7% da altura vista pela câmera
-                SpriteRenderer sr = seta.image;
-                if (sr == null || sr.sprite == null)
-                { try { sr = seta.GetComponentInChildren<SpriteRenderer>(); } catch { } }
-                if (sr != null && sr.sprite != null)
-                {
-                    float altMundo = sr.sprite.bounds.size.y * Mathf.Abs(sr.transform.lossyScale.y);
-                    float quer = cam.orthographicSize * 2f * 0.07f;
-                    // A sprite with no height is left unscaled rather than divided by zero.
-                    if (altMundo > 0.0001f)
-                    {
-                        float fator = quer / altMundo;
-                        // The 2% dead band keeps the scale from being rewritten every frame. For
-                        // example, orthographicSize 3 wants 0.42 world units, so a 0.6 tall arrow
-                        // gets a factor of 0.7.
-                        if (Mathf.Abs(fator - 1f) > 0.02f)
-                            seta.transform.localScale = seta.transform.localScale * fator;
-                    }
-                    // This holds only the last arrow that had a sprite.
-                    Ultima = seta.name
-                        + " camada=" + seta.gameObject.layer
-                        + " alt=" + altMundo.ToString("0.00")
-                        + " quer=" + quer.ToString("0.00")
-                        + " escala=" + seta.transform.localScale.ToString("0.00")
-                        + " tela=" + posicao.ToString("0");
-                }
-                // Arrows are counted even when no sprite was found to resize.
-                Movidas++;
-            }
-            catch { }
-        }
-    }
-
-    private static int _camadaUi = -1;
-    public static string Ultima = "";
-}
-
-/// <summary>
-/// Marcador flutuante sobre o alvo atual do botão de usar. Não aparece com
-/// uma interface do jogo aberta.
-/// </summary>
-internal static class Marcador
+// mira em dois "C" que cresce e fica verde quando há um alvo na mira.
+internal static class Mira
 {
     private static GameObject _go;
-    private static SpriteRenderer _sr;
-    private static float _t;
+    private static SpriteRenderer _ponto, _e, _d;
+    private static float _escala = 1f;
 
     /// <summary>
-    /// The pivot is at the bottom centre, so the narrow tip sits on the anchor point. At 160 pixels
-    /// per unit, the 64 px sprite is 0.4 world units wide.
+    /// Builds one "C" half: a ring of radius 26 px that fades over 2.2 px on each side, kept only
+    /// more than 6 px to one side of centre and within 18 px of the horizontal middle. With 64
+    /// pixels per unit the sprite is 1 world unit wide, so localScale equals its world size.
     /// </summary>
-    private static Sprite Seta()
+    private static Sprite Arco(bool esquerda)
     {
-        var tx = new Texture2D(64, 64, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave };
-        var px = new Color32[64 * 64];
-        for (int y = 0; y < 64; y++)
-            for (int x = 0; x < 64; x++)
+        var t = new Texture2D(64, 64, TextureFormat.ARGB32, false) { hideFlags = HideFlags.HideAndDontSave };
+        t.filterMode = FilterMode.Bilinear;
+        var px = new Il2CppStructArray<Color32>(64 * 64);
+        for (var y = 0; y < 64; y++)
+        {
+            for (var x = 0; x < 64; x++)
             {
-                // uma seta de perfil: ponta estreita embaixo, base larga em cima
-                float u = y / 63f, larg = u * 0.50f;
-                float borda = larg - Mathf.Abs(x / 63f - 0.5f);
-                Color32 c = new(0, 0, 0, 0);
-                // Rows above 92% stay clear. The inner 0.06 band and the rows outside 10% to 86%
-                // get the dark outline colour.
-                if (u < 0.92f && borda > 0f)
-                    c = borda > 0.06f && u > 0.10f && u < 0.86f
-                        ? new Color32(255, 214, 51, 255)
-                        : new Color32(40, 30, 10, 255);
-                px[y * 64 + x] = c;
+                float dx = x + 0.5f - 32, dy = y + 0.5f - 32;
+                float d = Mathf.Sqrt(dx * dx + dy * dy);
+                // Example: at distance 27.1 px, alpha is 1 - 1.1 / 2.2 = 0.5. At 28.2 px and
+                // beyond it is 0.
+                float anel = Mathf.Clamp01(1f - Mathf.Abs(d - 26f) / 2.2f);
+                bool lado = esquerda ? dx < -6f : dx > 6f;
+                // só a faixa do anel perto do meio na vertical fica visível
+                float ang = Mathf.Abs(dy) < 18f ? 1f : 0f;
+                px[y * 64 + x] = new Color32(255, 255, 255, (byte)(255 * (lado ? anel * ang : 0f)));
             }
-        tx.SetPixels32(px);
-        // The texture is made unreadable after upload, so its pixels cannot be set again.
-        tx.Apply(false, true);
-        return Sprite.Create(tx, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0f), 160f);
+        }
+        t.SetPixels32(px);
+        t.Apply(false, true);
+        return Sprite.Create(t, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f), 64);
     }
 
-    public static void Quadro(PlayerControl eu, Vector3 olho)
+    /// <summary>
+    /// Soft dot: alpha is 5.5 minus the distance, clamped. It is opaque within 4.5 px of centre and
+    /// clear beyond 5.5 px.
+    /// </summary>
+    private static Sprite PontoS()
     {
-        Vector3? alvo = null;
-        try
-        {
-            if (DestroyableSingleton<HudManager>.InstanceExists && !PrimeiraPessoa.UiAberta(eu))
+        var t = new Texture2D(16, 16, TextureFormat.ARGB32, false) { hideFlags = HideFlags.HideAndDontSave };
+        t.filterMode = FilterMode.Bilinear;
+        var px = new Il2CppStructArray<Color32>(256);
+        for (var y = 0; y < 16; y++)
+            for (var x = 0; x < 16; x++)
             {
-                // só o alvo atual do botão USAR
-                var b = DestroyableSingleton<HudManager>.Instance.UseButton;
-                var t = b != null ? b.currentTarget : null;
-                var c = t?.TryCast<Component>();
-                if (c != null) alvo = c.transform.position;
+                float dx = x + 0.5f - 8, dy = y + 0.5f - 8;
+                float d = Mathf.Clamp01(5.5f - Mathf.Sqrt(dx * dx + dy * dy));
+                px[y * 16 + x] = new Color32(255, 255, 255, (byte)(255 * d));
             }
-        }
-        catch { }
-        if (alvo == null) { Esconder(); return; }
-        // The marker is built once and kept across scene loads; only Destruir drops it.
-        if (_go == null)
-        {
-            _go = Espaco.Objeto("JalveTro_Marcador");
-            Object.DontDestroyOnLoad(_go);
-            _sr = _go.AddComponent<SpriteRenderer>();
-            _sr.sprite = Seta();
-            _sr.sharedMaterial = Materiais.Sprite(Color.white, "JalveTro_Marcador");
-            _sr.sortingOrder = 30000;
-        }
-        if (!_go.activeSelf) _go.SetActive(true);
-        _t += Time.unscaledDeltaTime;
-        Vector2 ponto = alvo.Value;
-        // se uma parede fica no caminho, a seta ancora na parede — sem
-        // isso ela flutua na frente dela, apontando para uma sala vizinha
+        t.SetPixels32(px);
+        t.Apply(false, true);
+        return Sprite.Create(t, new Rect(0, 0, 16, 16), new Vector2(0.5f, 0.5f), 16);
+    }
+
+    private static SpriteRenderer Peca(Sprite s, string n, int ordem)
+    {
+        var go = new GameObject(n) { layer = _go.layer };
+        go.transform.SetParent(_go.transform, false);
+        var sr = go.AddComponent<SpriteRenderer>();
+        sr.sprite = s;
+        sr.sortingOrder = ordem;
+        return sr;
+    }
+
+    public static void Quadro(bool ui, bool noAlvo, bool eLivre, bool dLivre, Color corD, bool carregada, float dt)
+    {
+        // Any exception is swallowed, so a failing frame only skips drawing that frame.
         try
         {
-            var do_jogador = (Vector2)eu.transform.position;
-            var palpite = Compat12.Linecast(do_jogador, ponto, Constants.ShipOnlyMask);
-            // The point is pulled 0.18 units back toward the player, so the marker stays on the
-            // player's side of the wall.
-            if (palpite.collider != null) ponto = palpite.point + (do_jogador - ponto).normalized * 0.18f;
+            if (!DestroyableSingleton<HudManager>.InstanceExists) return;
+            var hud = DestroyableSingleton<HudManager>.Instance;
+            var cam = hud.UICamera;
+            if (cam == null) return;
+            // Built once, under the HUD. _go must exist before the Peca calls, because Peca copies
+            // its layer.
+            if (_go == null)
+            {
+                _go = new GameObject("JalveTro_Mira");
+                _go.layer = LayerMask.NameToLayer("UI");
+                _go.transform.SetParent(hud.transform, false);
+                _ponto = Peca(PontoS(), "ponto", 420);
+                _e = Peca(Arco(true), "e", 421);
+                _d = Peca(Arco(false), "d", 421);
+            }
+            bool som = !ui;
+            if (_go.activeSelf != som) _go.SetActive(som);
+            if (!som) return;
+
+            // centro da tela em unidades de mundo, no plano do HUD
+            float mundoPorPx = cam.orthographicSize * 2f / Mathf.Max(1, Screen.height);
+            Vector3 centro = cam.ScreenToWorldPoint(new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0));
+            _go.transform.position = new Vector3(centro.x, centro.y, hud.transform.position.z - 2f);
+
+            // Frame-rate-aware easing: at dt = 1/60 each frame moves 20% toward the target. The
+            // clamp keeps a long frame from overshooting.
+            _escala = Mathf.Lerp(_escala, noAlvo ? 1.35f : 1f, Mathf.Clamp01(dt * 12f));
+            // Radius is 4.5% of screen height. Example: at 1080 px that is 48.6 px, or 65.6 px on
+            // a target (x1.35).
+            float raio = Screen.height * 0.045f * mundoPorPx * _escala;
+            _e.transform.localScale = _d.transform.localScale = Vector3.one * raio;
+            _ponto.transform.localScale = Vector3.one * Screen.height * 0.012f * mundoPorPx;
+
+            var verde = new Color(0.4f, 1f, 0.5f);
+            _ponto.color = noAlvo ? verde : new Color(1f, 1f, 1f, 0.85f);
+            var ce = noAlvo ? verde : Color.white;
+            ce.a = eLivre ? 0.9f : 0.25f;
+            // com item na mão o "C" direito pisca
+            var cd = carregada ? Color.Lerp(corD, Color.white, 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 18f)) : corD;
+            cd.a = dLivre ? 0.95f : 0.25f;
+            _e.color = ce;
+            _d.color = cd;
         }
         catch { }
-        // The marker bobs 0.06 around its height, with a period of about 1.57 s.
-        Vector3 pos = Espaco.P(ponto, 0.95f + Mathf.Sin(_t * 4f) * 0.06f);
-        // Only yaw is used. A near-zero flat vector keeps the last rotation.
-        Vector3 olhar = pos - olho; olhar.y = 0f;
-        _go.transform.position = pos;
-        if (olhar.sqrMagnitude > 1e-6f)
-            _go.transform.rotation = Quaternion.LookRotation(olhar.normalized, Vector3.up);
     }
 
     public static void Esconder()
     {
         if (_go != null && _go.activeSelf) _go.SetActive(false);
-    }
-
-    public static void Destruir()
-    {
-        if (_go != null) Espaco.Destruir(_go);
-        _go = null; _sr = null;
     }
 }
