@@ -17,7 +17,7 @@ internal static class ContratoMundo
     {
         // Booleans go as 1 or 0, since the contract holds only floats.
         _v[0] = ligada ? 1f : 0f;
-        _v[1] = -5000f;
+        _v[1] = Espaco.BaseY;
         _v[2] = Espaco.Camada;
         _v[3] = Modelo3D.EscalaAltura;
         _v[4] = alturaParede;

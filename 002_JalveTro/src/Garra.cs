@@ -704,7 +704,7 @@ internal static class Garra
         // Height at each end of the segment, using the same y - -5000 rule as Preso and Corda.
         // Walls are cast in 2D, so these heights let hits above the ceiling, or short objects
         // above 0.5, be ignored.
-        float e2 = a.y - -5000f, h2 = b.y - -5000f;
+        float e2 = a.y - Espaco.BaseY, h2 = b.y - Espaco.BaseY;
         float comp3d = (b - a).magnitude;
         Vector2 pa = new(a.x, a.z), pb = new(b.x, b.z);
         float comp = (pb - pa).magnitude;
@@ -743,7 +743,7 @@ internal static class Garra
             float f = (float)i / passos;
             if (f >= corta) break;
             var p = Vector3.Lerp(a, b, f);
-            float z = p.y - -5000f;
+            float z = p.y - Espaco.BaseY;
             float ch = pista != null ? pista.ChaoDaMao(new Vector2(p.x, p.z)) : 0f;
             if (z > ch && z < Teto - 0.01f) continue;
             // A floor or ceiling cut clears bateu, so the target search below does not look past
@@ -951,7 +951,7 @@ internal static class Garra
         var alvoP = l.Alvo;
         if (alvoP == null)
         {
-            float z = l.Mao.position.y - -5000f;
+            float z = l.Mao.position.y - Espaco.BaseY;
             if (pa == null && l.Segura && z > 0.2f)
             {
                 // Sem pista: a mão presa no ar segura uma corda no ponto.
@@ -1010,7 +1010,7 @@ internal static class Garra
                 // Alça: segura para se pendurar.
                 if (!l.Segura) { Voltar(l); break; }
                 alvoP.Preso = true;
-                if (l.Corda == null) l.Corda = Corpo.Agarrar(new Vector3(alvoP.Pos.x, alvoP.Pos.z, alvoP.Pos.y - -5000f));
+                if (l.Corda == null) l.Corda = Corpo.Agarrar(new Vector3(alvoP.Pos.x, alvoP.Pos.z, alvoP.Pos.y - Espaco.BaseY));
                 break;
             case TipoAlvo.Scanner:
                 // A mão fica presa enquanto segura; solta quando a porta abre.

@@ -266,7 +266,7 @@ namespace JalveTro
                 {
                     float x = br.ReadSingle(), y = br.ReadSingle(), z = br.ReadSingle();
                     // abaixo do mundo 2D (y = -5000), com a altura escalada
-                    vs[j] = new Vector3(x, -5000f + y * fator, z);
+                    vs[j] = new Vector3(x, Espaco.BaseY + y * fator, z);
                     // para as grades: a altura sem o deslocamento
                     _px[j] = x; _ph[j] = y * fator; _py[j] = z;
                     if (x < minx) minx = x;

@@ -515,7 +515,7 @@ namespace JalveTro
                 {
                     var t = _parasitas[i].T;
                     // altura contada a partir da base do mundo 3D (y = -5000)
-                    sb.Append(" 3d=" + (t.position - new Vector3(0, -5000f, 0)).ToString("0.00") +
+                    sb.Append(" 3d=" + (t.position - new Vector3(0, Espaco.BaseY, 0)).ToString("0.00") +
                               " esc=" + _parasitas[i].Corpo.localScale.ToString("0.00") +
                               " ativo=" + t.gameObject.activeInHierarchy +
                               " camada=" + t.gameObject.layer);

@@ -243,7 +243,7 @@ internal sealed class Pista
         }
         // The course meshes are built in course coordinates, with rect y as 3D z, and the object
         // is dropped by 5000 in height.
-        f.Objeto("Poco_" + nome, _obj.transform, new Vector3(0f, -5000f, 0f));
+        f.Objeto("Poco_" + nome, _obj.transform, new Vector3(0f, Espaco.BaseY, 0f));
 
         // fios soltos pendurados na borda
         var fios = new Formas();
@@ -256,7 +256,7 @@ internal sealed class Pista
             Color cor = i == 0 ? new Color(0.9f, 0.2f, 0.15f) : i == 1 ? new Color(0.2f, 0.5f, 0.95f) : Amarelo;
             fios.Cilindro(de, ate, 0.012f, cor, 5, false);
         }
-        fios.Objeto("Fios_" + nome, _obj.transform, new Vector3(0f, -5000f, 0f));
+        fios.Objeto("Fios_" + nome, _obj.transform, new Vector3(0f, Espaco.BaseY, 0f));
 
         // faisca que pisca na parede (acesa em Quadro)
         var faisca = new Formas();
@@ -266,7 +266,7 @@ internal sealed class Pista
         faisca.Caixa(onde, new Vector3(0.05f, 0.05f, 0.05f), Quaternion.Euler(45f, 45f, 0f), new Color(1f, 0.95f, 0.6f));
         faisca.Caixa(onde + new Vector3(0.04f, 0.03f, 0.02f), new Vector3(0.025f, 0.025f, 0.025f), Quaternion.Euler(20f, 10f, 30f), Color.white);
         // The spark starts active; Quadro turns it on and off by its own rhythm.
-        _faiscas.Add(faisca.Objeto("Faisca_" + nome, _obj.transform, new Vector3(0f, -5000f, 0f)));
+        _faiscas.Add(faisca.Objeto("Faisca_" + nome, _obj.transform, new Vector3(0f, Espaco.BaseY, 0f)));
     }
 
     // ---------------------------------------------------------------- chao por area (gangorra e portoes)
@@ -675,7 +675,7 @@ internal sealed class Pista
         cabo.Cilindro(p2, p3, 0.025f, MetalEscuro, 6, false);
         cabo.Cilindro(p3, p4, 0.025f, MetalEscuro, 6, false);
         cabo.Cilindro(p4, p5, 0.025f, MetalEscuro, 6, false);
-        cabo.Objeto("CaboDica", _obj.transform, new Vector3(0f, -5000f, 0f));
+        cabo.Objeto("CaboDica", _obj.transform, new Vector3(0f, Espaco.BaseY, 0f));
     }
 
     /// <summary>O gerador principal na Eletrica, com a alavanca que liga a rede.</summary>

@@ -1079,7 +1079,7 @@ namespace JalveTro
                 Func<float, float, float> chao = Espaco.Chao;
                 // Camera height is shown relative to the -5000 base.
                 string camY = _cam != null
-                    ? " camY=" + (_cam.transform.position.y - -5000f).ToString("0.00", Ci)
+                    ? " camY=" + (_cam.transform.position.y - Espaco.BaseY).ToString("0.00", Ci)
                     : "";
                 if (chao == null)
                 {

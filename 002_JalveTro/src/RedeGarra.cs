@@ -295,7 +295,7 @@ internal static class RedeGarra
         // Little-endian, in centimetres, clamped to the i16 range: 1.234 becomes 123, and anything
         // beyond ±327.67 is saturated.
         void W(int k, float v) { short c = (short)Mathf.Clamp(Mathf.RoundToInt(v * 100), -32768, 32767); b[k] = (byte)(c & 255); b[k + 1] = (byte)((c >> 8) & 255); }
-        W(i, mundo.x); W(i + 2, mundo.z); W(i + 4, mundo.y - -5000f);
+        W(i, mundo.x); W(i + 2, mundo.z); W(i + 4, mundo.y - Espaco.BaseY);
     }
 
     // O olhar (yaw) em 16 bits nos bytes 16-17, com o flag no 18.
