@@ -15,9 +15,6 @@ internal static class Apagao
     public static bool Pedido;
     public static bool TemBateria;
 
-    /// <summary>
-    /// Dura also sets the tower braces' angle in degrees in CriarTorre, so changing it turns them.
-    /// </summary>
     public const float Dura = 60f;       // segundos de carga com a lanterna ligada
     public const float Enche = 8f; // segundos pra recarregar na luz
     /// <summary>
@@ -712,9 +709,9 @@ internal static class Apagao
         b.Torno(new float[] { .11f, .25f, .11f, .85f, .2f, .89f, .2f, .93f, .14f, .96f, 0f, .965f }, new Color32[] { Aco, Aco, Amarelo, Escuro, Escuro }, 18, false, 0f, 0f, 0f);
         for (var i = 0; i < 3; i++)
         {
-            var lado = (Dura + i * 120f) * (float)Math.PI / 180f;
-            b.Caixa(.245f * Mathf.Sin(lado), .55f, .245f * Mathf.Cos(lado), .05f, .66f, .05f, Escuro, Dura + i * 120f);
-            b.Caixa(.19f * Mathf.Sin(lado), .89f, .19f * Mathf.Cos(lado), .05f, .06f, .16f, Escuro, Dura + i * 120f);
+            var lado = (60f + i * 120f) * (float)Math.PI / 180f;
+            b.Caixa(.245f * Mathf.Sin(lado), .55f, .245f * Mathf.Cos(lado), .05f, .66f, .05f, Escuro, 60f + i * 120f);
+            b.Caixa(.19f * Mathf.Sin(lado), .89f, .19f * Mathf.Cos(lado), .05f, .06f, .16f, Escuro, 60f + i * 120f);
         }
         for (var i = 0; i < 3; i++) // aneis de cobre
             b.Toro(.18f, .028f, 22, 8, .37f + .17f * i, Cobre);

@@ -645,9 +645,9 @@ internal static class Garra
         var pistaMira = Pista.Atual;
         if (pistaMira == null) return;
         Alvo melhor = null;
-        // The best angle starts at Alcance (7), and Vector3.Angle is in degrees. So a near-miss
+        // The best angle starts at 7, and Vector3.Angle is in degrees. So a near-miss
         // target counts only within 7 degrees of the aim line.
-        float melhorAngulo = Alcance;
+        float melhorAngulo = 7f;
         foreach (var a in pistaMira.Alvos)
         {
             if (!a.Ativo) continue;
@@ -907,7 +907,7 @@ internal static class Garra
         if (l.Estado == EstadoMao.Guardada) return;
         // The recall sound plays only on the first call. Later calls in the same return are
         // silent.
-        if (l.Estado != EstadoMao.Voltando) Sons.Tocar("recolhe", FolgaParede, l.Esquerda ? 1f : 1.08f); // só na 1ª vez
+        if (l.Estado != EstadoMao.Voltando) Sons.Tocar("recolhe", 0.6f, l.Esquerda ? 1f : 1.08f); // só na 1ª vez
         l.Estado = EstadoMao.Voltando;
         l.Alvo = null;
     }
@@ -1134,7 +1134,7 @@ internal static class Garra
         if (l.Plugue && l.Estado == EstadoMao.Guardada) descanso += new Vector3(-0.03f * S, 0.03f, 0f);
         // The punho follows its rest point at rate dt·30, which is 0.5 per frame at 60 fps. A zero
         // position means first use, so it jumps straight to rest.
-        l.Punho.localPosition = Vector3.Lerp(l.Punho.localPosition == Vector3.zero ? descanso : l.Punho.localPosition, descanso, Mathf.Clamp01(dt * VelIda));
+        l.Punho.localPosition = Vector3.Lerp(l.Punho.localPosition == Vector3.zero ? descanso : l.Punho.localPosition, descanso, Mathf.Clamp01(dt * 30f));
         var qPunho = Quaternion.LookRotation(olhar, Vector3.up);
         l.Punho.localRotation = Compat12.Slerp(l.Punho.localRotation, qPunho, Mathf.Clamp01(dt * 14f));
 

@@ -83,14 +83,14 @@ internal static class MoldeTripulante
         Torno(tronco, LaterCima.ToArray(), 24, 0, -Corte, 0, (y, th) => MathF.Cos(th) < -0.25f ? 1 : 0);
         Elipsoide(tronco, new Vector3(0f, 0.588f - Corte, 0.204f), new Vector3(0.192f, 0.11f, 0.094f), 20, 12,
             _ => 2, BrilhoVisor);
-        Gomo(tronco, new Vector3(0f, 0.53f - Corte, -0.25f), new Vector3(0.175f, 0.1f, 0.095f), Corte, 16, 8, 1);
+        Gomo(tronco, new Vector3(0f, 0.53f - Corte, -0.25f), new Vector3(0.175f, 0.1f, 0.095f), 0.42f, 16, 8, 1);
 
         Cima = Fazer(tronco, "JalveTro_TripCima");
         ContornoCima = Contorno(tronco, 0.016f, "JalveTro_TripCimaContorno");
         // The Parte, Luz and Brilho arrays follow the mesh vertex order one to one.
         ParteCima = tronco.P.ToArray();
         LuzCima = Luz(tronco);
-        BrilhoCima = Brilho(tronco, Corte);
+        BrilhoCima = Brilho(tronco, 0.42f);
     }
     public static Mesh Perna => Coxa;
     public static Mesh ContornoPerna => ContornoCoxa;
@@ -238,7 +238,7 @@ internal static class MoldeTripulante
     /// <summary>Mochila atrás do corpo.</summary>
     public static void PecaMochila(M m, float inflar, int parte)
         => Gomo(m, new Vector3(0f, 0.45f, -0.25f),
-            new Vector3(0.175f + inflar, 0.17f + inflar, 0.095f + inflar), Corte, 16, 8, parte);
+            new Vector3(0.175f + inflar, 0.17f + inflar, 0.095f + inflar), 0.42f, 16, 8, parte);
 
     /// <summary>Fecha a malha e soma os triângulos dela.</summary>
     private static Mesh Fazer(M m, string nome)
@@ -308,7 +308,7 @@ internal static class MoldeTripulante
     {
         var l = new float[m.V.Count];
         for (int i = 0; i < l.Length; i++)
-            l[i] = Math.Clamp(Corte + 0.62f * Dot(m.N[i], DirLuz), 0f, 1f);
+            l[i] = Math.Clamp(0.42f + 0.62f * Dot(m.N[i], DirLuz), 0f, 1f);
         return l;
     }
 
@@ -338,7 +338,7 @@ internal static class MoldeTripulante
         if (u.z < 0.10f) return 0f;
         float ax = (u.x + 0.22f) / 0.36f, ay = (u.y - 0.45f) / 0.2f;
         float grande = 0.92f * MathF.Exp(-(ax * ax + ay * ay));
-        float bx = (u.x - Corte) / 0.14f, by = (u.y - 0.38f) / 0.13f;
+        float bx = (u.x - 0.42f) / 0.14f, by = (u.y - 0.38f) / 0.13f;
         float pequeno = 0.7f * MathF.Exp(-(bx * bx + by * by));
         float baixo = u.y < -0.25f ? 0.22f * Math.Clamp((-0.25f - u.y) / 0.5f, 0f, 1f) * u.z : 0f;
         return Math.Clamp(grande + pequeno + baixo, 0f, 1f);
@@ -361,7 +361,7 @@ internal static class MoldeTripulante
         ContornoCorpo = Contorno(corpo, 0.016f, "JalveTro_TripCorpoContorno");
         ParteCorpo = corpo.P.ToArray();
         LuzCorpo = Luz(corpo);
-        BrilhoCorpo = Brilho(corpo, Corte);
+        BrilhoCorpo = Brilho(corpo, 0.42f);
 
         var coxa = new M();
         PecaCoxa(coxa, Vector3.zero, 0f, 0);

@@ -221,9 +221,8 @@ namespace JalveTro
             {
                 // o coice: achata um pouco.
                 float u = Mathf.Sin(t / MorteCorte * Mathf.PI);
-                // MorteCorte doubles as the squash amount: at t = 0.05 the body is 1.08 wide and
-                // 0.9 tall.
-                escala = new Vector3(1f + 0.08f * u, 1f - MorteCorte * u, 1f + 0.08f * u);
+                // At t = 0.05 the body is 1.08 wide and 0.9 tall.
+                escala = new Vector3(1f + 0.08f * u, 1f - 0.1f * u, 1f + 0.08f * u);
             }
             else
             {
