@@ -60,7 +60,7 @@ internal static class Saguao3D
         float profundidade = 3.16f;
 
         // a laje embaixo
-        f.Caixa(Espaco.P(xi + 5.3f * 0.5f, yi + 3.16f * 0.5f, -0.03f),
+        f.Caixa(Espaco.P(xi + largura * 0.5f, yi + profundidade * 0.5f, -0.03f),
             new Vector3(largura, 0.06f, profundidade), rejunte);
 
         // as placas, com um rejunte fino entre elas

@@ -1303,10 +1303,10 @@ internal static class Garra
     // Escreve o estado das mãos e do corpo em 16 bytes para a rede.
     public static bool Escrever(byte[] b)
     {
-        if (!Ativa || (_e.Mao == null) || (_d.Mao == null) || b == null || b.Length < 16) return false;
+        if (!Ativa || (_e.Mao == null) || (_d.Mao == null) || b == null || b.Length < RedeGarra.Tamanho) return false;
         // State codes 0 to 3 fit the two bits each hand has in byte 1.
         static int Est(Lado l) => l.Estado == EstadoMao.Guardada ? 0 : l.Estado == EstadoMao.Indo ? 1 : l.Estado == EstadoMao.Presa ? 2 : 3;
-        b[0] = 71;
+        b[0] = RedeGarra.Marca;
         // Only the right hand's type is sent, masked to two bits, so a TipoMao value above 3 would
         // wrap.
         b[1] = (byte)(Est(_e) | Est(_d) << 2 | ((int)_d.Tipo & 3) << 4 | (_d.Carga > 0f ? 0x40 : 0));

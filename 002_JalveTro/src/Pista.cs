@@ -1122,7 +1122,7 @@ internal sealed class Pista
         if (emCima && g.Ponte && g.NaTabua(pes, 0.05f)) alvo = g.S(pes) < 0f ? g.Min : g.Max;
         else if (g.Puxando) alvo = g.Min;
         else if (g.Travada) alvo = Mathf.Clamp(g.Angulo, g.Min, g.Max);
-        else alvo = 40f;
+        else alvo = Gangorra.Repouso;
 
         float vel = g.Puxando ? 75f : emCima ? 55f : 45f;
         float antes = g.Angulo;
@@ -1330,7 +1330,7 @@ internal sealed class Pista
             foreach (var s in p.Scanners) s.Progresso = 0f;
         }
         // 40 is the resting angle AtualizarGangorra returns to when free.
-        if (Gang != null) { Gang.Travada = false; Gang.Puxando = false; Gang.Angulo = 40f; }
+        if (Gang != null) { Gang.Travada = false; Gang.Puxando = false; Gang.Angulo = Gangorra.Repouso; }
         Rede = false;
         if (Alavanca != null) Alavanca.Puxado = 0f;
         GangorraCruzada = BarreiraPassada = PainelLigado = SaltoPego = ChoquePego = false;

@@ -140,16 +140,16 @@ namespace JalveTro
         }
 
         /// <summary>
-        /// Yaw is in degrees, and 0.017453292 is π/180. Yaw 0 faces +y (0,1); yaw 90 faces (1,0).
+        /// Yaw is in degrees. Yaw 0 faces +y (0,1); yaw 90 faces (1,0).
         /// </summary>
         public static Vector2 Frente =>
-            new Vector2(Mathf.Sin(Yaw * 0.017453292f), Mathf.Cos(Yaw * 0.017453292f));
+            new Vector2(Mathf.Sin(Yaw * Mathf.Deg2Rad), Mathf.Cos(Yaw * Mathf.Deg2Rad));
 
         /// <summary>
         /// Right-hand perpendicular of Frente. Yaw 0 gives (1,0) and yaw 90 gives (0,-1).
         /// </summary>
         public static Vector2 Direita =>
-            new Vector2(Mathf.Cos(Yaw * 0.017453292f), -Mathf.Sin(Yaw * 0.017453292f));
+            new Vector2(Mathf.Cos(Yaw * Mathf.Deg2Rad), -Mathf.Sin(Yaw * Mathf.Deg2Rad));
 
         /// <summary>
         /// Keys are read only off mobile. The hands key is also ignored while the view is paused,
@@ -278,7 +278,7 @@ namespace JalveTro
             {
                 float x = olho.x;
                 float z = olho.z;
-                float ang = Yaw * 0.017453292f;
+                float ang = Yaw * Mathf.Deg2Rad;
                 float fx = (float)Math.Sin(ang);
                 float fy = (float)Math.Cos(ang);
 
