@@ -1219,7 +1219,7 @@ internal sealed class Pista
         Plugin.Registro.LogInfo("[fp] pista: PAINEL FINAL ligado");
     }
 
-    // ---------------------------------------------------------------- sabotagem (v20)
+    // ---------------------------------------------------------------- sabotagem
 
     /// <summary>Tipos de sabotagem, na ordem em que acontecem.</summary>
     public static readonly string[] Sabotagens = { "rede", "gangorra", "portoes", "cabo" };
@@ -1316,7 +1316,7 @@ internal sealed class Pista
         }
         Plugin.Registro.LogInfo("[fp] pista: SABOTAGEM " + s);
     }
-    // ---------------------------------------------------------------- passadas (v19)
+    // ---------------------------------------------------------------- passadas
 
     /// <summary>Recomeca a pista do zero.</summary>
     public void Recomecar()
