@@ -213,7 +213,7 @@ internal static class Contornos
 
     private static Rect AreaDoConsole(Console c)
     {
-        Bounds b = c.Image != null ? c.Image.bounds : new Bounds(((Component)c).transform.position, new Vector3(0.8f, 0.8f, 0f));
+        Bounds b = c.Image != null ? c.Image.bounds : new Bounds(c.transform.position, new Vector3(0.8f, 0.8f, 0f));
         // Pads 0.25 on every side. A console without an image uses a 0.8 box at its position.
         return Rect.MinMaxRect(b.min.x - 0.25f, b.min.y - 0.25f, b.max.x + 0.25f, b.max.y + 0.25f);
     }

@@ -196,7 +196,7 @@ internal static class EfeitosExtras3D
     {
         if (pc == null) return;
         Raiz();
-        IntPtr id = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)pc).Pointer;
+        IntPtr id = pc.Pointer;
         if (!_bolhas.TryGetValue(id, out Bolha b))
         {
             b = new Bolha { Go = Espaco.Objeto("escudo3d", _raiz.transform) };
@@ -314,7 +314,7 @@ internal static class EfeitosExtras3D
             _coluna = Coluna();
             _disco = Disco();
         }
-        IntPtr id = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)pc).Pointer;
+        IntPtr id = pc.Pointer;
         Scan s;
         // This local function reads s, so it may only be called after s has been assigned below.
         Transform Peca(string nome, Mesh m, Material mat, int ordem)

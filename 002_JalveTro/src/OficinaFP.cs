@@ -41,11 +41,11 @@ internal static class OficinaFP
 
                 // Cada leitura aceita uma propriedade ou um campo estático.
                 MemberInfo mi = t.GetProperty("Ativo", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-                _ativo = (MemberInfo)mi ?? t.GetField("Ativo", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                _ativo = mi ?? t.GetField("Ativo", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
                 mi = t.GetProperty("Versao", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-                _versao = (MemberInfo)mi ?? t.GetField("Versao", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                _versao = mi ?? t.GetField("Versao", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
                 mi = t.GetProperty("EmUso", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-                _emUso = (MemberInfo)mi ?? t.GetField("EmUso", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                _emUso = mi ?? t.GetField("EmUso", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
 
                 _montar = t.GetMethod("Montar",
                     BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static,
