@@ -807,7 +807,7 @@ internal static class Apagao
         Peca(nome, pai, b.Malha(nome, false), _mVert, 0);
         // The shell is the same mesh pushed out along the normals with reversed winding. Only its
         // back shows around the piece, as an outline.
-        var casca = Peca(nome + "_borda", pai, b.Casca(nome + "_borda", contorno), _mContorno, 0);
+        Peca(nome + "_borda", pai, b.Casca(nome + "_borda", contorno), _mContorno, 0);
     }
 
     // a celula de bateria

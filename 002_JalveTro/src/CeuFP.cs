@@ -200,7 +200,7 @@ internal static class CeuFP
         GameObject oTom = Espaco.Objeto("tom", _raiz.transform);
         _tom = oTom.transform;
         // Only the dome needs the directions, so this sphere's are discarded.
-        oTom.AddComponent<MeshFilter>().sharedMesh = Esfera(24, 16, out Vector3[] Esquecer);
+        oTom.AddComponent<MeshFilter>().sharedMesh = Esfera(24, 16, out _);
         MeshRenderer rT = oTom.AddComponent<MeshRenderer>();
         rT.sharedMaterial = _matTom;
         rT.sortingOrder = OrdemCupula - 1;
