@@ -123,7 +123,7 @@ internal static class Garra
     static Material _matTela;     // escuro da vista
 
     // Peça da garra feita de Gomos, com a casca do contorno por cima.
-    static void Peca(Lado l, Transform pai, Maos.B b, string nome, bool espelha)
+    static void Peca(Lado l, Transform pai, Maos.MalhaDeGomos b, string nome, bool espelha)
     {
         var go = Espaco.Objeto(nome, pai); go.layer = Espaco.CamadaMaos;
         var m = b.Malha("JalveTro_Garra_" + nome, espelha);
@@ -166,14 +166,14 @@ internal static class Garra
         l.Mao = oMao.transform;
 
         // Palma de três gomos.
-        var bm = new Maos.B();
+        var bm = new Maos.MalhaDeGomos();
         bm.Gomo(new(0f, 0f, 0.048f), new(0.062f, 0.026f, 0.058f), 24, 14, 1f);
         bm.Gomo(new(0f, 0.002f, 0.09f), new(0.058f, 0.024f, 0.022f), 22, 10, 1f);
         bm.Gomo(new(0f, -0.003f, 0f), new(0.045f, 0.032f, 0.032f), 20, 12, 1f);
         Peca(l, l.Mao, bm, "palma", l.Esquerda);
 
         // Pulseira na altura do pulso.
-        var bp = new Maos.B();
+        var bp = new Maos.MalhaDeGomos();
         bp.Gomo(new(0f, 0f, 0.008f), new(0.05f, 0.04f, 0.013f), 24, 8, 1f);
         var op = Espaco.Objeto("pulseira", l.Mao); op.layer = Espaco.CamadaMaos;
         l.Pulseira = bp.Malha("JalveTro_Pulseira", l.Esquerda); l.PulseiraLuz = bp.L.ToArray();
@@ -189,7 +189,7 @@ internal static class Garra
             var od = Espaco.Objeto("dedo" + (i + 1), l.Mao);
             od.layer = Espaco.CamadaMaos;
             od.transform.localPosition = new Vector3(darr[i] * S, 0.003f, 0.096f);
-            var bd = new Maos.B();
+            var bd = new Maos.MalhaDeGomos();
             bd.Gomo(new(0f, 0f, corndr[i] * 0.38f), new(0.0152f, 0.0158f, corndr[i] * 0.42f), 16, 10, 1f);
             bd.Gomo(new(0f, 0.0005f, corndr[i] * 0.78f), new(0.0141f, 0.0147f, corndr[i] * 0.36f), 16, 10, 1f);
             bd.Gomo(new(0f, 0.001f, corndr[i] * 1.06f), new(0.0128f, 0.0134f, corndr[i] * 0.3f), 16, 10, 1f);
@@ -203,7 +203,7 @@ internal static class Garra
         opolI.layer = Espaco.CamadaMaos;
         opolI.transform.localPosition = new Vector3(-0.054f * S, -0.006f, 0.026f);
         opolI.transform.localRotation = Quaternion.Euler(0f, -40f * S, 0f);
-        var bpol = new Maos.B();
+        var bpol = new Maos.MalhaDeGomos();
         bpol.Gomo(new(0f, 0f, 0.024f), new(0.0185f, 0.0175f, 0.032f), 16, 10, 1f);
         bpol.Gomo(new(0f, 0f, 0.06f), new(0.016f, 0.0155f, 0.028f), 16, 10, 1f);
         bpol.Gomo(new(0f, 0.0005f, 0.084f), new(0.0136f, 0.013f, 0.017f), 16, 10, 1f);
@@ -214,7 +214,7 @@ internal static class Garra
     // A mão inteira numa malha só: palma, quatro dedos e polegar.
     public static Mesh MaoInteira(string nome, bool esquerda, out float[] luz)
     {
-        var b = new Maos.B();
+        var b = new Maos.MalhaDeGomos();
         b.Gomo(new Vector3(0f, 0f, +0.048f), new Vector3(0.0620f, 0.0260f, 0.0580f), 18, 12, 1f); // palma
         b.Gomo(new Vector3(0f, 0.002f, +0.090f), new Vector3(0.0580f, 0.0240f, 0.0220f), 16, 8, 1f); // região dos dedos
         b.Gomo(new Vector3(0f, -0.003f, +0.000f), new Vector3(0.0450f, 0.0320f, 0.0320f), 16, 10, 1f); // base do polegar
@@ -241,7 +241,7 @@ internal static class Garra
     // A pulseira numa malha só.
     public static Mesh PulseiraInteira(string nome, out float[] luz)
     {
-        var b = new Maos.B();
+        var b = new Maos.MalhaDeGomos();
         b.Gomo(new(0f, 0f, 0.008f), new(0.050f, 0.040f, 0.013f), 18, 6, 1f);
         luz = b.L.ToArray(); return b.Malha(nome, false);
     }
@@ -288,7 +288,7 @@ internal static class Garra
         if (!doBlender)
         {
             // Cano do lançador.
-            var cano = new Maos.B();
+            var cano = new Maos.MalhaDeGomos();
             cano.Gomo(new Vector3(0f, 0f, -0.22f), new Vector3(0.070f, 0.070f, 0.220f), 28, 12, 0.72f);
             l.Tubo = cano.Malha("JalveTro_Lancador", false);
             l.TuboLuz = cano.L.ToArray();
@@ -299,7 +299,7 @@ internal static class Garra
             mrtb.sharedMaterial = _mat; mrtb.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; mrtb.receiveShadows = false;
 
             // Faixa em volta do cano.
-            var faixa = new Maos.B();
+            var faixa = new Maos.MalhaDeGomos();
             faixa.Gomo(new Vector3(0f, 0f, -0.16f), new Vector3(0.0725f, 0.0725f, 0.013f), 28, 6, 0.6f);
             l.Faixa = faixa.Malha("JalveTro_LancadorFaixa", false);
             l.FaixaLuz = faixa.L.ToArray();

@@ -105,13 +105,13 @@ internal sealed class MaoModelo
         // Detalhe ADAPTATIVO: a versão leve gasta menos gomos.
         int a = leve ? 16 : 22, u = leve ? 8 : 12, an = leve ? 10 : 14, ts = leve ? 6 : 8;
 
-        var palma = new Maos.B();
+        var palma = new Maos.MalhaDeGomos();
         palma.Gomo(new Vector3(0, 0f, 0.05f), new Vector3(0.058f, 0.029f, 0.056f), a, u, 1);        // carpo
         palma.Gomo(new Vector3(-0.027f, -0.006f, 0.032f), new Vector3(0.033f, 0.025f, 0.037f), a, u, 1);  // polpa do polegar
         palma.Gomo(new Vector3(0, 0.003f, 0.092f), new Vector3(0.056f, 0.025f, 0.023f), a, u, 1);  // pé dos dedos
         m.Peca(palma, m.Raiz, nome + "_palma", esquerda, mat, contorno, casca, 1f);
 
-        var punho = new Maos.B();
+        var punho = new Maos.MalhaDeGomos();
         punho.Gomo(new Vector3(0, -0.001f, -0.006f), new Vector3(0.050f, 0.036f, 0.024f), a, u, 1);
         m.Peca(punho, m.Raiz, nome + "_punho", esquerda, mat, contorno, casca, 0.6f);   // na sombra
 
@@ -128,7 +128,7 @@ internal sealed class MaoModelo
                 float fim = Comp[i] * Fatia[g];
                 // The radius shrinks by 7% of the base per segment: r, 0.93r, 0.86r.
                 float r = Raio[i] * (1f - 0.07f * g);
-                var pe = new Maos.B();
+                var pe = new Maos.MalhaDeGomos();
                 // Each shape reaches r*0.55 past both ends of its segment, so neighbouring
                 // segments overlap at the joint.
                 pe.Gomo(new Vector3(0, 0, fim * 0.5f), new Vector3(r, r * 1.04f, fim * 0.5f + r * 0.55f), an, ts, 1);
@@ -149,7 +149,7 @@ internal sealed class MaoModelo
             ju.transform.localPosition = jp;
             float fim = Polegar[g];
             float r = g == 0 ? 0.0196f : 0.0176f;
-            var pe = new Maos.B();
+            var pe = new Maos.MalhaDeGomos();
             pe.Gomo(new Vector3(0, 0, fim * 0.5f), new Vector3(r, r * 0.95f, fim * 0.5f + r * 0.55f), an, ts, 1);
             m.Peca(pe, ju.transform, nome + "_p" + g, esquerda, mat, contorno, casca, 1f);
             m.Juntas[g] = ju.transform;
@@ -162,7 +162,7 @@ internal sealed class MaoModelo
         return m;
     }
 
-    private void Peca(Maos.B b, Transform pai, string nome, bool espelha, Material mat,
+    private void Peca(Maos.MalhaDeGomos b, Transform pai, string nome, bool espelha, Material mat,
         Material contorno, float casca, float escuro)
     {
         var o = Espaco.Objeto(nome, pai);

@@ -133,7 +133,7 @@ internal static class Maos
     private static readonly float[] ApontarC = MaoModelo.Apontar;
 
     // molde de malha: gomos que viram malha e casca de contorno
-    internal sealed class B
+    internal sealed class MalhaDeGomos
     {
         public readonly List<Vector3> V = new List<Vector3>();
         public readonly List<Vector3> N = new List<Vector3>();

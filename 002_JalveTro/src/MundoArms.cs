@@ -133,7 +133,7 @@ namespace JalveTro
         private static void Malhas()
         {
             // osso: haste fina com duas bolotas em cada ponta
-            var o = new Maos.B();
+            var o = new Maos.MalhaDeGomos();
             // The shaft is 0.52 long, with a pair of knobs at each end at ±0.29.
             o.Gomo(Vector3.zero, new Vector3(0.26f, 0.045f, 0.045f), 14, 6);
             foreach (float lado in new[] { -0.29f, 0.29f })
@@ -176,7 +176,7 @@ namespace JalveTro
             m.colors32 = cores;
         }
 
-        private static GameObject Peca(string nome, Transform pai, Maos.B b, Color cor, Vector3 pos)
+        private static GameObject Peca(string nome, Transform pai, Maos.MalhaDeGomos b, Color cor, Vector3 pos)
         {
             var m = b.Malha("JalveTro_Arms_" + nome);
             Garra.Tingir(m, b.L.ToArray(), cor);
@@ -185,9 +185,9 @@ namespace JalveTro
             return go;
         }
 
-        private static Maos.B Bola(Vector3 r, int seg = 12, int an = 8)
+        private static Maos.MalhaDeGomos Bola(Vector3 r, int seg = 12, int an = 8)
         {
-            var b = new Maos.B();
+            var b = new Maos.MalhaDeGomos();
             b.Gomo(Vector3.zero, r, seg, an);
             return b;
         }
@@ -342,7 +342,7 @@ namespace JalveTro
             var raiz = Espaco.Objeto("Parasita" + i, _raiz.transform);
             p.T = raiz.transform;
             p.Corpo = Espaco.Objeto("corpo", p.T).transform;
-            var b = new Maos.B();
+            var b = new Maos.MalhaDeGomos();
             b.Gomo(new Vector3(0f, 0.42f, 0f), new Vector3(0.46f, 0.42f, 0.40f), 22, 14);
             p.Malha = b.Malha("JalveTro_Parasita"); p.Luz = b.L.ToArray(); p.Verts = b.V.ToArray();
             MalhaCor.Objeto("bolha", p.Corpo, p.Malha);
@@ -365,7 +365,7 @@ namespace JalveTro
             {
                 var tg = Espaco.Objeto("tentaculo" + i2, p.T);
                 tg.transform.localPosition = new Vector3(Mathf.Sin(angs[i2] * Mathf.Deg2Rad) * 0.30f, 0.08f, Mathf.Cos(angs[i2] * Mathf.Deg2Rad) * 0.24f);
-                var tb = new Maos.B();
+                var tb = new Maos.MalhaDeGomos();
                 tb.Gomo(new Vector3(0f, 0f, 0.1f), new Vector3(0.05f, 0.04f, 0.13f), 10, 6);
                 tb.Gomo(new Vector3(0f, -0.01f, 0.24f), new Vector3(0.035f, 0.03f, 0.09f), 10, 6);
                 var tmesh = tb.Malha("JalveTro_Tentaculo");
@@ -590,7 +590,7 @@ namespace JalveTro
         {
             _gigante = Espaco.Objeto("Gigante", _raiz.transform);
             _giganteCorpo = Espaco.Objeto("corpo", _gigante.transform).transform;
-            var b = new Maos.B();
+            var b = new Maos.MalhaDeGomos();
             b.Gomo(new Vector3(0, 1.1f, 0), new Vector3(1.2f, 0.98f, 1.0f), 28, 18);
             b.Gomo(new Vector3(0, 0.32f, 0), new Vector3(1.28f, 0.34f, 1.08f), 28, 8);
             _gigMalha = b.Malha("JalveTro_GiganteCorpo"); _gigLuz = b.L.ToArray(); _gigVerts = b.V.ToArray();
