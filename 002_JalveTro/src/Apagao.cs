@@ -62,7 +62,7 @@ internal static class Apagao
     static Texture2D _tFuro, _tHalo;
     static IntPtr _nave;
 
-    static float _f;
+    static float _facho;
     static float _raioV;
     static float _tempo;
     static float _proxSala;
@@ -111,7 +111,7 @@ internal static class Apagao
         {
             // Level 2 when off or the light is above .55; otherwise 1 if the beam is above .4,
             // else 0.
-            if (Ativo && !(_luz > .55f)) return _f > .4f ? 1 : 0;
+            if (Ativo && !(_luz > .55f)) return _facho > .4f ? 1 : 0;
             return 2;
         }
     }
@@ -235,7 +235,7 @@ internal static class Apagao
         if (acesa && Carga < .18f) // pisca quando a carga esta acabando
             facho = Mathf.Sin(_tempo * 23f) + Mathf.Sin(_tempo * 37f + 1.3f) + Mathf.Sin(_tempo * 7.1f + .4f) > 1.1f ? .12f : .45f + .55f * (Carga / .18f);
         // The beam reaches its target in at most .06 s.
-        _f = Mathf.MoveTowards(_f, facho, dt / .06f);
+        _facho = Mathf.MoveTowards(_facho, facho, dt / .06f);
 
         // o furo fica um pouco pra tras quando a camera gira
         var dYaw = Compat12.DeltaAngle(_yawAnt, PrimeiraPessoa.Yaw);
@@ -252,10 +252,10 @@ internal static class Apagao
         // where the hole texture is opaque the hole sheet brings it down to dentro. With the beam
         // fully on and no room light, fora is 1 and dentro .055. With the beam off, fora is .22,
         // dentro .165 and alfaFuro 1 - .165/.22 = .25.
-        var fora = Mathf.Lerp(Mathf.Lerp(SemLanterna, 1f, _f), 1f, _luz);
+        var fora = Mathf.Lerp(Mathf.Lerp(SemLanterna, 1f, _facho), 1f, _luz);
         // Taking the Min with fora keeps dentro at or below fora, so alfaFuro never goes negative.
         // The Max(.001) below only guards the division when fora is zero.
-        var dentro = Mathf.Lerp(Mathf.Min(Mathf.Lerp(.165f, ForaDoFacho, _f), fora), 1f, _luz);
+        var dentro = Mathf.Lerp(Mathf.Min(Mathf.Lerp(.165f, ForaDoFacho, _facho), fora), 1f, _luz);
         var alfaLisa = 1f - fora;
         var alfaFuro = 1f - dentro / Mathf.Max(.001f, fora);
         // Sheets below alpha .004 are switched off rather than drawn nearly invisible.
@@ -277,7 +277,7 @@ internal static class Apagao
         // Range shrinks from 6.2 toward 3.4 only once charge drops below .18. At charge .09 it is
         // 4.8.
         var alcance = Mathf.Lerp(AlcanceFraca, AlcanceLigada, Mathf.Clamp01(Carga / .18f));
-        var r = Mathf.Lerp(AlcanceApagada, alcance, _f);
+        var r = Mathf.Lerp(AlcanceApagada, alcance, _facho);
         // Weighting by _luz squared keeps the radius small until the light is nearly full. The
         // result never exceeds the caller's raio. At _luz .5 it is only a quarter of the way back.
         _raioV = Mathf.Lerp(Mathf.Min(raio, r), raio, _luz * _luz);
@@ -295,7 +295,7 @@ internal static class Apagao
                 // (30900) and the glows (31200).
                 neblina.Ordem(escuro ? OrdemNeblina : -30000);
             }
-            neblina.Abre = escuro ? Mathf.Lerp(Mathf.Lerp(.3f, .6f, _f), .8f, _luz) : .8f;
+            neblina.Abre = escuro ? Mathf.Lerp(Mathf.Lerp(.3f, .6f, _facho), .8f, _luz) : .8f;
             var e = Mathf.Lerp(EscuroDaNeblina, _escuroAntes, _luz);
             // Small changes under .004 are skipped while dark. When leaving dark, the exact
             // recorded value is written back.
@@ -525,7 +525,7 @@ internal static class Apagao
 
     public static string Info()
     {
-        var s = "apagao pedido=" + Pedido + " ativo=" + Ativo + " sala=" + _salaDoJogador + " luz=" + _luz.ToString("0.00") + "(alvo " + _luzAlvo.ToString("0.00") + ") lanterna=" + LanternaLigada + " carga=" + Carga.ToString("0.00") + " f=" + _f.ToString("0.00") + " raio=" + _raioV.ToString("0.00") + " bateriaNaMao=" + TemBateria + " custoMeu=" + CustoMs.ToString("0.000") + "ms";
+        var s = "apagao pedido=" + Pedido + " ativo=" + Ativo + " sala=" + _salaDoJogador + " luz=" + _luz.ToString("0.00") + "(alvo " + _luzAlvo.ToString("0.00") + ") lanterna=" + LanternaLigada + " carga=" + Carga.ToString("0.00") + " f=" + _facho.ToString("0.00") + " raio=" + _raioV.ToString("0.00") + " bateriaNaMao=" + TemBateria + " custoMeu=" + CustoMs.ToString("0.000") + "ms";
         foreach (var t in _torres)
             s = s + " | " + t.Nome + " em " + t.Pos.ToString("0.00") + " yaw " + t.Yaw.ToString("0") + " estado=" + t.Estado + " luz=" + t.Luz.ToString("0.00")
                 + (t.Area != null ? " area " + ((Vector2)t.Area.bounds.min).ToString("0.0") + ".." + ((Vector2)t.Area.bounds.max).ToString("0.0") : " SEM AREA");
@@ -565,17 +565,17 @@ internal static class Apagao
 
         // uma torre por sala: acha a area da sala dela e um lugar livre perto da posicao preferida
         var msC = Compat12.MascaraDe(eu.Collider.gameObject.layer);
-        foreach (var bom in _torres)
+        foreach (var torre in _torres)
         {
-            bom.Area = null;
+            torre.Area = null;
             foreach (var sala in ShipStatus.Instance.AllRooms)
             {
-                if (sala != null && sala.RoomId == bom.Sala && sala.roomArea != null) bom.Area = sala.roomArea;
+                if (sala != null && sala.RoomId == torre.Sala && sala.roomArea != null) torre.Area = sala.roomArea;
             }
-            bom.Pos = Encaixar(bom.Pref, .4f, bom.Area, msC);
-            bom.Yaw = bom.YawPref;
-            bom.Estado = 0; bom.T = 0f; bom.Luz = 0f;
-            CriarTorre(bom);
+            torre.Pos = Encaixar(torre.Pref, .4f, torre.Area, msC);
+            torre.Yaw = torre.YawPref;
+            torre.Estado = 0; torre.T = 0f; torre.Luz = 0f;
+            CriarTorre(torre);
         }
         _caixaPos = CaixaPref; _caixaYaw = 0f;
         CriarCaixa();
@@ -585,7 +585,7 @@ internal static class Apagao
         // Starting at full light lets the dark fade in over .35 s. _escuroAntes at -1 makes the
         // fog value be captured on the first frame.
         _luz = 1f;
-        _f = 0f; _proxSala = 0f;
+        _facho = 0f; _proxSala = 0f;
         _escuroAntes = -1f;
         _ordemTrocada = false;
         _yawAnt = PrimeiraPessoa.Yaw; _pitchAnt = PrimeiraPessoa.Pitch;
@@ -604,7 +604,7 @@ internal static class Apagao
         TemBateria = false;
         // Tower bodies go with the root. Colliders are not under the root, so they are destroyed
         // here.
-        foreach (var bom in _torres) { Espaco.Destruir(bom.Colisor); bom.Colisor = null; bom.Go = null; bom.Area = null; bom.Estado = 0; bom.Luz = 0f; }
+        foreach (var torre in _torres) { Espaco.Destruir(torre.Colisor); torre.Colisor = null; torre.Go = null; torre.Area = null; torre.Estado = 0; torre.Luz = 0f; }
         // The flashlight and hand cell hang from the hand roots, not the root, so they are
         // destroyed on their own.
         Espaco.Destruir(_caixaCol); Espaco.Destruir(_folhaLisa); Espaco.Destruir(_folhaFuro); Espaco.Destruir(_lanterna); Espaco.Destruir(_cela);
@@ -701,7 +701,7 @@ internal static class Apagao
     {
         t.Go = Espaco.Objeto("JalveTro_Torre_" + t.Nome, _raiz.transform);
         t.Go.transform.localScale = Vector3.one * Tamanho;
-        var b = new Mb();
+        var b = new MalhaSombreada();
 
         // base
         b.Torno(new float[] { .34f, 0f, .34f, .07f, .31f, .1f, .31f, .19f, .27f, .23f, .13f, .26f }, new Color32[] { Escuro, Escuro, Amarelo, Aco, Aco }, 20, false, 0f, 0f, 0f);
@@ -728,7 +728,7 @@ internal static class Apagao
         for (var i = 0; i < 3; i++)
         {
             t.MAnel[i] = Brilho("Anel" + i);
-            var a = new Mb();
+            var a = new MalhaSombreada();
             // The glow ring is slightly thicker than the copper ring (.0295 against .028), so it
             // covers it at the same height.
             a.Toro(.18f, .0295f, 22, 8, 0f, Amarelo);
@@ -736,12 +736,12 @@ internal static class Apagao
             go.transform.localPosition = new Vector3(0f, .37f + .17f * i, 0f);
         }
         t.MSubida = Brilho("Subida");
-        var c = new Mb();
+        var c = new MalhaSombreada();
         c.Toro(.128f, .016f, 20, 6, 0f, Amarelo);
         t.Subida = Peca("subida", t.Go.transform, c.Malha("subida", false, true), t.MSubida, OrdemBrilho + 1).transform;
 
         t.MBulbo = Brilho("Bulbo");
-        var d = new Mb();
+        var d = new MalhaSombreada();
         d.Esfera(0f, 0f, 0f, .127f, 18, 12, Amarelo);
         var bulbo = Peca("bulbo", t.Go.transform, d.Malha("bulbo", false, true), t.MBulbo, OrdemBrilho);
         bulbo.transform.localPosition = new Vector3(0f, 1.065f, 0f);
@@ -755,7 +755,7 @@ internal static class Apagao
         chao.localPosition = new Vector3(0f, .02f, 0f);
         chao.localRotation = Quaternion.Euler(90f, 0f, 0f); // deitado no chao
         t.MLed = Brilho("Led");
-        var f = new Mb();
+        var f = new MalhaSombreada();
         f.Caixa(0f, 0f, 0f, .05f, .03f, .012f, Amarelo, 0f);
         var led = Peca("led", t.Go.transform, f.Malha("led", false, true), t.MLed, OrdemBrilho);
         led.transform.localPosition = new Vector3(.085f, .462f, .36f); // do lado do painel
@@ -775,7 +775,7 @@ internal static class Apagao
         _caixa = Espaco.Objeto("JalveTro_CaixaDeBateria", _raiz.transform);
         _caixa.transform.localScale = Vector3.one * TamanhoCaixa;
 
-        var b = new Mb();
+        var b = new MalhaSombreada();
         b.Caixa(0f, .15f, 0f, .56f, .3f, .36f, Escuro, 0f);
         b.Caixa(0f, .31f, 0f, .6f, .04f, .4f, Aco, 0f);          // tampa
         b.Caixa(0f, .015f, 0f, .6f, .03f, .4f, Aco, 0f);         // base
@@ -802,7 +802,7 @@ internal static class Apagao
     }
 
     // a peca com as cores nos vertices e uma casca escura um pouco maior por tras, de contorno
-    static void Vestir(Transform pai, Mb b, string nome, float contorno)
+    static void Vestir(Transform pai, MalhaSombreada b, string nome, float contorno)
     {
         Peca(nome, pai, b.Malha(nome, false), _mVert, 0);
         // The shell is the same mesh pushed out along the normals with reversed winding. Only its
@@ -811,9 +811,9 @@ internal static class Apagao
     }
 
     // a celula de bateria
-    static Mb MalhaDaCela()
+    static MalhaSombreada MalhaDaCela()
     {
-        var b = new Mb();
+        var b = new MalhaSombreada();
         b.Torno(new float[]
         {
             0f, -.092f, .054f, -.092f, .06f, -.082f, .06f, -.05f, .056f, -.046f, .056f, -.02f, .057f, -.018f, .057f, .018f, .056f, .02f, .056f, .046f, .06f, .05f, .06f, .082f, .052f, .092f,
@@ -823,9 +823,9 @@ internal static class Apagao
     }
 
     // a lanterna da mao direita
-    static Mb MalhaDaLanterna()
+    static MalhaSombreada MalhaDaLanterna()
     {
-        var b = new Mb();
+        var b = new MalhaSombreada();
         b.Torno(new float[]
         {
             0f, -.175f, .024f, -.175f, .03f, -.165f, .03f, -.14f, .026f, -.134f, .026f, .07f, .031f, .074f, .031f, .086f, .028f, .09f, .05f, .125f, .05f, .185f, .054f, .188f, .054f,
@@ -861,7 +861,7 @@ internal static class Apagao
             for (var i = 0; i < 4; i++) // LEDs da carga
             {
                 _mLed[i] = Meu(new Material(Materiais.Achar("Unlit/Color")) { name = "JalveTro_Led" + i, hideFlags = HideFlags.HideAndDontSave });
-                var l = new Mb();
+                var l = new MalhaSombreada();
                 l.Caixa(0f, .0355f, -.1285f + i * .019f, .018f, .004f, .011f, Lima, 0f);
                 NaMao(_lanterna.transform, l.Malha("JalveTro_Led", false), _mLed[i], 0);
             }
@@ -910,7 +910,7 @@ internal static class Apagao
             _mLed[i].color = aceso ? cor : new Color(.1f, .11f, .13f);
         }
         // The lens glow follows the beam, dimmed by up to 55% in full light.
-        _mLente.color = new Color(1f, .93f, .74f, _f * .75f * (1f - .55f * _luz));
+        _mLente.color = new Color(1f, .93f, .74f, _facho * .75f * (1f - .55f * _luz));
         _lente.rotation = PrimeiraPessoa.Cam.transform.rotation;
     }
 
@@ -1075,7 +1075,7 @@ internal static class Apagao
     }
 
     // monta malhas com cor por vertice, ja sombreadas por uma luz fixa
-    sealed class Mb
+    sealed class MalhaSombreada
     {
         readonly List<Vector3> _v = new List<Vector3>();
         readonly List<Vector3> _n = new List<Vector3>();
