@@ -113,7 +113,7 @@ namespace JalveTro
     /// <summary>Duto no mundo: moldura escura + tampa azulada com ripas, presa por uma dobradiça.</summary>
     internal sealed class Dutos3D
     {
-        private sealed class Um
+        private sealed class Duto
         {
             public Vent V;
             public SpriteRenderer R;
@@ -131,7 +131,7 @@ namespace JalveTro
             public int ArmsQuadro = -10;
         }
 
-        private readonly List<Um> _dutos = new List<Um>();
+        private readonly List<Duto> _dutos = new List<Duto>();
         private readonly List<Mesh> _malhas = new List<Mesh>();
 
         public int Quantos => _dutos.Count;
@@ -219,7 +219,7 @@ namespace JalveTro
 
                     Sprite parado = null;
                     try { parado = rend != null ? rend.sprite : null; } catch { }
-                    d._dutos.Add(new Um
+                    d._dutos.Add(new Duto
                     {
                         V = vent, R = rend, Parado = parado,
                         Tampa = dob.transform, Lado = lado.transform, Raiz = raiz, W = w, P = h,
@@ -239,7 +239,7 @@ namespace JalveTro
         public void ParaContorno(List<(Vent v, SpriteRenderer qual, Transform raiz, Mesh malha)> saida)
         {
             saida.Clear();
-            foreach (Um u in _dutos)
+            foreach (Duto u in _dutos)
                 if (u.Raiz != null && u.Moldura != null)
                     saida.Add((u.V, u.R, u.Raiz.transform, u.Moldura));
         }
@@ -250,7 +250,7 @@ namespace JalveTro
             // Only the first vent with a matching id is updated. An unknown id records nothing.
             for (int i = 0; i < _dutos.Count; i++)
             {
-                Um u = _dutos[i];
+                Duto u = _dutos[i];
                 try { if (u.V == null || u.V.Id != id) continue; } catch { continue; }
                 u.ArmsAberta = aberta;
                 u.ArmsDesloc = desloc;
@@ -268,7 +268,7 @@ namespace JalveTro
         public void Quadro()
         {
             float dt = Time.deltaTime;
-            foreach (Um u in _dutos)
+            foreach (Duto u in _dutos)
             {
                 if (u.Raiz == null || u.Tampa == null) continue;
                 if (!u.BaseLida) { u.TampaBase = u.Tampa.localPosition; u.BaseLida = true; }
