@@ -47,7 +47,7 @@ internal static class GarrasDosOutros
     {
         public int Estado;
         public Vector3 Alvo, Atual;
-        public GameObject? Cabeca, Braco;
+        public GameObject? Mao, Braco;
         public Mesh? Tinta, BracoMalha, Pulseira;
         public float[]? Brilho, PulseiraLuz;
 
@@ -286,7 +286,7 @@ internal static class GarrasDosOutros
 
     private static void Mostrar(Lado l, bool ver)
     {
-        if (l.Cabeca != null && l.Cabeca.activeSelf != ver) l.Cabeca.SetActive(ver);
+        if (l.Mao != null && l.Mao.activeSelf != ver) l.Mao.SetActive(ver);
         if (l.Braco != null && l.Braco.activeSelf != ver) l.Braco.SetActive(ver);
     }
 
@@ -357,7 +357,7 @@ internal static class GarrasDosOutros
                         l.Atual = Vector3.zero;
                         continue;
                     }
-                    if (l.Cabeca == null) l.Cabeca = Mao3D(l, i == 0, _raiz.transform);
+                    if (l.Mao == null) l.Mao = Mao3D(l, i == 0, _raiz.transform);
                     if (o.Cor.r >= 0) Tintar(l, Garra.CorDaMao(i == 0, (TipoMao)Mathf.Clamp(o.TipoD, 0, 2), o.Cor));
                     var anel = Garra.CorDoAnel(i == 0, (TipoMao)Mathf.Clamp(o.TipoD, 0, 2));
                     // Pulses between the ring colour and white at 18 rad/s, about 2.9 times per
@@ -380,18 +380,18 @@ internal static class GarrasDosOutros
                         var rz = z.sqrMagnitude > 1e-6f ? z.normalized : corpo.forward;
                         // Places the hand 0.05 behind the target, facing along the elbow-to-hand
                         // direction.
-                        l.Cabeca.transform.SetPositionAndRotation(l.Atual - rz * 0.05f, Quaternion.LookRotation(rz, Vector3.up));
+                        l.Mao.transform.SetPositionAndRotation(l.Atual - rz * 0.05f, Quaternion.LookRotation(rz, Vector3.up));
                         // The arm ends 0.04 inside the hand, so no gap shows at the wrist.
-                        var meio = l.Cabeca.transform.TransformPoint(new Vector3(0, 0, -0.04f));
+                        var meio = l.Mao.transform.TransformPoint(new Vector3(0, 0, -0.04f));
                         Braco(l, ombro, cotovelo, meio, cor);
                     }
                     else
                     {
                         // Sem dados: a mão fica pendurada ao lado do corpo.
                         var afora = corpo.TransformPoint(new Vector3(s * 0.35f, 0.36f, 0.03f));
-                        l.Cabeca.transform.SetPositionAndRotation(afora, Quaternion.LookRotation(-corpo.up, corpo.right * s));
+                        l.Mao.transform.SetPositionAndRotation(afora, Quaternion.LookRotation(-corpo.up, corpo.right * s));
                         l.Atual = afora;
-                        var meio = l.Cabeca.transform.TransformPoint(new Vector3(0, 0, -0.04f));
+                        var meio = l.Mao.transform.TransformPoint(new Vector3(0, 0, -0.04f));
                         Braco(l, ombro, corpo.TransformPoint(new Vector3(s * 0.38f, 0.52f, -0.24f)), meio, cor);
                     }
                     l.Fora = mostrar;
