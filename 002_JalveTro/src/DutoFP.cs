@@ -23,7 +23,7 @@ internal static class DutoFP
     // sempre falso: a camera nao olha de baixo pra cima no duto.
     public static bool Embaixo => false;
 
-    private static Vent _sala;
+    private static Vent _duto;
     // 0 = 1a pessoa normal, 1 = vista de fora do duto; interpola nas duas direcoes.
     private static float _mix;
     private static float _relogio;
@@ -142,7 +142,7 @@ internal static class DutoFP
         if (!dentro || atual == null || cam == null) { Desmontar(); return; }
 
         // A new vent means new neighbours, so the whole screen is rebuilt.
-        if (atual != _sala) Montar(atual, cam);
+        if (atual != _duto) Montar(atual, cam);
         EsconderSetas2D(atual);
         if (_hud != null && !_hud.activeSelf) _hud.SetActive(true);
 
@@ -183,7 +183,7 @@ internal static class DutoFP
     private static void Montar(Vent v, Camera cam)
     {
         Desmontar();
-        _sala = v;
+        _duto = v;
         try
         {
             _hud = Espaco.Objeto("JalveTro_DutoTela", null);
@@ -384,14 +384,14 @@ internal static class DutoFP
             var c = _aviso.color; c.a = 0.75f + 0.25f * Mathf.Sin(_relogio * 3f); _aviso.color = c;
         }
 
-        if (_sala == null || _setas.Count == 0) return;
+        if (_duto == null || _setas.Count == 0) return;
 
-        Vector3 centro = Espaco.P(Centro(_sala), 0.05f);
+        Vector3 centro = Espaco.P(Centro(_duto), 0.05f);
         Vector2 centroTela = cam.WorldToViewportPoint(centro);
         for (int i = 0; i < _setas.Count; i++)
         {
             var s = _setas[i];
-            Vector2 dm = Centro(s.Para) - Centro(_sala);
+            Vector2 dm = Centro(s.Para) - Centro(_duto);
             // Two vents with the same centre would give a zero vector, so right is used instead.
             if (dm.sqrMagnitude < 0.0001f) dm = Vector2.right;
             dm.Normalize();
@@ -533,7 +533,7 @@ internal static class DutoFP
     private static void Desmontar()
     {
         VoltarSetas2D();
-        _sala = null; _escolhido = -1;
+        _duto = null; _escolhido = -1;
         if (_hud != null) Espaco.Destruir(_hud);
         _hud = null; _aviso = null;
         // Meshes made with new Mesh are not destroyed along with the GameObjects, so each arrow
@@ -594,7 +594,7 @@ internal static class DutoFP
         try
         {
             // o proprio jogo troca o personagem de duto
-            var v = _sala;
+            var v = _duto;
             string erro = null;
             bool ok = v.TryMoveToVent(_setas[clicada].Para, ref erro);
             Pulos++;
