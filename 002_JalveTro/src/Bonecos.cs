@@ -57,8 +57,8 @@ internal static class Bonecos {
             }
             // The pet stays shown only while the point Espaco.P gives for it (0.2 up) is more than
             // 0.45 from the eye. Any closer, or with Pet3D switched off, it is hidden.
-            bool perto = (Espaco.P(pet.transform.position, 0.2f) - olho).magnitude > 0.45f;
-            if (!p.Atualizar(perto && Pet3D.Ligado, mascara, dt)) p.Esconder();
+            bool longe = (Espaco.P(pet.transform.position, 0.2f) - olho).magnitude > 0.45f;
+            if (!p.Atualizar(longe && Pet3D.Ligado, mascara, dt)) p.Esconder();
         } catch (System.Exception e) {
             // Only the first three errors are logged. The counter is shared with the other-player
             // pet log.
@@ -213,17 +213,17 @@ internal static class Bonecos {
                         t => EhDoPet(t, cos) || (luzT != null && t.IsChildOf(luzT)), nomeTmp);
             }
             Vector2 pos = pc.transform.position;
-            bool visNorosto;
-            if (!fantasmaVeTudo) { var vd = pos - luz; visNorosto = vd.magnitude <= raioLuz + 0.15f; }
-            else visNorosto = true;
-            if (TesteSemCorpo.Contains(pc.PlayerId)) visNorosto = false;
+            bool visNaLuz;
+            if (!fantasmaVeTudo) { var vd = pos - luz; visNaLuz = vd.magnitude <= raioLuz + 0.15f; }
+            else visNaLuz = true;
+            if (TesteSemCorpo.Contains(pc.PlayerId)) visNaLuz = false;
             bool visAqui = true;
             try { if (trip3d && corpoJ != null) visAqui = corpoJ.enabled && corpoJ.gameObject.activeInHierarchy; } catch { }
             // A non-empty Duto means the player is in a vent, so the mirror is hidden.
             if (trip3d && _trip.TryGetValue(pc.Pointer, out var td) && td.Duto.Length > 0) visAqui = false; // no duto: não aparece
             // In 3D the foot comes from the game sprite; in 2D it is a fixed 0.36 below the
             // position.
-            e.Atualizar(new Vector2(pos.x, trip3d ? pe : pos.y - PeAbaixo), trip3d ? pe : float.NaN, olho, 0, mascara, visNorosto & visAqui);
+            e.Atualizar(new Vector2(pos.x, trip3d ? pe : pos.y - PeAbaixo), trip3d ? pe : float.NaN, olho, 0, mascara, visNaLuz & visAqui);
             // ícone de voz, desligado na reunião
             bool reuniao = false;
             try { reuniao = MeetingHud.Instance != null; } catch { }
@@ -238,14 +238,14 @@ internal static class Bonecos {
                     if (!_pets.TryGetValue(pet.Pointer, out var ep))
                         _pets[pet.Pointer] = ep = new Espelho(pet.transform, pai, "JalveTro_Pet");
                     Vector2 pp = pet.transform.position;
-                    bool visPetNorosto;
-                    if (!fantasmaVeTudo) { var vd = pp - luz; visPetNorosto = vd.magnitude <= raioLuz + 0.15f; }
-                    else visPetNorosto = true;
+                    bool visPetNaLuz;
+                    if (!fantasmaVeTudo) { var vd = pp - luz; visPetNaLuz = vd.magnitude <= raioLuz + 0.15f; }
+                    else visPetNaLuz = true;
                     bool petNoMapa = false;
                     if (trip3d && Pet3D.Ligado) {
                         if (!_pets3D.TryGetValue(pet.Pointer, out var p3))
                             _pets3D[pet.Pointer] = p3 = new Pet3D(pet.transform, pai, "JalveTro_Pet3D");
-                        bool vis = visPetNorosto || (TelaCameras3D.Aberta && TelaCameras3D.Ve(pp));
+                        bool vis = visPetNaLuz || (TelaCameras3D.Aberta && TelaCameras3D.Ve(pp));
                         try { petNoMapa = p3.Atualizar(vis, mascara, dt); }
                         catch (System.Exception erro) { petNoMapa = false; p3.Esconder();
                             if (_errosPet3D++ < 3) Plugin.Registro.LogWarning("[fp] pet 3D: " + erro.Message); }
@@ -253,7 +253,7 @@ internal static class Bonecos {
                     // When the 3D pet is on the map, the 2D one is hidden in its place.
                     if (petNoMapa) { ep.Esconder(); }   // o pet 3D toma o lugar do 2D
                     else {
-                        ep.Atualizar(new Vector2(pp.x, pp.y - 0.12f), float.NaN, olho, 0, mascara, visPetNorosto);
+                        ep.Atualizar(new Vector2(pp.x, pp.y - 0.12f), float.NaN, olho, 0, mascara, visPetNaLuz);
                         if (ep.Visivel) _visiveis.Add(ep);
                     }
                 }
