@@ -311,8 +311,8 @@ internal static class BracosFP {
    return;
   }
   SemArms(false);
-  bool chuteHoje = !ui && cam != null && eu != null && !Garra.Ativa;
-  PublicarMira(cam, eu, chuteHoje, out var alvo3D);
+  bool miraLigada = !ui && cam != null && eu != null && !Garra.Ativa;
+  PublicarMira(cam, eu, miraLigada, out var alvo3D);
   if (TesteFingir && eu != null) Fingir(eu, alvo3D);
   float[] est; try { est = AppDomain.CurrentDomain.GetData(ChaveEstado) as float[]; } catch { est = null; }
   // The state array must hold at least 16 blocks of 16 floats (256), one block per player id. It
@@ -350,8 +350,8 @@ internal static class BracosFP {
     if (minha) LocalAtivo = true;
     try
     {
-     if (Tripulante3D.LerCores(p.cosmetics.currentBodySprite.BodySprite, out var meio, out var aba, out var gorro, out _, out _))
-      Colorir(par, meio, aba);
+     if (Tripulante3D.LerCores(p.cosmetics.currentBodySprite.BodySprite, out var corpo, out var tras, out _, out _, out _))
+      Colorir(par, corpo, tras);
     }
     catch { }
     // A scale near zero counts as 1; the result is held to 0.5-2.5.
@@ -402,7 +402,7 @@ internal static class BracosFP {
  {
   var t = cam.transform;
   // Side 0 gets s = -1, mirroring view-space x.
-  bool dir = lado == 0; float s = dir ? -1f : 1f;
+  bool esq = lado == 0; float s = esq ? -1f : 1f;
   float esticadaAlvo = est[b0 + 4 + lado];
   bool fechada = est[b0 + 6 + lado] > 0.5f;
   bool antes = l.Esticada;
@@ -411,16 +411,16 @@ internal static class BracosFP {
   // make it flicker.
   l.Esticada = l.Esticada ? esticadaAlvo > 0.2f : esticadaAlvo > 0.3f; // histerese PRÓPRIA de cada braço
   if (antes != l.Esticada) Trocas++;
-  if (dir) _tE = l.T; else _tD = l.T;
+  if (esq) _tE = l.T; else _tD = l.T;
   // T covers 0 to 1 in 0.2 s whatever the frame rate. The smoothstep below turns it into the blend
   // weight p.
   l.T = Mathf.MoveTowards(l.T, l.Esticada ? 1f : 0f, dt / 0.2f);
   float p = l.T * l.T * (3f - 2f * l.T);
   if (l.Esticada) LocalEsticado = true;
   var ombro = t.TransformPoint(new Vector3(OmbroVista.x * s, OmbroVista.y, OmbroVista.z));
-  var repouso = t.TransformPoint(new Vector3(MaoParada.x * s, MaoParada.y, MaoParada.z) + MolaDasMaos.Pos(dir));
+  var repouso = t.TransformPoint(new Vector3(MaoParada.x * s, MaoParada.y, MaoParada.z) + MolaDasMaos.Pos(esq));
   var intent = t.TransformDirection(new Vector3(0.10f * s, 1.0f, 0.28f));
-  var rot = t.rotation * MolaDasMaos.Rot(dir) * Quaternion.Inverse(t.rotation) * Quaternion.LookRotation(intent, -t.forward);
+  var rot = t.rotation * MolaDasMaos.Rot(esq) * Quaternion.Inverse(t.rotation) * Quaternion.LookRotation(intent, -t.forward);
   var uv = new Vector2(est[b0 + lado * 2], est[b0 + 1 + lado * 2]);
   var mira = NaTela(cam, Espaco.P(uv.x, uv.y - 0.36f, hMira));
   // When there is no target yet, or the arm is fully retracted, the target snaps. Reaching out
@@ -436,7 +436,7 @@ internal static class BracosFP {
   var pulso = alvo - rot * Vector3.forward * 0.035f * H;
   // O gesto do Arms, quando houver, puxa a mão para a pose dele.
   float w = 0f; float[] pesosGesto = null;
-  if (Maos.PoseDoGesto(dir, out var mro, out var qro, out var pesos, out w))
+  if (Maos.PoseDoGesto(esq, out var mro, out var qro, out var pesos, out w))
   {
    w = w * w * (3f - 2f * w);
    pesosGesto = pesos;
