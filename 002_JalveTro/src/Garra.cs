@@ -182,17 +182,17 @@ internal static class Garra
         pr.sharedMaterial = _mat; pr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; pr.receiveShadows = false;
 
         // Quatro dedos de gomos, cada um num pivô da palma.
-        float[] darr = { -0.041f, -0.0138f, 0.0138f, 0.041f };
-        float[] corndr = { 0.068f, 0.080f, 0.075f, 0.058f };
+        float[] dx = { -0.041f, -0.0138f, 0.0138f, 0.041f };
+        float[] comp = { 0.068f, 0.080f, 0.075f, 0.058f };
         for (int i = 0; i < 4; i++)
         {
             var od = Espaco.Objeto("dedo" + (i + 1), l.Mao);
             od.layer = Espaco.CamadaMaos;
-            od.transform.localPosition = new Vector3(darr[i] * S, 0.003f, 0.096f);
+            od.transform.localPosition = new Vector3(dx[i] * S, 0.003f, 0.096f);
             var bd = new Maos.MalhaDeGomos();
-            bd.Gomo(new(0f, 0f, corndr[i] * 0.38f), new(0.0152f, 0.0158f, corndr[i] * 0.42f), 16, 10, 1f);
-            bd.Gomo(new(0f, 0.0005f, corndr[i] * 0.78f), new(0.0141f, 0.0147f, corndr[i] * 0.36f), 16, 10, 1f);
-            bd.Gomo(new(0f, 0.001f, corndr[i] * 1.06f), new(0.0128f, 0.0134f, corndr[i] * 0.3f), 16, 10, 1f);
+            bd.Gomo(new(0f, 0f, comp[i] * 0.38f), new(0.0152f, 0.0158f, comp[i] * 0.42f), 16, 10, 1f);
+            bd.Gomo(new(0f, 0.0005f, comp[i] * 0.78f), new(0.0141f, 0.0147f, comp[i] * 0.36f), 16, 10, 1f);
+            bd.Gomo(new(0f, 0.001f, comp[i] * 1.06f), new(0.0128f, 0.0134f, comp[i] * 0.3f), 16, 10, 1f);
             Peca(l, od.transform, bd, "dedo" + (i + 1), l.Esquerda);
             // Slots 1 to 4 are fingers from the -x side. Slot 0 is the thumb, set below.
             l.Dedos[i + 1] = od.transform;
@@ -533,14 +533,14 @@ internal static class Garra
         _cam.allowMSAA = olho.allowMSAA;
         _cam.cullingMask = 1 << Espaco.CamadaMaos;
         // Sem camada própria das mãos, a segunda câmera não é preciso.
-        bool passada = Espaco.CamadaMaos != Espaco.Camada;
-        if (_cam.enabled != passada) _cam.enabled = passada;
+        bool ativa = Espaco.CamadaMaos != Espaco.Camada;
+        if (_cam.enabled != ativa) _cam.enabled = ativa;
 
         // Cor do traje do tripulante.
         try
         {
-            if (Tripulante3D.LerCores(eu.cosmetics.currentBodySprite.BodySprite, out var tm, out var cutis, out var osso, out var maos, out var opacoMaos))
-            { _corTraje = tm; _sombraTraje = cutis; }
+            if (Tripulante3D.LerCores(eu.cosmetics.currentBodySprite.BodySprite, out var corpo, out var tras, out _, out _, out _))
+            { _corTraje = corpo; _sombraTraje = tras; }
         }
         catch { }
 
@@ -1183,14 +1183,14 @@ internal static class Garra
 
         // Cores: o traje na mão, o tipo na pulseira; a mão de choque carregada pisca.
         var traje = _corTraje;
-        var cutis = _sombraTraje;
+        var sombra = _sombraTraje;
         var anel = CorDoAnel(l.Esquerda, l.Tipo);
         if (!l.Esquerda && l.Tipo == TipoMao.Choque && l.Carga > 0f)
         {
             float pisca = 0.5f + 0.5f * Mathf.Sin(_relogio * 18f);
             anel = Color.Lerp(CorTipo(TipoMao.Choque), Color.white, pisca);
         }
-        traje.a = 1f; cutis.a = 1f; anel.a = 1f;
+        traje.a = 1f; sombra.a = 1f; anel.a = 1f;
         // The stored colours start with red = -1, so the first Pose always repaints. After that,
         // meshes are rebuilt only when a colour changes.
         if (anel != l.CorPulseira && l.Pulseira != null)
@@ -1206,11 +1206,11 @@ internal static class Garra
         if (traje != l.CorAtual)
         {
             l.CorAtual = traje;
-            if (l.M != null) l.M.Colorir(traje, cutis);
+            if (l.M != null) l.M.Colorir(traje, sombra);
             foreach (var (m, luz) in l.Coloridas)
             {
                 var cs = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Color32>(luz.Length);
-                for (int i = 0; i < luz.Length; i++) { var x = Color.Lerp(cutis, traje, luz[i]); x.a = 1f; cs[i] = x; }
+                for (int i = 0; i < luz.Length; i++) { var x = Color.Lerp(sombra, traje, luz[i]); x.a = 1f; cs[i] = x; }
                 m.colors32 = cs;
             }
         }
