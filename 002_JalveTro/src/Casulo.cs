@@ -382,11 +382,11 @@ namespace JalveTro
             for (int j = 0; j <= Segs; j++)
             {
                 float a = 6.2831855f * j / Segs;
-                float y9 = LinhaRacha(a);
+                float linha = LinhaRacha(a);
 
                 foreach (float off in offs)
                 {
-                    float e = y9 + off;
+                    float e = linha + off;
                     float r = RaioOvo(e) * 1.012f;      // empurra um pouco para fora
                     v.Add(new Vector3(r * MathF.Sin(a), e, r * MathF.Cos(a)));
                     c.Add(new Color32(255, 255, 255, 255));
@@ -413,27 +413,27 @@ namespace JalveTro
             List<int> t = new List<int>();
 
             const int Comp = 14, Anel = 7;
-            float[] mangals = { 0.35f, 1.95f, 3.55f, 5.05f }; // angulo de cada garra
+            float[] angulos = { 0.35f, 1.95f, 3.55f, 5.05f }; // angulo de cada garra
 
-            foreach (float mangal in mangals)
+            foreach (float angulo in angulos)
             {
                 int inicio = v.Count;
                 for (int i = 0; i <= Comp; i++)
                 {
                     float u = i / (float)Comp;
                     float y = -1.05f + 1.55f * u;
-                    float mangalY = mangal + 0.35f * u;
+                    float anguloY = angulo + 0.35f * u;
                     // The clamp keeps the base radius above zero when y goes below -1. The 0.06
                     // added lifts the claw off the body.
                     float r = RaioOvo(Math.Clamp(y, -0.999f, 0.999f)) + 0.06f;
                     r -= u > 0.82f ? (u - 0.82f) * 0.9f : 0f;     // afina no fim
-                    Vector3 centro = new Vector3(r * MathF.Sin(mangalY), y, r * MathF.Cos(mangalY));
+                    Vector3 centro = new Vector3(r * MathF.Sin(anguloY), y, r * MathF.Cos(anguloY));
                     // The tube radius narrows from 0.132 at the base to 0.036 at the tip.
                     float raio = 0.12f * (1f - 0.8f * u) + 0.012f;
                     if (invertido) raio *= 1.35f;               // contorno mais grosso
 
-                    Vector3 x = new Vector3(MathF.Sin(mangalY), 0f, MathF.Cos(mangalY));
-                    Vector3 z = new Vector3(MathF.Cos(mangalY), 0f, -MathF.Sin(mangalY));
+                    Vector3 x = new Vector3(MathF.Sin(anguloY), 0f, MathF.Cos(anguloY));
+                    Vector3 z = new Vector3(MathF.Cos(anguloY), 0f, -MathF.Sin(anguloY));
                     for (int j = 0; j <= Anel; j++)
                     {
                         float a = 6.2831855f * j / Anel;
