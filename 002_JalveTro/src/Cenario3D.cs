@@ -31,9 +31,9 @@ internal static class Saguao3D
             Casco(piso);
             piso.Objeto("saguao", raiz.transform, Vector3.zero);
             // The stars go into their own Formas, giving a separate object from the deck.
-            var lua = new Formas();
-            Estrelas(lua);
-            lua.Objeto("estrelas", raiz.transform, Vector3.zero);
+            var ceu = new Formas();
+            Estrelas(ceu);
+            ceu.Objeto("estrelas", raiz.transform, Vector3.zero);
             Plugin.Registro.LogInfo(
                 $"[fp] saguão 3D: deck {X1 - X0:0.0}x{YCasco - Y0:0.0}, grade, casco com o portal e o céu");
         }
@@ -102,19 +102,19 @@ internal static class Saguao3D
     private static void Grade(Formas f)
     {
         var metal = new Color(0.66f, 0.7f, 0.76f);
-        void Lado(Vector2 a, Vector2 i)
+        void Lado(Vector2 a, Vector2 b)
         {
-            float l = (i - a).magnitude;
+            float l = (b - a).magnitude;
             // A side always has at least its two end posts. Posts come roughly every 0.7: the
             // 5-long side gets 9 posts, the 2.86 sides get 6.
             int n = Mathf.Max(2, Mathf.CeilToInt(l / 0.7f) + 1);
             for (int k = 0; k < n; k++)
             {
-                var q = Vector2.Lerp(a, i, (float)k / (float)(n - 1));
+                var q = Vector2.Lerp(a, b, (float)k / (float)(n - 1));
                 f.Cilindro(Espaco.P(q, 0f), Espaco.P(q, 0.62f), 0.025f, metal * 0.85f, 8, true);
             }
-            f.Cilindro(Espaco.P(a, 0.62f), Espaco.P(i, 0.62f), 0.03f, metal, 10, true);
-            f.Cilindro(Espaco.P(a, 0.33f), Espaco.P(i, 0.33f), 0.022f, metal * 0.9f, 8, true);
+            f.Cilindro(Espaco.P(a, 0.62f), Espaco.P(b, 0.62f), 0.03f, metal, 10, true);
+            f.Cilindro(Espaco.P(a, 0.33f), Espaco.P(b, 0.33f), 0.022f, metal * 0.9f, 8, true);
         }
         var esq = new Vector2(X0, YCasco);
         var baixoEsq = new Vector2(X0, Y0);
@@ -312,11 +312,11 @@ internal static class SombraDoDuto
             new Vector3(60f, 0f, 60f), new Vector3(-60f, 0f, 60f)
         };
         // Vertex colors stay white so the black tint of the material alone sets the color.
-        var preto = new Color32(255, 255, 255, 255);
+        var branco = new Color32(255, 255, 255, 255);
         _malhaMoldura.colors32 = new[]
         {
-            preto, preto, preto, preto,
-            preto, preto, preto, preto
+            branco, branco, branco, branco,
+            branco, branco, branco, branco
         };
         // The frame is a ring from the ±0.5 square out to ±60. Per side it uses two triangles,
         // each again in both windings. Its hole matches the lid exactly, so lid plus frame cover a
