@@ -94,15 +94,15 @@ internal static class Corpo
     /// no momento em que pegou.</summary>
     public static Corda Agarrar(Vector3 ancoraJogo)
     {
-        var cor = new Corda { Ancora = ancoraJogo };
+        var corda = new Corda { Ancora = ancoraJogo };
         var ombro = PontoOmbro();
         // The rope is never shorter than the shoulder-to-feet distance.
-        cor.L = Mathf.Max(Ombro, (ombro - ancoraJogo).magnitude);
-        Cordas.Add(cor);
+        corda.L = Mathf.Max(Ombro, (ombro - ancoraJogo).magnitude);
+        Cordas.Add(corda);
         // Grabbing does not cancel a fall into a hole.
         if (Estado != EstadoCorpo.Caindo) Estado = EstadoCorpo.Pendurado;
         if (_eu != null) V2 = Medida(_eu);
-        return cor;
+        return corda;
     }
 
     /// <summary>Larga uma corda; se era a última e ela estava pendurada, passa a cair no ar.</summary>
@@ -158,7 +158,7 @@ internal static class Corpo
         var p = Pes(eu);
         float chao = 0;
         // With no track, ground is everywhere at height 0.
-        bool hi = pista == null || pista.ChaoEm(p, out chao);
+        bool temChao = pista == null || pista.ChaoEm(p, out chao);
 
         var e = Medida(eu);
         var v = Entrada.UltimaEntrada;
@@ -166,7 +166,7 @@ internal static class Corpo
         {
             case EstadoCorpo.Chao:
                 Del = null;
-                if (!hi)
+                if (!temChao)
                 {
                     Estado = EstadoCorpo.Caindo;
                     VH = 0;
@@ -201,7 +201,7 @@ internal static class Corpo
                 // acima da velocidade do ar: desacelera aos poucos; senão segue a entrada
                 if (V2.magnitude > VelAr + 0.05f) V2 = Limitar(V2, V2.magnitude - dt * 1.2f) + empurra * (2f * dt);
                 else V2 = Compat12.MoveTowards(V2, empurra, (v.sqrMagnitude > 0.01f ? 9f : 2.5f) * dt);
-                if (hi && H <= chao)
+                if (temChao && H <= chao)
                 {
                     H = chao;
                     VH = 0;
@@ -215,7 +215,7 @@ internal static class Corpo
                 {
                     // With no ground below, the player commits to falling once the feet pass 0.25
                     // m under the track.
-                    if (!hi && H < -0.25f)          // sem chão abaixo: cai de vez
+                    if (!temChao && H < -0.25f)          // sem chão abaixo: cai de vez
                     {
                         Estado = EstadoCorpo.Caindo;
                         V2 = Vector2.zero;
@@ -261,11 +261,11 @@ internal static class Corpo
                     }
                 // não afunda no chão embaixo dos pés
                 float chaoN = 0;
-                bool hiN = pista == null || pista.ChaoEm(new Vector2(novo.x, novo.y), out chaoN);
-                if (hiN && novo.z - Ombro < chaoN) novo.z = chaoN + Ombro;
+                bool temChaoN = pista == null || pista.ChaoEm(new Vector2(novo.x, novo.y), out chaoN);
+                if (temChaoN && novo.z - Ombro < chaoN) novo.z = chaoN + Ombro;
                 // velocidade consistente com a posição corrigida
                 vel = (novo - prev) / Mathf.Max(dt, 1e-4f);
-                if (hiN && novo.z - Ombro <= chaoN + 1e-3f)     // encostada no chão: atrito
+                if (temChaoN && novo.z - Ombro <= chaoN + 1e-3f)     // encostada no chão: atrito
                 {
                     vel.x *= 1 - Mathf.Clamp01(dt * 3f);
                     vel.y *= 1 - Mathf.Clamp01(dt * 3f);
