@@ -45,10 +45,10 @@ internal static class Entrada
             Aviso.Mostrar(_soltoPorTecla ? $"Mouse solto ({Ajustes.TeclaMouse.Value} prende de novo)" : "Mouse preso");
         }
         // Mouse livre (segurando Alt) ou solto por tecla não empurra a camera.
-        bool mirando = DutoFP.Dentro;
+        bool noDuto = DutoFP.Dentro;
         // Any one of these frees the cursor and stops camera look: a HUD over the view, being
         // inside the duct, a window without focus, the release key, or holding right Alt.
-        bool livre = ui || mirando || !Application.isFocused || _soltoPorTecla || Input.GetKey(KeyCode.RightAlt);
+        bool livre = ui || noDuto || !Application.isFocused || _soltoPorTecla || Input.GetKey(KeyCode.RightAlt);
         // The mouse axes are probed only once. -1 means not tested yet, 1 means the axes exist,
         // and 0 means the read threw. With 0, looking falls back to right-button drag for the rest
         // of the session.
@@ -66,7 +66,7 @@ internal static class Entrada
             Travar(!livre);
             // Inside the duct the cursor stays free. Holding the right button turns Yaw and tilts
             // Inclinacao, which is kept between 30 and 85.
-            if (mirando && !ui && Input.GetMouseButton(1))
+            if (noDuto && !ui && Input.GetMouseButton(1))
             {
                 float bx = 0, by = 0;
                 // Dentro do duto, o botão direito gira e inclina a mira.
@@ -148,7 +148,7 @@ internal static class Entrada
         }
         // This is the base radius of the stick, 11% of screen height. For example, a 1080 px
         // screen gives 118.8 px.
-        float tela = Screen.height * 0.11f;
+        float raio = Screen.height * 0.11f;
         // Look sensitivity is normalised to a 1080 px tall screen, with height floored at 320. On
         // a 2160 px screen each pixel of drag turns half as much.
         float mult = Ajustes.SensibilidadeToque.Value
@@ -196,8 +196,8 @@ internal static class Entrada
                         Vector2 dd = _posAndar - _origemAndar;
                         // The stick floats: once the finger passes 1.6× the radius, the origin is
                         // dragged along. With a 118.8 px radius that limit is about 190 px.
-                        if (dd.magnitude > tela * 1.6f)
-                            _origemAndar = _posAndar - dd.normalized * tela * 1.6f;
+                        if (dd.magnitude > raio * 1.6f)
+                            _origemAndar = _posAndar - dd.normalized * raio * 1.6f;
                     }
                     else if (id == _dedoOlhar)
                     {
@@ -223,10 +223,10 @@ internal static class Entrada
         {
             // Stick value is measured in radii. Above 1 it is normalised to length 1, and below
             // 0.12 it is a dead zone that gives zero. The drawn knob is clamped to one radius.
-            Vector2 v = (_posAndar - _origemAndar) / tela;
+            Vector2 v = (_posAndar - _origemAndar) / raio;
             AndarToque = v.magnitude > 1f ? v.normalized : (v.magnitude < 0.12f ? Vector2.zero : v);
             // O joystick aparece enquanto se anda, flutuando onde o polegar tocou.
-            Analogico.Mostrar(_origemAndar, _origemAndar + Vector2.ClampMagnitude(_posAndar - _origemAndar, tela), tela);
+            Analogico.Mostrar(_origemAndar, _origemAndar + Vector2.ClampMagnitude(_posAndar - _origemAndar, raio), raio);
         }
         else { AndarToque = Vector2.zero; Analogico.Esconder(); }
     }
