@@ -50,17 +50,17 @@ internal sealed class MalhaSombra
             float t = -dir.y;
             // A face whose outward direction points to −y gets 0.05, one pointing to +y gets 0.35,
             // and faces along x get 0.2.
-            float karm = 0.05f + 0.15f * (1f - t);
+            float tom = 0.05f + 0.15f * (1f - t);
             Vector2 la = a + dir * Fora;
             Vector2 lb = b + dir * Fora;
             // The darker lower band. For example, h = 0.5 gives 0.3, and it is capped at 0.42.
             float ta = Mathf.Min(0.42f, h * 0.6f);
             Quad(Espaco.P(la, 0f), Espaco.P(lb, 0f),
                  Espaco.P(lb, ta), Espaco.P(la, ta),
-                 karm + canto, karm + canto, karm, karm);
+                 tom + canto, tom + canto, tom, tom);
             Quad(Espaco.P(la, ta), Espaco.P(lb, ta),
                  Espaco.P(lb, h), Espaco.P(la, h),
-                 karm, karm, karm * 0.7f, karm * 0.7f);
+                 tom, tom, tom * 0.7f, tom * 0.7f);
             Vector2 lai = a + dir * faixa;
             Vector2 lbi = b + dir * faixa;
             // Raised 0.004 above the floor. Alpha fades from canto at the wall to zero at distance
