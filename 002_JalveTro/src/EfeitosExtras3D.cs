@@ -233,8 +233,8 @@ internal static class EfeitosExtras3D
         // This gives a semicircle profile: sc of 0.5 gives 1, sc of 0.25 gives about 0.87, and the
         // ends give sqrt(0.05), about 0.22. The floor keeps the ring from collapsing to zero
         // width.
-        float aochao = Mathf.Sqrt(Mathf.Max(0.05f, 1f - Mathf.Pow((sc - 0.5f) * 2f, 2f)));  // semicírculo: estreita nas pontas
-        b.Anel.localScale = new Vector3(aochao, 1f, aochao);
+        float largura = Mathf.Sqrt(Mathf.Max(0.05f, 1f - Mathf.Pow((sc - 0.5f) * 2f, 2f)));  // semicírculo: estreita nas pontas
+        b.Anel.localScale = new Vector3(largura, 1f, largura);
         if (!b.Go.activeSelf) b.Go.SetActive(true);
         Bolhas++;
     }
