@@ -340,7 +340,7 @@ namespace JalveTro
                         ints[ni + j + 2] = ints[j + 1];
                     }
 
-                int almofada = 0;
+                int ordem = 0;
                 Material mat;
                 if (tipo == 0)
                 {
@@ -381,7 +381,7 @@ namespace JalveTro
                         m._criados.Add(mat);
                         porTex[tex] = mat;
                     }
-                    almofada = -32000;
+                    ordem = -32000;
                 }
 
                 var mesh = new Mesh { name = "JalveTro_Skeld" + l, hideFlags = HideFlags.HideAndDontSave };
@@ -408,7 +408,7 @@ namespace JalveTro
                 m._lotesMalha.Add((mesh, rend, ni / 3, tipo));
                 rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 rend.receiveShadows = false;
-                if (almofada != 0) rend.sortingOrder = almofada;
+                if (ordem != 0) rend.sortingOrder = ordem;
 
                 m.Lotes++;
                 m.Tris += ni / 3;
@@ -579,12 +579,12 @@ namespace JalveTro
                 var seguinte = poli[(i + 1) % nPoli];
                 float va = eixo == 0 ? atual.P.x : atual.P.z;
                 float vb = eixo == 0 ? seguinte.P.x : seguinte.P.z;
-                bool linear() => menor ? (va <= valor) : (va >= valor);
+                bool dentroA() => menor ? (va <= valor) : (va >= valor);
                 bool dentroB() => menor ? (vb <= valor) : (vb >= valor);
-                if (linear()) saida.Add(atual);
+                if (dentroA()) saida.Add(atual);
                 // The crossing point is skipped when both ends sit at nearly the same coordinate,
                 // which keeps the division below away from zero.
-                if (linear() != dentroB() && Mathf.Abs(vb - va) > 1e-7f)
+                if (dentroA() != dentroB() && Mathf.Abs(vb - va) > 1e-7f)
                     saida.Add(Lerp(atual, seguinte, (valor - va) / (vb - va)));
             }
             return saida;
@@ -665,10 +665,10 @@ namespace JalveTro
                 var A = P[a]; var B = P[b]; var C = P[c3];
                 // Only triangles lying wholly below height 0.03 over the floor at -5000 can be
                 // cut. Walls and anything raised are never touched.
-                bool aoNegar = A.y < chao && B.y < chao && C.y < chao;
+                bool noChao = A.y < chao && B.y < chao && C.y < chao;
                 // o primeiro buraco que a caixa do triângulo toca
                 Rect? encrava = null;
-                if (aoNegar)
+                if (noChao)
                 {
                     float x0 = Mathf.Min(A.x, Mathf.Min(B.x, C.x)), x1 = Mathf.Max(A.x, Mathf.Max(B.x, C.x));
                     float z0 = Mathf.Min(A.z, Mathf.Min(B.z, C.z)), z1 = Mathf.Max(A.z, Mathf.Max(B.z, C.z));
@@ -844,9 +844,9 @@ namespace JalveTro
                 {
                     var vs = mesh.vertices;
                     var ids = mesh.triangles;
-                    var fim = rend.transform.localToWorldMatrix;
+                    var matriz = rend.transform.localToWorldMatrix;
                     // An exact identity transform skips the per-vertex matrix multiply.
-                    bool ident = fim.m00 == 1f && fim.m11 == 1f && fim.m22 == 1f && fim.m01 == 0f && fim.m02 == 0f && fim.m10 == 0f && fim.m12 == 0f && fim.m20 == 0f && fim.m21 == 0f && fim.m03 == 0f && fim.m13 == 0f && fim.m23 == 0f;
+                    bool ident = matriz.m00 == 1f && matriz.m11 == 1f && matriz.m22 == 1f && matriz.m01 == 0f && matriz.m02 == 0f && matriz.m10 == 0f && matriz.m12 == 0f && matriz.m20 == 0f && matriz.m21 == 0f && matriz.m03 == 0f && matriz.m13 == 0f && matriz.m23 == 0f;
                     int nv = vs.Length;
                     var mundo = new float[nv * 3];
                     bool rapido = CopiaRapida(vs, mundo);
@@ -864,9 +864,9 @@ namespace JalveTro
                         }
                         if (!ident)   // leva o vértice ao mundo
                         {
-                            float wx = fim.m00 * x + fim.m01 * y + fim.m02 * z + fim.m03;
-                            float wy = fim.m10 * x + fim.m11 * y + fim.m12 * z + fim.m13;
-                            float wz = fim.m20 * x + fim.m21 * y + fim.m22 * z + fim.m23;
+                            float wx = matriz.m00 * x + matriz.m01 * y + matriz.m02 * z + matriz.m03;
+                            float wy = matriz.m10 * x + matriz.m11 * y + matriz.m12 * z + matriz.m13;
+                            float wz = matriz.m20 * x + matriz.m21 * y + matriz.m22 * z + matriz.m23;
                             x = wx; y = wy; z = wz;
                         }
                         mundo[k * 3] = x; mundo[k * 3 + 1] = y; mundo[k * 3 + 2] = z;
