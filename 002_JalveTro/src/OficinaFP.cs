@@ -171,13 +171,13 @@ internal static class OficinaFP
         // O chão volta a ser o do mundo; registra quem pediu.
         if (Espaco.Chao != null)
         {
-            string crimes = "";
+            string pilha = "";
             // Skips this method's own frame and joins the frames into one log line, cut to 400
             // characters.
-            try { crimes = new StackTrace(1, false).ToString().Replace("\r", "").Replace("\n", " <- "); }
+            try { pilha = new StackTrace(1, false).ToString().Replace("\r", "").Replace("\n", " <- "); }
             catch { }
             Plugin.Registro.LogInfo("[fp] Oficina 3D: desmontar (o chão volta a ser reto) por "
-                + (crimes.Length > 400 ? crimes[..400] : crimes));
+                + (pilha.Length > 400 ? pilha[..400] : pilha));
         }
         // Cleared before calling into the other package, so the floor resets even if that call
         // fails.
