@@ -97,11 +97,11 @@ internal static class RedeGarra
         var c = (salaComFP || salaComGarra) ? LerChave() : null;
         _chave = c;
         try { _eu = PlayerControl.LocalPlayer != null ? PlayerControl.LocalPlayer.PlayerId : -1; } catch { _eu = -1; }
-        var x = (salaComFP || salaComGarra) && c != null && _site != null;
-        if (x != _ativa)
+        var ativa = (salaComFP || salaComGarra) && c != null && _site != null;
+        if (ativa != _ativa)
         {
-            _ativa = x;
-            if (!x)
+            _ativa = ativa;
+            if (!ativa)
             {
                 while (_saida.TryDequeue(out _)) { }
                 ServidorAtivo = false;
@@ -109,10 +109,10 @@ internal static class RedeGarra
             }
             // Cleared on both on and off, so no notice appears until the server answers again.
             _resp = 0;
-            Plugin.Registro.LogInfo("[fp] rede da garra " + (x ? "LIGADA" : "desligada"));
+            Plugin.Registro.LogInfo("[fp] rede da garra " + (ativa ? "LIGADA" : "desligada"));
         }
         Avisar(salaComGarra && _site != null, c);
-        if (!x) return;
+        if (!ativa) return;
         if (!_lacos)
         {
             _lacos = true;
