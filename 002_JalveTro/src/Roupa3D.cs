@@ -169,12 +169,12 @@ namespace JalveTro
                         c.a = 1f;
                         return c;
                     }
-                    // lado averages the rightmost strip and centro the leftmost. frenteDireita
+                    // direita averages the rightmost strip and esquerda the leftmost. frenteDireita
                     // decides which of them becomes the front tone.
-                    var lado = Media(x1 - tira + 1, x1);
-                    var centro = Media(x0, x0 + tira - 1);
-                    if (frenteDireita)  { f.Frente[y] = lado; f.Tras[y] = centro; }
-                    else                { f.Frente[y] = centro; f.Tras[y] = lado; }
+                    var direita = Media(x1 - tira + 1, x1);
+                    var esquerda = Media(x0, x0 + tira - 1);
+                    if (frenteDireita)  { f.Frente[y] = direita; f.Tras[y] = esquerda; }
+                    else                { f.Frente[y] = esquerda; f.Tras[y] = direita; }
                 }
                 // Vazia is true when no row has an opaque pixel; Pintar and Chapeu then hide their
                 // meshes.
@@ -550,7 +550,7 @@ namespace JalveTro
                 var centroZ = new List<float>();
                 int aAnterior = -1;
                 float[] xE = new float[Linhas], xD = new float[Linhas];
-                bool[] comSangue = new bool[Linhas];
+                bool[] opaca = new bool[Linhas];
                 for (int i = 0; i < Linhas; i++)
                 {
                     // Band i covers rows i·H/28 up to (i+1)·H/28, at least one row. With H = 56
@@ -560,8 +560,8 @@ namespace JalveTro
                     for (int y = y0; y < y1; y++)
                         for (int x = 0; x < f.W; x++)
                             if (f.Px[y * f.W + x].a > 110) { if (x < xe) xe = x; if (x > xdd) xdd = x; }
-                    comSangue[i] = xdd >= 0;
-                    if (comSangue[i])
+                    opaca[i] = xdd >= 0;
+                    if (opaca[i])
                     {
                         // Pixel centres are normalised: xe = 0 with W = 10 gives 0.05.
                         xE[i] = (xe + 0.5f) / f.W;
@@ -578,7 +578,7 @@ namespace JalveTro
                 {
                     // This runs in place, so band i already sees the smoothed i-1. Bands at a gap
                     // or at the ends keep their raw edges.
-                    if (!comSangue[i] || !comSangue[i - 1] || !comSangue[i + 1]) continue;
+                    if (!opaca[i] || !opaca[i - 1] || !opaca[i + 1]) continue;
                     xE[i] = (xE[i - 1] + 2 * xE[i] + xE[i + 1]) / 4f;
                     xD[i] = (xD[i - 1] + 2 * xD[i] + xD[i + 1]) / 4f;
                 }
@@ -586,7 +586,7 @@ namespace JalveTro
                 {
                     // A band with no opaque pixel breaks the tube; the next opaque band starts a
                     // new piece with its own cap.
-                    if (!comSangue[i]) { aAnterior = -1; continue; }
+                    if (!opaca[i]) { aAnterior = -1; continue; }
                     float vCentro = (i + 0.5f) / Linhas;
                     float wE = f.Mundo.xMin + xE[i] * f.Mundo.width;
                     float wD = f.Mundo.xMin + xD[i] * f.Mundo.width;
@@ -629,7 +629,7 @@ namespace JalveTro
                         for (int k = 0; k < Segmentos; k++)
                         { t.Add(centro); t.Add(baseI + k + 1); t.Add(baseI + k); }
                     }
-                    if (i == Linhas - 1 || !comSangue[i + 1])
+                    if (i == Linhas - 1 || !opaca[i + 1])
                     {
                         int ponta = v.Count;
                         v.Add(new Vector3(0f, yMundo, cx));
