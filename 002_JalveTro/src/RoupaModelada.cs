@@ -192,7 +192,7 @@ internal sealed class RoupaModelada
         var ch = MoldesDeRoupa.Chapeu(chapeu, cor, out var alt);
         if (ch != null)
         {
-            Vector4? pai = null;
+            Vector4? atlasChapeu = null;
             int fa = 0, fb = 1;
             // Rings are used only when the flag is on and the hat has ring data; otherwise the
             // row-based Casca is used.
@@ -214,9 +214,9 @@ internal sealed class RoupaModelada
                 // Atlas texturing needs all three: an atlas rect, a band and the atlas material;
                 // if any is missing, pai stays null and the hat uses vertex colours.
                 if (MoldesDeRoupa.Atlas("chapeus", chapeu, out var ai) && MoldesDeRoupa.FaixaChapeu(chapeu, out fa, out fb)
-                    && MatChapeuAtlas() != null) pai = ai;
-                if (an != null) CascaAneis(ch, an, alt, _corpoT, "chapeu", pai, fa, fb, null, false);
-                else Casca(ch, alt, false, _corpoT, "chapeu", pai, fa, fb);
+                    && MatChapeuAtlas() != null) atlasChapeu = ai;
+                if (an != null) CascaAneis(ch, an, alt, _corpoT, "chapeu", atlasChapeu, fa, fb, null, false);
+                else Casca(ch, alt, false, _corpoT, "chapeu", atlasChapeu, fa, fb);
             }
         }
     }
@@ -279,9 +279,9 @@ internal sealed class RoupaModelada
             // Each ring row holds: pattern row index, height above y0, z offset of the centre, and
             // front/back radius. The side radius is 0.95 of that, clamped to 0.02..0.33; e.g. rF
             // 0.1 → rT 0.095, rF 0.4 → 0.33.
-            float z = an[i][0], y = y0 + an[i][1], zo = an[i][2];
+            float linha = an[i][0], y = y0 + an[i][1], zo = an[i][2];
             float rF = Mathf.Max(0.012f, an[i][3]), rT = Mathf.Clamp(rF * 0.95f, 0.040f * 0.5f, 0.33f);
-            var ln = Perto(z);
+            var ln = Perto(linha);
             int baseI = vs.Count;
             for (int k = 0; k <= G; k++)
             {
@@ -289,16 +289,16 @@ internal sealed class RoupaModelada
                 float sA = Mathf.Sin(ang), cA = Mathf.Cos(ang);
                 // Gradient of the ellipse x²/rT² + z²/rF², giving the outward normal; the 0.01
                 // floor avoids dividing by a near-zero radius.
-                var onde = new Vector3(sA / Mathf.Max(rT, 0.01f), 0, cA / Mathf.Max(rF, 0.01f)).normalized;   // normal radial
+                var normal = new Vector3(sA / Mathf.Max(rT, 0.01f), 0, cA / Mathf.Max(rF, 0.01f)).normalized;   // normal radial
                 var p = new Vector3(rT * sA, y, zo + rF * cA);
-                vs.Add(p); ns.Add(onde); uvs.Add(Uv(k / (float)G, V(z)));
+                vs.Add(p); ns.Add(normal); uvs.Add(Uv(k / (float)G, V(linha)));
                 // t is 1 at the front and 0 at the back; the back colour blends into the front
                 // colour between t 0.25 and 0.75, and the narrow front strip takes the edge
                 // colour. Shading is 0.55 plus half the dot with a fixed light, clamped to 0..1.
                 float t = (1f + cA) * 0.5f;
                 var c = Color.Lerp(ln.Tras, ln.Frente, Mathf.SmoothStep(0.25f, 0.75f, t));
                 if (cA > 0.965f) c = ln.Beira;
-                c *= Mathf.Clamp01(0.55f + 0.5f * Vector3.Dot(onde, luz));
+                c *= Mathf.Clamp01(0.55f + 0.5f * Vector3.Dot(normal, luz));
                 c.a = 1f; cs.Add(c);
             }
             // Joins this ring to the previous one with two triangles per segment; the first ring
@@ -345,22 +345,22 @@ internal sealed class RoupaModelada
     {
         // UV posicional: cilindro aberto atravessa as faixas do atlas; tampas caem no centro
         // do desenho (chapéus pintados com fundo fixo no meio) = igual em TODOS os formatos
-        Vector2 Uv(float gh, float go)
+        Vector2 Uv(float u, float v)
         {
             if (!atlas.HasValue) return Vector2.zero;
-            return new Vector2(Mathf.Lerp(atlas.Value.x, atlas.Value.z, gh),
-                Mathf.Lerp(atlas.Value.y, atlas.Value.w, Mathf.Clamp01(go)));
+            return new Vector2(Mathf.Lerp(atlas.Value.x, atlas.Value.z, u),
+                Mathf.Lerp(atlas.Value.y, atlas.Value.w, Mathf.Clamp01(v)));
         }
         // For hats the row maps into the band fa..fb; for clothing it covers the whole texture
         // height, e.g. fb=48 gives row 0 → 0.0104 and row 47 → 0.9896.
-        float V(int gw)
+        float V(int linha)
         {
             if (!roupa)
             {
                 if (fb <= fa) return 0.5f;                       // atlas de 1 linha só
-                return (gw - fa + 0.5f) / (fb - fa + 1f);        // posição no eixo do chapéu
+                return (linha - fa + 0.5f) / (fb - fa + 1f);     // posição no eixo do chapéu
             }
-            return (gw + 0.5f) / fb;                             // cilindro da roupa = toda a trama
+            return (linha + 0.5f) / fb;                          // cilindro da roupa = toda a trama
         }
         float b = comecaNasCostas ? Mathf.PI : 0f;
         List<Vector2> uvs = new();
