@@ -91,9 +91,9 @@ internal static class Mira
                 _e = Peca(Arco(true), "e", 421);
                 _d = Peca(Arco(false), "d", 421);
             }
-            bool som = !ui;
-            if (_go.activeSelf != som) _go.SetActive(som);
-            if (!som) return;
+            bool mostrar = !ui;
+            if (_go.activeSelf != mostrar) _go.SetActive(mostrar);
+            if (!mostrar) return;
 
             // centro da tela em unidades de mundo, no plano do HUD
             float mundoPorPx = cam.orthographicSize * 2f / Mathf.Max(1, Screen.height);
