@@ -368,9 +368,9 @@ internal static class Maos
         }
         catch { }
 
-        float go = 0f;
-        // With no gesture go stays 0, so both blends below resolve to the rest pose.
-        Pose a = _gesto != JalveTro.Gesto.Nenhum ? DoGesto(_gesto, _tGesto, out go) : Descanso(0f);
+        float pesoGesto = 0f;
+        // With no gesture pesoGesto stays 0, so both blends below resolve to the rest pose.
+        Pose a = _gesto != JalveTro.Gesto.Nenhum ? DoGesto(_gesto, _tGesto, out pesoGesto) : Descanso(0f);
         Pose b = Descanso(0f);
 
         float aAltura = Acoes.Altura;
@@ -382,12 +382,12 @@ internal static class Maos
         float desce = _pousou > 0f ? Mathf.Sin(_pousou / 0.18f * Mathf.PI) * 0.025f : 0f;
 
         // At full gesture weight only 30% of the spring sway remains.
-        float esca = 1f - go * 0.7f; // em gesto a mola pesa menos
-        Aplicar(_d, Vector3.Lerp(b.PosD, a.PosD, go), Compat12.Slerp(Quaternion.Euler(b.RotD), Quaternion.Euler(a.RotD), go),
-                Misturar(b.CurvaD, a.CurvaD, go), MolaDasMaos.Pos(false) * esca + new Vector3(0f, -aAltura * 0.08f - desce, 0f), dt,
+        float esca = 1f - pesoGesto * 0.7f; // em gesto a mola pesa menos
+        Aplicar(_d, Vector3.Lerp(b.PosD, a.PosD, pesoGesto), Compat12.Slerp(Quaternion.Euler(b.RotD), Quaternion.Euler(a.RotD), pesoGesto),
+                Misturar(b.CurvaD, a.CurvaD, pesoGesto), MolaDasMaos.Pos(false) * esca + new Vector3(0f, -aAltura * 0.08f - desce, 0f), dt,
                 Compat12.Slerp(Quaternion.identity, MolaDasMaos.Rot(false), esca), false);
-        Aplicar(_e, Vector3.Lerp(b.PosE, a.PosE, go), Compat12.Slerp(Quaternion.Euler(b.RotE), Quaternion.Euler(a.RotE), go),
-                Misturar(b.CurvaE, a.CurvaE, go), MolaDasMaos.Pos(true) * esca + new Vector3(0f, -aAltura * 0.08f - desce, 0f), dt,
+        Aplicar(_e, Vector3.Lerp(b.PosE, a.PosE, pesoGesto), Compat12.Slerp(Quaternion.Euler(b.RotE), Quaternion.Euler(a.RotE), pesoGesto),
+                Misturar(b.CurvaE, a.CurvaE, pesoGesto), MolaDasMaos.Pos(true) * esca + new Vector3(0f, -aAltura * 0.08f - desce, 0f), dt,
                 Compat12.Slerp(Quaternion.identity, MolaDasMaos.Rot(true), esca), true);
     }
 
