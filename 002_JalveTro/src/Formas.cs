@@ -88,18 +88,18 @@ internal sealed class Formas
             Quadro(a + o0 * ra, a + o1 * ra, b + o1 * rb, b + o0 * rb, c0, c1, c1, c0);
             if (tampas)
             {
-                var cabo = Acesa(cor, eixo, 0.55f);
+                var corTampa = Acesa(cor, eixo, 0.55f);
                 // tampa em a (raio ra)
                 int i0 = V.Count;
                 // The a cap winds o1 before o0 and the b cap winds o0 before o1, so the two caps
                 // face opposite ways.
                 V.Add(a); V.Add(a + o1 * ra); V.Add(a + o0 * ra);
-                C.Add(cabo); C.Add(cabo); C.Add(cabo);
+                C.Add(corTampa); C.Add(corTampa); C.Add(corTampa);
                 T.Add(i0); T.Add(i0 + 1); T.Add(i0 + 2);
                 // tampa em b (raio rb)
                 i0 = V.Count;
                 V.Add(b); V.Add(b + o0 * rb); V.Add(b + o1 * rb);
-                C.Add(cabo); C.Add(cabo); C.Add(cabo);
+                C.Add(corTampa); C.Add(corTampa); C.Add(corTampa);
                 T.Add(i0); T.Add(i0 + 1); T.Add(i0 + 2);
             }
         }
