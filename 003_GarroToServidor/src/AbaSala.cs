@@ -211,8 +211,8 @@ internal sealed class AbaSala : MonoBehaviour
             if (raiz.TryGetProperty("opcoes", out var lista) && lista.ValueKind == JsonValueKind.Array)
                 foreach (var o in lista.EnumerateArray())
                 {
-                    // At most 64 options are read. The same limit also caps the id length, and an
-                    // empty id is skipped.
+                    // At most 64 options are read. An id longer than 64 characters, or empty, is
+                    // skipped.
                     if (_opcoes.Count >= MaximoDeOpcoes) break;
                     if (o.ValueKind != JsonValueKind.Object) continue;
                     var op = LerOpcao(o);

@@ -63,7 +63,7 @@ internal sealed class ContaBelrerenBr : MonoBehaviour
     /// </summary>
     static long _avisoVisto = long.MinValue;   // o maior aviso que esta pessoa já leu
     /// <summary>
-    /// The sum of the seven version counters is the single value Passo compares with _desenhadaEm.
+    /// The sum of the five version counters is the single value Passo compares with _desenhadaEm.
     /// Each counter only goes up, so bumping any of them makes the sum differ and the open window
     /// redraws on the next step. A new data source needs its own counter added here.
     /// </summary>
