@@ -146,6 +146,9 @@ internal static class Botoes
             // buttons keep their last positions and tints.
             return;
         }
+        // fora do duto, o usar e o denunciar voltam ao tamanho guardado
+        Esconder(hud.UseButton, false);
+        Esconder(hud.ReportButton, false);
         // Shown to impostors one step above Report. It is grey once the basement is
         // closed.
         _porao.Go.SetActive(imp);

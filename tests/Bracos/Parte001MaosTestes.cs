@@ -93,7 +93,12 @@ public class Parte001MaosTestes
         var a = Partida(saida, "-3 -2");
         foreach (var l in new[] { "duto 0", "quadros 20", "mostrar RaldeVel_escuro" }) Assert.True(a.Executar(l));
         Assert.Contains("RaldeVel_escuro  pos=(-3.00, -2.00", saida.ToString());
-        foreach (var l in new[] { "duto sair", "papel 0 Impostor", "duto 0", "quadros 20" }) Assert.True(a.Executar(l));
+        // no duto, o usar e o denunciar encolhem; fora dele, voltam ao tamanho
+        Assert.Equal(UnityEngine.Vector3.zero, HudManager.Instance.UseButton.transform.localScale);
+        foreach (var l in new[] { "duto sair", "quadros 5" }) Assert.True(a.Executar(l));
+        Assert.Equal(UnityEngine.Vector3.one, HudManager.Instance.UseButton.transform.localScale);
+        Assert.Equal(UnityEngine.Vector3.one, HudManager.Instance.ReportButton.transform.localScale);
+        foreach (var l in new[] { "papel 0 Impostor", "duto 0", "quadros 20" }) Assert.True(a.Executar(l));
         Assert.False(UnityEngine.GameObject.Find("RaldeVel_escuro")?.activeInHierarchy ?? false);
     }
 
